@@ -1,0 +1,11 @@
+using Google.Hpe.Service.AppLibrary;
+using Google.Hpe.Service.Emulator.API;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Google.Hpe.Service.AppLauncher {
+  /// <summary>
+  /// Returns the chosen library ID; the token can end the wait early.
+  /// </summary>
+  internal delegate Task<AppLibraryId> ShowChooserDialogTaskDelegate(ChooserData chooserData, CancellationToken ct);
+}

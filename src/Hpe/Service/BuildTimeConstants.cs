@@ -1,0 +1,16 @@
+namespace Google.Hpe.Service {
+
+/// <summary>
+/// These are consts, so any code that tests them is fixed when compiled.
+/// </summary>
+internal static class BuildTimeConstants {
+  // Some constants defined and used throughout BSS.
+
+  internal const bool IsEngLocal = false;
+  internal const bool IsInternalBuild = false;
+  internal const bool IsNexus = false;
+  internal const string ApplicationSuffix = "";
+  internal static readonly string FlatHomeDir;
+}
+
+}

@@ -1,0 +1,68 @@
+using Google.Hpe.Signals.V1;
+using Grpc.Core;
+using System;
+
+namespace Google.Hpe.Service.Security.Signals
+{
+    /// <summary>
+    /// Signals execution result container.
+    /// </summary>
+    public class SignalCollectionResult
+    {
+        /// <summary>
+        /// The response must not be null, since Ok is derived from it being present.
+        /// </summary>
+        public SignalCollectionResult(ReportSignalsResponse result)
+        {
+            _result = Utils.Require.NotNull(result);
+            _error = default;
+        }
+
+        public SignalCollectionResult(SignalsError error, RpcError rpcError)
+        {
+            _result = null;
+            // Copies the code and detail out of the RPC error, so later changes to that error do
+            // not affect this result.
+            _error = new SignalExecutionError(error, rpcError.ErrorCode, rpcError.Detail);
+        }
+
+        public SignalCollectionResult(SignalsError error, StatusCode statusCode, string errorDetail = "")
+        {
+            _result = null;
+            _error = new SignalExecutionError(error, statusCode, errorDetail);
+        }
+
+        /// <summary>
+        /// Error constructors leave the result null, so Ok is false for them.
+        /// </summary>
+        public bool Ok => _result != null;
+
+        /// <exception cref="InvalidOperationException">Execution result is an error.</exception>
+        public ReportSignalsResponse Response => Ok ? _result : throw new InvalidOperationException("Execution result is an error.");
+        
+        /// <exception cref="InvalidOperationException">Execution result is not an error.</exception>
+        public SignalExecutionError Error => !Ok ? _error : throw new InvalidOperationException("Execution result is not an error.");
+        
+        /// <summary>
+        /// Combines the signals error kind with the gRPC status and detail.
+        /// </summary>
+        public struct SignalExecutionError
+        {
+            public SignalsError Error { get; }
+
+            public StatusCode Code { get; }
+
+            public string Detail { get; }
+
+            public SignalExecutionError(SignalsError error, StatusCode code, string detail)
+            {
+                Error = error;
+                Code = code;
+                Detail = detail;
+            }
+        }
+
+        private readonly ReportSignalsResponse _result;
+        private readonly SignalExecutionError _error;
+    }
+}

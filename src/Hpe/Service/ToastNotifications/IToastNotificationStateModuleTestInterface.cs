@@ -1,0 +1,14 @@
+namespace Google.Hpe.Service.ToastNotifications;
+
+using System.Threading.Tasks;
+
+/// <summary>
+/// An interface for the toast notification state module
+/// </summary>
+internal interface IToastNotificationStateModuleTestInterface : IToastNotificationStateModule, IToastNotificationStateController
+{
+    /// <summary>
+    /// This will process all state changes
+    /// </summary>
+    Task ProcessAllStateChangesAsync();
+}
