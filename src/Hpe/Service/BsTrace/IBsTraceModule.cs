@@ -10,5 +10,9 @@ namespace Google.Hpe.Service.BsTrace
     /// </summary>
     public interface IBsTraceModule : IModule<EmulatorCompatible>
     {
+        /// <summary>
+        /// Controller wrapped in Scoped.
+        /// </summary>
+        Scoped<IBsTraceController> BsTraceController { get; }
     }
 }

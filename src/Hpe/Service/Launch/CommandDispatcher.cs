@@ -8,19 +8,6 @@ namespace Google.Hpe.Service.Launch
   using Scoping.BssStages;
 
   /// <summary>
-  /// A command dispatcher that should invoke the <see cref="CommandHandler"/> on the user's behalf.
-  /// </summary>
-  public interface ICommandDispatcher
-  {
-    /// <summary>
-    /// Dispatches the launch arguments to the command handlers.
-    /// </summary>
-    /// <param name="launchArgs">Command line arguments that were provided by the caller.</param>
-    /// <param name="stageManager">A mechanism for managing the stage.</param>
-    void DispatchCommand(LaunchArgs launchArgs, IStageManager stageManager);
-  }
-
-  /// <summary>
   /// A mechanism for dispatching commands given the launch arguments the user gave.
   /// </summary>
   public class CommandDispatcher : Module<Runnable>, ICommandDispatcher

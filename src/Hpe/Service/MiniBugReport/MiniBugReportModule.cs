@@ -19,38 +19,6 @@ using Google.Play.Games.Service.Phenotype;
 namespace Google.Hpe.Service.MiniBugReport;
 
 /// <summary>
-/// Interface that allows simulating mini bug report collection done by the web feedback UI. For
-/// production use <see cref="IMiniBugReportModule"/>.
-/// </summary>
-public interface IMiniBugReportModuleTestInterface
-{
-  /// <summary>
-  /// Converts a string to a <see cref="MiniBugReportSource"/>, or returns null. See <see
-  /// cref="MiniBugReportSource.Types.SourceToDump"/> for supported sources.
-  /// </summary>
-  MiniBugReportSource GetMiniBugReportSourceForString(string s);
-
-  /// <summary>
-  /// Converts a comma-separated list of dump sources into a <see
-  /// cref="CollectMiniBugReportRequest"/> with the given id. See <see
-  /// cref="MiniBugReportSource.Types.SourceToDump"/> for a list of supported sources. This gives
-  /// null on failure.
-  /// </summary>
-  CollectMiniBugReportRequest CreateCollectMiniBugReportRequest(string id, string dumpSources);
-}
-
-public interface IMiniBugReportModule
-{
-  /// <summary>
-  /// Launches MiniBugReport collection, using the subset of dumpsys commands defined in the
-  /// FeedbackFeature.MiniBugReportDumpSources phenotype flag.
-  ///
-  /// Asynchronously returns a possibly empty, but non-null string with the collected data.
-  /// </summary>
-  Task<string> LaunchCollectionAsync(CancellationToken cancellationToken);
-}
-
-/// <summary>
 /// Enables mini bug report collection.
 /// </summary>
 public class MiniBugReportModule : Module<BssStages.Runnable>,

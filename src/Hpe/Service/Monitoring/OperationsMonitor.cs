@@ -14,11 +14,6 @@ using Newtonsoft.Json;
 
 namespace Google.Hpe.Service.Monitoring;
 
-internal interface IOperationsMonitorTestInterface
-{
-  Task WriteOperationsDataTask { get; }
-}
-
 /// <summary>
 /// Periodically writes an operations log to a JSON-formatted file in the non-roaming portion of the
 /// Play Games data directory. This is intended to be lightweight (ie; no endpoint communication)

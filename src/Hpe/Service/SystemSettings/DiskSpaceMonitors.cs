@@ -12,23 +12,6 @@ using Google.Hpe.Utils;
 
 namespace Google.Hpe.Service.SystemSettings
 {
-    public interface IAvailableDiskSpaceMonitor : IDisposable
-    {
-        AvailableDiskSpaceLevel CurrentAvailableDiskSpaceLevel { get; }
-
-        event EventHandler<DiskSpaceLevelChangedEventArgs> DiskSpaceLevelChanged;
-
-        /// <summary>
-        /// Computes what the disk space level will be after additional megabytes are consumed
-        /// </summary>
-        AvailableDiskSpaceLevel GetLevelAfterAdditionalUsage(ulong additionalUsageMegabytes);
-
-        /// <summary>
-        /// Get details of host space against which installs and updates of the game run.
-        /// </summary>
-        HostDiskSpaceDetails GetHostDiskSpaceDetails();
-    }
-
     public sealed class DiskSpaceLevelChangedEventArgs : EventArgs
     {
         public string DriveLetter;

@@ -16,18 +16,6 @@ using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.ToastNotifications;
 
-[ModuleInterface]
-public interface IToastNotificationStateModuleTestInterface
-{
-    /// <summary>
-    ///     Wait until all asynchronous notification operations have completed.  It
-    ///     will not wait for new operations requested after the call (i.e. if
-    ///     another thread makes a new request while we are waiting, we may return
-    ///     without listening for that new request).
-    /// </summary>
-    Task ProcessAllStateChangesAsync();
-}
-
 /// <summary>
 ///     Scoping module that provides access to the toast notification state.
 /// </summary>

@@ -11,11 +11,6 @@ using System.Threading.Tasks;
 
 namespace Google.Hpe.Service.Auth.AuthBridge
 {
-  internal interface IAuthStoragePurgeDecoratorTestInterface
-  {
-    Task DeleteAuthDataTask { get; }
-  }
-
   /// <summary>
   /// Wraps accounts storage so the first load can fall back to legacy auth storage, and then always
   /// clears the legacy auth data so it is read at most once.

@@ -16,12 +16,6 @@ using Google.Protobuf;
 
 namespace Google.Hpe.Service.KiwiEmulator.Pcs
 {
-    internal interface IPcsCommControllerTestInterface
-    {
-        TimeSpan PcsConnectionTimeout { get; set; }
-        Task ConnectionTask { get; }
-    }
-
     internal class PcsCommController : IPcsCommControllerTestInterface, IPcsCommController, IDisposable
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
