@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Google.Hpe.Client.V1;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
-using Google.Hpe.Logging;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.EmulatorInstaller;

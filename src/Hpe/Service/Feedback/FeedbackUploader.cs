@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Google.Hpe.Logging;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Play.Games.Feedback;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using Google.Hpe.Logging.Extensions;
 using Google.Hpe.Utils.SystemNative;
 using Google.Play.Games.Logging;
 using Microsoft.Win32.SafeHandles;

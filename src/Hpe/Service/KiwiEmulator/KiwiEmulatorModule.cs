@@ -44,7 +44,6 @@ using Google.Hpe.Util.Svm;
 using Google.Play.Games.Logging;
 using Google.Protobuf;
 using Logger = Google.Play.Games.Logging.Logger;
-using Path = Google.Play.Games.Service.Util.Path;
 using IProcessUtil = Google.Hpe.Service.Util.IProcessUtil;
 using ProcessUtil = Google.Hpe.Service.Util.ProcessUtil;
 using System.IO;

@@ -1,4 +1,3 @@
-using Google.Hpe.Logging;
 using Google.Hpe.Shared.V1;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;

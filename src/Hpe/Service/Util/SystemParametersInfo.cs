@@ -1,4 +1,3 @@
-using Google.Hpe.Logging;
 
 namespace Google.Hpe.Service.Util;
 

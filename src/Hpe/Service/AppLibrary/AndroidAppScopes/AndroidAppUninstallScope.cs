@@ -24,7 +24,6 @@ using Google.Play.Games.Service.KiwiEmulator;
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using Google_Play_Games_Logging = Google.Play.Games.Logging;
-using Google_Play_Games_Time = Google.Play.Games.Service.Timing;
 
 namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
 {

@@ -789,7 +789,7 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
                 // The flag is set under the same lock as the reschedule, so only one send is
                 // queued at a time. SendVolumeChange clears it when the send fires.
                 _volumeCommitPending = true;
-                _messageSchedulerRef.RescheduleEvent(delayInMessageScheduler, reset: true);
+                _messageSchedulerRef.RescheduleEvent(delayInMessageScheduler, allowEarlierOnly: false);
             }
         }
 
