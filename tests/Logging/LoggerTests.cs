@@ -77,7 +77,7 @@ public sealed class LoggerTests : IDisposable
         log.Info($"user {"alice":PII} sid {"S-1-5-21":PIIR} at {(1, 2)}");
 
         var text = string.Join("\n", FlushedLines());
-        Assert.Contains("short: System.InvalidOperationException: broken", text);
+        Assert.Contains("short: System.InvalidOperationException: broken\n", text);
         Assert.Contains("full: System.InvalidOperationException: broken\n   at ", text);
         Assert.Contains("user alice sid <redacted> at point[1; 2]", text);
     }
