@@ -1,15 +1,21 @@
 namespace Google.Hpe.Service.LogsUtils;
 
 /// <summary>
-/// Event codes recorded with a descriptor and a metric, cast to
-/// <see cref="Google.Play.Games.Metrics.BattlestarEventCode"/> when logged. Their values lie
-/// outside those of the <see cref="Google.Play.Games.Metrics.BattlestarEventCode"/> members.
+/// Recorder event codes logged with a descriptor and a metric, cast to
+/// <c>BattlestarEventCode</c> by the callers. The numbers are this program's own choice; they
+/// sit apart from the codes the code base names directly.
 /// </summary>
 public enum LogInstantEventWithDescriptorAndMetricCodes
 {
-    /// <summary>The launch mode was chosen; descriptor: the stage, metric: ms since start.</summary>
-    BssInitializedLaunchMode = 1001,
+    /// <summary>
+    /// The launch mode was chosen. Descriptor: the <c>BssProgramStage</c>; metric: milliseconds
+    /// since the process started.
+    /// </summary>
+    BssInitializedLaunchMode = 39001,
 
-    /// <summary>Teardown of the app began; descriptor: the current stage, metric: ms since start.</summary>
-    BssTearDownRunAppStageStarted = 1002,
+    /// <summary>
+    /// Tear-down of the run-app stage started. Descriptor: the current stage; metric:
+    /// milliseconds since the process started.
+    /// </summary>
+    BssTearDownRunAppStageStarted = 39002,
 }
