@@ -100,7 +100,7 @@ public sealed class SingleInstanceRunner : IDisposable
 
         // Creating the ready event doubles as the ownership test. Whoever creates it first is the
         // primary instance; later callers open the existing one.
-        _primaryInstanceReadyEvent = new EventWaitHandle(
+        _primaryInstanceReadyEvent = EventWaitHandleAcl.Create(
             false,
             EventResetMode.AutoReset,
             PrimaryInstanceReadyEventName,
@@ -139,8 +139,8 @@ public sealed class SingleInstanceRunner : IDisposable
                 0x1000,
                 MemoryMappedFileAccess.ReadWrite,
                 MemoryMappedFileOptions.None,
-                mmfSecurity,
                 HandleInheritability.None);
+            mmfSecurity.ApplyTo(_memoryMappedFile);
         }
         catch (Exception e)
         {
@@ -276,7 +276,7 @@ public sealed class SingleInstanceRunner : IDisposable
     private bool BuildCommandLineArgsWrittenEvent(EventWaitHandleSecurity eventSecurity = null)
     {
         // An auto-reset event: each Set releases the worker for exactly one message.
-        _commandLineArgsWrittenEvent = new EventWaitHandle(
+        _commandLineArgsWrittenEvent = EventWaitHandleAcl.Create(
             false,
             EventResetMode.AutoReset,
             CommandLineArgsWrittenEventName,
