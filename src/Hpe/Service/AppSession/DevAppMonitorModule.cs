@@ -22,7 +22,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static Google.Play.Games.Logging.LoggingMethods;
 
 namespace Google.Hpe.Service.AppSession
 {
