@@ -436,18 +436,18 @@ namespace Google.Hpe.Service.Launch
 							// SetupSplashScreenMinDuration, even when startup finishes sooner. The
 							// setting must parse as a TimeSpan.
 							NotificationService.ShowAnimatedSplashScreen(
-								showSplashScreen: () => Task.WhenAll(
+								taskToRun: () => Task.WhenAll(
 									Task.Delay(TimeSpan.Parse(HpSettings.Default.SetupSplashScreenMinDuration)),
 									StartUpAppAsync(postStartupAction)),
-								fading: false);
+								blocking: false);
 						}
 						else
 						{
 							NotificationService.ShowSimplifiedSplashScreen(
-								showSplashScreen: () => Task.WhenAll(
+								taskToRun: () => Task.WhenAll(
 									Task.Delay(TimeSpan.Parse(HpSettings.Default.SetupSplashScreenMinDuration)),
 									StartUpAppAsync(postStartupAction)),
-								fading: false);
+								blocking: false);
 						}
 					}
 				}
@@ -468,13 +468,13 @@ namespace Google.Hpe.Service.Launch
 						                        && LaunchArgs.IsTest == false;
 
 						StageManager.EnsureRunnable(
-							shouldAttemptFixesUsingElevation: true);
+							waitForDispatch: true);
 
 						_systemCompatibilityCheckerModule = SystemCompatibilityCheckerModuleResolvable.Resolve();
 						// Background launches pass shouldExit true. A failed check returns without
 						// starting the app or calling postStartupAction.
 						if (!await _systemCompatibilityCheckerModule.CheckSystemCompatibilityAsync(
-							    shouldExit: LaunchArgs.IsBackground))
+							    quiet: LaunchArgs.IsBackground))
 						{
 							return;
 						}
@@ -600,7 +600,7 @@ namespace Google.Hpe.Service.Launch
 			{
 				SingleInstanceRunner.SendLaunchArgsToPrimaryInstance(LaunchArgs);
 				// Arguments are forwarded before the uninstall stage moves to RunningMainFlow.
-				await UninstallModeRunner.OnExitAsync(newUninstallStage: UninstallStages.RunningMainFlow);
+				await UninstallModeRunner.OnExitAsync(uninstallStagesToRun: UninstallStages.RunningMainFlow);
 				return default;
 			}
 		}
