@@ -5,7 +5,6 @@ using Google.Hpe.Service.Accounts.Storage;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.Util.HttpRequestManager;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;

@@ -5,7 +5,6 @@ using Google.Hpe.Service.Accounts.Logging;
 using Google.Hpe.Service.Accounts.Storage;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Hpe.Utils.Collections;
-using Google.Hpe.Utils.CheckerUtils;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Logging;

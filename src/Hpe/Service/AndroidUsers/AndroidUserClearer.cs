@@ -3,14 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Attribute;
-using Google.Hpe.Utils.CheckerUtils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Service.Gateway;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Scoping;
 using Google.Hpe.Shared.V1;
-using Google.Hpe.Utils.Collections;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Service.Emulator.API;
 

@@ -5,9 +5,6 @@ using System.Threading.Tasks;
 using Google.Hpe.Service.Gateway;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Attribute;
-using Google.Hpe.Utils.CheckerUtils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Service.Emulator.API;
 

@@ -1,7 +1,4 @@
 using System;
-using Google.Hpe.Utils.Attribute;
-using Google.Hpe.Utils.AsyncUtil;
-using Google.Hpe.Utils.CheckerUtils;
 using Google.Hpe.Service.AndroidUsers;
 
 namespace Google.Hpe.Service.AppLauncher

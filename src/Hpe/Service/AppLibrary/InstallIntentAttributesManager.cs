@@ -7,7 +7,6 @@ using Google.Hpe.Service.AppSession;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Protobuf.Collections;
 using Google.Protobuf.WellKnownTypes;

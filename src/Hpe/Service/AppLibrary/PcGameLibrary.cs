@@ -17,7 +17,6 @@ using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Microsoft.Win32;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;

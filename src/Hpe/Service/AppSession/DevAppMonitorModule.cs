@@ -7,8 +7,6 @@ using Google.Hpe.Service.Feedback;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Catchers;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;

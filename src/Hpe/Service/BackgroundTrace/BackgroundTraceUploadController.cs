@@ -11,7 +11,6 @@ using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Service.Runtime;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DataStore;
 using Google.Play.Games.Logging;

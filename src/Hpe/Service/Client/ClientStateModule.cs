@@ -1,6 +1,5 @@
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DataStore;
 using Google.Play.Games.Observables;

@@ -4,7 +4,6 @@ using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Service.AndroidUsers.API;
 
 namespace Google.Hpe.Service.Client

@@ -8,7 +8,6 @@ using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;

@@ -1,4 +1,3 @@
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using System.Linq;
 using System;
@@ -6,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.ProtoDataStore;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.Emulator;

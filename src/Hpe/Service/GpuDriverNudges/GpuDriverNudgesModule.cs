@@ -3,7 +3,6 @@ using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Emulator.API;

@@ -1,6 +1,5 @@
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.SystemSettings;
-using Google.Hpe.Utils.Extension;
 using Google.Play.Games.Logging;
 namespace Google.Hpe.Service.KiwiEmulator
 {

@@ -3,7 +3,6 @@ using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.Runtime;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Logging;

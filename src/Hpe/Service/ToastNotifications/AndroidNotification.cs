@@ -9,7 +9,6 @@ using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;

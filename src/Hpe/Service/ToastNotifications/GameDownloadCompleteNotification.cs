@@ -10,7 +10,6 @@ using System;
 using Google.Hpe.Service.Instances;
 using System.Linq;
 using Google.Hpe.Metrics.V1;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;

@@ -17,7 +17,6 @@ using Google.Hpe.Service.Util;
 using Google.Hpe.Service.Resources;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games;
 using Google.Play.Games.Logging;

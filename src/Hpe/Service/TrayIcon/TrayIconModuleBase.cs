@@ -20,7 +20,6 @@ using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Service.V1.App.Types;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;

@@ -21,7 +21,6 @@ using Google.Hpe.Service.Signals;
 using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Utils.RateLimiting;
 using Google.Play.Games.Observables;
 using Google.Protobuf.Collections;
 

@@ -23,7 +23,6 @@ using Google.Hpe.Service.V1;
 using Google.Hpe.Service.KiwiEmulator.Window;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using static Google.Hpe.Service.KiwiEmulator.ProtoExtensions;
 using AndroidDisplayMetadata = Google.Hpe.Service.V1.AndroidDisplayMetadata;

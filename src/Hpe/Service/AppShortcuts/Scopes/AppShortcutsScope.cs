@@ -8,7 +8,7 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.AppShortcuts.Strategies;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
+using static Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 using Google.Play.Games.ShellUtils;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Google.Hpe.Client.V1;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Utils.AutoFactory;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.BsTrace;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Operation;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Feedback;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.KiwiEmulator.Vm;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Observables;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Logging;

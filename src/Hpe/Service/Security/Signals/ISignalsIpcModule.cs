@@ -8,7 +8,6 @@ using Google.Hpe.Service.V1;
 using Google.Hpe.Service.KiwiEmulator.Vm;
 using EndpointType = Google.Hpe.Service.Security.Signals.SignalsServerCpp.EndpointType;
 using Google.Hpe.Utils;
-using Timer = Google.Hpe.Utils.Timer;
 
 namespace Google.Hpe.Service.Security.Signals;
 
