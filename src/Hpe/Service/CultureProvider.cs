@@ -1,5 +1,6 @@
 using System.Globalization;
 
+using Google.Hpe.Utils.Localization;
 
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.Util;

@@ -4,7 +4,7 @@ using Google.Hpe.Service.AppLibrary.Metrics;
 using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Play.Games.Utils.AutoFactory;
+using Google.Hpe.Utils.AutoFactory;
 using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
