@@ -33,8 +33,8 @@ namespace Google.Hpe.Service
             recorder =>
                 new HeartbeatMonitor(
                     recorder,
-                    eventSchedulerFactory,
-                    kernel32NativeMethods))
+                    kernel32NativeMethods.GetTickCount64,
+                    eventSchedulerFactory))
     {
     }
 

@@ -1,0 +1,57 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Google.Hpe.Utils
+{
+    /// <summary>
+    /// Helpers for tasks and task completion sources.
+    /// </summary>
+    public static class TaskExtensions
+    {
+        /// <summary>
+        /// Waits for the source's task as its owner: if <paramref name="cancellationToken"/> is
+        /// cancelled first, the source itself is completed as cancelled, so a result that arrives
+        /// later is dropped, and the wait throws <see cref="OperationCanceledException"/>.
+        /// </summary>
+        public static async Task<T> WaitAsOwnerAsync<T>(
+            this TaskCompletionSource<T> source,
+            CancellationToken cancellationToken)
+        {
+            using (cancellationToken.Register(() => source.TrySetCanceled(cancellationToken)))
+            {
+                return await source.Task.ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Like <see cref="WaitAsOwnerAsync{T}(TaskCompletionSource{T}, CancellationToken)"/>,
+        /// where running out of <paramref name="timeout"/> cancels as well.
+        /// </summary>
+        public static async Task<T> WaitAsOwnerAsync<T>(
+            this TaskCompletionSource<T> source,
+            TimeSpan timeout,
+            CancellationToken cancellationToken)
+        {
+            using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timeoutSource.CancelAfter(timeout);
+            return await source.WaitAsOwnerAsync(timeoutSource.Token).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Gets the result of a task that has already completed successfully, without blocking.
+        /// Returns false (and the default value) if it is still running, faulted or cancelled.
+        /// </summary>
+        public static bool TryGetCompletedResult<T>(this Task<T> task, out T result)
+        {
+            if (task.IsCompletedSuccessfully)
+            {
+                result = task.Result;
+                return true;
+            }
+
+            result = default!;
+            return false;
+        }
+    }
+}
