@@ -30,18 +30,24 @@ namespace Google.Hpe.Utils
         /// Waits for the process to exit and returns its whole standard output, lines joined by
         /// <see cref="Environment.NewLine"/>.
         /// </summary>
-        public Task<string> ReadAllStandardOutputAfterExitAsync() => ReadAllAfterExitAsync(_output, _outputEnded);
+        public Task<string> ReadAllStandardOutputAfterExitAsync() =>
+            ReadAllAfterExitAsync(_output, _outputEnded, startInfo => startInfo.RedirectStandardOutput);
 
         /// <summary>
         /// Waits for the process to exit and returns its whole standard error, lines joined by
         /// <see cref="Environment.NewLine"/>.
         /// </summary>
-        public Task<string> ReadAllStandardErrorAfterExitAsync() => ReadAllAfterExitAsync(_error, _errorEnded);
+        public Task<string> ReadAllStandardErrorAfterExitAsync() =>
+            ReadAllAfterExitAsync(_error, _errorEnded, startInfo => startInfo.RedirectStandardError);
 
-        private async Task<string> ReadAllAfterExitAsync(StringBuilder text, TaskCompletionSource ended)
+        private async Task<string> ReadAllAfterExitAsync(
+            StringBuilder text,
+            TaskCompletionSource ended,
+            Func<ProcessStartInfo, bool> isRedirected)
         {
             await WaitForExitAsync().ConfigureAwait(false);
-            if (Process != null)
+            // A stream that was not redirected is never read, so it never reports its end.
+            if (Process != null && isRedirected(Process.StartInfo))
             {
                 await ended.Task.ConfigureAwait(false);
             }
