@@ -51,7 +51,7 @@ namespace Google.Hpe.Utils
         /// <summary>
         /// True while the process is started and has not exited.
         /// </summary>
-        public bool HasStartedAndNotExited
+        protected bool HasStartedAndNotExited
         {
             get
             {
