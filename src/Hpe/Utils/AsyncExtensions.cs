@@ -7,7 +7,7 @@ namespace Google.Hpe.Utils
     /// <summary>
     /// Helpers for tasks and task completion sources.
     /// </summary>
-    public static class TaskExtensions
+    public static class AsyncExtensions
     {
         /// <summary>
         /// Waits for the source's task as its owner: if <paramref name="cancellationToken"/> is
