@@ -55,6 +55,10 @@ namespace Google.Hpe.Utils.SystemNative
         /// </summary>
         ulong GetTickCount64();
 
+        /// <summary>
+        /// SECURITY_ATTRIBUTES: the security descriptor of a new handle and whether child
+        /// processes inherit it.
+        /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct SECURITY_ATTRIBUTES
         {
@@ -63,23 +67,35 @@ namespace Google.Hpe.Utils.SystemNative
             public int InheritHandle;
         }
 
+        /// <summary>
+        /// CreateFile desired access (GENERIC_*).
+        /// </summary>
         [Flags]
         public enum EFileAccess : uint
         {
             GENERIC_READ = 0x80000000,
         }
 
+        /// <summary>
+        /// CreateFile share mode (FILE_SHARE_*).
+        /// </summary>
         [Flags]
         public enum EFileShare : uint
         {
             NONE = 0x0,
         }
 
+        /// <summary>
+        /// CreateFile creation disposition.
+        /// </summary>
         public enum ECreationDisposition : uint
         {
             OPEN_EXISTING = 3,
         }
 
+        /// <summary>
+        /// CreateFile flags and attributes (FILE_ATTRIBUTE_* and FILE_FLAG_*).
+        /// </summary>
         [Flags]
         public enum EFileAttributes : uint
         {

@@ -15,6 +15,9 @@ namespace Google.Hpe.Utils.SystemNative
         /// </summary>
         bool Shell_NotifyIcon(NotifyIconMessage message, NOTIFYICONDATA data);
 
+        /// <summary>
+        /// What Shell_NotifyIcon does with the icon (NIM_*).
+        /// </summary>
         public enum NotifyIconMessage : uint
         {
             Add = 0,
@@ -34,6 +37,9 @@ namespace Google.Hpe.Utils.SystemNative
             Info = 0x10,
         }
 
+        /// <summary>
+        /// NOTIFYICONDATAW: the icon, its owner window and callback message, and its tooltip.
+        /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct NOTIFYICONDATA
         {
