@@ -5,7 +5,6 @@ using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.AutoFactory;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Logging;

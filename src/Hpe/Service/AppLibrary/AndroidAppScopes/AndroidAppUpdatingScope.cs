@@ -29,7 +29,6 @@ using Google.Play.Games.Utils;
 using Google.Play.Games.Service.Resources;
 using Utils;
 using Google.Play.Games.Utils.AutoFactory;
-using Utils.Lock;
 using Utils.Timing;
 
 /// <summary>
