@@ -1,0 +1,85 @@
+namespace Google.Play.Games.Observables;
+
+/// <summary>
+/// A state computed from the states of other observables. It has a state only while every source
+/// has one. Each subscriber keeps the last state each source told it about, so a change of one
+/// source never takes the lock of another.
+/// </summary>
+internal sealed class DerivedObservable<T> : AsyncObservable<T>
+{
+    private readonly Source[] _sources;
+    private readonly Func<object?[], T> _compute;
+    private readonly object _syncRoot = new();
+
+    public DerivedObservable(Source[] sources, Func<object?[], T> compute)
+    {
+        _sources = sources;
+        _compute = compute;
+    }
+
+    public override object SyncRoot => _syncRoot;
+
+    protected override T ReadState()
+    {
+        var states = new object?[_sources.Length];
+        for (var i = 0; i < _sources.Length; i++)
+        {
+            if (!_sources[i].TryRead(out states[i]))
+            {
+                return default!;
+            }
+        }
+
+        return _compute(states);
+    }
+
+    public override IDisposable Subscribe(Action<T> onState)
+    {
+        var states = new object?[_sources.Length];
+        var reported = new bool[_sources.Length];
+        var subscriber = new object();
+        var subscriptions = new List<IDisposable>();
+        for (var i = 0; i < _sources.Length; i++)
+        {
+            var index = i;
+            subscriptions.Add(_sources[i].Subscribe(state =>
+            {
+                lock (subscriber)
+                {
+                    states[index] = state;
+                    reported[index] = true;
+                    if (reported.All(r => r))
+                    {
+                        onState(states.Any(ObservableUtil.IsDefault) ? default! : _compute(states));
+                    }
+                }
+            }));
+        }
+
+        return new Subscription(() => subscriptions.ForEach(subscription => subscription.Dispose()));
+    }
+
+    /// <summary>One source, with its state type erased.</summary>
+    internal sealed class Source
+    {
+        private readonly Func<Action<object?>, IDisposable> _subscribe;
+        private readonly Func<object?> _read;
+
+        private Source(Func<Action<object?>, IDisposable> subscribe, Func<object?> read)
+        {
+            _subscribe = subscribe;
+            _read = read;
+        }
+
+        public static Source Of<TSource>(IAsyncObservable<TSource> observable) =>
+            new(onState => observable.Subscribe(state => onState(state)), () => observable.GetCurrentState());
+
+        public IDisposable Subscribe(Action<object?> onState) => _subscribe(onState);
+
+        public bool TryRead(out object? state)
+        {
+            state = _read();
+            return !ObservableUtil.IsDefault(state);
+        }
+    }
+}
