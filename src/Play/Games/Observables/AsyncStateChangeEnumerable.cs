@@ -29,15 +29,6 @@ public sealed class AsyncStateChangeEnumerable<T> : IAsyncEnumerable<StateChange
         new(ct => EnumerateAsync(source, selector, changeDetector ?? ObservableUtil.DefaultChangeDetector<T>(),
             latestOnly, checkingInterval, ct), cancellationToken);
 
-    /// <summary>The same changes, following another cancellation token as well.</summary>
-    public AsyncStateChangeEnumerable<T> WithCancellationToken(CancellationToken cancellationToken)
-    {
-        var first = _cancellationToken;
-        return new AsyncStateChangeEnumerable<T>(ct => _enumerate(ct), first.CanBeCanceled
-            ? CancellationTokenSource.CreateLinkedTokenSource(first, cancellationToken).Token
-            : cancellationToken);
-    }
-
     public IAsyncEnumerator<StateChange<T>> GetAsyncEnumerator(CancellationToken cancellationToken = default)
     {
         var token = cancellationToken.CanBeCanceled && _cancellationToken.CanBeCanceled

@@ -11,6 +11,9 @@ public interface IAsyncObservable<T>
     /// <summary>The lock every change of this state is made under.</summary>
     object SyncRoot { get; }
 
+    /// <summary>Test hooks of this observable.</summary>
+    IAsyncObservableTestInterface<T> ForTests { get; }
+
     /// <summary>The current state, or the default value when there is none yet.</summary>
     T GetCurrentState();
 

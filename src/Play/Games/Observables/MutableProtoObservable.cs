@@ -4,7 +4,7 @@ using Google.Protobuf;
 namespace Google.Play.Games.Observables;
 
 /// <summary>
-/// A protobuf message state. The owner changes it through <see cref="Mutate(out T, object)"/> or
+/// A protobuf message state (or another deep-cloneable state). The owner changes it through <see cref="Mutate(out T, object)"/> or
 /// <see cref="Mutate(Func{T, bool})"/>, which work on a clone and commit it; readers get clones too,
 /// so nobody changes the stored state by accident.
 /// <para>
@@ -14,7 +14,7 @@ namespace Google.Play.Games.Observables;
 /// </para>
 /// </summary>
 public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObservableTestInterface<T>
-    where T : class, IMessage<T>, new()
+    where T : class, IDeepCloneable<T>, new()
 {
     private IParentLink? _parent;
 
@@ -96,7 +96,7 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
     public MutableProtoObservable<TChild> SplitControl<TChild>(Expression<Func<T, TChild>> selector,
         TChild? splitObservableInitialState = null, Action<object, object>? onReturn = null,
         object? splitContext = null)
-        where TChild : class, IMessage<TChild>, new()
+        where TChild : class, IDeepCloneable<TChild>, new()
     {
         var slot = StateSlot<T, TChild>.Create(selector);
         lock (SyncRoot)
@@ -165,7 +165,7 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
 
     private void AttachTo<TParent>(MutableProtoObservable<TParent> parent, StateSlot<TParent, T> slot,
         Action<object, object>? onReturn, object? splitContext)
-        where TParent : class, IMessage<TParent>, new()
+        where TParent : class, IDeepCloneable<TParent>, new()
     {
         _parent = new ParentLink<TParent>(this, parent, slot, onReturn, splitContext);
     }
@@ -183,7 +183,7 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
     }
 
     private sealed class ParentLink<TParent> : IParentLink
-        where TParent : class, IMessage<TParent>, new()
+        where TParent : class, IDeepCloneable<TParent>, new()
     {
         private readonly MutableProtoObservable<TParent> _parent;
         private readonly StateSlot<TParent, T> _slot;

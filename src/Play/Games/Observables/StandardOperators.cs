@@ -7,13 +7,13 @@ namespace Google.Play.Games.Observables;
 public static class StandardOperators
 {
     /// <summary>An observable of <paramref name="selector"/> applied to the state of <paramref name="source"/>.</summary>
-    public static IStateObservable<TResult> Map<T, TResult>(this IAsyncObservable<T> source, Func<T, TResult> selector) =>
+    public static IStateObservable<TResult> Map<T, TResult>(IAsyncObservable<T> source, Func<T, TResult> selector) =>
         new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source) },
             states => selector((T)states[0]!));
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 2 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         Func<T1, T2, TResult> combiner) =>
         new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2) },
@@ -21,7 +21,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 3 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         Func<T1, T2, T3, TResult> combiner) =>
@@ -30,7 +30,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 4 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -40,7 +40,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 5 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -51,7 +51,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 6 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -63,7 +63,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 7 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -76,7 +76,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 8 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -90,7 +90,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 9 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -105,7 +105,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 10 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -121,7 +121,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 11 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,
@@ -138,7 +138,7 @@ public static class StandardOperators
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 12 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, TResult>(
-        this IAsyncObservable<T1> source1,
+        IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2,
         IAsyncObservable<T3> source3,
         IAsyncObservable<T4> source4,

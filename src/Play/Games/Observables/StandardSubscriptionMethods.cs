@@ -1,21 +1,20 @@
 namespace Google.Play.Games.Observables;
 
-/// <summary>Ways to follow or wait for (parts of) the state of an observable.</summary>
+/// <summary>
+/// The subscriptions the extension methods in <see cref="MutableProtoObservableExtensions"/> are made
+/// of, as plain static methods.
+/// </summary>
 public static class StandardSubscriptionMethods
 {
     /// <summary>
-    /// Every change of the part of the state picked by <paramref name="selector"/>, in order,
-    /// starting with its value now. By default a change is a value not equal to the one before;
-    /// <paramref name="changeDetector"/> can say otherwise.
+    /// Every change of the part of <paramref name="state"/> picked by <paramref name="selector"/>,
+    /// in order, starting with its value now. By default a change is a value not equal to the one
+    /// before; <paramref name="changeDetector"/> can say otherwise.
     /// </summary>
     public static AsyncStateChangeEnumerable<TSelected> AllChangesOfAsync<T, TSelected>(
-        this IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken ct = default,
+        IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken invalidationToken = default,
         ChangeDetector<TSelected>? changeDetector = null) =>
-        AsyncStateChangeEnumerable<TSelected>.Create(state, selector, changeDetector, false, null, ct);
-
-    /// <summary>Every change of the whole state, as <see cref="IAsyncObservable{T}.AllChangesAsync"/>.</summary>
-    public static AsyncStateChangeEnumerable<T> AllChangesOfAsync<T>(this IAsyncObservable<T> state,
-        CancellationToken ct) => state.AllChangesAsync(ct);
+        AsyncStateChangeEnumerable<TSelected>.Create(state, selector, changeDetector, false, null, invalidationToken);
 
     /// <summary>
     /// Like <see cref="AllChangesOfAsync{T, TSelected}"/>, but a subscriber still busy with one
@@ -24,48 +23,12 @@ public static class StandardSubscriptionMethods
     /// changes come as one.
     /// </summary>
     public static AsyncStateChangeEnumerable<TSelected> LatestChangesOfAsync<T, TSelected>(
-        this IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken ct = default,
+        IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken invalidationToken = default,
         ChangeDetector<TSelected>? changeDetector = null, TimeSpan? checkingInterval = null) =>
-        AsyncStateChangeEnumerable<TSelected>.Create(state, selector, changeDetector, true, checkingInterval, ct);
+        AsyncStateChangeEnumerable<TSelected>.Create(state, selector, changeDetector, true, checkingInterval,
+            invalidationToken);
 
-    /// <summary>Completes with the first state (now or later) for which <paramref name="predicate"/> holds.</summary>
-    public static async Task<T> WaitUntil<T>(this IAsyncObservable<T> state, Func<T, bool> predicate,
-        CancellationToken ct = default)
-    {
-        await foreach (T current in state.LatestChangesAsync(ct).ConfigureAwait(false))
-        {
-            if (predicate(current))
-            {
-                return current;
-            }
-        }
-
-        throw new OperationCanceledException(ct);
-    }
-
-    /// <summary>
-    /// Waits for a state for which <paramref name="predicate"/> holds: true when one came within
-    /// <paramref name="timeout"/>, false when the time ran out. Cancelling <paramref name="ct"/>
-    /// throws <see cref="OperationCanceledException"/>.
-    /// </summary>
-    public static async Task<bool> WaitUntil<T>(this IAsyncObservable<T> state, Func<T, bool> predicate,
-        TimeSpan timeout, CancellationToken ct = default)
-    {
-        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeoutSource.CancelAfter(timeout);
-        try
-        {
-            await state.WaitUntil(predicate, timeoutSource.Token).ConfigureAwait(false);
-            return true;
-        }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-        {
-            return false;
-        }
-    }
-
-    /// <summary>As <see cref="WaitUntil{T}(IAsyncObservable{T}, Func{T, bool}, TimeSpan, CancellationToken)"/>, with the timeout in milliseconds.</summary>
-    public static Task<bool> WaitUntil<T>(this IAsyncObservable<T> state, Func<T, bool> predicate,
-        double timeoutMs, CancellationToken ct = default) =>
-        state.WaitUntil(predicate, TimeSpan.FromMilliseconds(timeoutMs), ct);
+    /// <summary>Every change of the whole of <paramref name="state"/>, as <see cref="IAsyncObservable{T}.AllChangesAsync"/>.</summary>
+    public static AsyncStateChangeEnumerable<T> AllChangesAsync<T>(IAsyncObservable<T> state,
+        CancellationToken invalidationToken = default) => state.AllChangesAsync(invalidationToken);
 }

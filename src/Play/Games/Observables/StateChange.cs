@@ -3,7 +3,7 @@ namespace Google.Play.Games.Observables;
 /// <summary>
 /// One change seen by a subscriber: the value it saw before and the value it sees now. The first
 /// change a subscriber sees has the default value as <see cref="Previous"/>. It converts to its
-/// <see cref="Current"/> value, so loops that only need the new value can use it as such.
+/// <see cref="Current"/> value (and prints as it), so loops that only need the new value can use it as such.
 /// </summary>
 public readonly struct StateChange<T>
 {
@@ -25,5 +25,5 @@ public readonly struct StateChange<T>
 
     public static implicit operator T(StateChange<T> change) => change.Current;
 
-    public override string ToString() => $"{Previous} -> {Current}";
+    public override string ToString() => Current?.ToString() ?? string.Empty;
 }

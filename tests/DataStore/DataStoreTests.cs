@@ -1,0 +1,90 @@
+using Google.Play.Games.DataStore;
+using Google.Protobuf.WellKnownTypes;
+using Xunit;
+using Store = Google.Play.Games.DataStore.DataStore;
+
+namespace Google.Hpe.Service.Tests.DataStoreTests;
+
+public sealed class DataStoreTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "datastore-tests-" + Guid.NewGuid());
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task SavedRowsAreThereAfterTheStoreIsReopened()
+    {
+        var store = new Store(_folder);
+        await store.SaveCredentialsAsync(new CredentialsRowData { EncryptedCredentials = new byte[] { 1, 2 }, AuthVersion = 3 });
+        await store.SavePersistedAccountsStateAsync(new PersistedAccountsStateRowData { EncryptedPersistedAccountsState = new byte[] { 4 } });
+        await store.ReplaceAppLibraryAsync(new AppLibraryRowData { AppLibraryState = new byte[] { 5 } });
+        await store.SaveAsync(new Duration { Seconds = 7 });
+        await store.SaveAsync(new Timestamp { Seconds = 8 });
+        var lastRun = DateTimeOffset.FromUnixTimeMilliseconds(1_700_000_000_123);
+        await store.SaveLastRunTimeAsync(lastRun);
+
+        var reopened = new Store(_folder);
+
+        var credentials = reopened.LoadCredentials();
+        Assert.Equal(new byte[] { 1, 2 }, credentials.EncryptedCredentials);
+        Assert.Equal(3, credentials.AuthVersion);
+        Assert.Equal(new byte[] { 4 }, reopened.LoadPersistedAccountsStateRowData().EncryptedPersistedAccountsState);
+        Assert.Equal(new byte[] { 5 }, reopened.LoadAppLibrary().AppLibraryState);
+        Assert.Equal(7, reopened.Load<Duration>().Seconds);
+        Assert.Equal(8, reopened.Load<Timestamp>().Seconds);
+        Assert.Equal(lastRun, reopened.LoadLastRunTime());
+    }
+
+    [Fact]
+    public async Task AnEmptyStoreLoadsEmptyRows()
+    {
+        var store = new Store(_folder);
+
+        Assert.Empty(store.LoadCredentials().EncryptedCredentials);
+        Assert.Empty(store.LoadPersistedAndroidUsersStateRowData().EncryptedPersistedAndroidUsersState);
+        Assert.Empty(store.LoadPersistedInstancesModuleStateRowData().EncryptedPersistedInstancesModuleState);
+        Assert.Empty((await store.LoadPersistedApplicationPropertiesRowDataAsync()).EncryptedPersistedApplicationProperties);
+        Assert.Empty((await store.LoadBackgroundTraceUploadStateAsync()).BackgroundTraceUploadState);
+        Assert.Equal(new Duration(), store.Load<Duration>());
+        Assert.Null(store.LoadLastRunTime());
+    }
+
+    [Fact]
+    public async Task ALaterSaveReplacesTheRowAndEmptyingItDeletesTheData()
+    {
+        var store = new Store(_folder);
+        await store.SavePersistedAndroidUsersStateAsync(new() { EncryptedPersistedAndroidUsersState = new byte[] { 1 } });
+        await store.SavePersistedAndroidUsersStateAsync(new() { EncryptedPersistedAndroidUsersState = new byte[] { 2 } });
+        Assert.Equal(new byte[] { 2 }, store.LoadPersistedAndroidUsersStateRowData().EncryptedPersistedAndroidUsersState);
+
+        await store.SavePersistedAndroidUsersStateAsync(new() { EncryptedPersistedAndroidUsersState = Array.Empty<byte>() });
+        await store.SaveAsync(new Duration());
+
+        var reopened = new Store(_folder);
+        Assert.Empty(reopened.LoadPersistedAndroidUsersStateRowData().EncryptedPersistedAndroidUsersState);
+        Assert.Equal(new Duration(), reopened.Load<Duration>());
+    }
+
+    [Fact]
+    public async Task SavesNotAwaitedAreWrittenInOrderByFlush()
+    {
+        var store = new Store(_folder);
+        for (var i = 1; i <= 20; i++)
+        {
+            _ = store.SaveAsync(new Duration { Seconds = i });
+        }
+
+        // Loads see queued saves too.
+        Assert.Equal(20, store.Load<Duration>().Seconds);
+        _ = store.SaveBackgroundTraceUploadStateAsync(new() { BackgroundTraceUploadState = new byte[] { 9 } });
+        await store.FlushAsync();
+
+        var reopened = new Store(_folder);
+        Assert.Equal(20, reopened.Load<Duration>().Seconds);
+        Assert.Equal(new byte[] { 9 }, (await reopened.LoadBackgroundTraceUploadStateAsync()).BackgroundTraceUploadState);
+    }
+}

@@ -1,0 +1,63 @@
+using Google.Play.Games.Observables;
+using Xunit;
+
+namespace Google.Hpe.Service.Tests.Observables;
+
+public class StandardOperatorsTests
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+
+    [Fact]
+    public async Task CombinedStateFollowsEverySourceOnceAllHaveOne()
+    {
+        var numbers = new MutableObservable<int>(2);
+        var names = new MutableObservable<string>();
+        var combined = numbers.Combine(names, (n, s) => $"{s}:{n}");
+
+        Assert.False(combined.TryGetCurrentState(out _));
+        var changes = new List<string>();
+        await using var enumerator = combined.AllChangesAsync().GetAsyncEnumerator();
+        var next = enumerator.MoveNextAsync().AsTask();
+
+        names.Commit("a");
+        Assert.True(await next.WaitAsync(Timeout));
+        changes.Add(enumerator.Current);
+        numbers.Commit(3);
+        Assert.True(await enumerator.MoveNextAsync().AsTask().WaitAsync(Timeout));
+        changes.Add(enumerator.Current);
+        names.Commit("b");
+        Assert.True(await enumerator.MoveNextAsync().AsTask().WaitAsync(Timeout));
+        changes.Add(enumerator.Current);
+
+        Assert.Equal(new[] { "a:2", "a:3", "b:3" }, changes);
+        Assert.Equal("b:3", combined.GetCurrentState());
+    }
+
+    [Fact]
+    public async Task MapFollowsTheSource()
+    {
+        var source = new MutableObservable<int>(1);
+        var doubled = StandardOperators.Map(source, n => n * 2);
+
+        source.Commit(5);
+
+        Assert.Equal(10, doubled.GetCurrentState());
+        Assert.Equal(10, await doubled.GetCurrentStateAsync().WaitAsync(Timeout));
+    }
+
+    [Fact]
+    public async Task WhenAllCompletedOrAnyFaultedFaultsWithoutWaitingForTheRest()
+    {
+        var neverEnds = new TaskCompletionSource();
+        var failing = Task.FromException(new InvalidOperationException("boom"));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            () => Tasks.WhenAllCompletedOrAnyFaulted(neverEnds.Task, failing).WaitAsync(Timeout));
+
+        var all = Tasks.WhenAllCompletedOrAnyFaulted([neverEnds.Task, Task.CompletedTask]);
+        await Task.Delay(50);
+        Assert.False(all.IsCompleted);
+        neverEnds.SetResult();
+        await all.WaitAsync(Timeout);
+    }
+}
