@@ -164,8 +164,8 @@ namespace Google.Hpe.Service
             // await.
             Dispatcher.CheckAccess();
 
-            await foreach (var selfUpdateState in _selfUpdateModule.ObservableSelfUpdateState
-                .LatestChangesAsync(_closedTokenSource.Token, timeout: null))
+            await foreach (var (_, selfUpdateState) in _selfUpdateModule.ObservableSelfUpdateState
+                .LatestChangesAsync(_closedTokenSource.Token))
             {
                  _lblSelfUpdateStatus.Text = selfUpdateState.GetStatusText();
 

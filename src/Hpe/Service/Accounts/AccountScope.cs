@@ -296,7 +296,7 @@ namespace Google.Hpe.Service.Accounts
             // watch loop first, it faults with InvalidOperationException.
             AccountId = Task.Run(async () =>
             {
-                await foreach (var identityId in _internalState.AllChangesOfAsync(s => s?.IdentityId?.Id, InvalidationToken))
+                await foreach (var (_, identityId) in _internalState.AllChangesOfAsync(s => s?.IdentityId?.Id, InvalidationToken))
                 {
                     _log.Debug($"got updated AccountId: {identityId}");
                     if (!string.IsNullOrEmpty(identityId))

@@ -51,7 +51,7 @@ namespace Google.Hpe.Service.Accounts
         private readonly MutableProtoObservable<AccountsState> _publishedState =
             new(new AccountsState());
         private readonly MutableProtoObservable<PersistedAccountsState> _internalState =
-            new(new PersistedAccountsState(), externallySerialized: true);
+            new(new PersistedAccountsState(), isDebugMessagingEnabled: true);
 
         // Maps the email of an account to its corresponding SingleAccountHandler.
         private readonly ConcurrentDictionary<string, SingleAccountHandler> _accountHandlers = new();

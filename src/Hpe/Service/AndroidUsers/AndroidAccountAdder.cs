@@ -131,7 +131,7 @@ namespace Google.Hpe.Service.AndroidUsers
         {
             var firstUpdateSeen = false;
             AccountsChangeFailure failure = null;
-            await foreach (var state in _androidUser.AllChangesOfAsync(s => s.PcsAndroidUserState, _ct))
+            await foreach (var (_, state) in _androidUser.AllChangesOfAsync(s => s.PcsAndroidUserState, _ct))
             {
                 if (state == null)
                 {

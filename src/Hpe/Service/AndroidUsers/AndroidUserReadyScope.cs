@@ -385,7 +385,7 @@ namespace Google.Hpe.Service.AndroidUsers
             ChangeDetector<AndroidAccounts> changeDetector = (prev, curr) =>
                 curr?.LastUpdatedTimestampMs != prev?.LastUpdatedTimestampMs;
 
-            await foreach (var androidAccounts in _androidUser.LatestChangesOfAsync(
+            await foreach (var (_, androidAccounts) in _androidUser.LatestChangesOfAsync(
                 SelectAccounts, InvalidationToken, changeDetector))
             {
                 if (androidAccounts == null)

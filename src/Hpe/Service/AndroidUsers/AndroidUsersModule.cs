@@ -181,7 +181,7 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
             _systemUserReusabilityObservable,
             (s1, s2) => new PersistedAndReusabilityState(s1, s2));
 
-        await foreach (var state in persistedAndReusabilityState.AllChangesAsync(ModuleShutdownToken))
+        await foreach (var (_, state) in persistedAndReusabilityState.AllChangesAsync(ModuleShutdownToken))
         {
             _internalState.Commit(ToPersistent(state.AndroidUsersState, state.SystemUserReusability));
         }
@@ -437,7 +437,7 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
         var checkingForChangesInterval = TimeSpan.FromSeconds(1);
         _cleanUpTaskStateObservable = CreateCleanUpTaskState();
 
-        await foreach (var state in _cleanUpTaskStateObservable
+        await foreach (var (_, state) in _cleanUpTaskStateObservable
                            .LatestChangesOfAsync(x => x, ModuleShutdownToken,
                                checkingInterval: checkingForChangesInterval))
         {

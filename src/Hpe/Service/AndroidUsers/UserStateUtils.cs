@@ -30,7 +30,7 @@ internal static class UserStateUtils
         MutableProtoObservable<Play.Games.Service.AndroidUsers.API.AndroidUsersState.Types.AndroidUser> androidUser,
         CancellationToken cancellationToken)
     {
-        await foreach (var emulatorAndroidUserState in emulatorModule.ObservableEmulatorState
+        await foreach (var (_, emulatorAndroidUserState) in emulatorModule.ObservableEmulatorState
                            .AllChangesOfAsync(
                                (emulatorState) =>
                                {

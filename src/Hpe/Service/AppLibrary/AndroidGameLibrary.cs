@@ -337,7 +337,7 @@ namespace Google.Hpe.Service.AppLibrary
         {
             // Note: we intentionally do not want to pass in battlestar user's invalidation token,
             // because some parts of the app library lives beyond battlestar user's lifecycle.
-            await foreach (var androidUser in _androidUserController.AndroidUserState.AllChangesAsync(
+            await foreach (var (_, androidUser) in _androidUserController.AndroidUserState.AllChangesAsync(
                                InvalidationToken))
             {
                 // A user state without the PCS part is skipped entirely. Child scopes are not sent
@@ -1180,7 +1180,7 @@ namespace Google.Hpe.Service.AppLibrary
 
         private async Task ObserveEmulatorStateAsync()
         {
-            await foreach (var emulatorState in _emulatorModuleRef.ObservableEmulatorState.AllChangesAsync(
+            await foreach (var (_, emulatorState) in _emulatorModuleRef.ObservableEmulatorState.AllChangesAsync(
                                InvalidationToken))
             {
                 // CompareAndSet(true, false) clears the flag in the same step that tests it, so
@@ -1362,7 +1362,7 @@ namespace Google.Hpe.Service.AppLibrary
                 rcMode = ReturnControlMode.ConstantTime;
             }
 
-            _androidGameLibraryStateObservableRef.ReturnControlToParent(rcMode : rcMode, sessionRestart: rcMode);
+            _androidGameLibraryStateObservableRef.ReturnControlToParent(rcMode, rcMode);
         }
 
         private async Task<string> GetTextureCachePathAsync()

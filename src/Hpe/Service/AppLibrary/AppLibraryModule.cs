@@ -751,7 +751,7 @@ namespace Google.Hpe.Service.AppLibrary {
 
             var libraryState =
                 _appLibraryModuleState.SplitControl(state => state.AndroidGameLibraries[appLibraryId],
-                                                    onReturnControl: (splitContext, returnContext) => {
+                                                    onReturn: (splitContext, returnContext) => {
                                                         using var outerMutation =
                                                             _appLibraryModuleState.Mutate(out var outerMutable);
 
@@ -769,7 +769,7 @@ namespace Google.Hpe.Service.AppLibrary {
 
             // If the game library object is being restored from persistent storage,
             // their libraryId field won't be set.
-            if (libraryState.Current.LibraryId is null) {
+            if (libraryState.GetCurrentState().LibraryId is null) {
                 using var libraryStateMutation = libraryState.Mutate(out var libraryStateMutable);
                 libraryStateMutable.LibraryId = appLibraryId;
             }

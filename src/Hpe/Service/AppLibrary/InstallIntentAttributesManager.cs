@@ -391,7 +391,7 @@ namespace Google.Hpe.Service.AppLibrary
         {
             var appSessionModule = await ResolveAsync<IAppSessionModule, Visible>(_appSessionModule);
 
-            await foreach (var runningAppSessionNames in appSessionModule.ObservableAppSessionModuleState
+            await foreach (var (_, runningAppSessionNames) in appSessionModule.ObservableAppSessionModuleState
                                .AllChangesOfAsync(appSessionsModuleState => new RepeatedField<string>
                                    { appSessionsModuleState.AppSessions().Where(x => x.IsRunning()).Select(x => x.PackageName).OrderBy(p => p) }, cancellationToken))
             {

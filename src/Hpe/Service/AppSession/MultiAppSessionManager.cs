@@ -209,7 +209,7 @@ namespace Google.Hpe.Service.AppSession
             var scope = _factory.Create(_emulatorSurfacesCreator, request, userController, recorderLogger,
                 _appSessionModuleState.SplitControl(
                     s => s.AppSessionStates[id],
-                    returnCallback: (_, finalState) => CleanupScope(
+                    onReturn: (_, finalState) => CleanupScope(
                         appSessionKey, (AppSessionStateReturnContext)finalState)),
                     appSessionId, flags);
             // Uses the indexer rather than TryAdd, so a leftover entry for the same key is

@@ -149,7 +149,7 @@ namespace Google.Hpe.Service.AppSession
             }
 
             _scope = _factory.Create(_emulatorSurfacesCreator, request, userController, recorderLogger,
-                _appSessionModuleState.SplitControl(s => s.AppSessionStates[id], returnCallback: OnScopeReturn),
+                _appSessionModuleState.SplitControl(s => s.AppSessionStates[id], onReturn: OnScopeReturn),
                 appSessionId, flags);
 
             return new AppSessionScopeCreateResult(_scope, AppSessionScopeState.NewSession);

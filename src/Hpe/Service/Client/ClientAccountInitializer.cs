@@ -314,7 +314,7 @@ public class ClientAccountInitializer : IClientAccountInitializer
         // Only distinct values come through, which relies on the record struct's equality. The
         // loop ends once the account is onboarded and holds a token, and it throws
         // OperationCanceledException if canceled first.
-        await foreach (var accountState in accountStates.AllChangesOfAsync(state => state, cancelToken: cancelToken))
+        await foreach (var (_, accountState) in accountStates.AllChangesOfAsync(state => state, cancellationToken: cancelToken))
         {
             // State is pushed before the exit check, so the client also receives the final
             // onboarded state with its token.

@@ -590,7 +590,7 @@ namespace Google.Hpe.Service.Client
 
         private async Task StartErrorStateListenerAsync()
         {
-            await foreach (var state in _errorStateObservable.AllChangesAsync(InvalidationToken))
+            await foreach (var (_, state) in _errorStateObservable.AllChangesAsync(InvalidationToken))
             {
                 if (state.IndicatesError())
                 {

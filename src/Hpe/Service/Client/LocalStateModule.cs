@@ -627,7 +627,7 @@ namespace Google.Hpe.Service.Client
                 .GetAsyncEnumerator();
             while (await enumerator.MoveNextAsync())
             {
-                var upstreamStates = enumerator.Current;
+                var (_, upstreamStates) = enumerator.Current;
                 try
                 {
                     _localStateObservable!.Mutate(state =>

@@ -65,7 +65,7 @@ namespace Google.Hpe.Service.Clipboard {
       _lastAndroidClipboardContents = default(string);
       try {
         await foreach (var pcsConnectionStatus in _kiwiEmulatorModule.ObservableKiwiEmulatorState
-          .AllChangesOfAsync(s => s.Guest, ct: ct)) {
+          .AllChangesOfAsync(s => s.Guest, cancellationToken: ct)) {
           // Acts only on real status transitions, so repeated notifications of the same guest
           // status do not trigger extra pushes.
           if (_pcsConnectionStatus != pcsConnectionStatus) {

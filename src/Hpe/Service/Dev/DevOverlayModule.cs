@@ -84,7 +84,7 @@ public class DevOverlayModule : Module<EmulatorCompatible, DevEmulator>
     {
         var stateChangeEnumerable = _kiwiEmulatorModule.ObservableKiwiEmulatorState.Map(s => s.KiwiVmState);
 
-        await foreach (var state in stateChangeEnumerable.AllChangesOfAsync(ct))
+        await foreach (var (_, state) in stateChangeEnumerable.AllChangesOfAsync(ct))
         {
             if (state == null)
             {

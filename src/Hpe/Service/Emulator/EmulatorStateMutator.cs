@@ -254,7 +254,7 @@ public class EmulatorStateMutator
     /// </summary>
     public void UpdateEmulatorStateForStopping(Stopping.Types.StoppingReason stoppingReason)
     {
-        using var mutation = _emulatorState.Mutate(out var emulatorState, shouldCommit: false);
+        using var mutation = _emulatorState.Mutate(out var emulatorState);
 
         // A FocusLost request never replaces a different stopping reason already recorded.
         if (stoppingReason == Stopping.Types.StoppingReason.FocusLost

@@ -520,7 +520,7 @@ namespace Google.Hpe.Service.Gateway
 
             try
             {
-                await foreach (var state in _rpcClientInfo.AllChangesAsync(cts.Token))
+                await foreach (var (_, state) in _rpcClientInfo.AllChangesAsync(cts.Token))
                 {
                     if (!String.IsNullOrEmpty(state.PcId))
                     {

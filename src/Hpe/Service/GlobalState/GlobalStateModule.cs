@@ -189,7 +189,7 @@ namespace Google.Hpe.Service.GlobalState
 
         private async Task ObserveEmulatorStateAsync(CancellationToken ct)
         {
-            await foreach (var emulatorRefreshRate in _emulatorState
+            await foreach (var (_, emulatorRefreshRate) in _emulatorState
                 .LatestChangesOfAsync(state => state.Running?.RefreshRate, ct))
             {
                 // A null refresh rate, for example when the emulator is not running, is skipped.

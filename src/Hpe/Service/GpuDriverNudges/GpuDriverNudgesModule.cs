@@ -50,7 +50,7 @@ namespace Google.Hpe.Service.GpuDriverNudges
 
         private async Task ObserveEmulatorStatesAsync(IPhenotypeFlagsController phenotypeFlagsController, CancellationToken ct)
         {
-            await foreach (var state in _emulatorModule.ObservableEmulatorState.LatestChangesAsync(ct))
+            await foreach (var (_, state) in _emulatorModule.ObservableEmulatorState.LatestChangesAsync(ct))
             {
                 // States with neither a selected GPU nor a graphics stack carry nothing to judge
                 // and are skipped.

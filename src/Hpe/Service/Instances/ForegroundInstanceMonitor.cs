@@ -63,7 +63,7 @@ namespace Google.Hpe.Service.Instances
 
                 var cts = new AtomicReference<CancellationTokenSource>();
 
-                await foreach (var foregroundInstanceId in
+                await foreach (var (_, foregroundInstanceId) in
                     _instancesModule.ObservableState.AllChangesOfAsync(
                         instancesState => instancesState.ForegroundInstanceId,
                         HostInvalidationToken))

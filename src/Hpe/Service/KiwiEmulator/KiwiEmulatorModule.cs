@@ -448,7 +448,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // Every change is forwarded, including changes that only affect guest connectivity, so
             // that a reconnecting guest receives the current mode. A null DevState is logged as
             // "null" and still sent.
-            await foreach (var developerModeState in _developerModeCombinedObservable.AllChangesOfAsync(
+            await foreach (var (_, developerModeState) in _developerModeCombinedObservable.AllChangesOfAsync(
                                runtimeSettings => runtimeSettings, cancellationToken))
             {
                 if (developerModeState.IsGuestConnected)
@@ -504,7 +504,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                     return authToken;
                 });
 
-            await foreach (var token in _recorderAuthTokenForKiwi.LatestChangesOfAsync(token => token, cancellationToken))
+            await foreach (var (_, token) in _recorderAuthTokenForKiwi.LatestChangesOfAsync(token => token, cancellationToken))
             {
                 // The null emitted for a disconnected host is skipped, so the guest keeps its last
                 // token instead of being sent an empty one.

@@ -30,8 +30,6 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
-using Google.Play.Games.Service.DataStore.DataStoreOperations;
-using Google.Play.Games.Service.DataStore.DataStoreOperations.StateBackup;
 using Google.Play.Games.Service.Recorder.API;
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.Util;
@@ -387,9 +385,9 @@ namespace Google.Hpe.Service.Launch
 				IStageManager StageManager,
 				IResolvable<SystemCompatibilityCheckerModule> SystemCompatibilityCheckerModuleResolvable,
 				IResolvable<StartUpAppStage> StartUpAppStageResolvable,
-				DataStore.IDataStore DataStore,
+				Google.Play.Games.DataStore.IDataStore DataStore,
 				IRecorderModule RecorderModule,
-				Observables.IStatePersister StatePersister,
+				Google.Play.Games.Observables.IStatePersister StatePersister,
 				BssStartTime BssStartTime,
 				IExitService ExitService,
 				IResolvable<Theme.API.IThemeResources> ThemeResourcesResolvable) : IAsyncDisposable

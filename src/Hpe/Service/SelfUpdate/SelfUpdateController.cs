@@ -768,7 +768,7 @@ namespace Google.Hpe.Service.SelfUpdate
             bool isEimDrivingUpdate = false;
             // The installer drives updates itself. Its check, download and install stages are
             // shown as Updating so UI and callers see one combined state.
-            await foreach (var eimState in _emulatorInstallerModule.State
+            await foreach (var (_, eimState) in _emulatorInstallerModule.State
                 .LatestChangesAsync(InvalidationToken))
             {
                 // The state is forced to Updating without claiming Idle through the normal path. A

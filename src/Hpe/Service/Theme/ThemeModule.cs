@@ -99,7 +99,7 @@ namespace Google.Hpe.Service.Theme
             var changesToLog = _mutableSystemTheme.LatestChangesOfAsync(
                 x => x,
                 ct,
-                loggingDebounce: _loggingDebounceTime);
+                checkingInterval: _loggingDebounceTime);
 
             await foreach (var (oldValue, newValue) in changesToLog)
             {

@@ -225,7 +225,7 @@ namespace Google.Hpe.Service.ToastNotifications
         
         private async Task ObserveEmulatorStateAsync()
         {
-            await foreach (var state in _emulatorModuleRef.ObservableEmulatorState.LatestChangesAsync())
+            await foreach (var (_, state) in _emulatorModuleRef.ObservableEmulatorState.LatestChangesAsync())
             {
                 // Stopping clears every Android toast, not just those of one instance.
                 if (state.IsStopping())

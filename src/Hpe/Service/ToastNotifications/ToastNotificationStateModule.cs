@@ -68,7 +68,7 @@ public class ToastNotificationStateModule :
     {
         // The out value is not used; the state is filled by the persister on the next line.
         _state = MutableProtoObservable<PersistentToastNotificationState>.Create(out var value);
-        await _statePersister.LoadValueInto(_state, log => new PersistentToastNotificationState(log: log), ct: ct);
+        await _statePersister.LoadValueInto(_state, log => new PersistentToastNotificationState(log), ct: ct);
         // Runs after loading so stored choices win and only categories absent from storage get
         // defaults.
         InitializeNotificationSettings();

@@ -95,7 +95,7 @@ public sealed class RefreshRateMonitorModule : Module<EmulatorCompatible>, IRefr
         {
             // Only the newest state is processed. Intermediate states may be skipped while an
             // update is in flight.
-            await foreach (var state in _upstreamStatesObservable.LatestChangesOfAsync(s => s, ct))
+            await foreach (var (_, state) in _upstreamStatesObservable.LatestChangesOfAsync(s => s, ct))
             {
                 await MaybeUpdateEmulatorRefreshRateAsync(emulatorController, state.EmulatorRefreshRate,
                     state.TargetRefreshRate);

@@ -48,7 +48,8 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
     /// returned <see cref="Mutation"/> commits it. The lock is held until then.
     /// </summary>
     /// <param name="callerInfo">Who mutates, for the debug output.</param>
-    public Mutation Mutate(out T state, object? callerInfo = null)
+    /// <param name="shouldCommit">Whether disposing commits, until <see cref="Mutation.SetShouldCommit"/> says otherwise.</param>
+    public Mutation Mutate(out T state, object? callerInfo = null, bool shouldCommit = true)
     {
         Monitor.Enter(SyncRoot);
         try
@@ -62,7 +63,9 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
         }
 
         var mutable = state;
-        return new Mutation(() => WriteState(mutable), () => Monitor.Exit(SyncRoot));
+        var mutation = new Mutation(() => WriteState(mutable), () => Monitor.Exit(SyncRoot));
+        mutation.SetShouldCommit(shouldCommit);
+        return mutation;
     }
 
     /// <summary>

@@ -13,13 +13,13 @@ public static class MutableProtoObservableExtensions
     /// <paramref name="changeDetector"/> can say otherwise.
     /// </summary>
     public static AsyncStateChangeEnumerable<TSelected> AllChangesOfAsync<T, TSelected>(
-        this IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken ct = default,
+        this IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken cancellationToken = default,
         ChangeDetector<TSelected>? changeDetector = null) =>
-        StandardSubscriptionMethods.AllChangesOfAsync(state, selector, ct, changeDetector);
+        StandardSubscriptionMethods.AllChangesOfAsync(state, selector, cancellationToken, changeDetector);
 
     /// <summary>Every change of the whole state, as <see cref="IAsyncObservable{T}.AllChangesAsync"/>.</summary>
     public static AsyncStateChangeEnumerable<T> AllChangesOfAsync<T>(this IAsyncObservable<T> state,
-        CancellationToken ct) => state.AllChangesAsync(ct);
+        CancellationToken cancellationToken) => state.AllChangesAsync(cancellationToken);
 
     /// <summary>
     /// Like <see cref="AllChangesOfAsync{T, TSelected}"/>, but a subscriber still busy with one
@@ -28,15 +28,15 @@ public static class MutableProtoObservableExtensions
     /// changes come as one.
     /// </summary>
     public static AsyncStateChangeEnumerable<TSelected> LatestChangesOfAsync<T, TSelected>(
-        this IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken ct = default,
+        this IAsyncObservable<T> state, Func<T, TSelected> selector, CancellationToken cancellationToken = default,
         ChangeDetector<TSelected>? changeDetector = null, TimeSpan? checkingInterval = null) =>
-        StandardSubscriptionMethods.LatestChangesOfAsync(state, selector, ct, changeDetector, checkingInterval);
+        StandardSubscriptionMethods.LatestChangesOfAsync(state, selector, cancellationToken, changeDetector, checkingInterval);
 
     /// <summary>Completes with the first state (now or later) for which <paramref name="predicate"/> holds.</summary>
     public static async Task<T> WaitUntil<T>(this IAsyncObservable<T> state, Func<T, bool> predicate,
-        CancellationToken ct = default)
+        CancellationToken cancellationToken = default)
     {
-        await foreach (T current in state.LatestChangesAsync(ct).ConfigureAwait(false))
+        await foreach (T current in state.LatestChangesAsync(cancellationToken).ConfigureAwait(false))
         {
             if (predicate(current))
             {
@@ -44,25 +44,25 @@ public static class MutableProtoObservableExtensions
             }
         }
 
-        throw new OperationCanceledException(ct);
+        throw new OperationCanceledException(cancellationToken);
     }
 
     /// <summary>
     /// Waits for a state for which <paramref name="predicate"/> holds: true when one came within
-    /// <paramref name="timeout"/>, false when the time ran out. Cancelling <paramref name="ct"/>
+    /// <paramref name="timeout"/>, false when the time ran out. Cancelling <paramref name="cancellationToken"/>
     /// throws <see cref="OperationCanceledException"/>.
     /// </summary>
     public static async Task<bool> WaitUntil<T>(this IAsyncObservable<T> state, Func<T, bool> predicate,
-        TimeSpan timeout, CancellationToken ct = default)
+        TimeSpan timeout, CancellationToken cancellationToken = default)
     {
-        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(timeout);
         try
         {
             await state.WaitUntil(predicate, timeoutSource.Token).ConfigureAwait(false);
             return true;
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return false;
         }
@@ -70,8 +70,8 @@ public static class MutableProtoObservableExtensions
 
     /// <summary>As <see cref="WaitUntil{T}(IAsyncObservable{T}, Func{T, bool}, TimeSpan, CancellationToken)"/>, with the timeout in milliseconds.</summary>
     public static Task<bool> WaitUntil<T>(this IAsyncObservable<T> state, Func<T, bool> predicate,
-        double timeoutMs, CancellationToken ct = default) =>
-        state.WaitUntil(predicate, TimeSpan.FromMilliseconds(timeoutMs), ct);
+        double timeoutMs, CancellationToken cancellationToken = default) =>
+        state.WaitUntil(predicate, TimeSpan.FromMilliseconds(timeoutMs), cancellationToken);
 
     /// <summary>An observable of <paramref name="selector"/> applied to the state of <paramref name="source"/>.</summary>
     public static IStateObservable<TResult> Map<T, TResult>(this IAsyncObservable<T> source, Func<T, TResult> selector) =>

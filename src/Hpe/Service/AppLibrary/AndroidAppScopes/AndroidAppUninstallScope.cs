@@ -156,7 +156,7 @@ namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
                 // OperationCanceledException, which is logged below and does not return control to
                 // the parent.
                 await foreach (EmulatorUpdate emulatorUpdate in state.AllChangesOfAsync(
-                                   fieldSelector, invalidationToken: InvalidationToken))
+                                   fieldSelector, cancellationToken: InvalidationToken))
                 {
                     // The first value is the state already present at subscription. Only later
                     // changes drive transitions, so a stale finished session there cannot end the

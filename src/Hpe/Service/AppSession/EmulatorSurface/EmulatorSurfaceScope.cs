@@ -523,7 +523,7 @@ namespace Google.Hpe.Service.AppSession.EmulatorSurface
                 // Ends when InvalidationToken is cancelled, which surfaces as
                 // OperationCanceledException below; a null element means the display is not
                 // currently listed and is skipped.
-                await foreach (var androidDisplayMetadata in
+                await foreach (var (_, androidDisplayMetadata) in
                                _kiwiEmulatorModule.ObservableKiwiEmulatorState.AllChangesOfAsync(
                                    kiwiEmulatorState => kiwiEmulatorState.PcsState?.AndroidDisplays?.Displays
                                        ?.FirstOrDefault(d => d.AndroidDisplayId == guestDisplayId),

@@ -273,7 +273,7 @@ public sealed class LegacyEmulatorSurfaceScope : Scope, IEmulatorSurfaceControll
 
     private async Task ObserveEmulatorStateAsync(CancellationToken token)
     {
-        await foreach (var emulatorState in _emulatorModule.ObservableEmulatorState.AllChangesAsync(token))
+        await foreach (var (_, emulatorState) in _emulatorModule.ObservableEmulatorState.AllChangesAsync(token))
         {
             // Captured before Mutate so ProcessSurfaceState can tell whether mode or visibility
             // changed in this round.

@@ -356,7 +356,7 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
       return;
     }
 
-    await foreach (var foregroundLibrary in
+    await foreach (var (_, foregroundLibrary) in
         _instancesModule.ObservableState
             .AllChangesOfAsync(GetForegroundAppLibraryId, cancellationToken))
     {
