@@ -46,20 +46,18 @@ public sealed class StatePersisterTests : IDisposable
     }
 
     [Fact]
-    public async Task LoadValueIntoLoadsTheStoredMessageAndKeepsItSaved()
+    public async Task LoadValueIntoLoadsTheStoredMessageAndFinalizeStopsItsSaving()
     {
         var store = new Store(_folder);
         await store.SaveAsync(new Duration { Seconds = 5 });
         var persister = new StatePersister(store);
         var observable = MutableProtoObservable<Duration>.Create(out _);
 
-        using var cancellation = new CancellationTokenSource();
-        await persister.LoadValueInto(observable, loaded => new Duration(loaded) { Nanos = 1 }, cancellation.Token)
-            .WaitAsync(Timeout);
+        await persister.LoadValueInto(observable, loaded => new Duration(loaded) { Nanos = 1 }).WaitAsync(Timeout);
         Assert.Equal(new Duration { Seconds = 5, Nanos = 1 }, observable.GetCurrentState());
 
         observable.Commit(new Duration { Seconds = 6 });
-        cancellation.Cancel();
+        // The loop was given no token: finalizing stops it.
         await persister.FinalizePersistenceAsync().WaitAsync(Timeout);
         await store.FlushAsync();
 

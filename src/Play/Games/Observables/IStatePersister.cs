@@ -24,8 +24,9 @@ public interface IStatePersister
         where T : class, IMessage<T>, new();
 
     /// <summary>
-    /// Waits for the running persistence loops to stop and saves every state whose latest value was
-    /// not saved yet. Called once at exit, after the owners of the states have been stopped.
+    /// Stops the persistence loops (a save in progress is finished first) and saves every state
+    /// whose latest value was not saved yet. Called once at exit, after the owners of the states
+    /// have been stopped.
     /// </summary>
     Task FinalizePersistenceAsync();
 }

@@ -63,6 +63,7 @@ public sealed class StatePersister : IStatePersister
         private readonly IAsyncObservable<T> _state;
         private readonly Func<T, Task> _saveAsync;
         private readonly SemaphoreSlim _saving = new(1, 1);
+        private readonly CancellationTokenSource _stop = new();
         private Task _loop = Task.CompletedTask;
         private bool _hasSaved;
         private T _lastSaved = default!;
@@ -75,19 +76,14 @@ public sealed class StatePersister : IStatePersister
 
         public Task Start(CancellationToken cancellationToken)
         {
-            _loop = RunAsync(cancellationToken);
+            _loop = RunAsync(CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _stop.Token));
             return _loop;
         }
 
         public async Task FinishAsync()
         {
-            try
-            {
-                await _loop.ConfigureAwait(false);
-            }
-            catch (OperationCanceledException)
-            {
-            }
+            _stop.Cancel();
+            await _loop.ConfigureAwait(false);
 
             if (_state.TryGetCurrentState(out var state))
             {
@@ -95,8 +91,10 @@ public sealed class StatePersister : IStatePersister
             }
         }
 
-        private async Task RunAsync(CancellationToken cancellationToken)
+        private async Task RunAsync(CancellationTokenSource stop)
         {
+            using var _ = stop;
+            var cancellationToken = stop.Token;
             try
             {
                 await foreach (T state in _state.LatestChangesAsync(cancellationToken).ConfigureAwait(false))
