@@ -163,9 +163,6 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
         }
     }
 
-    void IMutableProtoObservableTestInterface<T>.Commit(T newState, object? callerInfo, bool isDebugMessagingEnabled) =>
-        Commit(newState, callerInfo, isDebugMessagingEnabled);
-
     private void AttachTo<TParent>(MutableProtoObservable<TParent> parent, StateSlot<TParent, T> slot,
         Action<object, object>? onReturn, object? splitContext)
         where TParent : class, IDeepCloneable<TParent>, new()
