@@ -50,7 +50,7 @@ namespace Google.Hpe.Service.Accounts
         private readonly MutableProtoObservable<AccountsState> _publishedState =
             new(new AccountsState());
         private readonly MutableProtoObservable<PersistedAccountsState> _internalState =
-            new(new PersistedAccountsState(), isDebugMessagingEnabled: true);
+            new(new PersistedAccountsState(), externallySerialized: true);
 
         // Maps the email of an account to its corresponding SingleAccountHandler.
         private readonly ConcurrentDictionary<string, SingleAccountHandler> _accountHandlers = new();

@@ -271,8 +271,6 @@ public class EmulatorStateMutator
             return;
         }
 
-        // Assigning Stopping without SetShouldCommit relies on the mutation's commit behaviour
-        // with shouldCommit false.
         emulatorState.Stopping = new Stopping()
         {
             StoppingReason = stoppingReason,

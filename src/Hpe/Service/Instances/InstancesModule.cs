@@ -95,7 +95,7 @@ public class InstancesModule : Module<Runnable>, IInstancesModuleTestInterface,
       PersistedInstancesModuleState persistedState =
         await Task.Run(storage.Load, ct).ConfigureAwait(false);
       _persistedState = new MutableObservable<PersistedInstancesModuleState>(
-        persistedState, isDebugMessagingEnabled: true);
+        persistedState, writeBack: true);
 
       // Persistence starts before any instance is created so every change made during recreation
       // or bootstrap is written back.
