@@ -1,0 +1,15 @@
+using Google.Hpe.Scoping.ScopeHost;
+
+namespace Google.Hpe.Scoping;
+
+/// <summary>
+/// A module living in the program stage <typeparamref name="TStage"/> of the variant <typeparamref name="TVariant"/>
+/// (see <see cref="Module{TStage, TVariant}"/>).
+/// </summary>
+/// <typeparam name="TStage">The program stage.</typeparam>
+/// <typeparam name="TVariant">The program variant.</typeparam>
+public interface IModule<TStage, TVariant> : IModule<TStage>
+    where TStage : ProgramStageScope<TStage>, new()
+    where TVariant : ProgramStageScope<TVariant>, new()
+{
+}

@@ -1,0 +1,59 @@
+namespace Google.Hpe.Scoping;
+
+/// <summary>
+/// Configures a <see cref="RepeatScopeSupplier{TScoped}"/> started by <see cref="ScopeHostBase.Repeatedly{T}"/>:
+/// what each new scope waits for before it is built, and whether it is built as soon as the previous one is
+/// invalidated (<see cref="Greedily"/>) or when next asked for (<see cref="Lazily"/>).
+/// </summary>
+/// <typeparam name="T">Type of the scoped values supplied.</typeparam>
+public sealed class RepeatScopeBuilder<T>
+{
+    private readonly ScopeHostBase _host;
+    private readonly Func<IScope, BuiltScopedEntity<T>> _build;
+    private readonly List<Func<IScope, CancellationToken, Task>> _gates = new();
+
+    internal RepeatScopeBuilder(ScopeHostBase host, Func<IScope, BuiltScopedEntity<T>> build)
+    {
+        _host = host;
+        _build = build;
+    }
+
+    /// <summary>Each new scope is built only once <paramref name="gate"/> completes.</summary>
+    public RepeatScopeBuilder<T> EachAvailableAfter(Func<CancellationToken, Task> gate)
+    {
+        return EachAvailableAfter((_, cancellationToken) => gate(cancellationToken));
+    }
+
+    /// <summary>
+    /// Each new scope is built only once <paramref name="gate"/>, given the previous scope, completes.
+    /// </summary>
+    public RepeatScopeBuilder<T> EachAvailableAfter(Func<IScope, CancellationToken, Task> gate)
+    {
+        _gates.Add(gate);
+        return this;
+    }
+
+    /// <summary>
+    /// A supplier that starts the first scope at once and each next one as soon as the previous one is
+    /// invalidated.
+    /// </summary>
+    public RepeatScopeSupplier<Scoped<T>> Greedily() => new(_host.HostScopeCore, CreateNext, greedy: true);
+
+    /// <summary>A supplier that starts a new scope only when asked for one after the previous one is invalidated.</summary>
+    public RepeatScopeSupplier<Scoped<T>> Lazily() => new(_host.HostScopeCore, CreateNext, greedy: false);
+
+    private Scoped<T> CreateNext(IScope previous)
+    {
+        return _host.WhenActive().AsyncProvideFrom<T>(async cancellationToken =>
+        {
+            // The supplier hands the scope out before any of the caller's code runs.
+            await Task.Yield();
+            foreach (var gate in _gates)
+            {
+                await gate(previous, cancellationToken);
+            }
+
+            return _build(previous);
+        });
+    }
+}
