@@ -10,6 +10,7 @@ public sealed class BuiltScopedEntity<T> : Scoped<T>
     private readonly ScopePlan? _plan;
     private readonly Func<object?[], CancellationToken, Task<T>>? _provide;
     private readonly Func<object?[], CancellationToken, Task<Scoped<T>>>? _provideFrom;
+    private bool _followProvidedScope;
     private int _disposeOnInvalidated;
 
     private BuiltScopedEntity(
@@ -69,6 +70,20 @@ public sealed class BuiltScopedEntity<T> : Scoped<T>
         return entity;
     }
 
+    /// <summary>
+    /// An entity whose value <paramref name="provide"/> returns once the plan has run; when that value is a scope
+    /// itself, the entity is active once it is, and invalidated with it.
+    /// </summary>
+    internal static BuiltScopedEntity<T> CreateFollowing(ScopePlan plan, Func<T> provide)
+    {
+        var entity = new BuiltScopedEntity<T>(plan.ScopeName, plan, (_, _) => Task.FromResult(provide()), null)
+        {
+            _followProvidedScope = true,
+        };
+        plan.Attach(entity);
+        return entity;
+    }
+
     internal static BuiltScopedEntity<T> CreateInvalidated()
     {
         var entity = new BuiltScopedEntity<T>($"Invalidated<{typeof(T).Name}>", null, null, null);
@@ -82,7 +97,14 @@ public sealed class BuiltScopedEntity<T> : Scoped<T>
         var values = _plan == null ? Array.Empty<object?>() : await _plan.RunAsync(this);
         if (_provide != null)
         {
-            SetValue(await _provide(values, InvalidationToken));
+            var value = await _provide(values, InvalidationToken);
+            if (_followProvidedScope && value is IScope scope)
+            {
+                AddDependency(scope);
+                await WaitForActivationOfAsync(scope);
+            }
+
+            SetValue(value);
         }
         else if (_provideFrom != null)
         {

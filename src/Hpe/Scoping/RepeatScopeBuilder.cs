@@ -44,7 +44,8 @@ public sealed class RepeatScopeBuilder<T>
 
     private Scoped<T> CreateNext(IScope previous)
     {
-        return _host.WhenActive().AsyncProvideFrom<T>(async cancellationToken =>
+        BuiltScopedEntity<T>? next = null;
+        next = _host.WhenActive().AsyncProvideFrom<T>(async cancellationToken =>
         {
             // The supplier hands the scope out before any of the caller's code runs.
             await Task.Yield();
@@ -53,7 +54,23 @@ public sealed class RepeatScopeBuilder<T>
                 await gate(previous, cancellationToken);
             }
 
-            return _build(previous);
+            var built = _build(previous);
+
+            // The built scope belongs to the supplier: it ends when the scope handed out does, whoever
+            // invalidated that one.
+            next!.InvalidationToken.Register(() =>
+            {
+                if (next.FindInvalidationReason() is { } reason)
+                {
+                    built.Invalidate(reason);
+                }
+                else
+                {
+                    built.Invalidate();
+                }
+            });
+            return built;
         });
+        return next;
     }
 }

@@ -47,6 +47,28 @@ public sealed class RepeatScopeSupplier<TScoped>
     }
 
     /// <summary>
+    /// Invalidates the current scope with <paramref name="reason"/>; the next one replaces it as the supplier
+    /// was configured to.
+    /// </summary>
+    public void InvalidateCurrentScope(IScopeInvalidationReason? reason = null)
+    {
+        TScoped? current;
+        lock (_sync)
+        {
+            current = _current;
+        }
+
+        if (reason == null)
+        {
+            current?.Invalidate();
+        }
+        else
+        {
+            current?.Invalidate(reason);
+        }
+    }
+
+    /// <summary>
     /// Completes once the current scope is active. Throws <see cref="ScopeInvalidatedException"/> if the host is
     /// invalidated first.
     /// </summary>

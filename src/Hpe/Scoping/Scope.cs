@@ -25,12 +25,13 @@ public class Scope : ScopeHostBase, IScope
 
     private LifeStage _lifeStage = LifeStage.Pending;
     private bool _started;
+    private bool _wasActive;
     private IScopeInvalidationReason? _invalidationReason;
     private Scope? _invalidationCause;
 
     /// <summary>Creates a pending scope; it starts when a host adopts it.</summary>
     /// <param name="name">Name for logs; the type name when null.</param>
-    protected Scope(string? name)
+    protected Scope(string? name = null)
     {
         Name = name ?? GetType().Name;
     }
@@ -67,6 +68,18 @@ public class Scope : ScopeHostBase, IScope
 
     /// <inheritdoc />
     public CancellationToken InvalidationToken => _invalidationSource.Token;
+
+    /// <summary>Whether the scope has been active at some point.</summary>
+    internal bool WasActive
+    {
+        get
+        {
+            lock (_sync)
+            {
+                return _wasActive;
+            }
+        }
+    }
 
     internal override Scope HostScopeCore => this;
 
@@ -333,6 +346,7 @@ public class Scope : ScopeHostBase, IScope
             }
 
             _lifeStage = LifeStage.Active;
+            _wasActive = true;
             dependents = _dependents.ToList();
         }
 

@@ -9,6 +9,14 @@ public abstract partial class ScopeHostBase
     /// </summary>
     public ScopeBuilder WhenActive() => new(new ScopePlan(this));
 
+    /// <summary>
+    /// A scoped value within this host's scope whose value <paramref name="provide"/> returns once the host is active;
+    /// if the value is a scope itself, it is active once that scope is and invalidated with it. If
+    /// <paramref name="provide"/> throws, the scoped value is invalidated.
+    /// </summary>
+    public BuiltScopedEntity<T> WhenActive<T>(Func<T> provide) =>
+        BuiltScopedEntity<T>.CreateFollowing(new ScopePlan(this), provide);
+
     /// <summary>Like <see cref="WhenActive()"/>, also waiting for <paramref name="scope"/>, which carries no value.</summary>
     public ScopeBuilder WhenActive(IScope scope) => new(new ScopePlan(this).WithDependency(scope));
 

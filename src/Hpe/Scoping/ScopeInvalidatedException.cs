@@ -12,7 +12,14 @@ public class ScopeInvalidatedException : Exception
         : base($"Scope {scope?.Name ?? "(none)"} was invalidated")
     {
         _scope = scope;
+        WasActive = scope is Scope { WasActive: true };
     }
+
+    /// <summary>
+    /// Whether the scope had been active before it was invalidated (rather than invalidated while it waited to
+    /// become active).
+    /// </summary>
+    public bool WasActive { get; }
 
     /// <summary>The reason the scope was invalidated, if one is known.</summary>
     public IScopeInvalidationReason? FindInvalidationReason() => _scope?.FindInvalidationReason();

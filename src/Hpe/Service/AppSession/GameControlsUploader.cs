@@ -105,7 +105,7 @@ namespace Google.Hpe.Service.AppSession
                     return;
                 }
 
-                await WhenActive(authScope.Value).AsyncCall(async (authenticatedAccountController, cancellationToken) =>
+                await WhenActive(authScope).AsyncCall(async (authenticatedAccountController, cancellationToken) =>
                 {
                     _log.Info($"Uploading changed InputMap for {packageName}");
                     Task<bool> uploadTask = _gatewayClientModule.UploadGameControlsAsync(request, authenticatedAccountController, cancellationToken);

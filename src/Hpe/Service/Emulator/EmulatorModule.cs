@@ -16,7 +16,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using AppShutdownReason = Google.Hpe.Service.AppShutdownReason;
-using BssStages = Google.Hpe.Scoping.BssStages;
 using ForceUpdateRequestedReason = Google.Hpe.Service.ForceUpdateRequestedReason;
 using PrepareFileForAndroidRequest = Google.Hpe.Service.V1.PrepareFileForAndroidRequest;
 using StoppingReason = Google.Hpe.Service.KiwiEmulator.Stopping.Types.StoppingReason;

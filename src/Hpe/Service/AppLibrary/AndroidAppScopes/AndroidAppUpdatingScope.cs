@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using DIUtils;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
-using Google.Hpe.Scoping.ScopeHost.ScopedFunctions;
 using Google.Hpe.Service;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.AppLibrary.Metrics;
