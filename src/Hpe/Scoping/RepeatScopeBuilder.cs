@@ -44,11 +44,11 @@ public sealed class RepeatScopeBuilder<T>
 
     private Scoped<T> CreateNext(IScope previous)
     {
-        BuiltScopedEntity<T>? next = null;
-        next = _host.WhenActive().AsyncProvideFrom<T>(async cancellationToken =>
+        var handedOut = new TaskCompletionSource<Scoped<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var next = _host.WhenActive().AsyncProvideFrom<T>(async cancellationToken =>
         {
-            // The supplier hands the scope out before any of the caller's code runs.
-            await Task.Yield();
+            // Waiting for the scope handed out means no caller code runs before the supplier has it.
+            var scope = await handedOut.Task;
             foreach (var gate in _gates)
             {
                 await gate(previous, cancellationToken);
@@ -58,9 +58,9 @@ public sealed class RepeatScopeBuilder<T>
 
             // The built scope belongs to the supplier: it ends when the scope handed out does, whoever
             // invalidated that one.
-            next!.InvalidationToken.Register(() =>
+            scope.InvalidationToken.Register(() =>
             {
-                if (next.FindInvalidationReason() is { } reason)
+                if (scope.FindInvalidationReason() is { } reason)
                 {
                     built.Invalidate(reason);
                 }
@@ -71,6 +71,7 @@ public sealed class RepeatScopeBuilder<T>
             });
             return built;
         });
+        handedOut.SetResult(next);
         return next;
     }
 }
