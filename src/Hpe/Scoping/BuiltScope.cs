@@ -15,7 +15,6 @@ public sealed class BuiltScope : Scope
     private readonly Func<object?[], CancellationToken, Task>? _call;
     private readonly TaskCompletionSource _completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private object?[] _values = Array.Empty<object?>();
-    private Task _runningCall = Task.CompletedTask;
 
     private BuiltScope(string name, ScopePlan? plan, Func<object?[], CancellationToken, Task>? call)
         : base(name)
@@ -75,8 +74,7 @@ public sealed class BuiltScope : Scope
 
         try
         {
-            _runningCall = _call(_values, InvalidationToken);
-            await _runningCall;
+            await _call(_values, InvalidationToken);
         }
         catch (Exception e) when (!IsInvalidated)
         {
@@ -90,19 +88,6 @@ public sealed class BuiltScope : Scope
 
         _completion.TrySetResult();
         Invalidate(ScopeCompletedReason.Instance);
-    }
-
-    /// <inheritdoc />
-    protected override async Task OnInvalidatedAsync(Task dependentInvalidationTask)
-    {
-        try
-        {
-            await _runningCall;
-        }
-        catch
-        {
-            // The call ended because the scope was invalidated; what it threw then is of no interest.
-        }
     }
 
     private protected override void OnInvalidationStarted()
