@@ -1,5 +1,3 @@
-using Google.Hpe.Scoping.ScopeHost;
-
 namespace Google.Hpe.Scoping;
 
 /// <summary>
@@ -9,7 +7,5 @@ namespace Google.Hpe.Scoping;
 /// <typeparam name="TStage">The program stage.</typeparam>
 /// <typeparam name="TVariant">The program variant.</typeparam>
 public interface IModule<TStage, TVariant> : IModule<TStage>
-    where TStage : ProgramStageScope<TStage>, new()
-    where TVariant : ProgramStageScope<TVariant>, new()
 {
 }

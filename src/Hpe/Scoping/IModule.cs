@@ -1,5 +1,3 @@
-using Google.Hpe.Scoping.ScopeHost;
-
 namespace Google.Hpe.Scoping;
 
 /// <summary>
@@ -7,6 +5,5 @@ namespace Google.Hpe.Scoping;
 /// </summary>
 /// <typeparam name="TStage">The program stage.</typeparam>
 public interface IModule<TStage>
-    where TStage : ProgramStageScope<TStage>, new()
 {
 }
