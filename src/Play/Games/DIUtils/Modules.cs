@@ -1,3 +1,5 @@
+using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.ScopeHost;
 using Google.Play.Games.Logging;
 
 namespace Google.Play.Games.DIUtils;
@@ -28,5 +30,25 @@ public static class Modules
             module = default!;
             return false;
         }
+    }
+
+    /// <summary>
+    /// Resolves a module of program stage <typeparamref name="TStage"/>, or returns false while that
+    /// stage is not active (not reached yet, or torn down). <paramref name="moduleOfStage"/> is the
+    /// same module seen as a module of its stage, which names the stage.
+    /// </summary>
+    public static bool TryResolve<TModule, TStage>(
+        IResolvable<TModule> resolvable, IResolvable<IModule<TStage>> moduleOfStage, out TModule module)
+        where TStage : ProgramStageScope<TStage>, new()
+    {
+        ArgumentNullException.ThrowIfNull(moduleOfStage);
+        if (!ProgramStageScope<TStage>.Instance.IsActive)
+        {
+            _log.Info($"{Namer.Name<TModule>()} is not available: {Namer.Name<TStage>()} is not active.");
+            module = default!;
+            return false;
+        }
+
+        return TryResolve(resolvable, out module);
     }
 }
