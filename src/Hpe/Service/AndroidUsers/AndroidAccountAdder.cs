@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Hpe.Utils.Collections;
-using Google.Hpe.Utils.CheckerUtils;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Logging;
@@ -131,7 +129,7 @@ namespace Google.Hpe.Service.AndroidUsers
         {
             var firstUpdateSeen = false;
             AccountsChangeFailure failure = null;
-            await foreach (var state in _androidUser.AllChangesOfAsync(s => s.PcsAndroidUserState, _ct))
+            await foreach (var (_, state) in _androidUser.AllChangesOfAsync(s => s.PcsAndroidUserState, _ct))
             {
                 if (state == null)
                 {

@@ -7,7 +7,6 @@ using Google.Hpe.Service.AppSession;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using Google.Protobuf.Collections;
 using Google.Protobuf.WellKnownTypes;
@@ -391,7 +390,7 @@ namespace Google.Hpe.Service.AppLibrary
         {
             var appSessionModule = await ResolveAsync<IAppSessionModule, Visible>(_appSessionModule);
 
-            await foreach (var runningAppSessionNames in appSessionModule.ObservableAppSessionModuleState
+            await foreach (var (_, runningAppSessionNames) in appSessionModule.ObservableAppSessionModuleState
                                .AllChangesOfAsync(appSessionsModuleState => new RepeatedField<string>
                                    { appSessionsModuleState.AppSessions().Where(x => x.IsRunning()).Select(x => x.PackageName).OrderBy(p => p) }, cancellationToken))
             {

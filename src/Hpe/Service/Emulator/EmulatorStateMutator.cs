@@ -1,4 +1,3 @@
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using System.Linq;
 using System;
@@ -6,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.ProtoDataStore;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.Emulator;
@@ -254,7 +252,7 @@ public class EmulatorStateMutator
     /// </summary>
     public void UpdateEmulatorStateForStopping(Stopping.Types.StoppingReason stoppingReason)
     {
-        using var mutation = _emulatorState.Mutate(out var emulatorState, shouldCommit: false);
+        using var mutation = _emulatorState.Mutate(out var emulatorState);
 
         // A FocusLost request never replaces a different stopping reason already recorded.
         if (stoppingReason == Stopping.Types.StoppingReason.FocusLost
@@ -273,8 +271,6 @@ public class EmulatorStateMutator
             return;
         }
 
-        // Assigning Stopping without SetShouldCommit relies on the mutation's commit behaviour
-        // with shouldCommit false.
         emulatorState.Stopping = new Stopping()
         {
             StoppingReason = stoppingReason,

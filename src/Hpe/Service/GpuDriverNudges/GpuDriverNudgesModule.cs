@@ -3,7 +3,6 @@ using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Emulator.API;
@@ -50,7 +49,7 @@ namespace Google.Hpe.Service.GpuDriverNudges
 
         private async Task ObserveEmulatorStatesAsync(IPhenotypeFlagsController phenotypeFlagsController, CancellationToken ct)
         {
-            await foreach (var state in _emulatorModule.ObservableEmulatorState.LatestChangesAsync(ct))
+            await foreach (var (_, state) in _emulatorModule.ObservableEmulatorState.LatestChangesAsync(ct))
             {
                 // States with neither a selected GPU nor a graphics stack carry nothing to judge
                 // and are skipped.

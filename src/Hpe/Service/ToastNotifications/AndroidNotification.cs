@@ -9,7 +9,6 @@ using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
@@ -225,7 +224,7 @@ namespace Google.Hpe.Service.ToastNotifications
         
         private async Task ObserveEmulatorStateAsync()
         {
-            await foreach (var state in _emulatorModuleRef.ObservableEmulatorState.LatestChangesAsync())
+            await foreach (var (_, state) in _emulatorModuleRef.ObservableEmulatorState.LatestChangesAsync())
             {
                 // Stopping clears every Android toast, not just those of one instance.
                 if (state.IsStopping())

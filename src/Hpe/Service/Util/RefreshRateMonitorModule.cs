@@ -21,7 +21,6 @@ using Google.Hpe.Service.Signals;
 using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Utils.RateLimiting;
 using Google.Play.Games.Observables;
 using Google.Protobuf.Collections;
 
@@ -95,7 +94,7 @@ public sealed class RefreshRateMonitorModule : Module<EmulatorCompatible>, IRefr
         {
             // Only the newest state is processed. Intermediate states may be skipped while an
             // update is in flight.
-            await foreach (var state in _upstreamStatesObservable.LatestChangesOfAsync(s => s, ct))
+            await foreach (var (_, state) in _upstreamStatesObservable.LatestChangesOfAsync(s => s, ct))
             {
                 await MaybeUpdateEmulatorRefreshRateAsync(emulatorController, state.EmulatorRefreshRate,
                     state.TargetRefreshRate);

@@ -23,7 +23,6 @@ using Google.Hpe.Service.V1;
 using Google.Hpe.Service.KiwiEmulator.Window;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Lock;
 using Google.Hpe.Utils.Timing;
 using static Google.Hpe.Service.KiwiEmulator.ProtoExtensions;
 using AndroidDisplayMetadata = Google.Hpe.Service.V1.AndroidDisplayMetadata;
@@ -273,7 +272,7 @@ public sealed class LegacyEmulatorSurfaceScope : Scope, IEmulatorSurfaceControll
 
     private async Task ObserveEmulatorStateAsync(CancellationToken token)
     {
-        await foreach (var emulatorState in _emulatorModule.ObservableEmulatorState.AllChangesAsync(token))
+        await foreach (var (_, emulatorState) in _emulatorModule.ObservableEmulatorState.AllChangesAsync(token))
         {
             // Captured before Mutate so ProcessSurfaceState can tell whether mode or visibility
             // changed in this round.
