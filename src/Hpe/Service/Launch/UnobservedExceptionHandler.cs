@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Google.Play.Games.Logging;
 
 namespace Google.Hpe.Service.Launch;
 
@@ -10,6 +11,8 @@ namespace Google.Hpe.Service.Launch;
 /// </summary>
 public static class UnobservedExceptionHandler
 {
+    private static readonly Logger _log = Logger.ForEnclosingType();
+
     private static string _appName = "";
     private static Func<Exception, bool>? _ignoreException;
     private static Action<string>? _logMessage;
@@ -24,7 +27,7 @@ public static class UnobservedExceptionHandler
     /// <param name="handleAlreadySet">True when an earlier call already subscribed to the events;
     /// only the callbacks are then replaced.</param>
     /// <param name="ignoreException">Returns true for exceptions to drop; null drops none.</param>
-    /// <param name="logMessage">Receives a message for each exception; null writes to the standard error.</param>
+    /// <param name="logMessage">Receives a message for each exception; null writes it to the log.</param>
     /// <param name="handleException">Receives each exception and whether the process is ending
     /// because of it.</param>
     public static void Initialize(
@@ -90,7 +93,7 @@ public static class UnobservedExceptionHandler
         }
         else
         {
-            Console.Error.WriteLine(message);
+            _log.Error($"{message}");
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 
-namespace Google.Hpe.Service.Launch;
+namespace Google.Play.Games.WpfUtils;
 
 /// <summary>
 /// Helpers for work on a dispatcher's thread.
