@@ -84,7 +84,17 @@ public sealed class ExitService : IExitService
 
         TryBeginExit(IExitService.ExitType.GracefulWithoutErrorCode, ServiceExitReason.SessionEnding, timeout);
         await _exitWorkCompleted.Task;
-        await _dispatcher.InvokeAsync(onExitFinished);
+
+        // Run directly when already on the application's thread: a queued call would come after
+        // the application's shutdown and never run.
+        if (_dispatcher.CheckAccess())
+        {
+            onExitFinished();
+        }
+        else
+        {
+            await _dispatcher.InvokeAsync(onExitFinished);
+        }
     }
 
     /// <inheritdoc />
@@ -132,6 +142,8 @@ public sealed class ExitService : IExitService
         {
             _exitOptions = new ExitOptions(exitAction);
             _exitCode = GetExitCode(exitType, reason);
+            // Also set here for exits that happen while the application's loop is not running.
+            Environment.ExitCode = _exitCode;
         }
 
         _ = RunExitAsync(exitTasksTimeout);
