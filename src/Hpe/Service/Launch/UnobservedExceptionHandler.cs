@@ -83,6 +83,12 @@ public static class UnobservedExceptionHandler
         {
             Log($"{_appName}: error while handling unhandled exception: {callbackException}");
         }
+
+        if (isTerminating)
+        {
+            // The process ends right after this handler; what was logged must reach the log file.
+            Logger.Flush();
+        }
     }
 
     private static void Log(string message)
