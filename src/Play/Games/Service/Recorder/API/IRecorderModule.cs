@@ -1,0 +1,18 @@
+using Google.Hpe.Scoping;
+using Google.Play.Games.Metrics;
+
+namespace Google.Play.Games.Service.Recorder.API;
+
+/// <summary>
+/// The service's recorder of events.
+/// </summary>
+public interface IRecorderModule
+{
+    /// <summary>The logger of events not tied to an account.</summary>
+    IRecorderLogger GlobalRecorderLogger { get; }
+
+    /// <summary>
+    /// Stops recording: events logged afterwards are dropped. Called once, as the service exits.
+    /// </summary>
+    void ShutDownRecorder(IScopeInvalidationReason reason);
+}

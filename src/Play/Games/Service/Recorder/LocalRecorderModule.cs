@@ -1,0 +1,77 @@
+using System.Threading;
+using Google.Hpe.Scoping;
+using Google.Play.Games.Logging;
+using Google.Play.Games.Metrics;
+using Google.Play.Games.Service.Recorder.API;
+
+namespace Google.Play.Games.Service.Recorder;
+
+/// <summary>
+/// The recorder of this program. The metrics server that events are normally uploaded to cannot
+/// be reached from here, so each event is recorded locally, as a line of the log (code, descriptor
+/// and metric). After <see cref="ShutDownRecorder"/>, events are dropped.
+/// </summary>
+public sealed class LocalRecorderModule : IRecorderModule
+{
+    private static readonly Logger _log = Logger.ForTag("Recorder");
+
+    private readonly LocalRecorderLogger _globalRecorderLogger;
+    private int _shutDown;
+
+    /// <summary>Constructor.</summary>
+    public LocalRecorderModule()
+    {
+        _globalRecorderLogger = new LocalRecorderLogger(this);
+    }
+
+    /// <inheritdoc />
+    public IRecorderLogger GlobalRecorderLogger => _globalRecorderLogger;
+
+    /// <summary>Whether <see cref="ShutDownRecorder"/> was called.</summary>
+    internal bool IsShutDown => Volatile.Read(ref _shutDown) != 0;
+
+    /// <inheritdoc />
+    public void ShutDownRecorder(IScopeInvalidationReason reason)
+    {
+        if (Interlocked.Exchange(ref _shutDown, 1) == 0)
+        {
+            _log.Info($"Recorder shut down ({reason?.GetType().Name}).");
+        }
+    }
+
+    /// <summary>Records one event, unless the recorder is shut down.</summary>
+    /// <returns>Whether the event was recorded.</returns>
+    internal bool Record(BattlestarEventCode eventCode, long? descriptor, long? metric)
+    {
+        if (IsShutDown)
+        {
+            _log.Debug($"Recorder shut down; dropped event {eventCode}.");
+            return false;
+        }
+
+        _log.Info($"event {eventCode} ({(int)eventCode})",
+            descriptor is { } d ? $"descriptor {d}" : "",
+            metric is { } m ? $"metric {m}" : "");
+        return true;
+    }
+
+    private sealed class LocalRecorderLogger : IRecorderLogger
+    {
+        private readonly LocalRecorderModule _module;
+
+        public LocalRecorderLogger(LocalRecorderModule module)
+        {
+            _module = module;
+        }
+
+        public void LogInstantEvent(BattlestarEventCode eventCode) =>
+            _module.Record(eventCode, null, null);
+
+        public void LogInstantEventWithDescriptor(BattlestarEventCode eventCode, long descriptor) =>
+            _module.Record(eventCode, descriptor, null);
+
+        public void LogInstantEventWithDescriptorAndMetric(BattlestarEventCode eventCode, long descriptorValue,
+            long metric) =>
+            _module.Record(eventCode, descriptorValue, metric);
+    }
+}
