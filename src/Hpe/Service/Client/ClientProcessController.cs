@@ -20,7 +20,7 @@ using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Ipc;
 using Google.Play.Games.Service.Phenotype;
-using Google.Play.Games.Service.Properties;
+using Google.Hpe.Service.Properties;
 using Google.Play.Games.Service.Recorder.API;
 using Google.Play.Games.Service.Recorder.API.MetricsAttribution;
 using Google.Play.Games.Service.Resources;

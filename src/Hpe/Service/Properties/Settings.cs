@@ -1,0 +1,58 @@
+namespace Google.Hpe.Service.Properties;
+
+/// <summary>
+/// The service's own settings: log and client file names, install and driver folders relative to
+/// the service, and the start-up switches. Nothing writes them, so each is a read-only property
+/// holding its default.
+/// </summary>
+public sealed class Settings
+{
+    /// <summary>The one instance the code reads.</summary>
+    public static Settings Default { get; } = new();
+
+    /// <summary>The service's log file, inside the log directory; empty turns file logging off.</summary>
+    public string LogFileName { get; } = "Service.log";
+
+    /// <summary>The client process's log file, inside the log directory.</summary>
+    public string ClientLogFileName { get; } = "Client.log";
+
+    /// <summary>The crash reporter's log file, inside the log directory.</summary>
+    public string CrashReportLogFileName { get; } = "CrashReport.log";
+
+    /// <summary>The client executable; its folder holds the client's other files.</summary>
+    public string ClientExecutable { get; } = @"Client\Client.exe";
+
+    /// <summary>
+    /// The client's command line. The placeholders are filled in by the client process wrapper.
+    /// </summary>
+    public string ClientArgumentsFormat { get; } =
+        "/lang={language} /log-file=\"{clientLogFile}\" /config-dir=\"{clientConfigDir}\" " +
+        "/s2c-handle={s2cHandle} /c2s-handle={c2sHandle} {themeFlag}";
+
+    /// <summary>Where the client writes crash dumps; {localAppDataDir} is filled in.</summary>
+    public string ClientCrashReportingDir { get; } = @"{localAppDataDir}\CrashDumps\Client";
+
+    /// <summary>
+    /// The current version folder, relative to the service executable's folder; empty means the
+    /// service does not run from a versioned install.
+    /// </summary>
+    public string InstallDir { get; } = "..";
+
+    /// <summary>The folder holding the drivers, relative to the working directory.</summary>
+    public string DriverDir { get; } = @"..\drivers";
+
+    /// <summary>A culture name that overrides the system UI language; empty keeps the system's.</summary>
+    public string OverrideLocale { get; } = "";
+
+    /// <summary>Whether the log directory is to be compressed.</summary>
+    public bool EnableLogCompression { get; } = true;
+
+    /// <summary>Whether the set-up splash screen shows while the service starts.</summary>
+    public bool ShowSetupSplashScreen { get; } = true;
+
+    /// <summary>The shortest time the set-up splash screen stays up, as TimeSpan text.</summary>
+    public string SetupSplashScreenMinDuration { get; } = "00:00:02";
+
+    /// <summary>How long a connection to a guest service may take to open.</summary>
+    public TimeSpan PcsConnectionTimeout { get; } = TimeSpan.FromMinutes(2);
+}
