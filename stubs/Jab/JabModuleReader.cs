@@ -13,17 +13,20 @@ namespace Jab
     internal sealed class JabModuleReader
     {
         private readonly IServiceCollection _services;
-        private readonly HashSet<Type> _read = new();
+        private readonly HashSet<Type> _read;
         private readonly Dictionary<Type, Type[]> _dependencies = new();
 
-        public JabModuleReader(IServiceCollection services)
+        /// <param name="services">Where the registrations go.</param>
+        /// <param name="leftOut">Modules not to read, wherever they are imported.</param>
+        public JabModuleReader(IServiceCollection services, IEnumerable<Type>? leftOut = null)
         {
             _services = services;
+            _read = new HashSet<Type>(leftOut ?? Array.Empty<Type>());
         }
 
         /// <summary>
         /// Registers the services of <paramref name="moduleType"/> and, first, of the modules it imports; a module
-        /// imported twice is read once.
+        /// imported twice is read once, and a left-out one never.
         /// </summary>
         public JabModuleReader Read(Type moduleType)
         {

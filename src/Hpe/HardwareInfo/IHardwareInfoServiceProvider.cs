@@ -1,0 +1,13 @@
+using Jab;
+
+namespace Google.Hpe.HardwareInfo
+{
+    /// <summary>
+    /// Registrations of the hardware information area.
+    /// </summary>
+    [ServiceProviderModule]
+    [Singleton(typeof(IVulkanLayerInfo), typeof(VulkanLayerInfo))]
+    public interface IHardwareInfoServiceProvider
+    {
+    }
+}

@@ -1,0 +1,76 @@
+using Google.Hpe.HardwareInfo;
+using Google.Hpe.Service.Launch;
+using Google.Hpe.Utils;
+using Google.Hpe.Utils.Timing;
+using Google.Play.Games.DataStore;
+using Google.Play.Games.DIUtils;
+using Google.Play.Games.Observables;
+using Google.Play.Games.Service.Recorder;
+using Jab;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Google.Hpe.Service
+{
+    /// <summary>
+    /// The program's container (its composition root): the services of every imported module, and the
+    /// objects the start creates before it (handed to the constructor, each registered under its own class and
+    /// the classes it derives from).
+    /// </summary>
+    [ServiceProvider]
+    [Import(typeof(IUtilsServiceProvider))]
+    [Import(typeof(ITimingServiceProvider))]
+    [Import(typeof(IDIUtilsServiceProvider))]
+    [Import(typeof(IObservablesServiceProvider))]
+    [Import(typeof(IDataStoreServiceProvider))]
+    [Import(typeof(IRecorderServiceProvider))]
+    [Import(typeof(IHardwareInfoServiceProvider))]
+    [Import(typeof(IServiceServiceProvider))]
+    [Import(typeof(ILaunchServiceProvider))]
+    [Import(typeof(IWpfServiceProvider))]
+    public sealed class BssServiceProvider : IBssServiceProvider
+    {
+        private readonly JabModuleReader _modules;
+        private readonly ServiceProvider _provider;
+
+        public BssServiceProvider(params object[] instances)
+            : this(Array.Empty<Type>(), _ => { }, instances)
+        {
+        }
+
+        /// <param name="leftOutModules">Imported modules whose services are not registered.</param>
+        /// <param name="replace">Registers services in place of the modules' ones (the last registration wins).</param>
+        /// <param name="instances">Objects registered as they are, each under its class and base classes.</param>
+        internal BssServiceProvider(IEnumerable<Type> leftOutModules, Action<IServiceCollection> replace,
+            params object[] instances)
+        {
+            var services = new ServiceCollection();
+            foreach (var instance in instances)
+            {
+                for (var type = instance.GetType(); type != typeof(object); type = type.BaseType!)
+                {
+                    services.AddSingleton(type, instance);
+                }
+            }
+            _modules = new JabModuleReader(services, leftOutModules).Read(typeof(BssServiceProvider));
+            replace(services);
+            Services = services.ToList();
+            _provider = services.BuildServiceProvider();
+        }
+
+        /// <summary>
+        /// What is registered, in registration order.
+        /// </summary>
+        internal IReadOnlyList<ServiceDescriptor> Services { get; }
+
+        public T GetService<T>() => _provider.GetRequiredService<T>();
+
+        public bool IsService(Type serviceType) =>
+            _provider.GetRequiredService<IServiceProviderIsService>().IsService(serviceType);
+
+        public IEnumerable<Type> GetDirectDependencies<T>() => GetDirectDependencies(typeof(T));
+
+        public IEnumerable<Type> GetDirectDependencies(Type serviceType) => _modules.GetDirectDependencies(serviceType);
+
+        public ValueTask DisposeAsync() => _provider.DisposeAsync();
+    }
+}

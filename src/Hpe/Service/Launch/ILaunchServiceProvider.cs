@@ -1,0 +1,15 @@
+using Google.Hpe.Scoping.BssStages;
+using Jab;
+
+namespace Google.Hpe.Service.Launch
+{
+    /// <summary>
+    /// Registrations of the launch path that need no WPF object (those stand in <see cref="IWpfServiceProvider"/>).
+    /// </summary>
+    [ServiceProviderModule]
+    [Singleton(typeof(UserAppDataDirectoryChecker))]
+    [Transient(typeof(IEagerService<Runnable>), typeof(BootstrapperLogBackupEagerService))]
+    public interface ILaunchServiceProvider
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Google.Play.Games.Service.Recorder.API;
+using Jab;
+
+namespace Google.Play.Games.Service.Recorder;
+
+/// <summary>
+/// Registers the program's recorder.
+/// </summary>
+[ServiceProviderModule]
+[Singleton(typeof(IRecorderModule), typeof(LocalRecorderModule))]
+public interface IRecorderServiceProvider
+{
+}

@@ -1,0 +1,32 @@
+using System.Runtime.CompilerServices;
+using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.Tests.Support;
+using Google.Play.Games.Service.Util;
+using Xunit;
+
+namespace Google.Hpe.Service.Tests.Service;
+
+public class BssServiceProviderTests
+{
+    /// <summary>
+    /// The container as the program builds it, less its WPF module, with the host-facing services replaced and
+    /// the objects the start hands in that need no WPF.
+    /// </summary>
+    internal static BssServiceProvider Create(params string[] args) =>
+        new(new[] { typeof(IWpfServiceProvider) }, HostStandIn.Replace, new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),
+            // The startup environment reads the Windows registry as it is made; its stand-in is left unread.
+            RuntimeHelpers.GetUninitializedObject(typeof(BattlestarStartupEnvironment)));
+
+    [Fact]
+    public async Task ResolvesEveryServiceItRegisters()
+    {
+        await using var provider = Create();
+
+        foreach (var serviceType in provider.Services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition))
+        {
+            Assert.True(provider.IsService(serviceType), serviceType.FullName);
+            Assert.NotNull(typeof(BssServiceProvider).GetMethod(nameof(BssServiceProvider.GetService))!
+                .MakeGenericMethod(serviceType).Invoke(provider, null));
+        }
+    }
+}
