@@ -34,6 +34,9 @@ namespace Google.Hpe.Utils
         /// </summary>
         public bool GetAndSet(bool newValue) => Interlocked.Exchange(ref _value, newValue ? 1 : 0) != 0;
 
+        /// <summary>The value, read with a full fence.</summary>
+        public static implicit operator bool(AtomicBoolean atomic) => atomic.Value;
+
         public override string ToString() => Value.ToString();
     }
 }
