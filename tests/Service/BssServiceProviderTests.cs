@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Tests.Support;
 using Google.Play.Games.Service.Util;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.Service;
@@ -9,11 +10,20 @@ namespace Google.Hpe.Service.Tests.Service;
 public class BssServiceProviderTests
 {
     /// <summary>
-    /// The container as the program builds it, less its WPF module, with the host-facing services replaced and
-    /// the objects the start hands in that need no WPF.
+    /// The container as the program builds it, less its WPF module: the host-facing services and those of the WPF
+    /// module are stand-ins, then <paramref name="replace"/> registers the test's own; the start's objects that
+    /// need no WPF are handed in.
     /// </summary>
-    internal static BssServiceProvider Create(params string[] args) =>
-        new(new[] { typeof(IWpfServiceProvider) }, HostStandIn.Replace, new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),
+    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null, params string[] args) =>
+        new(new[] { typeof(IWpfServiceProvider) },
+            services =>
+            {
+                HostStandIn.Replace(services);
+                services.AddSingleton(CallRecorder.Of<IExitService>());
+                services.AddSingleton(CallRecorder.Of<IStageManager>());
+                replace?.Invoke(services);
+            },
+            new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),
             // The startup environment reads the Windows registry as it is made; its stand-in is left unread.
             RuntimeHelpers.GetUninitializedObject(typeof(BattlestarStartupEnvironment)));
 

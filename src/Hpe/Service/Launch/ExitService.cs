@@ -21,6 +21,7 @@ public sealed class ExitService : IExitService
     private readonly Application _application;
     private readonly Dispatcher _dispatcher;
     private readonly IBattlestarEnvironment _battlestarEnvironment;
+    private readonly IUninstallModeRunner _uninstallModeRunner;
 
     private readonly object _sync = new();
     private readonly List<Func<Task>> _exitTasks = new();
@@ -35,15 +36,18 @@ public sealed class ExitService : IExitService
     /// <param name="application">The application whose loop this service runs and ends.</param>
     /// <param name="dispatcher">The dispatcher of the application's thread.</param>
     /// <param name="battlestarEnvironment">Where the bootstrapper is, for exits that start it.</param>
+    /// <param name="uninstallModeRunner">Runs the uninstall stages of an exit for uninstall.</param>
     public ExitService(
         Application application,
         Dispatcher dispatcher,
-        IBattlestarEnvironment battlestarEnvironment)
+        IBattlestarEnvironment battlestarEnvironment,
+        IUninstallModeRunner uninstallModeRunner)
     {
         _application = application ?? throw new ArgumentNullException(nameof(application));
         _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
         _battlestarEnvironment = battlestarEnvironment ??
                                  throw new ArgumentNullException(nameof(battlestarEnvironment));
+        _uninstallModeRunner = uninstallModeRunner ?? throw new ArgumentNullException(nameof(uninstallModeRunner));
     }
 
     /// <inheritdoc />
@@ -95,6 +99,15 @@ public sealed class ExitService : IExitService
         {
             await _dispatcher.InvokeAsync(onExitFinished);
         }
+    }
+
+    /// <inheritdoc />
+    public async Task ExitAppForUninstallAsync(UninstallStages newUninstallStage)
+    {
+        _log.Info($"Exiting for uninstall: {newUninstallStage}.");
+        await _uninstallModeRunner.OnExitAsync(newUninstallStage);
+        ExitApp(IExitService.ExitType.GracefulWithoutErrorCode, ServiceExitReason.Uninstall);
+        await _exitWorkCompleted.Task;
     }
 
     /// <inheritdoc />

@@ -84,4 +84,9 @@ public interface IExitService
     /// process exit code is set from the exit request.
     /// </summary>
     void RunApplicationUntilExit();
+
+    /// <summary>
+    /// Exits for an uninstall: runs the given uninstall stages, then exits and waits for the exit work.
+    /// </summary>
+    Task ExitAppForUninstallAsync(UninstallStages newUninstallStage);
 }

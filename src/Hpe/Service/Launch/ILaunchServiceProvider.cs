@@ -7,7 +7,10 @@ namespace Google.Hpe.Service.Launch
     /// Registrations of the launch path that need no WPF object (those stand in <see cref="IWpfServiceProvider"/>).
     /// </summary>
     [ServiceProviderModule]
+    [Singleton(typeof(App))]
+    [Singleton(typeof(ICommandDispatcher), typeof(CommandDispatcher))]
     [Singleton(typeof(UserAppDataDirectoryChecker))]
+    [Singleton(typeof(IUninstallModeRunner), typeof(CommonUninstallModeRunner))]
     [Transient(typeof(IEagerService<Runnable>), typeof(BootstrapperLogBackupEagerService))]
     public interface ILaunchServiceProvider
     {

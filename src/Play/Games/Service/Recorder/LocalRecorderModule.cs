@@ -41,7 +41,7 @@ public sealed class LocalRecorderModule : IRecorderModule
 
     /// <summary>Records one event, unless the recorder is shut down.</summary>
     /// <returns>Whether the event was recorded.</returns>
-    internal bool Record(BattlestarEventCode eventCode, long? descriptor, long? metric)
+    internal bool Record(BattlestarEventCode eventCode, long? descriptor, long? metric, RecordDetails? details = null)
     {
         if (IsShutDown)
         {
@@ -51,11 +51,12 @@ public sealed class LocalRecorderModule : IRecorderModule
 
         _log.Info($"event {eventCode} ({(int)eventCode})",
             descriptor is { } d ? $"descriptor {d}" : "",
-            metric is { } m ? $"metric {m}" : "");
+            metric is { } m ? $"metric {m}" : "",
+            details is { } r ? $"details {r}" : "");
         return true;
     }
 
-    private sealed class LocalRecorderLogger : IRecorderLogger
+    private sealed class LocalRecorderLogger : IRecorderLogger, ISimpleRecorder
     {
         private readonly LocalRecorderModule _module;
 
@@ -66,6 +67,9 @@ public sealed class LocalRecorderModule : IRecorderModule
 
         public void LogInstantEvent(BattlestarEventCode eventCode) =>
             _module.Record(eventCode, null, null);
+
+        public void LogInstantEvent(BattlestarEventCode eventCode, RecordDetails? details) =>
+            _module.Record(eventCode, null, null, details);
 
         public void LogInstantEventWithDescriptor(BattlestarEventCode eventCode, long descriptor) =>
             _module.Record(eventCode, descriptor, null);

@@ -1,0 +1,30 @@
+using System.Reflection;
+
+namespace Google.Hpe.Service.Tests.Support;
+
+/// <summary>
+/// A stand-in for a service of the WPF module that records the calls made on it; a dispatch
+/// (<c>Dispatch(action, args)</c>) runs its action at once.
+/// </summary>
+public class CallRecorder : DispatchProxy
+{
+    public List<(string Method, object?[] Args)> Calls { get; } = new();
+
+    public static T Of<T>() where T : class => DispatchProxy.Create<T, CallRecorder>();
+
+    public static CallRecorder Of(object proxy) => (CallRecorder)proxy;
+
+    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+    {
+        args ??= Array.Empty<object?>();
+        Calls.Add((targetMethod!.Name, args));
+        if (targetMethod.Name == "Dispatch")
+        {
+            ((Delegate)args[0]!).DynamicInvoke(args[1]);
+        }
+        var returnType = targetMethod.ReturnType;
+        return returnType == typeof(void) ? null
+            : typeof(Task).IsAssignableFrom(returnType) ? Task.CompletedTask
+            : returnType.IsValueType ? Activator.CreateInstance(returnType) : null;
+    }
+}
