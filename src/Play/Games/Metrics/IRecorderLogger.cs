@@ -1,17 +1,21 @@
+using Google.Play.Games.Service.Recorder.API;
+
 namespace Google.Play.Games.Metrics;
 
 /// <summary>
 /// Records the service's events: each has a code and, optionally, a descriptor (which case of
-/// the event it was) and a metric (a measured value).
+/// the event it was), a metric (a measured value) and details.
 /// </summary>
-public interface IRecorderLogger
+public interface IRecorderLogger : ISimpleRecorder
 {
     /// <summary>Records that <paramref name="eventCode"/> happened.</summary>
     void LogInstantEvent(BattlestarEventCode eventCode);
 
     /// <summary>Records that <paramref name="eventCode"/> happened, with a descriptor.</summary>
-    void LogInstantEventWithDescriptor(BattlestarEventCode eventCode, long descriptor);
+    void LogInstantEventWithDescriptor(BattlestarEventCode eventCode, long descriptor,
+        RecordDetails? recordDetails = null);
 
     /// <summary>Records that <paramref name="eventCode"/> happened, with a descriptor and a metric.</summary>
-    void LogInstantEventWithDescriptorAndMetric(BattlestarEventCode eventCode, long descriptorValue, long metric);
+    void LogInstantEventWithDescriptorAndMetric(BattlestarEventCode eventCode, long descriptorValue, long metric,
+        RecordDetails? recordDetails = null);
 }

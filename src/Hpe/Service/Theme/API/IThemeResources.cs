@@ -1,3 +1,5 @@
+using Google.Hpe.Shared.V1;
+
 namespace Google.Hpe.Service.Theme.API;
 
 /// <summary>
@@ -6,6 +8,12 @@ namespace Google.Hpe.Service.Theme.API;
 /// </summary>
 public interface IThemeResources
 {
+    /// <summary>
+    /// Replaces the resources of <paramref name="oldTheme"/> with those of
+    /// <paramref name="newTheme"/>; an old theme of 0 means no theme was applied yet.
+    /// </summary>
+    void ChangeTheme(SystemTheme oldTheme, SystemTheme newTheme);
+
     /// <summary>Whether Windows' high contrast mode is on.</summary>
     bool IsHighContrastEnabled();
 }

@@ -8,8 +8,8 @@ namespace Google.Play.Games.Service.Recorder;
 
 /// <summary>
 /// The recorder of this program. The metrics server that events are normally uploaded to cannot
-/// be reached from here, so each event is recorded locally, as a line of the log (code, descriptor
-/// and metric). After <see cref="ShutDownRecorder"/>, events are dropped.
+/// be reached from here, so each event is recorded locally, as a line of the log (code, descriptor,
+/// metric and the size of the details; the details' values stay out of the log). After <see cref="ShutDownRecorder"/>, events are dropped.
 /// </summary>
 public sealed class LocalRecorderModule : IRecorderModule
 {
@@ -41,7 +41,8 @@ public sealed class LocalRecorderModule : IRecorderModule
 
     /// <summary>Records one event, unless the recorder is shut down.</summary>
     /// <returns>Whether the event was recorded.</returns>
-    internal bool Record(BattlestarEventCode eventCode, long? descriptor, long? metric)
+    internal bool Record(BattlestarEventCode eventCode, long? descriptor, long? metric,
+        RecordDetails? recordDetails = null)
     {
         if (IsShutDown)
         {
@@ -51,7 +52,8 @@ public sealed class LocalRecorderModule : IRecorderModule
 
         _log.Info($"event {eventCode} ({(int)eventCode})",
             descriptor is { } d ? $"descriptor {d}" : "",
-            metric is { } m ? $"metric {m}" : "");
+            metric is { } m ? $"metric {m}" : "",
+            recordDetails is null ? "" : $"details of {recordDetails.CalculateSize()} bytes");
         return true;
     }
 
@@ -67,11 +69,15 @@ public sealed class LocalRecorderModule : IRecorderModule
         public void LogInstantEvent(BattlestarEventCode eventCode) =>
             _module.Record(eventCode, null, null);
 
-        public void LogInstantEventWithDescriptor(BattlestarEventCode eventCode, long descriptor) =>
-            _module.Record(eventCode, descriptor, null);
+        public void LogInstantEvent(BattlestarEventCode eventCode, RecordDetails? recordDetails) =>
+            _module.Record(eventCode, null, null, recordDetails);
+
+        public void LogInstantEventWithDescriptor(BattlestarEventCode eventCode, long descriptor,
+            RecordDetails? recordDetails = null) =>
+            _module.Record(eventCode, descriptor, null, recordDetails);
 
         public void LogInstantEventWithDescriptorAndMetric(BattlestarEventCode eventCode, long descriptorValue,
-            long metric) =>
-            _module.Record(eventCode, descriptorValue, metric);
+            long metric, RecordDetails? recordDetails = null) =>
+            _module.Record(eventCode, descriptorValue, metric, recordDetails);
     }
 }

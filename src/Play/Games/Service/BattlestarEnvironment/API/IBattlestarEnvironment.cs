@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using Google.Hpe.Shared.V1;
+using Google.Play.Games.Metrics;
 using Google.Play.Games.OmahaInteg;
 using Google.Play.Games.ReleaseInfo;
 
@@ -52,6 +54,15 @@ public interface IBattlestarEnvironment
 
     /// <summary>Whether Windows is Windows 11 or later.</summary>
     bool IsAtLeastWindows11 { get; }
+
+    /// <summary>Where the installer put the program.</summary>
+    BattlestarInstallerFolderType InstallFolderType { get; }
+
+    /// <summary>The updater's version and cohort, for side-by-side installations; otherwise null.</summary>
+    GoogleUpdaterDetails? OmahaDetails { get; }
+
+    /// <summary>The parameters the installer was run with, or null when none are stored.</summary>
+    BattlestarInstallerParams BattlestarInstallerParams { get; }
 
     /// <summary>Whether the program runs from an installation.</summary>
     bool IsInstalled { get; }
