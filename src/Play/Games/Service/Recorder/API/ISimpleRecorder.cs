@@ -3,10 +3,10 @@ using Google.Play.Games.Metrics;
 namespace Google.Play.Games.Service.Recorder.API;
 
 /// <summary>
-/// Records events with optional details.
+/// Records events with their details.
 /// </summary>
 public interface ISimpleRecorder
 {
-    /// <summary>Records that <paramref name="eventCode"/> happened, with optional details.</summary>
-    void LogInstantEvent(BattlestarEventCode eventCode, RecordDetails? recordDetails);
+    /// <summary>Records an event, with its details when there are any.</summary>
+    void LogInstantEvent(BattlestarEventCode eventCode, RecordDetails? details);
 }
