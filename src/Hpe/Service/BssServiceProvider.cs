@@ -1,5 +1,6 @@
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DataStore;
@@ -26,6 +27,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IHardwareInfoServiceProvider))]
     [Import(typeof(IServiceServiceProvider))]
     [Import(typeof(ILaunchServiceProvider))]
+    [Import(typeof(ISystemCompatibilityServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {

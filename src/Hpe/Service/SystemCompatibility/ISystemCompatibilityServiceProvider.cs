@@ -1,0 +1,13 @@
+using Jab;
+
+namespace Google.Hpe.Service.SystemCompatibility
+{
+    /// <summary>
+    /// Registrations of the system compatibility check.
+    /// </summary>
+    [ServiceProviderModule]
+    [Singleton(typeof(ISystemCompatibilityModule), typeof(SystemCompatibilityModule))]
+    public interface ISystemCompatibilityServiceProvider
+    {
+    }
+}
