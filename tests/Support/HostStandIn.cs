@@ -7,8 +7,7 @@ namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
 /// Stand-ins for the host-facing services (Win32, the machine's install) that can't be had on Linux: a call on one
-/// throws, except that the environment's <see cref="IBattlestarEnvironment.LocalAppDataDir"/> is a fresh temporary
-/// folder.
+/// throws, except that the environment's app data and log folders are one fresh temporary folder.
 /// </summary>
 public class HostStandIn : DispatchProxy
 {
@@ -34,7 +33,8 @@ public class HostStandIn : DispatchProxy
 
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
     {
-        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.LocalAppDataDir))
+        if (targetMethod?.Name is "get_" + nameof(IBattlestarEnvironment.LocalAppDataDir)
+            or "get_" + nameof(IBattlestarEnvironment.DefaultLogDir))
         {
             return _localAppDataDir ??= Directory.CreateTempSubdirectory().FullName;
         }

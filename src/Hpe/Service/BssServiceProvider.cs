@@ -1,5 +1,6 @@
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.Util;
 using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
@@ -26,6 +27,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IRecorderServiceProvider))]
     [Import(typeof(IHardwareInfoServiceProvider))]
     [Import(typeof(IServiceServiceProvider))]
+    [Import(typeof(IServiceUtilServiceProvider))]
     [Import(typeof(ILaunchServiceProvider))]
     [Import(typeof(ISystemCompatibilityServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]

@@ -9,6 +9,8 @@ internal static class BuildTimeConstants {
   internal const bool IsEngLocal = false;
   internal const bool IsInternalBuild = false;
   internal const bool IsNexus = false;
+  // The developer emulator is a build of its own; this one is the production program.
+  internal const bool IsDevEmulator = false;
   internal const string ApplicationSuffix = "";
   internal static readonly string FlatHomeDir;
 }

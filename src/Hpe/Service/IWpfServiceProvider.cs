@@ -1,4 +1,6 @@
 using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.Theme;
+using Google.Hpe.Service.Theme.API;
 using Jab;
 
 namespace Google.Hpe.Service
@@ -12,6 +14,21 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ShutdownBlocker))]
     [Singleton(typeof(PrimaryInstanceSetup))]
     [Singleton(typeof(SingleInstanceRunner))]
+    [Singleton(typeof(IStageManager), typeof(StageManager))]
+    [Singleton(typeof(SystemCompatibilityCheckerModule))]
+    [Singleton(typeof(IThemeResources), typeof(ThemeResources))]
+    [Singleton(typeof(ProgramLauncher))]
+    [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
+    [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]
+    [Singleton(typeof(ProgramLauncher.ConnectCrashReportingStage))]
+    [Singleton(typeof(ProgramLauncher.LaunchModeSelectionStage))]
+    [Singleton(typeof(ProgramLauncher.PrimaryInstanceStage))]
+    [Singleton(typeof(ProgramLauncher.PrimaryInstanceStage.AbortStage))]
+    [Singleton(typeof(ProgramLauncher.PrimaryInstanceStage.RunAppStage))]
+    [Singleton(typeof(ProgramLauncher.PrimaryInstanceStage.StartUpAppStage))]
+    [Singleton(typeof(ProgramLauncher.PrimaryInstanceUninstallStage))]
+    [Singleton(typeof(ProgramLauncher.SubsequentInstanceStage))]
+    [Singleton(typeof(ProgramLauncher.SubsequentInstanceUninstallStage))]
     public interface IWpfServiceProvider
     {
     }

@@ -12,6 +12,8 @@ namespace Google.Hpe.Service.Launch
     [Singleton(typeof(UserAppDataDirectoryChecker))]
     [Singleton(typeof(IUninstallModeRunner), typeof(CommonUninstallModeRunner))]
     [Transient(typeof(IEagerService<Runnable>), typeof(BootstrapperLogBackupEagerService))]
+    [Transient(typeof(EagerServices<>))]
+    [Transient(typeof(StagePreconditions<>))]
     public interface ILaunchServiceProvider
     {
     }

@@ -13,6 +13,7 @@ using Google.Hpe.Utils;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
+using Google.Play.Games.ReleaseInfo;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
 using Google.Play.Games.Service.Recorder.API;
@@ -213,7 +214,7 @@ namespace Google.Hpe.Service.Launch
 
 				// Exit arguments pick the uninstall variant of either the primary or the
 				// subsequent stage. Any other runner state throws.
-				var singleLaunchModeStage = state switch
+				ISingleLaunchModeStage singleLaunchModeStage = state switch
 				{
 					SingleInstanceState.PrimaryInstance when isExit is false => PrimaryInstanceStageResolvable.Resolve(),
 					SingleInstanceState.PrimaryInstance => PrimaryInstanceUninstallStageResolvable.Resolve(),

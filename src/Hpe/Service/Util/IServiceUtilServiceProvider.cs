@@ -1,0 +1,17 @@
+using Google.Play.Games.Service.BattlestarEnvironment.API;
+using Jab;
+using HpSettings = Google.Hpe.Service.Properties.Settings;
+
+namespace Google.Hpe.Service.Util
+{
+    /// <summary>
+    /// Registrations of the service's utilities: the log directory.
+    /// </summary>
+    [ServiceProviderModule]
+    [Singleton(typeof(ILogDirectory), Factory = nameof(CreateLogDirectory))]
+    public interface IServiceUtilServiceProvider
+    {
+        public static ILogDirectory CreateLogDirectory(IBattlestarEnvironment battlestarEnvironment) =>
+            LogDirectory.Create(battlestarEnvironment.DefaultLogDir, HpSettings.Default.EnableLogCompression);
+    }
+}
