@@ -1,4 +1,5 @@
 using System.Reflection;
+using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Utils;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Microsoft.Extensions.DependencyInjection;
@@ -6,13 +7,14 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
-/// Stand-ins for the host-facing services (Win32, the machine's install) that can't be had on Linux: a call on one
+/// Stand-ins for the host-facing services (Win32, WMI, the machine's install) that can't be had on Linux: a call on one
 /// throws, except that the environment's app data and log folders are one fresh temporary folder.
 /// </summary>
 public class HostStandIn : DispatchProxy
 {
     private static readonly Type[] _hostServices =
-        { typeof(IJobObject), typeof(ISystemEventsListener), typeof(IBattlestarEnvironment) };
+        { typeof(IJobObject), typeof(ISystemEventsListener), typeof(IBattlestarEnvironment),
+            typeof(ICrashReportConfigProvider) };
 
     private string? _localAppDataDir;
 

@@ -1,4 +1,5 @@
 using Google.Hpe.HardwareInfo;
+using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.SystemCompatibility;
@@ -29,6 +30,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IServiceServiceProvider))]
     [Import(typeof(IServiceUtilServiceProvider))]
     [Import(typeof(ILaunchServiceProvider))]
+    [Import(typeof(ICrashUploaderServiceProvider))]
     [Import(typeof(ISystemCompatibilityServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider

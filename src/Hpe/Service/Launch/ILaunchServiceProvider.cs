@@ -8,6 +8,7 @@ namespace Google.Hpe.Service.Launch
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(App))]
+    [Singleton(typeof(CrashMonitor))]
     [Singleton(typeof(ICommandDispatcher), typeof(CommandDispatcher))]
     [Singleton(typeof(UserAppDataDirectoryChecker))]
     [Singleton(typeof(IUninstallModeRunner), typeof(CommonUninstallModeRunner))]
