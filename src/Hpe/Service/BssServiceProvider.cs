@@ -27,6 +27,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IRecorderServiceProvider))]
     [Import(typeof(IHardwareInfoServiceProvider))]
     [Import(typeof(IServiceServiceProvider))]
+    [Import(typeof(IBattlestarEnvironmentServiceProvider))]
     [Import(typeof(IServiceUtilServiceProvider))]
     [Import(typeof(ILaunchServiceProvider))]
     [Import(typeof(ISystemCompatibilityServiceProvider))]

@@ -46,6 +46,9 @@ public interface IBattlestarEnvironment
     /// <summary>The cohort of the update channel; empty when unknown.</summary>
     string OmahaChannelVersion { get; }
 
+    /// <summary>The release channel the build reports under, derived from <see cref="OmahaChannel"/>.</summary>
+    ReleaseChannel ReleaseChannel { get; }
+
     /// <summary>The updater's application id; empty when not installed through the updater.</summary>
     string OmahaAppId { get; }
 
@@ -147,4 +150,7 @@ public interface IBattlestarEnvironment
 
     /// <summary>The version staged to be applied next; empty when none.</summary>
     string GetStagedVersion();
+
+    /// <summary>The updater's current "ap" value, or null when it can't be read.</summary>
+    ApValue? GetCurrentApValue();
 }
