@@ -40,9 +40,6 @@ public interface IBattlestarEnvironment
     /// <summary>The build type part of <see cref="Version"/>.</summary>
     string VersionType { get; }
 
-    /// <summary>The release channel of the installed build.</summary>
-    ReleaseChannel ReleaseChannel { get; }
-
     /// <summary>The update channel of the installation.</summary>
     OmahaChannel OmahaChannel { get; }
 
