@@ -28,27 +28,6 @@ public static class StandardOperators
         new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3) },
             states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!));
 
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 4 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        Func<T1, T2, T3, T4, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!));
-
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 5 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        IAsyncObservable<T5> source5,
-        Func<T1, T2, T3, T4, T5, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!));
-
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 6 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, TResult>(
         IAsyncObservable<T1> source1,
@@ -60,81 +39,6 @@ public static class StandardOperators
         Func<T1, T2, T3, T4, T5, T6, TResult> combiner) =>
         new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6) },
             states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!));
-
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 7 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        IAsyncObservable<T5> source5,
-        IAsyncObservable<T6> source6,
-        IAsyncObservable<T7> source7,
-        Func<T1, T2, T3, T4, T5, T6, T7, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6), DerivedObservable<TResult>.Source.Of(source7) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!, (T7)states[6]!));
-
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 8 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        IAsyncObservable<T5> source5,
-        IAsyncObservable<T6> source6,
-        IAsyncObservable<T7> source7,
-        IAsyncObservable<T8> source8,
-        Func<T1, T2, T3, T4, T5, T6, T7, T8, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6), DerivedObservable<TResult>.Source.Of(source7), DerivedObservable<TResult>.Source.Of(source8) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!, (T7)states[6]!, (T8)states[7]!));
-
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 9 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        IAsyncObservable<T5> source5,
-        IAsyncObservable<T6> source6,
-        IAsyncObservable<T7> source7,
-        IAsyncObservable<T8> source8,
-        IAsyncObservable<T9> source9,
-        Func<T1, T2, T3, T4, T5, T6, T7, T8, T9, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6), DerivedObservable<TResult>.Source.Of(source7), DerivedObservable<TResult>.Source.Of(source8), DerivedObservable<TResult>.Source.Of(source9) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!, (T7)states[6]!, (T8)states[7]!, (T9)states[8]!));
-
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 10 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        IAsyncObservable<T5> source5,
-        IAsyncObservable<T6> source6,
-        IAsyncObservable<T7> source7,
-        IAsyncObservable<T8> source8,
-        IAsyncObservable<T9> source9,
-        IAsyncObservable<T10> source10,
-        Func<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6), DerivedObservable<TResult>.Source.Of(source7), DerivedObservable<TResult>.Source.Of(source8), DerivedObservable<TResult>.Source.Of(source9), DerivedObservable<TResult>.Source.Of(source10) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!, (T7)states[6]!, (T8)states[7]!, (T9)states[8]!, (T10)states[9]!));
-
-    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 11 sources.</summary>
-    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, TResult>(
-        IAsyncObservable<T1> source1,
-        IAsyncObservable<T2> source2,
-        IAsyncObservable<T3> source3,
-        IAsyncObservable<T4> source4,
-        IAsyncObservable<T5> source5,
-        IAsyncObservable<T6> source6,
-        IAsyncObservable<T7> source7,
-        IAsyncObservable<T8> source8,
-        IAsyncObservable<T9> source9,
-        IAsyncObservable<T10> source10,
-        IAsyncObservable<T11> source11,
-        Func<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, TResult> combiner) =>
-        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6), DerivedObservable<TResult>.Source.Of(source7), DerivedObservable<TResult>.Source.Of(source8), DerivedObservable<TResult>.Source.Of(source9), DerivedObservable<TResult>.Source.Of(source10), DerivedObservable<TResult>.Source.Of(source11) },
-            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!, (T7)states[6]!, (T8)states[7]!, (T9)states[8]!, (T10)states[9]!, (T11)states[10]!));
 
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 12 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, TResult>(
