@@ -1,5 +1,4 @@
 using Google.Hpe.Scoping;
-using Google.Hpe.Scoping.Basic;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.BsTrace;

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Scoping.Multimoduling;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Runtime.Observable;
 using Google.Play.Games.Observables;
@@ -22,7 +23,7 @@ public interface IRuntimeModuleController
 /// <summary>
 /// Defines a Runtime Module.
 /// </summary>
-public interface IRuntimeModule : IModule<Visible>, IEagerService<Visible>
+public interface IRuntimeModule : IModule<Visible>, IEagerService<Visible>, IModuleWithController<IRuntimeModuleController>
 {
     /// <summary>
     /// Gets an observable containing the runtime module state.

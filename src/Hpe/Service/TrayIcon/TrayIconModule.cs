@@ -748,7 +748,7 @@ namespace Google.Hpe.Service.TrayIcon
         {
             // Blocks the calling thread until the trace request returns.
             _adbModule.WhenActive().BlockingCall(
-                c => c.GatherPerformanceTrace(reason: null)
+                c => c.GatherPerformanceTrace(onExited: null)
             );
         }
 
