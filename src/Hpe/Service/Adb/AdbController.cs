@@ -211,8 +211,8 @@ namespace Google.Hpe.Service.Adb
             var exitCode =
                 (AdbExitCode)(
                     await exitCodeTaskSource.WaitAsOwnerAsync(cancellationTokenSource.Token) == 0 ?
-                        AdbExitCode.Ok :
-                        AdbExitCode.NotOk);
+                        AdbExitCode.ExitSuccess :
+                        AdbExitCode.ExitFailure);
 
             return new()
             {
