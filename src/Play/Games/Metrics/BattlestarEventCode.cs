@@ -49,4 +49,10 @@ public enum BattlestarEventCode
 
     /// <summary>The applicator failed to apply a new version; the descriptor is its exit code.</summary>
     BattlestarUpdateApplyFailure = 14,
+
+    /// <summary>A key or an encrypted blob could not be decrypted; the descriptor says which data.</summary>
+    DecryptionErrorCrypto = 15,
+
+    /// <summary>A key could not be protected or saved; the descriptor says which data.</summary>
+    EncryptionErrorCrypto = 16,
 }
