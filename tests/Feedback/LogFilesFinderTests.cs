@@ -39,6 +39,7 @@ public sealed class LogFilesFinderTests : IDisposable
         Touch("Client-bkup-20260101-000000-000.log");
         Touch(Path.Combine("emulator", "kernel.log"));
         Touch(Path.Combine("emulator", "kernel-bkup-20260101-000000-000.log"));
+        Touch(Path.Combine("emulator", "gpu_crash.dmp"));
         Touch("emulator_serial.log");
         Touch("emulator_serial_chk_20260101.log");
         Touch("emulator_serial_chk_20260101-bkup-20260102-000000-000.log");
