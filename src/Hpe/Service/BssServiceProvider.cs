@@ -8,6 +8,7 @@ using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DataStore;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Observables;
+using Google.Play.Games.Service.Ipc;
 using Google.Play.Games.Service.Recorder;
 using Jab;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,6 +35,7 @@ namespace Google.Hpe.Service
     [Import(typeof(ICrashUploaderServiceProvider))]
     [Import(typeof(ISystemCompatibilityServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]
+    [Import(typeof(IIpcServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
