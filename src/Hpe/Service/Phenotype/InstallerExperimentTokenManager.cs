@@ -1,0 +1,7 @@
+namespace Google.Hpe.Service.Phenotype
+{
+    /// <inheritdoc />
+    public sealed class InstallerExperimentTokenManager : IInstallerExperimentTokenManager
+    {
+    }
+}
