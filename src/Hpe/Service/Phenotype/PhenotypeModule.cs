@@ -29,6 +29,7 @@ namespace Google.Hpe.Service.Phenotype
         {
             _overrides = Require.NotNull(overrides);
             _flagsController = new PhenotypeFlagsController(overrides);
+            FlagsController = WhenActive().JustProvide<IPhenotypeFlagsController>(_flagsController);
             Controller = WhenActive().JustProvide<IPhenotypeController>(_flagsController);
             WhenActive().AsyncCall(ct => Task.Run(() =>
             {
@@ -41,7 +42,7 @@ namespace Google.Hpe.Service.Phenotype
         }
 
         /// <inheritdoc />
-        public IPhenotypeFlagsController FlagsController => _flagsController;
+        public Scoped<IPhenotypeFlagsController> FlagsController { get; }
 
         /// <inheritdoc />
         public Scoped<IPhenotypeController> Controller { get; }

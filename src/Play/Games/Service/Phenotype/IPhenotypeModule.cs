@@ -33,8 +33,8 @@ namespace Google.Play.Games.Service.Phenotype
             Failed = 2,
         }
 
-        /// <summary>The flags in force.</summary>
-        IPhenotypeFlagsController FlagsController { get; }
+        /// <summary>The flags in force, while the module is active.</summary>
+        Scoped<IPhenotypeFlagsController> FlagsController { get; }
 
         /// <summary>The snapshot checkouts, while the module is active.</summary>
         Scoped<IPhenotypeController> Controller { get; }
