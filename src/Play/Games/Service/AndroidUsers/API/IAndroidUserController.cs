@@ -23,6 +23,11 @@ public interface IAndroidUserController
     IStateObservable<AndroidUsersState.Types.AndroidUser> AndroidUserState { get; }
 
     /// <summary>
+    /// This controller, in the scope of the Android user's lifetime.
+    /// </summary>
+    Scoped<IAndroidUserController> AsScopedController { get; }
+
+    /// <summary>
     /// The recorder logger of the user's account.
     /// </summary>
     IRecorderLogger RecorderLogger { get; }

@@ -4,7 +4,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.Runtime;
-using Google.Hpe.Service.V1;
 
 namespace Google.Play.Games.Service.Emulator.API;
 
@@ -46,20 +45,4 @@ public interface IEmulatorController
     /// Waits until <see cref="GetEmulatorReadyScope"/> returns an available scope.
     /// </summary>
     Task WaitUntilEmulatorReadyScopeAvailableAsync(CancellationToken cancellationToken);
-
-    /// <returns>Whether the request to suspend the VM was sent.</returns>
-    Task<bool> SuspendEmulatorAsync();
-
-    /// <returns>Whether the request to resume the VM was sent.</returns>
-    Task<bool> ResumeEmulatorAsync();
-
-    /// <summary>
-    /// Uploads a crash report of the emulator.
-    /// </summary>
-    Task UploadCrashReportAsync(CrashReportRequest request);
-
-    /// <summary>
-    /// Records whether an app launch succeeded.
-    /// </summary>
-    void RecordAppLaunchResult(bool success);
 }

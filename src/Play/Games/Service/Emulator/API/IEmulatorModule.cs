@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Shared.V1;
 using Google.Play.Games.Observables;
 
 namespace Google.Play.Games.Service.Emulator.API;
@@ -36,8 +35,6 @@ public interface IEmulatorModule
     /// </summary>
     Task ShutDownPermanentlyAsync(IScopeInvalidationReason reason);
 
-    event EventHandler<SystemEventArgs<string>>? BootErrorLogsReceived;
-    event EventHandler<SystemEventArgs<MiniBugReportResult>>? MiniBugReportResultReceived;
     event EventHandler<SystemEventArgs<SecurityTrigger>>? SecurityTriggerReceived;
 
     /// <summary>Security signals from the emulator itself.</summary>
@@ -46,10 +43,7 @@ public interface IEmulatorModule
     /// <summary>Security signals from Android.</summary>
     event EventHandler<SystemEventArgs<SecuritySignal>>? AndroidSecuritySignalReceived;
 
-    event EventHandler<SystemEventArgs<UpdateWindowsClipboardRequest>>? UpdateWindowsClipboardRequested;
     event EventHandler<SystemEventArgs<FilePickerRequest>>? FilePickerRequestReceived;
-    event EventHandler<SystemEventArgs<PrepareFileForAndroidRequest>>? PrepareFileForAndroidRequestReceived;
-    event EventHandler<SystemEventArgs<FileTransferPacket>>? FileTransferPacketReceived;
     event EventHandler<AndroidUserEventArgs<CreateAndroidUserResult>>? CreateAndroidUserResultReceived;
     event EventHandler<AndroidUserEventArgs<RemoveAndroidUserResult>>? RemoveAndroidUserResultReceived;
     event EventHandler<AndroidUserEventArgs<ClearAndroidUserResult>>? ClearAndroidUserResultReceived;
@@ -61,9 +55,7 @@ public interface IEmulatorModule
     /// </summary>
     event EventHandler<PlayStoreDetailsNavigationArgs>? PlayStoreDetailsNavigationRequested;
 
-    event EventHandler<AndroidUserEventArgs>? InAppPurchaseHintRequested;
     event EventHandler<AndroidUserEventArgs<AndroidNotificationRequest>>? AndroidNotificationRequested;
-    event EventHandler<SystemEventArgs<GuestLogEventsRequest>>? GuestLogEventsRequested;
     event EventHandler<SystemEventArgs<LaunchPurchaseRequest>>? LaunchPurchaseRequested;
     event EventHandler<SetAndroidResolutionArgs>? AndroidResolutionChangeRequested;
     event EventHandler<ChangeVolumeSettingArgs>? VolumeSettingChangeRequested;
@@ -72,6 +64,4 @@ public interface IEmulatorModule
     /// The user asked to exit the app, from the overlay or from the VM window.
     /// </summary>
     event EventHandler<AppExitRequestedArgs>? AppExitRequested;
-
-    event EventHandler<UseKiwiMouseArgs>? GuestUseKiwiMouseRequested;
 }
