@@ -1,7 +1,6 @@
 using System;
 using Google.Play.Games.Service.AndroidUsers.API;
 using System.Threading.Tasks;
-using Google.Hpe.Service.Emulator.API;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Hpe.Scoping;

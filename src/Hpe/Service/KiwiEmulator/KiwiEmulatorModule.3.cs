@@ -206,7 +206,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
         public event EventHandler<ResetPurchaseAuthSettingsResultArgs> ResetPurchaseAuthSettingsResultReceived;
 
-        public event EventHandler<PlayStoreDetailsNavigationArgs> PlayStoreDetailsNavigationRequested;
+        public event EventHandler<Emulator.PlayStoreDetailsNavigationArgs> PlayStoreDetailsNavigationRequested;
 
         public event EventHandler<MiniBugReportResultArgs> MiniBugReportResultReceived;
 
