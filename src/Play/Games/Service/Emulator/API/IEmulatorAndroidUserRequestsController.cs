@@ -6,7 +6,7 @@ namespace Google.Play.Games.Service.Emulator.API;
 
 /// <summary>
 /// Sends the requests made for Android users: their creation and removal, their accounts, and the
-/// apps they install and run. Each returning a bool tells whether the request was sent.
+/// apps they install and run. Each tells whether the request was sent.
 /// </summary>
 public interface IEmulatorAndroidUserRequestsController
 {
@@ -28,11 +28,11 @@ public interface IEmulatorAndroidUserRequestsController
 
     Task<bool> UninstallAsync(UninstallGameRequest request);
 
-    Task ResetAdIdAsync(ResetAdIdRequest request);
+    Task<bool> ResetAdIdAsync(ResetAdIdRequest request);
 
-    Task ResetPurchaseAuthSettingsAsync(ResetPurchaseAuthSettingsRequest request);
+    Task<bool> ResetPurchaseAuthSettingsAsync(ResetPurchaseAuthSettingsRequest request);
 
-    Task PerformGameNotificationActionAsync(AndroidNotificationAction action);
+    Task<bool> PerformGameNotificationActionAsync(AndroidNotificationAction action);
 
     Task<bool> SendSecurityChallengeToAndroidAsync(SecurityChallenge challenge);
 

@@ -25,4 +25,28 @@ public interface IEmulatorReadyController
     /// </summary>
     /// <returns>Whether the request was sent.</returns>
     Task<bool> ClearAndroidUserAsync(ClearAndroidUserRequest request);
+
+    /// <returns>Whether the challenge was sent to the emulator's VM.</returns>
+    Task<bool> SendSecurityChallengeToKiwiVmAsync(SecurityChallenge challenge);
+
+    /// <returns>Whether the challenge was sent to Android.</returns>
+    Task<bool> SendSecurityChallengeToAndroidAsync(SecurityChallenge challenge);
+
+    /// <summary>
+    /// Sets the guest's vsync period.
+    /// </summary>
+    /// <returns>Whether the request was sent.</returns>
+    Task<bool> SetGuestVsyncAsync(SetGuestVsyncRequest request);
+
+    /// <summary>
+    /// Answers Android's file picker request.
+    /// </summary>
+    /// <returns>Whether the response was sent.</returns>
+    Task<bool> SendFilePickerResponseAsync(FilePickerResponse response);
+
+    /// <summary>
+    /// Tells Android that a purchase completed.
+    /// </summary>
+    /// <returns>Whether the request was sent.</returns>
+    Task<bool> ProcessPurchaseCompletionAsync(ProcessPurchaseCompletionRequest request);
 }
