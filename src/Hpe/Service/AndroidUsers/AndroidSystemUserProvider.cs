@@ -23,9 +23,9 @@ namespace Google.Hpe.Service.AndroidUsers
             IEmulatorAndroidUserRequestsController emulatorAndroidUserRequestsController, CancellationToken cancellationToken)
         {
             var result = new IAndroidUserCreator.Result(
-                success: true,
-                userId: AndroidSystemUserId,
-                userSerialNumber: AndroidSystemUserSerialNumber);
+                Success: true,
+                AndroidUserId: AndroidSystemUserId,
+                UserSerialNumber: AndroidSystemUserSerialNumber);
             return Task.FromResult(result);
         }
     }

@@ -104,9 +104,9 @@ namespace Google.Hpe.Service.AndroidUsers
                         "{0}).", result.UserId.Id));
 
                     return new IAndroidUserCreator.Result(
-                        success: true,
-                        userId: result.UserId.Id,
-                        userSerialNumber: result.UserSerialNumber);
+                        Success: true,
+                        AndroidUserId: result.UserId.Id,
+                        UserSerialNumber: result.UserSerialNumber);
                 }
                 catch (TaskCanceledException)
                 {
@@ -160,9 +160,9 @@ namespace Google.Hpe.Service.AndroidUsers
             /// </summary>
             private static IAndroidUserCreator.Result CreateFailResult()
                 => new IAndroidUserCreator.Result(
-                    success: false,
-                    userId: 0,
-                    userSerialNumber: 0);
+                    Success: false,
+                    AndroidUserId: 0,
+                    UserSerialNumber: 0);
         }
     }
 }
