@@ -33,6 +33,7 @@ namespace Google.Hpe.Service
     [Import(typeof(ILaunchServiceProvider))]
     [Import(typeof(ICrashUploaderServiceProvider))]
     [Import(typeof(ISystemCompatibilityServiceProvider))]
+    [Import(typeof(DriverUtils.IDriverUtilsServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {

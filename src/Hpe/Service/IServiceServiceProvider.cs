@@ -1,3 +1,4 @@
+using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.Util;
 using Jab;
 
@@ -8,7 +9,16 @@ namespace Google.Hpe.Service
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ICultureProvider), typeof(CultureProvider))]
+    [Singleton(typeof(IBssConfigurationProvider), Factory = nameof(CreateBssConfigurationProvider))]
     public interface IServiceServiceProvider
     {
+        /// <summary>
+        /// The developer edition's configuration in the developer emulator's build, the consumer edition's otherwise.
+        /// </summary>
+        public static IBssConfigurationProvider CreateBssConfigurationProvider(
+            IBattlestarEnvironment battlestarEnvironment) =>
+            BuildTimeConstants.IsDevEmulator
+                ? new BssDevConfigurationProvider(battlestarEnvironment)
+                : new BssProdConfigurationProvider(battlestarEnvironment);
     }
 }

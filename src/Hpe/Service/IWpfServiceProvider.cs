@@ -1,6 +1,8 @@
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Theme;
 using Google.Hpe.Service.Theme.API;
+using Google.Hpe.Service.UI;
+using Google.Play.Games.Service.UI;
 using Jab;
 
 namespace Google.Hpe.Service
@@ -17,6 +19,8 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IStageManager), typeof(StageManager))]
     [Singleton(typeof(SystemCompatibilityCheckerModule))]
     [Singleton(typeof(IThemeResources), typeof(ThemeResources))]
+    [Singleton(typeof(IDialogService), typeof(DialogService))]
+    [Singleton(typeof(INotificationService), typeof(NotificationService))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]

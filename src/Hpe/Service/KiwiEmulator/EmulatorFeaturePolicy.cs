@@ -27,7 +27,7 @@ namespace Google.Hpe.Service.KiwiEmulator
         {
             var cpuManufacturer = hardwareProvider.CpuManufacturer;
             return cpuManufacturer == CpuManufacturer.Intel
-                || cpuManufacturer == CpuManufacturer.AMD;
+                || cpuManufacturer == CpuManufacturer.Amd;
         }
     }
 }

@@ -1,0 +1,66 @@
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using Google.Play.Games.Logging;
+
+namespace Google.Play.Games.Service.UI;
+
+/// <summary>
+/// Shows themed dialogs as modal windows on the main thread's dispatcher.
+/// </summary>
+public sealed class DialogService : IDialogService
+{
+    private static readonly Logger _log = Logger.ForEnclosingType();
+
+    private readonly Dispatcher _dispatcher;
+    private volatile bool _enabled = true;
+
+    /// <param name="dispatcher">The dispatcher of the main thread, where the windows are made.</param>
+    public DialogService(Dispatcher dispatcher)
+    {
+        _dispatcher = dispatcher;
+    }
+
+    /// <inheritdoc />
+    public bool Enabled
+    {
+        get => _enabled;
+        set => _enabled = value;
+    }
+
+    /// <inheritdoc />
+    public Task<DialogOutcome> ShowThemedDialogAsync(DialogModel model, CancellationToken cancellationToken = default)
+    {
+        if (!Enabled || cancellationToken.IsCancellationRequested)
+        {
+            _log.Info($"Not showing dialog '{model.Header}': dialogs are disabled or the request was cancelled.");
+            return Task.FromResult(DialogOutcome.None);
+        }
+
+        // On the main thread the dialog is shown at once: its modal loop pumps messages, also before the application's
+        // own loop runs (the launch stages' error dialogs).
+        if (_dispatcher.CheckAccess())
+        {
+            return Task.FromResult(ShowOnMainThread(model, cancellationToken));
+        }
+
+        return _dispatcher.InvokeAsync(() => ShowOnMainThread(model, cancellationToken)).Task;
+    }
+
+    private static DialogOutcome ShowOnMainThread(DialogModel model, CancellationToken cancellationToken)
+    {
+        if (cancellationToken.IsCancellationRequested)
+        {
+            return DialogOutcome.None;
+        }
+
+        var window = new ThemedDialogWindow(model);
+        // Cancelling closes the dialog from any thread; the window is closed on its own thread.
+        using var registration = cancellationToken.Register(
+            () => window.Dispatcher.BeginInvoke(window.Close));
+        _log.Info($"Showing dialog '{model.Header}'");
+        window.ShowDialog();
+        _log.Info($"Dialog '{model.Header}' closed with {window.Outcome}");
+        return window.Outcome;
+    }
+}
