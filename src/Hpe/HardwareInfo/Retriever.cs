@@ -55,6 +55,24 @@ public static class Retriever
     }
 
     /// <summary>
+    /// The free virtual memory in kilobytes (WMI Win32_OperatingSystem.FreeVirtualMemory); null when WMI can't tell.
+    /// </summary>
+    public static ulong? GetFreeVirtualMemoryFromWmi()
+    {
+        try
+        {
+            using var searcher = new ManagementObjectSearcher("SELECT FreeVirtualMemory FROM Win32_OperatingSystem");
+            using var results = searcher.Get();
+            return results.Cast<ManagementBaseObject>().FirstOrDefault()?["FreeVirtualMemory"] as ulong?;
+        }
+        catch (Exception e) when (e is ManagementException or COMException or UnauthorizedAccessException)
+        {
+            _log.Warn($"Cannot read the free virtual memory: {e.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Whether the Windows Hypervisor Platform is installed and its hypervisor runs: Off when the platform's library
     /// is missing or reports no hypervisor, Unknown when the query fails.
     /// </summary>

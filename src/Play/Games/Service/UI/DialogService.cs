@@ -37,9 +37,10 @@ public sealed class DialogService : IDialogService
             return Task.FromResult(DialogOutcome.None);
         }
 
-        // On the main thread the dialog is shown at once: its modal loop pumps messages, also before the application's
-        // own loop runs (the launch stages' error dialogs).
-        if (_dispatcher.CheckAccess())
+        // On the main thread before its dispatcher runs (the launch stages' error dialogs) nothing would pump a queued
+        // request, so the dialog is shown at once; its modal loop pumps the messages. Once the dispatcher runs (it then
+        // is the thread's synchronization context), the request is queued and the caller goes on.
+        if (_dispatcher.CheckAccess() && SynchronizationContext.Current is not DispatcherSynchronizationContext)
         {
             return Task.FromResult(ShowOnMainThread(model, cancellationToken));
         }
