@@ -34,6 +34,7 @@ namespace Google.Hpe.Service
     [Import(typeof(ILaunchServiceProvider))]
     [Import(typeof(ICrashUploaderServiceProvider))]
     [Import(typeof(ISystemCompatibilityServiceProvider))]
+    [Import(typeof(DriverUtils.IDriverUtilsServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]
     [Import(typeof(IIpcServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
