@@ -48,7 +48,7 @@ namespace Google.Hpe.Service.Accounts
         private readonly IAccountsDetailsProvider _accountsDetailsProvider;
 
         private readonly MutableProtoObservable<AccountsState> _publishedState =
-            new(new AccountsState());
+            new(new AccountsState(), isPublishing: false);
         private readonly MutableProtoObservable<PersistedAccountsState> _internalState =
             new(new PersistedAccountsState(), externallySerialized: true);
 

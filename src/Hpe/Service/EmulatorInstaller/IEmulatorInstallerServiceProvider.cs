@@ -33,7 +33,7 @@ public interface IEmulatorInstallerServiceProvider
         /// must be to Idle.
         /// </summary>
         public static MutableProtoObservable<EmulatorInstallerState> CreateStateObservable() =>
-            new(new EmulatorInstallerState());
+            new(new EmulatorInstallerState(), isPublishing: false);
 
         /// <summary>
         /// Registers the same singleton installer module as the precondition for the

@@ -41,7 +41,7 @@ public class InstancesModule : Module<Runnable>, IInstancesModuleTestInterface,
   private IEmulatorController _emulatorController;
   private IAppLibraryController _appLibraryController;
 
-  private readonly MutableProtoObservable<InstancesModuleState> _observableState = new(new InstancesModuleState());
+  private readonly MutableProtoObservable<InstancesModuleState> _observableState = new(new InstancesModuleState(), isPublishing: false);
   public IAsyncObservable<InstancesModuleState> ObservableState => _observableState;
 
   private readonly ConcurrentDictionary<InstanceId, IInstanceScope> _instances = new();

@@ -85,8 +85,16 @@ public abstract class AsyncObservable<T> : IStateObservable<T>, IAsyncObservable
         }
     }
 
+    /// <summary>True while a committed state still waits to be told to the subscribers.</summary>
+    private protected virtual bool IsDeliveryPending => false;
+
     private bool IsIdle()
     {
+        if (IsDeliveryPending)
+        {
+            return false;
+        }
+
         lock (_subscribers)
         {
             return _subscribers.All(subscriber => subscriber.IsIdle);

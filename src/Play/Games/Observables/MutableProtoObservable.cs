@@ -21,8 +21,13 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
     /// <param name="currentState">The first state; null means none yet.</param>
     /// <param name="syncRoot">A lock to share with other state, or null for an own one.</param>
     /// <param name="isDebugMessagingEnabled">Writes each commit to the debug output.</param>
-    public MutableProtoObservable(T? currentState, object? syncRoot = null, bool isDebugMessagingEnabled = false)
-        : base(currentState!, syncRoot, isDebugMessagingEnabled)
+    /// <param name="externallySerialized">The owner groups changes by holding <see cref="AsyncObservable{T}.SyncRoot"/>
+    /// around them; subscribers are told once the lock is released, and only the latest state
+    /// (the write-back delivery of <see cref="MutableObservable{T}"/>).</param>
+    /// <param name="isPublishing">False holds the state back until <see cref="MutableObservable{T}.StartPublishing"/>.</param>
+    public MutableProtoObservable(T? currentState, object? syncRoot = null, bool isDebugMessagingEnabled = false,
+        bool externallySerialized = false, bool isPublishing = true)
+        : base(currentState!, syncRoot, isDebugMessagingEnabled, externallySerialized, isPublishing)
     {
     }
 
