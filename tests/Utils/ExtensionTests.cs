@@ -61,6 +61,17 @@ public class ExtensionTests
     }
 
     [Fact]
+    public async Task CompletesWithinAsync_FalseOnTimeoutTrueForAnyCompletionThrowsOnCancel()
+    {
+        var pending = new TaskCompletionSource<bool>().Task;
+        Assert.False(await pending.CompletesWithinAsync(TimeSpan.FromMilliseconds(20)));
+        Assert.True(await Task.FromException(new TimeoutException()).CompletesWithinAsync(TimeSpan.FromSeconds(1)));
+        Assert.True(await Task.FromCanceled(new CancellationToken(true)).CompletesWithinAsync(TimeSpan.FromSeconds(1)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            pending.CompletesWithinAsync(TimeSpan.FromSeconds(10), new CancellationToken(true)));
+    }
+
+    [Fact]
     public void ConvertHertzToPeriodNs_RoundsToNearestNanosecond()
     {
         Assert.Equal(16_666_667u, MonitorUtils.ConvertHertzToPeriodNs(60));

@@ -39,6 +39,32 @@ namespace Google.Hpe.Utils
         }
 
         /// <summary>
+        /// Waits for <paramref name="task"/> for at most <paramref name="timeout"/>: true if it
+        /// completed in time (in any state; its result or exception stays on the task), false on
+        /// timeout. The task itself goes on running. Throws <see cref="OperationCanceledException"/>
+        /// when <paramref name="cancellationToken"/> is cancelled first.
+        /// </summary>
+        public static async Task<bool> CompletesWithinAsync(
+            this Task task,
+            TimeSpan timeout,
+            CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                await task.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception) when (task.IsCompleted)
+            {
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
         /// Gets the result of a task that has already completed successfully, without blocking.
         /// Returns false (and the default value) if it is still running, faulted or cancelled.
         /// </summary>

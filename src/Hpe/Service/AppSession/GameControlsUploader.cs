@@ -111,7 +111,7 @@ namespace Google.Hpe.Service.AppSession
                     Task<bool> uploadTask = _gatewayClientModule.UploadGameControlsAsync(request, authenticatedAccountController, cancellationToken);
                     // WaitAsync returns false once the timeout passes. The upload task itself is
                     // not cancelled by this, so only the recorded result changes to a timeout.
-                    if (await uploadTask.WaitAsync(TimeSpan.FromSeconds(timeoutSeconds)))
+                    if (await uploadTask.CompletesWithinAsync(TimeSpan.FromSeconds(timeoutSeconds)))
                     {
                         // The request can finish and still report failure through a false result.
                         // That case is recorded separately from a timeout.

@@ -86,7 +86,7 @@ public sealed class BackgroundModeManagementModule : Module<Runnable>,
         if (!await _taskScheduleManager.CreateOrUpdateTaskAsync(
                     Environment.UserName,
                     Path.GetFullPath(exePath))
-                .WaitAsync(_maxTaskSchedulerWorkTime, ct))
+                .CompletesWithinAsync(_maxTaskSchedulerWorkTime, ct))
         {
             _log.Warn("Creating the background task timed out.");
         }

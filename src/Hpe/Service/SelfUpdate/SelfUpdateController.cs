@@ -852,7 +852,7 @@ namespace Google.Hpe.Service.SelfUpdate
             IPhenotypeModule.InitialSyncAttemptOutcome syncOutcome;
             // Capped at one second. A slow or failed sync falls through with whatever flags are
             // current.
-            if (await syncTask.WaitAsync(TimeSpan.FromSeconds(1))
+            if (await syncTask.CompletesWithinAsync(TimeSpan.FromSeconds(1))
                 && syncTask.TryGetCompletedResult(out syncOutcome))
             {
                 _log.Info($"Phenotype sync has finished with the result {syncOutcome}");

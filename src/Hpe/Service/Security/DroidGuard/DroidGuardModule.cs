@@ -426,7 +426,7 @@ public sealed class DroidGuardModule
         var task = taskSupplier(cts.Token);
         // WaitAsync returns false on timeout. When the caller's token is cancelled it throws
         // OperationCanceledException instead, which the request handlers treat as module shutdown.
-        if (await task.WaitAsync(timeout, cancellationToken))
+        if (await task.CompletesWithinAsync(timeout, cancellationToken))
         {
             // The task has already completed at this point, so awaiting it only unwraps its result
             // or rethrows its exception.
