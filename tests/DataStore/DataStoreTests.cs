@@ -87,4 +87,29 @@ public sealed class DataStoreTests : IDisposable
         Assert.Equal(20, reopened.Load<Duration>().Seconds);
         Assert.Equal(new byte[] { 9 }, (await reopened.LoadBackgroundTraceUploadStateAsync()).BackgroundTraceUploadState);
     }
+
+    [Fact]
+    public async Task LegacyEmulatorStateRowAndUserSettingsAreLoaded()
+    {
+        var store = new Store(_folder);
+        Assert.Equal(new Google.Hpe.Client.V1.AndroidDeviceInfo(), store.LoadEmulatorState());
+        Assert.Equal(new Google.Hpe.Shared.V1.UserSettingsState(), store.LoadUserSettingsState());
+
+        // An earlier version wrote the emulator state row; this one only reads it.
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(_folder, Store.DatabaseFileName)}"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "INSERT INTO EmulatorState (Id, DeviceId, BattlestarConsistencyToken) VALUES (0, '42', 'token')";
+            command.ExecuteNonQuery();
+        }
+
+        await store.SaveAsync(new Google.Hpe.Shared.V1.UserSettingsState { BattlestarAutoUpdateEnabled = true });
+
+        var reopened = new Store(_folder);
+        var device = reopened.LoadEmulatorState();
+        Assert.Equal("42", device.DeviceId);
+        Assert.Equal("token", device.BattlestarConsistencyToken);
+        Assert.True(reopened.LoadUserSettingsState().BattlestarAutoUpdateEnabled);
+    }
 }

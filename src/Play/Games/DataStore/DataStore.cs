@@ -1,4 +1,6 @@
 using System.IO;
+using Google.Hpe.Client.V1;
+using Google.Hpe.Shared.V1;
 using Google.Protobuf;
 using Microsoft.Data.Sqlite;
 
@@ -23,6 +25,7 @@ public sealed class DataStore : IDataStore
     private static readonly Table BackgroundTraceUploadState = new("BackgroundTraceUploadState", "BackgroundTraceUploadState");
     private static readonly Table AppLibrary = new("AppLibrary", "AppLibraryState");
     private static readonly Table LastRunTime = new("LastRunTime", "UnixTimeMilliseconds");
+    private static readonly Table EmulatorState = new("EmulatorState", "DeviceId", "BattlestarConsistencyToken");
 
     private readonly string _connectionString;
     private readonly object _queueLock = new();
@@ -41,7 +44,7 @@ public sealed class DataStore : IDataStore
         foreach (var table in new[]
                  {
                      Credentials, AccountsState, AndroidUsersState, InstancesModuleState, ApplicationProperties,
-                     BackgroundTraceUploadState, AppLibrary, LastRunTime,
+                     BackgroundTraceUploadState, AppLibrary, LastRunTime, EmulatorState,
                  })
         {
             Execute(connection, table.CreateSql);
@@ -142,6 +145,18 @@ public sealed class DataStore : IDataStore
 
     public Task SaveLastRunTimeAsync(DateTimeOffset lastRunTime) =>
         WriteRow(LastRunTime, lastRunTime.ToUnixTimeMilliseconds());
+
+    public AndroidDeviceInfo LoadEmulatorState()
+    {
+        var values = ReadRow(EmulatorState);
+        return new AndroidDeviceInfo
+        {
+            DeviceId = values?[0] as string ?? "",
+            BattlestarConsistencyToken = values?[1] as string ?? "",
+        };
+    }
+
+    public UserSettingsState LoadUserSettingsState() => Load<UserSettingsState>();
 
     public async Task FlushAsync()
     {

@@ -1,3 +1,5 @@
+using Google.Hpe.Client.V1;
+using Google.Hpe.Shared.V1;
 using Google.Protobuf;
 
 namespace Google.Play.Games.DataStore;
@@ -47,6 +49,15 @@ public interface IDataStore
     DateTimeOffset? LoadLastRunTime();
 
     Task SaveLastRunTimeAsync(DateTimeOffset lastRunTime);
+
+    /// <summary>
+    /// The device of the Android system user as earlier versions kept it with the emulator state
+    /// (its row is only read now); empty strings when there is none.
+    /// </summary>
+    AndroidDeviceInfo LoadEmulatorState();
+
+    /// <summary>The user settings saved with <see cref="SaveAsync{T}"/>, or an empty message.</summary>
+    UserSettingsState LoadUserSettingsState();
 
     /// <summary>Completes when every save made so far has been written.</summary>
     Task FlushAsync();
