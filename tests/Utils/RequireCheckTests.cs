@@ -14,8 +14,10 @@ public class RequireCheckTests
         var fromStatic = Assert.Throws<ArgumentNullException>(() => Require.NotNull(dependency));
         var fromExtension = Assert.Throws<ArgumentNullException>(() => dependency.RequireNotNull());
         var fromNameof = Assert.Throws<ArgumentNullException>(() => Require.NotNull(dependency, nameof(dependency)));
+        var fromNotNull = Assert.Throws<ArgumentNullException>(() => dependency.NotNull());
 
         Assert.Equal("dependency", fromStatic.ParamName);
+        Assert.Equal("dependency", fromNotNull.ParamName);
         Assert.Equal("dependency", fromExtension.ParamName);
         Assert.Equal("dependency", fromNameof.ParamName);
         var value = new object();

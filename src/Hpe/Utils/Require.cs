@@ -14,10 +14,10 @@ namespace Google.Hpe.Utils
         /// <summary>
         /// Returns <paramref name="value"/> if it is not null; otherwise throws
         /// <see cref="ArgumentNullException"/> for <paramref name="paramName"/>, which defaults to
-        /// the expression passed as the value.
+        /// the expression passed as the value. Also an extension: <c>_x = x.NotNull();</c>.
         /// </summary>
         public static T NotNull<T>(
-            [NotNull] T? value,
+            [NotNull] this T? value,
             [CallerArgumentExpression("value")] string? paramName = null)
         {
             if (value is null)

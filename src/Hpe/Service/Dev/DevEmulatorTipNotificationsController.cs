@@ -7,7 +7,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.UI;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
-using Google.Play.Games.Logging.UserFacingStatement;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.Resources;

@@ -6,7 +6,6 @@ using Google.Hpe.Service.Theme.API;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
-using Google.Play.Games.Common;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
