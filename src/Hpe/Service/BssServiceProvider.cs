@@ -25,6 +25,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IDIUtilsServiceProvider))]
     [Import(typeof(IObservablesServiceProvider))]
     [Import(typeof(IDataStoreServiceProvider))]
+    [Import(typeof(Google.Play.Games.ShellUtils.IShellUtilsServiceProvider))]
     [Import(typeof(IRecorderServiceProvider))]
     [Import(typeof(IHardwareInfoServiceProvider))]
     [Import(typeof(IServiceServiceProvider))]
