@@ -21,7 +21,7 @@ public class MutableObservable<T> : AsyncObservable<T>
     private readonly bool _isDebugMessagingEnabled;
     private readonly bool _writeBack;
     private bool _isPublishing;
-    private bool _isDeliveryPending;
+    private volatile bool _isDeliveryPending;
     private T _state;
 
     /// <param name="currentState">The first state; the default value means none yet.</param>
@@ -112,16 +112,7 @@ public class MutableObservable<T> : AsyncObservable<T>
         }
     }
 
-    private protected override bool IsDeliveryPending
-    {
-        get
-        {
-            lock (_syncRoot)
-            {
-                return _isDeliveryPending;
-            }
-        }
-    }
+    private protected override bool IsDeliveryPending => _isDeliveryPending;
 
     /// <summary>Tells the subscribers now, or later for a write-back observable. Called under <see cref="SyncRoot"/>.</summary>
     private void Publish(T state)
