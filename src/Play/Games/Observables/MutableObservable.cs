@@ -22,6 +22,7 @@ public class MutableObservable<T> : AsyncObservable<T>
     private readonly bool _writeBack;
     private bool _isPublishing;
     private volatile bool _isDeliveryPending;
+    private volatile bool _isDelivering;
     private T _state;
 
     /// <param name="currentState">The first state; the default value means none yet.</param>
@@ -112,7 +113,7 @@ public class MutableObservable<T> : AsyncObservable<T>
         }
     }
 
-    private protected override bool IsDeliveryPending => _isDeliveryPending;
+    private protected override bool IsDeliveryPending => _isDeliveryPending || _isDelivering;
 
     /// <summary>Tells the subscribers now, or later for a write-back observable. Called under <see cref="SyncRoot"/>.</summary>
     private void Publish(T state)
@@ -134,8 +135,16 @@ public class MutableObservable<T> : AsyncObservable<T>
         {
             lock (_syncRoot)
             {
+                _isDelivering = true;
                 _isDeliveryPending = false;
-                Notify(ReadState());
+                try
+                {
+                    Notify(ReadState());
+                }
+                finally
+                {
+                    _isDelivering = false;
+                }
             }
         });
     }
