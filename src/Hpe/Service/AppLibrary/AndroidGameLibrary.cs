@@ -1220,7 +1220,7 @@ namespace Google.Hpe.Service.AppLibrary
 
                     if (wipeOnShutdown)
                     {
-                        ResetLibrary(HostSystemStateWrapper.Types.HostSystemState.Hard_drive_nearly_full);
+                        ResetLibrary(HostSystemStateWrapper.Types.HostSystemState.HardDriveNearlyFull);
                     }
                 }
 

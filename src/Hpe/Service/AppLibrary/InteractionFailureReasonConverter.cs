@@ -29,7 +29,7 @@ namespace Google.Hpe.Service.AppLibrary
                     break;
                 case HostSystemStateWrapper.Types.HostSystemState.ApiDisabled:
                     // This mapping uses the enum member exactly as it is declared.
-                    result = InteractionFailureReason.install_game_api_is_disabled;
+                    result = InteractionFailureReason.InstallGameApiIsDisabled;
                     break;
                 default:
                     result = InteractionFailureReason.UnknownError;

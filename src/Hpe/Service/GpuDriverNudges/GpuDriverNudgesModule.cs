@@ -190,7 +190,7 @@ namespace Google.Hpe.Service.GpuDriverNudges
             }
 
             var stackSelectReasonIs11On =
-                config != null && config.StackSelectReason == LaunchConfiguration.Types.GraphicsStackSelectReason.SNAPSHOT_IS_INCOMPATIBLE;
+                config != null && config.StackSelectReason == LaunchConfiguration.Types.GraphicsStackSelectReason.SnapshotIsIncompatible;
             // Graphics overrides the currentness level only when the flag is on and the stack was
             // chosen because the snapshot is incompatible.
             var shouldShowGraphicsNudges = enableNudgesForRdna && stackSelectReasonIs11On;

@@ -581,20 +581,20 @@ namespace Google.Hpe.Service.TrayIcon
         protected void AddDisplayRatioMenuItems(DisplayRatio displayRatio, DisplaySize currentSize, string packageName, IMenuItemCollection menuItemCollection)
         {
             CreateAndAddMenuItem(menuItemCollection, TrayIconMenuItem.DisplayRatio16By9.Name,
-                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._16by9), true,
-                displayRatio == DisplayRatio._16by9);
+                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._16By9), true,
+                displayRatio == DisplayRatio._16By9);
             CreateAndAddMenuItem(menuItemCollection, TrayIconMenuItem.DisplayRatio16By10.Name,
-                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._16by10), true,
-                displayRatio == DisplayRatio._16by10);
+                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._16By10), true,
+                displayRatio == DisplayRatio._16By10);
             CreateAndAddMenuItem(menuItemCollection, TrayIconMenuItem.DisplayRatio21By9.Name,
-                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._21by9), true,
-                displayRatio == DisplayRatio._21by9);
+                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._21By9), true,
+                displayRatio == DisplayRatio._21By9);
             CreateAndAddMenuItem(menuItemCollection, TrayIconMenuItem.DisplayRatio3By2.Name,
-                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._3by2), true,
-                displayRatio == DisplayRatio._3by2);
+                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._3By2), true,
+                displayRatio == DisplayRatio._3By2);
             CreateAndAddMenuItem(menuItemCollection, TrayIconMenuItem.DisplayRatioPortrait.Name,
-                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._9by16), true,
-                displayRatio == DisplayRatio._9by16);
+                () => SetDisplayRatioAsync(packageName, currentSize, DisplayRatio._9By16), true,
+                displayRatio == DisplayRatio._9By16);
         }
 
         protected void AddProdDeveloperOptionsMenuItems(IMenuItemCollection menuRoot)

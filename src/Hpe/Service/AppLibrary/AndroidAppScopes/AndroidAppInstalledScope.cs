@@ -12,7 +12,7 @@ using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.Phenotype;
-using static UpdateState.Types;
+using static Google.Hpe.Service.AppLibrary.Metrics.UpdateState.Types;
 
 namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes;
 
