@@ -17,7 +17,7 @@ using Google.Hpe.Service.Client;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.InputMap;
 using Google.Hpe.Service.KiwiEmulator;
-using Google.Hpe.Service.KiwiEmulator.Stopping.Types;
+using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using Google.Hpe.Service.Protos;
 using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.UserSettings;

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.KiwiEmulator;
-using Google.Hpe.Service.KiwiEmulator.Stopping.Types;
+using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using Google.Hpe.Service.Runtime;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;

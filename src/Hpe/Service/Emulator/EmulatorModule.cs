@@ -2,7 +2,7 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.KiwiEmulator.FileTransfer;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
-using Google.Hpe.Service.KiwiEmulator.Stopping.Types;
+using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Security.Signals;
 using Google.Hpe.Service.V1;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Hpe.Service.KiwiEmulator.Stopping.Types;
+using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Metrics;

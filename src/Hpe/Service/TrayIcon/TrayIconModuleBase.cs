@@ -18,7 +18,7 @@ using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.UI;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Service.V1.App.Types;
+using static Google.Hpe.Service.V1.App.Types;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;

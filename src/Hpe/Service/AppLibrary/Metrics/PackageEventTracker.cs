@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
-using Google.Hpe.Service.AppLibrary.Metrics.Protos;
 using Google.Hpe.Utils;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
