@@ -37,7 +37,7 @@ namespace Google.Hpe.Service.AppSession
                 IsGameLaunch = true;
                 PackageTitle = launchGameRequest.Title;
                 // Branding applies to both x86 and x86_64 builds; every other ABI leaves it false.
-                RequiresIntelBranding = (AndroidAbi)launchGameRequest.Architecture == AndroidAbi.X86 || (AndroidAbi)launchGameRequest.Architecture == AndroidAbi.X86_64;
+                RequiresIntelBranding = (AndroidAbi)launchGameRequest.Architecture == AndroidAbi.X86 || (AndroidAbi)launchGameRequest.Architecture == AndroidAbi.X8664;
                 AppLogo = GetAppLogo(androidGameLibraryUtils.GetLogoFilePath(launchGameRequest.PackageName, AppLibraryId.FromRequest(launchGameRequest)));
                 // A logo that fails to load is null, so the view can hide the image instead of
                 // binding to null.

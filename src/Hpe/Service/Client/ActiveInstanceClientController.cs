@@ -14,7 +14,7 @@ using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.ToastNotifications;
-using Google.Hpe.Service.ToastNotifications.Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 using Google.Hpe.Utils;
 using Google.Hpe.Client.V1;
 using Google.Hpe.Service.V1;

@@ -8,7 +8,7 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.Recorder.API;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 
 namespace Google.Hpe.Service.ToastNotifications
 {

@@ -13,7 +13,7 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 using Microsoft.Toolkit.Uwp.Notifications;
 using NotificationCategory = Google.Hpe.Shared.V1.NotificationCategory;
-using NotificationMenuActionType = Toast.Types.NotificationMenuActionType;
+using NotificationMenuActionType = Google.Hpe.Service.ToastNotifications.Toast.Types.NotificationMenuActionType;
 
 namespace Google.Hpe.Service.ToastNotifications
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Google.Hpe.Shared.V1;
-using Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 
 namespace Google.Hpe.Service.ToastNotifications
 {

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Google.Play.Games.Observables;
-using Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 using NotificationCategory = Google.Hpe.Shared.V1.NotificationCategory;
 
 namespace Google.Hpe.Service.ToastNotifications

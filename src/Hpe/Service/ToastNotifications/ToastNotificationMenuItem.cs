@@ -1,4 +1,4 @@
-using Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 
 namespace Google.Hpe.Service.ToastNotifications
 {

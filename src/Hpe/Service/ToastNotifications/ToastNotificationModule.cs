@@ -17,7 +17,7 @@ using System;
 using Google.Hpe.Ipc;
 using Google.Protobuf.WellKnownTypes;
 using Google.Play.Games.Ipc.AppLibrary.Protos;
-using Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 using Google.Play.Games.Service.AndroidUsers.StaticClasses;
 using Google.Hpe.Utils.Timing;
 

@@ -3,7 +3,7 @@ using Google.Hpe.Utils.Logging;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Toast.Types;
+using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 using Windows.UI.Notifications;
 
 namespace Google.Hpe.Service.ToastNotifications;
