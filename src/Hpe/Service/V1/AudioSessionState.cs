@@ -1,0 +1,17 @@
+namespace Google.Hpe.Service.V1
+{
+    /// <summary>
+    /// State of one guest audio session and of the host connection to it.
+    /// </summary>
+    public sealed partial class AudioSessionState
+    {
+        /// <summary>Whether the host is not connected to the session and has not tried yet.</summary>
+        public bool IsUninitialized() => StateCase == StateOneofCase.Uninitialized;
+
+        /// <summary>Whether the host is connected to the session.</summary>
+        public bool IsInitialized() => StateCase == StateOneofCase.Initialized;
+
+        /// <summary>Whether the last attempt to connect to the session failed.</summary>
+        public bool IsConnectionError() => StateCase == StateOneofCase.ConnectionError;
+    }
+}
