@@ -23,4 +23,22 @@ public sealed class LocalRecorderModuleTests
         Assert.True(recorder.IsShutDown);
         Assert.False(recorder.Record(BattlestarEventCode.Service_Exit, 0, null));
     }
+
+    [Fact]
+    public void CountsHighFrequencyEventsPerCodeAndDescriptor_UntilShutDown()
+    {
+        var recorder = new LocalRecorderModule();
+        var logger = recorder.GlobalRecorderLogger;
+
+        logger.IncrementHighFrequencyEvent(BattlestarEventCode.GeneralHeartbeat);
+        logger.IncrementHighFrequencyEvent(BattlestarEventCode.GeneralHeartbeat);
+        logger.IncrementHighFrequencyEventWithDescriptor(BattlestarEventCode.GeneralHeartbeat, 4);
+
+        Assert.Equal(3, recorder.Increment(BattlestarEventCode.GeneralHeartbeat, null));
+        Assert.Equal(2, recorder.Increment(BattlestarEventCode.GeneralHeartbeat, 4));
+        Assert.Equal(1, recorder.Increment(BattlestarEventCode.BstrHostAudioSessionVolumeChanged, null));
+
+        recorder.ShutDownRecorder(new TestReason());
+        Assert.Equal(0, recorder.Increment(BattlestarEventCode.GeneralHeartbeat, null));
+    }
 }

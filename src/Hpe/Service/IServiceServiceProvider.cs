@@ -1,3 +1,5 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Launch;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.Util;
 using Jab;
@@ -10,8 +12,23 @@ namespace Google.Hpe.Service
     [ServiceProviderModule]
     [Singleton(typeof(ICultureProvider), typeof(CultureProvider))]
     [Singleton(typeof(IBssConfigurationProvider), Factory = nameof(CreateBssConfigurationProvider))]
+    [Singleton(typeof(IHeartbeatMonitorModule), typeof(HeartbeatMonitorModule))]
+    [Import(typeof(EagerServiceRegistrations))]
     public interface IServiceServiceProvider
     {
+        [ServiceProviderModule]
+        [Transient(typeof(IEagerService<Runnable>), Factory = nameof(HeartbeatMonitorModuleAsEagerService))]
+        public static class EagerServiceRegistrations
+        {
+            /// <summary>
+            /// Exposes the singleton heartbeat monitor module as an eager service, so that it starts with the
+            /// Runnable stage without being requested.
+            /// </summary>
+            public static IEagerService<Runnable> HeartbeatMonitorModuleAsEagerService(
+                IHeartbeatMonitorModule heartbeatMonitorModule) =>
+                (IEagerService<Runnable>)heartbeatMonitorModule;
+        }
+
         /// <summary>
         /// The developer edition's configuration in the developer emulator's build, the consumer edition's otherwise.
         /// </summary>

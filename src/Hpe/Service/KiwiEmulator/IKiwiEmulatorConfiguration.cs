@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.BsTrace;
-using Google.Hpe.Service.FaultLogging;
 using Google.Hpe.Service.Util;
 using Google.Play.Games.Metrics;
 

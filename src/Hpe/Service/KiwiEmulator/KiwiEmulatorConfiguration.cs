@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.Service.BsTrace;
 using Google.Hpe.Service.CrashUploader;
-using Google.Hpe.Service.FaultLogging;
 using Google.Hpe.Service.Nexus;
 using Google.Hpe.Service.Properties;
 using Google.Hpe.Service.RuntimeSettings;

@@ -18,4 +18,13 @@ public interface IRecorderLogger : ISimpleRecorder
     /// <summary>Records that <paramref name="eventCode"/> happened, with a descriptor and a metric.</summary>
     void LogInstantEventWithDescriptorAndMetric(BattlestarEventCode eventCode, long descriptorValue, long metric,
         RecordDetails? recordDetails = null);
+
+    /// <summary>
+    /// Counts one occurrence of an event that happens too often to be recorded one by one (a
+    /// heartbeat, a volume change); the recorder keeps a count per code.
+    /// </summary>
+    void IncrementHighFrequencyEvent(BattlestarEventCode eventCode);
+
+    /// <summary>Counts one occurrence of a frequent event; the count is kept per code and descriptor.</summary>
+    void IncrementHighFrequencyEventWithDescriptor(BattlestarEventCode eventCode, long descriptor);
 }

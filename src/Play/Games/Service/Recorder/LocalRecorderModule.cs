@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Threading;
 using Google.Hpe.Scoping;
 using Google.Play.Games.Logging;
@@ -9,13 +11,18 @@ namespace Google.Play.Games.Service.Recorder;
 /// <summary>
 /// The recorder of this program. The metrics server that events are normally uploaded to cannot
 /// be reached from here, so each event is recorded locally, as a line of the log (code, descriptor,
-/// metric and the size of the details; the details' values stay out of the log). After <see cref="ShutDownRecorder"/>, events are dropped.
+/// metric and the size of the details; the details' values stay out of the log). A descriptor or metric
+/// carried in the details (<see cref="RecordDetails.EventDescriptor"/>, <see cref="RecordDetails.MetricValue"/>)
+/// is logged as one. High-frequency events are counted per code and descriptor: the first of each is logged,
+/// and all counts are logged when the recorder shuts down. After <see cref="ShutDownRecorder"/>, events are dropped.
 /// </summary>
 public sealed class LocalRecorderModule : IRecorderModule
 {
     private static readonly Logger _log = Logger.ForTag("Recorder");
 
     private readonly LocalRecorderLogger _globalRecorderLogger;
+    private readonly ConcurrentDictionary<(BattlestarEventCode EventCode, long? Descriptor), long>
+        _highFrequencyCounts = new();
     private int _shutDown;
 
     /// <summary>Constructor.</summary>
@@ -35,6 +42,12 @@ public sealed class LocalRecorderModule : IRecorderModule
     {
         if (Interlocked.Exchange(ref _shutDown, 1) == 0)
         {
+            foreach (var ((eventCode, descriptor), count) in _highFrequencyCounts.OrderBy(e => e.Key.EventCode))
+            {
+                _log.Info($"high-frequency event {eventCode} ({(int)eventCode})",
+                    descriptor is { } d ? $"descriptor {d}" : "", $"count {count}");
+            }
+
             _log.Info($"Recorder shut down ({reason?.GetType().Name}).");
         }
     }
@@ -50,11 +63,40 @@ public sealed class LocalRecorderModule : IRecorderModule
             return false;
         }
 
+        if (descriptor is null && recordDetails is { EventDescriptor: not 0 })
+        {
+            descriptor = recordDetails.EventDescriptor;
+        }
+
+        if (metric is null && recordDetails is { MetricValue: not 0 })
+        {
+            metric = recordDetails.MetricValue;
+        }
+
         _log.Info($"event {eventCode} ({(int)eventCode})",
             descriptor is { } d ? $"descriptor {d}" : "",
             metric is { } m ? $"metric {m}" : "",
             recordDetails is null ? "" : $"details of {recordDetails.CalculateSize()} bytes");
         return true;
+    }
+
+    /// <summary>Counts one occurrence of a high-frequency event, unless the recorder is shut down.</summary>
+    /// <returns>The event's count so far; 0 when it was dropped.</returns>
+    internal long Increment(BattlestarEventCode eventCode, long? descriptor)
+    {
+        if (IsShutDown)
+        {
+            return 0;
+        }
+
+        var count = _highFrequencyCounts.AddOrUpdate((eventCode, descriptor), 1, (_, c) => c + 1);
+        if (count == 1)
+        {
+            _log.Info($"high-frequency event {eventCode} ({(int)eventCode}) first seen",
+                descriptor is { } d ? $"descriptor {d}" : "");
+        }
+
+        return count;
     }
 
     private sealed class LocalRecorderLogger : IRecorderLogger
@@ -79,5 +121,11 @@ public sealed class LocalRecorderModule : IRecorderModule
         public void LogInstantEventWithDescriptorAndMetric(BattlestarEventCode eventCode, long descriptorValue,
             long metric, RecordDetails? recordDetails = null) =>
             _module.Record(eventCode, descriptorValue, metric, recordDetails);
+
+        public void IncrementHighFrequencyEvent(BattlestarEventCode eventCode) =>
+            _module.Increment(eventCode, null);
+
+        public void IncrementHighFrequencyEventWithDescriptor(BattlestarEventCode eventCode, long descriptor) =>
+            _module.Increment(eventCode, descriptor);
     }
 }
