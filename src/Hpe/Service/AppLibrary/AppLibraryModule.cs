@@ -8,7 +8,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.AppLibrary.Metrics;
 using Google.Hpe.Service.Client;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;

@@ -6,7 +6,6 @@ using Google.Hpe.Service.AppSettings;
 using Google.Hpe.Service.Environment;
 using Google.Hpe.Service.GrpcServices;
 using Google.Hpe.Service.Launch;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.Runtime;
 using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.V1;

@@ -68,7 +68,6 @@ using Google.Hpe.Service.Installation;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
 using Google.Hpe.Service.KiwiEmulator.PcsService;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.NotificationHandler;
 using Google.Hpe.Service.Notifications;
 using Google.Hpe.Service.NotificationToast;

@@ -8,7 +8,6 @@ using Google.Hpe.Service.KiwiEmulator.Pcs;
 using Google.Hpe.Service.KiwiEmulator.SensorBridge;
 using Google.Hpe.Service.KiwiEmulator.Vm;
 using Google.Hpe.Service.Log;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.Networking.Gateway.v1;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;

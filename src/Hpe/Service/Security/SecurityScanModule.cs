@@ -9,7 +9,6 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Phenotype;
 using Google.Play.Games.Service.Recorder.API;
-using Google.Play.Games.Service.Recorder.API.Metrics;
 using System;
 using System.Threading.Tasks;
 using Google.Hpe.Shared.V1;

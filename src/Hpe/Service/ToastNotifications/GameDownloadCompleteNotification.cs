@@ -9,12 +9,10 @@ using Google.Hpe.Service.AppSession;
 using System;
 using Google.Hpe.Service.Instances;
 using System.Linq;
-using Google.Hpe.Metrics.V1;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
-using Google.Play.Games.Service.Metrics.V1;
 using Google.Play.Games.Service.Resources;
 using static Google.Hpe.Service.ToastNotifications.Toast.Types;
 

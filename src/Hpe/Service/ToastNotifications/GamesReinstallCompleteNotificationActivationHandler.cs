@@ -1,4 +1,3 @@
-using Google.Hpe.Metrics.V1;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Client;
 using Google.Hpe.Utils;

@@ -11,7 +11,6 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Hpe.Service.Instances;
 using Google.Play.Games.Service.Recorder.API;
-using Google.Play.Games.Service.Recorder.StaticClasses;
 using System.Collections.Generic;
 using System;
 using Google.Hpe.Ipc;

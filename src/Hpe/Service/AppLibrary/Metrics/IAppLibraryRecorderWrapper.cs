@@ -31,7 +31,6 @@ using Google.Hpe.Service.ClientMetadata.Proto;
 using Google.Hpe.Service.GamesGrpc;
 using Google.Hpe.Service.GamesGrpc.Service.IIRequests.Proto;
 using Google.Hpe.Service.GamesGrpc.Service.PGSEdges.Proto;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.Proto;
 using Google.Hpe.Service.RecordingMetrics;
 using Google.Hpe.Service.Session.Proto;

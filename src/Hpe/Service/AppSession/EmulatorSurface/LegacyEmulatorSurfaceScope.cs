@@ -11,7 +11,6 @@ using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Shared.V1;
 using Google.Play.Games.Utils;
-using Google.Hpe.Metrics.V1;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.BackgroundTrace;
 using Google.Hpe.Service.Dialogs;

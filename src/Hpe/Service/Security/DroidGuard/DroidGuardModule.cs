@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Launch;
-using Google.Hpe.Service.Recorder.API;
+using Google.Play.Games.Service.Recorder.API;
 using Google.Hpe.Service.Security.Signals;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Signals.V1;
