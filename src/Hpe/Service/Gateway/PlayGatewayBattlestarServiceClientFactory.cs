@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Google.Experiments.Tokens;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Internal;
 using Google.Hpe.Service.KiwiEmulator;

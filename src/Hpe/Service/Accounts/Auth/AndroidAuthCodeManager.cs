@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Service.Accounts.Logging;
 using Google.Hpe.Service.Util;
-using Google.Hpe.Service.Util.HttpRequestManager;
+using static Google.Hpe.Service.Util.HttpRequestManager;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
