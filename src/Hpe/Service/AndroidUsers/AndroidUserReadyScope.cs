@@ -7,7 +7,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
-using Google.Hpe.Service.KiwiGateway.AccountLoggingService;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;

@@ -1,4 +1,3 @@
-using Google.Hpe.Service.Pulse.InAppMonitoring.API;
 
 namespace Google.Hpe.Service.AppLibrary {
   /// <summary>
