@@ -1,4 +1,3 @@
-using Google.Play.Games.Cloud.Api.Message;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Service.AndroidUsers.API;
 using System.IO.Compression;
