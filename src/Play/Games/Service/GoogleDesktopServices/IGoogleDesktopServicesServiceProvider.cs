@@ -13,6 +13,7 @@ namespace Google.Play.Games.Service.GoogleDesktopServices;
 [Singleton(typeof(IGdsPcIdModule), typeof(NoGdsPcIdModule))]
 [Singleton(typeof(IGdsBillingController), typeof(UnavailableGdsBillingController))]
 [Singleton(typeof(IGdsPackageManagerController), typeof(LocalGdsPackageManagerController))]
+[Singleton(typeof(SimpleExecutableProcessWrapper.Factory))]
 public interface IGoogleDesktopServicesServiceProvider
 {
 }
