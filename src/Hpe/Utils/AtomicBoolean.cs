@@ -34,6 +34,11 @@ namespace Google.Hpe.Utils
         /// </summary>
         public bool GetAndSet(bool newValue) => Interlocked.Exchange(ref _value, newValue ? 1 : 0) != 0;
 
+        /// <summary>
+        /// Sets the value and returns whether it went from false to true.
+        /// </summary>
+        public bool UpdateAndCheckForTransitionToTrue(bool newValue) => !GetAndSet(newValue) && newValue;
+
         /// <summary>The value, read with a full fence.</summary>
         public static implicit operator bool(AtomicBoolean atomic) => atomic.Value;
 

@@ -3,7 +3,7 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts.Logging;
 using Google.Hpe.Service.Accounts.Storage;
 using Google.Hpe.Service.Util;
-using Google.Hpe.Service.Util.HttpRequestManager;
+using static Google.Hpe.Service.Util.HttpRequestManager;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Hpe.Utils.Timing;

@@ -22,7 +22,7 @@ namespace Google.Hpe.Service.Accounts
     /// <summary>
     /// Holds state specific to an account.
     /// </summary>
-    public class AccountScope : Scope, IAuthenticatedAccountController, IAccountController, IAccessTokenProvider
+    public partial class AccountScope : Scope, IAuthenticatedAccountController, IAccountController, IAccessTokenProvider
     {
         internal static readonly object SafeRemoveAccountReturnContext = new object();
         internal static readonly TimeSpan PreInvalidationTasksTimeout = TimeSpan.FromSeconds(5);

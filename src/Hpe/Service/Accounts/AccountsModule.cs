@@ -1,4 +1,3 @@
-using Google.Hpe.Proto.Metrics;
 using Google.Hpe.Service.Accounts.Auth;
 using Google.Hpe.Service.Accounts.Identity;
 using Google.Hpe.Service.Accounts.Logging;
@@ -345,7 +344,7 @@ namespace Google.Hpe.Service.Accounts
             {
                 RefreshTokenResult refreshTokenResult =
                     await _owner._loginHandler.ObtainNewRefreshTokenAsync(
-                        authCode, pkceVerifier: "", "");
+                        authCode, localhostUrl: "", "");
 
                 // On failure no handler is registered; the new handler's scope is simply returned
                 // invalidated.

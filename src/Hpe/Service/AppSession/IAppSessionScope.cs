@@ -113,7 +113,6 @@ using Google.Hpe.Service.MultiPartPurchase.Proto;
 using Google.Hpe.Utils.Logging.ErrorUtils;
 using Google.Hpe.Service.AppSession.ExternalPackageManagement;
 using Google.Hpe.Shared.V1;
-using SignInService = Google.Hpe.Service.SignInService.SignInService;
 
 namespace Google.Hpe.Service.AppSession
 {

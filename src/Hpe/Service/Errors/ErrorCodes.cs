@@ -18,6 +18,8 @@ public static class ErrorCodes
     public static readonly ErrorCode FstOAuthStateMismatch = new(ErrorType.FstOAuthStateMismatch);
     public static readonly ErrorCode FstOAuthUnknownErrorPresent = new(ErrorType.FstOAuthUnknownErrorPresent);
     public static readonly ErrorCode RefreshTokenHttp = new(ErrorType.RefreshTokenHttp);
+    public static readonly ErrorCode RefreshTokenHttp4xxError = new(ErrorType.RefreshTokenHttp4xxError);
+    public static readonly ErrorCode RefreshTokenHttp5xxError = new(ErrorType.RefreshTokenHttp5xxError);
     public static readonly ErrorCode RefreshTokenHttpInvalidArgument = new(ErrorType.RefreshTokenHttpInvalidArgument);
     public static readonly ErrorCode RefreshTokenHttpPermissionDenied = new(ErrorType.RefreshTokenHttpPermissionDenied);
     public static readonly ErrorCode RefreshTokenHttpResourceExhausted = new(ErrorType.RefreshTokenHttpResourceExhausted);

@@ -20,6 +20,8 @@ public enum ErrorType
     FstOAuthStateMismatch = 406,
     FstOAuthUnknownErrorPresent = 407,
     RefreshTokenHttp = 301,
+    RefreshTokenHttp4xxError = 323,
+    RefreshTokenHttp5xxError = 324,
     RefreshTokenHttpInvalidArgument = 302,
     RefreshTokenHttpPermissionDenied = 303,
     RefreshTokenHttpResourceExhausted = 304,

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
-using Google.Play.Games.Service.Accounts;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Util;

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Service.Accounts.Logging;
 using Google.Hpe.Service.Util;
-using Google.Hpe.Service.Util.HttpRequestManager;
+using static Google.Hpe.Service.Util.HttpRequestManager;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
@@ -21,7 +21,7 @@ namespace Google.Hpe.Service.Accounts.Auth
     public class AndroidAuthCodeManager : IAndroidAuthCodeManagerTestInterface, IAndroidAuthCodeManager
     {
         internal static readonly TimeSpan MaxWaitDelay = TimeSpan.FromHours(1.0);
-        private static readonly Logger _log = Logger.ForEnclosingType((IClock)null);
+        private static readonly Logger _log = Logger.ForEnclosingType();
         private const string AndroidClientId = "ANDROID_CLIENT_ID_PLACEHOLDER";
         private const string TokenExchangeDeviceType = "windows";
         private const string AndroidAuthCodeUrl = "https://oauthtokenbootstrap.googleapis.com/v1/tokenbootstrap";
@@ -98,7 +98,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                 {
                     AndroidAuthCodeManager._log.Error((FormattableString)$"Android auth code error: {(object)OAuthExchange.GetErrorLogMessage(ex)}");
                     if (responseBody != null)
-                        AndroidAuthCodeManager._log.Warn((FormattableString)$"Android auth code response shape: {(object)OAuthExchange.GetJsonShape(responseBody, (JToken)null)}");
+                        AndroidAuthCodeManager._log.Warn((FormattableString)$"Android auth code response shape: {(object)OAuthExchange.GetJsonShape(responseBody, null)}");
                     // A non-retryable HTTP error asks the caller to force a new sign-in instead of
                     // retrying.
                     if (ex is HttpErrorResponseException responseException && !OAuthExchange.IsRetryable(responseException))

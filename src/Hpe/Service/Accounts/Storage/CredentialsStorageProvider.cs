@@ -74,7 +74,7 @@ namespace Google.Hpe.Service.Accounts.Storage
                     this._nonOnboardedAccountsCleanupFactory.Create(upcomingAccountsStorage);
 
             IAccountsStorage purgedAccountsStorage = this._authStoragePurgeDecoratorFactory.Create(
-                innerAccountsStorage: cleanedupAccountsStorage,
+                accountsStorage: cleanedupAccountsStorage,
                 authStorage: authStorage,
                 recorderLogger: recorderLogger);
             

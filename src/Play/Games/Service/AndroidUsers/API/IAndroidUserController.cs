@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Scoping;
+using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
@@ -26,6 +27,11 @@ public interface IAndroidUserController
     /// This controller, in the scope of the Android user's lifetime.
     /// </summary>
     Scoped<IAndroidUserController> AsScopedController { get; }
+
+    /// <summary>
+    /// The account the Android user belongs to.
+    /// </summary>
+    IAccountController AccountController { get; }
 
     /// <summary>
     /// The recorder logger of the user's account.
