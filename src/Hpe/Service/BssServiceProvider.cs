@@ -38,6 +38,7 @@ namespace Google.Hpe.Service
     [Import(typeof(DriverUtils.IDriverUtilsServiceProvider))]
     [Import(typeof(IWpfServiceProvider))]
     [Import(typeof(IIpcServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.Identity.IIdentityServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
