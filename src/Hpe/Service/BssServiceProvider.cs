@@ -39,6 +39,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IWpfServiceProvider))]
     [Import(typeof(IIpcServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.GoogleDesktopServices.IGoogleDesktopServicesServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.Identity.IIdentityServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
