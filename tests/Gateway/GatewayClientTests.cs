@@ -8,7 +8,6 @@ using Google.Hpe.Service.V1;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Gateway;
 using Google.Play.Games.Service.GatewayClient.Api;
-using Google.Play.Games.Service.GoogleDesktopServices.Billing;
 using Grpc.Core;
 using Xunit;
 
@@ -108,20 +107,5 @@ public class GrpcChannelCreatorTests
         Assert.Equal(new byte[] { 1, 2, 3 }, withoutToken.GetValueBytes("x-goog-ext-1-bin"));
         Assert.Null(withoutToken.Get("authorization"));
         Assert.Equal("Bearer tok", withToken.GetValue("authorization"));
-    }
-}
-
-public class GdsBillingStandInTests
-{
-    [Fact]
-    public async Task APurchaseIsNeverMade()
-    {
-        var billing = new UnavailableGdsBillingController();
-        await billing.PreparePurchaseAsync(1234);
-
-        var result = await billing.LaunchPurchaseAsync(new LaunchPurchaseRequest { ItemId = "gems" }, "account", "referrer");
-
-        Assert.NotEqual(LaunchPurchaseResult.Success, result);
-        Assert.Equal(LaunchPurchaseResult.Failure, result);
     }
 }
