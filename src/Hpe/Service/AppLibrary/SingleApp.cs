@@ -1,0 +1,22 @@
+namespace Google.Hpe.Service.AppLibrary
+{
+    /// <summary>
+    /// One app of an Android game library, with the title shown to the user.
+    /// </summary>
+    public sealed partial class SingleApp
+    {
+        /// <summary>
+        /// The game's title from its store metadata, else the title the installed app reports;
+        /// empty when neither is known.
+        /// </summary>
+        public string GetTitle()
+        {
+            if (!string.IsNullOrEmpty(GameMetadata?.Title))
+            {
+                return GameMetadata.Title;
+            }
+
+            return InstalledApp?.Title ?? "";
+        }
+    }
+}
