@@ -9,5 +9,10 @@ namespace Google.Hpe.Service.AppShortcuts
         /// Whether the state holds nothing worth storing: every field has its default value.
         /// </summary>
         public bool IsEmpty() => CalculateSize() == 0;
+
+        /// <summary>
+        /// Forgets the shortcuts of every game.
+        /// </summary>
+        public void Clear() => AppShortcutsByPackageName.Clear();
     }
 }

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Google.Hpe.Service.V1;
 using Google.Hpe.Scoping;
 using Google.Play.Games.Logging;
 
