@@ -366,7 +366,7 @@ public class AppShortcutsModule : Module<BssStages.Runnable>, IAppShortcutsModul
         return appShortcutsModuleState.AppShortcutsByPackageName
             .Where(pair => pair.Value?.Shortcuts != null &&
                            // Check for DESKTOP_SHORTCUT (value 2) state, and if it's CREATED (value 3).
-                           pair.Value.Shortcuts.TryGetValue((int)ShortcutType.DesktopShortcut, out var shortcut) &&
+                           pair.Value.Shortcuts.TryGetValue((int)AppShortcutType.Desktop, out var shortcut) &&
                            shortcut.State == ShortcutState.Created)
             .Select(pair => pair.Key)
             .ToHashSet();
