@@ -51,7 +51,7 @@ namespace Google.Hpe.Service.AppLibrary
             return GetGameMetadataImageFilePath(packageName, appLibraryId, MetadataImageType.Background);
         }
 
-        public string GetAppIconFilePath(string packageName, AppLibraryId appLibraryId)
+        public string GetAppIconFilePath(string packageName, AppLibraryId appLibraryId = null)
         {
             return GetGameMetadataImageFilePath(packageName, appLibraryId, MetadataImageType.AppIcon);
         }
