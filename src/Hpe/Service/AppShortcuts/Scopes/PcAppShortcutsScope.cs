@@ -5,7 +5,6 @@ using Google.Hpe.Service.AppShortcuts.Strategies;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
-using Google.Play.Games.InstalledGame;
 using Google.Play.Games.Observables;
 using Google.Play.Games.ShellUtils;
 
