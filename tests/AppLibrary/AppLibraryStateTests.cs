@@ -53,7 +53,7 @@ public class AppLibraryStateTests
         {
             PackageName = "a.game",
             InstalledApp = new LibraryApp { Title = "Installed title" },
-            GameMetadata = new Google.Play.Gateway.Adapter.Battlestar.V1.Proto.GameMetadata { Title = "Store title" },
+            GameMetadata = new GameMetadata { Title = "Store title" },
         };
         Assert.Equal("Store title", app.GetTitle());
 
