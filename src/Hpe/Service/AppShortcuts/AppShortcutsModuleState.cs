@@ -11,14 +11,8 @@ namespace Google.Hpe.Service.AppShortcuts
         public bool IsEmpty() => CalculateSize() == 0;
 
         /// <summary>
-        /// Sets every field back to its default value, so that the state is empty afterwards.
+        /// Forgets the shortcuts of every game.
         /// </summary>
-        public void Clear()
-        {
-            foreach (var field in Descriptor.Fields.InFieldNumberOrder())
-            {
-                field.Accessor.Clear(this);
-            }
-        }
+        public void Clear() => AppShortcutsByPackageName.Clear();
     }
 }
