@@ -13,4 +13,7 @@ public enum TriState
 
     /// <summary>Yes.</summary>
     On,
+
+    /// <summary>Yes, under the name the Nexus code uses.</summary>
+    TriTrue = On,
 }

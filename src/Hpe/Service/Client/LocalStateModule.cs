@@ -470,7 +470,7 @@ namespace Google.Hpe.Service.Client
                 _log.Info($"Updating vulkan support");
 
                 // Any support level other than NotSupported counts as supporting Vulkan.
-                bool supportsVulkan = vulkanSupport.SupportLevel != VulkanSupportLevel.NotSupported;
+                bool supportsVulkan = vulkanSupport.SupportLevel != SupportLevel.NotSupported;
 
                 if (state.SystemCompatibilityInfo.SupportsVulkan == supportsVulkan)
                 {

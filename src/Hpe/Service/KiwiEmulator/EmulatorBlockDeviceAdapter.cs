@@ -56,7 +56,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 return null;
             }
             // Only the Nexus stack ships an ODM image, so other stacks get no extra disk.
-            if (graphicsApiType != GraphicsApiType.NEXUS)
+            if (graphicsApiType != GraphicsApiType.Nexus)
             {
                 _log.Info($"Non-Nexus stack, no odm image filesystem expected.");
                 return null;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Google.Hpe.HardwareInfo;
-using Google.Hpe.HardwareInfo.Nexus;
+using static Google.Hpe.HardwareInfo.Nexus;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.RuntimeSettings;

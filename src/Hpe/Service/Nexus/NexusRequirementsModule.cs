@@ -24,7 +24,7 @@ namespace Google.Hpe.Service.Nexus {
     private const uint AmdVendorId = 0x1002;
 
     private static readonly Logger _log =
-        Logger.ForEnclosingType(null);
+        Logger.ForEnclosingType();
 
     private readonly IPhenotypeModule _phenotypeModule;
     private readonly IHardwareInfoModule _hardwareInfoModule;

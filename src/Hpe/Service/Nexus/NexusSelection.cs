@@ -13,7 +13,7 @@ namespace Google.Hpe.Service.Nexus {
 
     private readonly string _vendorRootDir;
 
-    private static readonly Logger _log = Logger.ForEnclosingType(null);
+    private static readonly Logger _log = Logger.ForEnclosingType();
 
     public NexusSelection(string vendorRootDir) {
       _vendorRootDir = Require.NotNull(vendorRootDir);

@@ -12,7 +12,6 @@ using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
-using Google.Play.Games.HardwareInfo.API;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;

@@ -491,7 +491,7 @@ namespace Google.Hpe.Service.TrayIcon
                 TrayIconMenuItem.GraphicsStackGuestAngleVulkan.Name,
                 () => SetGraphicsStackOverrideAsync(RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode
                     .GuestAngleVulkan),
-                _vulkanSupport!.SupportLevel is not VulkanSupport.Types.SupportLevel.NotSupported,
+                _vulkanSupport!.SupportLevel is not SupportLevel.NotSupported,
                 currentGraphicsStackMode is
                     RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode.GuestAngleVulkan);
             CreateAndAddMenuItem(

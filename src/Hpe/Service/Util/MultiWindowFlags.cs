@@ -26,7 +26,7 @@ public sealed class MultiWindowFlags : IMultiWindowFlags
             return false;
         }
 
-        if (graphicsApiType == GraphicsApiType.Direct3d11)
+        if (graphicsApiType == GraphicsApiType.Direct3D11)
         {
             _log.Warn($"MultiWindow not enabled, unsupported D3D graphics api");
             return false;
