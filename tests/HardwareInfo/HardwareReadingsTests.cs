@@ -38,6 +38,15 @@ public sealed class HardwareReadingsTests
     }
 
     [Fact]
+    public void UnpacksTheDriverVersionDxgiReportsInFourSixteenBitParts()
+    {
+        long packed = (31L << 48) | (0L << 32) | (21001L << 16) | 45002L;
+        Assert.Equal("31.0.21001.45002", Google.Play.Games.Service.HardwareInfo.DxgiAdapters.FormatDriverVersion(packed));
+        Assert.Equal("65535.1.2.3",
+            Google.Play.Games.Service.HardwareInfo.DxgiAdapters.FormatDriverVersion(unchecked((long)0xFFFF000100020003UL)));
+    }
+
+    [Fact]
     public void GraphicsStacksCarryTheirCallersNamesAndHostApis()
     {
         Assert.Equal(GraphicsApiType.Graphene, GraphicsApiType.GraphicsApiTypeAngleHost);

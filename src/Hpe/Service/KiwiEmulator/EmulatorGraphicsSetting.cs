@@ -94,7 +94,7 @@ namespace Google.Hpe.Service.KiwiEmulator {
             GpuAdapterVramBytes = (long?)this.RequestedGpu?.DedicatedVideoMemory ?? 0,
             GpuDriverVersion = this.RequestedGpu?.DriverVersion ?? "",
             GpuManufacturer = this.RequestedGpu?.GetGpuManufacturerStringWithArchitecture() ?? "",
-            GpuDriverCurrentness = (GraphicsDriverCurrentness)(this.RequestedGpu?.DriverCurrentness ?? DriverCurrentness.Unknown),
+            GpuDriverCurrentness = (GraphicsDriverCurrentness)(this.RequestedGpu?.DriverCurrentness ?? GpuAdapter.DriverCurrentnessStatus.Unknown),
         };
 
         // LUID in bytes for the GPU used when running NUX
