@@ -74,7 +74,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 new VendorCab(sourceCabFile, _jobObject);
             // The image is opened only after the CAB verifies and extracts, so an unverified image
             // is never handed to the emulator.
-            if (await vendorCab.VerifyAndExtractOdmAsync(odmImgPath))
+            if (await vendorCab.VerifyAndExtractOdmAsync(odmImgPath, CancellationToken.None))
             {
                 _log.Info($"Nexus extracted cab file {sourceCabFile}; odm image at {odmImgPath}");
                 // Opening the freshly extracted file can briefly fail; three tries with
@@ -94,7 +94,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                                 odmImgPath);
                     },
                     ct),
-                    strategy);
+                    strategy, /* ERROR_SHARING_VIOLATION */ 32);
             }
             else
             {
