@@ -5,7 +5,6 @@ using Google.Hpe.Service.BsTrace;
 using Google.Hpe.Service.KiwiEmulator.Audio;
 using Google.Hpe.Service.KiwiEmulator.FileTransfer;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
-using Google.Hpe.Service.KiwiEmulator.SensorBridge;
 using Google.Hpe.Service.KiwiEmulator.Vm;
 using Google.Hpe.Service.Log;
 using Google.Hpe.Service.Metrics;

@@ -10,10 +10,10 @@ public abstract class KiwiEmulatorMemoryPolicyBase : IKiwiEmulatorMemoryPolicy
     public abstract int? EmulatorRamChunkSizeMb { get; }
     public int MaximumGuestMemoryMb { get; init; }
     
-    protected KiwiEmulatorMemoryPolicyBase(int maximumRamAllocationMb, int requiredRamMb)
+    protected KiwiEmulatorMemoryPolicyBase(int maximumGuestMemoryMb, int requiredGuestRamMb)
     {
-        RequiredEmulatorRamMb = requiredRamMb;
-        MaximumGuestMemoryMb = maximumRamAllocationMb;
+        RequiredEmulatorRamMb = requiredGuestRamMb;
+        MaximumGuestMemoryMb = maximumGuestMemoryMb;
     }
 
     public abstract MemoryRecommendation GetMemoryRecommendation();

@@ -44,7 +44,7 @@ namespace Google.Hpe.Service.KiwiEmulator.Window
                     await kiwiVmCommUnit.ObservableKiwiVmCommState.WaitUntil(state => state.KiwiVmState?.IsWindowReady() ?? false,
                         token);
                 })
-                .BlockingProvide(() => new EmulatorWindowController(_kiwiVmCommUnit));
+                .BlockingProvide<IEmulatorWindowController>(() => new EmulatorWindowController(_kiwiVmCommUnit));
         }
 
         public IStateObservable<EmulatorWindowState> ObservableEmulatorWindowState =>
