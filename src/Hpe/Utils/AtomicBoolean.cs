@@ -21,11 +21,11 @@ namespace Google.Hpe.Utils
 
         /// <summary>
         /// Sets the value to <paramref name="newValue"/> only if it currently equals
-        /// <paramref name="expected"/>. Returns whether the value was set.
+        /// <paramref name="expectedValue"/>. Returns whether the value was set.
         /// </summary>
-        public bool CompareAndSet(bool expected, bool newValue)
+        public bool CompareAndSet(bool expectedValue, bool newValue)
         {
-            int expectedInt = expected ? 1 : 0;
+            int expectedInt = expectedValue ? 1 : 0;
             return Interlocked.CompareExchange(ref _value, newValue ? 1 : 0, expectedInt) == expectedInt;
         }
 
