@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.RuntimeSettings;
-using Google.Hpe.Service.SystemSettings.API;
 using Google.Play.Games.Metrics;
 
 /// <summary>
