@@ -1,4 +1,3 @@
-using Google.Hpe.Play.Services;
 using Google.Hpe.Service;
 using Google.Hpe.Shared.V1;
 using Google.Play.Games.Metrics;

@@ -488,7 +488,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
 			_log.Debug("Setting FstabSuffix based on the preferred guest filesystem type");
 			// For any other filesystem type FstabSuffix stays null.
-			if (preferredFilesystemType == GuestFilesystemType.Ext4)
+			if (preferredFilesystemType == GuestFilesystemType.GuestFilesystemExt4)
 			{
 				FstabSuffix = "data_ext4_primary";
 			}
