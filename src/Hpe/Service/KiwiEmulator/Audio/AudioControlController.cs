@@ -1,11 +1,9 @@
 using System;
 using Google.Hpe.Scoping;
-using Google.Hpe.Service.Audio;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
 using Google.Play.Games.Service.Emulator.API;
 using Grpc.Core;
 using Google.Hpe.Shared.V1;
-using Google.Hpe.Utility;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.KiwiEmulator.Audio
