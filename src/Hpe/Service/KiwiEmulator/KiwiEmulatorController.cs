@@ -15,7 +15,7 @@ using Google.Play.Games.Shared.Commands;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using AudioSessionState = Google.Hpe.Service.KiwiEmulator.Audio.AudioSessionState;
+using AudioSessionState = Google.Hpe.Service.V1.AudioSessionState;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {

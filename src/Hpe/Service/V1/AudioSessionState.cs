@@ -13,5 +13,11 @@ namespace Google.Hpe.Service.V1
 
         /// <summary>Whether the last attempt to connect to the session failed.</summary>
         public bool IsConnectionError() => StateCase == StateOneofCase.ConnectionError;
+
+        /// <summary>
+        /// Whether the host may drop its side of the session: it is connected, or its last
+        /// attempt failed, so that going back to uninitialized lets it connect again later.
+        /// </summary>
+        public bool IsReadyToDisconnect() => IsInitialized() || IsConnectionError();
     }
 }
