@@ -5,7 +5,6 @@ using Google.Hpe.Service.BsTrace;
 using Google.Hpe.Service.KiwiEmulator.Audio;
 using Google.Hpe.Service.KiwiEmulator.FileTransfer;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
-using Google.Hpe.Service.KiwiEmulator.SensorBridge;
 using Google.Hpe.Service.KiwiEmulator.Vm;
 using Google.Hpe.Service.Log;
 using Google.Hpe.Service.Networking.Gateway.v1;
@@ -15,7 +14,7 @@ using Google.Play.Games.Shared.Commands;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using AudioSessionState = Google.Hpe.Service.KiwiEmulator.Audio.AudioSessionState;
+using AudioSessionState = Google.Hpe.Service.V1.AudioSessionState;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {
