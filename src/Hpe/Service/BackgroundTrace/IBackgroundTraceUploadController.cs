@@ -1,4 +1,3 @@
-using Google.Hpe.Service.Runtime.Storage;
 using Google.Play.Games.Observables;
 using System.Collections.Generic;
 using System.Threading;

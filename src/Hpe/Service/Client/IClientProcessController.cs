@@ -1,6 +1,5 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
-using Google.Hpe.Service.Session;
 using Google.Hpe.Service.V1;
 using System.Threading.Tasks;
 

@@ -3,7 +3,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Scoping.Multimoduling;
 using Google.Hpe.Service.Launch;
-using Google.Hpe.Service.Runtime.Observable;
 using Google.Play.Games.Observables;
 using static Google.Hpe.Service.Runtime.RuntimeModuleState.Types;
 

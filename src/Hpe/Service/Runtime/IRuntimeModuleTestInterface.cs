@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Google.Hpe.Service.Runtime.Observable;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.Runtime;
