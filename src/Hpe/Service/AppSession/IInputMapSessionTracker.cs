@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 
 namespace Google.Hpe.Service.AppSession
 {
+    using InputMap = Google.Hpe.Shared.V1.InputMap;
     /// <summary>
     /// Dispose the tracker once its session ends.
     /// </summary>
