@@ -57,7 +57,7 @@ public sealed class ScopeBuilder
         BuiltScopedEntity<TValue>.CreateProvided(Plan, (v, _) => Task.FromResult(provide()));
 
     /// <summary>A scoped value, active while everything is, whose value <paramref name="provide"/> computes on activation.</summary>
-    public BuiltScopedEntity<TValue> AsyncProvide<TValue>(Func<CancellationToken, Task<TValue>> provide) =>
+    public BuiltScopedEntity<TValue> AsyncProvide<TValue>(ScopedAsyncProvider<TValue> provide) =>
         BuiltScopedEntity<TValue>.CreateProvided(Plan, (v, ct) => provide(ct));
 
     /// <summary>
