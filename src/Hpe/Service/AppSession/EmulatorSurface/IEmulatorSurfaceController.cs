@@ -1,6 +1,5 @@
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.AndroidUsers.API;

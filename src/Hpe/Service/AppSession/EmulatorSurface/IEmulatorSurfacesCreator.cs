@@ -1,6 +1,5 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.KiwiEmulator;
-using Google.Hpe.Service.Metrics;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.AndroidUsers.API;
