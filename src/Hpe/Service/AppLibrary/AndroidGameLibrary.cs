@@ -42,6 +42,7 @@ using Google.Play.Games.Service.UI;
 using Google.Play.Games.Utils;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
 using ScreenAspectRatio = Google.Hpe.Shared.V1.ScreenAspectRatio;
+using AutoFactory = Google.Play.Games.Utils.AutoFactory;
 
 namespace Google.Hpe.Service.AppLibrary
 {
