@@ -18,6 +18,14 @@ namespace Google.Hpe.Service.AppLibrary {
     Task<bool> UninstallAsync(UninstallGameRequest request);
 
     /// <summary>
+    /// Launches this particular installed app.
+    /// </summary>
+    /// <param name="request">Contains extraInputs</param>
+    /// <param name="forceLaunch">Optional bool, true to cancel any pending uninstalls, configs...</param>
+    /// <returns>Whether the user has initiated launch, and the request is valid.</returns>
+    Task<bool> LaunchAsync(LaunchGameRequest request, bool forceLaunch = false);
+
+    /// <summary>
     /// Factory interface that creates the instance of SingleAppController.
     /// </summary>
     public interface IFactory {
