@@ -40,6 +40,17 @@ namespace Google.Hpe.Service
     [Import(typeof(IIpcServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.GoogleDesktopServices.IGoogleDesktopServicesServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.Identity.IIdentityServiceProvider))]
+    [Import(typeof(Phenotype.IPhenotypeModuleServiceProvider))]
+    [Import(typeof(BackgroundWork.IBackgroundWorkServiceProvider))]
+    [Import(typeof(Google.Play.Games.SystemTaskScheduler.ISystemTaskSchedulerServiceProvider))]
+    [Import(typeof(Perfetto.IPerfettoServiceProvider))]
+    [Import(typeof(NetworkHealthcheck.INetworkHealthcheckServiceProvider))]
+    [Import(typeof(Adb.IAdbServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.Encryption.IEncryptionServiceProvider))]
+    [Import(typeof(Accounts.Auth.IAuthServiceProvider))]
+    [Import(typeof(Client.IClientServiceProvider))]
+    [Import(typeof(Security.ISecurityServiceProvider))]
+    [Import(typeof(ToastNotifications.IToastNotificationsServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

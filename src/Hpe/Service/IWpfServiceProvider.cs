@@ -19,6 +19,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IStageManager), typeof(StageManager))]
     [Singleton(typeof(SystemCompatibilityCheckerModule))]
     [Singleton(typeof(IThemeResources), typeof(ThemeResources))]
+    [Singleton(typeof(IThemeModule), typeof(ThemeModule))]
     [Singleton(typeof(IDialogService), typeof(DialogService))]
     [Singleton(typeof(INotificationService), typeof(NotificationService))]
     [Singleton(typeof(ProgramLauncher))]

@@ -5,10 +5,11 @@ using HpSettings = Google.Hpe.Service.Properties.Settings;
 namespace Google.Hpe.Service.Util
 {
     /// <summary>
-    /// Registrations of the service's utilities: the log directory.
+    /// Registrations of the service's utilities: the log directory and the HTTP request manager.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ILogDirectory), Factory = nameof(CreateLogDirectory))]
+    [Singleton(typeof(IHttpRequestManager), typeof(HttpRequestManager))]
     public interface IServiceUtilServiceProvider
     {
         public static ILogDirectory CreateLogDirectory(IBattlestarEnvironment battlestarEnvironment) =>
