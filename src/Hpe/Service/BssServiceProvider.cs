@@ -51,6 +51,12 @@ namespace Google.Hpe.Service
     [Import(typeof(Client.IClientServiceProvider))]
     [Import(typeof(Security.ISecurityServiceProvider))]
     [Import(typeof(ToastNotifications.IToastNotificationsServiceProvider))]
+    [Import(typeof(KiwiEmulator.Audio.IAudioServiceProvider))]
+    [Import(typeof(AppSession.IAppSessionServiceProvider))]
+    [Import(typeof(SecureEnv.ISecureEnvServiceProvider))]
+    [Import(typeof(Internal.IInternalServiceProvider))]
+    [Import(typeof(Accounts.Logging.IAccountsLoggingServiceProvider))]
+    [Import(typeof(AppLibrary.IAppLibraryServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

@@ -5,11 +5,12 @@ using HpSettings = Google.Hpe.Service.Properties.Settings;
 namespace Google.Hpe.Service.Util
 {
     /// <summary>
-    /// Registrations of the service's utilities: the log directory and the HTTP request manager.
+    /// Registrations of the service's utilities: the log directory, the HTTP request manager and DNS.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ILogDirectory), Factory = nameof(CreateLogDirectory))]
     [Singleton(typeof(IHttpRequestManager), typeof(HttpRequestManager))]
+    [Singleton(typeof(IDnsWrapper), typeof(DnsWrapper))]
     public interface IServiceUtilServiceProvider
     {
         public static ILogDirectory CreateLogDirectory(IBattlestarEnvironment battlestarEnvironment) =>
