@@ -57,6 +57,7 @@ namespace Google.Hpe.Service
     [Import(typeof(Internal.IInternalServiceProvider))]
     [Import(typeof(Accounts.Logging.IAccountsLoggingServiceProvider))]
     [Import(typeof(AppLibrary.IAppLibraryServiceProvider))]
+    [Import(typeof(Accounts.Identity.IAccountsIdentityServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
