@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Google.Hpe.Rpc;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Signals.V1;
