@@ -11,6 +11,7 @@ public enum Component : byte
     /// <summary>
     /// Bit flags, so sources can be combined; the byte backing limits values to eight bits.
     /// </summary>
+    Unspecified = 0,
     Service = 1,
     Emulator = 2,
     Client = 4,

@@ -13,7 +13,7 @@ namespace Google.Hpe.Service.Security.Signals
         /// <summary>
         /// Converts a <see cref="Component"/> to an 'zone id'.
         /// </summary>
-        public static int ConvertComponentToZoneId(Component component)
+        public static int ConvertComponentToZoneId(this Component component)
         {
             // Ids 1 to 4 must stay in step with ConvertZoneIdToComponent so the two conversions
             // round-trip.
@@ -38,7 +38,7 @@ namespace Google.Hpe.Service.Security.Signals
         /// <summary>
         /// Converts a "zone" integer to a <see cref="Component"/>.
         /// </summary>
-        public static Component ConvertZoneIdToComponent(int zone)
+        public static Component ConvertZoneIdToComponent(this int zone)
         {
             switch (zone)
             {
