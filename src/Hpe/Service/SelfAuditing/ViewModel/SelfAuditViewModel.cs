@@ -173,7 +173,7 @@ namespace Google.Hpe.Service.SelfAuditing.ViewModel
         private List<TestOutcome> GetTestOutcomes()
         {
             return ResultsViewModel.AuditStateList
-                .Where(entry => TestStatus.None != entry.ResultStatus)
+                .Where(entry => TestStatus.Untested != entry.ResultStatus)
                 .Select(TranslateSelfAuditViewEntryToTestOutcome)
                 .ToList();
         }

@@ -1,7 +1,9 @@
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Google.Play.Games.Logging;
+using Microsoft.Win32;
 
 namespace Google.Play.Games.Service.UI;
 
@@ -46,6 +48,34 @@ public sealed class DialogService : IDialogService
         }
 
         return _dispatcher.InvokeAsync(() => ShowOnMainThread(model, cancellationToken)).Task;
+    }
+
+    /// <inheritdoc />
+    public Task<string?> ShowSaveFileDialogAsync(SaveFileDialogContext context)
+    {
+        if (!Enabled)
+        {
+            _log.Info($"Not showing save dialog '{context.Title}': dialogs are disabled.");
+            return Task.FromResult<string?>(null);
+        }
+
+        return _dispatcher.InvokeAsync(() => ShowSaveFileDialog(context)).Task;
+    }
+
+    private static string? ShowSaveFileDialog(SaveFileDialogContext context)
+    {
+        // The dialog opens in the given folder only if it exists, so it is made first.
+        Directory.CreateDirectory(context.InitialDirectory);
+        var dialog = new SaveFileDialog
+        {
+            Title = context.Title,
+            InitialDirectory = context.InitialDirectory,
+            DefaultExt = context.DefaultExtension,
+            AddExtension = context.AddExtension,
+            OverwritePrompt = context.OverwritePrompt,
+        };
+        var saved = context.Owner is null ? dialog.ShowDialog() : dialog.ShowDialog(context.Owner);
+        return saved == true ? dialog.FileName : null;
     }
 
     private static DialogOutcome ShowOnMainThread(DialogModel model, CancellationToken cancellationToken)

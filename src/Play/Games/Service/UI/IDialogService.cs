@@ -20,4 +20,10 @@ public interface IDialogService
     /// <param name="model">The dialog's content.</param>
     /// <param name="cancellationToken">Closes the dialog when cancelled.</param>
     Task<DialogOutcome> ShowThemedDialogAsync(DialogModel model, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Asks the user where to save a file; completes with the chosen path, or null when the dialog
+    /// was cancelled or dialogs are disabled.
+    /// </summary>
+    Task<string?> ShowSaveFileDialogAsync(SaveFileDialogContext context);
 }
