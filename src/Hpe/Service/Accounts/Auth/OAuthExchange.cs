@@ -156,7 +156,7 @@ namespace Google.Hpe.Service.Accounts.Auth
             }
             // Only top-level keys are listed; nested objects and arrays show only their token
             // type. A handler returning null falls back to the default placeholder.
-            var jsonShapeParts = jsonObject.Select(keyValuePair => keyValuePair.Key + ":" +
+            var jsonShapeParts = jsonObject.Select((KeyValuePair<string, JToken> keyValuePair) => keyValuePair.Key + ":" +
                 (keyValueHandler?.Invoke(keyValuePair) ?? DefaultJsonShapePlaceholder(keyValuePair.Value)));
             // Triple braces emit literal braces around the joined parts, e.g. "{access_token:[120
             // chars],expires_in:#}".
