@@ -13,7 +13,7 @@ namespace Google.Hpe.Scoping;
 /// <see cref="OnInvalidated"/> and <see cref="OnInvalidatedAsync"/> run.
 /// </para>
 /// </summary>
-public class Scope : ScopeHostBase, IScope
+public class Scope : ScopeHostBase, IScope, IScopeGenerator
 {
     private readonly object _sync = new();
     private readonly List<Scope> _dependencies = new();
@@ -28,6 +28,7 @@ public class Scope : ScopeHostBase, IScope
     private bool _wasActive;
     private IScopeInvalidationReason? _invalidationReason;
     private Scope? _invalidationCause;
+    private GeneratedScope? _generatedScope;
 
     /// <summary>Creates a pending scope; it starts when a host adopts it.</summary>
     /// <param name="name">Name for logs; the type name when null.</param>
@@ -115,6 +116,44 @@ public class Scope : ScopeHostBase, IScope
     /// <inheritdoc />
     public void Invalidate<TReason>() where TReason : SingletonReason<TReason>, new() =>
         InvalidateCore(SingletonReason<TReason>.Instance, null);
+
+    /// <inheritdoc />
+    async Task IScopeGenerator.GenerateAndDeactivateAsync(Func<GeneratedScope, Task> action)
+    {
+        GeneratedScope? previous;
+        lock (_sync)
+        {
+            previous = _generatedScope;
+        }
+
+        if (previous != null)
+        {
+            previous.Invalidate();
+            await previous.WaitForInvalidationAsync().ConfigureAwait(false);
+        }
+
+        var generated = new GeneratedScope($"{Name}.Generated");
+        lock (_sync)
+        {
+            _generatedScope = generated;
+        }
+
+        generated.AddDependency(this);
+        generated.Start();
+        _ = RunGeneratedAsync(generated, action);
+    }
+
+    private static async Task RunGeneratedAsync(GeneratedScope generated, Func<GeneratedScope, Task> action)
+    {
+        try
+        {
+            await action(generated).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            generated.InvalidateForFailure(e);
+        }
+    }
 
     /// <inheritdoc />
     public override string ToString() => $"{Name} ({LifeStage})";

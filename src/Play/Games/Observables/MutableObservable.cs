@@ -24,6 +24,8 @@ public class MutableObservable<T> : AsyncObservable<T>
     private volatile bool _isDeliveryPending;
     private volatile bool _isDelivering;
     private T _state;
+    private readonly Func<CancellationToken, Task>? _syncFunction;
+    private CancellationTokenSource? _syncCancellation;
 
     /// <param name="currentState">The first state; the default value means none yet.</param>
     /// <param name="syncRoot">A lock to share with other state, or null for an own one.</param>
@@ -38,6 +40,19 @@ public class MutableObservable<T> : AsyncObservable<T>
         _isDebugMessagingEnabled = isDebugMessagingEnabled;
         _writeBack = writeBack;
         _isPublishing = isPublishing;
+    }
+
+    /// <summary>
+    /// An observable kept up to date by <paramref name="syncFunction"/>, which commits to it: the function runs
+    /// while the observable has subscribers, from the first subscription until its token is cancelled when the
+    /// last subscriber leaves.
+    /// </summary>
+    /// <param name="currentState">The first state; the default value means none yet.</param>
+    /// <param name="syncFunction">Commits the states to follow, until its token is cancelled.</param>
+    public MutableObservable(T currentState, Func<CancellationToken, Task> syncFunction)
+        : this(currentState)
+    {
+        _syncFunction = syncFunction;
     }
 
     public override object SyncRoot => _syncRoot;
@@ -88,6 +103,13 @@ public class MutableObservable<T> : AsyncObservable<T>
         lock (_syncRoot)
         {
             _listeners.Add(onState);
+            if (_syncFunction != null && _syncCancellation == null)
+            {
+                var cancellation = new CancellationTokenSource();
+                _syncCancellation = cancellation;
+                _ = Task.Run(() => _syncFunction(cancellation.Token));
+            }
+
             if (_isPublishing)
             {
                 onState(ReadState());
@@ -98,7 +120,11 @@ public class MutableObservable<T> : AsyncObservable<T>
         {
             lock (_syncRoot)
             {
-                _listeners.Remove(onState);
+                if (_listeners.Remove(onState) && _listeners.Count == 0 && _syncCancellation != null)
+                {
+                    _syncCancellation.Cancel();
+                    _syncCancellation = null;
+                }
             }
         });
     }

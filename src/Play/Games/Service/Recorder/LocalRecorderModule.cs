@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using Google.Hpe.Scoping;
+using Google.Hpe.Service.Accounts;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.Recorder.API;
@@ -33,6 +34,10 @@ public sealed class LocalRecorderModule : IRecorderModule
 
     /// <inheritdoc />
     public IRecorderLogger GlobalRecorderLogger => _globalRecorderLogger;
+
+    /// <inheritdoc />
+    /// <remarks>Its events are recorded as the global logger's are.</remarks>
+    public IRecorderLogger GetAccountRecorderLogger(IAccountController account) => new LocalRecorderLogger(this);
 
     /// <summary>Whether <see cref="ShutDownRecorder"/> was called.</summary>
     internal bool IsShutDown => Volatile.Read(ref _shutDown) != 0;

@@ -1,4 +1,5 @@
 using Google.Hpe.Scoping;
+using Google.Hpe.Service.Accounts;
 using Google.Play.Games.Metrics;
 
 namespace Google.Play.Games.Service.Recorder.API;
@@ -10,6 +11,9 @@ public interface IRecorderModule
 {
     /// <summary>The logger of events not tied to an account.</summary>
     IRecorderLogger GlobalRecorderLogger { get; }
+
+    /// <summary>The logger of events of <paramref name="account"/>.</summary>
+    IRecorderLogger GetAccountRecorderLogger(IAccountController account);
 
     /// <summary>
     /// Stops recording: events logged afterwards are dropped. Called once, as the service exits.
