@@ -13,7 +13,7 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
     {
         /// <summary>Gets the observable audio session state.</summary>
         /// <remarks>This observes the state of the IAudioControlController.</remarks>
-        IStateObservable<AudioSessionState> ObservableAudioSessionState { get; }
+        IStateObservable<Service.V1.AudioSessionState> ObservableAudioSessionState { get; }
 
         /// <summary>Initializes pertinent volume state from the emulator.</summary>
         /// <param name="guestDisplayId">Guest's display ID.</param>
