@@ -22,5 +22,14 @@ namespace Google.Hpe.Service.Emulator
 
         /// <summary>Whether the emulator is not running.</summary>
         public bool IsNotRunning() => StatusCase == StatusOneofCase.NotRunning;
+
+        /// <summary>Whether a GPU has been selected for the emulator.</summary>
+        public bool HasSelectedGpu() => SelectedGpu != null;
+
+        /// <summary>State of the Android system user (user id 0), or null before the guest reports it.</summary>
+        public Google.Hpe.Service.V1.AndroidUserState? SystemAndroidUserState() =>
+            AndroidUserStates.TryGetValue(SystemAndroidUserId, out var state) ? state : null;
+
+        private const long SystemAndroidUserId = 0;
     }
 }

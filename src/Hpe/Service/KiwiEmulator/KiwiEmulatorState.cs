@@ -19,5 +19,8 @@ namespace Google.Hpe.Service.KiwiEmulator
 
         /// <summary>Whether the emulator process is not running.</summary>
         public bool IsNotRunning() => StatusCase == StatusOneofCase.NotRunning;
+
+        /// <summary>Whether a GPU has been selected for the emulator.</summary>
+        public bool HasSelectedGpu() => SelectedGpu != null;
     }
 }

@@ -289,10 +289,12 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
 
             switch (result)
             {
-                case IVolumeConnectionManager.SetVolumeResult.Success:
-                case IVolumeConnectionManager.SetVolumeResult.ErrorInvalidState:
-                case IVolumeConnectionManager.SetVolumeResult.ErrorNoExistingConnection:
-                case IVolumeConnectionManager.SetVolumeResult.ErrorNoDeviceAvailable:
+                case IVolumeConnectionManager.SetVolumeResult.SuccessNoChange:
+                case IVolumeConnectionManager.SetVolumeResult.SuccessLevelChanged:
+                case IVolumeConnectionManager.SetVolumeResult.SuccessMuteStateChanged:
+                case IVolumeConnectionManager.SetVolumeResult.SuccessLevelAndMuteStateChanged:
+                case IVolumeConnectionManager.SetVolumeResult.ErrorInvalidVolumeLevel:
+                case IVolumeConnectionManager.SetVolumeResult.ErrorNotConnected:
                 {
                     // Clear any pending update from Windows to the current volume to avoid overriding
                     // the server-provided volume level.
@@ -496,14 +498,14 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
                 {
 
                     case IVolumeConnectionManager.ConnectionResult.Success:
-                    case IVolumeConnectionManager.ConnectionResult.ErrorAlreadyExists:
+                    case IVolumeConnectionManager.ConnectionResult.ErrorAlreadyConnected:
                     {
                         SynchronizeVolumeState();
                         return true;
                     }
-                    case IVolumeConnectionManager.ConnectionResult.ErrorNoDevicePresent:
-                    case IVolumeConnectionManager.ConnectionResult.ErrorNoSessionPresent:
-                    case IVolumeConnectionManager.ConnectionResult.ErrorGeneric:
+                    case IVolumeConnectionManager.ConnectionResult.ErrorNoDeviceConnected:
+                    case IVolumeConnectionManager.ConnectionResult.ErrorSessionNotFound:
+                    case IVolumeConnectionManager.ConnectionResult.ErrorWindowsException:
                     {
                         break;
                     }
@@ -627,12 +629,12 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
                         switch (connectionResult)
                         {
                             case IVolumeConnectionManager.ConnectionResult.Success:
-                            case IVolumeConnectionManager.ConnectionResult.ErrorAlreadyExists:
+                            case IVolumeConnectionManager.ConnectionResult.ErrorAlreadyConnected:
                             {
                                 acmState.Initialized = new Initialized();
                                 return true;
                             }
-                            case IVolumeConnectionManager.ConnectionResult.ErrorNoSessionPresent:
+                            case IVolumeConnectionManager.ConnectionResult.ErrorSessionNotFound:
                             {
                                 acmState.ConnectionError = new ConnectionError
                                 {
@@ -640,7 +642,7 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
                                 };
                                 return true;
                             }
-                            case IVolumeConnectionManager.ConnectionResult.ErrorGeneric:
+                            case IVolumeConnectionManager.ConnectionResult.ErrorWindowsException:
                             {
                                 acmState.ConnectionError = new ConnectionError
                                 {
@@ -648,7 +650,7 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
                                 };
                                 return true;
                             }
-                            case IVolumeConnectionManager.ConnectionResult.ErrorNoDevicePresent:
+                            case IVolumeConnectionManager.ConnectionResult.ErrorNoDeviceConnected:
                             {
                                 acmState.ConnectionError = new ConnectionError
                                 {
@@ -688,22 +690,22 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
             switch (result)
             {
                 case IVolumeConnectionManager.ConnectionResult.Success:
-                case IVolumeConnectionManager.ConnectionResult.ErrorAlreadyExists:
+                case IVolumeConnectionManager.ConnectionResult.ErrorAlreadyConnected:
                 {
                     _log.Info($"Connected to audio session successfully.");
                     break;
                 }
-                case IVolumeConnectionManager.ConnectionResult.ErrorNoSessionPresent:
+                case IVolumeConnectionManager.ConnectionResult.ErrorSessionNotFound:
                 {
                     _log.Error($"Failed to connect: connected audio session not found.");
                     break;
                 }
-                case IVolumeConnectionManager.ConnectionResult.ErrorGeneric:
+                case IVolumeConnectionManager.ConnectionResult.ErrorWindowsException:
                 {
                     _log.Error($"Failed to connect: Windows exception raised during connection.");
                     break;
                 }
-                case IVolumeConnectionManager.ConnectionResult.ErrorNoDevicePresent:
+                case IVolumeConnectionManager.ConnectionResult.ErrorNoDeviceConnected:
                 {
                     _log.Error($"No device connected, unable to connect.");
                     break;
