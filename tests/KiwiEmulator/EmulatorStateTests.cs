@@ -54,4 +54,17 @@ public class EmulatorStateTests
         Assert.False(new KiwiVmState { WindowState = new WindowState { Visibility = WindowState.Types.Visibility.Visible } }.IsWindowReady());
         Assert.True(new KiwiVmState { WindowState = new WindowState { Hwnd = 0x1234 } }.IsWindowReady());
     }
+
+    [Fact]
+    public void TheSystemAndroidUserIsUserZero()
+    {
+        var state = new EmulatorState();
+        Assert.Null(state.SystemAndroidUserState());
+
+        var systemUser = new AndroidUserState();
+        state.AndroidUserStates.Add(10, new AndroidUserState());
+        Assert.Null(state.SystemAndroidUserState());
+        state.AndroidUserStates.Add(0, systemUser);
+        Assert.Same(systemUser, state.SystemAndroidUserState());
+    }
 }
