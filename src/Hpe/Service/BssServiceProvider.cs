@@ -39,6 +39,7 @@ namespace Google.Hpe.Service
     [Import(typeof(IWpfServiceProvider))]
     [Import(typeof(IIpcServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.GoogleDesktopServices.IGoogleDesktopServicesServiceProvider))]
+    [Import(typeof(PcGameLibraryCommandHandler.AppUninstallerServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.Identity.IIdentityServiceProvider))]
     [Import(typeof(Phenotype.IPhenotypeModuleServiceProvider))]
     [Import(typeof(BackgroundWork.IBackgroundWorkServiceProvider))]
