@@ -41,9 +41,9 @@ public sealed class BuiltScopedEntity<T> : Scoped<T>
     }
 
     /// <summary>An entity whose value is <paramref name="value"/>, provided as soon as the plan has run.</summary>
-    internal static BuiltScopedEntity<T> CreateWithValue(ScopePlan plan, T value)
+    internal static BuiltScopedEntity<T> CreateWithValue(ScopePlan plan, T value, string? name = null)
     {
-        var entity = new BuiltScopedEntity<T>(plan.ScopeName, plan, null, null);
+        var entity = new BuiltScopedEntity<T>(name ?? plan.ScopeName, plan, null, null);
         entity.SetValue(value);
         plan.Attach(entity);
         return entity;

@@ -209,10 +209,14 @@ public class Scope : ScopeHostBase, IScope, IScopeGenerator
         return guardian.GetValue();
     }
 
-    /// <summary>Like <see cref="AddGuardiansAsync{T1}"/>, for two guardians.</summary>
-    protected async Task<(T1, T2)> AddGuardiansAsync<T1, T2>(Scoped<T1> guardian1, Scoped<T2> guardian2)
+    /// <summary>
+    /// Like <see cref="AddGuardiansAsync{T1}"/>, for two guardians, and <paramref name="otherGuardians"/> that carry
+    /// no value.
+    /// </summary>
+    protected async Task<(T1, T2)> AddGuardiansAsync<T1, T2>(
+        Scoped<T1> guardian1, Scoped<T2> guardian2, params IScope[] otherGuardians)
     {
-        await GuardAsync(guardian1, guardian2);
+        await GuardAsync(new IScope[] { guardian1, guardian2 }.Concat(otherGuardians).ToArray());
         return (guardian1.GetValue(), guardian2.GetValue());
     }
 

@@ -48,9 +48,12 @@ public sealed class ScopeBuilder
     public Task<TResult> BlockingReturn<TResult>(Func<TResult> call) =>
         ScopedCalls.ReturnAsync(Plan, (v, _) => Task.FromResult(call()));
 
-    /// <summary>A scoped value, active while everything is, whose value is <paramref name="value"/>.</summary>
-    public BuiltScopedEntity<TValue> JustProvide<TValue>(TValue value) =>
-        BuiltScopedEntity<TValue>.CreateWithValue(Plan, value);
+    /// <summary>
+    /// A scoped value, active while everything is, whose value is <paramref name="value"/>; <paramref name="name"/>
+    /// names it in logs.
+    /// </summary>
+    public BuiltScopedEntity<TValue> JustProvide<TValue>(TValue value, string? name = null) =>
+        BuiltScopedEntity<TValue>.CreateWithValue(Plan, value, name);
 
     /// <summary>A scoped value, active while everything is, whose value <paramref name="provide"/> computes on activation.</summary>
     public BuiltScopedEntity<TValue> BlockingProvide<TValue>(ScopedProvider<TValue> provide) =>
