@@ -2,6 +2,7 @@ using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Accounts.Storage;
 using Google.Play.Games.Encryption;
 using Google.Play.Games.Service.Recorder;
+using Google.Hpe.Service.Tests.Support;
 using Xunit;
 using Store = Google.Play.Games.DataStore.DataStore;
 
@@ -48,20 +49,4 @@ public sealed class AccountsStorageTests : IDisposable
 
     private AccountsStorage Open(IByteEncryptionManager encryption) =>
         new(new Store(_folder), null!, new LocalRecorderModule(), encryption);
-
-    /// <summary>Encrypts under a key held in memory (the key file of the program is protected by Windows).</summary>
-    private sealed class KeyedEncryption : IByteEncryptionManager
-    {
-        private readonly EncryptionManager _manager;
-
-        public KeyedEncryption(byte[] key) => _manager = new EncryptionManager(key);
-
-        public void Initialize()
-        {
-        }
-
-        public byte[] Encrypt(byte[] data) => _manager.Encrypt(data);
-
-        public byte[] Decrypt(byte[] data) => _manager.Decrypt(data);
-    }
 }

@@ -1,6 +1,7 @@
 using Google.Hpe.Service.AndroidUsers;
 using Google.Play.Games.Encryption;
 using Google.Play.Games.Service.AndroidUsers.API;
+using Google.Hpe.Service.Tests.Support;
 using Xunit;
 using Store = Google.Play.Games.DataStore.DataStore;
 
@@ -51,21 +52,5 @@ public sealed class AndroidUsersStorageTests : IDisposable
 
         var otherKey = new KeyedEncryption(EncryptionManager.GenerateKey());
         Assert.Empty(new AndroidUsersStorage.Factory(new Store(_folder)).Create(otherKey).Load().AndroidUsers);
-    }
-
-    /// <summary>Encrypts under a key held in memory (the key file of the program is protected by Windows).</summary>
-    private sealed class KeyedEncryption : IByteEncryptionManager
-    {
-        private readonly EncryptionManager _manager;
-
-        public KeyedEncryption(byte[] key) => _manager = new EncryptionManager(key);
-
-        public void Initialize()
-        {
-        }
-
-        public byte[] Encrypt(byte[] data) => _manager.Encrypt(data);
-
-        public byte[] Decrypt(byte[] data) => _manager.Decrypt(data);
     }
 }
