@@ -1,7 +1,6 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.AppSession;
-using Google.Hpe.Service.BS2.Gateway;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.Feedback;
 using Google.Hpe.Service.Util;
@@ -333,7 +332,7 @@ namespace Google.Hpe.Service.AppSession
 		/// <summary>
 		/// Get an app if it's currently installed.
 		/// </summary>
-		public App GetInstalledApp(AndroidApps apps, string packageName)
+		public V1.App GetInstalledApp(AndroidApps apps, string packageName)
 		{
 			return apps?.InstalledApps?.FirstOrDefault(app => app.PackageName.Equals(packageName));
 		}

@@ -6,6 +6,7 @@ using Google.Hpe.Service.AppSession.EmulatorSurface;
 using Google.Hpe.Service.BackgroundTrace;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.V1;
+using Google.Hpe.Shared.V1;
 using Google.Play.Games.Observables;
 
 

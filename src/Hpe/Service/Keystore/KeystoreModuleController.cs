@@ -33,7 +33,7 @@ namespace Google.Hpe.Service.Keystore
         IKeystoreModuleController,
         IKeystoreModuleDebugInterface
     {
-        [AutoFactory.AutoFactory]
+        [AutoFactory]
         public KeystoreModuleController(
             [Injected] IDataStore dataStore,
             [Injected] IGatewayClientModule gatewayClientModule,

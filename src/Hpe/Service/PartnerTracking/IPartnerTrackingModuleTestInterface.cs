@@ -1,5 +1,4 @@
 using Google.Hpe.Scoping;
-using Google.Hpe.Service.Store;
 using System.Threading.Tasks;
 
 namespace Google.Hpe.Service.PartnerTracking;

@@ -1,4 +1,3 @@
-using Google.Hpe.Service.Flags;
 using Google.Hpe.Shared.V1;
 using Google.Play.Games.Metrics;
 

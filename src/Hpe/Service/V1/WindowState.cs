@@ -13,6 +13,11 @@ namespace Google.Hpe.Service.V1
         public bool IsVisible() => Visibility == Types.Visibility.Visible;
 
         /// <summary>
+        /// Whether the window reports a mode at all (anything but unspecified).
+        /// </summary>
+        public bool IsModeKnown() => Mode != Types.Mode.Unspecified;
+
+        /// <summary>
         /// The window handle as a native pointer (<see cref="IntPtr.Zero"/> when none is known).
         /// </summary>
         public IntPtr GetHwndAsPtr() => new IntPtr(Hwnd);

@@ -143,7 +143,7 @@ namespace Google.Hpe.Service.AppSession.EmulatorSurface
             var emulatorReadyController = await AddGuardiansAsync(_emulatorController.GetEmulatorReadyScope());
 
             _audioController = await AddGuardiansAsync(
-                _kiwiEmulatorModule.RequestController.GetAvailableAudioController(recordMetrics: false));
+                _kiwiEmulatorModule.RequestController.GetAvailableAudioController(onlyCard0: false));
             _emulatorSurfaceRequestsController =
                 await AddGuardiansAsync(emulatorReadyController.GetSurfaceRequestsController());
             _kiwiEmulatorModule.KiwiVmDisplayStateReceived +=

@@ -23,7 +23,6 @@ using Google.Hpe.Service.KiwiEmulator.Window;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
-using static Google.Hpe.Service.KiwiEmulator.ProtoExtensions;
 using AndroidDisplayMetadata = Google.Hpe.Service.V1.AndroidDisplayMetadata;
 using AndroidDisplaySettings = Google.Hpe.Service.V1.AndroidDisplaySettings;
 using AndroidDisplays = Google.Hpe.Service.V1.AndroidDisplays;
@@ -75,7 +74,7 @@ public sealed class LegacyEmulatorSurfaceScope : Scope, IEmulatorSurfaceControll
         // The factory reads _emulatorController, _emulatorSurfaceRequestsController,
         // _audioControlController and _backgroundTraceController, which are only assigned in
         // OnActivatingAsync, so the controller can only be built once this scope is active.
-        _surfaceReadyControllerScope = WhenActive().BlockingProvide(() =>
+        _surfaceReadyControllerScope = WhenActive().BlockingProvide<IEmulatorSurfaceReadyController>(() =>
             new LegacyEmulatorSurfaceReadyController(
                 _kiwiEmulatorModule, _emulatorController, Require.NotNull(recorderLogger), _flags, systemEventsListener,
                 _emulatorSurfaceRequestsController, _audioControlController, _emulatorSurfaceState, battlestarEnvironment,
