@@ -192,7 +192,7 @@ namespace Google.Hpe.Service.InputMap
       {
          return new Service.Protos.PositionsByAspectRatio
          {
-            AspectRatio = posByRatio.AspectRatio,
+            AspectRatio = (Service.Protos.ScreenAspectRatio)posByRatio.AspectRatio,
             ControlPositions =
             {
                posByRatio.ControlPositions.Select(ConvertScreenPositionRatio),
