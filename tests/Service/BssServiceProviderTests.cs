@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Tests.Support;
+using Google.Play.Games.Service.UI;
 using Google.Play.Games.Service.Util;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -21,6 +22,7 @@ public class BssServiceProviderTests
                 HostStandIn.Replace(services);
                 services.AddSingleton(CallRecorder.Of<IExitService>());
                 services.AddSingleton(CallRecorder.Of<IStageManager>());
+                services.AddSingleton(CallRecorder.Of<IDialogService>());
                 replace?.Invoke(services);
             },
             new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),
@@ -32,11 +34,14 @@ public class BssServiceProviderTests
     {
         await using var provider = Create();
 
-        foreach (var serviceType in provider.Services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition))
+        foreach (var serviceType in provider.Services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition)
+                     .Distinct())
         {
             Assert.True(provider.IsService(serviceType), serviceType.FullName);
-            Assert.NotNull(typeof(BssServiceProvider).GetMethod(nameof(BssServiceProvider.GetService))!
-                .MakeGenericMethod(serviceType).Invoke(provider, null));
+            // Every registration of the type, not only the last: the eager services of a stage are many.
+            var all = (IEnumerable<object>)typeof(BssServiceProvider).GetMethod(nameof(BssServiceProvider.GetService))!
+                .MakeGenericMethod(typeof(IEnumerable<>).MakeGenericType(serviceType)).Invoke(provider, null)!;
+            Assert.Equal(provider.Services.Count(d => d.ServiceType == serviceType), all.Count(i => i != null));
         }
     }
 }

@@ -1,14 +1,17 @@
 using System.Reflection;
 using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Utils;
+using Google.Play.Games.Encryption;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
 /// Stand-ins for the host-facing services (Win32, WMI, the machine's install) that can't be had on Linux: a call on one
-/// throws, except that the environment's app data and log folders are one fresh temporary folder.
+/// throws, except that the environment's app data and log folders are one fresh temporary folder and the program is
+/// not installed.
 /// </summary>
 public class HostStandIn : DispatchProxy
 {
@@ -24,13 +27,18 @@ public class HostStandIn : DispatchProxy
         typeof(DispatchProxy).GetMethod(nameof(Create), Type.EmptyTypes)!
             .MakeGenericMethod(interfaceType, typeof(HostStandIn)).Invoke(null, null)!;
 
-    /// <summary>Registers a stand-in in place of each host-facing service.</summary>
+    /// <summary>
+    /// Registers a stand-in in place of each host-facing service, and an encryption under a key held in memory for
+    /// the storages that would protect their key file through Windows.
+    /// </summary>
     public static void Replace(IServiceCollection services)
     {
         foreach (var type in _hostServices)
         {
+            services.RemoveAll(type);
             services.AddSingleton(type, Of(type));
         }
+        services.AddSingleton<IByteEncryptionManager>(new KeyedEncryption(EncryptionManager.GenerateKey()));
     }
 
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
@@ -39,6 +47,11 @@ public class HostStandIn : DispatchProxy
             or "get_" + nameof(IBattlestarEnvironment.DefaultLogDir))
         {
             return _localAppDataDir ??= Directory.CreateTempSubdirectory().FullName;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.IsInstalled))
+        {
+            // The program is not installed on a test machine.
+            return false;
         }
         throw new PlatformNotSupportedException($"{targetMethod?.DeclaringType}.{targetMethod?.Name} is host-facing");
     }

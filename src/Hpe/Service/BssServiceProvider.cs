@@ -59,6 +59,13 @@ namespace Google.Hpe.Service
     [Import(typeof(Accounts.Logging.IAccountsLoggingServiceProvider))]
     [Import(typeof(AppLibrary.IAppLibraryServiceProvider))]
     [Import(typeof(Accounts.Identity.IAccountsIdentityServiceProvider))]
+    [Import(typeof(Errors.IErrorsServiceProvider))]
+    [Import(typeof(Accounts.Storage.IAccountsStorageServiceProvider))]
+    [Import(typeof(Accounts.IAccountsServiceProvider))]
+    [Import(typeof(UserSettings.IUserSettingsServiceProvider))]
+    [Import(typeof(SelfUpdate.ISelfUpdateServiceProvider))]
+    [Import(typeof(BsTrace.IBsTraceServiceProvider))]
+    [Import(typeof(BlueScreenMonitoring.IBlueScreenMonitoringServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

@@ -1,11 +1,17 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Launch;
 using Jab;
 
 namespace Google.Hpe.Service.ToastNotifications
 {
     /// <summary>
-    /// Registrations of the toast activation handlers: the default one and each typed one.
+    /// Registrations of the toast activation handlers (the default one and each typed one) and of the notifications'
+    /// state module, which starts with the <see cref="Runnable"/> stage.
     /// </summary>
     [ServiceProviderModule]
+    [Singleton(typeof(IToastNotificationStateModule), typeof(ToastNotificationStateModule))]
+    [Transient(typeof(IEagerService<Runnable>),
+        typeof(SelfStartingEagerService<Runnable, IToastNotificationStateModule>))]
     [Singleton(typeof(IDefaultToastActivationHandler), typeof(DefaultToastActivationHandler))]
     [Singleton(typeof(ITypedToastActivationHandler), typeof(GamesReinstallCompleteNotificationActivationHandler))]
     public interface IToastNotificationsServiceProvider

@@ -1,0 +1,18 @@
+using Google.Play.Games.Observables;
+using Jab;
+
+namespace Google.Hpe.Service.Errors
+{
+    /// <summary>
+    /// Registration of the program's error state: the error code that the sign-in last met, null while there is none.
+    /// </summary>
+    [ServiceProviderModule]
+    [Singleton(typeof(MutableObservable<ErrorCode>), Factory = nameof(CreateErrorState))]
+    public interface IErrorsServiceProvider
+    {
+        /// <summary>
+        /// The error state starts with no error.
+        /// </summary>
+        public static MutableObservable<ErrorCode?> CreateErrorState() => new(null);
+    }
+}
