@@ -4,7 +4,8 @@ using Jab;
 namespace Google.Hpe.Service.Errors
 {
     /// <summary>
-    /// Registration of the program's error state: the error code that the sign-in last met, null while there is none.
+    /// Registration of the program's error state: the error code that the sign-in last reported for the client to show,
+    /// null while there is none.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(MutableObservable<ErrorCode>), Factory = nameof(CreateErrorState))]
