@@ -4,7 +4,11 @@ namespace Google.Hpe.Scoping;
 /// A value bound to the life of a scope: it can be used (through <c>WhenActive</c>) while the scope is active.
 /// </summary>
 /// <typeparam name="T">Type of the value.</typeparam>
-public abstract class Scoped<T> : Scope
+/// <remarks>
+/// A scoped value is its own <see cref="IAdopted{T}"/>: one a host built with <c>WhenActive(...)</c> already lives
+/// and dies with that host, so its builder may keep it as the handle it invalidates early.
+/// </remarks>
+public abstract class Scoped<T> : Scope, IAdopted<Scoped<T>>
 {
     private static readonly Scoped<T> _invalidated = BuiltScopedEntity<T>.CreateInvalidated();
 
@@ -19,6 +23,9 @@ public abstract class Scoped<T> : Scope
 
     /// <summary>An invalidated scoped value, standing for "no value".</summary>
     public static new Scoped<T> Invalidated => _invalidated;
+
+    /// <inheritdoc />
+    Scoped<T> IAdopted<Scoped<T>>.Scope => this;
 
     /// <summary>The value; throws <see cref="ScopeInvalidatedException"/> if the scope never got one.</summary>
     internal T GetValue()

@@ -79,5 +79,11 @@ namespace Google.Hpe.Utils
             result = default!;
             return false;
         }
+
+        /// <summary>
+        /// Whether the task has completed successfully: false while it runs, and when it faulted or
+        /// was cancelled.
+        /// </summary>
+        public static bool IsSucceeded(this Task task) => task.IsCompletedSuccessfully;
     }
 }

@@ -89,7 +89,7 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
         {
             var systemUserClearerScope = Host(new AndroidUserClearer(_emulatorModule,
                 emulatorController));
-            if (await systemUserClearerScope.ClearAsync())
+            if (await systemUserClearerScope.ClearAsync(0))
             {
                 SetSystemUserReusability(SystemUserReusability.Empty);
             }
@@ -427,7 +427,7 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
     /// </summary>
     private void OnInternalStateReturn(object splitContextAsToken, object unusedReturnContext)
     {
-        using var _ = Lock.On(_androidUsersState.SyncRoot);
+        using var syncLock = Lock.On(_androidUsersState.SyncRoot);
 
         _androidUserScopes.TryRemove((AndroidUserToken)splitContextAsToken, out _);
     }

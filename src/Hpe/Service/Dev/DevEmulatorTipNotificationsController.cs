@@ -44,7 +44,7 @@ namespace Google.Hpe.Service.Dev
             // AllChangesOfAsync reports only changes of the mapped pair, so a notice appears once
             // per transition into starting or stopping, not on every state update while the flag
             // stays set.
-            await foreach (var (starting, stopping) in stateChangeEnumerable.AllChangesOfAsync(cancellationToken))
+            await foreach (var (_, (starting, stopping)) in stateChangeEnumerable.AllChangesOfAsync(cancellationToken))
             {
                 // Show startup tips on startup StateChange.
                 if (starting)

@@ -344,7 +344,7 @@ namespace Google.Hpe.Service.Dev
             try
             {
                 _log.Info($"Launching emulator");
-                bool success = await WhenActive(_emulatorModuleRef.Controller).AsyncReturn((c, _) => c.StartEmulatorAsync(forceClose: false));
+                bool success = await WhenActive(_emulatorModuleRef.Controller).AsyncReturn((c, _) => c.StartEmulatorAsync(show: false));
                 if (!success)
                 {
                     _log.Error($"Failed to launch emulator");
@@ -403,7 +403,7 @@ namespace Google.Hpe.Service.Dev
                 {
                     displayRatio = KiwiVmDisplayState.Types.DisplayRatio.Ratio16By9;
                 }
-                AndroidDisplay androidDisplay = new(displayRatio.ToKiwiDisplayRatio());
+                AndroidDisplay androidDisplay = new(displayRatio.ToKiwiDisplayRatio(), AndroidDisplay.Resolution.FullHD1080p);
                 _log.Info(
                     $"Showing emulator with aspect ratio {displayRatio}");
                 // The Android display size is set before the window is shown, so the window opens

@@ -1,4 +1,6 @@
 using Google.Hpe.Service.KiwiEmulator;
+using Google.Play.Games.Logging;
+using Google.Play.Games.Service.Phenotype;
 
 namespace Google.Hpe.Service.Emulator
 {
@@ -25,6 +27,32 @@ namespace Google.Hpe.Service.Emulator
 
         /// <summary>Whether a GPU has been selected for the emulator.</summary>
         public bool HasSelectedGpu() => SelectedGpu != null;
+
+        /// <summary>Whether the running emulator's launch configuration names a graphics stack.</summary>
+        public bool HasSelectedGraphicsStack() =>
+            Running?.LaunchConfig is { } config && config.GraphicsStack != LaunchConfiguration.Types.GraphicsStack.Unknown;
+
+        /// <summary>
+        /// Whether the emulator runs but was marked unhealthy before it finished booting (boot progress
+        /// below 100), so its Android users are probably stuck starting or stopping.
+        /// </summary>
+        public bool IsInUnhealthyStartState() =>
+            IsRunning() && IsFailure(Running.HealthStatus) && BootProgress < 100;
+
+        /// <summary>Whether the emulator is stopping after a launch that never came up (a bad launch).</summary>
+        public bool CouldNotStart() =>
+            IsStopping() && Stopping.SessionInfo?.Result == EmulatorSessionInfo.Types.EmulatorLaunchResult.BadLaunch;
+
+        /// <summary>
+        /// Registers the formatter that writes an <see cref="EmulatorState"/> passed to
+        /// <paramref name="logger"/> as indented JSON, one field a line.
+        /// </summary>
+        public static void AddLogFormatHandler(Logger logger) => logger.WithFormatHandler(LogFormatter);
+
+        private static readonly EmulatorStateFormatter LogFormatter = new();
+
+        private static bool IsFailure(HealthStatus status) =>
+            status is not (HealthStatus.Unknown or HealthStatus.NotReady or HealthStatus.Healthy);
 
         /// <summary>State of the Android system user (user id 0), or null before the guest reports it.</summary>
         public Google.Hpe.Service.V1.AndroidUserState? SystemAndroidUserState() =>

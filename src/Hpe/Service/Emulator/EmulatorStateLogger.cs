@@ -198,7 +198,7 @@ public sealed class EmulatorStateLogger
     {
         return state.IsRunningHealthy() &&
                (state.WindowState?.IsHwndFound() ?? false) &&
-               (state.SystemAndroidUserState() is not null and { DeviceId: > 0 }) &&
+               (state.SystemAndroidUserState() is not null and { PhoneskyReadinessState.DeviceId: > 0 }) &&
                (state.SystemAndroidUserState()?.RequiredPackagesRunning() ?? false) &&
                // Has any user with an account (either probably a player).
                state.AndroidUserStates.Values.Any(u => u.AndroidAccounts?.Accounts.Count == 1);

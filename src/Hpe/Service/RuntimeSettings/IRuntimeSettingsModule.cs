@@ -54,7 +54,7 @@ namespace Google.Hpe.Service.RuntimeSettings
         /// <summary>
         /// The refresh rate forced on the emulator, or null for none.
         /// </summary>
-        int? RefreshRateOverride { get; set; }
+        uint? RefreshRateOverride { get; set; }
 
         /// <summary>
         /// The graphics stack forced on the emulator.

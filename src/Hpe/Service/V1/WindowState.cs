@@ -16,5 +16,10 @@ namespace Google.Hpe.Service.V1
         /// The window handle as a native pointer (<see cref="IntPtr.Zero"/> when none is known).
         /// </summary>
         public IntPtr GetHwndAsPtr() => new IntPtr(Hwnd);
+
+        /// <summary>
+        /// Whether the window's handle has been found (a non-zero handle is reported).
+        /// </summary>
+        public bool IsHwndFound() => Hwnd != 0;
     }
 }

@@ -372,4 +372,10 @@ public enum BattlestarEventCode
 
     /// <summary>The feedback window was opened (<see cref="BssEventCode.LeFeedbackLaunch"/>).</summary>
     LeFeedbackLaunch = 326,
+
+    /// <summary>The mouse input mode was set from the tray icon menu; descriptor: the mode.</summary>
+    MouseInputModeSetFromMenu = 327,
+
+    /// <summary>The display ratio was set from the tray icon menu; descriptor: the ratio.</summary>
+    DisplayRatioSetFromMenu = 328,
 }

@@ -81,4 +81,9 @@ public static class MutableProtoObservableExtensions
     public static IStateObservable<TResult> Combine<T1, T2, TResult>(this IAsyncObservable<T1> source1,
         IAsyncObservable<T2> source2, Func<T1, T2, TResult> combiner) =>
         StandardOperators.Combine(source1, source2, combiner);
+
+    /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 3 sources.</summary>
+    public static IStateObservable<TResult> Combine<T1, T2, T3, TResult>(this IAsyncObservable<T1> source1,
+        IAsyncObservable<T2> source2, IAsyncObservable<T3> source3, Func<T1, T2, T3, TResult> combiner) =>
+        StandardOperators.Combine(source1, source2, source3, combiner);
 }

@@ -20,7 +20,7 @@ public sealed class Mutation : IDisposable
     }
 
     /// <summary>Whether disposing commits the changed copy; true unless set otherwise.</summary>
-    public void SetShouldCommit(bool shouldCommit) => _shouldCommit = shouldCommit;
+    public void SetShouldCommit(bool isCommitted) => _shouldCommit = isCommitted;
 
     public void Dispose()
     {
