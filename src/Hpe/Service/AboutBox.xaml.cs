@@ -137,7 +137,7 @@ namespace Google.Hpe.Service
             _selfUpdateModule.SelfUpdateController.PauseIdleUpdateChecks(_closedTokenSource.Token);
 
             // Begin checking for updates, if we are installed as a self-updating package.
-            _ = _selfUpdateModule.SelfUpdateController.CheckForUpdate();
+            _selfUpdateModule.SelfUpdateController.CheckForUpdate();
 
             // Started after CheckForUpdate so the first observed state reflects the check; the
             // task ends when the closed token is cancelled.
@@ -237,12 +237,12 @@ namespace Google.Hpe.Service
 
         private void _btnCheckForUpdate_Click(object sender, EventArgs e)
         {
-            _ = _selfUpdateModule.SelfUpdateController.CheckForUpdate();
+            _selfUpdateModule.SelfUpdateController.CheckForUpdate();
         }
 
         private void _btnDownload_Click(object sender, EventArgs e)
         {
-            _ = _selfUpdateModule.SelfUpdateController.StartUpdate();
+            _selfUpdateModule.SelfUpdateController.StartUpdate();
         }
 
         private void _btnRelaunch_Click(object sender, EventArgs e)
