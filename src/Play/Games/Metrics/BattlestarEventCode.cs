@@ -374,8 +374,8 @@ public enum BattlestarEventCode
     LeFeedbackLaunch = 326,
 
     /// <summary>The mouse input mode was set from the tray icon menu; descriptor: the mode.</summary>
-    MouseInputModeSetFromMenu = 327,
+    MouseInputModeSetFromMenu = 340,
 
     /// <summary>The display ratio was set from the tray icon menu; descriptor: the ratio.</summary>
-    DisplayRatioSetFromMenu = 328,
+    DisplayRatioSetFromMenu = 341,
 }
