@@ -652,7 +652,7 @@ namespace Google.Hpe.Service.TrayIcon
             try
             {
                 await WhenActive(_emulatorModule.Controller).AsyncCall(
-                    (c, _) => c.StartEmulatorAsync(waitForMainWindowVisible: true));
+                    (c, _) => c.StartEmulatorAsync(show: true));
             }
             catch (ScopeInvalidatedException e)
             {
