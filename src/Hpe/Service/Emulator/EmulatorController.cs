@@ -214,8 +214,11 @@ namespace Google.Hpe.Service.Emulator
 
             // Gives initialization at most 10 seconds; a timeout returns false, while invalidation
             // or a failed initialization throws from the wait.
-            if (!await _initializedSource.Task.WaitAsync(TimeSpan.FromSeconds(10),
-                InvalidationToken))
+            try
+            {
+                await _initializedSource.Task.WaitAsync(TimeSpan.FromSeconds(10), InvalidationToken);
+            }
+            catch (TimeoutException)
             {
                 return false;
             }
