@@ -66,6 +66,7 @@ namespace Google.Hpe.Service
     [Import(typeof(SelfUpdate.ISelfUpdateServiceProvider))]
     [Import(typeof(BsTrace.IBsTraceServiceProvider))]
     [Import(typeof(BlueScreenMonitoring.IBlueScreenMonitoringServiceProvider))]
+    [Import(typeof(RuntimeSettings.IRuntimeSettingsServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
