@@ -67,6 +67,7 @@ namespace Google.Hpe.Service
     [Import(typeof(BsTrace.IBsTraceServiceProvider))]
     [Import(typeof(BlueScreenMonitoring.IBlueScreenMonitoringServiceProvider))]
     [Import(typeof(RuntimeSettings.IRuntimeSettingsServiceProvider))]
+    [Import(typeof(Nexus.INexusServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

@@ -5,12 +5,15 @@ using HpSettings = Google.Hpe.Service.Properties.Settings;
 namespace Google.Hpe.Service.Util
 {
     /// <summary>
-    /// Registrations of the service's utilities: the log directory, the HTTP request manager and DNS.
+    /// Registrations of the service's utilities: the log directory, the HTTP request manager, DNS, and the
+    /// user activity monitor (which reads the last input time from Windows).
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ILogDirectory), Factory = nameof(CreateLogDirectory))]
     [Singleton(typeof(IHttpRequestManager), typeof(HttpRequestManager))]
     [Singleton(typeof(IDnsWrapper), typeof(DnsWrapper))]
+    [Singleton(typeof(IUserActivityDetector), typeof(UserActivityDetector))]
+    [Transient(typeof(IUserActivityMonitor), typeof(UserActivityMonitor))]
     public interface IServiceUtilServiceProvider
     {
         public static ILogDirectory CreateLogDirectory(IBattlestarEnvironment battlestarEnvironment) =>
