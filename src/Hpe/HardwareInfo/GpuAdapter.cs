@@ -44,6 +44,13 @@ public readonly record struct GpuAdapter
     /// <summary>The Nexus driver package (CAB) the installed driver ships; null or empty when it ships none.</summary>
     public string? NexusCabFile { get; init; }
 
+    /// <summary>
+    /// Whether the Nexus stack falls back to the bundled driver package for this adapter, as
+    /// <see cref="Nexus.GetCabPath"/> does when the driver ships no package.
+    /// </summary>
+    public GpuFallbackType FallbackType =>
+        string.IsNullOrEmpty(NexusCabFile) ? GpuFallbackType.BundledDriverPackage : GpuFallbackType.None;
+
     /// <summary>Whether the adapter is an Intel GPU.</summary>
     public bool IsIntel => VendorId == INTEL_VENDOR_ID;
 

@@ -43,6 +43,13 @@ public sealed class ScopeBuilder<T1, T2>
     public ScopeBuilder<T1, T2, THosted> Hosting<THosted>(Func<THosted> factory) =>
         new(Plan.WithHosted(factory));
 
+    /// <summary>
+    /// Creates an object from the two values with <paramref name="factory"/> when the scope of the work activates,
+    /// hosts it there and hands it on in place of the values.
+    /// </summary>
+    public ScopeBuilder<THosted> Hosting<THosted>(Func<T1, T2, THosted> factory) =>
+        new(Plan.WithHostedFromValues(v => factory((T1)v[0]!, (T2)v[1]!)));
+
     /// <summary>Runs <paramref name="call"/> in a scope of its own once active; awaiting the scope awaits the call.</summary>
     public BuiltScope AsyncCall(Func<CancellationToken, Task> call) =>
         BuiltScope.Create(Plan, (v, ct) => call(ct));

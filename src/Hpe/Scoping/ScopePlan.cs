@@ -47,14 +47,27 @@ internal sealed class ScopePlan
     /// The plan plus a step that creates an object with <paramref name="factory"/>, hosts it in the built scope
     /// (if it is <see cref="IScopeHosted"/>) and hands it on.
     /// </summary>
-    public ScopePlan WithHosted<T>(Func<T> factory)
+    public ScopePlan WithHosted<T>(Func<T> factory) => WithHosted(_ => factory(), keepValues: true);
+
+    /// <summary>
+    /// Like <see cref="WithHosted{T}(Func{T})"/>, with <paramref name="factory"/> made from the values gathered so
+    /// far; the hosted object is handed on in their place.
+    /// </summary>
+    public ScopePlan WithHostedFromValues<T>(Func<object?[], T> factory) => WithHosted(factory, keepValues: false);
+
+    private ScopePlan WithHosted<T>(Func<object?[], T> factory, bool keepValues)
     {
         return new ScopePlan(
             _host,
             _dependencies,
             _steps.Append((values, scope) =>
             {
-                var hosted = factory();
+                var hosted = factory(values.ToArray());
+                if (!keepValues)
+                {
+                    values.Clear();
+                }
+
                 if (hosted is IScopeHosted scopeHosted)
                 {
                     scope.Host(scopeHosted);

@@ -1,4 +1,5 @@
 using Google.Hpe.Scoping;
+using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.SystemCompatibility
 {
@@ -16,6 +17,12 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         /// <summary>Whether the controller logs its analyses; a quiet check turns it off.</summary>
         bool IsLoggingEnabled { get; set; }
+
+        /// <summary>
+        /// The latest compatibility result: the last analysis or hypervisor step of the controller; before any, a
+        /// result without an assessment.
+        /// </summary>
+        IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState { get; }
 
         /// <summary>The controller, available while the module is active.</summary>
         Scoped<ISystemCompatibilityController> GetController();

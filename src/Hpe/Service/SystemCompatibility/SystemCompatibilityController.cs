@@ -1,4 +1,6 @@
+using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Logging;
+using Google.Play.Games.Observables;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -17,11 +19,14 @@ namespace Google.Hpe.Service.SystemCompatibility
         private static readonly Logger _log = Logger.ForEnclosingType();
 
         private readonly ISystemCompatibilityModule _module;
+        private readonly MutableObservable<SystemCompatibilityResult> _state;
         private volatile Task _analysisLogging = Task.CompletedTask;
 
-        public SystemCompatibilityController(ISystemCompatibilityModule module)
+        public SystemCompatibilityController(ISystemCompatibilityModule module,
+            MutableObservable<SystemCompatibilityResult> state)
         {
             _module = module;
+            _state = state;
         }
 
         public Task<SystemCompatibilityResult> CheckCanLaunchAsync() =>
@@ -33,9 +38,14 @@ namespace Google.Hpe.Service.SystemCompatibility
             ISystemCompatibilityModule.SystemCompatibilityAnalysisStartOrigin origin)
         {
             // WMI blocks, so the analysis runs off the caller's thread.
-            var (hypervisorPresent, firmwareEnabled) = await Task.Run(
-                () => (IsHypervisorPresent(), IsProcessorFeaturePresent(PF_VIRT_FIRMWARE_ENABLED)));
-            var result = SystemCompatibilityResult.FromVirtualization(hypervisorPresent, firmwareEnabled);
+            var (hypervisorPresent, firmwareEnabled, systemSpec) = await Task.Run(
+                () => (IsHypervisorPresent(), IsProcessorFeaturePresent(PF_VIRT_FIRMWARE_ENABLED), ReadSystemSpec()));
+            var result = new SystemCompatibilityResult(
+                SystemCompatibilityResult.FromVirtualization(hypervisorPresent, firmwareEnabled).IncompatibilityReason)
+            {
+                Assessment = new HardwareAssessment { SystemSpec = systemSpec },
+            };
+            _state.Commit(result);
             if (_module.IsLoggingEnabled)
             {
                 _analysisLogging = Task.Run(() => _log.Info(
@@ -55,7 +65,12 @@ namespace Google.Hpe.Service.SystemCompatibility
             // installer and a restart, which this unelevated service can't do. So this only reports that the
             // hypervisor has to be turned on and Windows restarted.
             _log.Warn("The Windows hypervisor is not running; it must be turned on and Windows restarted");
-            return Task.FromResult(new SystemCompatibilityResult(IncompatibilityReason.RestartRequired));
+            var restartRequired = new SystemCompatibilityResult(IncompatibilityReason.RestartRequired)
+            {
+                Assessment = result.Assessment,
+            };
+            _state.Commit(restartRequired);
+            return Task.FromResult(restartRequired);
         }
 
         public Task WaitUntilAnalysisLoggingCompletesAsync() => _analysisLogging;
@@ -72,6 +87,57 @@ namespace Google.Hpe.Service.SystemCompatibility
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// The machine's memory, cores and slowest drive kind, from WMI; a part Windows doesn't tell stays 0 or
+        /// <see cref="DriveType.Unknown"/>.
+        /// </summary>
+        private static SystemSpec ReadSystemSpec()
+        {
+            long memoryBytes = 0;
+            int physicalCores = 0;
+            foreach (var computerSystem in Query("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
+            {
+                memoryBytes += Convert.ToInt64(computerSystem["TotalPhysicalMemory"] ?? 0L);
+            }
+            foreach (var processor in Query("SELECT NumberOfCores FROM Win32_Processor"))
+            {
+                physicalCores += Convert.ToInt32(processor["NumberOfCores"] ?? 0);
+            }
+            // MSFT_PhysicalDisk.MediaType: 3 is a hard disk, 4 a solid-state drive, anything else unspecified.
+            var driveTypes = Query("SELECT MediaType FROM MSFT_PhysicalDisk", @"root\Microsoft\Windows\Storage")
+                .Select(disk => Convert.ToInt32(disk["MediaType"] ?? 0) switch
+                {
+                    3 => DriveType.Hdd,
+                    4 => DriveType.Ssd,
+                    _ => DriveType.Unknown,
+                })
+                .ToList();
+            return new SystemSpec
+            {
+                SystemMemoryMb = (int)(memoryBytes / (1024 * 1024)),
+                NumPhysicalCores = physicalCores,
+                NumLogicalCores = Environment.ProcessorCount,
+                SlowestDriveType = driveTypes.Contains(DriveType.Hdd) ? DriveType.Hdd
+                    : driveTypes.Contains(DriveType.Ssd) ? DriveType.Ssd
+                    : DriveType.Unknown,
+            };
+        }
+
+        /// <summary>The objects a WMI query returns; none when WMI can't answer it.</summary>
+        private static List<ManagementBaseObject> Query(string query, string scope = @"root\cimv2")
+        {
+            try
+            {
+                using var searcher = new ManagementObjectSearcher(scope, query);
+                return searcher.Get().Cast<ManagementBaseObject>().ToList();
+            }
+            catch (Exception e) when (e is ManagementException or COMException or UnauthorizedAccessException)
+            {
+                _log.Warn($"WMI query failed ({query}): {e.Message}");
+                return new List<ManagementBaseObject>();
+            }
         }
 
         [DllImport("kernel32.dll")]

@@ -1,5 +1,6 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
+using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.SystemCompatibility
 {
@@ -11,10 +12,11 @@ namespace Google.Hpe.Service.SystemCompatibility
     {
         private readonly Scoped<ISystemCompatibilityController> _controller;
         private volatile bool _isLoggingEnabled = true;
+        private readonly MutableObservable<SystemCompatibilityResult> _state = new(SystemCompatibilityResult.Success);
 
         public SystemCompatibilityModule()
         {
-            _controller = WhenActive<ISystemCompatibilityController>(() => new SystemCompatibilityController(this));
+            _controller = WhenActive<ISystemCompatibilityController>(() => new SystemCompatibilityController(this, _state));
         }
 
         public bool IsLoggingEnabled
@@ -22,6 +24,8 @@ namespace Google.Hpe.Service.SystemCompatibility
             get => _isLoggingEnabled;
             set => _isLoggingEnabled = value;
         }
+
+        public IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState => _state.AsStateObservable;
 
         public Scoped<ISystemCompatibilityController> GetController() => _controller;
     }

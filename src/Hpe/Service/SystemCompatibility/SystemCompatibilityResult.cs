@@ -1,3 +1,4 @@
+using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using System.Threading.Tasks;
@@ -20,6 +21,9 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         /// <summary>Why the machine is incompatible; <see cref="SystemCompatibility.IncompatibilityReason.None"/> on success.</summary>
         public IncompatibilityReason IncompatibilityReason { get; }
+
+        /// <summary>What the analysis found about the machine's hardware; null when it was not assessed.</summary>
+        public HardwareAssessment? Assessment { get; init; }
 
         /// <summary>
         /// The result of the virtualization checks: a running hypervisor is enough (Windows then reports firmware

@@ -50,6 +50,11 @@ public static class RecorderLoggerExtensions
         recorder.LogInstantEvent(eventCode, details);
     }
 
+    /// <summary>Records <paramref name="eventCode"/> with <paramref name="value"/> as its descriptor.</summary>
+    public static void LogInstantEventWithDescriptor(this IRecorderLogger recorderLogger, BattlestarEventCode eventCode,
+        long value) =>
+        recorderLogger.LogInstantEventWithDescriptor(eventCode, value, recordDetails: null);
+
     /// <summary>Records the error event <paramref name="eventCode"/>; the error's code is its descriptor.</summary>
     public static void LogInstantEventWithDescriptor(this ISimpleRecorder recorder, BattlestarEventCode eventCode,
         int errorType, RecordDetails? details = null)

@@ -17,6 +17,8 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
     where T : class, IDeepCloneable<T>, new()
 {
     private IParentLink? _parent;
+    private readonly Action? _notifyStatePersisterCallback;
+    private readonly bool _enableSync;
 
     /// <param name="currentState">The first state; null means none yet.</param>
     /// <param name="syncRoot">A lock to share with other state, or null for an own one.</param>
@@ -29,6 +31,17 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
         bool externallySerialized = false, bool isPublishing = true)
         : base(currentState!, syncRoot, isDebugMessagingEnabled, externallySerialized, isPublishing)
     {
+    }
+
+    /// <param name="currentState">The first state; null means none yet.</param>
+    /// <param name="notifyStatePersisterCallback">Called after each commit, so a state persister learns that
+    /// the state changed and saves it; null for a state saved another way.</param>
+    /// <param name="enableSync">Whether commits are synced to the persister through the callback.</param>
+    public MutableProtoObservable(T? currentState, Action? notifyStatePersisterCallback, bool enableSync)
+        : this(currentState)
+    {
+        _notifyStatePersisterCallback = notifyStatePersisterCallback;
+        _enableSync = enableSync;
     }
 
     private MutableProtoObservable(object syncRoot) : base(null!, syncRoot)
@@ -165,6 +178,11 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
         {
             // The parent's commit reaches this observable's subscribers through the link.
             _parent.Write(state);
+        }
+
+        if (_enableSync)
+        {
+            _notifyStatePersisterCallback?.Invoke();
         }
     }
 

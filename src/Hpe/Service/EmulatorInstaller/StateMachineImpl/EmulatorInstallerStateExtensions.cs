@@ -42,7 +42,6 @@ public static class EmulatorInstallerStateExtensions
                 true,
             (EmulatorInstallerState.StageOneofCase.Idle, EmulatorInstallerState.StageOneofCase.Pending) => true,
             (EmulatorInstallerState.StageOneofCase.Idle, EmulatorInstallerState.StageOneofCase.Installed) => true,
-            (EmulatorInstallerState.StageOneofCase.Idle, EmulatorInstallerState.StageOneofCase.Canceled) => true,
 
             // RequireConsent -> Pending
             (EmulatorInstallerState.StageOneofCase.RequireConsent, EmulatorInstallerState.StageOneofCase.Pending) => true,

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Google.Hpe.Shared.V1;
+using Google.Play.Games.CrashReport;
 
 namespace Google.Play.Games.Service.CrashUploader.Api;
 
@@ -38,4 +40,13 @@ public interface IBssCrashReporter
 
     /// <summary>Records a crash report for <paramref name="e"/> without ending the process.</summary>
     void RecordSimulatedCrash(string comments, Exception e);
+
+    /// <summary>
+    /// The message that hands the crash handler's pipe, the product and the annotations of this
+    /// reporter to another process, so its crashes reach the same handler.
+    /// </summary>
+    CrashpadInitialization CreateCrashpadInitializationMessage();
+
+    /// <summary>The report counts of the crash database; null when they can't be read.</summary>
+    DatabaseStats? DumpStatus();
 }

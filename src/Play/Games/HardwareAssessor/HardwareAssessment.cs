@@ -1,0 +1,13 @@
+namespace Google.Play.Games.HardwareAssessor;
+
+/// <summary>
+/// What an assessment of the machine's hardware found; a part is null when it was not assessed.
+/// </summary>
+public sealed class HardwareAssessment
+{
+    /// <summary>The machine's hardware.</summary>
+    public SystemSpec? SystemSpec { get; init; }
+
+    /// <summary>The machine's tier.</summary>
+    public MachineTierAssessment? MachineTier { get; init; }
+}
