@@ -39,6 +39,13 @@ namespace Google.Hpe.Utils
         }
 
         /// <summary>
+        /// Waits for <paramref name="task"/> until <paramref name="cancellationToken"/> is cancelled, which throws
+        /// <see cref="OperationCanceledException"/>; the task itself goes on running.
+        /// </summary>
+        public static Task<T> WithCancellation<T>(this Task<T> task, CancellationToken cancellationToken) =>
+            task.WaitAsync(cancellationToken);
+
+        /// <summary>
         /// Waits for <paramref name="task"/> for at most <paramref name="timeout"/>: true if it
         /// completed in time (in any state; its result or exception stays on the task), false on
         /// timeout. The task itself goes on running. Throws <see cref="OperationCanceledException"/>

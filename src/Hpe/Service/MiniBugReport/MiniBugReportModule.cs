@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Google.Hpe.Scoping;
-using Google.Hpe.Service.Compatibility.Api;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.KiwiEmulator.Pcs;
 using Google.Hpe.Service.V1;

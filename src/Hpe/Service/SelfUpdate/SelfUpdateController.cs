@@ -238,7 +238,7 @@ namespace Google.Hpe.Service.SelfUpdate
                 if (eimState.StageCase is not EmulatorInstallerState.StageOneofCase.Ready)
                 {
                     _log.Info($"Emulator not installed. Manually updating via emulator installer");
-                    _emulatorInstallerModule.HandleUserInstallRequest(isForced: false);
+                    _emulatorInstallerModule.HandleUserInstallRequest(userRequestingRelaunch: false);
                     return;
                 }
             }

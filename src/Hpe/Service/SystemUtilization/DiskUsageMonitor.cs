@@ -11,10 +11,8 @@ using Google.Hpe.Service.Util;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.SystemNative;
 using Google.Hpe.Utils.Timing;
-using Google.Play.Games.Cli.Crashbacktrace;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
-using Google.Play.Games.Util.Timing;
 using JetBrains.Annotations;
 
 namespace Google.Hpe.Service.SystemUtilization;

@@ -372,4 +372,7 @@ public enum BattlestarEventCode
 
     /// <summary>The feedback window was opened (<see cref="BssEventCode.LeFeedbackLaunch"/>).</summary>
     LeFeedbackLaunch = 326,
+
+    /// <summary>The size of a monitored file or folder; descriptor: the artifact type, metric: size on disk in KB.</summary>
+    DiskUsage256kArtifactSize = 327,
 }

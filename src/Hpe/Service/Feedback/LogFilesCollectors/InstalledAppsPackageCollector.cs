@@ -6,18 +6,14 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Service.AppLibrary;
-using Google.Hpe.Service.Signals.Metrics;
-using Google.Hpe.Service.Signals.Util;
 using Google.Hpe.Utils;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
-using Google.Play.Games.Android.Utility;
 using Google.Play.Games.Feedback;
 using Google.Play.Games.Feedback.LogFilesCollectors;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Protobuf.WellKnownTypes;
-using Google.Type;
 
 namespace Google.Hpe.Service.Feedback.LogFilesCollectors
 {
