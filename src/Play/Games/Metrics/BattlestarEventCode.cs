@@ -375,4 +375,16 @@ public enum BattlestarEventCode
 
     /// <summary>The size of a monitored file or folder; descriptor: the artifact type, metric: size on disk in KB.</summary>
     DiskUsage256kArtifactSize = 327,
+
+    /// <summary>The emulator process's processor use; metric: percent of all logical processors.</summary>
+    KiwiProcessCpuUsage = 328,
+
+    /// <summary>The emulator process's memory use; metric: percent of the installed memory.</summary>
+    KiwiProcessMemoryUsage = 329,
+
+    /// <summary>The host's memory in use; metric: percent of the physical memory.</summary>
+    HostMemoryLoad = 330,
+
+    /// <summary>The free space of the drive holding the program's data; metric: MB.</summary>
+    HostFreeDiskSpace = 331,
 }
