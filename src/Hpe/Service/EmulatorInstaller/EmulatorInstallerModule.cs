@@ -1,5 +1,3 @@
-extern alias Shared;
-
 #nullable enable
 
 using System;
@@ -20,7 +18,7 @@ using Google.Play.Games.OmahaInteg;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
 using Google.Play.Games.Service.Recorder.API;
-using Shared::Google.Hpe.Shared.V1;
+using Google.Hpe.Shared.V1;
 using static Google.Hpe.Service.EmulatorInstaller.StateMachineImpl.EmulatorInstallerStateExtensions;
 
 namespace Google.Hpe.Service.EmulatorInstaller;
@@ -194,7 +192,7 @@ public class EmulatorInstallerModule
             _log.Info("Emulator already installed");
             // A staged Full variant without a Full current variant means the files are in place
             // but only take effect after a restart.
-            _state.TransitionToInstalled(needsRestart: !isCurrentlyInstalled);
+            _state.TransitionToInstalled(restartRequired: !isCurrentlyInstalled);
             _crashReporter.UpdateAnnotation(CrashAnnotation, "Full");
             _state.StartPublishing();
             return;

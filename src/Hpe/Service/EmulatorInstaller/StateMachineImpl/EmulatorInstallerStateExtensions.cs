@@ -143,7 +143,7 @@ public static class EmulatorInstallerStateExtensions
     /// field at its default rather than writing zero explicitly.
     /// </summary>
     public static void TransitionToFailed(this MutableProtoObservable<EmulatorInstallerState> obs,
-        EmulatorInstallerState.Types.Failed.Types.FailedReason reason, long? additionalCode = null)
+        EmulatorInstallerState.Types.Failed.Types.FailedReason reason = default, long? additionalCode = null)
     {
         RequireValidTransition(obs.GetCurrentState().StageCase, EmulatorInstallerState.StageOneofCase.Failed);
 
