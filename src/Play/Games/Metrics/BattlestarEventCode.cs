@@ -387,4 +387,10 @@ public enum BattlestarEventCode
 
     /// <summary>The free space of the drive holding the program's data; metric: MB.</summary>
     HostFreeDiskSpace = 331,
+
+    /// <summary>The mouse input mode was set from the tray icon menu; descriptor: the mode.</summary>
+    MouseInputModeSetFromMenu = 340,
+
+    /// <summary>The display ratio was set from the tray icon menu; descriptor: the ratio.</summary>
+    DisplayRatioSetFromMenu = 341,
 }
