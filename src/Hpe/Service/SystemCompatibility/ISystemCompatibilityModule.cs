@@ -1,4 +1,5 @@
 using Google.Hpe.Scoping;
+using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.SystemCompatibility
@@ -23,6 +24,9 @@ namespace Google.Hpe.Service.SystemCompatibility
         /// result without an assessment.
         /// </summary>
         IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState { get; }
+
+        /// <summary>The machine tier of the latest compatibility result; Unknown while none assessed it.</summary>
+        Tier AssessedMachineTier { get; }
 
         /// <summary>The controller, available while the module is active.</summary>
         Scoped<ISystemCompatibilityController> GetController();

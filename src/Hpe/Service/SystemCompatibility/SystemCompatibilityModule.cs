@@ -1,5 +1,6 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
+using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.SystemCompatibility
@@ -26,6 +27,9 @@ namespace Google.Hpe.Service.SystemCompatibility
         }
 
         public IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState => _state.AsStateObservable;
+
+        public Tier AssessedMachineTier =>
+            _state.GetCurrentState().Assessment?.MachineTier?.MachineTier ?? Tier.Unknown;
 
         public Scoped<ISystemCompatibilityController> GetController() => _controller;
     }
