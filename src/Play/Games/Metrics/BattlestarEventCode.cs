@@ -373,6 +373,21 @@ public enum BattlestarEventCode
     /// <summary>The feedback window was opened (<see cref="BssEventCode.LeFeedbackLaunch"/>).</summary>
     LeFeedbackLaunch = 326,
 
+    /// <summary>The size of a monitored file or folder; descriptor: the artifact type, metric: size on disk in KB.</summary>
+    DiskUsage256kArtifactSize = 327,
+
+    /// <summary>The emulator process's processor use; metric: percent of all logical processors.</summary>
+    KiwiProcessCpuUsage = 328,
+
+    /// <summary>The emulator process's memory use; metric: percent of the installed memory.</summary>
+    KiwiProcessMemoryUsage = 329,
+
+    /// <summary>The host's memory in use; metric: percent of the physical memory.</summary>
+    HostMemoryLoad = 330,
+
+    /// <summary>The free space of the drive holding the program's data; metric: MB.</summary>
+    HostFreeDiskSpace = 331,
+
     /// <summary>The mouse input mode was set from the tray icon menu; descriptor: the mode.</summary>
     MouseInputModeSetFromMenu = 340,
 

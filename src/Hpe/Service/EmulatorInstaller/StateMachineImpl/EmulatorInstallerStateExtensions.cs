@@ -42,7 +42,6 @@ public static class EmulatorInstallerStateExtensions
                 true,
             (EmulatorInstallerState.StageOneofCase.Idle, EmulatorInstallerState.StageOneofCase.Pending) => true,
             (EmulatorInstallerState.StageOneofCase.Idle, EmulatorInstallerState.StageOneofCase.Installed) => true,
-            (EmulatorInstallerState.StageOneofCase.Idle, EmulatorInstallerState.StageOneofCase.Canceled) => true,
 
             // RequireConsent -> Pending
             (EmulatorInstallerState.StageOneofCase.RequireConsent, EmulatorInstallerState.StageOneofCase.Pending) => true,
@@ -144,7 +143,7 @@ public static class EmulatorInstallerStateExtensions
     /// field at its default rather than writing zero explicitly.
     /// </summary>
     public static void TransitionToFailed(this MutableProtoObservable<EmulatorInstallerState> obs,
-        EmulatorInstallerState.Types.Failed.Types.FailedReason reason, long? additionalCode = null)
+        EmulatorInstallerState.Types.Failed.Types.FailedReason reason = default, long? additionalCode = null)
     {
         RequireValidTransition(obs.GetCurrentState().StageCase, EmulatorInstallerState.StageOneofCase.Failed);
 
