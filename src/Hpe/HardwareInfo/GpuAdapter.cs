@@ -35,6 +35,9 @@ public readonly record struct GpuAdapter
     /// <summary>The adapter's own video memory in bytes.</summary>
     public ulong DedicatedVideoMemory { get; init; }
 
+    /// <summary>The system memory in bytes set aside for the adapter alone.</summary>
+    public ulong DedicatedSystemMemory { get; init; }
+
     /// <summary>The Vulkan driver's view of the adapter; null when Vulkan doesn't report it.</summary>
     public VulkanDeviceProperties? DeviceProperties { get; init; }
 

@@ -56,5 +56,12 @@ public sealed class VulkanDeviceProperties
     }
 
     /// <summary>A Vulkan UUID (VK_UUID_SIZE bytes).</summary>
-    public sealed record VulkanUuid(byte[] Uuid);
+    public sealed record VulkanUuid(byte[] Uuid)
+    {
+        /// <summary>
+        /// The UUID as a JSON string of its bytes in lowercase hex, e.g. "00ff...", which holds no
+        /// comma, so it can stand in a comma-separated emulator argument.
+        /// </summary>
+        public string ToJson() => $"\"{Convert.ToHexString(Uuid).ToLowerInvariant()}\"";
+    }
 }

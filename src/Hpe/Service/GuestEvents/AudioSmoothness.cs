@@ -1,4 +1,3 @@
-using global::Hpe.Service.V1;
 using Google.Hpe.Utils;
 using Google.Play.Games.Metrics;
 

@@ -1,3 +1,4 @@
+using Google.Hpe.Service.KiwiEmulator.AdvancedSettings;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Observables;
 
@@ -71,6 +72,23 @@ namespace Google.Hpe.Service.RuntimeSettings
         /// null when none is scheduled.
         /// </summary>
         long? EarliestSecurityScanTimestampMs { get; set; }
+
+        /// <summary>
+        /// The VM shape the user picked for footprint control, or <see cref="VmShape.Unknown"/>
+        /// when none was.
+        /// </summary>
+        VmShape CurrentVmShape { get; }
+
+        /// <summary>
+        /// The vCPU count the picked VM shape gives on this host, or null when there is none.
+        /// </summary>
+        int? VcpuVmshape { get; }
+
+        /// <summary>
+        /// The guest memory cap in MB the picked VM shape gives on this host, or null when there
+        /// is none.
+        /// </summary>
+        int? MaxmemVmshape { get; }
 
         /// <summary>
         /// Whether the named Vulkan instance layer is enabled.

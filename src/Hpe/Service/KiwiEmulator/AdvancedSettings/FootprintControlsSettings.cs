@@ -1,8 +1,5 @@
 using System;
-using Google.Hpe.Service.KiwiEmulator.AdvancedSettings.PerformanceCenter.FootprintCenter;
-using Google.Hpe.Service.NodeLauncher.AdvancedSettings.PerformanceCenter;
 using Google.Hpe.Service.RuntimeSettings;
-using Google.Hpe.Service.SystemMonitor;
 using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;

@@ -50,7 +50,7 @@ namespace Google.Hpe.Service.KiwiEmulator.Pcs
             // Built before the controller so the collection exists before any message can arrive;
             // handler failures are logged under the AndroidUserState name.
             _androidUserStateReceivedHandlers =
-                new EventHandlerCollection<AndroidUserStateArgs>(async: true, owner: this, GetErrorCallback<AndroidUserState>());
+                new EventHandlerCollection<AndroidUserStateArgs>(true, this, GetErrorCallback<AndroidUserState>());
 
             // The session guid from settings is handed to the controller with the shared state
             // observable, so both sides see one state object.

@@ -14,7 +14,8 @@ internal static class DxgiAdapters
 
     /// <summary>One hardware adapter as DXGI describes it.</summary>
     internal sealed record Adapter(
-        string Description, uint VendorId, uint DeviceId, ulong DedicatedVideoMemory, long Luid, string DriverVersion);
+        string Description, uint VendorId, uint DeviceId, ulong DedicatedVideoMemory, long Luid, string DriverVersion,
+        ulong DedicatedSystemMemory);
 
     /// <summary>The hardware adapters, software ones (the Basic Render Driver) left out.</summary>
     internal static IReadOnlyList<Adapter> Read()
@@ -48,7 +49,7 @@ internal static class DxgiAdapters
                         : "";
                     adapters.Add(new Adapter(desc.Description, desc.VendorId, desc.DeviceId,
                         (ulong)desc.DedicatedVideoMemory, ((long)desc.LuidHighPart << 32) | desc.LuidLowPart,
-                        driverVersion));
+                        driverVersion, (ulong)desc.DedicatedSystemMemory));
                 }
                 finally
                 {

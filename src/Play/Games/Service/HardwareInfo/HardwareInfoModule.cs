@@ -156,6 +156,7 @@ public sealed class HardwareInfoModule : IHardwareInfoModule
                 DeviceId = a.DeviceId,
                 Luid = a.Luid,
                 DedicatedVideoMemory = a.DedicatedVideoMemory,
+                DedicatedSystemMemory = a.DedicatedSystemMemory,
                 DeviceProperties = vulkan,
                 Discrete = vulkan == null ? TriState.Unknown : vulkan.Discrete ? TriState.On : TriState.Off,
             };
