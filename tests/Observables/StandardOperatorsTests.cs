@@ -34,6 +34,24 @@ public class StandardOperatorsTests
     }
 
     [Fact]
+    public void SixSourceCombineSkippingUnchangedTellsOnlyNewCombinedStates()
+    {
+        var sources = Enumerable.Range(0, 6).Select(_ => new MutableObservable<int>(1)).ToArray();
+        var told = new List<int>();
+        var combined = StandardOperators.Combine(sources[0], sources[1], sources[2], sources[3], sources[4], sources[5],
+            (a, b, c, d, e, f) => (a + b + c + d + e + f) % 2, true);
+
+        using (combined.Subscribe(told.Add))
+        {
+            sources[0].Commit(3);
+            sources[5].Commit(2);
+            sources[1].Commit(5);
+        }
+
+        Assert.Equal(new[] { 0, 1 }, told);
+    }
+
+    [Fact]
     public async Task MapFollowsTheSource()
     {
         var source = new MutableObservable<int>(1);

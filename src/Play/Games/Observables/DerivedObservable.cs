@@ -9,12 +9,18 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
 {
     private readonly Source[] _sources;
     private readonly Func<object?[], T> _compute;
+    private readonly bool _skipUnchanged;
     private readonly object _syncRoot = new();
 
-    public DerivedObservable(Source[] sources, Func<object?[], T> compute)
+    /// <param name="skipUnchanged">
+    /// Whether a subscriber is spared a state equal to the last one it was told, as when a source
+    /// changes in a part the computation doesn't read.
+    /// </param>
+    public DerivedObservable(Source[] sources, Func<object?[], T> compute, bool skipUnchanged = false)
     {
         _sources = sources;
         _compute = compute;
+        _skipUnchanged = skipUnchanged;
     }
 
     public override object SyncRoot => _syncRoot;
@@ -38,6 +44,8 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
         var states = new object?[_sources.Length];
         var reported = new bool[_sources.Length];
         var subscriber = new object();
+        var told = false;
+        T lastTold = default!;
         var subscriptions = new List<IDisposable>();
         for (var i = 0; i < _sources.Length; i++)
         {
@@ -50,7 +58,15 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
                     reported[index] = true;
                     if (reported.All(r => r))
                     {
-                        onState(states.Any(ObservableUtil.IsDefault) ? default! : _compute(states));
+                        var result = states.Any(ObservableUtil.IsDefault) ? default! : _compute(states);
+                        if (_skipUnchanged && told && EqualityComparer<T>.Default.Equals(lastTold, result))
+                        {
+                            return;
+                        }
+
+                        told = true;
+                        lastTold = result;
+                        onState(result);
                     }
                 }
             }));

@@ -40,6 +40,24 @@ public static class StandardOperators
         new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6) },
             states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!));
 
+    /// <summary>
+    /// An observable of <paramref name="combiner"/> applied to the states of the 6 sources; with
+    /// <paramref name="skipUnchanged"/>, a subscriber is not told a combined state equal to the
+    /// last one it was told.
+    /// </summary>
+    public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, TResult>(
+        IAsyncObservable<T1> source1,
+        IAsyncObservable<T2> source2,
+        IAsyncObservable<T3> source3,
+        IAsyncObservable<T4> source4,
+        IAsyncObservable<T5> source5,
+        IAsyncObservable<T6> source6,
+        Func<T1, T2, T3, T4, T5, T6, TResult> combiner,
+        bool skipUnchanged) =>
+        new DerivedObservable<TResult>(new[] { DerivedObservable<TResult>.Source.Of(source1), DerivedObservable<TResult>.Source.Of(source2), DerivedObservable<TResult>.Source.Of(source3), DerivedObservable<TResult>.Source.Of(source4), DerivedObservable<TResult>.Source.Of(source5), DerivedObservable<TResult>.Source.Of(source6) },
+            states => combiner((T1)states[0]!, (T2)states[1]!, (T3)states[2]!, (T4)states[3]!, (T5)states[4]!, (T6)states[5]!),
+            skipUnchanged);
+
     /// <summary>An observable of <paramref name="combiner"/> applied to the states of the 12 sources.</summary>
     public static IStateObservable<TResult> Combine<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, TResult>(
         IAsyncObservable<T1> source1,
