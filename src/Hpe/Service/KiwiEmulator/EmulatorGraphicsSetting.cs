@@ -141,7 +141,7 @@ namespace Google.Hpe.Service.KiwiEmulator {
         private string GpuRequestedDriverUuid => RequestedGpu?.DeviceProperties?.UniqueIdentifier.DriverUuid.ToJson();
 
         // Path to the folder Nexus will use to create and read pipeline cache files
-        public string TextureCachePath { get; init; }
+        public string TextureCachePath { get; set; }
 
         // D3DKMT Dxgi Flip Model experiment setting enabled + detection through D3DKMT adapter check
         public bool DxgiFlipModelSupported { get; set; }

@@ -1,4 +1,3 @@
-using Google.Hpe.Play.Services;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Nexus;

@@ -1,5 +1,4 @@
 using Google.Hpe.HardwareInfo;
-using Google.Hpe.Play.Services;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.KiwiEmulator.Audio;

@@ -20,7 +20,6 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
-using Utils;
 using static Google.Hpe.Service.KiwiEmulator.IKiwiEmulatorConfiguration;
 using static Google.Hpe.Shared.V1.ExperimentFlagSnapshot.Types.Features.Types;
 

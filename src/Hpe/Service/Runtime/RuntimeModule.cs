@@ -20,7 +20,6 @@ using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
-using Google.Play.Games.Service.BattlestarEnvironment.API.Annotations;
 using Google.Play.Games.Service.CrashUploader.Api;
 using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.Phenotype;

@@ -55,7 +55,7 @@ namespace Google.Hpe.Service.RuntimeSettings
         /// <summary>
         /// The refresh rate forced on the emulator, or null for none.
         /// </summary>
-        int? RefreshRateOverride { get; set; }
+        uint? RefreshRateOverride { get; set; }
 
         /// <summary>
         /// The graphics stack forced on the emulator.
@@ -94,6 +94,11 @@ namespace Google.Hpe.Service.RuntimeSettings
         /// Whether the named Vulkan instance layer is enabled.
         /// </summary>
         bool IsVulkanInstanceLayerEnabled(string layerName);
+
+        /// <summary>
+        /// The names of the implicit Vulkan instance layers enabled for the emulator.
+        /// </summary>
+        IEnumerable<string> GetEnabledImplicitInstanceLayers();
 
         /// <summary>
         /// Enables or disables the named Vulkan instance layer.

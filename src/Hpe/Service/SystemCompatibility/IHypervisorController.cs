@@ -1,0 +1,13 @@
+using Google.Play.Games.HardwareAssessor;
+
+namespace Google.Hpe.Service.SystemCompatibility
+{
+    /// <summary>
+    /// The hypervisor the emulator VM runs on, as the compatibility checks found it.
+    /// </summary>
+    public interface IHypervisorController
+    {
+        /// <summary>The hypervisor enabled on this host.</summary>
+        HypervisorType EnabledHypervisorType { get; }
+    }
+}
