@@ -114,6 +114,13 @@ public static class Retriever
         }
     }
 
+    /// <summary>
+    /// Whether the emulator can snapshot its VM: the snapshot's encryption needs the CPU's AES
+    /// instructions.
+    /// </summary>
+    public static bool IsVmSnapshottingSupported(IHardwareCompatibilityLib hardwareCompatibilityLib) =>
+        hardwareCompatibilityLib.IsAesInstructionSetSupported();
+
     [DllImport("WinHvPlatform.dll")]
     private static extern int WHvGetCapability(
         int capabilityCode, out int capabilityBuffer, uint capabilityBufferSizeInBytes, out uint writtenSizeInBytes);
