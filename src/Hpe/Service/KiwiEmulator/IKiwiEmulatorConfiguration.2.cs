@@ -1,6 +1,10 @@
 namespace Google.Hpe.Service.KiwiEmulator
 {
-	partial interface IKiwiEmulatorConfiguration
+	/// <summary>
+	/// A configuration owns what it made for one launch (the shared memory of the process
+	/// invariants), released when the launch ends.
+	/// </summary>
+	partial interface IKiwiEmulatorConfiguration : System.IDisposable
 	{
 		/// <summary>
 		/// Graphics composition modes.
