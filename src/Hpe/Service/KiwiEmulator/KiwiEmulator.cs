@@ -1236,7 +1236,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                         currentEmulatorStartTaskSource);
                     return;
                 }
-                EmulatorStarted?.Invoke(this, new EmulatorStartedArgs(WillRestore: willRestore));
+                EmulatorStarted?.Invoke(this, new EmulatorStartedArgs(fromSnapshot: willRestore));
 
                 _log.Info($"marking the emulator process as running.");
                 // The Running transition and the successful start result happen together inside
@@ -2182,7 +2182,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
                 if(processExitCode is { } exitCode)
                 {
-                    _kiwiEmulatorSnapshotController.HandleEmulatorExit(exitMethod: exitMethod, procExitCode: exitCode);
+                    _kiwiEmulatorSnapshotController.HandleEmulatorExit(exitMethod: exitMethod, exitCode: exitCode);
                 }
             }
 
