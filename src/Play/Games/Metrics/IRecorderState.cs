@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Google.Play.Games.Metrics;
 
 /// <summary>
-/// The state the recorder adds to every record it sends, such as the test codes of the
-/// experiments this install takes part in.
+/// The state the recorder adds to every record it sends: the test codes of the experiments this
+/// install takes part in and the invariants of this run of the service.
 /// </summary>
 public interface IRecorderState
 {
@@ -13,4 +13,13 @@ public interface IRecorderState
 
     /// <summary>The test codes added so far, each once, in the order they were added.</summary>
     IReadOnlyList<int> GetTestCodes();
+
+    /// <summary>
+    /// Merges <paramref name="sessionInvariants"/> into the invariants: the fields it sets replace
+    /// the ones held, the others stay.
+    /// </summary>
+    void MergeSessionInvariants(SessionInvariants sessionInvariants);
+
+    /// <summary>A copy of the invariants merged so far.</summary>
+    SessionInvariants GetSessionInvariants();
 }
