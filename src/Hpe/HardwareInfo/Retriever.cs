@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
+using Google.Hpe.Service.SystemCompatibility;
 using Google.Play.Games.Logging;
 using Microsoft.Win32;
 
@@ -113,6 +114,13 @@ public static class Retriever
             return false;
         }
     }
+
+    /// <summary>
+    /// Whether the emulator can snapshot its VM: the snapshot's encryption needs the CPU's AES
+    /// instructions.
+    /// </summary>
+    public static bool IsVmSnapshottingSupported(IHardwareCompatibilityLib hardwareCompatibilityLib) =>
+        hardwareCompatibilityLib.IsAesInstructionSetSupported();
 
     [DllImport("WinHvPlatform.dll")]
     private static extern int WHvGetCapability(

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.KiwiEmulator.AdvancedSettings;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
@@ -29,7 +31,7 @@ namespace Google.Hpe.Service.RuntimeSettings
         private string _clientStartupDetailsPagePackageName = "";
         private KiwiVmDisplayState.Types.DisplayRatio _displayRatio;
         private DisplaySize _displaySize = new();
-        private int? _refreshRateOverride;
+        private uint? _refreshRateOverride;
         private RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode _graphicsStackOverrideMode;
         private long? _vulkanDeviceOverrideLuid;
         private long? _earliestSecurityScanTimestampMs;
@@ -116,7 +118,7 @@ namespace Google.Hpe.Service.RuntimeSettings
         }
 
         /// <inheritdoc />
-        public int? RefreshRateOverride
+        public uint? RefreshRateOverride
         {
             get { lock (_lock) return _refreshRateOverride; }
             set { lock (_lock) _refreshRateOverride = value; }
@@ -141,6 +143,25 @@ namespace Google.Hpe.Service.RuntimeSettings
         {
             get { lock (_lock) return _earliestSecurityScanTimestampMs; }
             set { lock (_lock) _earliestSecurityScanTimestampMs = value; }
+        }
+
+        /// <inheritdoc />
+        /// <remarks>Nothing in the program picks a shape yet, so footprint control keeps the flag limits.</remarks>
+        public VmShape CurrentVmShape => VmShape.Unknown;
+
+        /// <inheritdoc />
+        public int? VcpuVmshape => null;
+
+        /// <inheritdoc />
+        public int? MaxmemVmshape => null;
+
+        /// <inheritdoc />
+        public IEnumerable<string> GetEnabledImplicitInstanceLayers()
+        {
+            lock (_lock)
+            {
+                return _enabledVulkanInstanceLayers.ToList();
+            }
         }
 
         /// <inheritdoc />

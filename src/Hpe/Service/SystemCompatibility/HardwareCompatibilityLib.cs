@@ -11,6 +11,9 @@ namespace Google.Hpe.Service.SystemCompatibility
         private const int EnumCurrentSettings = -1;
         private const int AttachedToDesktop = 0x1;
 
+        public bool IsAesInstructionSetSupported() =>
+            System.Runtime.Intrinsics.X86.Aes.IsSupported || System.Runtime.Intrinsics.Arm.Aes.IsSupported;
+
         public uint GetHighestActiveRefreshRate()
         {
             uint highest = 0;

@@ -10,5 +10,8 @@ namespace Google.Hpe.Service.SystemCompatibility
         /// desktop; 0 when none can be read.
         /// </summary>
         uint GetHighestActiveRefreshRate();
+
+        /// <summary>Whether the CPU has the AES instructions (AES-NI) that the emulator's encryption relies on.</summary>
+        bool IsAesInstructionSetSupported();
     }
 }
