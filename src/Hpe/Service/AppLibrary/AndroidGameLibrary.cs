@@ -27,7 +27,6 @@ using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
-using Google.Play.Games.Loading;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;

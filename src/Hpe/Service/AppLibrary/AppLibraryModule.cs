@@ -21,7 +21,6 @@ using Google.Play.Games.Observables;
 using Google.Play.Games.ProtobufUtils;
 using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
-using Google.Play.Games.Service.Common;
 using Google.Play.Games.Service.PcGameLibrary;
 using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;

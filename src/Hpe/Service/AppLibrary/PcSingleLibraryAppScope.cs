@@ -43,6 +43,9 @@ namespace Google.Hpe.Service.AppLibrary
       _simpleExecutableProcessWrapperFactory = Require.NotNull(simpleExecutableProcessWrapperFactory);
     }
 
+    // A PC game is launched by PcGameLibrary, not through its app scope, so the scope declines.
+    public Task<bool> LaunchAsync(LaunchGameRequest request, bool forceLaunch = false) => Task.FromResult(false);
+
     public async Task<bool> UninstallAsync(UninstallGameRequest request)
     {
       // GetAndSet makes the flag check and set a single step, so only one uninstall runs per scope

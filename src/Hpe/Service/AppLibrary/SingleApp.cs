@@ -18,5 +18,11 @@ namespace Google.Hpe.Service.AppLibrary
 
             return InstalledApp?.Title ?? "";
         }
+
+        /// <summary>Whether the app is installed in the library (its state is the installed app).</summary>
+        public bool IsInstalled() => StateCase == StateOneofCase.InstalledApp;
+
+        /// <summary>Whether the app is installed and is not a system app, that is the user installed it.</summary>
+        public bool IsUserInstalled() => IsInstalled() && !InstalledApp.IsSystemApp;
     }
 }

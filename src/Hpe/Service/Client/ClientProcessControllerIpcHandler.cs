@@ -10,7 +10,6 @@ using Google.Play.Games.Utils;
 using Google.Play.Games.Utils.AutoFactory;
 using Google.Play.Games.Service.Ipc;
 using Google.Play.Games.Service.Resources;
-using Google.Play.Games.Service.Utils;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.Feedback;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 
 using Google.Hpe.HardwareInfo;
+using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 

@@ -13,11 +13,8 @@ using Google.Hpe.Service.Instances;
 using Google.Play.Games.Service.Recorder.API;
 using System.Collections.Generic;
 using System;
-using Google.Hpe.Ipc;
 using Google.Protobuf.WellKnownTypes;
-using Google.Play.Games.Ipc.AppLibrary.Protos;
 using static Google.Hpe.Service.ToastNotifications.Toast.Types;
-using Google.Play.Games.Service.AndroidUsers.StaticClasses;
 using Google.Hpe.Utils.Timing;
 
 namespace Google.Hpe.Service.ToastNotifications

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using Google.Hpe.Service;
-using Google.Hpe.Service.AndroidUsers.Readycontrollers;
 using Google.Hpe.Service.AppLibrary.Metrics;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.Interaction;
@@ -20,7 +19,6 @@ using Google.Play.Games.Utils;
 using Google.Play.Games.Utils.AutoFactory;
 using Google.Play.Games.Service.Phenotype;
 using Google.Play.Games.Service.Emulator.API;
-using Google.Play.Games.Service.KiwiEmulator;
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using Google_Play_Games_Logging = Google.Play.Games.Logging;

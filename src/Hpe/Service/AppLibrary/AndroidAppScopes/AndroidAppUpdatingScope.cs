@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using DIUtils;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service;
@@ -16,7 +15,6 @@ using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Service.V1;
-using Google.Play.Games.Api;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
@@ -26,9 +24,7 @@ using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.UI;
 using Google.Play.Games.Utils;
 using Google.Play.Games.Service.Resources;
-using Utils;
 using Google.Play.Games.Utils.AutoFactory;
-using Utils.Timing;
 
 /// <summary>
 /// Model the lifecycle from starting to update an app, being in the process of updating an app, to stopping the update process - no matter the outcome

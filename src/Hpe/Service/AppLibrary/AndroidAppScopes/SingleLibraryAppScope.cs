@@ -1,7 +1,7 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.ScopeHost;
 using Google.Hpe.Service.AppLibrary.Metrics;
-using Google.Hpe.Service.Emulator.API;
+using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;

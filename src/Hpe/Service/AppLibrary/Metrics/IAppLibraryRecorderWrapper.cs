@@ -1,44 +1,16 @@
 using Google.Hpe.Service.AppLibrary.Metrics.Proto;
-using Google.Hpe.Service.DirectIndexDownload.Metrics;
-using Google.Hpe.Service.DirectIndexDownload.Metrics.Facts;
-using Google.Hpe.Service.InstallSessionManagement;
-using Google.Hpe.Service.InstallSessionManagement.ControllerProvider;
 using Google.Hpe.Service.KiwiEmulator;
 using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
-using Google.Hpe.Service.Metrics.Logging;
-using Google.Hpe.Service.Session;
-using Google.Hpe.Service.SystemCheck;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Shared.Utils.Install;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Metrics;
-using Google.Play.Games.Service.Binary;
-using Google.Play.Games.Service.Install;
-using Google.Play.Games.Service.InstallDepot;
-using Google.Play.Games.Service.Install.Data.InstallIntentAttributes;
-using Google.Play.Games.Service.PcGames;
 using Google.Play.Games.Service.Phenotype;
 using System;
-using Env = Google.Play.Games.Service.Environment;
 using DynastyGameInstallationFlowProto =
     Google.Hpe.Service.AppLibrary.Metrics.Proto.DynastyGameInstallationFlow;
-using GoogleDesktopServices;
-using Google.Hpe.Service.AppSettings;
 using Google.Hpe.Service.AppSession;
-using Google.Hpe.Service.ClientMetadata;
-using Google.Hpe.Service.ClientMetadata.Proto;
-using Google.Hpe.Service.GamesGrpc;
-using Google.Hpe.Service.GamesGrpc.Service.IIRequests.Proto;
-using Google.Hpe.Service.GamesGrpc.Service.PGSEdges.Proto;
-using Google.Hpe.Service.Proto;
-using Google.Hpe.Service.RecordingMetrics;
-using Google.Hpe.Service.Session.Proto;
 using Google.Hpe.Utils;
-using Google.Play.Games.Certification;
-using Google.Play.Games.Service.BootOutFlow.Communication.Certification;
-using Google.Play.Games.Service.Device;
-using static Google.Hpe.Service.AppSession.Metrics.AppSessionEventFactory;
 
 namespace Google.Hpe.Service.AppLibrary.Metrics
 {

@@ -1,0 +1,11 @@
+namespace Google.Hpe.Service.V1
+{
+    /// <summary>
+    /// One game of the PC game library.
+    /// </summary>
+    public sealed partial class PcApp
+    {
+        /// <summary>Whether the game is installed, that is the library knows its installed game.</summary>
+        public bool IsInstalled() => InstalledGame != null;
+    }
+}
