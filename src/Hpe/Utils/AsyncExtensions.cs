@@ -65,6 +65,25 @@ namespace Google.Hpe.Utils
         }
 
         /// <summary>
+        /// Queues <paramref name="next"/> behind <paramref name="task"/>: it starts once the task has
+        /// ended, whatever its outcome, so work chained this way runs one at a time in order and a
+        /// failed link does not stop the ones after it.
+        /// </summary>
+        public static async Task ContinueWithAsync(this Task task, Func<Task> next)
+        {
+            try
+            {
+                await task.ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // The earlier link's failure is its own; the next one still runs.
+            }
+
+            await next().ConfigureAwait(false);
+        }
+
+        /// <summary>
         /// Gets the result of a task that has already completed successfully, without blocking.
         /// Returns false (and the default value) if it is still running, faulted or cancelled.
         /// </summary>

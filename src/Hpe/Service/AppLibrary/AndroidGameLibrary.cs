@@ -1274,7 +1274,7 @@ namespace Google.Hpe.Service.AppLibrary
         /// The allow list takes precedence: a listed system app is tracked even though system apps
         /// are otherwise excluded.
         /// </summary>
-        private bool ShouldTrackApp(App app) =>
+        private bool ShouldTrackApp(V1.App app) =>
             _androidGameLibraryUtils.SystemAppAllowList.Contains(app.PackageName) ||
             (!app.IsSystemApp && !_appDisallowList.Contains(app.PackageName));
 

@@ -520,7 +520,7 @@ public partial class AndroidAppInstalledScope : Scope
       _updateScope?.Scope.TerminateInFlightUpdateDueToEmulatorShutDown();
     }
 
-    private void TranslateToLibraryAppAndCommitState(App emulatorApp)
+    private void TranslateToLibraryAppAndCommitState(V1.App emulatorApp)
     {
 
         using var mutation = _observable.Mutate(out var installedApp);
@@ -593,7 +593,7 @@ public partial class AndroidAppInstalledScope : Scope
     internal record ReturnContext(
         ReturnReason Reason);
 
-    private record EmulatorAppInfo(AndroidInstallSession? AppInstallSession, App? App, bool isAndroidStateReady);
+    private record EmulatorAppInfo(AndroidInstallSession? AppInstallSession, V1.App? App, bool isAndroidStateReady);
 
     public class Factory : IAndroidAppSubscopeFactory.IInstalledScopeFactory
     {

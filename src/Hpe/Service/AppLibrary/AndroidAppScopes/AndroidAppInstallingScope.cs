@@ -1536,14 +1536,14 @@ public class AndroidAppInstallingScope : Scope
     {
         _appLibraryRecorderWrapper.LogInstallAttempt(
             packageName: PackageName,
-            guid: _guid,
+            attemptId: _guid,
             eventSource: eventSource,
-            debugAttempt: IsDebugAttempt(),
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation,
-            dynastyFlow: null
+            dynastyGameInstallationFlow: null
         );
     }
 
@@ -1551,13 +1551,13 @@ public class AndroidAppInstallingScope : Scope
     {
         _appLibraryRecorderWrapper.LogInstallSuccess(
             packageName: PackageName,
-            guid: _guid,
-            debugAttempt: IsDebugAttempt(),
+            attemptId: _guid,
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation,
-            dynastyFlow: null
+            dynastyGameInstallationFlow: null
         );
         // A new guid after each terminal outcome keeps the next attempt's events from being
         // grouped with this one.
@@ -1578,7 +1578,7 @@ public class AndroidAppInstallingScope : Scope
 
     private void LogCancelInstallFailure(FailureReasonWrapper.Types.FailureReason failureReason)
     {
-        _appLibraryRecorderWrapper.LogCancelInstallFailure(failureReason, PackageName, _guid, IsDebugAttempt(), dynastyFlow: null);
+        _appLibraryRecorderWrapper.LogCancelInstallFailure(failureReason, PackageName, _guid, IsDebugAttempt(), dynastyGameInstallationFlow: null);
     }
 
     internal void LogInstallFailure(InstallGameRequest? request, FailureReasonWrapper.Types.FailureReason failureReason)
@@ -1588,13 +1588,13 @@ public class AndroidAppInstallingScope : Scope
         _appLibraryRecorderWrapper.LogInstallFailure(
             failureReason: failureReason,
             packageName: PackageName,
-            guid: _guid,
-            debugAttempt: IsDebugAttempt(),
+            attemptId: _guid,
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation,
-            dynastyFlow: null
+            dynastyGameInstallationFlow: null
         );
         AssignNewGuid();
     }
@@ -1607,11 +1607,11 @@ public class AndroidAppInstallingScope : Scope
             exitCode: exitCode,
             lastKnownHealthStatus: lastKnownHealthStatus,
             packageName: PackageName,
-            guid: _guid,
-            debugAttempt: IsDebugAttempt(),
+            attemptId: _guid,
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation
         );
         AssignNewGuid();
@@ -1622,11 +1622,11 @@ public class AndroidAppInstallingScope : Scope
         _appLibraryRecorderWrapper.LogInstallRetriableFailure(
             failureReason: failureReason,
             packageName: PackageName,
-            guid: _guid,
-            debugAttempt: IsDebugAttempt(),
+            attemptId: _guid,
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation
         );
     }
@@ -1636,11 +1636,11 @@ public class AndroidAppInstallingScope : Scope
         _appLibraryRecorderWrapper.LogInstallIgnored(
             ignoredReason: ignoredReason,
             packageName: PackageName,
-            guid: _guid,
-            debugAttempt: IsDebugAttempt(),
+            attemptId: _guid,
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation
         );
     }
@@ -1655,13 +1655,13 @@ public class AndroidAppInstallingScope : Scope
             : null;
 
         _appLibraryRecorderWrapper.LogInstallHostSystemStateFailure(
-            hostSystemState: hostSystemState,
+            state: hostSystemState,
             packageName: PackageName,
-            guid: _guid,
-            debugAttempt: IsDebugAttempt(),
+            attemptId: _guid,
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState,
             deepLinkUrl: request?.DeepLinkUrl,
-            gameInstallReferrer: request?.GameInstallReferrer,
+            referrer: request?.GameInstallReferrer,
             forHypervisorContinuation: request?.ForHypervisorContinuation,
             hostDiskSpaceDetails: hostDiskSpaceDetails
         );
@@ -1672,9 +1672,9 @@ public class AndroidAppInstallingScope : Scope
     {
         _appLibraryRecorderWrapper.LogInstallQueueStatus(
             packageName: PackageName,
-            guid: _guid,
+            attemptId: _guid,
             installQueueStatus: installQueueStatus,
-            debugAttempt: IsDebugAttempt(),
+            isDebugInstall: IsDebugAttempt(),
             acquisitionState: AcquisitionState
         );
     }
@@ -1750,5 +1750,5 @@ public class AndroidAppInstallingScope : Scope
     /// Record equality compares the session, the app and the null flag together, so a change to any
     /// of them counts as a new state.
     /// </summary>
-    private record EmulatorAppInfo(AndroidInstallSession? AppInstallSession, App? App, bool IsPcsAndroidUserStateNull);
+    private record EmulatorAppInfo(AndroidInstallSession? AppInstallSession, V1.App? App, bool IsPcsAndroidUserStateNull);
 }

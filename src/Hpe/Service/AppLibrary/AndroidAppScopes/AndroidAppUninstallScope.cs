@@ -49,7 +49,7 @@ namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
         }
 
         internal record ReturnContext(ReturnReason Reason);
-        internal record EmulatorUpdate(AndroidUninstallSession? UninstallSession, App? InstalledApp);
+        internal record EmulatorUpdate(AndroidUninstallSession? UninstallSession, V1.App? InstalledApp);
 
         private readonly MutableProtoObservable<UserInitiatedUninstall>
             _uninstallObservable;

@@ -24,7 +24,9 @@ using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.UI;
 using Google.Play.Games.Utils;
 using Google.Play.Games.Service.Resources;
+using Utils;
 using Google.Play.Games.Utils.AutoFactory;
+using Utils.Timing;
 
 /// <summary>
 /// Model the lifecycle from starting to update an app, being in the process of updating an app, to stopping the update process - no matter the outcome

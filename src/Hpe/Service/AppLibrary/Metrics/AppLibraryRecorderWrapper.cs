@@ -464,7 +464,7 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
         }
 
         public void LogCancelInstallAttemptForPcGame(string packageName,
-            string attemptId, bool isDebugInstall)
+            string attemptId, bool isDebugInstall = false)
         {
             if (isDebugInstall)
             {
@@ -483,7 +483,7 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
             }
         }
 
-        public void LogCancelInstallAttemptWithoutDownloadPercentage(string packageName, string attemptId, bool isDebugInstall)
+        public void LogCancelInstallAttemptWithoutDownloadPercentage(string packageName, string attemptId = null, bool isDebugInstall = false)
         {
             LogCancelInstallAttemptWithDownloadPercentage(packageName, attemptId, DownloadNotStarted, isDebugInstall);
         }
@@ -562,8 +562,8 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
 
         public void LogCancelInstallFailure(FailureReasonWrapper.Types.FailureReason failureReason,
             string packageName,
-            string attemptId,
-            bool isDebugInstall,
+            string attemptId = null,
+            bool isDebugInstall = false,
             DynastyGameInstallationFlow? dynastyGameInstallationFlow = null)
         {
             if (isDebugInstall)

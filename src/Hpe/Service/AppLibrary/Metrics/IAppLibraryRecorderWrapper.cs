@@ -135,13 +135,13 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
         /// Logs a cancel request for a PC game install. The cancel outcome is reported separately
         /// by the CancelPcInstallSuccess or CancelInstallFailure methods.
         /// </summary>
-        void LogCancelInstallAttemptForPcGame(string packageName, string attemptId, bool isDebugInstall);
+        void LogCancelInstallAttemptForPcGame(string packageName, string attemptId, bool isDebugInstall = false);
 
         /// <summary>
         /// Use this overload when no download progress is known. Use
         /// LogCancelInstallAttemptWithDownloadPercentage when it is.
         /// </summary>
-        void LogCancelInstallAttemptWithoutDownloadPercentage(string packageName, string attemptId, bool isDebugInstall);
+        void LogCancelInstallAttemptWithoutDownloadPercentage(string packageName, string attemptId = null, bool isDebugInstall = false);
 
         /// <summary>
         /// Presumably downloadPercentage is the share of the download finished at cancel time. The
@@ -164,7 +164,7 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
         /// <summary>
         /// The failure reason uses the same enum as install failures.
         /// </summary>
-        void LogCancelInstallFailure(FailureReasonWrapper.Types.FailureReason failureReason, string packageName, string attemptId, bool isDebugInstall,
+        void LogCancelInstallFailure(FailureReasonWrapper.Types.FailureReason failureReason, string packageName, string attemptId = null, bool isDebugInstall = false,
             DynastyGameInstallationFlow? dynastyGameInstallationFlow = null);
 
         /// <summary>

@@ -1,4 +1,4 @@
-namespace Google.Hpe.Service.V1
+namespace Google.Hpe.Service.AppLibrary
 {
     /// <summary>
     /// One game of the PC game library.
