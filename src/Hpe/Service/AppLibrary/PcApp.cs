@@ -7,5 +7,8 @@ namespace Google.Hpe.Service.AppLibrary
     {
         /// <summary>Whether the game is installed, that is the library knows its installed game.</summary>
         public bool IsInstalled() => InstalledGame != null;
+
+        /// <summary>When the installed game was last launched; 0 when it is not installed or was never launched.</summary>
+        public long ToLastLaunchedTimestampMs() => InstalledGame?.LastLaunchedTimestampMs ?? 0;
     }
 }

@@ -24,5 +24,11 @@ namespace Google.Hpe.Service.AppLibrary
 
         /// <summary>Whether the app is installed and is not a system app, that is the user installed it.</summary>
         public bool IsUserInstalled() => IsInstalled() && !InstalledApp.IsSystemApp;
+
+        /// <summary>When the installed app was last launched; 0 when it is not installed or was never launched.</summary>
+        public long ToLastLaunchedTimestampMs() => InstalledApp?.LastLaunchedTimestampMs ?? 0;
+
+        /// <summary>The launch time the library's user activity takes from this app (see <see cref="ToLastLaunchedTimestampMs"/>).</summary>
+        public long DeriveLastLaunchTimestampMs() => ToLastLaunchedTimestampMs();
     }
 }

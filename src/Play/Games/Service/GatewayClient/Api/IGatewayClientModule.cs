@@ -34,6 +34,9 @@ namespace Google.Play.Games.Service.GatewayClient.Api
         /// <summary>The account's gamer profile; an empty profile when the call failed.</summary>
         Task<ProfileInfo> GetProfileInfoAsync(GetProfileInfoRequest request, IAccessTokenProvider accessTokenProvider, CancellationToken cancellationToken = default);
 
+        /// <summary>Tells the store that a PC event (such as an install) happened for the account; failures are logged.</summary>
+        Task PublishPcEventToWaypointAsync(PublishPcEventToWaypointRequest request, IAccessTokenProvider accessTokenProvider, CancellationToken cancellationToken = default);
+
         /// <summary>Uploads feedback on the account's behalf; false when it failed.</summary>
         Task<bool> UploadFeedbackAsync(UploadFeedbackRequest request, IAccessTokenProvider accessTokenProvider, CancellationToken cancellationToken = default);
 
