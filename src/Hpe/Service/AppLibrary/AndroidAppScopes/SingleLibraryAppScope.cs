@@ -1119,7 +1119,7 @@ namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
           throw new Exception($"{nameof(SingleLibraryAppScope)}: " +
             $"{nameof(OnInstallAttemptIgnored)} should not be logging install for failed package " +
             $"{PackageName} as it should have been handled at " +
-            $"{nameof(AppLibraryModule.InstallInternal)} in {nameof(AppLibraryModule)}.");
+            $"{nameof(AppLibraryModule.InstallAsync)} in {nameof(AppLibraryModule)}.");
         case InstallIgnoredReasonWrapper.Types.InstallIgnoredReason.AppUninstallStateUnknown:
           TraceWithPrefix (context + "Uninstall session has unknown status.");
           break;
@@ -1133,15 +1133,15 @@ namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
         case InstallIgnoredReasonWrapper.Types.InstallIgnoredReason.AppUninstallFailed:
           throw new Exception($"{nameof(SingleLibraryAppScope)}: {nameof(OnInstallAttemptIgnored)} should" +
             $" not be logging install for uninstalled package {PackageName} as it should" +
-            $" have been handled at {nameof(AppLibraryModule.InstallInternal)} in {nameof(AppLibraryModule)}.");
+            $" have been handled at {nameof(AppLibraryModule.InstallAsync)} in {nameof(AppLibraryModule)}.");
         case InstallIgnoredReasonWrapper.Types.InstallIgnoredReason.AppIsCanceling:
           throw new Exception($"{nameof(SingleLibraryAppScope)}: {nameof(OnInstallAttemptIgnored)} should" +
             $" not be triggered for canceling package {PackageName} as it should have been handled at" +
-            $" logging  install {nameof(AppLibraryModule.InstallInternal)} in {nameof(AppLibraryModule)}.");
+            $" logging  install {nameof(AppLibraryModule.InstallAsync)} in {nameof(AppLibraryModule)}.");
         case InstallIgnoredReasonWrapper.Types.InstallIgnoredReason.AppInstallCanceled:
           throw new Exception($"{nameof(SingleLibraryAppScope)}: {nameof(OnInstallAttemptIgnored)} should" +
             $" not be logging install for canceled package {PackageName} as it should" +
-            $" have been handled at {nameof(AppLibraryModule.InstallInternal)} in {nameof(AppLibraryModule)}.");
+            $" have been handled at {nameof(AppLibraryModule.InstallAsync)} in {nameof(AppLibraryModule)}.");
         case InstallIgnoredReasonWrapper.Types.InstallIgnoredReason.UnknownReason:
           throw new Exception($"{nameof(SingleLibraryAppScope)}: {nameof(OnInstallAttemptIgnored)} " +
             $"unknown reason. {currentState}");
