@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Google.Protobuf;
+using Google.Hpe.Utils;
 
 namespace Google.Play.Games.Observables;
 
@@ -54,7 +55,7 @@ public class MutableProtoObservable<T> : MutableObservable<T>, IMutableProtoObse
     /// </summary>
     /// <param name="callerInfo">Who mutates, for the debug output.</param>
     /// <param name="shouldCommit">Whether disposing commits, until <see cref="Mutation.SetShouldCommit"/> says otherwise.</param>
-    public Mutation Mutate(out T state, object? callerInfo = null, bool shouldCommit = true)
+    public Mutation Mutate(out T state, Lock.CallerInfo? callerInfo = null, bool shouldCommit = true)
     {
         Monitor.Enter(SyncRoot);
         try

@@ -1,4 +1,5 @@
 using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Scoping.ScopeHost;
 using Google.Hpe.Service.AppLibrary.Metrics;
 using Google.Hpe.Service.AppSession;

@@ -975,7 +975,7 @@ public class AndroidAppInstallingScope : Scope
                 var retryDelayMs = _phenotypeFlagsController.Flags.AppLibraryFeature.ApiDisabledFailureDelayMs;
                 BackgroundOperations.Add(RetryInstallRequestAsync(retryDelayMs));
             }
-            else if (retryStatus == LibraryAppInstallRetrier.RetryStatus.FatalFailure)
+            else if (retryStatus == LibraryAppInstallRetrier.RetryStatus.Never)
             {
                 // Committed through the scheduler with no delay. OnInvalidated unschedules it if
                 // the scope ends first.
