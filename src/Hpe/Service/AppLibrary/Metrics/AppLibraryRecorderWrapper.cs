@@ -22,10 +22,7 @@ using static Google.Hpe.Service.V1.AndroidInstallSession.Types;
 using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using static Google.Hpe.Service.V1.PcsSystemHealthReport.Types;
 using static Google.Play.Games.Metrics.AppInstallDetails.Types;
-using static Google.Play.Games.Metrics.BatlsAppLaunchDetails.Types;
-using static Google.Play.Games.Metrics.ClientStateDetails.Types;
 using static Google.Play.Games.Metrics.EmulatorStateDetails.Types;
-using static Google.Play.Games.Metrics.LifecycleStatusChangedDetails.Types;
 using static Google.Play.Games.Metrics.SystemNetworkDetails.Types;
 using static Google.Hpe.Service.V1.ProtoExtensions;
 
