@@ -27,7 +27,6 @@ using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
-using Google.Play.Games.Loading;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
@@ -1275,7 +1274,7 @@ namespace Google.Hpe.Service.AppLibrary
         /// The allow list takes precedence: a listed system app is tracked even though system apps
         /// are otherwise excluded.
         /// </summary>
-        private bool ShouldTrackApp(App app) =>
+        private bool ShouldTrackApp(V1.App app) =>
             _androidGameLibraryUtils.SystemAppAllowList.Contains(app.PackageName) ||
             (!app.IsSystemApp && !_appDisallowList.Contains(app.PackageName));
 

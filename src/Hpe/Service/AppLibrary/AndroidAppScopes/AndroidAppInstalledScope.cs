@@ -1,4 +1,5 @@
 using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Scoping.ScopeHost;
 using Google.Hpe.Service.AppLibrary.Metrics;
 using Google.Hpe.Service.AppSession;
@@ -520,7 +521,7 @@ public partial class AndroidAppInstalledScope : Scope
       _updateScope?.Scope.TerminateInFlightUpdateDueToEmulatorShutDown();
     }
 
-    private void TranslateToLibraryAppAndCommitState(App emulatorApp)
+    private void TranslateToLibraryAppAndCommitState(V1.App emulatorApp)
     {
 
         using var mutation = _observable.Mutate(out var installedApp);
@@ -593,7 +594,7 @@ public partial class AndroidAppInstalledScope : Scope
     internal record ReturnContext(
         ReturnReason Reason);
 
-    private record EmulatorAppInfo(AndroidInstallSession? AppInstallSession, App? App, bool isAndroidStateReady);
+    private record EmulatorAppInfo(AndroidInstallSession? AppInstallSession, V1.App? App, bool isAndroidStateReady);
 
     public class Factory : IAndroidAppSubscopeFactory.IInstalledScopeFactory
     {

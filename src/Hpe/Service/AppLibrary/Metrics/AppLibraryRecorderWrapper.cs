@@ -22,10 +22,7 @@ using static Google.Hpe.Service.V1.AndroidInstallSession.Types;
 using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using static Google.Hpe.Service.V1.PcsSystemHealthReport.Types;
 using static Google.Play.Games.Metrics.AppInstallDetails.Types;
-using static Google.Play.Games.Metrics.BatlsAppLaunchDetails.Types;
-using static Google.Play.Games.Metrics.ClientStateDetails.Types;
 using static Google.Play.Games.Metrics.EmulatorStateDetails.Types;
-using static Google.Play.Games.Metrics.LifecycleStatusChangedDetails.Types;
 using static Google.Play.Games.Metrics.SystemNetworkDetails.Types;
 using static Google.Hpe.Service.V1.ProtoExtensions;
 
@@ -464,7 +461,7 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
         }
 
         public void LogCancelInstallAttemptForPcGame(string packageName,
-            string attemptId, bool isDebugInstall)
+            string attemptId, bool isDebugInstall = false)
         {
             if (isDebugInstall)
             {
@@ -483,7 +480,7 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
             }
         }
 
-        public void LogCancelInstallAttemptWithoutDownloadPercentage(string packageName, string attemptId, bool isDebugInstall)
+        public void LogCancelInstallAttemptWithoutDownloadPercentage(string packageName, string attemptId = null, bool isDebugInstall = false)
         {
             LogCancelInstallAttemptWithDownloadPercentage(packageName, attemptId, DownloadNotStarted, isDebugInstall);
         }
@@ -562,8 +559,8 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
 
         public void LogCancelInstallFailure(FailureReasonWrapper.Types.FailureReason failureReason,
             string packageName,
-            string attemptId,
-            bool isDebugInstall,
+            string attemptId = null,
+            bool isDebugInstall = false,
             DynastyGameInstallationFlow? dynastyGameInstallationFlow = null)
         {
             if (isDebugInstall)
