@@ -156,12 +156,12 @@ namespace Google.Hpe.Service.AppSession
             _gameControlsUploader.HandleAppSessionEnded(scope);
         }
 
-        private void OnAppLaunched(object sender, IAppLaunchNotifier.AppLaunchInfo info) =>
+        private void OnAppLaunched(object? sender, IAppLaunchNotifier.AppLaunchInfo info) =>
             AppLaunched?.Invoke(this, info);
 
-        private void OnAppLaunchFailed(object sender, EventArgs args) => AppLaunchFailed?.Invoke(this, args);
+        private void OnAppLaunchFailed(object? sender, EventArgs args) => AppLaunchFailed?.Invoke(this, args);
 
-        private void OnEmulatorCrashDuringGameplayDetected(object sender, EmulatorCrashDuringGameplayArgs args) =>
+        private void OnEmulatorCrashDuringGameplayDetected(object? sender, EmulatorCrashDuringGameplayArgs args) =>
             EmulatorCrashDuringGameplayDetected?.Invoke(this, args);
     }
 }

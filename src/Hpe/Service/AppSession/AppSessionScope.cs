@@ -290,6 +290,8 @@ namespace Google.Hpe.Service.AppSession
 
         private async Task StopCoreAsync(StoppingReason reason)
         {
+            // Off the caller's thread, so the manager's return handling never runs under _sync.
+            await Task.Yield();
             bool wasRunning = false;
             _appSessionState.Mutate(state =>
             {
@@ -384,12 +386,12 @@ namespace Google.Hpe.Service.AppSession
             }
         }
 
-        private void HandleAppExitRequested(object sender, AppExitRequestedArgs args)
+        private void HandleAppExitRequested(object? sender, AppExitRequestedArgs args)
         {
             AppExitTasks.Add(StopAsync(StoppingReason.PlayerStopped));
         }
 
-        private void HandleAndroidResolutionChangeRequested(object sender, SetAndroidResolutionArgs args)
+        private void HandleAndroidResolutionChangeRequested(object? sender, SetAndroidResolutionArgs args)
         {
             AndroidResolutionChangeRequested?.Invoke(this, args);
         }
