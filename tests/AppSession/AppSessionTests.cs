@@ -31,9 +31,15 @@ public class AppSessionTests
     {
         var root = TestScope.CreateActive();
         var userReady = Stand.Of<IAndroidUserReadyController>();
+        var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new()
+        {
+            PcsAndroidUserState = new AndroidUserState
+                { Apps = new AndroidApps { InstalledApps = { new V1.App { PackageName = "com.game" } } } },
+        });
         IAndroidUserController user = null!;
         user = Stand.Of<IAndroidUserController>(
             ("get_Token", _ => (AndroidUserToken)"user-1"),
+            ("get_AndroidUserState", _ => userState),
             ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
             ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)),
             ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)));
@@ -74,6 +80,7 @@ public class AppSessionTests
         Assert.Contains("Destroy", Stand.CallsOf(surface));
         Assert.Empty(moduleState.GetCurrentState().AppSessions());
         Assert.Equal(AppSessionState.Types.Stopped.Types.Result.Ok, stopped?.Result);
+        Assert.Equal("com.game", stopped?.LastKnownPcsAppState?.PackageName);
         Assert.True(scope.AsScope().IsInvalidated);
         Assert.Equal(0, manager.NumAppSessions);
     }

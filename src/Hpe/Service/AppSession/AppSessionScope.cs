@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Scoping;
@@ -42,6 +43,7 @@ namespace Google.Hpe.Service.AppSession
         private IEmulatorSurfaceController _surfaceController;
         private Task<bool> _launchTask;
         private Task _stopTask;
+        private V1.App _lastKnownPcsApp;
 
         private AppSessionScope(
             IEmulatorSurfacesCreator emulatorSurfacesCreator,
@@ -261,6 +263,7 @@ namespace Google.Hpe.Service.AppSession
             }
 
             _runningTime.Start();
+            UpdateLastKnownPcsApp();
             _log.Info($"{PackageName} is running, session {AppSessionId}");
             await TryShowAsync();
             AppLaunched?.Invoke(this, new IAppLaunchNotifier.AppLaunchInfo(AndroidUserController, PackageName));
@@ -301,6 +304,7 @@ namespace Google.Hpe.Service.AppSession
             });
             _log.Info($"stopping {PackageName}, reason {reason}");
             _runningTime.Stop();
+            UpdateLastKnownPcsApp();
             AppStoppedTokenSource.Cancel();
             GameMonitorCancellationTokenSource.Cancel();
 
@@ -330,8 +334,20 @@ namespace Google.Hpe.Service.AppSession
                     ? AppSessionState.Types.Stopped.Types.Result.Ok
                     : AppSessionState.Types.Stopped.Types.Result.ExitedEarly,
                 SessionDurationSeconds = (long)_runningTime.Elapsed.TotalSeconds,
+                LastKnownPcsAppState = _lastKnownPcsApp,
             });
             Invalidate();
+        }
+
+        /// <summary>
+        /// Keeps the game's app as the Android user's state in the guest last reported it; the
+        /// state of a user that is gone leaves the last one in place.
+        /// </summary>
+        private void UpdateLastKnownPcsApp()
+        {
+            var app = AndroidUserController.AndroidUserState.GetCurrentState()?.PcsAndroidUserState?.Apps?.InstalledApps
+                .FirstOrDefault(installed => installed.PackageName == PackageName);
+            _lastKnownPcsApp = app ?? _lastKnownPcsApp;
         }
 
         private async Task StopWhenInvalidatedAsync()

@@ -12,7 +12,7 @@ namespace Google.Hpe.Service.AppSession
         /// <summary>
         /// Stores the last PCS state
         /// </summary>
-        internal App LastKnownPcsAppState { get; init; }
+        internal V1.App LastKnownPcsAppState { get; init; }
 
         /// <summary>
         /// Keeps track of the reason the stream was stopped (user generated or a failure)

@@ -14,7 +14,7 @@ namespace Google.Hpe.Service.AppSession
         /// <summary>
         /// The App snapshot that was last known.
         /// </summary>
-        public App LastKnownPcsAppState { get; init; }
+        public V1.App LastKnownPcsAppState { get; init; }
 
         /// <summary>
         /// The result/reason for why the session was stopped
