@@ -71,6 +71,7 @@ public class AppSessionTests
         Assert.True(await scope.LaunchAsync(request, user).WaitAsync(Timeout));
         var running = moduleState.GetCurrentState().AppSessions().Single();
         Assert.True(running.IsRunning());
+        Assert.True(moduleState.GetCurrentState().HasActiveSession());
         Assert.Equal(("com.game", "user-1", "Game"), (running.PackageName, running.AndroidUserToken, running.Title));
         Assert.Contains("LaunchAsync", Stand.CallsOf(userReady));
         Assert.Contains("ShowAsync", Stand.CallsOf(surfaceReady));
@@ -79,6 +80,7 @@ public class AppSessionTests
         Assert.Contains("ExitCurrentAppAsync", Stand.CallsOf(userReady));
         Assert.Contains("Destroy", Stand.CallsOf(surface));
         Assert.Empty(moduleState.GetCurrentState().AppSessions());
+        Assert.False(moduleState.GetCurrentState().HasActiveSession());
         Assert.Equal(AppSessionState.Types.Stopped.Types.Result.Ok, stopped?.Result);
         Assert.Equal("com.game", stopped?.LastKnownPcsAppState?.PackageName);
         Assert.True(scope.AsScope().IsInvalidated);

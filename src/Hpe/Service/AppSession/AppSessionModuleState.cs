@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Google.Hpe.Service.AppSession
 {
@@ -11,5 +12,8 @@ namespace Google.Hpe.Service.AppSession
         /// Every tracked session, whatever its stage.
         /// </summary>
         public IEnumerable<AppSessionState> AppSessions() => AppSessionStates.Values;
+
+        /// <summary>Whether some session is starting or running.</summary>
+        public bool HasActiveSession() => AppSessionStates.Values.Any(session => session.IsActive());
     }
 }
