@@ -68,6 +68,7 @@ namespace Google.Hpe.Service
     [Import(typeof(BlueScreenMonitoring.IBlueScreenMonitoringServiceProvider))]
     [Import(typeof(RuntimeSettings.IRuntimeSettingsServiceProvider))]
     [Import(typeof(Nexus.INexusServiceProvider))]
+    [Import(typeof(UserData.IUserDataServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

@@ -29,7 +29,7 @@ namespace Google.Hpe.Service.RuntimeSettings
         private string _clientStartupDetailsPagePackageName = "";
         private KiwiVmDisplayState.Types.DisplayRatio _displayRatio;
         private DisplaySize _displaySize = new();
-        private int? _refreshRateOverride;
+        private uint? _refreshRateOverride;
         private RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode _graphicsStackOverrideMode;
         private long? _vulkanDeviceOverrideLuid;
         private long? _earliestSecurityScanTimestampMs;
@@ -116,7 +116,7 @@ namespace Google.Hpe.Service.RuntimeSettings
         }
 
         /// <inheritdoc />
-        public int? RefreshRateOverride
+        public uint? RefreshRateOverride
         {
             get { lock (_lock) return _refreshRateOverride; }
             set { lock (_lock) _refreshRateOverride = value; }
