@@ -169,7 +169,11 @@ public sealed class UserDataController : IUserDataController
         var userdataImgPath = Path.Combine(_module.UserDataRootPath, UserDataImgFileName);
         try
         {
-            File.Delete(userdataImgPath);
+            // A missing image (or folder) counts as deleted.
+            if (File.Exists(userdataImgPath))
+            {
+                File.Delete(userdataImgPath);
+            }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
