@@ -6,10 +6,19 @@ namespace Google.Hpe.Service.AppSession
     /// </summary>
     public sealed partial class AppSessionState
     {
+        /// <summary>Whether the session is starting.</summary>
+        public bool IsStarting() => StatusCase == StatusOneofCase.Starting;
+
         /// <summary>Whether the game is running.</summary>
         public bool IsRunning() => StatusCase == StatusOneofCase.Running;
 
+        /// <summary>Whether the session is stopping.</summary>
+        public bool IsStopping() => StatusCase == StatusOneofCase.Stopping;
+
         /// <summary>Whether the session is live: starting or running, not stopping or stopped.</summary>
-        public bool IsActive() => StatusCase is StatusOneofCase.Starting or StatusOneofCase.Running;
+        public bool IsActive() => IsStarting() || IsRunning();
+
+        /// <summary>Whether the session is starting or running.</summary>
+        public bool IsStartingOrRunning() => IsActive();
     }
 }
