@@ -40,6 +40,7 @@ using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using Google.Play.Games.Utils;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
+using Google.Protobuf;
 using ScreenAspectRatio = Google.Hpe.Shared.V1.ScreenAspectRatio;
 using AutoFactory = Google.Play.Games.Utils.AutoFactory;
 
@@ -287,7 +288,7 @@ namespace Google.Hpe.Service.AppLibrary
                 accountRecorderLogger,
                 Google.Play.Games.Metrics.AppInstallDetails.Types.AppType.Android,
                 _appLibraryModuleStateRef,
-                AttemptEventSourceWrapper.Types.AttemptEventSource.ApkSyncStartup,
+                3, // app library version: AndroidGameLibrary is version 3 (AppLibraryModule.AppLibraryVersion3)
                 _installIntentAttributesManager);
 
             SanitizeCachedStateOnStartup();

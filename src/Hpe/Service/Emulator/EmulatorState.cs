@@ -39,6 +39,15 @@ namespace Google.Hpe.Service.Emulator
         public bool IsInUnhealthyStartState() =>
             IsRunning() && IsFailure(Running.HealthStatus) && BootProgress < 100;
 
+        /// <summary>Whether the emulator runs but reports a health failure.</summary>
+        public bool IsRunningUnhealthy() => IsRunning() && IsFailure(Running.HealthStatus);
+
+        /// <summary>
+        /// Whether the emulator is stopping because something went wrong (an unhealthy stopping
+        /// reason), rather than because it was asked to.
+        /// </summary>
+        public bool IsStoppingUnhealthy() => IsStopping() && Stopping.StoppingReason.IsUnhealthyStoppingReason();
+
         /// <summary>Whether the emulator is stopping after a launch that never came up (a bad launch).</summary>
         public bool CouldNotStart() =>
             IsStopping() && Stopping.SessionInfo?.Result == EmulatorSessionInfo.Types.EmulatorLaunchResult.BadLaunch;

@@ -9,5 +9,8 @@ namespace Google.Hpe.Service.SystemCompatibility
     {
         /// <summary>The hypervisor enabled on this host.</summary>
         HypervisorType EnabledHypervisorType { get; }
+
+        /// <summary>Records that an Android game was launched successfully on this hypervisor.</summary>
+        void TrySetSuccessfullyLaunchedAndroidGame();
     }
 }

@@ -25,6 +25,9 @@ namespace Google.Hpe.Service.SystemCompatibility
         /// </summary>
         IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState { get; }
 
+        /// <summary>Whether the latest compatibility result lets the machine run the emulator VM.</summary>
+        IStateObservable<bool> SystemIsCompatibleState { get; }
+
         /// <summary>The machine tier of the latest compatibility result; Unknown while none assessed it.</summary>
         Tier AssessedMachineTier { get; }
 

@@ -18,6 +18,7 @@ namespace Google.Hpe.Service.SystemCompatibility
         public SystemCompatibilityModule()
         {
             _controller = WhenActive<ISystemCompatibilityController>(() => new SystemCompatibilityController(this, _state));
+            SystemIsCompatibleState = StandardOperators.Map(_state.AsStateObservable, result => result.IsSuccessful());
         }
 
         public bool IsLoggingEnabled
@@ -27,6 +28,8 @@ namespace Google.Hpe.Service.SystemCompatibility
         }
 
         public IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState => _state.AsStateObservable;
+
+        public IStateObservable<bool> SystemIsCompatibleState { get; }
 
         public Tier AssessedMachineTier =>
             _state.GetCurrentState().Assessment?.MachineTier?.MachineTier ?? Tier.Unknown;

@@ -25,5 +25,8 @@ namespace Google.Hpe.Service.V1
             LaunchGameSource.ToastNotification => LaunchGameSourceWrapper.Types.LaunchGameSource.ToastNotification,
             _ => LaunchGameSourceWrapper.Types.LaunchGameSource.Unspecified,
         };
+
+        /// <summary>The name a window mode is recorded under in the game launch metrics.</summary>
+        public static string ConvertModeToMetricsWindowMode(WindowState.Types.Mode mode) => mode.ToString();
     }
 }

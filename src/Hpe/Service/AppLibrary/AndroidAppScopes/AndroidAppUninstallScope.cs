@@ -25,7 +25,7 @@ using Google_Play_Games_Logging = Google.Play.Games.Logging;
 
 namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
 {
-    public class AndroidAppUninstallScope : Scope
+    public partial class AndroidAppUninstallScope : Scope
     {
         private static readonly Google_Play_Games_Logging.Logger _log = Google_Play_Games_Logging.Logger.ForEnclosingType();
 

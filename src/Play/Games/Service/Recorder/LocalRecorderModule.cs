@@ -25,6 +25,7 @@ public sealed class LocalRecorderModule : IRecorderModule
     private readonly ConcurrentDictionary<(BattlestarEventCode EventCode, long? Descriptor), long>
         _highFrequencyCounts = new();
     private int _shutDown;
+    private IAccountController? _globalRecorderAccountPreference;
 
     /// <summary>Constructor.</summary>
     public LocalRecorderModule()
@@ -38,6 +39,19 @@ public sealed class LocalRecorderModule : IRecorderModule
     /// <inheritdoc />
     /// <remarks>Its events are recorded as the global logger's are.</remarks>
     public IRecorderLogger GetAccountRecorderLogger(IAccountController account) => new LocalRecorderLogger(this);
+
+    /// <inheritdoc />
+    /// <remarks>Events are recorded locally without the account, so the preference is only kept.</remarks>
+    public void SetGlobalRecorderAccountPreference(IAccountController account)
+    {
+        if (!ReferenceEquals(Interlocked.Exchange(ref _globalRecorderAccountPreference, account), account))
+        {
+            _log.Info("Global recorder events now follow the foreground account.");
+        }
+    }
+
+    /// <summary>The account the global logger's events are associated with; null until one is set.</summary>
+    internal IAccountController? GlobalRecorderAccountPreference => Volatile.Read(ref _globalRecorderAccountPreference);
 
     /// <summary>Whether <see cref="ShutDownRecorder"/> was called.</summary>
     internal bool IsShutDown => Volatile.Read(ref _shutDown) != 0;

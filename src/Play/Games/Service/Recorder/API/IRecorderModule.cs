@@ -16,6 +16,12 @@ public interface IRecorderModule
     IRecorderLogger GetAccountRecorderLogger(IAccountController account);
 
     /// <summary>
+    /// Makes <paramref name="account"/> the account that events of <see cref="GlobalRecorderLogger"/>
+    /// are associated with, until another one is set.
+    /// </summary>
+    void SetGlobalRecorderAccountPreference(IAccountController account);
+
+    /// <summary>
     /// Stops recording: events logged afterwards are dropped. Called once, as the service exits.
     /// </summary>
     void ShutDownRecorder(IScopeInvalidationReason reason);
