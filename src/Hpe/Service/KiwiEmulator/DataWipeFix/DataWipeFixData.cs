@@ -39,7 +39,7 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
     /// <summary>
     /// Represents the comprehensive, persistent state of all applications for a single user account.
     /// </summary>
-    public struct UserAppLibrarySnapshot
+    public partial class UserAppLibrarySnapshot
     {
         /// <summary>
         /// Dictionary containing all games identified by their unique applibrary id

@@ -422,7 +422,7 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
       // check, so a cancelled batch still logs the answer.
       LogGameReinstallDialogUserAction(
         RecoveryDialogType.ReinstallGames,
-        TriggeringUserAction.AccountSwitch,
+        TriggeringUserAction.AccountChange,
         userSelectedGames != null,
         RecoveryTriggerCause.PendingReinstall,
         userSelectedGames != null ? new() { ReinstallGameCount = userSelectedGames.Count } : null);
@@ -595,7 +595,7 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
       appShortcutPackages = gamesBeforeDataWipe?.AndroidGames.Where(g => g.IsAppShortcutCreated).Select(g => g.PackageName).ToList() ?? [];
     }
 
-    IReadOnlyList<InstallGameRequest> requests = _dataWipeFixStateManager.GetInstallGameRequestsAndUpdateState(
+    List<InstallGameRequest> requests = _dataWipeFixStateManager.GetInstallGameRequestsAndUpdateState(
         gamesToInstall, foregroundAppLibraryId);
     int reinstallSuccessCount = await _gameInstallationManager.InstallGamesAsync(
         requests);
@@ -615,7 +615,7 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
       {
         CreateShortcutsRequest request = new CreateShortcutsRequest { PackageName = packageName };
         // Only a desktop shortcut is recreated, whatever other kinds existed before.
-        request.ShortcutType.Add(ProtoExtensions.ToShortcutType(AppShortcutType.Desktop));
+        request.ShortcutType.Add(Google.Hpe.Service.AppShortcuts.ProtoExtensions.ToShortcutType(AppShortcutType.Desktop));
         var result = await WhenActive(_appShortcutsModule.GetController()).AsyncReturn((c, _) => c.HandleShortcutsCreationRequestAsync(request));
         _log.Info($"AppShortcut creation request for {packageName}:{(result ? "Handled" : "Failed")}");
       }

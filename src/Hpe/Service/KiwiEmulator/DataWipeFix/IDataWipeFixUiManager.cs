@@ -38,7 +38,7 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
         ReinstallDefault,
 
         /// <summary>Provides the user with a list of games to select and reinstall.</summary>
-        GameSelection,
+        ReinstallGames,
 
         /// <summary>Default action is repair, followed by delete and restart</summary>
         RepairAndDeleteWithRestartAsDefault,
@@ -64,11 +64,11 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
         /// Shows the re-install dialog
         /// </summary>
         /// <param name="recentGames"> user's installed games to present to the user for reinstallation.</param>
-        /// <param name="isDataWipeFlow">Indicates whether this dialog is a part of the full data wipe recovery flow.</param>
+        /// <param name="isRepairFlow">Indicates whether this dialog is a part of the full data wipe recovery flow.</param>
         /// <param name="cancellationToken"> cancellation token to abort UI work.</param>
         Task<List<string>> ShowReinstallGamesDialogAsync(
             List<SingleApp> recentGames,
-            bool isDataWipeFlow,
+            bool isRepairFlow,
             CancellationToken cancellationToken);
 
         /// <summary>
