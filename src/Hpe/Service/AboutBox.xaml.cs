@@ -9,6 +9,7 @@ using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.SelfUpdate;
 using Google.Hpe.Utils;
 using Google.Play.Games.Logging;
+using OmahaInteg = Google.Play.Games.OmahaInteg;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.Resources;

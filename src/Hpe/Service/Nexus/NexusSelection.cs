@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Google.Play.Games.Service.HardwareInfo.API;
 using static Google.Hpe.HardwareInfo.Nexus;
 
 namespace Google.Hpe.Service.Nexus {
@@ -127,6 +128,23 @@ namespace Google.Hpe.Service.Nexus {
           "amdvlk64.json"),
           _ => null
       };
+    }
+
+    /// <summary>
+    /// Logs each GPU adapter's driver version and the Nexus driver package found for it, blocking on the
+    /// hardware query. Reading driver versions can throw; the error is logged and false returned.
+    /// </summary>
+    public bool TryBlockingNexusDllRetrieval(IHardwareInfoModule hardwareInfoModule) {
+      try {
+        foreach (var adapter in hardwareInfoModule.GetGpuAdaptersAsync().GetAwaiter().GetResult()) {
+          _log.Info($"GPU {adapter.Name} driver {adapter.DriverVersion}",
+              $"Nexus package: {GetCabPath(adapter, _vendorRootDir) ?? "none"}");
+        }
+        return true;
+      } catch (Exception e) {
+        _log.Warn($"Failed to retrieve Nexus driver info: {e.Message}");
+        return false;
+      }
     }
 
     public enum Reason {

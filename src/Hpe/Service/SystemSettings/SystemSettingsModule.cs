@@ -57,7 +57,7 @@ namespace Google.Hpe.Service.SystemSettings
             // When CPU info is unavailable the manufacturer stays Uninitialized, and
             // IsHoudiniEnabled then returns false.
             CpuManufacturer = _hardwareInfoModule.GetCpuInfo()?.CpuManufacturer ??
-                              CpuManufacturer.Uninitialized;
+                              HardwareInfo.CpuManufacturer.Uninitialized;
 
             // The provider registration is active only while this module is active, so consumers
             // cannot reach this instance outside that window.

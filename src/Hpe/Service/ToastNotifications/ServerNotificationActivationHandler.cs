@@ -35,10 +35,10 @@ namespace Google.Hpe.Service.ToastNotifications
         {
             // Each lookup may fail; a missing value stays null, and the null checks later decide
             // which record details get filled.
-            args.TryGetValue<string>("serverNotificationId", out var notificationId);
-            args.TryGetValue<string>("serverCampaignId", out var campaignId);
-            args.TryGetValue<string>("category", out var notificationCategoryString);
-            args.TryGetValue<string>("button", out var button);
+            args.TryGetValue("serverNotificationId", out var notificationId);
+            args.TryGetValue("serverCampaignId", out var campaignId);
+            args.TryGetValue("category", out var notificationCategoryString);
+            args.TryGetValue("button", out var button);
             // An absent or unknown button string leaves the enum at its default value.
             Enum.TryParse(button, out ActivationButton activationButton);
 

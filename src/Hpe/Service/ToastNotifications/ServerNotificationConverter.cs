@@ -59,29 +59,29 @@ namespace Google.Hpe.Service.ToastNotifications
                 throw new ArgumentException("notification is invalid");
             }
 
-            var toastNotification = new ToastNotification { NotificationType = ToastNotificationType.Server };
-            // A missing metadata field falls back to the category enum's default value.
-            toastNotification.NotificationCategory = notification.Metadata?.Category ?? default;
-            toastNotification.InstanceId = instanceId;
-            toastNotification.AttributionText = attributionText;
-            // The server id becomes the tag, so notifications with the same id share a tag.
-            toastNotification.Tag = notification.Id.Id;
-            toastNotification.Title = notification.Message.TitleText;
-            toastNotification.Body = notification.Message.BodyText;
-            toastNotification.ImageUri = localImageUrl;
-            toastNotification.Buttons = new();
-            toastNotification.Arguments = new()
-            {
-                new ToastNotificationArgument
+            var toastNotification = new ToastNotification { NotificationType = ToastNotificationType.Server,
+                // A missing metadata field falls back to the category enum's default value.
+                NotificationCategory = notification.Metadata?.Category ?? default,
+                InstanceId = instanceId,
+                AttributionText = attributionText,
+                // The server id becomes the tag, so notifications with the same id share a tag.
+                Tag = notification.Id.Id,
+                Title = notification.Message.TitleText,
+                Body = notification.Message.BodyText,
+                ImageUri = localImageUrl,
+                Buttons = new(),
+                Arguments = new()
                 {
-                    Key = "serverNotificationId",
-                    Value = notification.Id.Id
-                }
-            };
-            // A Dismiss default action leaves DefaultAction null. The activation handler then
-            // ignores body clicks for it.
-            toastNotification.DefaultAction = notification.Message.Action?.OpenDeepLink is not null ? Toast.Types.NotificationActionType.Protocol : null;
-            toastNotification.DefaultDeepLinkUrl = notification.Message.Action?.OpenDeepLink?.Url;
+                    new ToastNotificationArgument
+                    {
+                        Key = "serverNotificationId",
+                        Value = notification.Id.Id
+                    }
+                },
+                // A Dismiss default action leaves DefaultAction null. The activation handler then
+                // ignores body clicks for it.
+                DefaultAction = notification.Message.Action?.OpenDeepLink is not null ? Toast.Types.NotificationActionType.Protocol : null,
+                DefaultDeepLinkUrl = notification.Message.Action?.OpenDeepLink?.Url };
 
 
             if (notification.Analytics?.HasCampaignId ?? false)
