@@ -220,11 +220,14 @@ public class Scope : ScopeHostBase, IScope, IScopeGenerator
         return (guardian1.GetValue(), guardian2.GetValue());
     }
 
-    /// <summary>Like <see cref="AddGuardiansAsync{T1}"/>, for three guardians.</summary>
+    /// <summary>
+    /// Like <see cref="AddGuardiansAsync{T1}"/>, for three guardians, and <paramref name="otherGuardians"/> that
+    /// carry no value.
+    /// </summary>
     protected async Task<(T1, T2, T3)> AddGuardiansAsync<T1, T2, T3>(
-        Scoped<T1> guardian1, Scoped<T2> guardian2, Scoped<T3> guardian3)
+        Scoped<T1> guardian1, Scoped<T2> guardian2, Scoped<T3> guardian3, params IScope[] otherGuardians)
     {
-        await GuardAsync(guardian1, guardian2, guardian3);
+        await GuardAsync(new IScope[] { guardian1, guardian2, guardian3 }.Concat(otherGuardians).ToArray());
         return (guardian1.GetValue(), guardian2.GetValue(), guardian3.GetValue());
     }
 
