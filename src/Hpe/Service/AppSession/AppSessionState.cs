@@ -20,5 +20,8 @@ namespace Google.Hpe.Service.AppSession
 
         /// <summary>Whether the session is starting or running.</summary>
         public bool IsStartingOrRunning() => IsActive();
+
+        /// <summary>The mode of the session's window; unspecified while it has no surface.</summary>
+        public V1.WindowState.Types.Mode WindowMode => SurfaceState?.Window?.Mode ?? V1.WindowState.Types.Mode.Unspecified;
     }
 }

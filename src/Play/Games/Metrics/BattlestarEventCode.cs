@@ -393,4 +393,7 @@ public enum BattlestarEventCode
 
     /// <summary>The display ratio was set from the tray icon menu; descriptor: the ratio.</summary>
     DisplayRatioSetFromMenu = 341,
+
+    /// <summary>A server (CRM) notification was shown as a toast.</summary>
+    ServerNotificationDisplay = 342,
 }
