@@ -69,6 +69,11 @@ namespace Google.Hpe.Service
     [Import(typeof(RuntimeSettings.IRuntimeSettingsServiceProvider))]
     [Import(typeof(Nexus.INexusServiceProvider))]
     [Import(typeof(UserData.IUserDataServiceProvider))]
+    [Import(typeof(SystemUtilization.ISystemUtilizationServiceProvider))]
+    [Import(typeof(BackgroundTrace.IBackgroundTraceServiceProvider))]
+    [Import(typeof(VulkanDevicePropertiesProvider.VulkanDevicePropertiesProviderServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.OmahaUpdate.IOmahaUpdateServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.HardwareInfo.IHardwareInfoModuleServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
