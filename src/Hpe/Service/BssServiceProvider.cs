@@ -74,6 +74,7 @@ namespace Google.Hpe.Service
     [Import(typeof(VulkanDevicePropertiesProvider.VulkanDevicePropertiesProviderServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.OmahaUpdate.IOmahaUpdateServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.HardwareInfo.IHardwareInfoModuleServiceProvider))]
+    [Import(typeof(Emulator.IEmulatorServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
