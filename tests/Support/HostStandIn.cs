@@ -1,7 +1,10 @@
 using System.Reflection;
+using Google.Hpe.Service.AndroidUsers;
 using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Utils;
+using Google.Play.Games.DataStore;
 using Google.Play.Games.Encryption;
+using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -38,7 +41,27 @@ public class HostStandIn : DispatchProxy
             services.RemoveAll(type);
             services.AddSingleton(type, Of(type));
         }
-        services.AddSingleton<IByteEncryptionManager>(new KeyedEncryption(EncryptionManager.GenerateKey()));
+        var encryption = new KeyedEncryption(EncryptionManager.GenerateKey());
+        services.AddSingleton<IByteEncryptionManager>(encryption);
+        services.RemoveAll<IAndroidUsersStorageFactory>();
+        services.AddSingleton<IAndroidUsersStorageFactory>(provider =>
+            new KeyedAndroidUsersStorageFactory(new AndroidUsersStorage.Factory(provider.GetRequiredService<IDataStore>()),
+                encryption));
+    }
+
+    /// <summary>The Android users' storage under the in-memory key (the program's key file is protected by Windows).</summary>
+    private sealed class KeyedAndroidUsersStorageFactory : IAndroidUsersStorageFactory
+    {
+        private readonly AndroidUsersStorage.Factory _factory;
+        private readonly IByteEncryptionManager _encryption;
+
+        public KeyedAndroidUsersStorageFactory(AndroidUsersStorage.Factory factory, IByteEncryptionManager encryption)
+        {
+            _factory = factory;
+            _encryption = encryption;
+        }
+
+        public IAndroidUsersStorage Create(IRecorderLogger recorderLogger) => _factory.Create(_encryption);
     }
 
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)

@@ -75,6 +75,8 @@ namespace Google.Hpe.Service
     [Import(typeof(Google.Play.Games.Service.OmahaUpdate.IOmahaUpdateServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.HardwareInfo.IHardwareInfoModuleServiceProvider))]
     [Import(typeof(Emulator.IEmulatorServiceProvider))]
+    [Import(typeof(AndroidUsers.IAndroidUsersServiceProvider))]
+    [Import(typeof(GpuDriverNudges.IGpuDriverNudgesServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
