@@ -23,6 +23,7 @@ public class BssServiceProviderTests
                 services.AddSingleton(CallRecorder.Of<IExitService>());
                 services.AddSingleton(CallRecorder.Of<IStageManager>());
                 services.AddSingleton(CallRecorder.Of<IDialogService>());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.UI.INotificationService>());
                 replace?.Invoke(services);
             },
             new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),

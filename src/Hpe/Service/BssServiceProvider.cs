@@ -77,6 +77,7 @@ namespace Google.Hpe.Service
     [Import(typeof(Emulator.IEmulatorServiceProvider))]
     [Import(typeof(AndroidUsers.IAndroidUsersServiceProvider))]
     [Import(typeof(GpuDriverNudges.IGpuDriverNudgesServiceProvider))]
+    [Import(typeof(Dev.IDevServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
