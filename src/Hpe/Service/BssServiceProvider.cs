@@ -69,6 +69,15 @@ namespace Google.Hpe.Service
     [Import(typeof(RuntimeSettings.IRuntimeSettingsServiceProvider))]
     [Import(typeof(Nexus.INexusServiceProvider))]
     [Import(typeof(UserData.IUserDataServiceProvider))]
+    [Import(typeof(SystemUtilization.ISystemUtilizationServiceProvider))]
+    [Import(typeof(BackgroundTrace.IBackgroundTraceServiceProvider))]
+    [Import(typeof(VulkanDevicePropertiesProvider.VulkanDevicePropertiesProviderServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.OmahaUpdate.IOmahaUpdateServiceProvider))]
+    [Import(typeof(Google.Play.Games.Service.HardwareInfo.IHardwareInfoModuleServiceProvider))]
+    [Import(typeof(Emulator.IEmulatorServiceProvider))]
+    [Import(typeof(AndroidUsers.IAndroidUsersServiceProvider))]
+    [Import(typeof(GpuDriverNudges.IGpuDriverNudgesServiceProvider))]
+    [Import(typeof(Dev.IDevServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
