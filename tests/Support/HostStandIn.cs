@@ -1,5 +1,6 @@
 using System.Reflection;
 using Google.Hpe.Service.CrashUploader;
+using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Utils;
 using Google.Play.Games.Encryption;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
@@ -9,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
-/// Stand-ins for the host-facing services (Win32, WMI, the machine's install) that can't be had on Linux: a call on one
+/// Stand-ins for the host-facing services (Win32, WMI, the machine's install and disks) that can't be had on Linux: a call on one
 /// throws, except that the environment's app data and log folders are one fresh temporary folder and the program is
 /// not installed.
 /// </summary>
@@ -17,7 +18,7 @@ public class HostStandIn : DispatchProxy
 {
     private static readonly Type[] _hostServices =
         { typeof(IJobObject), typeof(ISystemEventsListener), typeof(IBattlestarEnvironment),
-            typeof(ICrashReportConfigProvider) };
+            typeof(ICrashReportConfigProvider), typeof(IAvailableDiskSpaceMonitor) };
 
     private string? _localAppDataDir;
 

@@ -22,6 +22,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IThemeModule), typeof(ThemeModule))]
     [Singleton(typeof(IDialogService), typeof(DialogService))]
     [Singleton(typeof(INotificationService), typeof(NotificationService))]
+    [Singleton(typeof(ILibraryDialogService), typeof(LibraryDialogService))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]

@@ -1,13 +1,33 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.AppLibrary.AndroidAppScopes;
+using Google.Hpe.Service.Interaction;
+using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.SystemSettings;
+using Google.Play.Games.Service.PcGameLibrary.Api;
+using Google.Play.Games.Service.PcGameLibrary.Impl;
+using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
 using Jab;
 
 namespace Google.Hpe.Service.AppLibrary
 {
     /// <summary>
-    /// Registrations of the app library's services.
+    /// Registrations of the app library's services: the PC games' state, the host state the library reports,
+    /// and the install and uninstall scopes of an Android game with what they use (the disk space monitor, the
+    /// user interaction module, started with the <see cref="Runnable"/> stage, and the download speed
+    /// calculators).
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ICapturedMouseAccelerationAllowList), typeof(CapturedMouseAccelerationAllowList))]
     [Singleton(typeof(IPcGameLibraryUtil), typeof(PcGameLibraryUtil))]
+    [Singleton(typeof(IPcGameLibraryStateModule), typeof(PcGameLibraryStateModule))]
+    [Singleton(typeof(IAppLibrarySystemState), typeof(AppLibrarySystemState))]
+    [Singleton(typeof(IAvailableDiskSpaceMonitor), typeof(AvailableDiskSpaceMonitor))]
+    [Singleton(typeof(AndroidGameLibraryUtils))]
+    [Singleton(typeof(IUserInteractionModule), typeof(UserInteractionModule))]
+    [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, IUserInteractionModule>))]
+    [Singleton(typeof(IDownloadSpeedCalculator.IFactory), typeof(DownloadSpeedCalculator.Factory))]
+    [Singleton(typeof(IAndroidAppSubscopeFactory.IInstallingScopeFactory), typeof(AndroidAppInstallingScope.Factory))]
+    [Singleton(typeof(IAndroidAppSubscopeFactory.IUninstallingScopeFactory), typeof(AndroidAppUninstallScope.Factory))]
     public interface IAppLibraryServiceProvider
     {
     }
