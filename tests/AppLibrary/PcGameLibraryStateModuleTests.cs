@@ -1,0 +1,46 @@
+using Google.Hpe.Service.AppLibrary;
+using Google.Hpe.Service.AppLibrary.Metrics;
+using Google.Play.Games.Observables;
+using Google.Play.Games.Service.PcGameLibrary.Api;
+using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
+using Xunit;
+
+namespace Google.Hpe.Service.Tests.AppLibrary;
+
+public class PcGameLibraryStateModuleTests
+{
+    [Fact]
+    public async Task LegacyLibraryWaitsForTheAppLibraryAndFollowsItsState()
+    {
+        var module = new PcGameLibraryStateModule();
+        var legacyTask = module.GetLegacyPcGameLibraryAsync();
+        Assert.False(legacyTask.IsCompleted);
+
+        var appLibrary = new MutableProtoObservable<AppLibraryModuleState>(new AppLibraryModuleState
+        {
+            PcGameLibraryStatus = PcGameLibraryStatus.SettingUp,
+            PcGames = { ["pc.game"] = new PcApp { PackageName = "pc.game" } },
+        });
+        module.SetAppLibraryObservable(appLibrary);
+        var legacy = await legacyTask.WaitAsync(TimeSpan.FromSeconds(5));
+
+        var loaded = await legacy.GetCurrentStateAsync();
+        Assert.Equal(PcGameLibraryState.Types.LibraryStatus.Loaded, loaded.LibraryStatus);
+        Assert.False(loaded.PcGames["pc.game"].IsInstallComplete);
+
+        // The game installs and the library loads from the server: the launcher's library check and the content
+        // sync's status see it.
+        appLibrary.Mutate(state =>
+        {
+            state.PcGameLibraryStatus = PcGameLibraryStatus.Healthy;
+            state.PcGames["pc.game"].InstalledGame = new PcLibraryGame { Title = "Game", PlayExeLocation = @"C:\g.exe" };
+            return true;
+        });
+        var updated = await legacy.GetCurrentStateAsync();
+        Assert.Equal(PcGameLibraryState.Types.LibraryStatus.Updated, updated.LibraryStatus);
+        var game = updated.PcGames["pc.game"];
+        Assert.True(game.IsInstallComplete);
+        Assert.Equal(PcGameState.PcOperationSessionOneofCase.LibraryChecksComplete, game.PcOperationSessionCase);
+        Assert.Equal(@"C:\g.exe", game.Installed.LauncherPath);
+    }
+}
