@@ -222,7 +222,7 @@ public class EmulatorInstallerModule
                         if (!restartRequired)
                         {
                             _recorderState!.AddTestCode((int)TestCode.BattlestarInstallVariantFull);
-                            _recorderState.MergeGlobalState(new GlobalState
+                            _recorderState.MergeGlobalState(new GlobalState.GlobalState
                             {
                                 UpdatedInstallVariant = LoggedInstallVariant.Full
                             });

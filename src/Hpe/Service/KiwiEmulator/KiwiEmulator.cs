@@ -12,9 +12,7 @@ using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
-using Google.Hpe.Service.Audio;
 using Google.Hpe.Service.BsTrace;
-using Google.Hpe.Service.Connection;
 using Google.Hpe.Service.Errors;
 using Google.Hpe.Service.Keystore;
 using Google.Hpe.Service.KiwiEmulator.Audio;
@@ -1217,7 +1215,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
                 bool willRestore = !string.IsNullOrEmpty(kiwiEmulatorConfig.RestorePath);
 
-                _recorderState.MergeGlobalState(new GlobalState
+                _recorderState.MergeGlobalState(new GlobalState.GlobalState
                 {
                     VmSnapshotState = new VmSnapshotState
                     {

@@ -21,6 +21,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using static Google.Hpe.Service.KiwiEmulator.Stopping.Types;
 using static Google.Play.Games.Metrics.VmSnapshotFailureDetails.Types;
+using HypervisorType = Google.Play.Games.HardwareAssessor.HypervisorType;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {

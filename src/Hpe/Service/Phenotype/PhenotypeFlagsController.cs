@@ -27,6 +27,7 @@ namespace Google.Hpe.Service.Phenotype
         private readonly List<BattlestarFlagsCheckout> _checkouts = new();
         private ExperimentFlagSnapshot.Types.Features _flags = CreateDefaults();
         private ExperimentFlagSnapshot.Types.Features _fetched;
+        private ApplicationProperties _applicationProperties = new();
 
         /// <param name="overrides">The local overrides.</param>
         public PhenotypeFlagsController(IPhenotypeFlagsOverrides overrides)
@@ -76,6 +77,34 @@ namespace Google.Hpe.Service.Phenotype
             var fetched = Fetch();
             RefreshFromFetched();
             return fetched;
+        }
+
+        /// <summary>The application properties set last; flag requests carry them.</summary>
+        public ApplicationProperties ApplicationProperties
+        {
+            get
+            {
+                lock (_sync)
+                {
+                    return _applicationProperties.Clone();
+                }
+            }
+        }
+
+        /// <inheritdoc />
+        public void UpdateApplicationProperties(GraphicsApiType graphicsApiType, HypervisorType hypervisorType,
+            MachineTier machineTier)
+        {
+            lock (_sync)
+            {
+                _applicationProperties = new ApplicationProperties
+                {
+                    GraphicsApiType = graphicsApiType,
+                    HypervisorType = hypervisorType,
+                    MachineTier = machineTier,
+                };
+            }
+            _log.Info($"application properties: {graphicsApiType}, {hypervisorType}, {machineTier}.");
         }
 
         /// <inheritdoc />

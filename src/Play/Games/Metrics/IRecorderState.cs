@@ -22,4 +22,13 @@ public interface IRecorderState
 
     /// <summary>A copy of the invariants merged so far.</summary>
     SessionInvariants GetSessionInvariants();
+
+    /// <summary>
+    /// Merges <paramref name="globalState"/> into the state of the system as a whole: the fields it
+    /// sets replace the ones held, the others stay.
+    /// </summary>
+    void MergeGlobalState(Google.Hpe.Service.GlobalState.GlobalState globalState);
+
+    /// <summary>A copy of the global state merged so far.</summary>
+    Google.Hpe.Service.GlobalState.GlobalState GetGlobalState();
 }

@@ -1,16 +1,18 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Google.Play.Games.Metrics;
 
 /// <summary>
 /// Keeps the recorder's state in memory for the life of the service.
 /// </summary>
-public sealed class RecorderState : IRecorderState
+public sealed class RecorderState : IRecorderState, IRecorderStateTestInterface
 {
     private readonly object _lock = new();
     private readonly List<int> _testCodes = new();
     private readonly SessionInvariants _sessionInvariants = new();
+    private readonly Google.Hpe.Service.GlobalState.GlobalState _globalState = new();
 
     public void AddTestCode(int testCode)
     {
@@ -46,4 +48,23 @@ public sealed class RecorderState : IRecorderState
             return _sessionInvariants.Clone();
         }
     }
+
+    public void MergeGlobalState(Google.Hpe.Service.GlobalState.GlobalState globalState)
+    {
+        lock (_lock)
+        {
+            _globalState.MergeFrom(globalState);
+        }
+    }
+
+    public Google.Hpe.Service.GlobalState.GlobalState GetGlobalState()
+    {
+        lock (_lock)
+        {
+            return _globalState.Clone();
+        }
+    }
+
+    /// <remarks>Every merge is done before it returns, so no work is ever pending.</remarks>
+    public Task<bool> WaitUntilIdleAsync() => Task.FromResult(false);
 }

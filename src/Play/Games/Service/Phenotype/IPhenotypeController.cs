@@ -12,5 +12,12 @@ namespace Google.Play.Games.Service.Phenotype
         /// <see cref="BattlestarFlagsCheckout.CheckIn"/>.
         /// </summary>
         BattlestarFlagsCheckout CheckOutFlagsSnapshot(IPhenotypeModule.SnapshotUseSite useSite);
+
+        /// <summary>
+        /// Sets what the machine is (its graphics stack, hypervisor and tier), which flag requests
+        /// carry from then on so experiments can target it.
+        /// </summary>
+        void UpdateApplicationProperties(Google.Play.Games.Metrics.GraphicsApiType graphicsApiType,
+            Google.Play.Games.Metrics.HypervisorType hypervisorType, Google.Hpe.Shared.V1.MachineTier machineTier);
     }
 }

@@ -24,6 +24,8 @@ public sealed class LocalRecorderModule : IRecorderModule
     private readonly LocalRecorderLogger _globalRecorderLogger;
     private readonly ConcurrentDictionary<(BattlestarEventCode EventCode, long? Descriptor), long>
         _highFrequencyCounts = new();
+    private readonly RecorderState _recorderState = new();
+    private Scoped<IRecorderState>? _scopedRecorderState;
     private int _shutDown;
 
     /// <summary>Constructor.</summary>
@@ -34,6 +36,11 @@ public sealed class LocalRecorderModule : IRecorderModule
 
     /// <inheritdoc />
     public IRecorderLogger GlobalRecorderLogger => _globalRecorderLogger;
+
+    /// <summary>One recorder state for the life of the program, made the first time it is asked for.</summary>
+    public Scoped<IRecorderState> RecorderState =>
+        LazyInitializer.EnsureInitialized(ref _scopedRecorderState,
+            () => TopLevelScope.Instance.WhenActive<IRecorderState>(() => _recorderState));
 
     /// <inheritdoc />
     /// <remarks>Its events are recorded as the global logger's are.</remarks>

@@ -12,6 +12,11 @@ public interface IRecorderModule
     /// <summary>The logger of events not tied to an account.</summary>
     IRecorderLogger GlobalRecorderLogger { get; }
 
+    /// <summary>
+    /// The state every record carries (test codes, session invariants), usable while the program runs.
+    /// </summary>
+    Scoped<IRecorderState> RecorderState { get; }
+
     /// <summary>The logger of events of <paramref name="account"/>.</summary>
     IRecorderLogger GetAccountRecorderLogger(IAccountController account);
 
