@@ -49,7 +49,8 @@ using DiskArtifactType = Google.Play.Games.Metrics.DiskArtifactType;
 namespace Google.Hpe.Service.Runtime
 {
     /// <inheritdoc />
-    public sealed class RuntimeModule : Module<BssStages.Visible>, IRuntimeModuleTestInterface, IRuntimeModule
+    public sealed class RuntimeModule : Module<BssStages.Visible>, IRuntimeModuleTestInterface, IRuntimeModule,
+        IRuntimeModuleController, IAsyncDisposable
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
 
@@ -608,7 +609,7 @@ namespace Google.Hpe.Service.Runtime
                     WhenActive(_emulatorModule.Controller)
                         .AsyncCall(async (ctrl, _) =>
                         {
-                            await ctrl.StartEmulatorAsync(isAutomatedRestart: false);
+                            await ctrl.StartEmulatorAsync(show: false);
                         });
                 }
                 catch (ScopeInvalidatedException e)
