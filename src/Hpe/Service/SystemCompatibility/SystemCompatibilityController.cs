@@ -43,7 +43,8 @@ namespace Google.Hpe.Service.SystemCompatibility
             var result = new SystemCompatibilityResult(
                 SystemCompatibilityResult.FromVirtualization(hypervisorPresent, firmwareEnabled).IncompatibilityReason)
             {
-                Assessment = new HardwareAssessment { SystemSpec = systemSpec },
+                // The emulator VM runs on the Windows hypervisor: the one running, or the one to turn on.
+                Assessment = new HardwareAssessment { SystemSpec = systemSpec, CurrentOrDesiredHypervisor = HypervisorType.Hyperv },
             };
             _state.Commit(result);
             if (_module.IsLoggingEnabled)

@@ -10,4 +10,10 @@ public sealed class HardwareAssessment
 
     /// <summary>The machine's tier.</summary>
     public MachineTierAssessment? MachineTier { get; init; }
+
+    /// <summary>
+    /// The hypervisor the machine runs, or the one it has to turn on to run the emulator VM;
+    /// None when not assessed.
+    /// </summary>
+    public HypervisorType CurrentOrDesiredHypervisor { get; init; }
 }
