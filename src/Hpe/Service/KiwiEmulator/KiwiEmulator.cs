@@ -53,6 +53,7 @@ using Google.Play.Games.Service.Util.Processes;
 using Google.Play.Games.Utils;
 using Google.Play.Games.Utils.AutoFactory;
 using BackupStatus = Google.Hpe.Service.Keystore.PersistentKeystoreModuleState.Types.BackupStatus;
+using HypervisorType = Google.Play.Games.HardwareAssessor.HypervisorType;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {
@@ -1556,11 +1557,11 @@ namespace Google.Hpe.Service.KiwiEmulator
                     _graphicsSettingsAdapter,
                     _logDirectory,
                     _multiWindowFlags,
-                    flagSnapshot: emulatorLifetimeFlags.Snapshot,
-                    featurePolicy: emulatorFeaturePolicy,
+                    experimentFlagSnapshot: emulatorLifetimeFlags.Snapshot,
+                    emulatorFeaturePolicy: emulatorFeaturePolicy,
                     emulatorBlockDeviceAdapter: _emulatorBlockDeviceAdapter,
                     battlestarEnvironment: _battlestarEnvironment,
-                    odmModule: _nexusOdmModule,
+                    nexusOdmModule: _nexusOdmModule,
                     forcePtiDisabled: forcePtiDisabled,
                     enableDetailedFaultLogging: enableDetailedFaultLogging,
                     recorderState: _recorderState);

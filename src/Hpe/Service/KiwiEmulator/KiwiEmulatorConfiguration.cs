@@ -91,7 +91,8 @@ namespace Google.Hpe.Service.KiwiEmulator
 			bool enableDetailedFaultLogging)
 		{
 			// fill in mandatory attributes first and then pass in required fields into private constructor
-			var graphicsSetting = await graphicsSettingsAdapter.GetGraphicsSettingAsync().ConfigureAwait(false);
+			var graphicsSetting = await graphicsSettingsAdapter.GetGraphicsSettingAsync(experimentFlagSnapshot.Features.KiwiEmulatorFeature,
+				experimentFlagSnapshot.Features.NexusFeature, experimentFlagSnapshot.Features.GfxstreamPerformanceFeature).ConfigureAwait(false);
 			// The adapter decides CPU count, memory, refresh rate and guest parameters, taking the
 			// chosen graphics stack into account.
 			var performanceSettingsAdapter = await EmulatorPerformanceSettingsAdapter
@@ -367,26 +368,26 @@ namespace Google.Hpe.Service.KiwiEmulator
 			if (enableHostOverlappedIo)
 			{
 				RootFileSystem = EmulatorDiskSetting.CreateWithOverlappedIO(
-					filePath: userDataModuleState.AggregateImgPath,
-					isReadOnly: isRootFileSystemReadOnly,
-					isDeviceWritable: !isRootFileSystemReadOnly,
-					maxConcurrency: kiwiEmulatorFeatures.IoConcurrency);
+					path: userDataModuleState.AggregateImgPath,
+					sparse: false,
+					readOnly: isRootFileSystemReadOnly,
+					ioConcurrency: kiwiEmulatorFeatures.IoConcurrency);
 				MetadataFileSystem = EmulatorDiskSetting.CreateSparseReadWriteWithOverlappedIO(
 					userDataModuleState.MetadataImgPath,
-					maxConcurrency: kiwiEmulatorFeatures.IoConcurrency);
+					ioConcurrency: kiwiEmulatorFeatures.IoConcurrency);
 				MiscFileSystem = EmulatorDiskSetting.CreateSparseReadWriteWithOverlappedIO(
 					userDataModuleState.MiscImgPath,
-					maxConcurrency: kiwiEmulatorFeatures.IoConcurrency);
+					ioConcurrency: kiwiEmulatorFeatures.IoConcurrency);
 				UserdataFileSystem = EmulatorDiskSetting.CreateSparseReadWriteWithOverlappedIO(
 					userDataModuleState.UserdataImgPath,
-					maxConcurrency: kiwiEmulatorFeatures.IoConcurrency);
+					ioConcurrency: kiwiEmulatorFeatures.IoConcurrency);
 			}
 			else
 			{
 				RootFileSystem = EmulatorDiskSetting.Create(
 					userDataModuleState.AggregateImgPath,
-					isReadOnly: isRootFileSystemReadOnly,
-					isDeviceWritable: !isRootFileSystemReadOnly);
+					sparse: false,
+					readOnly: isRootFileSystemReadOnly);
 				MetadataFileSystem = EmulatorDiskSetting.CreateSparseReadWrite(userDataModuleState.MetadataImgPath);
 				MiscFileSystem = EmulatorDiskSetting.CreateSparseReadWrite(userDataModuleState.MiscImgPath);
 				UserdataFileSystem =

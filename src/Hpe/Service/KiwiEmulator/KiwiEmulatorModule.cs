@@ -21,6 +21,7 @@ using Google.Hpe.Utils;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Metrics;
+using HypervisorType = Google.Play.Games.HardwareAssessor.HypervisorType;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
