@@ -373,7 +373,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             var nexusEligibilityDetails = new NexusEligibilityDetails
             {
                 IsGpuSupported = renderingGpu.IsSupportedDevice(),
-                IsDriverCompatible = await _nexusRequirementsModule.IsDriverCompatibleAsync(renderingGpu),
+                IsDriverCompatible = await _nexusRequirementsModule.IsDriverCompatibleAsync(renderingGpu, Google.Hpe.HardwareInfo.Nexus.MatchLevel.Driver),
                 IsOdmCabPresent = File.Exists(renderingGpu.NexusCabFile),
                 IsGpuRdna = isGpuRdna
             };
