@@ -54,6 +54,7 @@ using Google.Play.Games.Utils;
 using Google.Play.Games.Utils.AutoFactory;
 using BackupStatus = Google.Hpe.Service.Keystore.PersistentKeystoreModuleState.Types.BackupStatus;
 using HypervisorType = Google.Play.Games.HardwareAssessor.HypervisorType;
+using Resources = Google.Play.Games.Service.Resources;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {
