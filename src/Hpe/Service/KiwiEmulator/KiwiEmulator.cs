@@ -576,7 +576,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 {
                     BackendApiType = GraphicsApiInUse,
                     GraphicsStackOverride = _runtimeSettingsModule.GraphicsStackOverrideMode !=
-                        GraphicsStackOverrideMode.Unspecified,
+                        RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode.Unspecified,
                     HwGpuScheduler = Retriever.GetHwGpuSchedulerEnabled()
                 }
             });
