@@ -12,9 +12,7 @@ using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
-using Google.Hpe.Service.Audio;
 using Google.Hpe.Service.BsTrace;
-using Google.Hpe.Service.Connection;
 using Google.Hpe.Service.Errors;
 using Google.Hpe.Service.Keystore;
 using Google.Hpe.Service.KiwiEmulator.Audio;
@@ -55,6 +53,8 @@ using Google.Play.Games.Service.Util.Processes;
 using Google.Play.Games.Utils;
 using Google.Play.Games.Utils.AutoFactory;
 using BackupStatus = Google.Hpe.Service.Keystore.PersistentKeystoreModuleState.Types.BackupStatus;
+using HypervisorType = Google.Play.Games.HardwareAssessor.HypervisorType;
+using Resources = Google.Play.Games.Service.Resources;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {
@@ -374,7 +374,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             var nexusEligibilityDetails = new NexusEligibilityDetails
             {
                 IsGpuSupported = renderingGpu.IsSupportedDevice(),
-                IsDriverCompatible = await _nexusRequirementsModule.IsDriverCompatibleAsync(renderingGpu),
+                IsDriverCompatible = await _nexusRequirementsModule.IsDriverCompatibleAsync(renderingGpu, Google.Hpe.HardwareInfo.Nexus.MatchLevel.Driver),
                 IsOdmCabPresent = File.Exists(renderingGpu.NexusCabFile),
                 IsGpuRdna = isGpuRdna
             };
@@ -576,7 +576,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 {
                     BackendApiType = GraphicsApiInUse,
                     GraphicsStackOverride = _runtimeSettingsModule.GraphicsStackOverrideMode !=
-                        GraphicsStackOverrideMode.Unspecified,
+                        RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode.Unspecified,
                     HwGpuScheduler = Retriever.GetHwGpuSchedulerEnabled()
                 }
             });
@@ -1217,7 +1217,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
                 bool willRestore = !string.IsNullOrEmpty(kiwiEmulatorConfig.RestorePath);
 
-                _recorderState.MergeGlobalState(new GlobalState
+                _recorderState.MergeGlobalState(new GlobalState.GlobalState
                 {
                     VmSnapshotState = new VmSnapshotState
                     {
@@ -1558,11 +1558,11 @@ namespace Google.Hpe.Service.KiwiEmulator
                     _graphicsSettingsAdapter,
                     _logDirectory,
                     _multiWindowFlags,
-                    flagSnapshot: emulatorLifetimeFlags.Snapshot,
-                    featurePolicy: emulatorFeaturePolicy,
+                    experimentFlagSnapshot: emulatorLifetimeFlags.Snapshot,
+                    emulatorFeaturePolicy: emulatorFeaturePolicy,
                     emulatorBlockDeviceAdapter: _emulatorBlockDeviceAdapter,
                     battlestarEnvironment: _battlestarEnvironment,
-                    odmModule: _nexusOdmModule,
+                    nexusOdmModule: _nexusOdmModule,
                     forcePtiDisabled: forcePtiDisabled,
                     enableDetailedFaultLogging: enableDetailedFaultLogging,
                     recorderState: _recorderState);
