@@ -6,6 +6,7 @@ using Google.Play.Games.DataStore;
 using Google.Play.Games.Encryption;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
+using Google.Play.Games.Service.Util;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -13,16 +14,17 @@ namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
 /// Stand-ins for the host-facing services (Win32, WMI, the machine's install) that can't be had on Linux: a call on one
-/// throws, except that the environment's app data and log folders are one fresh temporary folder and the program is
-/// not installed.
+/// throws, except that the environment's app data and log folders are one fresh temporary folder, its vendor folder
+/// another, the CPU is unknown and the program is not installed.
 /// </summary>
 public class HostStandIn : DispatchProxy
 {
     private static readonly Type[] _hostServices =
         { typeof(IJobObject), typeof(ISystemEventsListener), typeof(IBattlestarEnvironment),
-            typeof(ICrashReportConfigProvider) };
+            typeof(ICrashReportConfigProvider), typeof(Google.Play.Games.Service.HardwareInfo.API.IHardwareInfoModule) };
 
     private string? _localAppDataDir;
+    private string? _vendorRootDir;
 
     public static T Of<T>() where T : class => (T)Of(typeof(T));
 
@@ -43,10 +45,20 @@ public class HostStandIn : DispatchProxy
         }
         var encryption = new KeyedEncryption(EncryptionManager.GenerateKey());
         services.AddSingleton<IByteEncryptionManager>(encryption);
+        // The Windows display language; the test machine's may be the invariant culture, which has no region.
+        services.RemoveAll<ICultureProvider>();
+        services.AddSingleton<ICultureProvider>(new EnglishUsCulture());
         services.RemoveAll<IAndroidUsersStorageFactory>();
         services.AddSingleton<IAndroidUsersStorageFactory>(provider =>
             new KeyedAndroidUsersStorageFactory(new AndroidUsersStorage.Factory(provider.GetRequiredService<IDataStore>()),
                 encryption));
+    }
+
+    private sealed class EnglishUsCulture : ICultureProvider
+    {
+        public string GetLanguage() => "en";
+
+        public string GetRegion() => "US";
     }
 
     /// <summary>The Android users' storage under the in-memory key (the program's key file is protected by Windows).</summary>
@@ -70,6 +82,16 @@ public class HostStandIn : DispatchProxy
             or "get_" + nameof(IBattlestarEnvironment.DefaultLogDir))
         {
             return _localAppDataDir ??= Directory.CreateTempSubdirectory().FullName;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.VendorRootDir))
+        {
+            // The install's vendor files: an empty folder of its own.
+            return _vendorRootDir ??= Directory.CreateTempSubdirectory().FullName;
+        }
+        if (targetMethod?.Name == nameof(Google.Play.Games.Service.HardwareInfo.API.IHardwareInfoModule.GetCpuInfo))
+        {
+            // WMI can't be read here: the CPU is unknown, as when its query fails on Windows.
+            return null;
         }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.IsInstalled))
         {

@@ -7,6 +7,7 @@ namespace Google.Hpe.HardwareInfo
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IVulkanLayerInfo), typeof(VulkanLayerInfo))]
+    [Singleton(typeof(IDriveInfoModule), typeof(DriveInfoModule))]
     public interface IHardwareInfoServiceProvider
     {
     }

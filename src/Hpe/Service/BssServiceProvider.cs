@@ -78,6 +78,8 @@ namespace Google.Hpe.Service
     [Import(typeof(AndroidUsers.IAndroidUsersServiceProvider))]
     [Import(typeof(GpuDriverNudges.IGpuDriverNudgesServiceProvider))]
     [Import(typeof(Dev.IDevServiceProvider))]
+    [Import(typeof(SystemSettings.ISystemSettingsServiceProvider))]
+    [Import(typeof(Gateway.IGatewayServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

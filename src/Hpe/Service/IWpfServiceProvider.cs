@@ -1,3 +1,4 @@
+using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Theme;
 using Google.Hpe.Service.Theme.API;
@@ -22,6 +23,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IThemeModule), typeof(ThemeModule))]
     [Singleton(typeof(IDialogService), typeof(DialogService))]
     [Singleton(typeof(INotificationService), typeof(NotificationService))]
+    [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]

@@ -1,3 +1,5 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Launch;
 using Jab;
 
 namespace Google.Hpe.Service.AppSession
@@ -7,6 +9,10 @@ namespace Google.Hpe.Service.AppSession
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IAppSessionMonitorUtils), typeof(AppSessionMonitorUtils))]
+    [Singleton(typeof(IAppSessionModule), typeof(AppSessionModule))]
+    [Singleton(typeof(IAppSessionScope.IFactory), typeof(AppSessionScope.Factory))]
+    [Singleton(typeof(GameControlsUploader))]
+    [Transient(typeof(IEagerService<Visible>), typeof(SelfStartingEagerService<Visible, IAppSessionModule>))]
     public interface IAppSessionServiceProvider
     {
     }

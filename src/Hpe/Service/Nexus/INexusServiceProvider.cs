@@ -8,6 +8,7 @@ namespace Google.Hpe.Service.Nexus
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(INexusDriverManagerModule), typeof(NexusDriverManagerModule))]
+    [Singleton(typeof(INexusRequirementsModule), typeof(NexusRequirementsModule))]
     public interface INexusServiceProvider
     {
     }

@@ -14,6 +14,7 @@ namespace Google.Hpe.Service.Util
     [Singleton(typeof(IDnsWrapper), typeof(DnsWrapper))]
     [Singleton(typeof(IUserActivityDetector), typeof(UserActivityDetector))]
     [Transient(typeof(IUserActivityMonitor), typeof(UserActivityMonitor))]
+    [Singleton(typeof(IMultiWindowFlags), typeof(MultiWindowFlags))]
     public interface IServiceUtilServiceProvider
     {
         public static ILogDirectory CreateLogDirectory(IBattlestarEnvironment battlestarEnvironment) =>
