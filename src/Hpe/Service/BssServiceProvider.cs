@@ -80,6 +80,10 @@ namespace Google.Hpe.Service
     [Import(typeof(Dev.IDevServiceProvider))]
     [Import(typeof(SystemSettings.ISystemSettingsServiceProvider))]
     [Import(typeof(Gateway.IGatewayServiceProvider))]
+    [Import(typeof(Security.DroidGuard.IDroidGuardServiceProvider))]
+    [Import(typeof(InGamePurchase.IInGamePurchaseServiceProvider))]
+    [Import(typeof(Monitoring.IMonitoringServiceProvider))]
+    [Import(typeof(Keystore.IKeystoreServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

@@ -23,6 +23,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IThemeModule), typeof(ThemeModule))]
     [Singleton(typeof(IDialogService), typeof(DialogService))]
     [Singleton(typeof(INotificationService), typeof(NotificationService))]
+    [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]

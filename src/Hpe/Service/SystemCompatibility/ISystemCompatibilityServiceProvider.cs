@@ -7,6 +7,7 @@ namespace Google.Hpe.Service.SystemCompatibility
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ISystemCompatibilityModule), typeof(SystemCompatibilityModule))]
+    [Singleton(typeof(IHardwareCompatibilityLib), typeof(HardwareCompatibilityLib))]
     public interface ISystemCompatibilityServiceProvider
     {
     }

@@ -1,3 +1,5 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Launch;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Jab;
 using HpSettings = Google.Hpe.Service.Properties.Settings;
@@ -15,6 +17,9 @@ namespace Google.Hpe.Service.Util
     [Singleton(typeof(IUserActivityDetector), typeof(UserActivityDetector))]
     [Transient(typeof(IUserActivityMonitor), typeof(UserActivityMonitor))]
     [Singleton(typeof(IMultiWindowFlags), typeof(MultiWindowFlags))]
+    [Singleton(typeof(RefreshRateMonitorModule))]
+    [Transient(typeof(IEagerService<EmulatorCompatible>),
+        typeof(SelfStartingEagerService<EmulatorCompatible, RefreshRateMonitorModule>))]
     public interface IServiceUtilServiceProvider
     {
         public static ILogDirectory CreateLogDirectory(IBattlestarEnvironment battlestarEnvironment) =>
