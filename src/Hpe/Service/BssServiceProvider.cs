@@ -78,6 +78,12 @@ namespace Google.Hpe.Service
     [Import(typeof(AndroidUsers.IAndroidUsersServiceProvider))]
     [Import(typeof(GpuDriverNudges.IGpuDriverNudgesServiceProvider))]
     [Import(typeof(Dev.IDevServiceProvider))]
+    [Import(typeof(SystemSettings.ISystemSettingsServiceProvider))]
+    [Import(typeof(Gateway.IGatewayServiceProvider))]
+    [Import(typeof(Security.DroidGuard.IDroidGuardServiceProvider))]
+    [Import(typeof(InGamePurchase.IInGamePurchaseServiceProvider))]
+    [Import(typeof(Monitoring.IMonitoringServiceProvider))]
+    [Import(typeof(Keystore.IKeystoreServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

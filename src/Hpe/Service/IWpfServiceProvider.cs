@@ -1,3 +1,4 @@
+using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Theme;
 using Google.Hpe.Service.Theme.API;
@@ -23,6 +24,8 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IDialogService), typeof(DialogService))]
     [Singleton(typeof(INotificationService), typeof(NotificationService))]
     [Singleton(typeof(ILibraryDialogService), typeof(LibraryDialogService))]
+    [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
+    [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]
