@@ -1,5 +1,4 @@
 using Google.Hpe.Service.AppLibrary;
-using Google.Hpe.Service.Emulator.API;
 using System.Threading;
 using System.Threading.Tasks;
 
