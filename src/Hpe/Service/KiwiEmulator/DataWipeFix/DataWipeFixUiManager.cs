@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using Google.Hpe.Service.AppLibrary;
+using Google.Hpe.Service.DataWipeFix;
 using Google.Hpe.Service.ToastNotifications;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
@@ -11,9 +13,10 @@ using Google.Play.Games.Service.UI;
 namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
 {
     /// <summary>
-    /// Shows the data wipe fix dialogs through the themed dialog service and the reinstall-complete
-    /// toast. A dialog has two buttons: the dialog type's default action is the primary one and its
-    /// next action the secondary one; closing a dialog without a choice is a cancel.
+    /// Shows the data wipe fix dialogs and the reinstall-complete toast. The recovery dialog is a
+    /// themed dialog with two buttons: the dialog type's default action is the primary one and its
+    /// next action the secondary one; closing it without a choice is a cancel. The reinstall dialog
+    /// is the games window, where the user ticks the games to reinstall.
     /// </summary>
     public class DataWipeFixUiManager : IDataWipeFixUiManager
     {
@@ -24,11 +27,15 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
 
         private readonly IDialogService _dialogService;
         private readonly IToastNotificationService _toastNotificationService;
+        private readonly Dispatcher _dispatcher;
         private readonly object _lock = new();
         private CancellationTokenSource _dismissCts = new();
 
-        public DataWipeFixUiManager(IDialogService dialogService, IToastNotificationService toastNotificationService)
+        /// <param name="dispatcher">The dispatcher of the main thread, where the reinstall window is made.</param>
+        public DataWipeFixUiManager(
+            IDialogService dialogService, IToastNotificationService toastNotificationService, Dispatcher dispatcher)
         {
+            _dispatcher = dispatcher;
             _dialogService = Require.NotNull(dialogService);
             _toastNotificationService = Require.NotNull(toastNotificationService);
         }
@@ -56,26 +63,41 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
         }
 
         /// <inheritdoc />
-        public async Task<List<string>> ShowReinstallGamesDialogAsync(
+        public Task<List<string>> ShowReinstallGamesDialogAsync(
             List<SingleApp> recentGames, bool isRepairFlow, CancellationToken cancellationToken)
         {
-            // The themed dialog has no per-game choices, so the games are listed and the user
-            // reinstalls all of them or declines (null).
-            var titles = string.Join("\n", recentGames.Select(game => game.GetTitle()));
-            var model = new DialogModel
+            var viewModel = new MultipleGamesDialogViewModel(
+                ReinstallHeader,
+                isRepairFlow
+                    ? "To repair, your game data will be deleted. Choose the games to reinstall afterwards."
+                    : "Your game data was reset. Choose the games to reinstall.",
+                isRepairFlow ? "Repair and reinstall" : "Reinstall",
+                isRepairFlow ? "Cancel" : "Skip",
+                width: 480,
+                isGamesListComplete: true,
+                recentGames,
+                allGamesOptionText: "All games");
+            CancellationToken dismissToken;
+            lock (_lock)
             {
-                Header = ReinstallHeader,
-                Body = isRepairFlow
-                    ? $"To repair, your game data will be deleted and these games reinstalled:\n{titles}"
-                    : $"These games were installed before your game data was reset:\n{titles}",
-                PrimaryAction = isRepairFlow ? "Repair and reinstall" : "Reinstall",
-                SecondaryAction = isRepairFlow ? "Cancel" : "Skip",
-                HasTitlebar = true,
-            };
+                dismissToken = _dismissCts.Token;
+            }
 
-            return await ShowAsync(model, cancellationToken) is DialogOutcome.Primary or DialogOutcome.PrimaryClose
-                ? recentGames.Select(game => game.PackageName).ToList()
-                : null!;
+            // The games the user ticked, or null when the dialog was declined, closed or dismissed.
+            return _dispatcher.InvokeAsync(() =>
+            {
+                using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, dismissToken);
+                if (!_dialogService.Enabled || linked.IsCancellationRequested)
+                {
+                    return null!;
+                }
+
+                var window = new MultipleGamesDialogWindow(viewModel);
+                using var registration = linked.Token.Register(() => window.Dispatcher.BeginInvoke(window.Close));
+                return window.ShowDialog() == true
+                    ? viewModel.Games.Where(game => game.IsChecked).Select(game => game.PackageName).ToList()
+                    : null!;
+            }).Task;
         }
 
         /// <inheritdoc />
