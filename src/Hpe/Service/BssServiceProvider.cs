@@ -72,7 +72,7 @@ namespace Google.Hpe.Service
     [Import(typeof(SystemUtilization.ISystemUtilizationServiceProvider))]
     [Import(typeof(BackgroundTrace.IBackgroundTraceServiceProvider))]
     [Import(typeof(VulkanDevicePropertiesProvider.VulkanDevicePropertiesProviderServiceProvider))]
-    [Import(typeof(Google.Play.Games.Service.OmahaUpdate.IOmahaUpdateServiceProvider))]
+    [Import(typeof(EmulatorInstaller.IEmulatorInstallerServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.HardwareInfo.IHardwareInfoModuleServiceProvider))]
     [Import(typeof(Emulator.IEmulatorServiceProvider))]
     [Import(typeof(AndroidUsers.IAndroidUsersServiceProvider))]

@@ -11,6 +11,7 @@ namespace Google.Hpe.Service
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(ICultureProvider), typeof(CultureProvider))]
+    [Singleton(typeof(UI.IBugFilingService), typeof(UI.BugFilingService))]
     [Singleton(typeof(IBssConfigurationProvider), Factory = nameof(CreateBssConfigurationProvider))]
     [Singleton(typeof(IHeartbeatMonitorModule), typeof(HeartbeatMonitorModule))]
     [Import(typeof(EagerServiceRegistrations))]

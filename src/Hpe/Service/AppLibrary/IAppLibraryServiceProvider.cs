@@ -17,6 +17,8 @@ namespace Google.Hpe.Service.AppLibrary
     /// calculators).
     /// </summary>
     [ServiceProviderModule]
+    [Singleton(typeof(IAvailableDynastyGamesManager), typeof(AvailableDynastyGamesManager))]
+    [Singleton(typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.IPcGameSessionModule), typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.PcGameSessionModule))]
     [Singleton(typeof(ICapturedMouseAccelerationAllowList), typeof(CapturedMouseAccelerationAllowList))]
     [Singleton(typeof(IPcGameLibraryUtil), typeof(PcGameLibraryUtil))]
     [Singleton(typeof(IPcGameLibraryStateModule), typeof(PcGameLibraryStateModule))]

@@ -1,3 +1,5 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Launch;
 using Jab;
 
 namespace Google.Hpe.Service.SystemCompatibility
@@ -8,6 +10,8 @@ namespace Google.Hpe.Service.SystemCompatibility
     [ServiceProviderModule]
     [Singleton(typeof(ISystemCompatibilityModule), typeof(SystemCompatibilityModule))]
     [Singleton(typeof(IHardwareCompatibilityLib), typeof(HardwareCompatibilityLib))]
+    [Singleton(typeof(IHypervisorModule), typeof(HypervisorModule))]
+    [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, IHypervisorModule>))]
     public interface ISystemCompatibilityServiceProvider
     {
     }

@@ -14,6 +14,7 @@ namespace Google.Hpe.Service.Util
     [Singleton(typeof(ILogDirectory), Factory = nameof(CreateLogDirectory))]
     [Singleton(typeof(IHttpRequestManager), typeof(HttpRequestManager))]
     [Singleton(typeof(IDnsWrapper), typeof(DnsWrapper))]
+    [Singleton(typeof(IProcessUtil), typeof(ProcessUtil))]
     [Singleton(typeof(IUserActivityDetector), typeof(UserActivityDetector))]
     [Transient(typeof(IUserActivityMonitor), typeof(UserActivityMonitor))]
     [Singleton(typeof(IMultiWindowFlags), typeof(MultiWindowFlags))]

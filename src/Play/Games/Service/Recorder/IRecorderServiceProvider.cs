@@ -8,6 +8,7 @@ namespace Google.Play.Games.Service.Recorder;
 /// </summary>
 [ServiceProviderModule]
 [Singleton(typeof(IRecorderModule), typeof(LocalRecorderModule))]
+[Singleton(typeof(API.MetricsAttribution.IMetricsAttributionModule), typeof(API.MetricsAttribution.MetricsAttributionModule))]
 public interface IRecorderServiceProvider
 {
 }
