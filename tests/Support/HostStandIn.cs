@@ -100,6 +100,11 @@ public class HostStandIn : DispatchProxy
             // The program is not installed on a test machine.
             return false;
         }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.OmahaAppId))
+        {
+            // No updater registration on a test machine.
+            return string.Empty;
+        }
         throw new PlatformNotSupportedException($"{targetMethod?.DeclaringType}.{targetMethod?.Name} is host-facing");
     }
 }

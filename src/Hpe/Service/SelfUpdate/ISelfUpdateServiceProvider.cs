@@ -9,6 +9,8 @@ namespace Google.Hpe.Service.SelfUpdate
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(OmahaEulaCheckerModule))]
+    [Singleton(typeof(ISelfUpdateModule), typeof(SelfUpdateModule))]
+    [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, ISelfUpdateModule>))]
     [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, OmahaEulaCheckerModule>))]
     public interface ISelfUpdateServiceProvider
     {
