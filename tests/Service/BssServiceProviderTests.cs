@@ -24,6 +24,7 @@ public class BssServiceProviderTests
                 services.AddSingleton(CallRecorder.Of<IStageManager>());
                 services.AddSingleton(CallRecorder.Of<IDialogService>());
                 services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.UI.INotificationService>());
+                services.AddSingleton(CallRecorder.Of<Google.Play.Games.Service.UI.ILibraryDialogService>());
                 services.AddSingleton<Google.Hpe.Service.AppSession.IAppSessionManagerManager>(new AppSessionManagerManagerStandIn());
                 replace?.Invoke(services);
             },

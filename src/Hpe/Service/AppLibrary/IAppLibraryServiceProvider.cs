@@ -30,6 +30,18 @@ namespace Google.Hpe.Service.AppLibrary
     [Singleton(typeof(IDownloadSpeedCalculator.IFactory), typeof(DownloadSpeedCalculator.Factory))]
     [Singleton(typeof(IAndroidAppSubscopeFactory.IInstallingScopeFactory), typeof(AndroidAppInstallingScope.Factory))]
     [Singleton(typeof(IAndroidAppSubscopeFactory.IUninstallingScopeFactory), typeof(AndroidAppUninstallScope.Factory))]
+    [Singleton(typeof(IAndroidAppSubscopeFactory.IInstalledScopeFactory), typeof(AndroidAppInstalledScope.Factory))]
+    [Singleton(typeof(IAndroidAppSubscopeFactory.IUpdatingScopeFactory), typeof(AndroidAppUpdatingScope.Factory))]
+    [Singleton(typeof(ISingleLibraryAppController.IFactory), typeof(SingleLibraryAppScope.Factory))]
+    [Singleton(typeof(IGameLibraryController.IFactory), typeof(AndroidGameLibrary.Factory))]
+    [Singleton(typeof(IGameLibraryController.IPcGameLibraryFactory), typeof(PcGameLibrary.Factory))]
+    [Singleton(typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.ISessionTokenResolver.IFactory), typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.UnavailableSessionTokenResolver.Factory))]
+    [Singleton(typeof(Metrics.IAppLibraryRecorderWrapper.IFactory), typeof(Metrics.AppLibraryRecorderWrapper.Factory))]
+    [Singleton(typeof(IAcquisitionResolver), typeof(AcquisitionResolver))]
+    [Singleton(typeof(IPcGameWaypointPublisher), typeof(PcGameWaypointPublisher))]
+    [Singleton(typeof(IInstallIntentAttributesManager.IFactory), typeof(InstallIntentAttributesManager.Factory))]
+    [Singleton(typeof(IAppLibraryModule), typeof(AppLibraryModule))]
+    [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, IAppLibraryModule>))]
     public interface IAppLibraryServiceProvider
     {
     }

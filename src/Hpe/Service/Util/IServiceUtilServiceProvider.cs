@@ -15,6 +15,7 @@ namespace Google.Hpe.Service.Util
     [Singleton(typeof(IHttpRequestManager), typeof(HttpRequestManager))]
     [Singleton(typeof(IDnsWrapper), typeof(DnsWrapper))]
     [Singleton(typeof(IProcessUtil), typeof(ProcessUtil))]
+    [Singleton(typeof(Google.Play.Games.Service.Util.Processes.IWindowedProcessWrapperUtil), typeof(Google.Play.Games.Service.Util.Processes.WindowedProcessWrapperUtil))]
     [Singleton(typeof(IUserActivityDetector), typeof(UserActivityDetector))]
     [Transient(typeof(IUserActivityMonitor), typeof(UserActivityMonitor))]
     [Singleton(typeof(IMultiWindowFlags), typeof(MultiWindowFlags))]
