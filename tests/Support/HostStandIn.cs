@@ -22,7 +22,7 @@ public class HostStandIn : DispatchProxy
 {
     private static readonly Type[] _hostServices =
         { typeof(IJobObject), typeof(ISystemEventsListener), typeof(IBattlestarEnvironment),
-            typeof(ICrashReportConfigProvider), typeof(IAvailableDiskSpaceMonitor),
+            typeof(ICrashReportConfigProvider), typeof(IAvailableDiskSpaceMonitor), typeof(Google.Hpe.Service.AppShortcuts.IAppShortcutsStateStore),
             typeof(Google.Play.Games.Service.HardwareInfo.API.IHardwareInfoModule) };
 
     private string? _localAppDataDir;

@@ -73,6 +73,7 @@ namespace Google.Hpe.Service
     [Import(typeof(BackgroundTrace.IBackgroundTraceServiceProvider))]
     [Import(typeof(VulkanDevicePropertiesProvider.VulkanDevicePropertiesProviderServiceProvider))]
     [Import(typeof(EmulatorInstaller.IEmulatorInstallerServiceProvider))]
+    [Import(typeof(AppShortcuts.IAppShortcutsServiceProvider))]
     [Import(typeof(GlobalState.IGlobalStateServiceProvider))]
     [Import(typeof(Google.Play.Games.Service.HardwareInfo.IHardwareInfoModuleServiceProvider))]
     [Import(typeof(Emulator.IEmulatorServiceProvider))]
