@@ -12,7 +12,7 @@ public class PcGameLibraryStateModuleTests
     [Fact]
     public async Task LegacyLibraryWaitsForTheAppLibraryAndFollowsItsState()
     {
-        var module = new PcGameLibraryStateModule();
+        var module = new PcGameLibraryStateModule(new PcGameLibraryModuleStateHolder());
         var legacyTask = module.GetLegacyPcGameLibraryAsync();
         Assert.False(legacyTask.IsCompleted);
 

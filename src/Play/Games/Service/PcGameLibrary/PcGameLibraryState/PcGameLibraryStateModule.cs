@@ -8,16 +8,19 @@ namespace Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState
 {
     /// <summary>
     /// The state of the PC games. The legacy library is read from the app library's state once the
-    /// app library gives it; the PC game module's libraries are an empty state, as no PC game module
-    /// writes them.
+    /// app library gives it; the PC game module's libraries are the state the PC game library module keeps.
     /// </summary>
     public sealed class PcGameLibraryStateModule : IPcGameLibraryStateModule
     {
         private readonly object _lock = new();
-        private readonly MutableObservable<PcGameLibraryModuleState> _pcGameLibraryModuleState =
-            new(new PcGameLibraryModuleState());
+        private readonly MutableProtoObservable<PcGameLibraryModuleState> _pcGameLibraryModuleState;
         private TaskCompletionSource<IAsyncObservable<Api.PcGameLibraryState>> _legacyLibrary =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public PcGameLibraryStateModule(PcGameLibraryModuleStateHolder pcGameLibraryModuleState)
+        {
+            _pcGameLibraryModuleState = pcGameLibraryModuleState.State;
+        }
 
         /// <inheritdoc />
         public IAsyncObservable<PcGameLibraryModuleState> GetPcGameLibraryModuleState() => _pcGameLibraryModuleState;
