@@ -86,6 +86,7 @@ namespace Google.Hpe.Service
     [Import(typeof(InGamePurchase.IInGamePurchaseServiceProvider))]
     [Import(typeof(Monitoring.IMonitoringServiceProvider))]
     [Import(typeof(Keystore.IKeystoreServiceProvider))]
+    [Import(typeof(Instances.IInstancesServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
