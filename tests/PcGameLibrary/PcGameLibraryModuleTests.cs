@@ -1,7 +1,6 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Accounts;
-using Google.Play.Games.DataStore;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.PcGameLibrary.Impl;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
@@ -15,7 +14,7 @@ public class PcGameLibraryModuleTests
     public void CreatedLibrariesAreKept_AndCleanUpDropsTheOnesNotRecreated()
     {
         var holder = new PcGameLibraryModuleStateHolder();
-        var persister = new StatePersister(new DataStore(Directory.CreateTempSubdirectory().FullName));
+        var persister = new KeepsHeldState();
         var account = new AccountHost().WhenActive().JustProvide<IAccountController>(null!);
         var module = new PcGameLibraryModule(persister, holder);
 
@@ -36,7 +35,22 @@ public class PcGameLibraryModuleTests
         Assert.False(restarted.GetPcGameLibrary(dropped).IsValid);
     }
 
-    /// <summary>Hosts the account scope; never activated, so the account stays pending.</summary>
+    /// <summary>
+    /// Loads nothing over the held state, so the test does not race the Runnable stage, which another
+    /// test of the process may activate.
+    /// </summary>
+    private sealed class KeepsHeldState : IStatePersister
+    {
+        public Task Run<T>(IAsyncObservable<T> state, Func<T, Task> saveAsync, CancellationToken cancellationToken) =>
+            Task.CompletedTask;
+
+        public Task LoadValueInto<T>(MutableProtoObservable<T> target, Func<T, T> create, CancellationToken ct = default)
+            where T : class, Google.Protobuf.IMessage<T>, new() => Task.CompletedTask;
+
+        public Task FinalizePersistenceAsync() => Task.CompletedTask;
+    }
+
+    /// <summary>Hosts the account scope.</summary>
     private sealed class AccountHost : Module<Runnable>
     {
     }
