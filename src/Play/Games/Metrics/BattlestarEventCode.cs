@@ -396,4 +396,16 @@ public enum BattlestarEventCode
 
     /// <summary>A server (CRM) notification was shown as a toast.</summary>
     ServerNotificationDisplay = 342,
+
+    /// <summary>The developer self-audit window was opened.</summary>
+    SelfAuditWindowStart = 343,
+
+    /// <summary>The developer self-audit window was closed; details: the session's self-audit counts.</summary>
+    SelfAuditWindowEnd = 344,
+
+    /// <summary>A self-audit run started on a game; details: the game's package and version.</summary>
+    SelfAuditUseStart = 345,
+
+    /// <summary>A self-audit run ended; details: the game's package and version and each test's pass or not.</summary>
+    SelfAuditUseEnd = 346,
 }
