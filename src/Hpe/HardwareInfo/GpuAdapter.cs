@@ -41,6 +41,9 @@ public readonly record struct GpuAdapter
     /// <summary>The Vulkan driver's view of the adapter; null when Vulkan doesn't report it.</summary>
     public VulkanDeviceProperties? DeviceProperties { get; init; }
 
+    /// <summary>What the adapter can do beside another GPU of the host.</summary>
+    public DualGraphicsCapability DualGraphicsCapability { get; init; }
+
     /// <summary>How current the installed driver is.</summary>
     public DriverCurrentnessStatus DriverCurrentness { get; init; }
 

@@ -58,7 +58,7 @@ using Resources = Google.Play.Games.Service.Resources;
 
 namespace Google.Hpe.Service.KiwiEmulator
 {
-    public sealed class KiwiEmulator : ScopeHosted, IKiwiEmulator
+    public sealed partial class KiwiEmulator : ScopeHosted, IKiwiEmulator
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
         private static readonly string[] _emulatorRemovedLogs =
@@ -623,7 +623,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             }
 
             if (kiwiEmulatorConfig.GraphicsSetting.RequestedGpu != null &&
-                kiwiEmulatorConfig.GraphicsSetting.RequestedGpu.DualGraphicsCapability == DualGraphicsCapability.DualGraphicsOptimizationForWindowedGames)
+                kiwiEmulatorConfig.GraphicsSetting.RequestedGpu?.DualGraphicsCapability == DualGraphicsCapability.DualGraphicsOptimizationForWindowedGames)
             {
                 // Skip the call on machines where environment does not support windowed game optimization.
                 try
@@ -1017,7 +1017,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
             _log.Debug($"generating emulator arguments");
             string emulatorArguments = kiwiEmulatorArgumentGenerator
-                .Generate(kiwiEmulatorConfig);
+                .Generate(kiwiEmulatorConfig, false);
 
             _log.Debug($"creating logs directory");
             try

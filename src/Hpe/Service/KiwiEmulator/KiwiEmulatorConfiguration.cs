@@ -95,11 +95,9 @@ namespace Google.Hpe.Service.KiwiEmulator
 				experimentFlagSnapshot.Features.NexusFeature, experimentFlagSnapshot.Features.GfxstreamPerformanceFeature).ConfigureAwait(false);
 			// The adapter decides CPU count, memory, refresh rate and guest parameters, taking the
 			// chosen graphics stack into account.
-			var performanceSettingsAdapter = await EmulatorPerformanceSettingsAdapter
-				.CreateAndInitializeAsync(
-					systemSettingsModuleRef, hardwareProvider, userDataModuleRef,
-					runtimeSettingsModuleRef, systemCompatibilityModuleRef, graphicsSetting.GraphicsStackSelectionInfo,
-					experimentFlagSnapshot, forcePtiDisabled);
+			var performanceSettingsAdapter = new PerformanceSettingsAdapter(
+					experimentFlagSnapshot.Features.KiwiEmulatorFeature.MaximumCpuCount is > 0 and var maxCpus ? maxCpus : hardwareProvider.LogicalCoreCount,
+					"", hardwareProvider, runtimeSettingsModuleRef, systemCompatibilityModuleRef, experimentFlagSnapshot);
 
 			// The ODM disk comes from the block device adapter, while composition mode and D3D
 			// present come from the feature policy, so the private constructor itself never
@@ -116,13 +114,15 @@ namespace Google.Hpe.Service.KiwiEmulator
 				performanceSettingsAdapter,
 				graphicsSetting,
 				emulatorFeaturePolicy,
-				emulatorBlockDeviceAdapter.OdmFileSystem,
+				await emulatorBlockDeviceAdapter.GetOdmFileSystemAsync(graphicsSetting.GraphicsStackSelectionInfo.GraphicsApiType, graphicsSetting.RequestedGpu,
+					System.IO.Path.GetDirectoryName(userDataModuleRef.ObservableUserDataModuleState.GetCurrentState().UserdataImgPath),
+					experimentFlagSnapshot.Features.KiwiEmulatorFeature.EnableHostOverlappedIo, experimentFlagSnapshot.Features.KiwiEmulatorFeature.IoConcurrency),
 				battlestarEnvironment,
 				recorderState,
 				forcePtiDisabled,
 				enableDetailedFaultLogging,
-				emulatorFeaturePolicy.CompositionMode,
-				emulatorFeaturePolicy.EnableD3DPresent);
+				experimentFlagSnapshot.Features.NexusFeature.EnableHostComposition ? GraphicsComposition.Host : GraphicsComposition.Unspecified,
+				experimentFlagSnapshot.Features.KiwiEmulatorFeature.EnableD3DPresent);
 		}
 
 		/// <summary>

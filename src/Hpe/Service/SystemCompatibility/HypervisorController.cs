@@ -47,5 +47,14 @@ namespace Google.Hpe.Service.SystemCompatibility
                 _log.Info($"First Android game launched successfully on {EnabledHypervisorType}.");
             }
         }
+
+        /// <inheritdoc />
+        public void LogCompatibilityInfo()
+        {
+            var result = _systemCompatibilityModule.ObservableSystemCompatibilityState.GetCurrentState();
+            _log.Info($"System compatibility: {result}; enabled hypervisor: {EnabledHypervisorType}; ",
+                $"assessed hypervisor: {result.Assessment?.CurrentOrDesiredHypervisor}; ",
+                $"Android game launched before: {HasSuccessfullyLaunchedAndroidGame}.");
+        }
     }
 }

@@ -12,5 +12,8 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         /// <summary>Records that an Android game was launched successfully on this hypervisor.</summary>
         void TrySetSuccessfullyLaunchedAndroidGame();
+
+        /// <summary>Logs the latest compatibility result and the hypervisor it found, before an emulator start.</summary>
+        void LogCompatibilityInfo();
     }
 }

@@ -20,6 +20,11 @@ public static class RecorderLoggerExtensions
         recorder.LogInstantEvent(eventCode, details);
     }
 
+    /// <summary>Records <paramref name="eventCode"/> with a measured unsigned value, such as a timed duration's length.</summary>
+    public static void LogInstantEventWithMetric(this ISimpleRecorder recorder, BattlestarEventCode eventCode,
+        ulong metricValueMs, RecordDetails? recordDetails = null) =>
+        recorder.LogInstantEventWithMetric(eventCode, (long)Math.Min(metricValueMs, long.MaxValue), recordDetails);
+
     /// <summary>Records <paramref name="eventCode"/> with a measured value, for the app <paramref name="packageName"/>.</summary>
     public static void LogInstantEventWithMetric(this ISimpleRecorder recorder, BattlestarEventCode eventCode,
         long metricValueMs, string packageName)

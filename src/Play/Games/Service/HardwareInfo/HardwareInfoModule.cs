@@ -145,7 +145,7 @@ public sealed class HardwareInfoModule : IHardwareInfoModule
             }
         });
         var vulkanDevices = await _vulkanDevices.Value;
-        return dxgiAdapters.Select(a =>
+        return WithDualGraphicsCapability(dxgiAdapters.Select(a =>
         {
             var vulkan = vulkanDevices.FirstOrDefault(d => d.UniqueIdentifier?.Luid == a.Luid);
             return new GpuAdapter
@@ -160,7 +160,20 @@ public sealed class HardwareInfoModule : IHardwareInfoModule
                 DeviceProperties = vulkan,
                 Discrete = vulkan == null ? TriState.Unknown : vulkan.Discrete ? TriState.On : TriState.Off,
             };
-        }).ToList();
+        }).ToList());
+    }
+
+    /// <summary>
+    /// On a host with both a discrete and an integrated GPU, the discrete ones render for the
+    /// display the integrated one drives, so they get the windowed-games optimization capability.
+    /// </summary>
+    internal static IReadOnlyCollection<GpuAdapter> WithDualGraphicsCapability(IReadOnlyCollection<GpuAdapter> adapters)
+    {
+        var dualGraphics = adapters.Any(a => a.Discrete == TriState.On) && adapters.Any(a => a.Discrete == TriState.Off);
+        return adapters.Select(a => dualGraphics && a.Discrete == TriState.On
+                ? a with { DualGraphicsCapability = DualGraphicsCapability.DualGraphicsOptimizationForWindowedGames }
+                : a)
+            .ToList();
     }
 
     private static IReadOnlyCollection<MemoryEntry> ReadMemoryEntries()
