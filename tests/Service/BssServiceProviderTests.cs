@@ -25,6 +25,7 @@ public class BssServiceProviderTests
                 services.AddSingleton(CallRecorder.Of<IDialogService>());
                 services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.UI.INotificationService>());
                 services.AddSingleton(CallRecorder.Of<Google.Play.Games.Service.UI.ILibraryDialogService>());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.KiwiEmulator.FileTransfer.IFilePickerOperations>());
                 services.AddSingleton<Google.Hpe.Service.AppSession.IAppSessionManagerManager>(new AppSessionManagerManagerStandIn());
                 replace?.Invoke(services);
             },

@@ -26,6 +26,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ILibraryDialogService), typeof(LibraryDialogService))]
     [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
+    [Singleton(typeof(KiwiEmulator.FileTransfer.IFilePickerOperations), typeof(KiwiEmulator.FileTransfer.FilePickerOperations))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]
