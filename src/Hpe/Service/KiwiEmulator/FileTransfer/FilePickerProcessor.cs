@@ -86,9 +86,9 @@ namespace Google.Hpe.Service.KiwiEmulator.FileTransfer
         /// </summary>
         private async Task<FilePickerFailureResult.Types.ErrorCode?> PickFileAsync(FilePickerResponse response)
         {
-            if (!_appSessionScope.IsActive)
+            if (_appSessionScope.IsInvalidated)
             {
-                _log.Error($"No active app session for {_request.PackageName} (Req: {_request.RequestId})");
+                _log.Error($"No app session for {_request.PackageName} (Req: {_request.RequestId})");
                 return FilePickerFailureResult.Types.ErrorCode.InternalError;
             }
 

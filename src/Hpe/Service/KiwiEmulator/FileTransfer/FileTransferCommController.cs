@@ -109,8 +109,8 @@ namespace Google.Hpe.Service.KiwiEmulator.FileTransfer
                 }
                 finally
                 {
-                    SetConnection(null);
                     connection?.Dispose();
+                    SetConnection(null);
                 }
 
                 try
