@@ -10,7 +10,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Scoping.Multimoduling;
 using Google.Hpe.Service.Accounts;
-using Google.Hpe.Service.Accounts.V1;
 using Google.Hpe.Service.Adb;
 using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.AppSession;
@@ -52,7 +51,7 @@ namespace Google.Hpe.Service.TrayIcon
     /// Tray icon for the Google Play Games stage. Its menu is rebuilt from three state streams: the
     /// foreground instance, the active app sessions and the app library.
     /// </summary>
-    public class TrayIconModule : TrayIconModuleBase<BssStages.GooglePlayGames>, ITrayIconModule, ITrayIconModuleTestInterface
+    public partial class TrayIconModule : TrayIconModuleBase<BssStages.GooglePlayGames>, ITrayIconModule, ITrayIconModuleTestInterface
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
 
@@ -107,7 +106,7 @@ namespace Google.Hpe.Service.TrayIcon
             // The controllers are passed in for that scope.
             await WhenActive(
                 _appLibraryModule.Controller, _identityModule.IdentityController).AsyncCall(
-                OperateModuleAsync);
+                (a, i, ct) => OperateModuleAsync(a, i, ct));
         }
 
 
@@ -286,8 +285,7 @@ namespace Google.Hpe.Service.TrayIcon
             // The gamer tag is shown as a plain item with no action, followed by a separator.
             if (!string.IsNullOrEmpty(_foregroundGamerTag))
             {
-                CreateAndAddMenuItem(menuRoot, _foregroundGamerTag,
-                    wrapActionWithMenuImageHandler: false);
+                CreateAndAddMenuItem(menuRoot, _foregroundGamerTag);
                 menuRoot.AddSeparator();
             }
 
@@ -298,22 +296,18 @@ namespace Google.Hpe.Service.TrayIcon
                 foreach (var appMenuItem in _latestLaunchedApps)
                 {
                     CreateAndAddMenuItem(
-                        menuRoot, appMenuItem.Title, () => LaunchApp(appMenuItem.PackageName),
-                        wrapActionWithMenuImageHandler: true);
+                        menuRoot, appMenuItem.Title, () => LaunchApp(appMenuItem.PackageName));
                 }
 
                 menuRoot.AddSeparator();
             }
 
             CreateAndAddMenuItem(
-                menuRoot, TrayIconMenuItem.Home.Name, NavigateToHomePage,
-                wrapActionWithMenuImageHandler: true);
+                menuRoot, TrayIconMenuItem.Home.Name, NavigateToHomePage);
             CreateAndAddMenuItem(
-                menuRoot, TrayIconMenuItem.Library.Name, NavigateToLibraryPage,
-                wrapActionWithMenuImageHandler: true);
+                menuRoot, TrayIconMenuItem.Library.Name, NavigateToLibraryPage);
             CreateAndAddMenuItem(
-                menuRoot, TrayIconMenuItem.Settings.Name, NavigateToSettingsPage,
-                wrapActionWithMenuImageHandler: true);
+                menuRoot, TrayIconMenuItem.Settings.Name, NavigateToSettingsPage);
             menuRoot.AddSeparator();
 
             // Graphics Stack Refresh Rate Override items.
@@ -337,8 +331,7 @@ namespace Google.Hpe.Service.TrayIcon
                 var moreSettingsMenuItem =
                     CreateAndAddMenuItem(menuRoot, TrayIconMenuItem.InternalSettings.Name);
 
-                CreateAndAddMenuItem(moreSettingsMenuItem, TrayIconMenuItem.EditSettings.Name, EditSettings,
-                    wrapActionWithMenuImageHandler: true);
+                CreateAndAddMenuItem(moreSettingsMenuItem, TrayIconMenuItem.EditSettings.Name, EditSettings);
 
                 // The page file item appears only when the flag is on, page file state is known,
                 // and the page file is not managed automatically.
@@ -347,8 +340,7 @@ namespace Google.Hpe.Service.TrayIcon
                     && !PageFileState.IsAutomaticManagedPageFile)
                 {
                     CreateAndAddMenuItem(moreSettingsMenuItem, TrayIconMenuItem.PageFileSetting.Name,
-                        () => _pageFileControlUiModel.ShowPageFileSettingDialogAsync(ModuleShutdownToken),
-                        wrapActionWithMenuImageHandler: true);
+                        () => _pageFileControlUiModel.ShowPageFileSettingDialogAsync(ModuleShutdownToken));
                 }
 
                 CreateAndAddMenuItem(moreSettingsMenuItem, TrayIconMenuItem.ShowBuildInfo.Name, ShowBuildInfo);
@@ -409,8 +401,7 @@ namespace Google.Hpe.Service.TrayIcon
             }
 
             CreateAndAddMenuItem(
-                menuRoot, TrayIconMenuItem.SendFeedback.Name, LaunchFeedback,
-                wrapActionWithMenuImageHandler: true);
+                menuRoot, TrayIconMenuItem.SendFeedback.Name, LaunchFeedback);
 
             CreateCheckForUpdatesMenuItem();
             CreateExitAppMenuItem();
@@ -433,7 +424,7 @@ namespace Google.Hpe.Service.TrayIcon
             var dataWipeFixUiManager = _dataWipeFixUiManagerResolvable.Resolve();
             await dataWipeFixUiManager.ShowReinstallGamesDialogAsync(
                 installedGamesForForegroundInstance,
-                allowSkip: true,
+                isRepairFlow: false,
                 ModuleShutdownToken);
         }
 
@@ -461,8 +452,7 @@ namespace Google.Hpe.Service.TrayIcon
 
         private void CreateForcePhenotypeMenuItem(IMenuItemCollection collection)
         {
-            CreateAndAddMenuItem(collection, TrayIconMenuItem.ForcePhenotypeRefresh.Name, ForcePhenotypeRefreshAsync,
-                wrapActionWithMenuImageHandler: true);
+            CreateAndAddMenuItem(collection, TrayIconMenuItem.ForcePhenotypeRefresh.Name, ForcePhenotypeRefreshAsync);
         }
 
         private void AddExperimentFlagsDebugItems(IMenuItemCollection parentMenuItem)
@@ -470,8 +460,7 @@ namespace Google.Hpe.Service.TrayIcon
             var debugMenuItem = CreateAndAddMenuItem(parentMenuItem, "Experiment Flags Debug");
 
             CreateAndAddMenuItem(
-                debugMenuItem, TrayIconMenuItem.PhenotypeFlagsDebug.Name, ShowExperimentFlagsDebug,
-                wrapActionWithMenuImageHandler: true);
+                debugMenuItem, TrayIconMenuItem.PhenotypeFlagsDebug.Name, ShowExperimentFlagsDebug);
         }
 
         protected void AddDisplayRatioItems(IMenuItemCollection parentMenuItem)
@@ -644,7 +633,7 @@ namespace Google.Hpe.Service.TrayIcon
 
         private Task LaunchClientAsync()
         {
-            return _clientModule.StartClientAsync(waitForMainWindowVisible: true);
+            return _clientModule.StartClientAsync(isUserRequested: true);
         }
 
         private async Task LaunchEmulatorAsync()
@@ -731,7 +720,7 @@ namespace Google.Hpe.Service.TrayIcon
 
         private async Task CollectSignalsAsync()
         {
-            var res = await _signalsIpcModuleResolvable.Resolve().CollectSignalsAsync();
+            var res = await _signalsIpcModuleResolvable.Resolve().CollectSignalsAsync(Guid.NewGuid().ToString(), Google.Hpe.Signals.V1.RequestType.Active);
 
             _dialogService.ShowThemedDialogAsync(
                 new DialogModel
@@ -815,7 +804,7 @@ namespace Google.Hpe.Service.TrayIcon
 
         private async Task ShowAuthStateAsync()
         {
-            var state = await _accountsModule.GetCurrentStateAsync();
+            var state = await _accountsModule.AccountsState.GetCurrentStateAsync();
             var text = new System.Text.StringBuilder(
                 string.Format("Total accounts: {0}\n", state.Accounts.Count));
             foreach (var account in state.Accounts.Values)

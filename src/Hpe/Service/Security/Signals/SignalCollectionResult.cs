@@ -44,6 +44,21 @@ namespace Google.Hpe.Service.Security.Signals
         public SignalExecutionError Error => !Ok ? _error : throw new InvalidOperationException("Execution result is not an error.");
         
         /// <summary>
+        /// 0 when the signals were reported, else the error's gRPC status code (Unknown if it carried OK).
+        /// </summary>
+        public int ReturnCode => Ok ? 0 : (int)(_error.Code == StatusCode.OK ? StatusCode.Unknown : _error.Code);
+
+        /// <summary>
+        /// The error's kind and detail; empty when the signals were reported.
+        /// </summary>
+        public string Message => Ok ? "" : $"{_error.Error}: {_error.Detail}";
+
+        /// <summary>
+        /// The response as JSON; "{}" for an error.
+        /// </summary>
+        public string GetOutputsJson() => Ok ? Google.Protobuf.JsonFormatter.Default.Format(_result) : "{}";
+
+        /// <summary>
         /// Combines the signals error kind with the gRPC status and detail.
         /// </summary>
         public struct SignalExecutionError
