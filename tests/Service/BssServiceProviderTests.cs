@@ -26,6 +26,8 @@ public class BssServiceProviderTests
                 services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.UI.INotificationService>());
                 services.AddSingleton(CallRecorder.Of<Google.Play.Games.Service.UI.ILibraryDialogService>());
                 services.AddSingleton<Google.Hpe.Service.AppSession.IAppSessionManagerManager>(new AppSessionManagerManagerStandIn());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.Feedback.IFeedbackModule>());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.TrayIcon.ITrayIconModule>());
                 replace?.Invoke(services);
             },
             new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),

@@ -87,6 +87,7 @@ namespace Google.Hpe.Service
     [Import(typeof(Monitoring.IMonitoringServiceProvider))]
     [Import(typeof(Keystore.IKeystoreServiceProvider))]
     [Import(typeof(Instances.IInstancesServiceProvider))]
+    [Import(typeof(Feedback.IProdFeedbackModuleProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

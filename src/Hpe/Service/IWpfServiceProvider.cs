@@ -38,6 +38,8 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ProgramLauncher.PrimaryInstanceUninstallStage))]
     [Singleton(typeof(ProgramLauncher.SubsequentInstanceStage))]
     [Singleton(typeof(ProgramLauncher.SubsequentInstanceUninstallStage))]
+    [Import(typeof(TrayIcon.ITrayIconServiceProvider))]
+    [Import(typeof(Feedback.IFeedbackServiceProvider))]
     public interface IWpfServiceProvider
     {
     }

@@ -1,0 +1,34 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.HardwareInformation.PageFile;
+using Google.Hpe.Service.KiwiEmulator.AdvancedSettings;
+using Google.Hpe.Service.Launch;
+using Google.Play.Games.Service.GoogleDesktopServices;
+using Jab;
+
+namespace Google.Hpe.Service.TrayIcon
+{
+    /// <summary>
+    /// The consumer edition's tray icon, started with the Visible stage, and the debug windows and settings
+    /// dialogs its menu opens. WPF objects: imported by <see cref="IWpfServiceProvider"/>.
+    /// </summary>
+    [ServiceProviderModule]
+    [Import(typeof(EagerServiceRegistrations))]
+    [Singleton(typeof(ITrayIconModule), typeof(TrayIconModule))]
+    [Singleton(typeof(IGdsDebugWindowModule), typeof(GdsDebugWindowModule))]
+    [Singleton(typeof(PageFileControlUiModel))]
+    [Singleton(typeof(FootprintControlsSettingsUiModel))]
+    [Singleton(typeof(IFootprintControlsSettings), typeof(FootprintControlsSettings))]
+    public interface ITrayIconServiceProvider
+    {
+        [ServiceProviderModule]
+        [Transient(typeof(IEagerService<Visible>), Factory = nameof(TrayIconModuleAsEagerService))]
+        public static class EagerServiceRegistrations
+        {
+            /// <summary>
+            /// Exposes the singleton tray icon as an eager service, so that it shows with the Visible stage.
+            /// </summary>
+            public static IEagerService<Visible> TrayIconModuleAsEagerService(ITrayIconModule trayIconModule) =>
+                (IEagerService<Visible>)trayIconModule;
+        }
+    }
+}
