@@ -135,7 +135,10 @@ namespace Google.Hpe.Service.Feedback
                 await CollectAsync(_request, directory, output);
 
                 Status = "Sending...";
-                if (!await _feedbackUploader.UploadFeedbackAsync(BuildRequest(_request, directory, output)))
+                // Off the UI thread: zipping the collected files may take a while.
+                var request = _request;
+                var uploadRequest = await Task.Run(() => BuildRequest(request, directory, output));
+                if (!await _feedbackUploader.UploadFeedbackAsync(uploadRequest))
                 {
                     Status = "Your feedback could not be sent. Please try again.";
                     return false;
@@ -194,7 +197,8 @@ namespace Google.Hpe.Service.Feedback
         {
             try
             {
-                await collector.CollectOutputAsync(request, directory, output, ct);
+                // Off the UI thread: a collector may do slow work before its first await.
+                await Task.Run(() => collector.CollectOutputAsync(request, directory, output, ct), ct);
             }
             catch (Exception e)
             {
