@@ -88,6 +88,7 @@ namespace Google.Hpe.Service
     [Import(typeof(Keystore.IKeystoreServiceProvider))]
     [Import(typeof(Instances.IInstancesServiceProvider))]
     [Import(typeof(KiwiEmulator.FileTransfer.IFileTransferServiceProvider))]
+    [Import(typeof(Feedback.IProdFeedbackModuleProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
