@@ -18,6 +18,7 @@ namespace Google.Hpe.Service.TrayIcon
     [Singleton(typeof(PageFileControlUiModel))]
     [Singleton(typeof(FootprintControlsSettingsUiModel))]
     [Singleton(typeof(IFootprintControlsSettings), typeof(FootprintControlsSettings))]
+    [Singleton(typeof(PartnerTracking.IPartnerTrackingModule), typeof(PartnerTracking.PartnerTrackingModule))]
     public interface ITrayIconServiceProvider
     {
         [ServiceProviderModule]
