@@ -34,6 +34,13 @@ public sealed class ScopeBuilder<T1>
     public ScopeBuilder<T1, THosted> Hosting<THosted>(Func<THosted> factory) =>
         new(Plan.WithHosted(factory));
 
+    /// <summary>
+    /// Creates an object from the value with <paramref name="factory"/> when the scope of the work activates, hosts
+    /// it there and hands it on in place of the value.
+    /// </summary>
+    public ScopeBuilder<THosted> Hosting<THosted>(Func<T1, THosted> factory) =>
+        new(Plan.WithHostedFromValues(v => factory((T1)v[0]!)));
+
     /// <summary>Runs <paramref name="call"/> in a scope of its own once active; awaiting the scope awaits the call.</summary>
     public BuiltScope AsyncCall(Func<CancellationToken, Task> call) =>
         BuiltScope.Create(Plan, (v, ct) => call(ct));

@@ -9,6 +9,7 @@ namespace Google.Hpe.Service.Nexus
     [ServiceProviderModule]
     [Singleton(typeof(INexusDriverManagerModule), typeof(NexusDriverManagerModule))]
     [Singleton(typeof(INexusRequirementsModule), typeof(NexusRequirementsModule))]
+    [Singleton(typeof(INexusOdmModule), typeof(NexusOdmModule))]
     public interface INexusServiceProvider
     {
     }
