@@ -99,8 +99,8 @@ namespace Google.Hpe.Service.KiwiEmulator
 					experimentFlagSnapshot.Features.KiwiEmulatorFeature.MaximumCpuCount is > 0 and var maxCpus ? maxCpus : hardwareProvider.LogicalCoreCount,
 					"", hardwareProvider, runtimeSettingsModuleRef, systemCompatibilityModuleRef, experimentFlagSnapshot);
 
-			// The ODM disk comes from the block device adapter, while composition mode and D3D
-			// present come from the feature policy, so the private constructor itself never
+			// The ODM disk comes from the Nexus ODM module, while composition mode and D3D
+			// present come from the flags, so the private constructor itself never
 			// consults those sources for them.
 			return new KiwiEmulatorConfiguration(
 				systemSettingsModuleRef,
@@ -114,9 +114,8 @@ namespace Google.Hpe.Service.KiwiEmulator
 				performanceSettingsAdapter,
 				graphicsSetting,
 				emulatorFeaturePolicy,
-				await emulatorBlockDeviceAdapter.GetOdmFileSystemAsync(graphicsSetting.GraphicsStackSelectionInfo.GraphicsApiType, graphicsSetting.RequestedGpu,
-					System.IO.Path.GetDirectoryName(userDataModuleRef.ObservableUserDataModuleState.GetCurrentState().UserdataImgPath),
-					experimentFlagSnapshot.Features.KiwiEmulatorFeature.EnableHostOverlappedIo, experimentFlagSnapshot.Features.KiwiEmulatorFeature.IoConcurrency),
+				graphicsSetting.GraphicsStackSelectionInfo.GraphicsApiType == GraphicsApiType.Nexus
+					? await nexusOdmModule.GetEmulatorDiskSettingAsync(graphicsSetting.RequestedGpu) : null,
 				battlestarEnvironment,
 				recorderState,
 				forcePtiDisabled,
