@@ -23,6 +23,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 {
     public interface IKiwiEmulator :
         IKiwiEmulatorController,
+        IScopeHosted,
         IDisposable
     {
         /// <summary>
@@ -35,7 +36,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             public EmulatorExitMethod ExitMethod { get; }
             public int? WaitTimeMs { get; }
 
-            public GracefulExitDetails(bool graceful, EmulatorExitMethod exitMethod, int? waitTimeMs = null)
+            public GracefulExitDetails(bool graceful, EmulatorExitMethod exitMethod = EmulatorExitMethod.Unspecified, int? waitTimeMs = null)
             {
                 this.Graceful = graceful;
                 this.WaitTimeMs = waitTimeMs;

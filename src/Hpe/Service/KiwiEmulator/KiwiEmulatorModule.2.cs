@@ -293,7 +293,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // Read again because WaitUntil only reports that a terminal state was reached, not
             // which one.
             var state = _kiwiEmulator.GpuControlCommUnit.ObservableGpuControlCommState.GetCurrentState();
-            if (state.ResumeStatus != GpuControlCommState.Types.ResumeStatus.Success)
+            if (state.ResumeStatus != GpuControlCommState.Types.ResumeStatus.ResumeSuccess)
             {
                 _log.Warn($"failed to resume emulator GPU on snapshot restore (IPC failed).");
                 MarkAsUnhealthy(HealthStatus.FailedSnapshotGpuResumeIpcFailure);

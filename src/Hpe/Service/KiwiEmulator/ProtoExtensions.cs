@@ -28,5 +28,12 @@ namespace Google.Hpe.Service.KiwiEmulator
                     or Stopping.Types.StoppingReason.Already64Bit => false,
                 _ => true,
             };
+
+        /// <summary>
+        /// Whether the GPU's resume request got its answer, a success or a failure.
+        /// </summary>
+        public static bool IsTerminalState(this GpuControlCommState.Types.ResumeStatus status) =>
+            status is GpuControlCommState.Types.ResumeStatus.ResumeSuccess
+                or GpuControlCommState.Types.ResumeStatus.ResumeFailure;
     }
 }

@@ -1,4 +1,5 @@
 using System.Threading;
+using Google.Hpe.Shared.V1;
 using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Logging;
 
@@ -47,5 +48,16 @@ namespace Google.Hpe.Service.SystemCompatibility
                 _log.Info($"First Android game launched successfully on {EnabledHypervisorType}.");
             }
         }
+
+        public void SetGhaxmExitCodeBeforeGamePlayed(long exitCode)
+        {
+            if (!HasSuccessfullyLaunchedAndroidGame)
+            {
+                _log.Info($"The emulator exited on GHAXM with code {exitCode} before any game launched.");
+            }
+        }
+
+        public void SetGhaxmIncompatibilityReason(HypervisorModuleState.Types.GhaxmIncompatibilityReason reason) =>
+            _log.Warn($"GHAXM is incompatible with this host: {reason}.");
     }
 }

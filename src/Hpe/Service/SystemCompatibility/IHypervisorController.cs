@@ -1,3 +1,4 @@
+using Google.Hpe.Shared.V1;
 using Google.Play.Games.HardwareAssessor;
 
 namespace Google.Hpe.Service.SystemCompatibility
@@ -12,5 +13,11 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         /// <summary>Records that an Android game was launched successfully on this hypervisor.</summary>
         void TrySetSuccessfullyLaunchedAndroidGame();
+
+        /// <summary>Records how the emulator exited on GHAXM while no Android game had launched on it yet.</summary>
+        void SetGhaxmExitCodeBeforeGamePlayed(long exitCode);
+
+        /// <summary>Records why GHAXM can't run the emulator VM on this host.</summary>
+        void SetGhaxmIncompatibilityReason(HypervisorModuleState.Types.GhaxmIncompatibilityReason reason);
     }
 }

@@ -19,5 +19,8 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         /// <summary>Completes once the logging of the last analysis has been written.</summary>
         Task WaitUntilAnalysisLoggingCompletesAsync();
+
+        /// <summary>GHAXM can't run the emulator VM here: later launches use the Windows Hypervisor Platform.</summary>
+        Task SetGhaxmIncompatibleAsync();
     }
 }

@@ -28,6 +28,9 @@ namespace Google.Hpe.Service.SystemCompatibility
         /// <summary>Whether the latest compatibility result lets the machine run the emulator VM.</summary>
         IStateObservable<bool> SystemIsCompatibleState { get; }
 
+        /// <summary>Active while <see cref="SystemIsCompatibleState"/> holds; invalidated once it no longer does.</summary>
+        IScope SystemCompatibleScope { get; }
+
         /// <summary>The machine tier of the latest compatibility result; Unknown while none assessed it.</summary>
         Tier AssessedMachineTier { get; }
 

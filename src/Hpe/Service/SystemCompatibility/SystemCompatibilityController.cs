@@ -76,6 +76,25 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         public Task WaitUntilAnalysisLoggingCompletesAsync() => _analysisLogging;
 
+        public Task SetGhaxmIncompatibleAsync()
+        {
+            var current = _state.GetCurrentState();
+            if (current.Assessment is { CurrentOrDesiredHypervisor: HypervisorType.Ghaxm } assessment)
+            {
+                _log.Warn("GHAXM can't run the emulator VM; later launches use the Windows Hypervisor Platform");
+                _state.Commit(new SystemCompatibilityResult(current.IncompatibilityReason)
+                {
+                    Assessment = new HardwareAssessment
+                    {
+                        SystemSpec = assessment.SystemSpec,
+                        MachineTier = assessment.MachineTier,
+                        CurrentOrDesiredHypervisor = HypervisorType.WindowsHypervisorPlatform,
+                    },
+                });
+            }
+            return Task.CompletedTask;
+        }
+
         private static bool IsHypervisorPresent()
         {
             using var searcher = new ManagementObjectSearcher("SELECT HypervisorPresent FROM Win32_ComputerSystem");

@@ -19,6 +19,9 @@ namespace Google.Hpe.Service.SystemCompatibility
         {
             _controller = WhenActive<ISystemCompatibilityController>(() => new SystemCompatibilityController(this, _state));
             SystemIsCompatibleState = StandardOperators.Map(_state.AsStateObservable, result => result.IsSuccessful());
+            SystemCompatibleScope = WhenActive()
+                .After(ct => SystemIsCompatibleState.WaitUntil(compatible => compatible, ct))
+                .AsyncCall(ct => SystemIsCompatibleState.WaitUntil(compatible => !compatible, ct));
         }
 
         public bool IsLoggingEnabled
@@ -30,6 +33,8 @@ namespace Google.Hpe.Service.SystemCompatibility
         public IStateObservable<SystemCompatibilityResult> ObservableSystemCompatibilityState => _state.AsStateObservable;
 
         public IStateObservable<bool> SystemIsCompatibleState { get; }
+
+        public IScope SystemCompatibleScope { get; }
 
         public Tier AssessedMachineTier =>
             _state.GetCurrentState().Assessment?.MachineTier?.MachineTier ?? Tier.Unknown;

@@ -1,3 +1,4 @@
+using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Recorder.API;
 
 namespace Google.Play.Games.Metrics;
@@ -27,4 +28,7 @@ public interface IRecorderLogger : ISimpleRecorder
 
     /// <summary>Counts one occurrence of a frequent event; the count is kept per code and descriptor.</summary>
     void IncrementHighFrequencyEventWithDescriptor(BattlestarEventCode eventCode, long descriptor);
+
+    /// <summary>The token the recorder uploads events with; null while it has none.</summary>
+    IStateObservable<string?> RecorderAuthToken { get; }
 }

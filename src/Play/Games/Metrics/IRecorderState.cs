@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Google.Play.Games.Metrics;
 
@@ -31,4 +32,8 @@ public interface IRecorderState
 
     /// <summary>A copy of the global state merged so far.</summary>
     Google.Hpe.Service.GlobalState.GlobalState GetGlobalState();
+
+    /// <summary>The merged global state now and after each merge; a subscriber that is busy gets only the latest.</summary>
+    IAsyncEnumerable<Google.Hpe.Service.GlobalState.GlobalState> LatestMergedGlobalStateAsync(
+        CancellationToken cancellationToken = default);
 }

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Google.Play.Games.Observables;
 using System.Threading.Tasks;
 
 namespace Google.Play.Games.Metrics;
@@ -13,6 +16,7 @@ public sealed class RecorderState : IRecorderState, IRecorderStateTestInterface
     private readonly List<int> _testCodes = new();
     private readonly SessionInvariants _sessionInvariants = new();
     private readonly Google.Hpe.Service.GlobalState.GlobalState _globalState = new();
+    private readonly MutableObservable<Google.Hpe.Service.GlobalState.GlobalState> _mergedGlobalState = new(new());
 
     public void AddTestCode(int testCode)
     {
@@ -54,6 +58,17 @@ public sealed class RecorderState : IRecorderState, IRecorderStateTestInterface
         lock (_lock)
         {
             _globalState.MergeFrom(globalState);
+            _mergedGlobalState.Commit(_globalState.Clone());
+        }
+    }
+
+    public async IAsyncEnumerable<Google.Hpe.Service.GlobalState.GlobalState> LatestMergedGlobalStateAsync(
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        await foreach (Google.Hpe.Service.GlobalState.GlobalState globalState in
+                       _mergedGlobalState.LatestChangesAsync(cancellationToken))
+        {
+            yield return globalState;
         }
     }
 

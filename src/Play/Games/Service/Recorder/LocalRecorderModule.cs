@@ -5,6 +5,7 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
+using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Recorder.API;
 
 namespace Google.Play.Games.Service.Recorder;
@@ -153,5 +154,8 @@ public sealed class LocalRecorderModule : IRecorderModule
 
         public void IncrementHighFrequencyEventWithDescriptor(BattlestarEventCode eventCode, long descriptor) =>
             _module.Increment(eventCode, descriptor);
+
+        // This recorder uploads nothing, so it never holds an upload token.
+        public IStateObservable<string?> RecorderAuthToken { get; } = new MutableObservable<string?>(null).AsStateObservable;
     }
 }
