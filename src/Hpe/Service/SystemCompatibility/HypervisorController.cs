@@ -34,6 +34,17 @@ namespace Google.Hpe.Service.SystemCompatibility
             }
         }
 
+        public void SetGhaxmExitCodeBeforeGamePlayed(long exitCode)
+        {
+            if (!HasSuccessfullyLaunchedAndroidGame)
+            {
+                _log.Info($"The emulator exited on GHAXM with code {exitCode} before any game launched.");
+            }
+        }
+
+        public void SetGhaxmIncompatibilityReason(HypervisorModuleState.Types.GhaxmIncompatibilityReason reason) =>
+            _log.Warn($"GHAXM is incompatible with this host: {reason}.");
+
         /// <summary>Whether an Android game was launched successfully on this hypervisor.</summary>
         public bool HasSuccessfullyLaunchedAndroidGame => Volatile.Read(ref _successfullyLaunchedAndroidGame) != 0;
 
@@ -48,16 +59,5 @@ namespace Google.Hpe.Service.SystemCompatibility
                 _log.Info($"First Android game launched successfully on {EnabledHypervisorType}.");
             }
         }
-
-        public void SetGhaxmExitCodeBeforeGamePlayed(long exitCode)
-        {
-            if (!HasSuccessfullyLaunchedAndroidGame)
-            {
-                _log.Info($"The emulator exited on GHAXM with code {exitCode} before any game launched.");
-            }
-        }
-
-        public void SetGhaxmIncompatibilityReason(HypervisorModuleState.Types.GhaxmIncompatibilityReason reason) =>
-            _log.Warn($"GHAXM is incompatible with this host: {reason}.");
     }
 }

@@ -11,13 +11,13 @@ namespace Google.Hpe.Service.SystemCompatibility
         /// <summary>The hypervisor enabled on this host.</summary>
         HypervisorType EnabledHypervisorType { get; }
 
-        /// <summary>Records that an Android game was launched successfully on this hypervisor.</summary>
-        void TrySetSuccessfullyLaunchedAndroidGame();
-
         /// <summary>Records how the emulator exited on GHAXM while no Android game had launched on it yet.</summary>
         void SetGhaxmExitCodeBeforeGamePlayed(long exitCode);
 
         /// <summary>Records why GHAXM can't run the emulator VM on this host.</summary>
         void SetGhaxmIncompatibilityReason(HypervisorModuleState.Types.GhaxmIncompatibilityReason reason);
+
+        /// <summary>Records that an Android game was launched successfully on this hypervisor.</summary>
+        void TrySetSuccessfullyLaunchedAndroidGame();
     }
 }
