@@ -87,6 +87,9 @@ namespace Google.Hpe.Service
     [Import(typeof(Monitoring.IMonitoringServiceProvider))]
     [Import(typeof(Keystore.IKeystoreServiceProvider))]
     [Import(typeof(Instances.IInstancesServiceProvider))]
+    [Import(typeof(KiwiEmulator.IKiwiEmulatorServiceProvider))]
+    [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
+    [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

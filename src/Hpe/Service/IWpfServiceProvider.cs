@@ -38,6 +38,11 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ProgramLauncher.PrimaryInstanceUninstallStage))]
     [Singleton(typeof(ProgramLauncher.SubsequentInstanceStage))]
     [Singleton(typeof(ProgramLauncher.SubsequentInstanceUninstallStage))]
+    [Singleton(typeof(Util.IClipboardOperations), typeof(Util.ClipboardOperations))]
+    [Singleton(typeof(Clipboard.IClipboardMonitor), typeof(Clipboard.ClipboardMonitor))]
+    [Singleton(typeof(Clipboard.ClipboardModule))]
+    [Transient(typeof(IEagerService<Scoping.BssStages.EmulatorCompatible>),
+        typeof(SelfStartingEagerService<Scoping.BssStages.EmulatorCompatible, Clipboard.ClipboardModule>))]
     public interface IWpfServiceProvider
     {
     }
