@@ -95,7 +95,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
         /// <inheritdoc />
         public Task RequestForegroundingPermissionAsync() =>
-            RequestController.ForegroundingPermissionAsync(new ForegroundingPermissionRequest());
+            ForegroundingPermissionAsync(new ForegroundingPermissionRequest());
 
         /// <summary>
         /// The filesystem the guest mounted its userdata with (as its boot log reports it, empty until then) and
@@ -619,11 +619,19 @@ namespace Google.Hpe.Service.KiwiEmulator
                 _kiwiEmulatorState.Mutate(state =>
                 {
                     wasConnected = state.Host == KiwiEmulatorState.Types.ConnectionStatus.Connected;
+                    bool becomesHealthy = connected && state.IsRunning() &&
+                        state.Running.HealthStatus is HealthStatus.Unknown or HealthStatus.NotReady;
+                    if (state.Host == status && !becomesHealthy &&
+                        Equals(state.KiwiVmState, kiwiVmCommState.KiwiVmState) &&
+                        Equals(state.KiwiVmProcessState, kiwiVmCommState.KiwiVmProcessState))
+                    {
+                        return false;
+                    }
+
                     state.Host = status;
                     state.KiwiVmState = kiwiVmCommState.KiwiVmState;
                     state.KiwiVmProcessState = kiwiVmCommState.KiwiVmProcessState;
-                    if (connected && state.IsRunning() &&
-                        state.Running.HealthStatus is HealthStatus.Unknown or HealthStatus.NotReady)
+                    if (becomesHealthy)
                     {
                         state.Running.HealthStatus = HealthStatus.Healthy;
                     }
@@ -785,6 +793,11 @@ namespace Google.Hpe.Service.KiwiEmulator
             _log.Error($"the guest's boot log shows a {kind} panic.");
             _kiwiEmulatorState.Mutate(state =>
             {
+                if (state.GuestKernelPanicDetected)
+                {
+                    return false;
+                }
+
                 state.GuestKernelPanicDetected = true;
                 return true;
             });
