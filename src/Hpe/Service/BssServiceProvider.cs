@@ -89,6 +89,9 @@ namespace Google.Hpe.Service
     [Import(typeof(Instances.IInstancesServiceProvider))]
     [Import(typeof(KiwiEmulator.FileTransfer.IFileTransferServiceProvider))]
     [Import(typeof(Feedback.IProdFeedbackModuleProvider))]
+    [Import(typeof(KiwiEmulator.IKiwiEmulatorServiceProvider))]
+    [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
+    [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

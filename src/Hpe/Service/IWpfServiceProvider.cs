@@ -41,6 +41,11 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ProgramLauncher.SubsequentInstanceUninstallStage))]
     [Import(typeof(TrayIcon.ITrayIconServiceProvider))]
     [Import(typeof(Feedback.IFeedbackServiceProvider))]
+    [Singleton(typeof(Util.IClipboardOperations), typeof(Util.ClipboardOperations))]
+    [Singleton(typeof(Clipboard.IClipboardMonitor), typeof(Clipboard.ClipboardMonitor))]
+    [Singleton(typeof(Clipboard.ClipboardModule))]
+    [Transient(typeof(IEagerService<Scoping.BssStages.EmulatorCompatible>),
+        typeof(SelfStartingEagerService<Scoping.BssStages.EmulatorCompatible, Clipboard.ClipboardModule>))]
     public interface IWpfServiceProvider
     {
     }

@@ -1,4 +1,5 @@
 using System.Threading;
+using Google.Hpe.Shared.V1;
 using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Logging;
 
@@ -32,6 +33,17 @@ namespace Google.Hpe.Service.SystemCompatibility
                     : HypervisorType.None;
             }
         }
+
+        public void SetGhaxmExitCodeBeforeGamePlayed(long exitCode)
+        {
+            if (!HasSuccessfullyLaunchedAndroidGame)
+            {
+                _log.Info($"The emulator exited on GHAXM with code {exitCode} before any game launched.");
+            }
+        }
+
+        public void SetGhaxmIncompatibilityReason(HypervisorModuleState.Types.GhaxmIncompatibilityReason reason) =>
+            _log.Warn($"GHAXM is incompatible with this host: {reason}.");
 
         /// <summary>Whether an Android game was launched successfully on this hypervisor.</summary>
         public bool HasSuccessfullyLaunchedAndroidGame => Volatile.Read(ref _successfullyLaunchedAndroidGame) != 0;
