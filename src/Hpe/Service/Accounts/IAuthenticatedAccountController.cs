@@ -1,26 +1,18 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Play.Games.Metrics;
-using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.Accounts;
 
 /// <summary>
 /// An account while it is authenticated and onboarded: its access token and the calls made on its
-/// behalf.
+/// behalf. It is the account's controller too (the account scope is both).
 /// </summary>
-public interface IAuthenticatedAccountController : IAccessTokenProvider
+public interface IAuthenticatedAccountController : IAccountController, IAccessTokenProvider
 {
-    string Email { get; }
-
-    IRecorderLogger RecorderLogger { get; }
-
     /// <summary>
     /// The account's id at the external identity service; completes with the first non-empty id.
     /// </summary>
     Task<string> AccountId { get; }
-
-    IAsyncObservable<string> ObservableAccessToken { get; }
 
     /// <summary>
     /// Exchanges the account's refresh token for an Android auth code; "" on failure.

@@ -32,6 +32,7 @@ using Google.Play.Games.Service.UI;
 using Google.Play.Games.Service.Util;
 using Google.Play.Games.Utils.AutoFactory;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
+using ProfileUpdateSource = Google.Hpe.Service.Instances.ProfileUpdateSource;
 
 namespace Google.Hpe.Service.Client
 {
@@ -1120,8 +1121,7 @@ namespace Google.Hpe.Service.Client
                 _appLibraryModule.SaveInstallIntentAttributes(
                     request.ItemId,
                     referrer: null,
-                    adId: null,
-                    installWithAndroidEmulator: true);
+                    isPurchasedThroughBattlestar: true);
             }
 
             var eventDrivenLaunchPurchase = _phenotypeFlagsController.Flags.ClientFeature
@@ -1180,8 +1180,7 @@ namespace Google.Hpe.Service.Client
                 _appLibraryModule.SaveInstallIntentAttributes(
                     request.ItemId,
                     referrer: null,
-                    adId: null,
-                    installWithAndroidEmulator: false);
+                    isPurchasedThroughBattlestar: false);
             }
 
             // Only UnknownFailure shows the error dialog. Every other result, including Failure

@@ -36,6 +36,7 @@ using Google.Play.Games.Service.Ipc;
 using Google.Play.Games.Service.Phenotype;
 using Google.Play.Games.Service.Recorder.API;
 using Google.Play.Games.OmahaInteg;
+using HypervisorType = Google.Play.Games.HardwareAssessor.HypervisorType;
 using OperatingSystem = Google.Hpe.HardwareInfo.OperatingSystem;
 
 namespace Google.Hpe.Service.Client

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Google.Play.Games.Metrics;
 
 namespace Google.Hpe.Service.SystemCompatibility
 {
@@ -16,6 +17,12 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         /// <summary>Tries to mend a result that <see cref="SystemCompatibilityResult.RequestsEnableHypervisor"/>.</summary>
         Task<SystemCompatibilityResult> EnableHypervisorAsync(SystemCompatibilityResult result);
+
+        /// <summary>
+        /// When <paramref name="result"/> requires or requests a restart of Windows, asks the user whether to restart
+        /// now; if so, calls <paramref name="exitApp"/> with the reason, to exit and restart the PC.
+        /// </summary>
+        Task AskAndTryRestartAsync(SystemCompatibilityResult result, Action<ServiceExitReason> exitApp);
 
         /// <summary>Completes once the logging of the last analysis has been written.</summary>
         Task WaitUntilAnalysisLoggingCompletesAsync();

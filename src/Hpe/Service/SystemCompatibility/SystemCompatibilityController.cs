@@ -1,5 +1,8 @@
 using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Logging;
+using ServiceExitReason = Google.Play.Games.Metrics.ServiceExitReason;
+using Google.Play.Games.Service.Resources;
+using Google.Play.Games.Service.UI;
 using Google.Play.Games.Observables;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -16,17 +19,25 @@ namespace Google.Hpe.Service.SystemCompatibility
         // IsProcessorFeaturePresent: virtualization is enabled in the firmware.
         private const uint PF_VIRT_FIRMWARE_ENABLED = 21;
 
+        // The emulator VM's requirements: physical cores and memory it needs, and the logical processors it runs
+        // games well with. Windows reports somewhat less than the installed 8 GB, what the firmware keeps back.
+        private const int MinPhysicalCores = 4;
+        private const int IdealLogicalCores = 8;
+        private const int MinMemoryMb = 7 * 1024;
+
         private static readonly Logger _log = Logger.ForEnclosingType();
 
         private readonly ISystemCompatibilityModule _module;
         private readonly MutableObservable<SystemCompatibilityResult> _state;
+        private readonly IDialogService _dialogService;
         private volatile Task _analysisLogging = Task.CompletedTask;
 
         public SystemCompatibilityController(ISystemCompatibilityModule module,
-            MutableObservable<SystemCompatibilityResult> state)
+            MutableObservable<SystemCompatibilityResult> state, IDialogService dialogService)
         {
             _module = module;
             _state = state;
+            _dialogService = dialogService;
         }
 
         public Task<SystemCompatibilityResult> CheckCanLaunchAsync() =>
@@ -44,7 +55,18 @@ namespace Google.Hpe.Service.SystemCompatibility
                 SystemCompatibilityResult.FromVirtualization(hypervisorPresent, firmwareEnabled).IncompatibilityReason)
             {
                 // The emulator VM runs on the Windows hypervisor: the one running, or the one to turn on.
-                Assessment = new HardwareAssessment { SystemSpec = systemSpec, CurrentOrDesiredHypervisor = HypervisorType.Hyperv },
+                Assessment = new HardwareAssessment
+                {
+                    SystemSpec = systemSpec,
+                    CurrentOrDesiredHypervisor = HypervisorType.Hyperv,
+                    VirtualizationAssessment = new VirtualizationAssessment
+                    {
+                        VirtualizationState = hypervisorPresent || firmwareEnabled
+                            ? VirtualizationRiskLevel.Secure
+                            : VirtualizationRiskLevel.Disabled,
+                    },
+                    MinReqFailReasons = GetMinReqFailReasons(systemSpec),
+                },
             };
             _state.Commit(result);
             if (_module.IsLoggingEnabled)
@@ -58,7 +80,7 @@ namespace Google.Hpe.Service.SystemCompatibility
 
         public Task<SystemCompatibilityResult> EnableHypervisorAsync(SystemCompatibilityResult result)
         {
-            if (!result.RequestsEnableHypervisor())
+            if (!result.RequestsEnableHypervisor() && !result.RequestsForceEnableWhpx())
             {
                 return Task.FromResult(result);
             }
@@ -74,7 +96,46 @@ namespace Google.Hpe.Service.SystemCompatibility
             return Task.FromResult(restartRequired);
         }
 
+        public async Task AskAndTryRestartAsync(SystemCompatibilityResult result, Action<ServiceExitReason> exitApp)
+        {
+            if (!result.RequiresRestart() && !result.RequestsRestart())
+            {
+                return;
+            }
+            var outcome = await _dialogService.ShowThemedDialogAsync(new DialogModel
+            {
+                Header = StringResources.RestartNeededForSettingsChangeTitle,
+                Body = StringResources.RestartPcForHypervisorText,
+                PrimaryAction = StringResources.GenericYesButtonText,
+                SecondaryAction = StringResources.DialogCancelText,
+            });
+            if (outcome is DialogOutcome.Primary or DialogOutcome.PrimaryClose)
+            {
+                _log.Info("The user chose to restart Windows for the hypervisor");
+                exitApp(ServiceExitReason.RestartGameAndServices);
+            }
+        }
+
         public Task WaitUntilAnalysisLoggingCompletesAsync() => _analysisLogging;
+
+        /// <summary>The requirements <paramref name="spec"/> does not meet; a part Windows didn't tell (0) fails none.</summary>
+        internal static IReadOnlyList<MinimumRequirementFailReason> GetMinReqFailReasons(SystemSpec spec)
+        {
+            var reasons = new List<MinimumRequirementFailReason>();
+            if (spec.NumPhysicalCores is > 0 and < MinPhysicalCores)
+            {
+                reasons.Add(MinimumRequirementFailReason.MinCpuCoresNotMet);
+            }
+            if (spec.NumLogicalCores is > 0 and < IdealLogicalCores)
+            {
+                reasons.Add(MinimumRequirementFailReason.IdealCpuCoresNotMet);
+            }
+            if (spec.SystemMemoryMb is > 0 and < MinMemoryMb)
+            {
+                reasons.Add(MinimumRequirementFailReason.MinRamNotMet);
+            }
+            return reasons;
+        }
 
         private static bool IsHypervisorPresent()
         {

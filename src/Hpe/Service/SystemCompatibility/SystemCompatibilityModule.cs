@@ -2,6 +2,7 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Observables;
+using Google.Play.Games.Service.UI;
 
 namespace Google.Hpe.Service.SystemCompatibility
 {
@@ -15,9 +16,10 @@ namespace Google.Hpe.Service.SystemCompatibility
         private volatile bool _isLoggingEnabled = true;
         private readonly MutableObservable<SystemCompatibilityResult> _state = new(SystemCompatibilityResult.Success);
 
-        public SystemCompatibilityModule()
+        public SystemCompatibilityModule(IDialogService dialogService)
         {
-            _controller = WhenActive<ISystemCompatibilityController>(() => new SystemCompatibilityController(this, _state));
+            _controller = WhenActive<ISystemCompatibilityController>(
+                () => new SystemCompatibilityController(this, _state, dialogService));
             SystemIsCompatibleState = StandardOperators.Map(_state.AsStateObservable, result => result.IsSuccessful());
         }
 

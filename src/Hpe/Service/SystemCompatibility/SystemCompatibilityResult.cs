@@ -45,6 +45,24 @@ namespace Google.Hpe.Service.SystemCompatibility
         /// <summary>Whether the failure would be mended by turning on the Windows hypervisor.</summary>
         public bool RequestsEnableHypervisor() => IncompatibilityReason == IncompatibilityReason.HypervisorNotEnabled;
 
+        /// <summary>
+        /// Whether the machine runs the VM but the assessment asks for the Windows Hypervisor Platform, which is then
+        /// turned on although the check passed.
+        /// </summary>
+        public bool RequestsForceEnableWhpx() =>
+            IsSuccessful() && Assessment?.CurrentOrDesiredHypervisor == HypervisorType.Whpx;
+
+        /// <summary>Whether the VM can't run until Windows restarts (the hypervisor was turned on).</summary>
+        public bool RequiresRestart() => IncompatibilityReason == IncompatibilityReason.RestartRequired;
+
+        /// <summary>
+        /// Whether the machine runs the VM but asks for a restart: the hypervisor it runs on is verified only once
+        /// Windows has restarted.
+        /// </summary>
+        public bool RequestsRestart() =>
+            IsSuccessful() && Assessment?.MinReqFailReasons?.Contains(
+                MinimumRequirementFailReason.HypervisorUnverifiedPastRestart) == true;
+
         /// <summary>Tells the user why the machine is incompatible, the reason standing as the error code.</summary>
         public async Task ShowErrorAsync(IDialogService dialogService)
         {

@@ -7,10 +7,16 @@ namespace Google.Hpe.Service.V1
     /// </summary>
     public sealed partial class LaunchPurchaseRequest
     {
+        // The item type (store document type) of an Android app; other types are in-app items and subscriptions.
+        private const int AndroidAppItemType = 1;
+
         /// <summary>
         /// The metric details of the request: the purchased item's id, recorded as the package.
         /// </summary>
         public RecordDetails ToRecordDetails() =>
             new() { PackageDetails = new PackageDetails { PackageName = ItemId } };
+
+        /// <summary>Whether the purchased item is an app (a paid game) rather than an item inside one.</summary>
+        public bool IsAppPurchase() => ItemType == AndroidAppItemType;
     }
 }

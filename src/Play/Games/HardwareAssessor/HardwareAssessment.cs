@@ -16,4 +16,10 @@ public sealed class HardwareAssessment
     /// None when not assessed.
     /// </summary>
     public HypervisorType CurrentOrDesiredHypervisor { get; init; }
+
+    /// <summary>The machine's hardware virtualization.</summary>
+    public VirtualizationAssessment? VirtualizationAssessment { get; init; }
+
+    /// <summary>The emulator VM's requirements that the machine does not meet; empty when it meets them all.</summary>
+    public IReadOnlyList<MinimumRequirementFailReason>? MinReqFailReasons { get; init; }
 }

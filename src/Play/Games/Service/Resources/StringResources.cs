@@ -298,6 +298,9 @@ public class StringResources
     /// <summary>Looks up a localized string similar to Restart needed.</summary>
     public static string RestartNeededForSettingsChangeTitle => ResourceManager.GetString("RestartNeededForSettingsChangeTitle", _culture)!;
 
+    /// <summary>Looks up a localized string similar to Restart your PC to finish turning on virtualization, so that games can run. Restart now?.</summary>
+    public static string RestartPcForHypervisorText => ResourceManager.GetString("RestartPcForHypervisorText", _culture)!;
+
     /// <summary>Looks up a localized string similar to Checking for updates….</summary>
     public static string SelfUpdateCheckingForUpdate => ResourceManager.GetString("SelfUpdateCheckingForUpdate", _culture)!;
 

@@ -25,5 +25,14 @@ namespace Google.Play.Games.Service.GoogleDesktopServices.Billing
 
         /// <summary>The account may not make the purchase.</summary>
         NotAuthorized = 6,
+
+        /// <summary>The user canceled the purchase in the purchase window.</summary>
+        UserCanceled = 7,
+
+        /// <summary>The user closed the purchase window without choosing.</summary>
+        UserDismissed = 8,
+
+        /// <summary>The purchase was made and waits for its payment to clear.</summary>
+        PaymentPending = 9,
     }
 }

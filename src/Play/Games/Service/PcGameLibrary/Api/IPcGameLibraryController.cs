@@ -1,4 +1,7 @@
+using System.Threading.Tasks;
 using Google.Hpe.Scoping;
+using Google.Hpe.Service.V1;
+using Google.Play.Games.Observables;
 
 namespace Google.Play.Games.Service.PcGameLibrary.Api
 {
@@ -12,5 +15,21 @@ namespace Google.Play.Games.Service.PcGameLibrary.Api
         /// not hold it (or, once the game is uninstalled, with a <see cref="PcGameUninstalledReason"/>).
         /// </summary>
         Scoped<IPcGameController> GetPcGameControllerScope(string packageName);
+
+        /// <summary>
+        /// The library's state: its games by package name.
+        /// </summary>
+        IStateObservable<PcGameLibraryState> PcGameLibraryState { get; }
+
+        /// <summary>
+        /// Installs the game of <paramref name="request"/> into the library; returns the game's scope, which becomes
+        /// active once the install has started, or is invalidated when the game can't be installed.
+        /// </summary>
+        Scoped<IPcGameController> InstallGame(InstallGameRequest request);
+
+        /// <summary>
+        /// Cancels the running install of the game of <paramref name="request"/>, if there is one.
+        /// </summary>
+        Task CancelInstallAsync(CancelInstallRequest request);
     }
 }

@@ -142,7 +142,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         private Scoped<IPcGameLibraryController> CreateLibraryScope(
             PcGameLibraryId id, Scoped<IAccountController> accountScope)
         {
-            var library = new PcGameLibraryScope(id, accountScope);
+            var library = new PcGameLibraryScope(id, accountScope, _state.AsStateObservable);
             Adopt(library);
             lock (_libraries)
             {
