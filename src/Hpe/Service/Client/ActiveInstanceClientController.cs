@@ -39,7 +39,7 @@ namespace Google.Hpe.Service.Client
     /// <summary>
     /// Controller for the open google play games app.
     /// </summary>
-    public class ActiveInstanceClientController : Scope
+    public partial class ActiveInstanceClientController : Scope
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
         

@@ -26,7 +26,7 @@ namespace Google.Hpe.Service.Client
     /// Launches the desktop client and connects it to this service over two anonymous pipes. If the
     /// pipe link is invalidated while this wrapper still owns it, the client is killed.
     /// </summary>
-    public sealed class ClientProcessWrapper : WindowedProcessWrapper, IClientProcessWrapper
+    public sealed partial class ClientProcessWrapper : WindowedProcessWrapper, IClientProcessWrapper
     {
         private static readonly string _executablePath =
             Settings.Default.ClientExecutable;
