@@ -26,6 +26,8 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ILibraryDialogService), typeof(LibraryDialogService))]
     [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
+    [Singleton(typeof(AboutBox.Factory))]
+    [Singleton(typeof(IAboutBoxShower), typeof(AboutBoxShower))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]

@@ -3,11 +3,16 @@ using Jab;
 namespace Google.Hpe.Service.Client
 {
     /// <summary>
-    /// Registrations of the client's state and of the second client's process wrapper factory.
+    /// Registrations of the client's state, of the local state the client is sent, of the system app launcher, and of
+    /// the factories of the client process wrappers and of the client's account initializer.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IClientStateModule), typeof(ClientStateModule))]
     [Singleton(typeof(IClient2ProcessWrapperFactory), typeof(Client2NoOpProcessWrapper.Factory))]
+    [Singleton(typeof(IClientProcessWrapper.IFactory), typeof(ClientProcessWrapper.Factory))]
+    [Singleton(typeof(IClientAccountInitializer.IFactory), typeof(ClientAccountInitializer.Factory))]
+    [Singleton(typeof(ILocalStateModule), typeof(LocalStateModule))]
+    [Singleton(typeof(ISystemAppLauncher), typeof(SystemAppLauncher))]
     public interface IClientServiceProvider
     {
     }
