@@ -9,11 +9,18 @@ namespace Google.Hpe.Service.Errors
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(MutableObservable<ErrorCode>), Factory = nameof(CreateErrorState))]
+    [Singleton(typeof(IStateObservable<ErrorCode>), Factory = nameof(GetReadOnlyErrorState))]
     public interface IErrorsServiceProvider
     {
         /// <summary>
         /// The error state starts with no error.
         /// </summary>
         public static MutableObservable<ErrorCode?> CreateErrorState() => new(null);
+
+        /// <summary>
+        /// The error state as its readers (the client process) see it.
+        /// </summary>
+        public static IStateObservable<ErrorCode?> GetReadOnlyErrorState(MutableObservable<ErrorCode> errorState) =>
+            errorState.AsStateObservable;
     }
 }
