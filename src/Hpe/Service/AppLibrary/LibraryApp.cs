@@ -32,6 +32,22 @@ namespace Google.Hpe.Service.AppLibrary
             LastLaunchedTimestampMs = app.LastLaunchedTimestampMs;
         }
 
+        /// <summary>The fields the emulator reports, as it reports them (the reverse of <see cref="Apply"/>).</summary>
+        public V1.App ToApp() => new()
+        {
+            PackageName = PackageName,
+            IsSystemApp = IsSystemApp,
+            VersionCode = VersionCode,
+            VersionName = VersionName,
+            Title = Title,
+            PrimaryCpuAbi = PrimaryCpuAbi,
+            MouseInputMode = MouseInputMode,
+            AspectRatioLimit = AspectRatioLimit?.Clone(),
+            DefaultScreenOrientation = DefaultScreenOrientation,
+            InstalledTimestampMs = InstalledTimestampMs,
+            LastLaunchedTimestampMs = LastLaunchedTimestampMs,
+        };
+
         /// <summary>The app's ABI, from the primary CPU ABI the emulator reports.</summary>
         public AndroidAbi GetAndroidAbi() => PrimaryCpuAbi switch
         {

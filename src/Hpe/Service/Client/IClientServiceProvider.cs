@@ -4,7 +4,7 @@ namespace Google.Hpe.Service.Client
 {
     /// <summary>
     /// Registrations of the client's state, of the local state the client is sent, of the system app launcher, and of
-    /// the factories of the client process wrappers and of the client's account initializer.
+    /// the factories of the client process wrappers, of the client's account initializer and of its library publisher.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IClientStateModule), typeof(ClientStateModule))]
@@ -13,6 +13,7 @@ namespace Google.Hpe.Service.Client
     [Singleton(typeof(IClientAccountInitializer.IFactory), typeof(ClientAccountInitializer.Factory))]
     [Singleton(typeof(ILocalStateModule), typeof(LocalStateModule))]
     [Singleton(typeof(ISystemAppLauncher), typeof(SystemAppLauncher))]
+    [Singleton(typeof(ILibraryStatePublisher.IFactory), typeof(LibraryStatePublisher.Factory))]
     public interface IClientServiceProvider
     {
     }
