@@ -28,6 +28,8 @@ namespace Google.Hpe.Service
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
     [Singleton(typeof(AboutBox.Factory))]
     [Singleton(typeof(IAboutBoxShower), typeof(AboutBoxShower))]
+    [Singleton(typeof(AppLauncher.IAccountChooser), typeof(AppLauncher.AccountChooser))]
+    [Singleton(typeof(AppLauncher.ShowChooserDialogTaskDelegate), Factory = nameof(CreateAccountChooserDialog))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]
@@ -42,5 +44,10 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ProgramLauncher.SubsequentInstanceUninstallStage))]
     public interface IWpfServiceProvider
     {
+        /// <summary>
+        /// The account chooser's dialog: a window shown on the main thread.
+        /// </summary>
+        internal static AppLauncher.ShowChooserDialogTaskDelegate CreateAccountChooserDialog(
+            System.Windows.Threading.Dispatcher dispatcher) => new AppLauncher.AccountChooserDialog(dispatcher).ShowAsync;
     }
 }
