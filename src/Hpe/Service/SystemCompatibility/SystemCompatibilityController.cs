@@ -87,7 +87,8 @@ namespace Google.Hpe.Service.SystemCompatibility
             // Turning on the Windows hypervisor is a Windows optional feature change: it needs an elevated
             // installer and a restart, which this unelevated service can't do. So this only reports that the
             // hypervisor has to be turned on and Windows restarted.
-            _log.Warn("The Windows hypervisor is not running; it must be turned on and Windows restarted");
+            _log.Warn($"The Windows hypervisor{(result.RequestsForceEnableWhpx() ? " platform" : "")} is not on; "
+                + "it must be turned on and Windows restarted");
             var restartRequired = new SystemCompatibilityResult(IncompatibilityReason.RestartRequired)
             {
                 Assessment = result.Assessment,
