@@ -12,7 +12,8 @@ namespace Google.Hpe.Service.Client
     [Singleton(typeof(IClientProcessWrapper.IFactory), typeof(ClientProcessWrapper.Factory))]
     [Singleton(typeof(IClientAccountInitializer.IFactory), typeof(ClientAccountInitializer.Factory))]
     [Singleton(typeof(ILocalStateModule), typeof(LocalStateModule))]
-    [Singleton(typeof(ISystemAppLauncher), typeof(SystemAppLauncher))]
+    // Each client controller hosts its own launcher, whose scope ends with that controller.
+    [Transient(typeof(ISystemAppLauncher), typeof(SystemAppLauncher))]
     [Singleton(typeof(ILibraryStatePublisher.IFactory), typeof(LibraryStatePublisher.Factory))]
     public interface IClientServiceProvider
     {
