@@ -27,6 +27,10 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
     [Singleton(typeof(KiwiEmulator.FileTransfer.IFilePickerOperations), typeof(KiwiEmulator.FileTransfer.FilePickerOperations))]
+    [Singleton(typeof(AboutBox.Factory))]
+    [Singleton(typeof(IAboutBoxShower), typeof(AboutBoxShower))]
+    [Singleton(typeof(AppLauncher.IAccountChooser), typeof(AppLauncher.AccountChooser))]
+    [Singleton(typeof(AppLauncher.ShowChooserDialogTaskDelegate), Factory = nameof(CreateAccountChooserDialog))]
     [Singleton(typeof(ProgramLauncher))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage))]
     [Singleton(typeof(ProgramLauncher.CheckLogDirectoryStage.AbortForLogDirectoryErrorStage))]
@@ -48,5 +52,10 @@ namespace Google.Hpe.Service
         typeof(SelfStartingEagerService<Scoping.BssStages.EmulatorCompatible, Clipboard.ClipboardModule>))]
     public interface IWpfServiceProvider
     {
+        /// <summary>
+        /// The account chooser's dialog: a window shown on the main thread.
+        /// </summary>
+        internal static AppLauncher.ShowChooserDialogTaskDelegate CreateAccountChooserDialog(
+            System.Windows.Threading.Dispatcher dispatcher) => new AppLauncher.AccountChooserDialog(dispatcher).ShowAsync;
     }
 }
