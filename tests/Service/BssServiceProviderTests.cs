@@ -29,6 +29,9 @@ public class BssServiceProviderTests
                 services.AddSingleton<Google.Hpe.Service.AppSession.IAppSessionManagerManager>(new AppSessionManagerManagerStandIn());
                 services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.Feedback.IFeedbackModule>());
                 services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.TrayIcon.ITrayIconModule>());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.Theme.API.IThemeModule>());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.IAboutBoxShower>());
+                services.AddSingleton(CallRecorder.Of<Google.Hpe.Service.AppLauncher.IAccountChooser>());
                 replace?.Invoke(services);
             },
             new LaunchArgs(args), new BssStartTime(DateTimeOffset.Now),

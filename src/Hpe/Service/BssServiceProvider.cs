@@ -92,6 +92,7 @@ namespace Google.Hpe.Service
     [Import(typeof(KiwiEmulator.IKiwiEmulatorServiceProvider))]
     [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
     [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
+    [Import(typeof(AppLauncher.IAppLauncherServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
