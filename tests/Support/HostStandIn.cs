@@ -105,6 +105,11 @@ public class HostStandIn : DispatchProxy
             // No updater registration on a test machine.
             return string.Empty;
         }
+        if (targetMethod?.Name == "get_" + nameof(IAvailableDiskSpaceMonitor.CurrentAvailableDiskSpaceLevel))
+        {
+            // The test machine's disk is not measured: its level is unknown, as before the first reading.
+            return AvailableDiskSpaceLevel.Unknown;
+        }
         throw new PlatformNotSupportedException($"{targetMethod?.DeclaringType}.{targetMethod?.Name} is host-facing");
     }
 }

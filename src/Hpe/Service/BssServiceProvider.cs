@@ -93,6 +93,7 @@ namespace Google.Hpe.Service
     [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
     [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
     [Import(typeof(AppLauncher.IAppLauncherServiceProvider))]
+    [Import(typeof(Runtime.IRuntimeServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

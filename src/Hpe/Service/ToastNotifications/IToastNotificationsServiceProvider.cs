@@ -16,6 +16,7 @@ namespace Google.Hpe.Service.ToastNotifications
     [Singleton(typeof(ITypedToastActivationHandler), typeof(GamesReinstallCompleteNotificationActivationHandler))]
     [Singleton(typeof(IToastNotificationService), typeof(ToastNotificationService))]
     [Singleton(typeof(IWindowsNotificationSettingReader), typeof(WindowsNotificationSettingReader))]
+    [Singleton(typeof(IToastActivationModule), typeof(ToastActivationModule))]
     public interface IToastNotificationsServiceProvider
     {
     }
