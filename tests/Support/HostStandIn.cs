@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Google.Hpe.Service.AndroidUsers;
 using Google.Hpe.Service.CrashUploader;
@@ -104,6 +105,16 @@ public class HostStandIn : DispatchProxy
         {
             // No updater registration on a test machine.
             return string.Empty;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ReleaseChannel))
+        {
+            // No updater channel on a test machine, so no release channel either.
+            return ReleaseChannel.Unknown;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.Version))
+        {
+            // As for a program that no installer put in place: the program's file version, of unknown type.
+            return FileVersionInfo.GetVersionInfo(typeof(BssServiceProvider).Assembly.Location).FileVersion + " Unknown";
         }
         if (targetMethod?.Name == "get_" + nameof(IAvailableDiskSpaceMonitor.CurrentAvailableDiskSpaceLevel))
         {

@@ -94,6 +94,7 @@ namespace Google.Hpe.Service
     [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
     [Import(typeof(AppLauncher.IAppLauncherServiceProvider))]
     [Import(typeof(Runtime.IRuntimeServiceProvider))]
+    [Import(typeof(Security.Signals.ISignalsServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
