@@ -1,3 +1,4 @@
+using Google.Hpe.Service.Launch;
 using Jab;
 
 namespace Google.Hpe.Service.Client
@@ -5,7 +6,7 @@ namespace Google.Hpe.Service.Client
     /// <summary>
     /// Registrations of the client module, of the client's state, of the local state the client is sent, of the system
     /// app launcher, and of the factories of the client's controllers, process wrappers, IPC handler, account
-    /// initializer and library publisher.
+    /// initializer and library publisher, and of the command handlers that open the client.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IClientStateModule), typeof(ClientStateModule))]
@@ -21,6 +22,8 @@ namespace Google.Hpe.Service.Client
     [Singleton(typeof(IClientProcessController.IFactory), typeof(ClientProcessController.Factory))]
     [Singleton(typeof(IClientController.IFactory), typeof(ClientController.Factory))]
     [Singleton(typeof(IClientModule), typeof(ClientModule))]
+    [Singleton(typeof(CommandHandler), typeof(ClientDeepLinkCommandHandler))]
+    [Singleton(typeof(CommandHandler), typeof(ClientFallbackCommandHandler))]
     public interface IClientServiceProvider
     {
     }
