@@ -90,6 +90,7 @@ namespace Google.Hpe.Service
     [Import(typeof(KiwiEmulator.FileTransfer.IFileTransferServiceProvider))]
     [Import(typeof(Feedback.IProdFeedbackModuleProvider))]
     [Import(typeof(KiwiEmulator.IKiwiEmulatorServiceProvider))]
+    [Import(typeof(KiwiEmulator.DataWipeFix.IDataWipeFixServiceProvider))]
     [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
     [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider

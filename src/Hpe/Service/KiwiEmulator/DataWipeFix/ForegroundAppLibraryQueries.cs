@@ -14,10 +14,10 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
     public sealed class ForegroundAppLibraryQueries : IForegroundAppLibraryQueries
     {
         public ForegroundAppLibraryQueries(IInstancesModule instancesModule, IAppLibraryModule appLibraryModule)
-            : this(instancesModule.ObservableState, appLibraryModule.ObservableAppLibraryModuleState)
+            : this(instancesModule.ObservableState, () => appLibraryModule.ObservableAppLibraryModuleState)
         {}
 
-        internal ForegroundAppLibraryQueries(IAsyncObservable<InstancesModuleState> instancesObservable, IAsyncObservable<AppLibraryModuleState> appLibraryObservable)
+        internal ForegroundAppLibraryQueries(IAsyncObservable<InstancesModuleState> instancesObservable, Func<IAsyncObservable<AppLibraryModuleState>> appLibraryObservable)
         {
             _observableInstancesModuleState = Require.NotNull(instancesObservable);
             _observableAppLibraryModuleState = Require.NotNull(appLibraryObservable);
@@ -51,7 +51,7 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
         {
             // An unavailable state, like an unknown foreground library, yields an empty list
             // rather than null, so callers can always enumerate the result.
-            if (!_observableAppLibraryModuleState.TryGetCurrentState(out AppLibraryModuleState state))
+            if (!_observableAppLibraryModuleState().TryGetCurrentState(out AppLibraryModuleState state))
             {
                 return new List<SingleApp>();
             }
@@ -90,7 +90,7 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
         }
 
         private readonly IAsyncObservable<InstancesModuleState> _observableInstancesModuleState;
-        private readonly IAsyncObservable<AppLibraryModuleState> _observableAppLibraryModuleState;
+        private readonly Func<IAsyncObservable<AppLibraryModuleState>> _observableAppLibraryModuleState;
         private static readonly Logger _log = Logger.ForEnclosingType();
     }
 }
