@@ -93,6 +93,9 @@ namespace Google.Hpe.Service
     [Import(typeof(KiwiEmulator.DataWipeFix.IDataWipeFixServiceProvider))]
     [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
     [Import(typeof(MiniBugReport.IMiniBugReportServiceProvider))]
+    [Import(typeof(AppLauncher.IAppLauncherServiceProvider))]
+    [Import(typeof(Runtime.IRuntimeServiceProvider))]
+    [Import(typeof(Security.Signals.ISignalsServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;
