@@ -50,6 +50,11 @@ namespace Google.Hpe.Service
     [Singleton(typeof(Clipboard.ClipboardModule))]
     [Transient(typeof(IEagerService<Scoping.BssStages.EmulatorCompatible>),
         typeof(SelfStartingEagerService<Scoping.BssStages.EmulatorCompatible, Clipboard.ClipboardModule>))]
+    [Singleton(typeof(KiwiEmulator.DataWipeFix.IDataWipeFixUiManager), typeof(KiwiEmulator.DataWipeFix.DataWipeFixUiManager))]
+    [Singleton(typeof(KiwiEmulator.DataWipeFix.GameReinstallCompleteNotificationManager))]
+    [Singleton(typeof(KiwiEmulator.DataWipeFix.DataWipeFixModule))]
+    [Transient(typeof(IEagerService<Scoping.BssStages.EmulatorCompatible>),
+        typeof(SelfStartingEagerService<Scoping.BssStages.EmulatorCompatible, KiwiEmulator.DataWipeFix.DataWipeFixModule>))]
     public interface IWpfServiceProvider
     {
         /// <summary>
