@@ -27,7 +27,6 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
     [Singleton(typeof(KiwiEmulator.FileTransfer.IFilePickerOperations), typeof(KiwiEmulator.FileTransfer.FilePickerOperations))]
-    [Singleton(typeof(KiwiEmulator.DataWipeFix.IDataWipeFixUiManager), typeof(KiwiEmulator.DataWipeFix.DataWipeFixUiManager))]
     [Singleton(typeof(AboutBox.Factory))]
     [Singleton(typeof(IAboutBoxShower), typeof(AboutBoxShower))]
     [Singleton(typeof(AppLauncher.IAccountChooser), typeof(AppLauncher.AccountChooser))]
