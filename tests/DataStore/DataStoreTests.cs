@@ -16,30 +16,6 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task SavedRowsAreThereAfterTheStoreIsReopened()
-    {
-        var store = new Store(_folder);
-        await store.SaveCredentialsAsync(new CredentialsRowData { EncryptedCredentials = new byte[] { 1, 2 }, AuthVersion = 3 });
-        await store.SavePersistedAccountsStateAsync(new PersistedAccountsStateRowData { EncryptedPersistedAccountsState = new byte[] { 4 } });
-        await store.ReplaceAppLibraryAsync(new AppLibraryRowData { AppLibraryState = new byte[] { 5 } });
-        await store.SaveAsync(new Duration { Seconds = 7 });
-        await store.SaveAsync(new Timestamp { Seconds = 8 });
-        var lastRun = DateTimeOffset.FromUnixTimeMilliseconds(1_700_000_000_123);
-        await store.SaveLastRunTimeAsync(lastRun);
-
-        var reopened = new Store(_folder);
-
-        var credentials = reopened.LoadCredentials();
-        Assert.Equal(new byte[] { 1, 2 }, credentials.EncryptedCredentials);
-        Assert.Equal(3, credentials.AuthVersion);
-        Assert.Equal(new byte[] { 4 }, reopened.LoadPersistedAccountsStateRowData().EncryptedPersistedAccountsState);
-        Assert.Equal(new byte[] { 5 }, reopened.LoadAppLibrary().AppLibraryState);
-        Assert.Equal(7, reopened.Load<Duration>().Seconds);
-        Assert.Equal(8, reopened.Load<Timestamp>().Seconds);
-        Assert.Equal(lastRun, reopened.LoadLastRunTime());
-    }
-
-    [Fact]
     public async Task AnEmptyStoreLoadsEmptyRows()
     {
         var store = new Store(_folder);

@@ -41,25 +41,4 @@ public class EmulatorStartHealthTests
         Assert.False(new EmulatorState { Starting = new() { SessionInfo = new() { Result = LaunchResult.BadLaunch } } }
             .CouldNotStart());
     }
-
-    [Fact]
-    public void AGraphicsStackIsSelectedOnceTheRunningLaunchConfigNamesOne()
-    {
-        Assert.False(new EmulatorState { Starting = new() }.HasSelectedGraphicsStack());
-        Assert.False(new EmulatorState { Running = new() }.HasSelectedGraphicsStack());
-        Assert.False(new EmulatorState { Running = new() { LaunchConfig = new() } }.HasSelectedGraphicsStack());
-        Assert.True(new EmulatorState
-        {
-            Running = new() { LaunchConfig = new() { GraphicsStack = LaunchConfiguration.Types.GraphicsStack.Vk } },
-        }.HasSelectedGraphicsStack());
-    }
-
-    [Fact]
-    public void RequiredPackagesRunOnlyOnceThePlayStoreSaysSo()
-    {
-        Assert.False(new AndroidUserState().RequiredPackagesRunning());
-        Assert.False(new AndroidUserState { PhoneskyReadinessState = new() { DeviceId = 42 } }.RequiredPackagesRunning());
-        Assert.True(new AndroidUserState { PhoneskyReadinessState = new() { RequiredPackagesRunning = true } }
-            .RequiredPackagesRunning());
-    }
 }

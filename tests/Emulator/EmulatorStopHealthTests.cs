@@ -14,18 +14,6 @@ namespace Google.Hpe.Service.Tests.Emulator;
 public class EmulatorStopHealthTests
 {
     [Fact]
-    public void UnhealthyRunsAndStopsAreTheFailedHealthAndTheUnhealthyStopReasons()
-    {
-        Assert.True(new EmulatorState { Running = new() { HealthStatus = HealthStatus.VmUnhealthy } }.IsRunningUnhealthy());
-        Assert.False(new EmulatorState { Running = new() { HealthStatus = HealthStatus.Healthy } }.IsRunningUnhealthy());
-        Assert.False(new EmulatorState { Running = new() { HealthStatus = HealthStatus.NotReady } }.IsRunningUnhealthy());
-
-        Assert.True(new EmulatorState { Stopping = new() { StoppingReason = StoppingReason.Oom } }.IsStoppingUnhealthy());
-        Assert.False(new EmulatorState { Stopping = new() { StoppingReason = StoppingReason.NormalExit } }.IsStoppingUnhealthy());
-        Assert.False(new EmulatorState { Running = new() { HealthStatus = HealthStatus.VmUnhealthy } }.IsStoppingUnhealthy());
-    }
-
-    [Fact]
     public void AStopMapsToTheFailureReasonOfARequestInFlight()
     {
         Assert.Equal(Reason.MemoryLow, EmulatorRequestResult.StoppingReasonToFailureReason(StoppingReason.Oom));

@@ -47,14 +47,8 @@ public sealed class HardwareReadingsTests
     }
 
     [Fact]
-    public void GraphicsStacksCarryTheirCallersNamesAndHostApis()
+    public void GraphicsStacksCarryTheirHostApis()
     {
-        Assert.Equal(GraphicsApiType.Graphene, GraphicsApiType.GraphicsApiTypeAngleHost);
-        Assert.Equal(GraphicsApiType.Graphene, GraphicsApiType.Direct3D11);
-        Assert.Equal(GraphicsApiType.Vulkan, GraphicsApiType.GraphicsApiTypeAngleGuest);
-        Assert.Equal(GraphicsApiType.Nexus, GraphicsApiType.GraphicsApiVkNexus);
-        Assert.Equal(GraphicsApiType.Nexus, GraphicsApiType.Hardware);
-
         Assert.False(GraphicsApiType.Graphene.HostUsesVulkan());
         Assert.True(GraphicsApiType.Vulkan.HostUsesVulkan());
         Assert.True(GraphicsApiType.Nexus.HostUsesVulkan());

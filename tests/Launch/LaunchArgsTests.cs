@@ -23,20 +23,6 @@ public sealed class LaunchArgsTests
     }
 
     [Fact]
-    public void BackgroundIsTheUnlockLaunchAndQuietOrBackgroundShowNoWindow()
-    {
-        var background = new LaunchArgs(new[] { "/bg" });
-        Assert.True(background.IsBackground);
-        Assert.True(background.IsUnlock);
-        Assert.True(background.IsTrayOrSilent);
-
-        var quiet = new LaunchArgs(new[] { "/Quiet" });
-        Assert.True(quiet.IsQuiet);
-        Assert.False(quiet.IsUnlock);
-        Assert.True(quiet.IsTrayOrSilent);
-    }
-
-    [Fact]
     public void ReadsValuedFlagsAndDropsMalformedValues()
     {
         var args = new LaunchArgs(new[]

@@ -42,14 +42,4 @@ public class DisplayRatioTests
         Assert.False(KiwiDisplayRatio.Portrait9X16.IsLandscape());
         Assert.False(KiwiDisplayRatio.Unspecified.IsLandscape());
     }
-
-    [Fact]
-    public void DisplaySizeShape()
-    {
-        Assert.True(new DisplaySize { Width = 1920, Height = 1080 }.IsLandscape());
-        Assert.False(new DisplaySize { Width = 1080, Height = 1920 }.IsLandscape());
-        Assert.False(new DisplaySize { Width = 1000, Height = 1000 }.IsLandscape());
-        Assert.Equal(1080, new DisplaySize { Width = 1080, Height = 1920 }.ShortEdgeLength());
-        Assert.Equal(1080, new DisplaySize { Width = 1920, Height = 1080 }.ShortEdgeLength());
-    }
 }

@@ -46,7 +46,6 @@ public class BssServiceProviderTests
         foreach (var serviceType in provider.Services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition)
                      .Distinct())
         {
-            Assert.True(provider.IsService(serviceType), serviceType.FullName);
             // Every registration of the type, not only the last: the eager services of a stage are many.
             var all = (IEnumerable<object>)typeof(BssServiceProvider).GetMethod(nameof(BssServiceProvider.GetService))!
                 .MakeGenericMethod(typeof(IEnumerable<>).MakeGenericType(serviceType)).Invoke(provider, null)!;

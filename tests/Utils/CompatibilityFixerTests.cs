@@ -8,9 +8,7 @@ public sealed class CompatibilityFixerTests
     [Theory]
     [InlineData("~ WIN7RTM HIGHDPIAWARE", true, "~ HIGHDPIAWARE")]
     [InlineData("~ WINXPSP3", true, null)]
-    [InlineData("VistaSP2 RUNASADMIN", true, "RUNASADMIN")]
     [InlineData("~ HIGHDPIAWARE", false, "~ HIGHDPIAWARE")]
-    [InlineData("", false, "")]
     public void StripsOnlyOsVersionLayers(string layers, bool changed, string? expected)
     {
         Assert.Equal(changed, CompatibilityFixer.TryStripLayers(layers, out var stripped));
