@@ -97,7 +97,18 @@ namespace Google.Hpe.Service.Gateway
             // will wait.
             EventHandler HandleFlagsRefreshed = (_sender, _args) => {
                 var pcId = _gdsPcIdModule.ObservablePcIdState.TryGetCurrentState(out var pcIdState) ? pcIdState.PcId : "";
-                var client = _rpcClientFactory.Create(phenotypeFlagsController, hardwareProvider, pcId);
+                PlayGatewayBattlestarServiceClient client;
+                try
+                {
+                    client = _rpcClientFactory.Create(phenotypeFlagsController, hardwareProvider, pcId);
+                }
+                catch (Exception exception)
+                {
+                    // No client can be made from these flags (no usable endpoint): a null client is committed, so
+                    // the calls fail at once instead of waiting for one.
+                    _log.Error($"Gateway client not created: {exception}");
+                    client = null!;
+                }
                 var endpoint = _rpcClientFactory.GetLastUsedEndpoint();
                 // The wait budget scales with the backoff flag. For example, 2 seconds gives 2 * 7
                 // + 3 = 17 seconds; a flag of 0 still leaves 3 seconds.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
@@ -13,14 +14,17 @@ using Google.Protobuf.Reflection;
 namespace Google.Hpe.Service.Phenotype
 {
     /// <summary>
-    /// The experiment flags of this machine. The flag server of the product is not part of this program, so a
-    /// fetch gives each flag's default value (zero, false, empty; every feature message set) overridden by the
-    /// local overrides. Fetched flags wait until a refresh puts them in force, so a refresh happens only where
-    /// its users can take it.
+    /// The experiment flags of this machine. The flag server of the product is not part of this program: a fetch
+    /// gives the flags its stand-in serves (<see cref="ServedFlagsPath"/>, stubs/FlagServer) over each flag's
+    /// default value (zero, false, empty; every feature message set), overridden by the local overrides. Fetched
+    /// flags wait until a refresh puts them in force, so a refresh happens only where its users can take it.
     /// </summary>
     public sealed class PhenotypeFlagsController : IPhenotypeFlagsController, IPhenotypeController
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
+
+        /// <summary>The flag server's answer: the flags file shipped beside the program, in the overrides' form.</summary>
+        internal static readonly string ServedFlagsPath = Path.Combine(AppContext.BaseDirectory, "flags.json");
 
         private readonly IPhenotypeFlagsOverrides _overrides;
         private readonly object _sync = new();
@@ -135,6 +139,7 @@ namespace Google.Hpe.Service.Phenotype
             try
             {
                 fetched = CreateDefaults();
+                fetched.MergeFrom(new PhenotypeFlagsOverridesReader().Read(ServedFlagsPath));
                 if (_overrides.Read() is { } overrides)
                 {
                     fetched.MergeFrom(overrides);
@@ -142,7 +147,7 @@ namespace Google.Hpe.Service.Phenotype
             }
             catch (Exception e)
             {
-                _log.Warn($"could not read the flag overrides, the last fetched flags stay: {e}");
+                _log.Warn($"could not read the served flags or the overrides, the last fetched flags stay: {e}");
                 return false;
             }
             lock (_sync)

@@ -29,8 +29,11 @@ namespace Google.Hpe.Service.Phenotype
         {
             _overrides = Require.NotNull(overrides);
             _flagsController = new PhenotypeFlagsController(overrides);
-            FlagsController = WhenActive().JustProvide<IPhenotypeFlagsController>(_flagsController);
-            Controller = WhenActive().JustProvide<IPhenotypeController>(_flagsController);
+            // Handed out once the first fetch has put the served flags and the overrides in force.
+            FlagsController = WhenActive().After(ct => _initialSync.Task.WaitAsync(ct))
+                .JustProvide<IPhenotypeFlagsController>(_flagsController);
+            Controller = WhenActive().After(ct => _initialSync.Task.WaitAsync(ct))
+                .JustProvide<IPhenotypeController>(_flagsController);
             WhenActive().AsyncCall(ct => Task.Run(() =>
             {
                 var outcome = _flagsController.FetchAndRefresh()

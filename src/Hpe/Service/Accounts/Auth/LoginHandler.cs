@@ -393,7 +393,7 @@ namespace Google.Hpe.Service.Accounts.Auth
             const string TLS_HANDSHAKE_BYTE = "\x16";
             // This is checked before HTTP parsing, because a TLS handshake would otherwise only
             // show up as a malformed request.
-            if (message.StartsWith(TLS_HANDSHAKE_BYTE))
+            if (message.StartsWith(TLS_HANDSHAKE_BYTE, StringComparison.Ordinal))
             {
                 return new LoginResult(LoginResultType.Error, ErrorCodes.FstOAuthReceivedHttps);
             }
