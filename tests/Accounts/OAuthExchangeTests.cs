@@ -1,5 +1,6 @@
 using System.Net;
 using Google.Hpe.Service.Accounts.Auth;
+using Google.Hpe.Service.Phenotype;
 using Xunit;
 using static Google.Hpe.Service.Util.HttpRequestManager;
 
@@ -32,5 +33,25 @@ public sealed class OAuthExchangeTests
         Assert.Equal("invalid_grant: Token has been expired or revoked.", OAuthExchange.GetErrorLogMessage(revoked));
         Assert.Equal("HTTP 500", OAuthExchange.GetErrorLogMessage(
             new HttpErrorResponseException("HTTP 500", HttpStatusCode.InternalServerError, "<html>")));
+    }
+
+    [Fact]
+    public async Task TheCodeExchangePostsToTheDefaultUrlWhileTheFlagIsUnsetAndToTheFlagsValueOnceSet()
+    {
+        var overridesPath = Path.GetTempFileName();
+        File.WriteAllText(overridesPath, """{"authFeature": {"tokenExchangeUrl": "http://localhost:47100/other-token"}}""");
+        var controller = new PhenotypeFlagsController(
+            new PhenotypeFlagsOverrides(new PhenotypeFlagsOverridesReader(), null, overridesPath));
+        var http = new RecordingHttpRequestManager();
+        var form = new Dictionary<string, string> { ["code"] = "c" };
+
+        // Before the first fetch every flag is unset.
+        await Assert.ThrowsAsync<HttpRequestException>(() => OAuthExchange.ExchangeTokenAsync(form, http, controller));
+        controller.Refresh();
+        await Assert.ThrowsAsync<HttpRequestException>(() => OAuthExchange.ExchangeTokenAsync(form, http, controller));
+        File.Delete(overridesPath);
+
+        Assert.Equal(new[] { "https://oauth2.googleapis.com/token", "http://localhost:47100/other-token" },
+            http.Requests.Select(r => r.Url));
     }
 }
