@@ -4,6 +4,8 @@ using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.AppSession.EmulatorSurface;
 using Google.Hpe.Service.Emulator;
+using Google.Hpe.Service.KiwiEmulator.Audio;
+using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
@@ -55,7 +57,8 @@ public class AppSessionTests
 
         var moduleState = new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState());
         IAppSessionManager manager = new MultiAppSessionManager(
-            new AppSessionScope.Factory(emulator, userSettings), null!, null!, null!, moduleState, 1,
+            new AppSessionScope.Factory(emulator, userSettings,
+                Stand.Of<IRuntimeSettingsModule>(("get_DisplaySize", _ => new V1.DisplaySize()))), null!, null!, null!, moduleState, 1,
             () => new SurfacesCreator(root, surface), new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()),
             null!);
         root.Adopt(manager);
@@ -87,6 +90,72 @@ public class AppSessionTests
         Assert.Equal(0, manager.NumAppSessions);
     }
 
+    /// <summary>
+    /// A settings page (as the client's settings request builds it) reaches the guest with its action and intent extra;
+    /// the surface's display gets the display size chosen for Android, and the ready surface adds its display, audio
+    /// card and density to the request.
+    /// </summary>
+    [Fact]
+    public async Task ALaunchReachesTheGuestWithWhatTheRequestAsks_AndWhatTheReadySurfaceAdds()
+    {
+        var root = TestScope.CreateActive();
+        LaunchGamePcsRequest? launched = null;
+        var userReady = Stand.Of<IAndroidUserReadyController>(("LaunchAsync", args =>
+        {
+            launched = (LaunchGamePcsRequest)args[0]!;
+            return Task.FromResult(true);
+        }));
+        var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new());
+        IAndroidUserController user = null!;
+        user = Stand.Of<IAndroidUserController>(
+            ("get_Token", _ => (AndroidUserToken)"user-1"),
+            ("get_AndroidUserState", _ => userState),
+            ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
+            ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)),
+            ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)));
+        var surfaceState = new MutableProtoObservable<EmulatorSurfaceState>(new EmulatorSurfaceState
+        {
+            KiwiDisplayDensity = 320,
+        });
+        IEmulatorSurfaceReadyController surfaceReady = new EmulatorSurfaceReadyController(7, 42,
+            Stand.Of<IAudioControlController>(("get_PcmCardIndex", _ => (object?)3)), surfaceState,
+            Stand.Of<IEmulatorSurfaceRequestsController>(), Stand.Of<Google.Play.Games.Service.BattlestarEnvironment.API.IBattlestarEnvironment>());
+        var surface = Stand.Of<IEmulatorSurfaceController>(
+            ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
+            ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
+        var emulator = Stand.Of<IEmulatorModule>(("get_ObservableEmulatorState",
+            _ => new MutableProtoObservable<EmulatorState>(new EmulatorState())));
+        var userSettings = Stand.Of<IUserSettingsModule>(("get_ObservableSettingsState",
+            _ => new MutableProtoObservable<UserSettingsState>(UserSettingsState.CreateDefault())));
+        var runtimeSettings = Stand.Of<IRuntimeSettingsModule>(
+            ("get_DisplaySize", _ => (object?)new V1.DisplaySize { Width = 1920, Height = 1080 }));
+        var surfaces = new SurfacesCreator(root, surface);
+        IAppSessionManager manager = new MultiAppSessionManager(
+            new AppSessionScope.Factory(emulator, userSettings, runtimeSettings), null!, null!, null!,
+            new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState()), 1, () => surfaces,
+            new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()), null!);
+        root.Adopt(manager);
+
+        var request = new LaunchGameRequest
+        {
+            PackageName = "com.android.permissioncontroller",
+            Action = "android.intent.action.MANAGE_PERMISSION_APPS",
+            PreserveIfAlreadyRunning = true,
+            IntentExtra = { new LaunchGameRequest.Types.IntentExtra
+                { Name = "android.intent.extra.PERMISSION_NAME", Value = "android.permission-group.MICROPHONE" } },
+        };
+        var (scope, _) = await manager.GetOrCreateAppSessionScopeAsync(
+            request, user, null!, false, Guid.NewGuid(), new ExperimentFlagSnapshot.Types.Features());
+        Assert.True(await scope.LaunchAsync(request, user).WaitAsync(Timeout));
+
+        Assert.Equal(new V1.DisplaySize { Width = 1920, Height = 1080 }, surfaces.Requested?.DisplaySettings?.DisplaySize);
+        Assert.NotNull(launched);
+        Assert.Equal(("com.android.permissioncontroller", "android.intent.action.MANAGE_PERMISSION_APPS", true),
+            (launched!.PackageName, launched.Action, launched.PreserveIfAlreadyRunning));
+        Assert.Equal(request.IntentExtra, launched.IntentExtra);
+        Assert.Equal((7, 3, 320), (launched.GuestDisplayId, launched.PcmCardIndex, launched.DisplaySettings.DisplayDensity));
+    }
+
     /// <summary>Hands every session the one surface, in a scope that lives within the test's root.</summary>
     private sealed class SurfacesCreator : ScopeHosted, IEmulatorSurfacesCreator
     {
@@ -100,7 +169,14 @@ public class AppSessionTests
 
         public Scoped<IEmulatorSurfaceController> CreateEmulatorSurfaceScope(LaunchGamePcsRequest launchGameRequest,
             IRecorderLogger recorder, long monitorHandle, Guid appSessionId,
-            ExperimentFlagSnapshot.Types.Features flags) => WhenActive().JustProvide(_surface);
+            ExperimentFlagSnapshot.Types.Features flags)
+        {
+            Requested = launchGameRequest;
+            return WhenActive().JustProvide(_surface);
+        }
+
+        /// <summary>The request of the last surface asked for.</summary>
+        public LaunchGamePcsRequest? Requested { get; private set; }
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.AppSession.EmulatorSurface;
+using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
@@ -39,6 +40,7 @@ namespace Google.Hpe.Service.AppSession
         private readonly IInputMapSessionTracker _inputMapTracker;
         private readonly Scoped<IAppSessionScope> _scoped;
         private readonly Scoped<IAppSessionController> _scopedController;
+        private readonly LaunchGamePcsRequest _launchGamePcsRequest;
         private readonly Stopwatch _runningTime = new();
         private IEmulatorSurfaceController _surfaceController;
         private Task<bool> _launchTask;
@@ -54,7 +56,8 @@ namespace Google.Hpe.Service.AppSession
             Guid guid,
             ExperimentFlagSnapshot.Types.Features flags,
             IEmulatorModule emulatorModule,
-            IUserSettingsModule userSettingsModule)
+            IUserSettingsModule userSettingsModule,
+            IRuntimeSettingsModule runtimeSettingsModule)
             : base($"{nameof(AppSessionScope)}({launchRequest.PackageName})")
         {
             Request = Require.NotNull(launchRequest);
@@ -74,9 +77,9 @@ namespace Google.Hpe.Service.AppSession
                 return true;
             });
 
+            _launchGamePcsRequest = ToLaunchGamePcsRequest(launchRequest, runtimeSettingsModule.DisplaySize);
             _surfaceScope = emulatorSurfacesCreator.CreateEmulatorSurfaceScope(
-                new LaunchGamePcsRequest { PackageName = launchRequest.PackageName },
-                recorderLogger, 0, guid, flags);
+                _launchGamePcsRequest, recorderLogger, 0, guid, flags);
             _inputMapTracker = new InputMapSessionTracker(userSettingsModule, launchRequest.PackageName);
             _scoped = WhenActive().JustProvide<IAppSessionScope>(this);
             _scopedController = WhenActive().JustProvide<IAppSessionController>(this);
@@ -219,11 +222,9 @@ namespace Google.Hpe.Service.AppSession
                     _surfaceController.GetSurfaceReadyController()).AsyncReturn(
                     async (readyController, surfaceReadyController, cancellationToken) =>
                     {
-                        var pcsRequest = new LaunchGamePcsRequest
-                        {
-                            PackageName = PackageName,
-                            GuestDisplayId = surfaceReadyController.GuestDisplayId,
-                        };
+                        // The surface adds its display id, audio card and display density.
+                        var pcsRequest = _launchGamePcsRequest.Clone();
+                        surfaceReadyController.UpdateLaunchGameRequest(pcsRequest);
                         if (!await readyController.LaunchAsync(pcsRequest, cancellationToken))
                         {
                             return false;
@@ -269,6 +270,28 @@ namespace Google.Hpe.Service.AppSession
             AppLaunched?.Invoke(this, new IAppLaunchNotifier.AppLaunchInfo(AndroidUserController, PackageName));
             return true;
         }
+
+        /// <summary>
+        /// What the guest is asked to start: the launch request's package, activity, intent and deep link, with
+        /// the display size chosen for Android.
+        /// </summary>
+        private static LaunchGamePcsRequest ToLaunchGamePcsRequest(LaunchGameRequest request, V1.DisplaySize displaySize) =>
+            new()
+            {
+                PackageName = request.PackageName,
+                Action = request.Action,
+                Architecture = request.Architecture,
+                ClassName = request.ClassName,
+                DeepLinkUrl = request.DeepLinkUrl,
+                GameInstallReferrer = request.GameInstallReferrer,
+                IntentExtra = { request.IntentExtra },
+                NotificationKey = request.NotificationKey,
+                PreserveIfAlreadyRunning = request.PreserveIfAlreadyRunning,
+                ScreenOrientation = request.ScreenOrientation,
+                UserProfile = request.UserProfile,
+                VersionCode = request.VersionCode,
+                DisplaySettings = new AndroidDisplaySettings { DisplaySize = displaySize.Clone() },
+            };
 
         /// <summary>Shows the session's window in the mode and with the title of the request.</summary>
         private Task<bool> TryShowAsync()
@@ -420,11 +443,14 @@ namespace Google.Hpe.Service.AppSession
         {
             private readonly IEmulatorModule _emulatorModule;
             private readonly IUserSettingsModule _userSettingsModule;
+            private readonly IRuntimeSettingsModule _runtimeSettingsModule;
 
-            public Factory(IEmulatorModule emulatorModule, IUserSettingsModule userSettingsModule)
+            public Factory(IEmulatorModule emulatorModule, IUserSettingsModule userSettingsModule,
+                IRuntimeSettingsModule runtimeSettingsModule)
             {
                 _emulatorModule = Require.NotNull(emulatorModule);
                 _userSettingsModule = Require.NotNull(userSettingsModule);
+                _runtimeSettingsModule = Require.NotNull(runtimeSettingsModule);
             }
 
             public IAppSessionScope Create(
@@ -437,7 +463,7 @@ namespace Google.Hpe.Service.AppSession
                 ExperimentFlagSnapshot.Types.Features flags)
             {
                 var scope = new AppSessionScope(emulatorSurfacesModuleRef, launchRequest, userController,
-                    recorderLogger, appSessionState, guid, flags, _emulatorModule, _userSettingsModule);
+                    recorderLogger, appSessionState, guid, flags, _emulatorModule, _userSettingsModule, _runtimeSettingsModule);
                 emulatorSurfacesModuleRef.HostScope.Adopt(scope);
                 return scope;
             }
