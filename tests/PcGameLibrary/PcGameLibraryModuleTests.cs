@@ -3,6 +3,7 @@ using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Accounts;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.PcGameLibrary.Impl;
+using Google.Play.Games.Service.PcGameLibrary.Impl.Pmi;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
 using Xunit;
 
@@ -11,12 +12,14 @@ namespace Google.Hpe.Service.Tests.PcGameLibrary;
 public class PcGameLibraryModuleTests
 {
     [Fact]
-    public void CreatedLibrariesAreKept_AndCleanUpDropsTheOnesNotRecreated()
+    public async Task CreatedLibrariesAreKept_AndCleanUpDropsTheOnesNotRecreated()
     {
         var holder = new PcGameLibraryModuleStateHolder();
         var persister = new KeepsHeldState();
         var account = new AccountHost().WhenActive().JustProvide<IAccountController>(null!);
-        var module = new PcGameLibraryModule(persister, holder);
+        await using var provider = Google.Hpe.Service.Tests.Service.BssServiceProviderTests.Create();
+        var installer = provider.GetService<PmiGameInstaller>();
+        var module = new PcGameLibraryModule(persister, holder, installer);
 
         var (kept, keptScope) = module.CreateNewPcGameLibrary(account);
         var (dropped, _) = module.CreateNewPcGameLibrary(account);
@@ -26,7 +29,7 @@ public class PcGameLibraryModuleTests
         Assert.Null(module.CreateNewPcGameLibrary(Scoped<IAccountController>.Invalidated).Item1);
 
         // The next start recreates only the library an instance still links to.
-        var restarted = new PcGameLibraryModule(persister, holder);
+        var restarted = new PcGameLibraryModule(persister, holder, installer);
         restarted.RecreatePcGameLibraryScope(kept, account);
         restarted.CleanUpUnlinkedPcGameLibraries();
 

@@ -23,6 +23,7 @@ namespace Google.Hpe.Service.AppLibrary
     [Singleton(typeof(IPcGameLibraryUtil), typeof(PcGameLibraryUtil))]
     [Singleton(typeof(PcGameLibraryModuleStateHolder))]
     [Singleton(typeof(IPcGameLibraryStateModule), typeof(PcGameLibraryStateModule))]
+    [Singleton(typeof(Google.Play.Games.Service.PcGameLibrary.Impl.Pmi.PmiGameInstaller))]
     [Singleton(typeof(IPcGameLibraryModule), typeof(PcGameLibraryModule))]
     [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, IPcGameLibraryModule>))]
     [Singleton(typeof(IAppLibrarySystemState), typeof(AppLibrarySystemState))]

@@ -58,6 +58,9 @@ namespace Google.Play.Games.Service.GatewayClient.Api
         /// <summary>The install referrer of a game; null when the call failed.</summary>
         Task<ReferrerInfo?> FetchReferrerAsync(FetchReferrerRequest request, IAccessTokenProvider accessTokenProvider, CancellationToken cancellationToken = default);
 
+        /// <summary>Where the given game's WPK is delivered from; null when the call failed.</summary>
+        Task<WpkDeliveryInfo?> GetWpkDeliveryInfoAsync(string packageName, IAccessTokenProvider accessTokenProvider, WpkDeliveryParameters? wpkDeliveryParameters = null, CancellationToken cancellationToken = default);
+
         /// <summary>
         /// Backs up an encryption key on the server. Throws <see cref="PcIdUnavailableException"/>
         /// when the PC id does not come, and the gRPC error when the call fails.

@@ -10,6 +10,7 @@ using Google.Hpe.Utils;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.PcGameLibrary.Api;
+using Google.Play.Games.Service.PcGameLibrary.Impl.Pmi;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
 
 namespace Google.Play.Games.Service.PcGameLibrary.Impl
@@ -27,10 +28,13 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         private readonly MutableProtoObservable<PcGameLibraryModuleState> _state;
         private readonly Dictionary<string, PcGameLibraryScope> _libraries = new();
         private readonly Lazy<Task> _loaded;
+        private readonly PmiGameInstaller _installer;
 
-        public PcGameLibraryModule(IStatePersister statePersister, PcGameLibraryModuleStateHolder stateHolder)
+        public PcGameLibraryModule(IStatePersister statePersister, PcGameLibraryModuleStateHolder stateHolder,
+            PmiGameInstaller installer)
         {
             _statePersister = Require.NotNull(statePersister);
+            _installer = Require.NotNull(installer);
             _state = Require.NotNull(stateHolder).State;
             _loaded = new Lazy<Task>(
                 () => _statePersister.LoadValueInto(_state, stored => stored, ModuleShutdownToken),
@@ -131,7 +135,15 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                     : Scoped<IPcGameController>.Invalidated;
                 if (game.IsValid)
                 {
-                    return await WhenActive(game).AsyncReturn((c, _) => c.UninstallGameAsync());
+                    try
+                    {
+                        return await WhenActive(game).AsyncReturn((c, _) => c.UninstallGameAsync());
+                    }
+                    catch (ScopeInvalidatedException e) when (e.FindInvalidationReason() is PcGameUninstalledReason)
+                    {
+                        // The game's scope ends as the game is uninstalled.
+                        return true;
+                    }
                 }
             }
 
@@ -142,7 +154,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         private Scoped<IPcGameLibraryController> CreateLibraryScope(
             PcGameLibraryId id, Scoped<IAccountController> accountScope)
         {
-            var library = new PcGameLibraryScope(id, accountScope, _state.AsStateObservable);
+            var library = new PcGameLibraryScope(id, accountScope, _state, _installer);
             Adopt(library);
             lock (_libraries)
             {
