@@ -121,7 +121,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             }
             catch (Exception e) when (e is OperationCanceledException or ScopeInvalidatedException)
             {
-                _log.Info($"The install of {_packageName} was cancelled.");
+                _log.Info($"The install of {_packageName} ended before it finished: {e.Message}");
                 launcherPath = null;
             }
 
