@@ -69,7 +69,7 @@ public class PcGameLibraryScopeTests
     }
 
     [Fact]
-    public async Task AnInstallWhoseInstallerLeavesNoRegistryEntry_LeavesTheLibrary()
+    public async Task AnInstallWhoseInstallerLeavesNoRegistryEntry_OrThatIsCancelled_LeavesTheLibrary()
     {
         var host = new Host();
         await using var provider = host.CreateProvider();
@@ -82,6 +82,15 @@ public class PcGameLibraryScopeTests
         Assert.Equal(1, host.ProgramsRun);
         Assert.Empty(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames);
         Assert.False(library.GetPcGameControllerScope("com.game").IsValid);
+
+        host.DownloadStalls = true;
+        game = library.InstallGame(new InstallGameRequest { PackageName = "com.game", DynastyMetadata = Metadata });
+        Assert.True(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames.ContainsKey("com.game"));
+        await library.CancelInstallAsync(new CancelInstallRequest { PackageName = "com.game" });
+        await game.WaitForInvalidationAsync().WaitAsync(Timeout);
+
+        Assert.Equal(1, host.ProgramsRun);
+        Assert.Empty(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames);
     }
 
     /// <summary>
@@ -151,6 +160,7 @@ public class PcGameLibraryScopeTests
         public List<string> Downloads { get; } = new();
         public Action RunProgram { get; set; } = () => { };
         public int ProgramsRun { get; private set; }
+        public bool DownloadStalls { get; set; }
 
         public BssServiceProvider CreateProvider() => BssServiceProviderTests.Create(services =>
         {
@@ -162,7 +172,10 @@ public class PcGameLibraryScopeTests
             {
                 Downloads.Add((string)args[0]!);
                 var respond = (Func<HttpResponseMessage, Task<FileInfo>>)args[1]!;
-                return respond(new HttpResponseMessage { Content = new ByteArrayContent(DeveloperInstalledWpk()) });
+                return DownloadStalls
+                    ? Task.Delay(System.Threading.Timeout.Infinite, (CancellationToken)args[2]!)
+                        .ContinueWith(_ => new FileInfo("none"), TaskContinuationOptions.OnlyOnRanToCompletion)
+                    : respond(new HttpResponseMessage { Content = new ByteArrayContent(DeveloperInstalledWpk()) });
             })));
             services.AddSingleton(Stand.Of<IWindowedProcessWrapperUtil>(("StartOrResume", _ =>
             {
