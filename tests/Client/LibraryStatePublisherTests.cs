@@ -9,7 +9,7 @@ namespace Google.Hpe.Service.Tests.Client;
 
 /// <summary>
 /// The client's library view is its active instance's libraries: the Android library's installed apps and the installs
-/// in progress, and its PC game library; not another instance's, and nothing while the instance is unknown.
+/// and updates in progress, and its PC game library; not another instance's, and nothing while the instance is unknown.
 /// </summary>
 public class LibraryStatePublisherTests
 {
@@ -34,7 +34,11 @@ public class LibraryStatePublisherTests
             state.AndroidGames.Add(installed, new SingleApp
             {
                 PackageName = installed,
-                InstalledApp = new LibraryApp { PackageName = installed, Title = installed.ToUpperInvariant() },
+                InstalledApp = new LibraryApp
+                {
+                    PackageName = installed, Title = installed.ToUpperInvariant(),
+                    UpdateState = new() { UpdateSession = new() { Downloading = new() { ProgressPercentage = 10 } } },
+                },
             });
             state.AndroidGames.Add(installing, new SingleApp
             {
@@ -50,8 +54,8 @@ public class LibraryStatePublisherTests
         var published = LibraryStatePublisher.GetLibraryState(new InstanceId("i2"), instances, libraries, pcGameLibraries);
         var app = Assert.Single(published.AndroidApps.InstalledApps);
         Assert.Equal(("b.one", "B.ONE"), (app.PackageName, app.Title));
-        var install = Assert.Single(published.AndroidInstallSessions.InstallSessions);
-        Assert.Equal(("b.two", 40), (install.PackageName, install.Downloading.ProgressPercentage));
+        Assert.Equal(new[] { ("b.two", 40), ("b.one", 10) }, published.AndroidInstallSessions.InstallSessions
+            .Select(session => (session.PackageName, session.Downloading.ProgressPercentage)));
         Assert.True(Assert.Single(published.PcGameLibrary.PcGames, game => game.Key == "pc.b.one").Value.IsInstallComplete);
         Assert.Single(published.PcGameLibrary.PcGames);
 

@@ -70,6 +70,10 @@ namespace Google.Hpe.Service.Client
                         or SingleApp.StateOneofCase.Installing)
                     .Select(app => new AndroidInstallSession(app.UserInitiatedInstall?.AndroidInstallSession
                         ?? new AndroidInstallSession()) { PackageName = app.PackageName }));
+                installs.InstallSessions.AddRange(library.AndroidGames.Values
+                    .Where(app => app.InstalledApp?.UpdateState?.UpdateSession != null)
+                    .Select(app => new AndroidInstallSession(app.InstalledApp.UpdateState.UpdateSession)
+                        { PackageName = app.PackageName }));
                 uninstalls.UninstallSessions.AddRange(library.AndroidGames.Values
                     .Where(app => app.StateCase == SingleApp.StateOneofCase.UserInitiatedUninstall)
                     .Select(app => new AndroidUninstallSession(app.UserInitiatedUninstall.AndroidUninstallSession
