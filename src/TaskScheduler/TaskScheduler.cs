@@ -29,6 +29,7 @@ namespace TaskScheduler
     [ComImport]
     [DefaultMember("Item")]
     [Guid("02820E19-7B98-4ED2-B2E8-FDCCCEFF619B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IActionCollection : IEnumerable
     {
@@ -47,6 +48,7 @@ namespace TaskScheduler
     /// </summary>
     [ComImport]
     [Guid("4C3D624D-FD6B-49A3-B9B7-09CB3CD3F047")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IExecAction : IAction
     {
@@ -66,6 +68,7 @@ namespace TaskScheduler
     /// </summary>
     [ComImport]
     [Guid("D98D51E5-C9B4-496A-A9C1-18980261CF0F")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IPrincipal
     {
@@ -78,6 +81,7 @@ namespace TaskScheduler
     /// </summary>
     [ComImport]
     [Guid("9C86F320-DEE3-4DD1-B972-A303F26B061E")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [DefaultMember("Path")]
     [TypeIdentifier]
     public interface IRegisteredTask
@@ -97,6 +101,7 @@ namespace TaskScheduler
     /// </summary>
     [ComImport]
     [Guid("416D8B73-CB41-4EA1-805C-9BE9A5AC4A74")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IRegistrationInfo
     {
@@ -115,6 +120,7 @@ namespace TaskScheduler
     /// </summary>
     [ComImport]
     [Guid("754DA71B-4385-4475-9DD9-598294FA3641")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ISessionStateChangeTrigger : ITrigger
     {
@@ -134,6 +140,7 @@ namespace TaskScheduler
     /// </summary>
     [ComImport]
     [Guid("F5BC8FC5-536D-4F77-B852-FBC1356FDEB6")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITaskDefinition
     {

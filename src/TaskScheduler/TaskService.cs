@@ -66,8 +66,13 @@ namespace TaskScheduler
     {
     }
 
+    /// <summary>
+    /// The Task Scheduler's interfaces are declared as dispatch interfaces: each call reaches its member through
+    /// IDispatch by its DispId, so the members not declared here change nothing.
+    /// </summary>
     [ComImport]
     [Guid("2FABA4C7-4DA9-4013-9697-20CC3FD40F85")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITaskService
     {
@@ -88,6 +93,7 @@ namespace TaskScheduler
 
     [ComImport]
     [Guid("8CFAC062-A080-4C15-9A88-AA7C2AF80DFC")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITaskFolder
     {
@@ -109,6 +115,7 @@ namespace TaskScheduler
     [ComImport]
     [DefaultMember("Item")]
     [Guid("86627EB4-42A7-41E4-A4D9-AC33A72F2D52")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IRegisteredTaskCollection : IEnumerable
     {
@@ -116,6 +123,7 @@ namespace TaskScheduler
 
     [ComImport]
     [Guid("BAE54997-48B1-4CBE-9965-D6BE263EBEA4")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IAction
     {
@@ -123,6 +131,7 @@ namespace TaskScheduler
 
     [ComImport]
     [Guid("09941815-EA89-4B5B-89E0-2A773801FAC3")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITrigger
     {
@@ -131,6 +140,7 @@ namespace TaskScheduler
     [ComImport]
     [DefaultMember("Item")]
     [Guid("85DF5081-1B24-4F32-878A-D9D14DF4CB77")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITriggerCollection : IEnumerable
     {
@@ -142,6 +152,7 @@ namespace TaskScheduler
 
     [ComImport]
     [Guid("8FD4711D-2D02-4C8C-87E3-EFF699DE127E")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITaskSettings
     {

@@ -96,9 +96,10 @@ public class HostStandIn : DispatchProxy
             // WMI can't be read here: the CPU is unknown, as when its query fails on Windows.
             return null;
         }
-        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.IsInstalled))
+        if (targetMethod?.Name is "get_" + nameof(IBattlestarEnvironment.IsInstalled)
+            or "get_" + nameof(IBattlestarEnvironment.IsInstalledInSxsuMode))
         {
-            // The program is not installed on a test machine.
+            // The program is not installed on a test machine (nor side by side).
             return false;
         }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.OmahaAppId))

@@ -52,7 +52,6 @@ namespace Google.Hpe.Service
     [Import(typeof(Client.IClientServiceProvider))]
     [Import(typeof(Security.ISecurityServiceProvider))]
     [Import(typeof(ToastNotifications.IToastNotificationsServiceProvider))]
-    [Import(typeof(KiwiEmulator.Audio.IAudioServiceProvider))]
     [Import(typeof(AppSession.IAppSessionServiceProvider))]
     [Import(typeof(SecureEnv.ISecureEnvServiceProvider))]
     [Import(typeof(Internal.IInternalServiceProvider))]
@@ -96,6 +95,7 @@ namespace Google.Hpe.Service
     [Import(typeof(AppLauncher.IAppLauncherServiceProvider))]
     [Import(typeof(Runtime.IRuntimeServiceProvider))]
     [Import(typeof(Security.Signals.ISignalsServiceProvider))]
+    [Import(typeof(ContentSyncForPc.IContentSyncForPcServiceProvider))]
     public sealed class BssServiceProvider : IBssServiceProvider
     {
         private readonly JabModuleReader _modules;

@@ -19,6 +19,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(SingleInstanceRunner))]
     [Singleton(typeof(IStageManager), typeof(StageManager))]
     [Singleton(typeof(SystemCompatibilityCheckerModule))]
+    [Transient(typeof(IEagerService<Scoping.BssStages.Visible>), Factory = nameof(SystemCompatibilityCheckerModuleAsEagerService))]
     [Singleton(typeof(IThemeResources), typeof(ThemeResources))]
     [Singleton(typeof(IThemeModule), typeof(ThemeModule))]
     [Singleton(typeof(IDialogService), typeof(DialogService))]
@@ -62,5 +63,12 @@ namespace Google.Hpe.Service
         /// </summary>
         internal static AppLauncher.ShowChooserDialogTaskDelegate CreateAccountChooserDialog(
             System.Windows.Threading.Dispatcher dispatcher) => new AppLauncher.AccountChooserDialog(dispatcher).ShowAsync;
+
+        /// <summary>
+        /// The singleton compatibility checker as an eager service, so that it repeats a quiet check loudly once the
+        /// tray icon is visible.
+        /// </summary>
+        internal static IEagerService<Scoping.BssStages.Visible> SystemCompatibilityCheckerModuleAsEagerService(
+            SystemCompatibilityCheckerModule systemCompatibilityCheckerModule) => systemCompatibilityCheckerModule;
     }
 }

@@ -12,7 +12,8 @@ namespace Google.Hpe.Service.CrashUploader
     /// Registrations of the crash reporter: the service's reporter, its configuration (annotations, attachments, dump
     /// folder), the client of the crash handler (its
     /// stand-in, whose dump notes go where the handler's reports go: the log folder's CrashReporting/Crashpad/reports),
-    /// and the crash uploader module, which uploads the reports the handler writes from the Runnable stage on.
+    /// the crash uploader module, which uploads the reports the handler writes from the Runnable stage on, and the crash
+    /// report watcher, which from that stage on checks the handler (relaunching it) and logs the reports' counts.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IBssCrashReporter), typeof(BssCrashReporter))]
@@ -21,6 +22,8 @@ namespace Google.Hpe.Service.CrashUploader
     [Singleton(typeof(ICrashUploaderModule), typeof(CrashUploaderModule))]
     [Singleton(typeof(CrashUploaderModule.CrashUploaderModuleParameters), Factory = nameof(CreateCrashUploaderParameters))]
     [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, ICrashUploaderModule>))]
+    [Singleton(typeof(CrashReportWatcher))]
+    [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, CrashReportWatcher>))]
     public interface ICrashUploaderServiceProvider
     {
         public static ICrashReporter CreateCrashReporter(ILogDirectory logDirectory) =>

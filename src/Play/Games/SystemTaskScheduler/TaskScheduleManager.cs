@@ -25,6 +25,14 @@ public sealed class TaskScheduleManager : ITaskScheduleManager
     
     private static readonly Logger _log = Logger.ForEnclosingType();
 
+    private readonly Func<TaskScheduler.ITaskService> _createTaskService;
+
+    /// <param name="createTaskService">Creates the Task Scheduler service, not yet connected.</param>
+    public TaskScheduleManager(Func<TaskScheduler.ITaskService> createTaskService)
+    {
+        _createTaskService = createTaskService;
+    }
+
     public Task CreateOrUpdateTaskAsync(string userName, string executablePath)
     {
         return Task.Run(() => CreateOrUpdateTask(userName, executablePath));
@@ -34,12 +42,12 @@ public sealed class TaskScheduleManager : ITaskScheduleManager
     /// Every exception is caught and only logged at debug level, so the returned task completes
     /// even when registration fails.
     /// </summary>
-    private static void CreateOrUpdateTask(string userName, string executablePath)
+    private void CreateOrUpdateTask(string userName, string executablePath)
     {
         try
         {
             _log.Debug($"Connecting to task scheduler service for task creation");
-            var taskService = new TaskScheduler.TaskScheduler() as TaskScheduler.ITaskService;
+            var taskService = _createTaskService();
             taskService!.Connect();
             _log.Debug($"Starting background task creation");
             var taskDefinition = taskService.NewTask(0);
@@ -89,12 +97,12 @@ public sealed class TaskScheduleManager : ITaskScheduleManager
         return Task.Run(DeleteTask);
     }
     
-    private static void DeleteTask()
+    private void DeleteTask()
     {
         try
         {
             _log.Debug($"Connecting to task scheduler service for task deletion");
-            var taskService = new TaskScheduler.TaskScheduler() as TaskScheduler.ITaskService;
+            var taskService = _createTaskService();
             taskService!.Connect();
             _log.Debug($"Starting background task removal");
             var rootFolder = taskService.GetFolder(RootFolder);
