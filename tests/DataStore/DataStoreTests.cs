@@ -93,7 +93,7 @@ public sealed class DataStoreTests : IDisposable
     {
         var store = new Store(_folder);
         Assert.Equal(new Google.Hpe.Client.V1.AndroidDeviceInfo(), store.LoadEmulatorState());
-        Assert.Equal(new Google.Hpe.Shared.V1.UserSettingsState(), store.LoadUserSettingsState());
+        Assert.Equal(Google.Hpe.Shared.V1.UserSettingsState.CreateDefault(), store.LoadUserSettingsState());
 
         // An earlier version wrote the emulator state row; this one only reads it.
         using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(_folder, Store.DatabaseFileName)}"))

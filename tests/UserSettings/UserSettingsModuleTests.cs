@@ -1,5 +1,10 @@
 using System.Linq;
+using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.UserSettings;
+using Google.Play.Games.DataStore;
 using Google.Hpe.Shared.V1;
 using Google.Protobuf;
 using Xunit;
@@ -16,6 +21,30 @@ public class UserSettingsModuleTests
     }
 
     private static ChangeUserSettingsRequest.Types.UserSetting Game(GameSetting setting) => new() { GameSetting = setting };
+
+    [Fact]
+    public async Task AFreshMachineStartsFromTheDefaultSettings_AndSavedSettingsAreLoadedAsSaved()
+    {
+        await using var provider = BssServiceProviderTests.Create();
+        var module = provider.GetService<IUserSettingsModule>();
+
+        await ProgramStages.ActivateAllAsync();
+        // The controller is given once the stored settings are loaded.
+        await new Host().WhenActive(module.Controller).AsyncReturn((_, _) => Task.FromResult(true))
+            .WaitAsync(TimeSpan.FromSeconds(10));
+
+        // Auto-update and shortcuts on, the desktop shortcut preference Create.
+        Assert.True(module.ObservableSettingsState.TryGetCurrentState(out var settings));
+        Assert.Equal(UserSettingsState.CreateDefault(), settings);
+        // Settings the user turned off are saved as an empty message, which is not taken for a fresh machine.
+        var dataStore = provider.GetService<IDataStore>();
+        await dataStore.SaveAsync(new UserSettingsState());
+        Assert.Equal(new UserSettingsState(), dataStore.LoadUserSettingsState());
+    }
+
+    private sealed class Host : Module<Runnable>
+    {
+    }
 
     [Fact]
     public void AGameSettingIsAddedWholeThenMergedOnlyWithTheFieldsARequestCarries()

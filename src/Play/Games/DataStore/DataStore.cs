@@ -56,13 +56,7 @@ public sealed class DataStore : IDataStore
     public T Load<T>() where T : IMessage<T>, new()
     {
         var message = new T();
-        var data = Read(connection =>
-        {
-            using var command = connection.CreateCommand();
-            command.CommandText = "SELECT Data FROM Messages WHERE Name = $name";
-            command.Parameters.AddWithValue("$name", message.Descriptor.FullName);
-            return command.ExecuteScalar() as byte[];
-        });
+        var data = ReadMessage(message.Descriptor.FullName);
         if (data is not null)
         {
             message.MergeFrom(data);
@@ -156,7 +150,10 @@ public sealed class DataStore : IDataStore
         };
     }
 
-    public UserSettingsState LoadUserSettingsState() => Load<UserSettingsState>();
+    public UserSettingsState LoadUserSettingsState() =>
+        ReadMessage(UserSettingsState.Descriptor.FullName) is { } data
+            ? UserSettingsState.Parser.ParseFrom(data)
+            : UserSettingsState.CreateDefault();
 
     public async Task FlushAsync()
     {
@@ -175,6 +172,15 @@ public sealed class DataStore : IDataStore
             // A failed save was reported to its own caller; flushing only waits.
         }
     }
+
+    /// <summary>The saved message of the type named <paramref name="name"/>, or null when none was saved.</summary>
+    private byte[]? ReadMessage(string name) => Read(connection =>
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Data FROM Messages WHERE Name = $name";
+        command.Parameters.AddWithValue("$name", name);
+        return command.ExecuteScalar() as byte[];
+    });
 
     private object?[]? ReadRow(Table table) => Read(connection =>
     {

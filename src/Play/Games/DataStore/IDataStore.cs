@@ -56,7 +56,10 @@ public interface IDataStore
     /// </summary>
     AndroidDeviceInfo LoadEmulatorState();
 
-    /// <summary>The user settings saved with <see cref="SaveAsync{T}"/>, or an empty message.</summary>
+    /// <summary>
+    /// The user settings saved with <see cref="SaveAsync{T}"/>, or the defaults
+    /// (<see cref="UserSettingsState.CreateDefault"/>) when none were saved, as on a fresh machine.
+    /// </summary>
     UserSettingsState LoadUserSettingsState();
 
     /// <summary>Completes when every save made so far has been written.</summary>
