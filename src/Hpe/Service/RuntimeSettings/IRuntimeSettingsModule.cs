@@ -5,7 +5,7 @@ using Google.Play.Games.Observables;
 namespace Google.Hpe.Service.RuntimeSettings
 {
     /// <summary>
-    /// Settings that hold for the current run of the service only: choices made from the
+    /// Settings of the service's runs, kept from one run to the next: choices made from the
     /// developer menus, the command line or a client request, such as the mouse input mode, the
     /// display, the graphics stack and the deep link to continue with once the user is signed in.
     /// </summary>

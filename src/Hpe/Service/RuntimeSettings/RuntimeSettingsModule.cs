@@ -5,36 +5,32 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.KiwiEmulator.AdvancedSettings;
 using Google.Hpe.Service.V1;
+using Google.Hpe.Utils;
+using Google.Play.Games.DataStore;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 
 namespace Google.Hpe.Service.RuntimeSettings
 {
     /// <summary>
-    /// Holds the settings of the current run in memory: the observed ones (developer mode, mouse
-    /// input mode, continuation deep link) in <see cref="RuntimeSettingsModuleState"/>, the others
-    /// in fields. Nothing is stored, so every setting is back to its default at the next start.
+    /// Holds the runtime settings in <see cref="RuntimeSettingsModuleState"/>, stored in the data store: a setting
+    /// made from the tray, the command line or a client request (an emulator override, the deep link to continue
+    /// with after a restart, the next security scan's deadline) is still in force after the program restarts.
     /// </summary>
     public sealed class RuntimeSettingsModule : Module<Runnable>, IRuntimeSettingsModule
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
 
-        private readonly MutableProtoObservable<RuntimeSettingsModuleState> _state =
-            new(new RuntimeSettingsModuleState());
+        private readonly MutableProtoObservable<RuntimeSettingsModuleState> _state;
 
-        private readonly object _lock = new();
-
-        // Vulkan implicit instance layers start disabled (the launch sets the variables that
-        // disable them); the tray icon turns them on by name.
-        private readonly HashSet<string> _enabledVulkanInstanceLayers = new(StringComparer.OrdinalIgnoreCase);
-
-        private string _clientStartupDetailsPagePackageName = "";
-        private KiwiVmDisplayState.Types.DisplayRatio _displayRatio;
-        private DisplaySize _displaySize = new();
-        private uint? _refreshRateOverride;
-        private RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode _graphicsStackOverrideMode;
-        private long? _vulkanDeviceOverrideLuid;
-        private long? _earliestSecurityScanTimestampMs;
+        /// <summary>
+        /// Loads the settings of the last run at once, so that the first reader finds them, and keeps them saved.
+        /// </summary>
+        public RuntimeSettingsModule(IDataStore dataStore, IStatePersister statePersister)
+        {
+            _state = new(Require.NotNull(dataStore).Load<RuntimeSettingsModuleState>());
+            Require.NotNull(statePersister).Run(_state, dataStore.SaveAsync, ModuleShutdownToken);
+        }
 
         /// <inheritdoc />
         public IStateObservable<RuntimeSettingsModuleState> ObservableRuntimeSettingsModuleState =>
@@ -44,24 +40,15 @@ namespace Google.Hpe.Service.RuntimeSettings
         public string ContinuationDeepLink
         {
             get => _state.GetCurrentState().ContinuationDeepLink;
-            set => _state.Mutate(state =>
-            {
-                var link = value ?? "";
-                if (state.ContinuationDeepLink == link)
-                {
-                    return false;
-                }
-
-                state.ContinuationDeepLink = link;
-                return true;
-            });
+            set => Set(state => state.ContinuationDeepLink, (state, link) => state.ContinuationDeepLink = link, value ?? "");
         }
 
         /// <inheritdoc />
         public string ClientStartupDetailsPagePackageName
         {
-            get { lock (_lock) return _clientStartupDetailsPagePackageName; }
-            set { lock (_lock) _clientStartupDetailsPagePackageName = value ?? ""; }
+            get => _state.GetCurrentState().ClientStartupDetailsPagePackageName;
+            set => Set(state => state.ClientStartupDetailsPagePackageName,
+                (state, name) => state.ClientStartupDetailsPagePackageName = name, value ?? "");
         }
 
         /// <summary>
@@ -91,58 +78,82 @@ namespace Google.Hpe.Service.RuntimeSettings
         public Google.Hpe.Service.V1.App.Types.MouseInputMode MouseInputMode
         {
             get => _state.GetCurrentState().MouseInputMode;
-            set => _state.Mutate(state =>
-            {
-                if (state.MouseInputMode == value)
-                {
-                    return false;
-                }
-
-                state.MouseInputMode = value;
-                return true;
-            });
+            set => Set(state => state.MouseInputMode, (state, mode) => state.MouseInputMode = mode, value);
         }
 
         /// <inheritdoc />
         public KiwiVmDisplayState.Types.DisplayRatio DisplayRatio
         {
-            get { lock (_lock) return _displayRatio; }
-            set { lock (_lock) _displayRatio = value; }
+            get => _state.GetCurrentState().DisplayRatio;
+            set => Set(state => state.DisplayRatio, (state, ratio) => state.DisplayRatio = ratio, value);
         }
 
         /// <inheritdoc />
         public DisplaySize DisplaySize
         {
-            get { lock (_lock) return _displaySize; }
-            set { lock (_lock) _displaySize = value ?? new DisplaySize(); }
+            get => _state.GetCurrentState().DisplaySize ?? new DisplaySize();
+            set => Set(state => state.DisplaySize, (state, size) => state.DisplaySize = size.Clone(), value ?? new DisplaySize());
         }
 
         /// <inheritdoc />
         public uint? RefreshRateOverride
         {
-            get { lock (_lock) return _refreshRateOverride; }
-            set { lock (_lock) _refreshRateOverride = value; }
+            get => _state.GetCurrentState() is { HasRefreshRateOverride: true } state ? state.RefreshRateOverride : null;
+            set => Set(state => state.HasRefreshRateOverride ? state.RefreshRateOverride : (uint?)null, (state, rate) =>
+            {
+                if (rate is { } refreshRate)
+                {
+                    state.RefreshRateOverride = refreshRate;
+                }
+                else
+                {
+                    state.ClearRefreshRateOverride();
+                }
+            }, value);
         }
 
         /// <inheritdoc />
         public RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode GraphicsStackOverrideMode
         {
-            get { lock (_lock) return _graphicsStackOverrideMode; }
-            set { lock (_lock) _graphicsStackOverrideMode = value; }
+            get => _state.GetCurrentState().GraphicsStackOverrideMode;
+            set => Set(state => state.GraphicsStackOverrideMode, (state, mode) => state.GraphicsStackOverrideMode = mode, value);
         }
 
         /// <inheritdoc />
         public long? VulkanDeviceOverrideLuid
         {
-            get { lock (_lock) return _vulkanDeviceOverrideLuid; }
-            set { lock (_lock) _vulkanDeviceOverrideLuid = value; }
+            get => _state.GetCurrentState() is { HasVulkanDeviceOverrideLuid: true } state ? state.VulkanDeviceOverrideLuid : null;
+            set => Set(state => state.HasVulkanDeviceOverrideLuid ? state.VulkanDeviceOverrideLuid : (long?)null, (state, luid) =>
+            {
+                if (luid is { } deviceLuid)
+                {
+                    state.VulkanDeviceOverrideLuid = deviceLuid;
+                }
+                else
+                {
+                    state.ClearVulkanDeviceOverrideLuid();
+                }
+            }, value);
         }
 
         /// <inheritdoc />
         public long? EarliestSecurityScanTimestampMs
         {
-            get { lock (_lock) return _earliestSecurityScanTimestampMs; }
-            set { lock (_lock) _earliestSecurityScanTimestampMs = value; }
+            get => _state.GetCurrentState() is { HasEarliestSecurityScanTimestampMs: true } state
+                ? state.EarliestSecurityScanTimestampMs
+                : null;
+            set => Set(state => state.HasEarliestSecurityScanTimestampMs ? state.EarliestSecurityScanTimestampMs : (long?)null,
+                (state, timestamp) =>
+                {
+                    if (timestamp is { } timestampMs)
+                    {
+                        state.EarliestSecurityScanTimestampMs = timestampMs;
+                    }
+                    else
+                    {
+                        state.ClearEarliestSecurityScanTimestampMs();
+                    }
+                }, value);
         }
 
         /// <inheritdoc />
@@ -156,39 +167,58 @@ namespace Google.Hpe.Service.RuntimeSettings
         public int? MaxmemVmshape => null;
 
         /// <inheritdoc />
-        public IEnumerable<string> GetEnabledImplicitInstanceLayers()
-        {
-            lock (_lock)
-            {
-                return _enabledVulkanInstanceLayers.ToList();
-            }
-        }
+        public IEnumerable<string> GetEnabledImplicitInstanceLayers() =>
+            _state.GetCurrentState().EnabledVulkanInstanceLayers.ToList();
 
         /// <inheritdoc />
-        public bool IsVulkanInstanceLayerEnabled(string layerName)
-        {
-            lock (_lock)
-            {
-                return _enabledVulkanInstanceLayers.Contains(layerName);
-            }
-        }
+        /// <remarks>
+        /// Vulkan implicit instance layers start disabled (the launch sets the variables that disable them); the tray
+        /// icon turns them on by name.
+        /// </remarks>
+        public bool IsVulkanInstanceLayerEnabled(string layerName) =>
+            _state.GetCurrentState().EnabledVulkanInstanceLayers.Contains(layerName, StringComparer.OrdinalIgnoreCase);
 
         /// <inheritdoc />
         public void ChangeLayerUse(string layerName, bool enable)
         {
-            lock (_lock)
+            _state.Mutate(state =>
             {
+                var layers = state.EnabledVulkanInstanceLayers;
+                var enabled = layers.Where(name => string.Equals(name, layerName, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (enable == enabled.Any())
+                {
+                    return false;
+                }
+
                 if (enable)
                 {
-                    _enabledVulkanInstanceLayers.Add(layerName);
+                    layers.Add(layerName);
                 }
                 else
                 {
-                    _enabledVulkanInstanceLayers.Remove(layerName);
+                    enabled.ForEach(name => layers.Remove(name));
                 }
-            }
+
+                return true;
+            });
 
             _log.Info($"Vulkan instance layer {layerName} {(enable ? "enabled" : "disabled")}");
         }
+
+        /// <summary>
+        /// Sets a setting to <paramref name="value"/> (the state is then saved); nothing changes when it has that
+        /// value already.
+        /// </summary>
+        private void Set<T>(Func<RuntimeSettingsModuleState, T> get, Action<RuntimeSettingsModuleState, T> set, T value) =>
+            _state.Mutate(state =>
+            {
+                if (EqualityComparer<T>.Default.Equals(get(state), value))
+                {
+                    return false;
+                }
+
+                set(state, value);
+                return true;
+            });
     }
 }
