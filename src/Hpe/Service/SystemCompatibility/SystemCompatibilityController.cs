@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using Google.Hpe.Service.Util;
 using Google.Play.Games.HardwareAssessor;
 using Google.Play.Games.Logging;
 using ServiceExitReason = Google.Play.Games.Metrics.ServiceExitReason;
@@ -25,19 +28,32 @@ namespace Google.Hpe.Service.SystemCompatibility
         private const int IdealLogicalCores = 8;
         private const int MinMemoryMb = 7 * 1024;
 
+        // The Windows optional features that turn on the Windows hypervisor (on every edition of Windows) and the
+        // Windows Hypervisor Platform, the API over it that user programs run VMs with.
+        private const string HypervisorFeature = "VirtualMachinePlatform";
+        private const string HypervisorPlatformFeature = "HypervisorPlatform";
+
+        // DISM's exit code once it has turned a feature on, which takes effect when Windows restarts.
+        private const int ErrorSuccessRebootRequired = 3010;
+
+        // ERROR_CANCELLED: the user declined the elevation prompt.
+        private const int ErrorCancelled = 1223;
+
         private static readonly Logger _log = Logger.ForEnclosingType();
 
         private readonly ISystemCompatibilityModule _module;
         private readonly MutableObservable<SystemCompatibilityResult> _state;
         private readonly IDialogService _dialogService;
+        private readonly IProcessUtil _processUtil;
         private volatile Task _analysisLogging = Task.CompletedTask;
 
         public SystemCompatibilityController(ISystemCompatibilityModule module,
-            MutableObservable<SystemCompatibilityResult> state, IDialogService dialogService)
+            MutableObservable<SystemCompatibilityResult> state, IDialogService dialogService, IProcessUtil processUtil)
         {
             _module = module;
             _state = state;
             _dialogService = dialogService;
+            _processUtil = processUtil;
         }
 
         public Task<SystemCompatibilityResult> CheckCanLaunchAsync() =>
@@ -49,16 +65,20 @@ namespace Google.Hpe.Service.SystemCompatibility
             ISystemCompatibilityModule.SystemCompatibilityAnalysisStartOrigin origin)
         {
             // WMI blocks, so the analysis runs off the caller's thread.
-            var (hypervisorPresent, firmwareEnabled, systemSpec) = await Task.Run(
-                () => (IsHypervisorPresent(), IsProcessorFeaturePresent(PF_VIRT_FIRMWARE_ENABLED), ReadSystemSpec()));
+            var (hypervisorPresent, firmwareEnabled, systemSpec, hypervisorPlatformOn) = await Task.Run(
+                () => (IsHypervisorPresent(), IsProcessorFeaturePresent(PF_VIRT_FIRMWARE_ENABLED), ReadSystemSpec(),
+                    IsOptionalFeatureEnabled(HypervisorPlatformFeature)));
             var result = new SystemCompatibilityResult(
                 SystemCompatibilityResult.FromVirtualization(hypervisorPresent, firmwareEnabled).IncompatibilityReason)
             {
-                // The emulator VM runs on the Windows hypervisor: the one running, or the one to turn on.
+                // The emulator VM runs on the Windows Hypervisor Platform when that is on, else on the Windows
+                // hypervisor: the one running, or the one to turn on.
                 Assessment = new HardwareAssessment
                 {
                     SystemSpec = systemSpec,
-                    CurrentOrDesiredHypervisor = HypervisorType.Hyperv,
+                    CurrentOrDesiredHypervisor = hypervisorPlatformOn
+                        ? HypervisorType.WindowsHypervisorPlatform
+                        : HypervisorType.Hyperv,
                     VirtualizationAssessment = new VirtualizationAssessment
                     {
                         VirtualizationState = hypervisorPresent || firmwareEnabled
@@ -73,28 +93,76 @@ namespace Google.Hpe.Service.SystemCompatibility
             {
                 _analysisLogging = Task.Run(() => _log.Info(
                     $"Compatibility analysis ({origin}): hypervisor present: {hypervisorPresent}; ",
-                    $"firmware virtualization enabled: {firmwareEnabled}; result: {result}"));
+                    $"firmware virtualization enabled: {firmwareEnabled}; hypervisor platform on: {hypervisorPlatformOn}; ",
+                    $"result: {result}"));
             }
             return result;
         }
 
-        public Task<SystemCompatibilityResult> EnableHypervisorAsync(SystemCompatibilityResult result)
+        public async Task<SystemCompatibilityResult> EnableHypervisorAsync(SystemCompatibilityResult result)
         {
             if (!result.RequestsEnableHypervisor() && !result.RequestsForceEnableWhpx())
             {
-                return Task.FromResult(result);
+                return result;
             }
-            // Turning on the Windows hypervisor is a Windows optional feature change: it needs an elevated
-            // installer and a restart, which this unelevated service can't do. So this only reports that the
-            // hypervisor has to be turned on and Windows restarted.
+            // Turning on the Windows hypervisor (or its platform) is a Windows optional feature change, made by DISM
+            // with elevation; it takes effect once Windows restarts. Unless it was made, the result stands.
+            var feature = result.RequestsForceEnableWhpx() ? HypervisorPlatformFeature : HypervisorFeature;
             _log.Warn($"The Windows hypervisor{(result.RequestsForceEnableWhpx() ? " platform" : "")} is not on; "
-                + "it must be turned on and Windows restarted");
+                + $"turning on the Windows feature {feature}");
+            if (!await EnableOptionalFeatureAsync(feature))
+            {
+                return result;
+            }
             var restartRequired = new SystemCompatibilityResult(IncompatibilityReason.RestartRequired)
             {
                 Assessment = result.Assessment,
             };
             _state.Commit(restartRequired);
-            return Task.FromResult(restartRequired);
+            return restartRequired;
+        }
+
+        /// <summary>
+        /// Turns the Windows optional feature <paramref name="feature"/> on with DISM, elevated (Windows asks the
+        /// user); whether it was turned on, to take effect when Windows restarts.
+        /// </summary>
+        private async Task<bool> EnableOptionalFeatureAsync(string feature)
+        {
+            var startInfo = new ProcessStartInfo("dism.exe",
+                $"/Online /Enable-Feature /FeatureName:{feature} /All /NoRestart /Quiet")
+            {
+                UseShellExecute = true,
+                Verb = "runas",
+                WindowStyle = ProcessWindowStyle.Hidden,
+            };
+            try
+            {
+                using var process = _processUtil.StartWithFocus(startInfo, out _);
+                if (process == null)
+                {
+                    _log.Warn($"DISM did not start to turn on {feature}");
+                    return false;
+                }
+                await process.WaitForExitAsync();
+                if (process.ExitCode == ErrorSuccessRebootRequired)
+                {
+                    _log.Info($"The Windows feature {feature} is turned on once Windows restarts");
+                    return true;
+                }
+                // 0: the feature was on already, so a restart changes nothing.
+                _log.Warn($"DISM did not turn on {feature}: exit code {process.ExitCode}");
+                return false;
+            }
+            catch (Win32Exception e) when (e.NativeErrorCode == ErrorCancelled)
+            {
+                _log.Info($"The user declined turning on {feature}");
+                return false;
+            }
+            catch (Exception e) when (e is Win32Exception or InvalidOperationException)
+            {
+                _log.Warn($"DISM could not be started to turn on {feature}: {e.Message}");
+                return false;
+            }
         }
 
         public async Task AskAndTryRestartAsync(SystemCompatibilityResult result, Action<ServiceExitReason> exitApp)
@@ -206,6 +274,11 @@ namespace Google.Hpe.Service.SystemCompatibility
                     : DriveType.Unknown,
             };
         }
+
+        /// <summary>Whether the Windows optional feature <paramref name="name"/> is on (installed, InstallState 1).</summary>
+        private static bool IsOptionalFeatureEnabled(string name) =>
+            Query($"SELECT InstallState FROM Win32_OptionalFeature WHERE Name = '{name}'")
+                .Any(feature => Convert.ToUInt32(feature["InstallState"] ?? 0u) == 1);
 
         /// <summary>The objects a WMI query returns; none when WMI can't answer it.</summary>
         private static List<ManagementBaseObject> Query(string query, string scope = @"root\cimv2")

@@ -16,10 +16,10 @@ namespace Google.Hpe.Service.SystemCompatibility
         private volatile bool _isLoggingEnabled = true;
         private readonly MutableObservable<SystemCompatibilityResult> _state = new(SystemCompatibilityResult.Success);
 
-        public SystemCompatibilityModule(IDialogService dialogService)
+        public SystemCompatibilityModule(IDialogService dialogService, Util.IProcessUtil processUtil)
         {
             _controller = WhenActive<ISystemCompatibilityController>(
-                () => new SystemCompatibilityController(this, _state, dialogService));
+                () => new SystemCompatibilityController(this, _state, dialogService, processUtil));
             SystemIsCompatibleState = StandardOperators.Map(_state.AsStateObservable, result => result.IsSuccessful());
             SystemCompatibleScope = WhenActive()
                 .After(ct => SystemIsCompatibleState.WaitUntil(compatible => compatible, ct))
