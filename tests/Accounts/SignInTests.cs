@@ -52,7 +52,7 @@ public sealed class SignInTests
         await using var provider = BssServiceProviderTests.Create(s => s.AddSingleton<IHttpRequestManager>(http));
         provider.GetService<IAccountsModule>();
         var login = provider.GetService<ILoginHandler>();
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
         await login.AsScope().WaitForActivationAsync().WaitAsync(TimeSpan.FromSeconds(30));
         var authUrl = login.BeginOAuthFlow(() => { }, null, null)!;
 
@@ -65,7 +65,11 @@ public sealed class SignInTests
         var accepted = await SendToRedirectUriAsync(retryUrl,
             Encoding.UTF8.GetBytes($"GET /?state={state}&code=the-code HTTP/1.1\r\nHost: localhost\r\n\r\n"));
         Assert.Equal("http://localhost:47100/auth/signin/success", Location(accepted));
-        await ((ILoginHandlerTestInterface)login).HandlingOAuthResponseTask!.WaitAsync(TimeSpan.FromSeconds(30));
+        // The answer to the browser can come before the handler's task is kept: wait for the exchange itself.
+        for (var i = 0; i < 300 && http.Requests.Count == 0; i++)
+        {
+            await Task.Delay(100);
+        }
         var (url, form) = Assert.Single(http.Requests);
         Assert.Equal("http://localhost:47100/token", url);
         Assert.Equal("the-code", form["code"]);

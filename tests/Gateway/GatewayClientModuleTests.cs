@@ -21,7 +21,7 @@ public sealed class GatewayClientModuleTests : IDisposable
         await using var provider = BssServiceProviderTests.Create(
             null, LaunchArgs.FlagsOverridePathFlag + "=" + _overridesPath);
         var gateway = provider.GetService<IGatewayClientModule>();
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
 
         Assert.False(await gateway.UploadAnonymousFeedbackAsync(new UploadFeedbackRequest())
             .WaitAsync(TimeSpan.FromSeconds(30)));

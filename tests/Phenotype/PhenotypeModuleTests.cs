@@ -20,7 +20,7 @@ public sealed class PhenotypeModuleTests : IDisposable
         await using var provider = BssServiceProviderTests.Create(
             null, LaunchArgs.FlagsOverridePathFlag + "=" + _overridesPath);
         var module = provider.GetService<IPhenotypeModule>();
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
 
         await module.FlagsController.WaitForActivationAsync().WaitAsync(TimeSpan.FromSeconds(30));
         var flags = module.FlagsController.GetValue().Flags;

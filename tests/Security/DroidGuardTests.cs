@@ -121,7 +121,7 @@ public sealed class DroidGuardTests
             s.AddSingleton<ISecurityInterop>(new SignalsServer());
         });
         provider.GetService<IDroidGuardModule>();
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
 
         // A v1 request: magic 0xBA71, payload length 10, version 1, nonce 42.
         var request = new byte[16];
