@@ -51,6 +51,9 @@ public class HostStandIn : DispatchProxy
         // The Windows display language; the test machine's may be the invariant culture, which has no region.
         services.RemoveAll<ICultureProvider>();
         services.AddSingleton<ICultureProvider>(new EnglishUsCulture());
+        services.RemoveAll<Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory>();
+        services.AddSingleton(provider =>
+            new Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory(provider.GetRequiredService<IDataStore>(), encryption));
         services.RemoveAll<IAndroidUsersStorageFactory>();
         services.AddSingleton<IAndroidUsersStorageFactory>(provider =>
             new KeyedAndroidUsersStorageFactory(new AndroidUsersStorage.Factory(provider.GetRequiredService<IDataStore>()),

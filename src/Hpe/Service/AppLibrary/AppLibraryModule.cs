@@ -64,6 +64,7 @@ namespace Google.Hpe.Service.AppLibrary {
 
         private readonly IPcGameLibraryStateModule _pcGameLibraryStateModule;
         private readonly IStatePersister _statePersister;
+        private readonly IByteEncryptionManager _encryptionManager;
         private MutableProtoObservable<AppLibraryModuleState> _appLibraryModuleState;
 
         /// <summary>
@@ -112,7 +113,8 @@ namespace Google.Hpe.Service.AppLibrary {
             IAcquisitionResolver acquisitionResolver,
             IInstallIntentAttributesManager.IFactory installIntentAttributesManagerFactory,
             IPcGameLibraryStateModule pcGameLibraryStateModule,
-            IStatePersister statePersister
+            IStatePersister statePersister,
+            IByteEncryptionManager encryptionManager = null
         ) {
             _dataStoreRef = dataStoreRef;
             _dialogServiceRef = dialogServiceRef;
@@ -126,6 +128,7 @@ namespace Google.Hpe.Service.AppLibrary {
             _installIntentAttributesManagerFactory = installIntentAttributesManagerFactory;
             _pcGameLibraryStateModule = Require.NotNull(pcGameLibraryStateModule);
             _statePersister = Require.NotNull(statePersister);
+            _encryptionManager = encryptionManager;
 
             Host(Require.NotNull(acquisitionResolver));
 
@@ -784,7 +787,7 @@ namespace Google.Hpe.Service.AppLibrary {
         private MutableProtoObservable<AppLibraryModuleState> CreateAppLibraryModuleState(IDataStore dataStoreRef,
             string localAppDataDir,
             IRecorderLogger recorderRef) {
-            var encryptionManager =
+            var encryptionManager = _encryptionManager ??
                 new EncryptionManagerWrapper(localAppDataDir, EncryptionKeyFileName,
                                              EncryptionManager.ReadErrorDescriptor.AppLibraryCacheFileReadErrors,
                                              recorderRef);

@@ -1,6 +1,7 @@
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Launch;
 using Google.Play.Games.DataStore;
+using Google.Play.Games.Encryption;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Jab;
 
@@ -24,7 +25,7 @@ namespace Google.Hpe.Service.Instances
         /// The storage factory that keeps its encryption key in the local app data folder.
         /// </summary>
         public static IInstancesModuleStorage.IFactory CreateInstancesModuleStorageFactory(IDataStore dataStore,
-            IBattlestarEnvironment battlestarEnvironment) =>
-            new InstancesModuleStorage.Factory(dataStore, battlestarEnvironment);
+            IBattlestarEnvironment battlestarEnvironment, IByteEncryptionManager? encryptionManager = null) =>
+            new InstancesModuleStorage.Factory(dataStore, battlestarEnvironment, encryptionManager);
     }
 }

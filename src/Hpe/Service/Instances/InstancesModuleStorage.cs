@@ -109,16 +109,18 @@ public class InstancesModuleStorage : IInstancesModuleStorage
       /// without it leaves the directory null, so only Create(IByteEncryptionManager) is usable
       /// then.
       /// </summary>
-      public Factory(IDataStore dataStore, IBattlestarEnvironment? battlestarEnvironment) : this(dataStore)
+      public Factory(IDataStore dataStore, IBattlestarEnvironment? battlestarEnvironment,
+         IByteEncryptionManager? encryptionManager = null) : this(dataStore)
       {
          _localAppDataDir = battlestarEnvironment!.LocalAppDataDir;
+         _encryptionManager = encryptionManager;
       }
 
       public IInstancesModuleStorage Create(IRecorderLogger recorderLogger)
       {
          // Undecryptable key files are treated as fatal here, unlike Load, which swallows
          // decryption errors of the row itself.
-         IByteEncryptionManager encryptionManager = new EncryptionManagerWrapper(_localAppDataDir!,
+         IByteEncryptionManager encryptionManager = _encryptionManager ?? new EncryptionManagerWrapper(_localAppDataDir!,
             EncryptionKeyFileName,
             EncryptionManager.ReadErrorDescriptor.TREAT_UNDECRYPTABLE_FILE_AS_FATAL, recorderLogger);
          // The manager must be initialized before the storage can use it for Decrypt or Encrypt.
@@ -139,6 +141,7 @@ public class InstancesModuleStorage : IInstancesModuleStorage
 
       private const string EncryptionKeyFileName = "instances_encryption_key";
       private readonly string? _localAppDataDir;
+      private readonly IByteEncryptionManager? _encryptionManager;
       private readonly IDataStore _dataStore;
    }
 
