@@ -1,5 +1,8 @@
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Accounts.Storage;
+using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
+using Google.Play.Games.Service.GatewayClient.Api;
+using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.Accounts;
 
@@ -19,4 +22,16 @@ internal static class SavedAccounts
         }
         return provider.GetService<AccountsStorage>().SaveStateAsync(state);
     }
+
+    /// <summary>
+    /// The gateway as a signed-in account's instance and libraries ask it at start: a profile, and a PC catalog of one
+    /// game; then <paramref name="members"/>.
+    /// </summary>
+    public static IGatewayClientModule Gateway(params (string Name, Func<object?[], object?> Answer)[] members) =>
+        Stand.Of<IGatewayClientModule>(members.Concat(new (string, Func<object?[], object?>)[]
+        {
+            ("GetProfileInfoAsync", _ => Task.FromResult(new ProfileInfo())),
+            ("GetDynastyGamesAsync", _ => Task.FromResult<List<DynastyGame>?>(
+                new() { new DynastyGame { PackageName = "com.catalog.game" } })),
+        }).ToArray());
 }

@@ -12,7 +12,6 @@ using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
-using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.ContentSyncForPc;
 
@@ -29,10 +28,7 @@ public sealed class ContentSyncForPcTests
     {
         var synced = new TaskCompletionSource<(ContentSyncForPcRequest, IAccountController)>(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        var gateway = Stand.Of<IGatewayClientModule>(
-            ("GetDynastyGamesAsync", _ => Task.FromResult<List<DynastyGame>?>(
-                new() { new DynastyGame { PackageName = "com.catalog.game" } })),
-            ("GetProfileInfoAsync", _ => Task.FromResult(new ProfileInfo())),
+        var gateway = SavedAccounts.Gateway(
             ("PerformContentSyncForPcAsync", args =>
             {
                 synced.TrySetResult(((ContentSyncForPcRequest)args[0]!, (IAccountController)args[1]!));

@@ -1,0 +1,83 @@
+using System.IO.Pipes;
+using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.Tests;
+using Google.Hpe.Service.Accounts;
+using Google.Hpe.Service.Accounts.Storage;
+using Google.Hpe.Service.AppLibrary;
+using Google.Hpe.Service.Client;
+using Google.Hpe.Service.Tests.Accounts;
+using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Support;
+using Google.Hpe.Service.UserSettings;
+using Google.Hpe.Service.Util;
+using Google.Hpe.Service.V1;
+using Google.Play.Games.Ipc;
+using Google.Play.Games.Observables;
+using Google.Play.Games.Service.GatewayClient.Api;
+using Google.Play.Games.Service.Ipc;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Google.Hpe.Service.Tests.Client;
+
+[Collection(ProgramStages.Name)]
+public sealed class SignOutTests
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+
+    /// <summary>
+    /// The client's sign-out request, taken by the IPC handler the client process controller makes for the signed-in
+    /// account, reaches the client controller: the account is removed from the accounts storage and its scope ends
+    /// with the user's sign-out. (The client process can't start here: it closes as it would without its files.)
+    /// </summary>
+    [Fact]
+    public async Task TheClientsSignOutRequest_RemovesTheAccountFromStorage_AndEndsItsScope()
+    {
+        await using var provider = BssServiceProviderTests.Create(services =>
+        {
+            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
+            services.AddSingleton(SavedAccounts.Gateway());
+        });
+        await SavedAccounts.SaveAsync(provider, "user@example.com");
+        var accounts = provider.GetService<IAccountsModule>();
+        var clientModule = provider.GetService<IClientModule>();
+        await ProgramStages.ActivateAllAsync();
+        var root = TestScope.CreateActive();
+        var client = await root.WhenActive(clientModule.GetClientController()).BlockingReturn(c => c).WaitAsync(Timeout);
+        await client.StartClientAsync().WaitAsync(Timeout);
+        var account = accounts.GetAccountScope("user@example.com");
+
+        var (service, clientProcess) = Connected();
+        using var handler = provider.GetService<ClientProcessControllerIpcHandler.Factory>().Create(
+            await root.WhenActive(provider.GetService<IUserSettingsModule>().Controller).BlockingReturn(c => c),
+            await root.WhenActive(provider.GetService<IAppLibraryModule>().Controller).BlockingReturn(c => c),
+            (IClientProcessInvalidationHelper)client, service);
+        handler.RegisterActiveAccountRequestHandlers(await root.WhenActive(account).BlockingReturn(a => a));
+        var answered = new TaskCompletionSource<EmptyResponse>();
+        clientProcess.Request(IpcMethods.RemoveAccount, new RemoveAccountRequest(), answered.SetResult);
+        service.StartHandshake();
+        clientProcess.StartHandshake();
+
+        await answered.Task.WaitAsync(Timeout);
+        await account.WaitForInvalidationAsync().WaitAsync(Timeout);
+        Assert.Equal(SignOutReason.User, Assert.IsType<AccountRemovedReason>(account.FindInvalidationReason()).SignOutReason);
+        Assert.True(await accounts.AccountsState.WaitUntil(s => s.Accounts.Count == 0, Timeout));
+        var storage = provider.GetService<AccountsStorage>();
+        for (var i = 0; i < 100 && storage.LoadInitialState().Accounts.Count > 0; i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Empty(storage.LoadInitialState().Accounts);
+    }
+
+    /// <summary>The service's and the client process's IPC handlers, joined by a pair of anonymous pipes.</summary>
+    private static (IpcHandler<Datagram> Service, IpcHandler<Datagram> Client) Connected()
+    {
+        var serviceToClient = new AnonymousPipeServerStream(PipeDirection.Out);
+        var clientToService = new AnonymousPipeServerStream(PipeDirection.Out);
+        return (new IpcHandler<Datagram>(new AnonymousPipeClientStream(PipeDirection.In, clientToService.ClientSafePipeHandle),
+                serviceToClient, Datagram.Parser, true),
+            new IpcHandler<Datagram>(new AnonymousPipeClientStream(PipeDirection.In, serviceToClient.ClientSafePipeHandle),
+                clientToService, Datagram.Parser, true));
+    }
+}
