@@ -4,7 +4,9 @@ using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Accounts.Storage;
 using Google.Hpe.Service.AppLibrary;
+using Google.Hpe.Service.AppShortcuts;
 using Google.Hpe.Service.Client;
+using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Accounts;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
@@ -15,13 +17,14 @@ using Google.Play.Games.Ipc;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.GatewayClient.Api;
 using Google.Play.Games.Service.Ipc;
+using Google.Play.Games.Service.Phenotype;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.Client;
 
 [Collection(ProgramStages.Name)]
-public sealed class SignOutTests
+public sealed class AccountRequestTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
@@ -68,6 +71,50 @@ public sealed class SignOutTests
             await Task.Delay(100);
         }
         Assert.Empty(storage.LoadInitialState().Accounts);
+    }
+
+    /// <summary>
+    /// The client's request to switch to another account's instance, taken by the IPC handler of the container's
+    /// active instance client controller for the signed-in account, reaches the client controller: that instance and
+    /// its account become the foreground ones.
+    /// </summary>
+    [Fact]
+    public async Task TheClientsSwitchInstanceRequest_MakesTheOtherAccountsInstanceTheForegroundOne()
+    {
+        await using var provider = BssServiceProviderTests.Create(services =>
+        {
+            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
+            services.AddSingleton(SavedAccounts.Gateway());
+            // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
+            services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
+        });
+        await SavedAccounts.SaveAsync(provider, "first@example.com", "second@example.com");
+        var accounts = provider.GetService<IAccountsModule>();
+        var instances = provider.GetService<IInstancesModule>();
+        var clientModule = provider.GetService<IClientModule>();
+        await ProgramStages.ActivateAllAsync();
+        var root = TestScope.CreateActive();
+        var client = await root.WhenActive(clientModule.GetClientController()).BlockingReturn(c => c).WaitAsync(Timeout);
+        await client.StartClientAsync().WaitAsync(Timeout);
+        var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 2).WaitAsync(Timeout);
+        var second = state.Instances.Values.Single(i => i.Associations.Email == "second@example.com").InstanceId;
+        var flags = await root.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController).BlockingReturn(f => f);
+
+        var (service, clientProcess) = Connected();
+        var first = await root.WhenActive(accounts.GetAccountScope("first@example.com")).BlockingReturn(a => a);
+        var activeInstance = root.Adopt(provider.GetService<IActiveInstanceClientControllerFactory>().Create(
+            first.GetAuthenticatedScope(), (IClientProcessInvalidationHelper)client, service,
+            provider.GetService<ILibraryStatePublisher.IFactory>().Create(state.ForegroundInstanceId, flags, service)));
+        await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
+        var answered = new TaskCompletionSource<EmptyResponse>();
+        clientProcess.Request(IpcMethods.SwitchInstance, new SwitchInstanceRequest { InstanceId = second.Id },
+            answered.SetResult);
+        service.StartHandshake();
+        clientProcess.StartHandshake();
+
+        await answered.Task.WaitAsync(Timeout);
+        Assert.True(await instances.ObservableState.WaitUntil(s => second.Equals(s.ForegroundInstanceId), Timeout));
+        Assert.True(await accounts.AccountsState.WaitUntil(s => s.ForegroundAccountEmail == "second@example.com", Timeout));
     }
 
     /// <summary>The service's and the client process's IPC handlers, joined by a pair of anonymous pipes.</summary>
