@@ -1,4 +1,18 @@
 using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.Tests;
+using Google.Hpe.Service.Accounts;
+using Google.Hpe.Service.AppLibrary;
+using Google.Hpe.Service.RuntimeSettings;
+using Google.Hpe.Service.Tests.Accounts;
+using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Util;
+using Google.Hpe.Shared.V1;
+using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
+using Google.Play.Games.DataStore;
+using Google.Play.Games.Observables;
+using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
+using Google.Play.Games.Service.Util.Processes;
+using Microsoft.Extensions.DependencyInjection;
 using Google.Hpe.Service.Client;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.PcGameLibraryCommandHandler;
@@ -6,11 +20,15 @@ using Google.Hpe.Service.Tests.Support;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Service.PcGameLibrary.Api;
 using Xunit;
+using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.PcGameLibraryCommandHandler;
 
+[Collection(ProgramStages.Name)]
 public class AppUninstallerCommandHandlerTests
 {
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+
     private sealed class PcGameLibraryModule : IPcGameLibraryModule
     {
         public List<string> Uninstalled { get; } = new();
@@ -32,25 +50,70 @@ public class AppUninstallerCommandHandlerTests
         public T Resolve() => _value;
     }
 
+    /// <summary>
+    /// The uninstall link, dispatched by the container's command dispatcher, uninstalls the PC (PMI) game its PC game
+    /// library holds (running the uninstaller the registry names) and opens the game's details page: with no client
+    /// running, the page is kept for the client to open when it starts.
+    /// </summary>
     [Fact]
-    public void UninstallUrlUninstallsTheGameAndOpensItsDetailsPage()
+    public async Task TheUninstallLinkUninstallsAnInstalledPmiGame_AndOpensItsDetailsPage()
     {
-        var module = new PcGameLibraryModule();
-        var client = CallRecorder.Of<IClientModule>();
-        var stageManager = CallRecorder.Of<IStageManager>();
-        var handler = new AppUninstallerCommandHandler(
-            new Given<IPcGameLibraryModule>(module), new Given<IClientModule>(client));
+        var registry = new Dictionary<string, string> { ["Game\\Uninstall"] = "\"C:\\Game\\uninstall.exe\" /S" };
+        var uninstallersRun = 0;
+        await using var provider = BssServiceProviderTests.Create(services =>
+        {
+            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
+            services.AddSingleton(SavedAccounts.Gateway());
+            services.AddSingleton(Stand.Of<IPcGameLibraryUtil>(("FindRegValue", args =>
+                (object?)registry.GetValueOrDefault(((RegistryLocation)args[0]!).Path + "\\" + ((RegistryLocation)args[0]!).ValueName,
+                    (string?)args[1]))));
+            services.AddSingleton(Stand.Of<IWindowedProcessWrapperUtil>(("StartOrResume", _ =>
+            {
+                uninstallersRun++;
+                registry.Clear();
+                return null;
+            })));
+        });
+        await SavedAccounts.SaveAsync(provider, "user@example.com");
+        // A PC game library kept from an earlier run, holding an installed game.
+        var libraryId = new PcGameLibraryId("library");
+        var library = new PcGameLibraryState { LibraryId = libraryId };
+        library.PcGames.Add("com.game", new PcGameState
+        {
+            PackageName = "com.game", IsInstallComplete = true, Installed = new() { LauncherPath = "C:\\Game\\game.exe" },
+            DynastyMetadata = new DynastyMetadata { UninstallationDetails = new()
+                { UninstallRegistryLocation = new RegistryLocation { Path = "Game", ValueName = "Uninstall" } } },
+        });
+        await provider.GetService<IDataStore>().SaveAsync(new PcGameLibraryModuleState { PcGameLibraries = { { libraryId, library } } });
+        var accounts = provider.GetService<IAccountsModule>();
+        var pcGames = provider.GetService<IPcGameLibraryModule>();
+        var dispatcher = provider.GetService<ICommandDispatcher>();
+        await ProgramStages.ActivateAllAsync();
+        // The instance that holds the library takes it back with its account, as the instances module does at start.
+        var root = TestScope.CreateActive();
+        Assert.True(await accounts.AccountsState.WaitUntil(s => s.Accounts.Count == 1, Timeout));
+        var pcGameLibrary = await root.WhenActive(pcGames.Controller).BlockingReturn(c =>
+        {
+            c.RecreatePcGameLibraryScope(libraryId, accounts.GetAccountScope("user@example.com"));
+            return c.GetPcGameLibrary(libraryId);
+        });
+        var game = await root.WhenActive(pcGameLibrary)
+            .BlockingReturn(l => l.GetPcGameControllerScope("com.game")).WaitAsync(Timeout);
 
-        var handled = handler.HandleCommand(
-            new LaunchArgs(new[] { "googleplaygames://uninstall/?id=%20com.game%20x%20" }),
-            HandledLaunchArgsParts.None, stageManager);
+        dispatcher.DispatchCommand(new LaunchArgs(new[] { "googleplaygames://uninstall/?id=com.game" }),
+            CallRecorder.Of<IStageManager>());
 
-        Assert.Equal(HandledLaunchArgsParts.ProtocolUrl, handled);
-        Assert.Equal(new[] { "com.game x" }, module.Uninstalled);
-        Assert.Contains(CallRecorder.Of(stageManager).Calls, c => c.Method == nameof(IStageManager.EnsureVisible));
-        var open = Assert.Single(CallRecorder.Of(client).Calls);
-        Assert.Equal(nameof(IClientModule.OpenDeepLinkAsync), open.Method);
-        Assert.Equal("googleplaygames://deeplink/details?id=com.game%20x", open.Args[0]);
+        await game.WaitForInvalidationAsync().WaitAsync(Timeout);
+        Assert.IsType<PcGameUninstalledReason>(game.FindInvalidationReason());
+        Assert.Equal(1, uninstallersRun);
+        Assert.Empty(provider.GetService<PcGameLibraryModuleStateHolder>().State.GetCurrentState()
+            .PcGameLibraries[libraryId].PcGames);
+        var runtimeSettings = provider.GetService<IRuntimeSettingsModule>();
+        for (var i = 0; i < 100 && runtimeSettings.ContinuationDeepLink != "googleplaygames://deeplink/details?id=com.game"; i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Equal("googleplaygames://deeplink/details?id=com.game", runtimeSettings.ContinuationDeepLink);
     }
 
     [Theory]
