@@ -106,6 +106,33 @@ public class ScopeTests
             () => supplier.WaitUntilAvailableAsync(CancellationToken.None).WaitAsync(_timeout));
     }
 
+    [Fact]
+    public async Task Repeatedly_StartsEachScopesGateAsTheScopeIsCreated_AndBuildsItOnceTheGatePasses()
+    {
+        // The host is not yet active: a greedy supplier's first gate runs as it is made, not on activation.
+        var root = new TestScope("root");
+        var gates = new List<TaskCompletionSource>();
+        var supplier = root.Repeatedly(_ => root.WhenActive().JustProvide(gates.Count))
+            .EachAvailableAfter(_ =>
+            {
+                gates.Add(new TaskCompletionSource());
+                return gates[^1].Task;
+            })
+            .Greedily();
+        Assert.Single(gates);
+
+        root.Start();
+        var available = supplier.WaitUntilAvailableAsync(CancellationToken.None);
+        await Task.Delay(50);
+        Assert.False(available.IsCompleted);
+        gates[0].SetResult();
+        await available.WaitAsync(_timeout);
+
+        supplier.InvalidateCurrentScope();
+        Assert.Equal(2, gates.Count);
+        root.Invalidate();
+    }
+
     private static async Task AwaitAsync(BuiltScope scope) => await scope;
 
     private sealed class TestReason : IScopeInvalidationReason

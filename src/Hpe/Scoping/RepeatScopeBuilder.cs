@@ -45,14 +45,12 @@ public sealed class RepeatScopeBuilder<T>
     private Scoped<T> CreateNext(IScope previous)
     {
         var handedOut = new TaskCompletionSource<Scoped<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task gatesPassed = Task.CompletedTask;
         var next = _host.WhenActive().AsyncProvideFrom<T>(async cancellationToken =>
         {
             // Waiting for the scope handed out means no caller code runs before the supplier has it.
             var scope = await handedOut.Task;
-            foreach (var gate in _gates)
-            {
-                await gate(previous, cancellationToken);
-            }
+            await gatesPassed.WaitAsync(cancellationToken);
 
             var built = _build(previous);
 
@@ -71,7 +69,18 @@ public sealed class RepeatScopeBuilder<T>
             });
             return built;
         });
+        // The gates start as the scope is created (the first one runs before this returns), each after the one
+        // before it; the provider awaits them.
+        gatesPassed = RunGatesAsync(previous, next.InvalidationToken);
         handedOut.SetResult(next);
         return next;
+    }
+
+    private async Task RunGatesAsync(IScope previous, CancellationToken cancellationToken)
+    {
+        foreach (var gate in _gates)
+        {
+            await gate(previous, cancellationToken);
+        }
     }
 }
