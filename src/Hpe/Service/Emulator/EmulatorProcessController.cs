@@ -25,7 +25,7 @@ namespace Google.Hpe.Service.Emulator
             internal static EmulatorHealth FromEmulatorState(EmulatorState state) =>
                 new EmulatorHealth
                 {
-                    RunningUnhealthyStatus = state.Running?.HealthStatus,
+                    RunningUnhealthyStatus = state.IsRunningUnhealthy() ? state.Running.HealthStatus : null,
                     StoppingState = state.Stopping,
                     NotRunningState = state.NotRunning
                 };

@@ -60,7 +60,7 @@ namespace Google.Hpe.Service.Emulator
 
         private static readonly EmulatorStateFormatter LogFormatter = new();
 
-        private static bool IsFailure(HealthStatus status) =>
+        internal static bool IsFailure(HealthStatus status) =>
             status is not (HealthStatus.Unknown or HealthStatus.NotReady or HealthStatus.Healthy);
 
         /// <summary>State of the Android system user (user id 0), or null before the guest reports it.</summary>

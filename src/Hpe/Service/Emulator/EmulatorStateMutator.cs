@@ -167,10 +167,11 @@ public class EmulatorStateMutator
     private bool UpdateRunningState(KiwiEmulatorState srcState, EmulatorState state)
     {
         var stateChanged = false;
-        // Only stateChanged if there is a state transition, if HealthStatus has changed from NotReady, or if Suspended has changed.
+        // Only stateChanged if there is a state transition, if HealthStatus has changed from NotReady or to a
+        // failure, or if Suspended has changed.
         if (state.IsStarting()
-            || (state.Running?.HealthStatus == HealthStatus.NotReady
-                && state.Running.HealthStatus != srcState.Running.HealthStatus)
+            || ((state.Running?.HealthStatus == HealthStatus.NotReady || EmulatorState.IsFailure(srcState.Running.HealthStatus))
+                && state.Running?.HealthStatus != srcState.Running.HealthStatus)
             || state.Running?.Suspended != srcState.Running.Suspended)
         {
             if (!state.IsRunning())

@@ -1253,6 +1253,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                     
                     state.Running = new Running
                     {
+                        HealthStatus = HealthStatus.NotReady,
                         StartedTimestampMs =
                             DateTimeOffset.Now.ToUnixTimeMilliseconds(),
                         LaunchConfig = new LaunchConfiguration

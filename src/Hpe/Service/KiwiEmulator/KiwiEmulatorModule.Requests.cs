@@ -579,13 +579,20 @@ namespace Google.Hpe.Service.KiwiEmulator
             _kiwiEmulatorState.Mutate(state =>
             {
                 wasConnected = state.Guest == KiwiEmulatorState.Types.ConnectionStatus.Connected;
-                if (state.Guest == status && Equals(state.PcsState, pcsCommState.PcsState))
+                bool booted = connected && state.IsRunning() && state.Running.SessionInfo is
+                    { Result: EmulatorSessionInfo.Types.EmulatorLaunchResult.Unknown };
+                if (state.Guest == status && !booted && Equals(state.PcsState, pcsCommState.PcsState))
                 {
                     return false;
                 }
 
                 state.Guest = status;
                 state.PcsState = pcsCommState.PcsState;
+                if (booted)
+                {
+                    RecordBoot(state.Running.SessionInfo);
+                }
+
                 return true;
             });
 
@@ -600,6 +607,25 @@ namespace Google.Hpe.Service.KiwiEmulator
             {
                 _pcsSystemHealthReporter.Stop();
             }
+        }
+
+        /// <summary>
+        /// The guest's first connection while running ends the launch: it succeeded, its timings close and it
+        /// is recorded.
+        /// </summary>
+        private void RecordBoot(EmulatorSessionInfo sessionInfo)
+        {
+            sessionInfo.Result = EmulatorSessionInfo.Types.EmulatorLaunchResult.Success;
+            if (_kiwiEmulator?.DurationTimer is { } durationTimer)
+            {
+                durationTimer.SetDurationLength(sessionInfo.TotalLaunchDuration);
+                durationTimer.SetDurationLength(sessionInfo.LaunchTiming.TotalDuration);
+                durationTimer.SetDurationLength(sessionInfo.LaunchTiming.PcsConnectionDuration);
+            }
+
+            _recorderLogger.LogInstantEventWithMetric(BattlestarEventCode.EmulatorLaunched,
+                sessionInfo.TotalLaunchDuration.LengthMs,
+                new RecordDetails { EmulatorLaunchDetails = sessionInfo.ConvertToEmulatorLaunchDetails() });
         }
 
         /// <summary>
@@ -634,6 +660,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                     if (becomesHealthy)
                     {
                         state.Running.HealthStatus = HealthStatus.Healthy;
+                        _kiwiEmulator?.DurationTimer?.SetDurationLength(state.Running.SessionInfo.LaunchTiming.KiwiVmConnectionDuration);
                     }
 
                     return true;
