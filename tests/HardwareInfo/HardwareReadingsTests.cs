@@ -53,7 +53,7 @@ public sealed class HardwareReadingsTests
         Assert.Equal(GraphicsApiType.Graphene, GraphicsApiType.Direct3D11);
         Assert.Equal(GraphicsApiType.Vulkan, GraphicsApiType.GraphicsApiTypeAngleGuest);
         Assert.Equal(GraphicsApiType.Nexus, GraphicsApiType.GraphicsApiVkNexus);
-        Assert.Equal(GraphicsApiType.Nexus, GraphicsApiType.Hardware);
+        Assert.Equal(GraphicsApiType.Vulkan, GraphicsApiType.Hardware);
 
         Assert.False(GraphicsApiType.Graphene.HostUsesVulkan());
         Assert.True(GraphicsApiType.Vulkan.HostUsesVulkan());

@@ -111,7 +111,7 @@ namespace Google.Hpe.Service.KiwiEmulator.GpuControl
 
             _gpuControlCommState.Mutate(state =>
             {
-                state.Connected = new GpuControlCommState.Types.Connected();
+                state.GuestDaemonConnected = new GpuControlCommState.Types.GuestDaemonConnected();
                 return true;
             });
         }
