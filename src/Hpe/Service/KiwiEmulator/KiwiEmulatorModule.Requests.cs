@@ -285,8 +285,33 @@ namespace Google.Hpe.Service.KiwiEmulator
 #pragma warning restore CS0618
         }
 
-        public Task<bool> SetGuestVsyncAsync(SetGuestVsyncRequest request) =>
-            SendVmAsync(IpcMethods.SetGuestVsyncRequest, request);
+        /// <summary>
+        /// Sets the guest's vsync period; once the VM has it, the running state shows the refresh rate it gives.
+        /// </summary>
+        public async Task<bool> SetGuestVsyncAsync(SetGuestVsyncRequest request)
+        {
+            if (!await SendVmAsync(IpcMethods.SetGuestVsyncRequest, request))
+            {
+                return false;
+            }
+
+            if (request.VsyncPeriodNs > 0)
+            {
+                var refreshRate = (int)Math.Round(1e9 / request.VsyncPeriodNs);
+                _kiwiEmulatorState.Mutate(state =>
+                {
+                    if (!state.IsRunning() || state.Running.RefreshRate == refreshRate)
+                    {
+                        return false;
+                    }
+
+                    state.Running.RefreshRate = refreshRate;
+                    return true;
+                });
+            }
+
+            return true;
+        }
 
         public Task<bool> ShowOverlaySubpageAsync(ShowOverlaySubpageRequest request) =>
             SendVmAsync(IpcMethods.ShowOverlaySubpage, request);
