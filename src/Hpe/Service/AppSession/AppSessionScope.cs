@@ -357,8 +357,8 @@ namespace Google.Hpe.Service.AppSession
         }
 
         /// <summary>
-        /// While the game runs, an emulator that stops for a reason other than a normal exit has
-        /// crashed under the game: that is reported and ends the session.
+        /// While the game runs, an emulator that stops for an unhealthy reason has crashed under the game: that is
+        /// reported and ends the session.
         /// </summary>
         private async Task WatchForEmulatorCrashAsync(CancellationToken cancellationToken)
         {
@@ -372,8 +372,7 @@ namespace Google.Hpe.Service.AppSession
                         continue;
                     }
 
-                    if (AppSessionMappingUtils.ConvertEmulatorStoppingReason(stopping.StoppingReason) ==
-                        GameEndedReasonWrapper.Types.GameEndedReason.Crashed)
+                    if (KiwiEmulator.ProtoExtensions.IsUnhealthyStoppingReason(stopping.StoppingReason))
                     {
                         _log.Warn($"emulator crashed while {PackageName} was running: {stopping.StoppingReason}");
                         EmulatorCrashDuringGameplayDetected?.Invoke(this,
