@@ -38,6 +38,17 @@ internal static class InteractionFailureReasonConverter
             case EmulatorRequestResult.Types.Failure.Types.Reason.AccountDrmpValidationFailed:
                 return InteractionFailureReason.DrmValidationFailed;
 
+            // The data wipe failures, paired as the emulator's stopping reasons and the data wipe fix pair them.
+            case EmulatorRequestResult.Types.Failure.Types.Reason.CorruptStateFoldersDetected:
+                return InteractionFailureReason.OverlayfsModificationDetected;
+
+            case EmulatorRequestResult.Types.Failure.Types.Reason.InstallDataWipeRequired:
+            case EmulatorRequestResult.Types.Failure.Types.Reason.DataWipeRequired:
+                return InteractionFailureReason.VmWriteFailure;
+
+            case EmulatorRequestResult.Types.Failure.Types.Reason.UpdateIncompatible:
+                return InteractionFailureReason.VmExecFailure;
+
             default:
                 return InteractionFailureReason.GameLaunchGenericFailureReason;
         }
