@@ -88,7 +88,7 @@ public class AppSessionTests
     }
 
     /// <summary>Hands every session the one surface, in a scope that lives within the test's root.</summary>
-    private sealed class SurfacesCreator : ScopeHosted, IEmulatorSurfacesCreator
+    internal sealed class SurfacesCreator : ScopeHosted, IEmulatorSurfacesCreator
     {
         private readonly IEmulatorSurfaceController _surface;
 
