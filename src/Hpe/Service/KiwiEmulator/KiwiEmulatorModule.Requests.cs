@@ -685,7 +685,8 @@ namespace Google.Hpe.Service.KiwiEmulator
                     if (becomesHealthy)
                     {
                         state.Running.HealthStatus = HealthStatus.Healthy;
-                        _kiwiEmulator?.DurationTimer?.SetDurationLength(state.Running.SessionInfo.LaunchTiming.KiwiVmConnectionDuration);
+                        _kiwiEmulator?.DurationTimer?.SetDurationLength(
+                            state.Running.SessionInfo.LaunchTiming.KiwiVmConnectionDuration);
                     }
 
                     return true;
