@@ -116,6 +116,32 @@ public class HostStandIn : DispatchProxy
             // As for a program that no installer put in place: the program's file version, of unknown type.
             return FileVersionInfo.GetVersionInfo(typeof(BssServiceProvider).Assembly.Location).FileVersion + " Unknown";
         }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ProductName))
+        {
+            // The production variant's name, as the start gives it.
+            return "Play Games";
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.VersionCode))
+        {
+            // The version of a program that no installer put in place: the program's file version.
+            return FileVersionInfo.GetVersionInfo(typeof(BssServiceProvider).Assembly.Location).FileVersion;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.CrashpadHandlerExePath))
+        {
+            // The crash handler of the install, which is not there.
+            return Path.Combine((string)Invoke(typeof(IBattlestarEnvironment).GetProperty(nameof(IBattlestarEnvironment.VendorRootDir))!.GetMethod, null)!,
+                "crashpad_handler.exe");
+        }
+        if (targetMethod?.Name == nameof(ICrashReportConfigProvider.GetGlobalAttachments))
+        {
+            // No log files to attach to crash reports.
+            return new List<string>();
+        }
+        if (targetMethod?.Name == nameof(ICrashReportConfigProvider.GetGlobalAnnotations))
+        {
+            // WMI can't be read here: no annotations of the machine.
+            return new Dictionary<string, string>();
+        }
         if (targetMethod?.Name == "get_" + nameof(IAvailableDiskSpaceMonitor.CurrentAvailableDiskSpaceLevel))
         {
             // The test machine's disk is not measured: its level is unknown, as before the first reading.

@@ -46,7 +46,7 @@ public class CrashUploaderModule : Module<Runnable>, ICrashUploaderModule
     public const string CrashSearchUrl =
         "http://crash.example/browse?q=product_name+IN+%28%27Battlestar%27%2C+%27Battlestar_Sensitive%27%29+";
 
-    private const string CrashUploadUrl = "https://crash-reports.example/cr/report";
+    private static string CrashUploadUrl => Properties.Settings.Default.CrashUploadUrl;
     private const string CrashServerUrl = "http://crash.example";
     private const string UploadIdKey = "upload_id";
     internal const int MaxCrashesPerThrottleWindow = 50;

@@ -2,8 +2,8 @@ namespace Google.Hpe.Service.Properties;
 
 /// <summary>
 /// The service's own settings: log and client file names, install and driver folders relative to
-/// the service, and the start-up switches. Nothing writes them, so each is a read-only property
-/// holding its default.
+/// the service, the start-up switches and the addresses of the sign-in page and the crash upload. Nothing writes
+/// them but the tests, so each is a read-only property holding its default, except those addresses.
 /// </summary>
 public sealed class Settings
 {
@@ -55,4 +55,18 @@ public sealed class Settings
 
     /// <summary>How long a connection to a guest service may take to open.</summary>
     public TimeSpan PcsConnectionTimeout { get; } = TimeSpan.FromMinutes(2);
+
+    /// <summary>
+    /// The sign-in page (the OAuth authorization endpoint) the browser is sent to. The environment variable
+    /// HPE_SIGN_IN_PAGE_URL points it elsewhere, such as at the remote servers' stand-in on this machine.
+    /// </summary>
+    public string SignInPageUrl { get; set; } =
+        Environment.GetEnvironmentVariable("HPE_SIGN_IN_PAGE_URL") ?? "https://accounts.google.com/o/oauth2/auth";
+
+    /// <summary>
+    /// Where crash reports and traces are posted. The environment variable HPE_CRASH_UPLOAD_URL points it elsewhere,
+    /// such as at the remote servers' stand-in on this machine.
+    /// </summary>
+    public string CrashUploadUrl { get; set; } =
+        Environment.GetEnvironmentVariable("HPE_CRASH_UPLOAD_URL") ?? "https://crash-reports.example/cr/report";
 }

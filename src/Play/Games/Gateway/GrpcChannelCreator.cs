@@ -28,7 +28,10 @@ namespace Google.Play.Games.Gateway
             IReadOnlyDictionary<string, byte[]> extensions,
             string apiKey)
         {
-            var channel = GrpcChannel.ForAddress(ToAddress(endpoint));
+            var address = ToAddress(endpoint);
+            // The account's token travels also without TLS, as to the remote servers' stand-in on this machine.
+            var channel = GrpcChannel.ForAddress(address,
+                new GrpcChannelOptions { UnsafeUseInsecureChannelCallCredentials = address.Scheme == Uri.UriSchemeHttp });
             return channel.Intercept(metadata => AddHeaders(metadata, locale, accountToken, extensions, apiKey));
         }
 

@@ -295,7 +295,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                 _defaultAccessTokenScopes.Scopes).Union(new[] { FlexibleApiAuthScope }).ToArray();
 
             var authUrl = string.Format(
-                "https://accounts.google.com/o/oauth2/auth?response_type=code&prompt=consent&access_type=offline" +
+                Properties.Settings.Default.SignInPageUrl + "?response_type=code&prompt=consent&access_type=offline" +
                 "&client_id=CLIENT_ID_PLACEHOLDER.apps.googleusercontent.com" +
                 "&device_type=windows" +
                 "&device_id={0}" + "&scope={1}" + "&redirect_uri={2}" +
@@ -393,7 +393,7 @@ namespace Google.Hpe.Service.Accounts.Auth
             const string TLS_HANDSHAKE_BYTE = "\x16";
             // This is checked before HTTP parsing, because a TLS handshake would otherwise only
             // show up as a malformed request.
-            if (message.StartsWith(TLS_HANDSHAKE_BYTE))
+            if (message.StartsWith(TLS_HANDSHAKE_BYTE, StringComparison.Ordinal))
             {
                 return new LoginResult(LoginResultType.Error, ErrorCodes.FstOAuthReceivedHttps);
             }

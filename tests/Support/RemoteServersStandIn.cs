@@ -1,0 +1,106 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Xunit;
+
+namespace Google.Hpe.Service.Tests.Support;
+
+/// <summary>
+/// The remote servers' stand-in (stubs/RemoteServers, built with the tests) run on free localhost ports with a fresh
+/// store folder, and a flags overrides file that points the program's gateway and OAuth flags at it.
+/// </summary>
+public sealed class RemoteServersStandIn : IDisposable
+{
+    private readonly Process _process;
+
+    public RemoteServersStandIn()
+    {
+        int httpPort = FreePort(), grpcPort = FreePort();
+        HttpBaseUrl = $"http://localhost:{httpPort}";
+        Store = Directory.CreateTempSubdirectory().FullName;
+        var configuration = typeof(RemoteServersStandIn).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "RemoteServers")))
+            root = root.Parent!;
+        var server = Path.Combine(root.FullName, "stubs", "RemoteServers", "bin", configuration, "net10.0", "RemoteServers.dll");
+        _process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { server, "--http-port", $"{httpPort}", "--grpc-port", $"{grpcPort}", "--store", Store },
+            RedirectStandardOutput = true,
+        })!;
+        // It says where it listens once it is up.
+        Assert.StartsWith("Remote servers stand-in", _process.StandardOutput.ReadLine());
+        _process.StandardOutput.ReadToEndAsync();
+
+        FlagsOverridePath = Path.Combine(Store, "flags.json");
+        File.WriteAllText(FlagsOverridePath, $$"""
+            {
+              "authFeature": { "tokenExchangeUrl": "{{HttpBaseUrl}}/token", "revokeTokenUrl": "{{HttpBaseUrl}}/revoke",
+                               "signinSuccessUrl": "{{HttpBaseUrl}}/auth/signin/success" },
+              "gatewayFeature": { "serverEndpoint": "http://localhost:{{grpcPort}}" },
+              "sidebarFeature": { "enableReportButton": true }
+            }
+            """);
+        Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = HttpBaseUrl + "/o/oauth2/auth";
+        Google.Hpe.Service.Properties.Settings.Default.CrashUploadUrl = HttpBaseUrl + "/cr/report";
+    }
+
+    public string HttpBaseUrl { get; }
+
+    /// <summary>The folder where the stand-in keeps uploads.</summary>
+    public string Store { get; }
+
+    /// <summary>The program's <c>/flagsoverride</c> argument for it.</summary>
+    public string FlagsOverrideArg => $"/flagsoverride={FlagsOverridePath}";
+
+    private string FlagsOverridePath { get; }
+
+    /// <summary>The files the stand-in keeps of one kind (feedback, crash-reports...).</summary>
+    public string[] Kept(string kind) =>
+        Directory.Exists(Path.Combine(Store, kind)) ? Directory.GetFiles(Path.Combine(Store, kind)) : Array.Empty<string>();
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+/// <summary>
+/// The tests that reach the remote servers' stand-in. They run one at a time after the parallel tests, since they run the
+/// program's stages, which are process-wide.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class RemoteServersCollection : ICollectionFixture<RemoteServersStandIn>
+{
+    public const string Name = "Remote servers";
+}
+
+/// <summary>The program's stages as its start runs them (in the background), and the values of its scopes.</summary>
+public static class RunningProgram
+{
+    /// <summary>Activates the stages up to <see cref="Google.Hpe.Scoping.BssStages.Runnable"/>, as the stage manager does.</summary>
+    public static void Run()
+    {
+        var stages = new Google.Hpe.Scoping.ProgramStagesController();
+        stages.Activate<Google.Hpe.Scoping.BssStages.GooglePlayGames>();
+        stages.Activate<Google.Hpe.Scoping.BssStages.Runnable>();
+    }
+
+    /// <summary>The value of <paramref name="scoped"/> once it is active.</summary>
+    public static async Task<T> ActiveAsync<T>(Google.Hpe.Scoping.Scoped<T> scoped)
+    {
+        await scoped.WaitForActivationAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        return scoped.GetValue();
+    }
+}
