@@ -66,7 +66,8 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
 
     public override Task<UploadFeedbackResponse> UploadFeedback(UploadFeedbackRequest request, ServerCallContext context)
     {
-        _store.Keep("feedback", ".pb", request.ToByteArray());
+        // Kept under the account that sent it, or as anonymous feedback.
+        _store.Keep(Path.Combine("feedback", FindAccount(context) ?? "anonymous"), ".pb", request.ToByteArray());
         return Task.FromResult(new UploadFeedbackResponse());
     }
 
@@ -151,12 +152,14 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
             : throw new RpcException(new Status(StatusCode.NotFound, "no key backed up for this PC"));
 
     /// <summary>The account of the call's bearer token.</summary>
-    private string Account(ServerCallContext context)
+    private string Account(ServerCallContext context) =>
+        FindAccount(context) ?? throw new RpcException(new Status(StatusCode.Unauthenticated, "no valid access token"));
+
+    private string? FindAccount(ServerCallContext context)
     {
         var authorization = context.RequestHeaders.GetValue("authorization");
         const string bearer = "Bearer ";
-        return _oauth.FindAccount(authorization?.StartsWith(bearer, StringComparison.Ordinal) == true ? authorization[bearer.Length..] : null)
-            ?? throw new RpcException(new Status(StatusCode.Unauthenticated, "no valid access token"));
+        return _oauth.FindAccount(authorization?.StartsWith(bearer, StringComparison.Ordinal) == true ? authorization[bearer.Length..] : null);
     }
 
     /// <summary>The PC id of the client context header.</summary>

@@ -4,7 +4,7 @@ using System.IO.Compression;
 
 namespace Google.Hpe.Stubs.RemoteServers;
 
-/// <summary>Keeps uploads as files: feedback under feedback/, crash and trace reports under crash-reports/.</summary>
+/// <summary>Keeps uploads as files: feedback under feedback/(account or anonymous)/, crash and trace reports under crash-reports/.</summary>
 public sealed class Store
 {
     private readonly string _folder;

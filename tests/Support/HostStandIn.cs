@@ -51,10 +51,16 @@ public class HostStandIn : DispatchProxy
         // The Windows display language; the test machine's may be the invariant culture, which has no region.
         services.RemoveAll<ICultureProvider>();
         services.AddSingleton<ICultureProvider>(new EnglishUsCulture());
+        services.RemoveAll<Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory>();
+        services.AddSingleton(provider => new Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory(
+            provider.GetRequiredService<IDataStore>(), provider.GetRequiredService<IByteEncryptionManager>()));
+        services.RemoveAll<Google.Play.Games.Service.Encryption.IEncryptionKeyManager>();
+        services.AddSingleton<Google.Play.Games.Service.Encryption.IEncryptionKeyManager>(provider =>
+            new KeyedEncryptionKeyManager(provider.GetRequiredService<IByteEncryptionManager>()));
         services.RemoveAll<IAndroidUsersStorageFactory>();
         services.AddSingleton<IAndroidUsersStorageFactory>(provider =>
             new KeyedAndroidUsersStorageFactory(new AndroidUsersStorage.Factory(provider.GetRequiredService<IDataStore>()),
-                encryption));
+                provider.GetRequiredService<IByteEncryptionManager>()));
     }
 
     private sealed class EnglishUsCulture : ICultureProvider
@@ -115,6 +121,16 @@ public class HostStandIn : DispatchProxy
         {
             // As for a program that no installer put in place: the program's file version, of unknown type.
             return FileVersionInfo.GetVersionInfo(typeof(BssServiceProvider).Assembly.Location).FileVersion + " Unknown";
+        }
+        if (targetMethod?.Name == nameof(ISystemEventsListener.IsNetworkAvailable))
+        {
+            // The network the tests reach is this machine's, where the servers' stand-in runs.
+            return true;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.OmahaChannel))
+        {
+            // As the environment derives it for a program with no updater registration.
+            return Google.Play.Games.ReleaseInfo.OmahaChannelConverter.ComputeOmahaChannel(string.Empty, string.Empty, false);
         }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ProductName))
         {

@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Google.Hpe.Scoping;
+using Google.Hpe.Service.Accounts;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.Support;
@@ -39,7 +41,8 @@ public sealed class RemoteServersStandIn : IDisposable
               "authFeature": { "tokenExchangeUrl": "{{HttpBaseUrl}}/token", "revokeTokenUrl": "{{HttpBaseUrl}}/revoke",
                                "signinSuccessUrl": "{{HttpBaseUrl}}/auth/signin/success" },
               "gatewayFeature": { "serverEndpoint": "http://localhost:{{grpcPort}}" },
-              "sidebarFeature": { "enableReportButton": true }
+              "sidebarFeature": { "enableReportButton": true },
+              "secureEnvFeature": { "enableSecureEnvKey": true, "enableSecureEnvKeyRemoteBackup": true }
             }
             """);
         Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = HttpBaseUrl + "/o/oauth2/auth";
@@ -55,6 +58,29 @@ public sealed class RemoteServersStandIn : IDisposable
     public string FlagsOverrideArg => $"/flagsoverride={FlagsOverridePath}";
 
     private string FlagsOverridePath { get; }
+
+    /// <summary>
+    /// Signs in as the program does when the user adds an account, with this test as the browser: the sign-in page
+    /// redirects to the program's listener, which sends it on to the page it lands on (returned).
+    /// </summary>
+    public async Task<(Scoped<IAccountController> Account, Uri Landed)> SignInAsync(IAccountsModule accounts)
+    {
+        await accounts.AccountsState.GetCurrentStateAsync(default).WaitAsync(TimeSpan.FromSeconds(30));
+        var account = accounts.StartAddAccountFlow(out var signInPage);
+        using var browser = new HttpClient();
+        var landed = await browser.GetAsync(signInPage);
+        return (account, landed.RequestMessage!.RequestUri!);
+    }
+
+    /// <summary>Signs in, then the user accepts the terms (onboarding) and the account is the foreground one.</summary>
+    public async Task<IAccountController> SignInAsForegroundAsync(IAccountsModule accounts)
+    {
+        var account = await RunningProgram.ActiveAsync((await SignInAsync(accounts)).Account);
+        account.SetOnboarded();
+        account.SetAsForeground();
+        await RunningProgram.ActiveAsync(account.GetAuthenticatedScope());
+        return account;
+    }
 
     /// <summary>The files the stand-in keeps of one kind (feedback, crash-reports...).</summary>
     public string[] Kept(string kind) =>
