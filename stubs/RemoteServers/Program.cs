@@ -6,6 +6,8 @@
 //
 //   dotnet run --project stubs/RemoteServers [-- --http-port 47100 --grpc-port 47101 --store <folder>]
 //
+// The store folder is RemoteServersStore in the temporary folder unless --store names another.
+//
 // The HTTP endpoints listen on http://localhost:<http-port>, the gateway (HTTP/2 without TLS) on localhost:<grpc-port>.
 using Google.Hpe.Stubs.RemoteServers;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -18,7 +20,7 @@ string Option(string name, string fallback)
 
 var httpPort = int.Parse(Option("--http-port", "47100"));
 var grpcPort = int.Parse(Option("--grpc-port", "47101"));
-var store = Path.GetFullPath(Option("--store", "RemoteServersStore"));
+var store = Path.GetFullPath(Option("--store", Path.Combine(Path.GetTempPath(), "RemoteServersStore")));
 Directory.CreateDirectory(store);
 
 var builder = WebApplication.CreateBuilder();
