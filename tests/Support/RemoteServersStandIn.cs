@@ -42,7 +42,7 @@ public sealed class RemoteServersStandIn : IDisposable
                                "signinSuccessUrl": "{{HttpBaseUrl}}/auth/signin/success" },
               "gatewayFeature": { "serverEndpoint": "http://localhost:{{grpcPort}}" },
               "sidebarFeature": { "enableReportButton": true },
-              "secureEnvFeature": { "enableSecureEnvKey": true, "enableSecureEnvKeyRemoteBackup": true }
+              "secureEnvFeature": { "enableSecureEnvKeyRemoteBackup": true }
             }
             """);
         Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = HttpBaseUrl + "/o/oauth2/auth";
