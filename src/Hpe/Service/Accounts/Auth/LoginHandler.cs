@@ -295,7 +295,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                 _defaultAccessTokenScopes.Scopes).Union(new[] { FlexibleApiAuthScope }).ToArray();
 
             var authUrl = string.Format(
-                "https://accounts.google.com/o/oauth2/auth?response_type=code&prompt=consent&access_type=offline" +
+                Properties.Settings.Default.SignInPageUrl + "?response_type=code&prompt=consent&access_type=offline" +
                 "&client_id=CLIENT_ID_PLACEHOLDER.apps.googleusercontent.com" +
                 "&device_type=windows" +
                 "&device_id={0}" + "&scope={1}" + "&redirect_uri={2}" +
