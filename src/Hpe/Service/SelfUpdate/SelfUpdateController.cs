@@ -235,7 +235,7 @@ namespace Google.Hpe.Service.SelfUpdate
                     _log.Info($"Emulator installer is busy. Deferring manual update check");
                     return;
                 }
-                if (eimState.StageCase is not EmulatorInstallerState.StageOneofCase.Ready)
+                if (eimState.StageCase is not EmulatorInstallerState.StageOneofCase.Installed)
                 {
                     _log.Info($"Emulator not installed. Manually updating via emulator installer");
                     _emulatorInstallerModule.HandleUserInstallRequest(userRequestingRelaunch: false);
@@ -811,7 +811,7 @@ namespace Google.Hpe.Service.SelfUpdate
                                 if (s.ModuleState == ModuleState.Updating)
                                     s.ModuleState = ModuleState.Idle;
 
-                                s.OmahaUpdateStatus = eimState.StageCase == EmulatorInstallerState.StageOneofCase.Ready
+                                s.OmahaUpdateStatus = eimState.StageCase == EmulatorInstallerState.StageOneofCase.Installed
                                     ? OmahaUpdateStatus.InstallComplete
                                     : OmahaUpdateStatus.Unspecified;
 

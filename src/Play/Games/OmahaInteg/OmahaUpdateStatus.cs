@@ -2,7 +2,8 @@ namespace Google.Play.Games.OmahaInteg;
 
 /// <summary>
 /// Where an Omaha update check or update stands. The "Status" names are the updater's own states,
-/// as shown to the user; the short names are the stages the program drives through.
+/// as shown to the user; the short names are the stages the program drives through. Where a short name and an
+/// updater state are one state they are one value (the status text reads the updater's names).
 /// </summary>
 public enum OmahaUpdateStatus
 {
@@ -15,11 +16,11 @@ public enum OmahaUpdateStatus
     /// <summary>The check found a newer version.</summary>
     UpdateAvailable,
 
-    /// <summary>An update has been asked for and has not started.</summary>
-    Pending,
+    /// <summary>An update is available and has not started: the same state as UpdateAvailable.</summary>
+    Pending = UpdateAvailable,
 
     /// <summary>The update's package is being downloaded.</summary>
-    Downloading,
+    Downloading = UpdateAvailable + 1,
 
     /// <summary>The update's installer runs.</summary>
     Installing,
@@ -36,24 +37,24 @@ public enum OmahaUpdateStatus
     /// <summary>The check or update failed; the state carries the error code.</summary>
     Error,
 
-    StatusUnknown,
-    StatusIdle,
-    StatusChecking,
-    StatusUpdateAvailable,
-    StatusNoUpdate,
+    StatusUnknown = Unspecified,
+    StatusIdle = Error + 1,
+    StatusChecking = CheckingForUpdate,
+    StatusUpdateAvailable = UpdateAvailable,
+    StatusNoUpdate = StatusIdle + 1,
     StatusStartingDownload,
     StatusDownloadInitializing,
-    StatusDownloading,
-    StatusWaitingToRetryDownload,
+    StatusDownloading = Downloading,
+    StatusWaitingToRetryDownload = StatusDownloadInitializing + 1,
     StatusDownloaded,
     StatusWaitingToInstall,
     StatusPreparingForInstall,
     StatusStartingInstall,
-    StatusInstalling,
-    StatusWaitingForInstall,
+    StatusInstalling = Installing,
+    StatusWaitingForInstall = StatusStartingInstall + 1,
     StatusUpdateCheckPaused,
-    StatusError,
+    StatusError = Error,
 
     /// <summary>An older updater that can't serve the request.</summary>
-    StatusError_LegacyOmaha,
+    StatusError_LegacyOmaha = StatusUpdateCheckPaused + 1,
 }

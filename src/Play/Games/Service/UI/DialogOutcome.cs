@@ -11,18 +11,18 @@ public enum DialogOutcome
     /// <summary>The primary button was chosen.</summary>
     Primary,
 
-    /// <summary>The primary button was chosen and it closed the dialog.</summary>
-    PrimaryClose,
+    /// <summary>The primary button was chosen and it closed the dialog: the same answer as Primary.</summary>
+    PrimaryClose = Primary,
 
     /// <summary>The secondary button was chosen.</summary>
-    Secondary,
+    Secondary = Primary + 1,
 
     /// <summary>The secondary button was chosen and it closed the dialog.</summary>
     SecondaryClose,
 
-    /// <summary>The first of a dialog's own buttons was chosen.</summary>
-    Button1,
+    /// <summary>The first of a dialog's own buttons, its primary action, was chosen.</summary>
+    Button1 = Primary,
 
-    /// <summary>The second of a dialog's own buttons was chosen.</summary>
-    Button2,
+    /// <summary>The second of a dialog's own buttons, its secondary action, was chosen.</summary>
+    Button2 = Secondary,
 }
