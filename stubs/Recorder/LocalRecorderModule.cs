@@ -1,3 +1,5 @@
+// Stand-in for the maker's recorder library and the metrics server it uploads events to, which can't be had
+// here: each event is written as a line of the log instead of being uploaded; nothing leaves this machine.
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
