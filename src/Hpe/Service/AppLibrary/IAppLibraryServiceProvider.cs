@@ -38,7 +38,7 @@ namespace Google.Hpe.Service.AppLibrary
     [Singleton(typeof(ISingleLibraryAppController.IFactory), typeof(SingleLibraryAppScope.Factory))]
     [Singleton(typeof(IGameLibraryController.IFactory), typeof(AndroidGameLibrary.Factory))]
     [Singleton(typeof(IGameLibraryController.IPcGameLibraryFactory), typeof(PcGameLibrary.Factory))]
-    [Singleton(typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.ISessionTokenResolver.IFactory), typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.UnavailableSessionTokenResolver.Factory))]
+    [Singleton(typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.ISessionTokenResolver.IFactory), typeof(Google.Play.Games.Service.PcGameLibrary.Api.Session.LocalSessionTokenResolver.Factory))]
     [Singleton(typeof(Metrics.IAppLibraryRecorderWrapper.IFactory), typeof(Metrics.AppLibraryRecorderWrapper.Factory))]
     [Singleton(typeof(IAcquisitionResolver), typeof(AcquisitionResolver))]
     [Singleton(typeof(IPcGameWaypointPublisher), typeof(PcGameWaypointPublisher))]

@@ -10,7 +10,7 @@ namespace Google.Play.Games.Service.GoogleDesktopServices;
 /// manager, answered by the stand-ins for the absent host program.
 /// </summary>
 [ServiceProviderModule]
-[Singleton(typeof(IGdsPcIdModule), typeof(NoGdsPcIdModule))]
+[Singleton(typeof(IGdsPcIdModule), typeof(LocalGdsPcIdModule))]
 [Singleton(typeof(IGdsBillingController), typeof(UnavailableGdsBillingController))]
 [Singleton(typeof(IGdsPackageManagerController), typeof(LocalGdsPackageManagerController))]
 [Singleton(typeof(SimpleExecutableProcessWrapper.Factory))]

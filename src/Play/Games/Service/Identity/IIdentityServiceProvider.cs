@@ -10,7 +10,7 @@ namespace Google.Play.Games.Service.Identity;
 /// <see cref="Runnable"/> stage.
 /// </summary>
 [ServiceProviderModule]
-[Singleton(typeof(IIdentityModule), typeof(UnavailableIdentityModule))]
+[Singleton(typeof(IIdentityModule), typeof(LocalIdentityModule))]
 [Transient(typeof(IEagerService<Runnable>), typeof(SelfStartingEagerService<Runnable, IIdentityModule>))]
 public interface IIdentityServiceProvider
 {

@@ -1,7 +1,8 @@
 // Stand-in for the session token service (the sign-in server that issues the token a PC game or its
-// installer is started with), which can't be had here. Every request answers with no token and
-// LaunchFailure, the answer the callers handle: the installer is started without a token and the
-// failure is logged.
+// installer is started with), which can't be had here. Each request answers a new random token with
+// Success, so the installer is started with it (--g_session_token); nothing checks the token.
+using System;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
@@ -9,18 +10,19 @@ using Google.Hpe.Service.Accounts;
 namespace Google.Play.Games.Service.PcGameLibrary.Api.Session;
 
 /// <summary>
-/// An <see cref="ISessionTokenResolver"/> whose token service is unavailable; it lives in the account's scope.
+/// An <see cref="ISessionTokenResolver"/> that issues its own tokens; it lives in the account's scope.
 /// </summary>
-public sealed class UnavailableSessionTokenResolver : ScopeHosted, ISessionTokenResolver
+public sealed class LocalSessionTokenResolver : ScopeHosted, ISessionTokenResolver
 {
-    private UnavailableSessionTokenResolver(IScope accountScope)
+    private LocalSessionTokenResolver(IScope accountScope)
         : base(accountScope)
     {
     }
 
     /// <inheritdoc />
     public Task<SessionTokenResponse> GetSessionTokenAsync() =>
-        Task.FromResult(new SessionTokenResponse(string.Empty, LaunchGameResult.LaunchFailure));
+        Task.FromResult(new SessionTokenResponse(Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
+            LaunchGameResult.Success));
 
     /// <summary>Creates resolvers bound to the account's scope.</summary>
     public sealed class Factory : ISessionTokenResolver.IFactory
@@ -28,6 +30,6 @@ public sealed class UnavailableSessionTokenResolver : ScopeHosted, ISessionToken
         /// <inheritdoc />
         public ISessionTokenResolver Create(
             Scoped<IAccountController> accountScope, string packageName, SessionTokenSource source) =>
-            new UnavailableSessionTokenResolver(accountScope);
+            new LocalSessionTokenResolver(accountScope);
     }
 }
