@@ -41,7 +41,10 @@ public class SelfUpdateStatusTests
         public Task<int> EnableAutoUpdateAsync(bool enabled, CancellationToken cancellationToken) => Task.FromResult(0);
     }
 
-    /// <summary>An install the updater manages (it has an app id), with nothing staged; the rest as the host stand-in.</summary>
+    /// <summary>
+    /// An install the updater manages (it has an app id), not side by side, with nothing staged; the rest as the host
+    /// stand-in.
+    /// </summary>
     public class UpdaterManagedInstall : DispatchProxy
     {
         private readonly IBattlestarEnvironment _host = HostStandIn.Of<IBattlestarEnvironment>();
@@ -52,6 +55,7 @@ public class SelfUpdateStatusTests
             nameof(IBattlestarEnvironment.GetCurrentVariant) => InstallVariant.PublicGa,
             nameof(IBattlestarEnvironment.GetStagedVersion) => "",
             nameof(IBattlestarEnvironment.GetCurrentApValue) => null,
+            "get_" + nameof(IBattlestarEnvironment.IsInstalledInSxsuMode) => false,
             _ => targetMethod!.Invoke(_host, args),
         };
     }
