@@ -1,8 +1,12 @@
 using System.Runtime.CompilerServices;
+using Google.Hpe.Service.AppSession;
+using Google.Hpe.Service.Feedback;
 using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.SelfAuditing;
 using Google.Hpe.Service.Tests.Support;
 using Google.Play.Games.Service.UI;
 using Google.Play.Games.Service.Util;
+using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -51,6 +55,29 @@ public class BssServiceProviderTests
             var all = (IEnumerable<object>)typeof(BssServiceProvider).GetMethod(nameof(BssServiceProvider.GetService))!
                 .MakeGenericMethod(typeof(IEnumerable<>).MakeGenericType(serviceType)).Invoke(provider, null)!;
             Assert.Equal(provider.Services.Count(d => d.ServiceType == serviceType), all.Count(i => i != null));
+        }
+    }
+
+    [Fact]
+    public async Task HoldsTheEditionsOwnPartsStartedByTheirStages()
+    {
+        await using var provider = Create();
+        var visible = provider.GetService<IEnumerable<IEagerService<Google.Hpe.Scoping.BssStages.Visible>>>().ToList();
+        var feedback = (FeedbackViewModelProperties.Factory)provider.GetService<IFeedbackViewModelPropertiesFactory>();
+
+        if (BuildTimeConstants.IsDevEmulator)
+        {
+            Assert.IsType<DeveloperSelfAuditModule>(provider.GetService<IDeveloperSelfAuditModule>());
+            Assert.IsType<DevAppMonitorModule>(provider.GetService<IDevAppMonitorModule>());
+            Assert.Contains(visible, s => s is SelfStartingEagerService<Google.Hpe.Scoping.BssStages.Visible, IDeveloperSelfAuditModule>);
+            Assert.Contains(visible, s => s is SelfStartingEagerService<Google.Hpe.Scoping.BssStages.Visible, IDevAppMonitorModule>);
+            Assert.Equal(FeedbackSource.Gpgs, feedback.FeedbackSource);
+        }
+        else
+        {
+            Assert.IsType<NoOpSelfAuditModule>(provider.GetService<IDeveloperSelfAuditModule>());
+            Assert.False(provider.IsService(typeof(IDevAppMonitorModule)));
+            Assert.Equal(FeedbackSource.StaticPage, feedback.FeedbackSource);
         }
     }
 }

@@ -89,6 +89,8 @@ namespace Google.Hpe.Service
     [Import(typeof(Instances.IInstancesServiceProvider))]
     [Import(typeof(KiwiEmulator.FileTransfer.IFileTransferServiceProvider))]
     [Import(typeof(Feedback.IProdFeedbackModuleProvider))]
+    [Import(typeof(Feedback.IDevFeedbackModuleProvider))]
+    [Import(typeof(SelfAuditing.ISelfAuditingServiceProvider))]
     [Import(typeof(KiwiEmulator.IKiwiEmulatorServiceProvider))]
     [Import(typeof(KiwiEmulator.DataWipeFix.IDataWipeFixServiceProvider))]
     [Import(typeof(GuestEvents.IGuestEventsServiceProvider))]
@@ -100,6 +102,15 @@ namespace Google.Hpe.Service
     {
         private readonly JabModuleReader _modules;
         private readonly ServiceProvider _provider;
+
+        /// <summary>
+        /// The modules of the edition this build is not (<see cref="BuildTimeConstants.IsDevEmulator"/>): left out.
+        /// </summary>
+        private static readonly Type[] _otherEditionModules = BuildTimeConstants.IsDevEmulator
+            ? new[] { typeof(Feedback.IProdFeedbackModuleProvider), typeof(TrayIcon.ITrayIconServiceProvider.ProdEdition),
+                typeof(SelfAuditing.ISelfAuditingServiceProvider.ProdEdition) }
+            : new[] { typeof(Feedback.IDevFeedbackModuleProvider), typeof(TrayIcon.ITrayIconServiceProvider.DevEdition),
+                typeof(SelfAuditing.ISelfAuditingServiceProvider.DevEdition), typeof(AppSession.IAppSessionServiceProvider.DevEdition) };
 
         public BssServiceProvider(params object[] instances)
             : this(Array.Empty<Type>(), _ => { }, instances)
@@ -120,7 +131,7 @@ namespace Google.Hpe.Service
                     services.AddSingleton(type, instance);
                 }
             }
-            _modules = new JabModuleReader(services, leftOutModules).Read(typeof(BssServiceProvider));
+            _modules = new JabModuleReader(services, leftOutModules.Concat(_otherEditionModules)).Read(typeof(BssServiceProvider));
             replace(services);
             Services = services.ToList();
             _provider = services.BuildServiceProvider();

@@ -9,8 +9,13 @@ internal static class BuildTimeConstants {
   internal const bool IsEngLocal = false;
   internal const bool IsInternalBuild = false;
   internal const bool IsNexus = false;
-  // The developer emulator is a build of its own; this one is the production program.
+  // The developer emulator is a build of its own: the build property DevEmulator=true makes it; the default is the
+  // production program.
+#if DEV_EMULATOR
+  internal const bool IsDevEmulator = true;
+#else
   internal const bool IsDevEmulator = false;
+#endif
   internal const string ApplicationSuffix = "";
   internal static readonly string FlatHomeDir;
 }

@@ -16,7 +16,18 @@ namespace Google.Hpe.Service.AppSession
     [Singleton(typeof(GameplayCrashModule))]
     [Transient(typeof(IEagerService<EmulatorCompatible>), typeof(SelfStartingEagerService<EmulatorCompatible, GameplayCrashModule>))]
     [Transient(typeof(IEagerService<Visible>), typeof(SelfStartingEagerService<Visible, IAppSessionModule>))]
+    [Import(typeof(DevEdition))]
     public interface IAppSessionServiceProvider
     {
+        /// <summary>
+        /// The developer edition's app monitor, which starts with the <see cref="Visible"/> stage: left out of the
+        /// consumer edition's container.
+        /// </summary>
+        [ServiceProviderModule]
+        [Singleton(typeof(IDevAppMonitorModule), typeof(DevAppMonitorModule))]
+        [Transient(typeof(IEagerService<Visible>), typeof(SelfStartingEagerService<Visible, IDevAppMonitorModule>))]
+        public static class DevEdition
+        {
+        }
     }
 }

@@ -8,12 +8,13 @@ using Jab;
 namespace Google.Hpe.Service.TrayIcon
 {
     /// <summary>
-    /// The consumer edition's tray icon, started with the Visible stage, and the debug windows and settings
-    /// dialogs its menu opens. WPF objects: imported by <see cref="IWpfServiceProvider"/>.
+    /// The tray icon of the edition built (the consumer's, or the developer edition's), started with the Visible stage,
+    /// and the debug windows and settings dialogs its menu opens. WPF objects: imported by <see cref="IWpfServiceProvider"/>.
     /// </summary>
     [ServiceProviderModule]
     [Import(typeof(EagerServiceRegistrations))]
-    [Singleton(typeof(ITrayIconModule), typeof(TrayIconModule))]
+    [Import(typeof(ProdEdition))]
+    [Import(typeof(DevEdition))]
     [Singleton(typeof(IGdsDebugWindowModule), typeof(GdsDebugWindowModule))]
     [Singleton(typeof(PageFileControlUiModel))]
     [Singleton(typeof(FootprintControlsSettingsUiModel))]
@@ -21,6 +22,20 @@ namespace Google.Hpe.Service.TrayIcon
     [Singleton(typeof(PartnerTracking.IPartnerTrackingModule), typeof(PartnerTracking.PartnerTrackingModule))]
     public interface ITrayIconServiceProvider
     {
+        /// <summary>The consumer edition's tray, left out of the developer edition's container.</summary>
+        [ServiceProviderModule]
+        [Singleton(typeof(ITrayIconModule), typeof(TrayIconModule))]
+        public static class ProdEdition
+        {
+        }
+
+        /// <summary>The developer edition's tray, left out of the consumer edition's container.</summary>
+        [ServiceProviderModule]
+        [Singleton(typeof(ITrayIconModule), typeof(DevTrayIconModule))]
+        public static class DevEdition
+        {
+        }
+
         [ServiceProviderModule]
         [Transient(typeof(IEagerService<Visible>), Factory = nameof(TrayIconModuleAsEagerService))]
         public static class EagerServiceRegistrations
