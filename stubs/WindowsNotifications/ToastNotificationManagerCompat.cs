@@ -1,8 +1,11 @@
 // Stand-in for ToastNotificationManagerCompat of Microsoft.Toolkit.Uwp.Notifications: the package's own
 // class calls the WinRT notification platform, whose projection can't be used here (built for a newer
 // .NET). Declared in the package's namespace, this class is used in place of the package's one. Toasts go
-// to an in-memory history; nothing activates a toast, so OnActivated is never raised here.
+// to an in-memory history. A click reaches the app as Windows starts it for one: the process is started with
+// -ToastActivated and the click's arguments after it, and OnActivated is raised with those arguments once, for
+// the first handler that subscribes.
 using System.Linq;
+using System.Threading;
 using Windows.UI.Notifications;
 
 namespace Microsoft.Toolkit.Uwp.Notifications;
@@ -15,10 +18,33 @@ public static class ToastNotificationManagerCompat
     /// <summary>The command line argument Windows starts the app with when a toast is clicked.</summary>
     private const string ToastActivatedLaunchArg = "-ToastActivated";
 
-    /// <summary>Raised when the user clicks one of the app's toasts.</summary>
-#pragma warning disable CS0067 // Nothing clicks a toast here.
-    public static event OnActivated? OnActivated;
-#pragma warning restore CS0067
+    private static OnActivated? _onActivated;
+    private static int _launchActivationDelivered;
+
+    /// <summary>The command line Windows started this process with.</summary>
+    internal static Func<string[]> CommandLineArgs { get; set; } = Environment.GetCommandLineArgs;
+
+    /// <summary>
+    /// Raised when the user clicks one of the app's toasts. When the process was started for a click, the first
+    /// handler gets that click as it subscribes.
+    /// </summary>
+    public static event OnActivated? OnActivated
+    {
+        add
+        {
+            _onActivated += value;
+            var args = CommandLineArgs();
+            var index = Array.IndexOf(args, ToastActivatedLaunchArg);
+            if (index >= 0 && Interlocked.Exchange(ref _launchActivationDelivered, 1) == 0)
+            {
+                value?.Invoke(new ToastNotificationActivatedEventArgsCompat
+                {
+                    Argument = string.Join(" ", args.Skip(index + 1)),
+                });
+            }
+        }
+        remove => _onActivated -= value;
+    }
 
     /// <summary>The toasts the app has shown and not yet removed.</summary>
     public static ToastNotificationHistoryCompat History { get; } = new();
@@ -27,7 +53,7 @@ public static class ToastNotificationManagerCompat
 
     /// <summary>True when Windows started this process for a click on a toast.</summary>
     public static bool WasCurrentProcessToastActivated() =>
-        Environment.GetCommandLineArgs().Contains(ToastActivatedLaunchArg);
+        CommandLineArgs().Contains(ToastActivatedLaunchArg);
 
     /// <summary>Removes every toast the app has shown.</summary>
     public static void Uninstall() => History.Clear();
