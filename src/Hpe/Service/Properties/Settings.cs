@@ -41,6 +41,12 @@ public sealed class Settings
     /// <summary>The folder holding the drivers, relative to the working directory.</summary>
     public string DriverDir { get; } = @"..\drivers";
 
+    /// <summary>
+    /// The folder the updater's stand-in takes its packages from ({variant}\{version}\); empty when there is none.
+    /// The environment variable HPE_LOCAL_UPDATE_FOLDER names it.
+    /// </summary>
+    public string LocalUpdateFolder { get; set; } = Environment.GetEnvironmentVariable("HPE_LOCAL_UPDATE_FOLDER") ?? "";
+
     /// <summary>A culture name that overrides the system UI language; empty keeps the system's.</summary>
     public string OverrideLocale { get; } = "";
 

@@ -6,7 +6,7 @@ namespace Google.Play.Games.Service.OmahaUpdate;
 /// The Omaha update service (the stand-in for the updater host program).
 /// </summary>
 [ServiceProviderModule]
-[Singleton(typeof(IOmahaUpdateService), typeof(UnavailableOmahaUpdateService))]
+[Singleton(typeof(IOmahaUpdateService), typeof(LocalOmahaUpdateService))]
 public interface IOmahaUpdateServiceProvider
 {
 }
