@@ -19,8 +19,11 @@ public sealed class Settings
     /// <summary>The crash reporter's log file, inside the log directory.</summary>
     public string CrashReportLogFileName { get; } = "CrashReport.log";
 
-    /// <summary>The client executable; its folder holds the client's other files.</summary>
-    public string ClientExecutable { get; } = @"Client\Client.exe";
+    /// <summary>
+    /// The client executable; its folder holds the client's other files. Read when the first client starts; tests
+    /// point it at the client's stand-in built beside them.
+    /// </summary>
+    public string ClientExecutable { get; set; } = @"Client\Client.exe";
 
     /// <summary>
     /// The client's command line. The placeholders are filled in by the client process wrapper.
