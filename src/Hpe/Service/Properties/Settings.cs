@@ -19,8 +19,11 @@ public sealed class Settings
     /// <summary>The crash reporter's log file, inside the log directory.</summary>
     public string CrashReportLogFileName { get; } = "CrashReport.log";
 
-    /// <summary>The client executable; its folder holds the client's other files.</summary>
-    public string ClientExecutable { get; } = @"Client\Client.exe";
+    /// <summary>
+    /// The client executable; its folder holds the client's other files. Read when the first client starts; tests
+    /// point it at the client's stand-in built beside them.
+    /// </summary>
+    public string ClientExecutable { get; set; } = @"Client\Client.exe";
 
     /// <summary>
     /// The client's command line. The placeholders are filled in by the client process wrapper.
@@ -40,6 +43,12 @@ public sealed class Settings
 
     /// <summary>The folder holding the drivers, relative to the working directory.</summary>
     public string DriverDir { get; } = @"..\drivers";
+
+    /// <summary>
+    /// The folder the updater's stand-in takes its packages from ({variant}\{version}\); empty when there is none.
+    /// The environment variable HPE_LOCAL_UPDATE_FOLDER names it.
+    /// </summary>
+    public string LocalUpdateFolder { get; set; } = Environment.GetEnvironmentVariable("HPE_LOCAL_UPDATE_FOLDER") ?? "";
 
     /// <summary>A culture name that overrides the system UI language; empty keeps the system's.</summary>
     public string OverrideLocale { get; } = "";
