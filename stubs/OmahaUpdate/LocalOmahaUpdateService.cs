@@ -5,7 +5,8 @@
 // A check reports the newest version there for the variant asked (no update when there is none, or when that
 // version was already installed through it); an update of a version found there reports its download (the
 // package's size) and install, then records the variant as staged where the program reads it (the StagedVariant
-// value of the program's registry key) and completes. With no folder, or no package of the version asked, a
+// value of the program's key under HKEY_LOCAL_MACHINE, which takes the rights the updater, a system service, has)
+// and completes. With no folder, or no package of the version asked, a
 // command ends as with an unreachable updater: one Error frame with exit code NetworkError. Turning automatic
 // updates on or off succeeds. No update is ever under way outside a call.
 using System;
