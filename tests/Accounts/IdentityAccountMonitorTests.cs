@@ -38,7 +38,7 @@ public sealed class IdentityAccountMonitorTests : IDisposable
             account.SplitControl(a => a.IdentityId, new EncryptedAccount.Types.IdentityId()), "player@example.com",
             account.AllChangesOfAsync(a => a.RefreshToken));
         new AccountHost().Adopt(monitor);
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
 
         // The id the account scope's AccountId waits for (the purchases' account id).
         var accountId = "";

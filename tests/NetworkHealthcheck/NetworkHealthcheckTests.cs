@@ -26,7 +26,7 @@ public sealed class NetworkHealthcheckTests : IDisposable
         await using var provider = BssServiceProviderTests.Create(
             null, LaunchArgs.FlagsOverridePathFlag + "=" + _overridesPath);
         var module = provider.GetService<INetworkHealthcheckModule>();
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
         await module.Controller.WaitForActivationAsync().WaitAsync(TimeSpan.FromSeconds(30));
         var controller = module.Controller.GetValue();
         Assert.Equal(PcsSystemHealthReport.Types.Connectivity.Unspecified,

@@ -285,8 +285,33 @@ namespace Google.Hpe.Service.KiwiEmulator
 #pragma warning restore CS0618
         }
 
-        public Task<bool> SetGuestVsyncAsync(SetGuestVsyncRequest request) =>
-            SendVmAsync(IpcMethods.SetGuestVsyncRequest, request);
+        /// <summary>
+        /// Sets the guest's vsync period; once the VM has it, the running state shows the refresh rate it gives.
+        /// </summary>
+        public async Task<bool> SetGuestVsyncAsync(SetGuestVsyncRequest request)
+        {
+            if (!await SendVmAsync(IpcMethods.SetGuestVsyncRequest, request))
+            {
+                return false;
+            }
+
+            if (request.VsyncPeriodNs > 0)
+            {
+                var refreshRate = (int)Math.Round(1e9 / request.VsyncPeriodNs);
+                _kiwiEmulatorState.Mutate(state =>
+                {
+                    if (!state.IsRunning() || state.Running.RefreshRate == refreshRate)
+                    {
+                        return false;
+                    }
+
+                    state.Running.RefreshRate = refreshRate;
+                    return true;
+                });
+            }
+
+            return true;
+        }
 
         public Task<bool> ShowOverlaySubpageAsync(ShowOverlaySubpageRequest request) =>
             SendVmAsync(IpcMethods.ShowOverlaySubpage, request);
@@ -579,13 +604,20 @@ namespace Google.Hpe.Service.KiwiEmulator
             _kiwiEmulatorState.Mutate(state =>
             {
                 wasConnected = state.Guest == KiwiEmulatorState.Types.ConnectionStatus.Connected;
-                if (state.Guest == status && Equals(state.PcsState, pcsCommState.PcsState))
+                bool booted = connected && state.IsRunning() && state.Running.SessionInfo is
+                    { Result: EmulatorSessionInfo.Types.EmulatorLaunchResult.Unknown };
+                if (state.Guest == status && !booted && Equals(state.PcsState, pcsCommState.PcsState))
                 {
                     return false;
                 }
 
                 state.Guest = status;
                 state.PcsState = pcsCommState.PcsState;
+                if (booted)
+                {
+                    RecordBoot(state.Running.SessionInfo);
+                }
+
                 return true;
             });
 
@@ -600,6 +632,25 @@ namespace Google.Hpe.Service.KiwiEmulator
             {
                 _pcsSystemHealthReporter.Stop();
             }
+        }
+
+        /// <summary>
+        /// The guest's first connection while running ends the launch: it succeeded, its timings close and it
+        /// is recorded.
+        /// </summary>
+        private void RecordBoot(EmulatorSessionInfo sessionInfo)
+        {
+            sessionInfo.Result = EmulatorSessionInfo.Types.EmulatorLaunchResult.Success;
+            if (_kiwiEmulator?.DurationTimer is { } durationTimer)
+            {
+                durationTimer.SetDurationLength(sessionInfo.TotalLaunchDuration);
+                durationTimer.SetDurationLength(sessionInfo.LaunchTiming.TotalDuration);
+                durationTimer.SetDurationLength(sessionInfo.LaunchTiming.PcsConnectionDuration);
+            }
+
+            _recorderLogger.LogInstantEventWithMetric(BattlestarEventCode.EmulatorLaunched,
+                sessionInfo.TotalLaunchDuration.LengthMs,
+                new RecordDetails { EmulatorLaunchDetails = sessionInfo.ConvertToEmulatorLaunchDetails() });
         }
 
         /// <summary>
@@ -634,6 +685,8 @@ namespace Google.Hpe.Service.KiwiEmulator
                     if (becomesHealthy)
                     {
                         state.Running.HealthStatus = HealthStatus.Healthy;
+                        _kiwiEmulator?.DurationTimer?.SetDurationLength(
+                            state.Running.SessionInfo.LaunchTiming.KiwiVmConnectionDuration);
                     }
 
                     return true;
