@@ -2,7 +2,6 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Accounts.Identity;
-using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
 using Google.Play.Games.Metrics;
@@ -14,12 +13,8 @@ using EncryptedAccount = Google.Hpe.Service.Accounts.PersistedAccountsState.Type
 namespace Google.Hpe.Service.Tests.Accounts;
 
 [Collection(ProgramStages.Name)]
-public sealed class IdentityAccountMonitorTests : IDisposable
+public sealed class IdentityAccountMonitorTests
 {
-    private readonly string _overridesPath = Path.GetTempFileName();
-
-    public void Dispose() => File.Delete(_overridesPath);
-
     /// <summary>Hosts the account's monitor, as the account scope does.</summary>
     private sealed class AccountHost : Module<Runnable>
     {
@@ -28,9 +23,8 @@ public sealed class IdentityAccountMonitorTests : IDisposable
     [Fact]
     public async Task ASignedInAccountIsAddedToTheAccountsManagerAndKeepsTheIdItIsGiven()
     {
-        File.WriteAllText(_overridesPath, """{"googleDesktopServicesFeature": {"enableAccountsSync": true}}""");
-        await using var provider = BssServiceProviderTests.Create(
-            null, LaunchArgs.FlagsOverridePathFlag + "=" + _overridesPath);
+        // The served flags turn the accounts sync on.
+        await using var provider = BssServiceProviderTests.Create();
         var account = new MutableProtoObservable<EncryptedAccount>(
             new EncryptedAccount { Email = "player@example.com", RefreshToken = "refresh-1" });
         // As the account scope hands its identity id and refresh tokens to the monitor.
