@@ -58,7 +58,7 @@ public sealed class SignInTests
 
         // A browser that speaks TLS to the plain listener starts its handshake with a 0x16 record.
         var retryUrl = Location(await SendToRedirectUriAsync(authUrl, new byte[] { 0x16, 3, 1, 0, 5, 1, 0, 0, 1, 3 }));
-        Assert.StartsWith("https://accounts.google.com/o/oauth2/auth?", retryUrl);
+        Assert.StartsWith(Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl + "?", retryUrl);
         Assert.Empty(http.Requests);
 
         var state = HttpUtility.ParseQueryString(new Uri(retryUrl).Query)["state"];
