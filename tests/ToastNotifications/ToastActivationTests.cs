@@ -26,7 +26,7 @@ public class ToastActivationTests
         // protected through Windows (DPAPI) and so can't be made here.
             var client = CallRecorder.Of<IClientModule>();
             await using var provider = BssServiceProviderTests.Create(s => s.AddSingleton(client), commandLine);
-            ProgramStages.Activate();
+            await ProgramStages.ActivateAllAsync();
 
             provider.GetService<ICommandDispatcher>()
                 .DispatchCommand(provider.GetService<LaunchArgs>(), provider.GetService<IStageManager>());
