@@ -49,7 +49,7 @@ public class GraphicsStackOverrideTests
         }, LaunchArgs.FlagsOverridePathFlag + "=" + overrides);
         var runtimeSettings = provider.GetService<IRuntimeSettingsModule>();
         var systemSettings = provider.GetService<ISystemSettingsModule>();
-        ProgramStages.Activate();
+        await ProgramStages.ActivateAllAsync();
 
         // The tray's "Graphics Stack Override" item stores the choice; the next emulator launch's graphics setting
         // (GraphicsSettingsAdapter, whose RAM reading needs Windows) picks the stack from it.
