@@ -105,14 +105,20 @@ public sealed class AccountRequestTests
         var activeInstance = root.Adopt(provider.GetService<IActiveInstanceClientControllerFactory>().Create(
             first.GetAuthenticatedScope(), (IClientProcessInvalidationHelper)client, service,
             provider.GetService<ILibraryStatePublisher.IFactory>().Create(state.ForegroundInstanceId, flags, service)));
-        await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
-        var answered = new TaskCompletionSource<EmptyResponse>();
-        clientProcess.Request(IpcMethods.SwitchInstance, new SwitchInstanceRequest { InstanceId = second.Id },
-            answered.SetResult);
         service.StartHandshake();
         clientProcess.StartHandshake();
+        await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
+        // The controller takes requests just after it is active; one that comes sooner is answered as unknown, with no
+        // response: the client asks again.
+        var answered = new TaskCompletionSource<EmptyResponse>();
+        for (var i = 0; i < 100 && !answered.Task.IsCompleted; i++)
+        {
+            clientProcess.Request(IpcMethods.SwitchInstance, new SwitchInstanceRequest { InstanceId = second.Id },
+                response => answered.TrySetResult(response));
+            await Task.WhenAny(answered.Task, Task.Delay(300));
+        }
 
-        await answered.Task.WaitAsync(Timeout);
+        Assert.True(answered.Task.IsCompleted);
         Assert.True(await instances.ObservableState.WaitUntil(s => second.Equals(s.ForegroundInstanceId), Timeout));
         Assert.True(await accounts.AccountsState.WaitUntil(s => s.ForegroundAccountEmail == "second@example.com", Timeout));
     }

@@ -52,12 +52,15 @@ public class HostStandIn : DispatchProxy
         services.RemoveAll<ICultureProvider>();
         services.AddSingleton<ICultureProvider>(new EnglishUsCulture());
         services.RemoveAll<Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory>();
-        services.AddSingleton(provider =>
-            new Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory(provider.GetRequiredService<IDataStore>(), encryption));
+        services.AddSingleton(provider => new Google.Hpe.Service.Accounts.Storage.AuthStorage.Factory(
+            provider.GetRequiredService<IDataStore>(), provider.GetRequiredService<IByteEncryptionManager>()));
+        services.RemoveAll<Google.Play.Games.Service.Encryption.IEncryptionKeyManager>();
+        services.AddSingleton<Google.Play.Games.Service.Encryption.IEncryptionKeyManager>(provider =>
+            new KeyedEncryptionKeyManager(provider.GetRequiredService<IByteEncryptionManager>()));
         services.RemoveAll<IAndroidUsersStorageFactory>();
         services.AddSingleton<IAndroidUsersStorageFactory>(provider =>
             new KeyedAndroidUsersStorageFactory(new AndroidUsersStorage.Factory(provider.GetRequiredService<IDataStore>()),
-                encryption));
+                provider.GetRequiredService<IByteEncryptionManager>()));
     }
 
     private sealed class EnglishUsCulture : ICultureProvider
@@ -120,10 +123,51 @@ public class HostStandIn : DispatchProxy
             // As for a program that no installer put in place: the program's file version, of unknown type.
             return FileVersionInfo.GetVersionInfo(typeof(BssServiceProvider).Assembly.Location).FileVersion + " Unknown";
         }
+        if (targetMethod?.Name == nameof(ISystemEventsListener.IsNetworkAvailable))
+        {
+            // The network the tests reach is this machine's, where the servers' stand-in runs.
+            return true;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.OmahaChannel))
+        {
+            // As the environment derives it for a program with no updater registration.
+            return Google.Play.Games.ReleaseInfo.OmahaChannelConverter.ComputeOmahaChannel(string.Empty, string.Empty, false);
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ProductName))
+        {
+            // The production variant's name, as the start gives it.
+            return "Play Games";
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.VersionCode))
+        {
+            // The version of a program that no installer put in place: the program's file version.
+            return FileVersionInfo.GetVersionInfo(typeof(BssServiceProvider).Assembly.Location).FileVersion;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.CrashpadHandlerExePath))
+        {
+            // The crash handler of the install, which is not there.
+            return Path.Combine((string)Invoke(typeof(IBattlestarEnvironment).GetProperty(nameof(IBattlestarEnvironment.VendorRootDir))!.GetMethod, null)!,
+                "crashpad_handler.exe");
+        }
+        if (targetMethod?.Name == nameof(ICrashReportConfigProvider.GetGlobalAttachments))
+        {
+            // No log files to attach to crash reports.
+            return new List<string>();
+        }
+        if (targetMethod?.Name == nameof(ICrashReportConfigProvider.GetGlobalAnnotations))
+        {
+            // WMI can't be read here: no annotations of the machine.
+            return new Dictionary<string, string>();
+        }
         if (targetMethod?.Name == "get_" + nameof(IAvailableDiskSpaceMonitor.CurrentAvailableDiskSpaceLevel))
         {
             // The test machine's disk is not measured: its level is unknown, as before the first reading.
             return AvailableDiskSpaceLevel.Unknown;
+        }
+        if (targetMethod?.Name == nameof(ICrashReportConfigProvider.GetGlobalAnnotations))
+        {
+            // The crash annotations read from the machine: none on a test machine.
+            return new Dictionary<string, string>();
         }
         throw new PlatformNotSupportedException($"{targetMethod?.DeclaringType}.{targetMethod?.Name} is host-facing");
     }

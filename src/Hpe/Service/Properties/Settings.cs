@@ -2,8 +2,8 @@ namespace Google.Hpe.Service.Properties;
 
 /// <summary>
 /// The service's own settings: log and client file names, install and driver folders relative to
-/// the service, and the start-up switches. Nothing writes them, so each is a read-only property
-/// holding its default.
+/// the service, the start-up switches and the addresses of the sign-in page and the crash upload. Nothing writes
+/// them but the tests, so each is a read-only property holding its default, except those addresses.
 /// </summary>
 public sealed class Settings
 {
@@ -19,8 +19,11 @@ public sealed class Settings
     /// <summary>The crash reporter's log file, inside the log directory.</summary>
     public string CrashReportLogFileName { get; } = "CrashReport.log";
 
-    /// <summary>The client executable; its folder holds the client's other files.</summary>
-    public string ClientExecutable { get; } = @"Client\Client.exe";
+    /// <summary>
+    /// The client executable; its folder holds the client's other files. Read when the first client starts; tests
+    /// point it at the client's stand-in built beside them.
+    /// </summary>
+    public string ClientExecutable { get; set; } = @"Client\Client.exe";
 
     /// <summary>
     /// The client's command line. The placeholders are filled in by the client process wrapper.
@@ -41,6 +44,12 @@ public sealed class Settings
     /// <summary>The folder holding the drivers, relative to the working directory.</summary>
     public string DriverDir { get; } = @"..\drivers";
 
+    /// <summary>
+    /// The folder the updater's stand-in takes its packages from ({variant}\{version}\); empty when there is none.
+    /// The environment variable HPE_LOCAL_UPDATE_FOLDER names it.
+    /// </summary>
+    public string LocalUpdateFolder { get; set; } = Environment.GetEnvironmentVariable("HPE_LOCAL_UPDATE_FOLDER") ?? "";
+
     /// <summary>A culture name that overrides the system UI language; empty keeps the system's.</summary>
     public string OverrideLocale { get; } = "";
 
@@ -55,4 +64,18 @@ public sealed class Settings
 
     /// <summary>How long a connection to a guest service may take to open.</summary>
     public TimeSpan PcsConnectionTimeout { get; } = TimeSpan.FromMinutes(2);
+
+    /// <summary>
+    /// The sign-in page (the OAuth authorization endpoint) the browser is sent to. The environment variable
+    /// HPE_SIGN_IN_PAGE_URL points it elsewhere, such as at the remote servers' stand-in on this machine.
+    /// </summary>
+    public string SignInPageUrl { get; set; } =
+        Environment.GetEnvironmentVariable("HPE_SIGN_IN_PAGE_URL") ?? "https://accounts.google.com/o/oauth2/auth";
+
+    /// <summary>
+    /// Where crash reports and traces are posted. The environment variable HPE_CRASH_UPLOAD_URL points it elsewhere,
+    /// such as at the remote servers' stand-in on this machine.
+    /// </summary>
+    public string CrashUploadUrl { get; set; } =
+        Environment.GetEnvironmentVariable("HPE_CRASH_UPLOAD_URL") ?? "https://crash-reports.example/cr/report";
 }
