@@ -98,10 +98,15 @@ public static class Retriever
 
     /// <summary>
     /// Whether hardware-accelerated GPU scheduling is on (HKLM\...\GraphicsDrivers HwSchMode); off when not set or
-    /// unreadable.
+    /// unreadable, as where there is no registry.
     /// </summary>
     public static bool GetHwGpuSchedulerEnabled()
     {
+        if (!System.OperatingSystem.IsWindows())
+        {
+            return false;
+        }
+
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(GraphicsDriversKeyPath);

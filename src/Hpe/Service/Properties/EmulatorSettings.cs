@@ -13,8 +13,11 @@ public sealed class EmulatorSettings
     /// <summary>The one instance the code reads.</summary>
     public static EmulatorSettings Default { get; } = new();
 
-    /// <summary>The emulator executable.</summary>
-    public string EmulatorExecutable { get; } = @"..\emulator\emulator.exe";
+    /// <summary>
+    /// The emulator executable. Set to another program (the emulator VM stand-in, stubs/EmulatorVm) to launch that
+    /// in its place.
+    /// </summary>
+    public string EmulatorExecutable { get; set; } = @"..\emulator\emulator.exe";
 
     /// <summary>The emulator's sub-command that boots the machine.</summary>
     public string EmulatorSubcommand { get; } = "run";
@@ -22,8 +25,12 @@ public sealed class EmulatorSettings
     /// <summary>Arguments put before the sub-command; empty adds none.</summary>
     public string EmulatorBaseArgs { get; } = "";
 
-    /// <summary>Arguments appended to the generated command line; empty adds none.</summary>
-    public string EmulatorAdditionalFlags { get; } = "";
+    /// <summary>
+    /// Arguments appended to the generated command line: the pipe of the VM channel and the guest's ports of the
+    /// Play client service pair, which the emulator connects to.
+    /// </summary>
+    public string EmulatorAdditionalFlags { get; } =
+        "--service-pipe-name={servicePipeName} --pcs-receive-port={pcsReceivePort} --pcs-send-port={pcsSendPort}";
 
     /// <summary>The GPU-check executable.</summary>
     public string GpuCheckExecutable { get; } = @"..\emulator\gpu_check.exe";

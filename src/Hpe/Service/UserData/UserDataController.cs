@@ -20,6 +20,8 @@ public sealed class UserDataController : IUserDataController
     private const string UserDataImgFileName = "userdata.img";
     private const string MetadataImgFileName = "metadata.img";
     private const string MiscImgFileName = "misc.img";
+    private const long MetadataImgSize = 16L * 1024 * 1024;
+    private const long MiscImgSize = 1024L * 1024;
 
     // FSCTL_SET_SPARSE; without it NTFS allocates the whole image at once.
     private const uint FsctlSetSparse = 0x000900C4;
@@ -80,6 +82,12 @@ public sealed class UserDataController : IUserDataController
             var size = userDataPartitionSizeBytes > 0 ? userDataPartitionSizeBytes : _module.UserDataImgSizeBytes;
             var (created, error) = await Task.Run(() => CreateImageIfMissing(rootPath, userdataImgPath, size))
                 .ConfigureAwait(false);
+            // The metadata and misc partitions the emulator's disks name beside it are made with it.
+            foreach (var (name, partitionSize) in new[] { (MetadataImgFileName, MetadataImgSize), (MiscImgFileName, MiscImgSize) })
+            {
+                error ??= (await Task.Run(() => CreateImageIfMissing(rootPath, Path.Combine(rootPath, name), partitionSize))
+                    .ConfigureAwait(false)).Error;
+            }
             var aggregateImgPath = _module.AggregateImgPath;
 
             _state.Mutate(state =>

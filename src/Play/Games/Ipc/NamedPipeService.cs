@@ -8,15 +8,20 @@ namespace Google.Play.Games.Ipc;
 /// Creates named pipes with <see cref="NamedPipeServerStream"/> and
 /// <see cref="NamedPipeClientStream"/>. The pipes this process reads and writes are asynchronous;
 /// the ones whose handles go to a child process are not, so the child can use them synchronously.
+/// Message mode exists only on Windows; elsewhere (where .NET pipes are Unix domain sockets) the message pipes
+/// are made in byte mode, which the size-prefixed frames read alike.
 /// </summary>
 public sealed class NamedPipeService : INamedPipeService
 {
+    private static readonly PipeTransmissionMode MessageMode =
+        OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
+
     public IMessageNamedPipe CreateMessageNamedPipe() =>
         CreateMessageNamedPipe($"service-ipc-{Guid.NewGuid()}");
 
     public IMessageNamedPipe CreateMessageNamedPipe(string pipeName) =>
         NamedPipe.Server(pipeName, new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
-            PipeTransmissionMode.Message, PipeOptions.Asynchronous));
+            MessageMode, PipeOptions.Asynchronous));
 
     public IByteNamedPipe CreateByteNamedPipe(string pipeName, int numberOfAllowedInstances) =>
         NamedPipe.Server(pipeName, new NamedPipeServerStream(pipeName, PipeDirection.InOut,

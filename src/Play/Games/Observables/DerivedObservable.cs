@@ -11,6 +11,8 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
     private readonly Func<object?[], T> _compute;
     private readonly bool _skipUnchanged;
     private readonly object _syncRoot = new();
+    private bool _reading;
+    private T _lastRead = default!;
 
     /// <param name="skipUnchanged">
     /// Whether a subscriber is spared a state equal to the last one it was told, as when a source
@@ -25,8 +27,17 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
 
     public override object SyncRoot => _syncRoot;
 
+    /// <summary>
+    /// Read under <see cref="SyncRoot"/>. A compute that reads this observable's own state (its previous value, as
+    /// the runtime module's client activity does) gets the last state read, not a computation of its own.
+    /// </summary>
     protected override T ReadState()
     {
+        if (_reading)
+        {
+            return _lastRead;
+        }
+
         var states = new object?[_sources.Length];
         for (var i = 0; i < _sources.Length; i++)
         {
@@ -36,7 +47,15 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
             }
         }
 
-        return _compute(states);
+        _reading = true;
+        try
+        {
+            return _lastRead = _compute(states);
+        }
+        finally
+        {
+            _reading = false;
+        }
     }
 
     public override IDisposable Subscribe(Action<T> onState)

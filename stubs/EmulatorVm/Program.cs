@@ -1,0 +1,645 @@
+// Stand-in for the Android emulator VM (the maker's VM program and its Android guest, which can't be had).
+// Started by the service with the emulator's launch arguments, it connects to the pipes the service opened
+// (GPU control, the VM channel, the guest's Play client service pair, then the optional tombstone and file
+// bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
+// what it keeps: the installed packages, the clipboard text, the audio state, the vsync period and the memory
+// size. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
+using System.Buffers.Binary;
+using System.IO.Pipes;
+using System.Text.RegularExpressions;
+using Google.Hpe.Service.V1;
+using Google.Hpe.Shared.V1;
+using Google.Protobuf;
+
+namespace EmulatorVm;
+
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        var arguments = LaunchArguments.Parse(args);
+        Log($"started with {string.Join(' ', args)}");
+        if (arguments.HostGuid == null || arguments.ServicePipeName == null)
+        {
+            Log("the launch names no host guid or service pipe; nothing to connect to");
+            return 2;
+        }
+
+        var vm = new VirtualMachine(arguments);
+        return await vm.RunAsync();
+    }
+
+    internal static void Log(string line) => Console.Error.WriteLine($"[EmulatorVm] {line}");
+}
+
+/// <summary>The parts of the launch's command line the VM reads.</summary>
+internal sealed class LaunchArguments
+{
+    public string? HostGuid { get; private set; }
+    public string? ServicePipeName { get; private set; }
+    public int PcsReceivePort { get; private set; } = 50051;
+    public int PcsSendPort { get; private set; } = 50050;
+    public string? SerialLogFile { get; private set; }
+    public ulong MemoryMb { get; private set; }
+    public int RefreshRateHz { get; private set; } = 60;
+
+    public static LaunchArguments Parse(string[] args)
+    {
+        var parsed = new LaunchArguments();
+        foreach (var arg in args)
+        {
+            var (name, value) = arg.StartsWith("--") && arg.IndexOf('=') is var at and > 2
+                ? (arg[2..at], arg[(at + 1)..]) : (arg, "");
+            switch (name)
+            {
+                case "host-guid": parsed.HostGuid = value; break;
+                case "service-pipe-name": parsed.ServicePipeName = value; break;
+                case "pcs-receive-port": parsed.PcsReceivePort = int.Parse(value); break;
+                case "pcs-send-port": parsed.PcsSendPort = int.Parse(value); break;
+                case "mem": parsed.MemoryMb = ulong.Parse(value); break;
+                case "serial" when Regex.Match(value, @"path=(""[^""]*""|[^,]*)") is { Success: true } path:
+                    parsed.SerialLogFile = path.Groups[1].Value.Trim('"');
+                    break;
+            }
+
+            if (Regex.Match(arg, @"refresh-rate=(\d+)") is { Success: true } rate)
+            {
+                parsed.RefreshRateHz = int.Parse(rate.Groups[1].Value);
+            }
+        }
+
+        return parsed;
+    }
+}
+
+/// <summary>
+/// One Datagram channel over a read stream and a write stream (one duplex pipe, or the guest's pair): each
+/// Datagram is its protobuf bytes behind a four-byte big-endian size.
+/// </summary>
+internal sealed class DatagramChannel
+{
+    private readonly string _name;
+    private readonly Stream _input;
+    private readonly Stream _output;
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
+    private int _nextRequestId;
+
+    public DatagramChannel(string name, Stream input, Stream output)
+    {
+        _name = name;
+        _input = input;
+        _output = output;
+    }
+
+    /// <summary>Sends a message of the VM's own (a state, a report or a response) as a request of its own.</summary>
+    public Task SendAsync(Action<Datagram> setBody, string? responseTo = null)
+    {
+        var datagram = new Datagram { RequestId = $"vm-{Interlocked.Increment(ref _nextRequestId)}" };
+        setBody(datagram);
+        if (responseTo != null)
+        {
+            datagram.ResponseTo = responseTo;
+        }
+
+        return WriteAsync(datagram);
+    }
+
+    /// <summary>The empty response: the request is acknowledged with nothing in it.</summary>
+    public Task AcknowledgeAsync(Datagram request) => WriteAsync(new Datagram { ResponseTo = request.RequestId });
+
+    private async Task WriteAsync(Datagram datagram)
+    {
+        var body = datagram.ToByteArray();
+        var frame = new byte[4 + body.Length];
+        BinaryPrimitives.WriteInt32BigEndian(frame, body.Length);
+        body.CopyTo(frame, 4);
+        await _writeLock.WaitAsync();
+        try
+        {
+            await _output.WriteAsync(frame);
+            await _output.FlushAsync();
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+    }
+
+    /// <summary>Reads requests until the service closes the channel.</summary>
+    public async Task ReceiveAsync(Func<Datagram, Task> handle)
+    {
+        var prefix = new byte[4];
+        while (await FillAsync(prefix))
+        {
+            var body = new byte[BinaryPrimitives.ReadInt32BigEndian(prefix)];
+            if (!await FillAsync(body))
+            {
+                break;
+            }
+
+            var datagram = Datagram.Parser.ParseFrom(body);
+            if (!string.IsNullOrEmpty(datagram.RequestId))
+            {
+                Program.Log($"{_name}: {datagram.RequestBodyCase} ({datagram.RequestId})");
+                await handle(datagram);
+            }
+        }
+
+        Program.Log($"{_name}: closed by the service");
+    }
+
+    private async Task<bool> FillAsync(byte[] buffer)
+    {
+        var offset = 0;
+        while (offset < buffer.Length)
+        {
+            int read;
+            try
+            {
+                read = await _input.ReadAsync(buffer.AsMemory(offset));
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+
+            if (read <= 0)
+            {
+                return false;
+            }
+
+            offset += read;
+        }
+
+        return true;
+    }
+}
+
+/// <summary>The VM and its guest: what they keep, and how they answer the service.</summary>
+internal sealed class VirtualMachine
+{
+    private static readonly TimeSpan _connectTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan _optionalConnectTimeout = TimeSpan.FromMilliseconds(500);
+
+    private readonly LaunchArguments _arguments;
+    private readonly TaskCompletionSource<int> _exit = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly object _mutex = new();
+    private readonly Dictionary<int, AndroidUserState> _users = new();
+    private readonly List<Stream> _openPipes = new();
+    private DatagramChannel _vm = null!;
+    private DatagramChannel _guest = null!;
+    private ulong _memoryMb;
+    private long _vsyncPeriodNs;
+    private ByteString _androidClipboard = ByteString.Empty;
+    private bool _windowVisible;
+    private readonly Dictionary<int, bool> _mutedPcmCards = new();
+
+    public VirtualMachine(LaunchArguments arguments)
+    {
+        _arguments = arguments;
+        _memoryMb = arguments.MemoryMb;
+        _vsyncPeriodNs = 1_000_000_000L / Math.Max(1, arguments.RefreshRateHz);
+        _users[0] = NewUser(0);
+    }
+
+    public async Task<int> RunAsync()
+    {
+        var guid = _arguments.HostGuid!;
+
+        // The GPU control daemon comes up first; the service asks it to suspend or resume the host GPU work.
+        var gpuControl = await ConnectAsync($"{guid}\\vsock-50100", _connectTimeout);
+        _ = ServeGpuControlAsync(gpuControl);
+
+        // The VM channel: the VM's state, then its requests.
+        var vmPipe = await ConnectAsync(_arguments.ServicePipeName!, _connectTimeout);
+        _vm = new DatagramChannel("vm", vmPipe, vmPipe);
+        await SendVmStateAsync();
+        await _vm.SendAsync(d => d.KiwiVmProcessState = new KiwiVmProcessState());
+        _ = RunChannelAsync(_vm, HandleVmRequestAsync);
+
+        // The guest boots while its Play client service connects to the service's pair of pipes.
+        var boot = BootAsync();
+        var guestReceive = await ConnectAsync($"{guid}\\vsock-{_arguments.PcsReceivePort}", _connectTimeout);
+        var guestSend = await ConnectAsync($"{guid}\\vsock-{_arguments.PcsSendPort}", _connectTimeout);
+        _guest = new DatagramChannel("guest", guestReceive, guestSend);
+        await SendGuestStateAsync();
+        _ = RunChannelAsync(_guest, HandleGuestRequestAsync);
+
+        // Channels the service opens only under some flags: held open, nothing is sent on them.
+        foreach (var port in new[] { 50201, 50202 })
+        {
+            await TryConnectAsync($"{guid}\\vsock-{port}");
+        }
+
+        await boot;
+        var exitCode = await _exit.Task;
+        Program.Log($"exiting with {exitCode}");
+        foreach (var pipe in _openPipes)
+        {
+            pipe.Dispose();
+        }
+
+        return exitCode;
+    }
+
+    private async Task<NamedPipeClientStream> ConnectAsync(string pipeName, TimeSpan timeout)
+    {
+        var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync((int)timeout.TotalMilliseconds);
+        Program.Log($"connected to {pipeName}");
+        lock (_mutex)
+        {
+            _openPipes.Add(pipe);
+        }
+
+        return pipe;
+    }
+
+    private async Task TryConnectAsync(string pipeName)
+    {
+        try
+        {
+            await ConnectAsync(pipeName, _optionalConnectTimeout);
+        }
+        catch (TimeoutException)
+        {
+            Program.Log($"no {pipeName} to connect to");
+        }
+    }
+
+    /// <summary>A channel that the service closes ends the VM, as when the service goes away.</summary>
+    private async Task RunChannelAsync(DatagramChannel channel, Func<Datagram, Task> handle)
+    {
+        try
+        {
+            await channel.ReceiveAsync(handle);
+        }
+        catch (Exception e)
+        {
+            Program.Log($"channel failed: {e}");
+        }
+
+        _exit.TrySetResult(1);
+    }
+
+    /// <summary>Each request byte (0 suspend, 1 resume) is answered with 0, success.</summary>
+    private async Task ServeGpuControlAsync(Stream pipe)
+    {
+        var request = new byte[1];
+        while (await pipe.ReadAsync(request) > 0)
+        {
+            Program.Log($"gpu control: {(request[0] == 0 ? "suspend" : "resume")}");
+            await pipe.WriteAsync(new byte[] { 0 });
+            await pipe.FlushAsync();
+        }
+    }
+
+    /// <summary>The serial console of a guest that boots: the lines the service reads its progress from.</summary>
+    private async Task BootAsync()
+    {
+        if (_arguments.SerialLogFile is not { } serialLogFile)
+        {
+            return;
+        }
+
+        string[] lines =
+        {
+            "Linux version 5.15.0-android (stand-in)",
+            "init first stage started",
+            "init: __mount(source=/dev/block/vdc,target=/data,type=ext4)=0: Success",
+            "init second stage started",
+            "starting service 'zygote'",
+            "Waiting for power button down event",
+            "starting service 'bootanim'",
+            "init: Command 'setprop sys.boot_completed=1'",
+        };
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(serialLogFile))!);
+        await using var serial = new FileStream(serialLogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+        await using var writer = new StreamWriter(serial) { AutoFlush = true };
+        foreach (var line in lines)
+        {
+            await writer.WriteLineAsync(line);
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>The VM's state: its memory, and its window (this process's id stands for the window's handle).</summary>
+    private Task SendVmStateAsync(KiwiVmState.Types.MemoryAllocationEvent? allocation = null) => _vm.SendAsync(d =>
+        d.KiwiVmState = new KiwiVmState
+        {
+            GpuDevice = "stand-in",
+            MemoryState = new KiwiVmState.Types.MemoryState { VmMemorySizeMb = _memoryMb },
+            LastMemoryAllocationEvent = allocation,
+            WindowState = new WindowState
+            {
+                Mode = WindowState.Types.Mode.Windowed,
+                Visibility = _windowVisible ? WindowState.Types.Visibility.Visible : WindowState.Types.Visibility.Hidden,
+                Hwnd = Environment.ProcessId,
+            },
+        });
+
+    private Task SendAudioStatesAsync()
+    {
+        var states = new KiwiVmAudioStates();
+        lock (_mutex)
+        {
+            foreach (var (card, muted) in _mutedPcmCards)
+            {
+                states.AudioSessionStates.Add(new AudioSessionState
+                {
+                    Initialized = new AudioSessionState.Types.Initialized(),
+                    SessionConnectionState = muted
+                        ? AudioSessionState.Types.ConnectionState.SessionStateInactive
+                        : AudioSessionState.Types.ConnectionState.SessionStateActive,
+                    ProcessId = card,
+                });
+            }
+        }
+
+        return _vm.SendAsync(d => d.KiwiVmAudioStates = states);
+    }
+
+    private async Task HandleVmRequestAsync(Datagram request)
+    {
+        switch (request.RequestBodyCase)
+        {
+            case Datagram.RequestBodyOneofCase.KiwiVmSystemHealthRequest:
+                await _vm.SendAsync(d => d.KiwiVmSystemHealthReport = new KiwiVmSystemHealthReport(), request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.SetVmMemorySizeRequest:
+                _memoryMb = request.SetVmMemorySizeRequest.VmMemorySizeMb;
+                await SendVmStateAsync(new KiwiVmState.Types.MemoryAllocationEvent
+                {
+                    AllocationResult = KiwiVmState.Types.MemoryAllocationEvent.Types.AllocationResult.Success,
+                    RequestedVmMemorySizeMb = _memoryMb,
+                });
+                break;
+            case Datagram.RequestBodyOneofCase.ShowWindowRequest:
+            case Datagram.RequestBodyOneofCase.HideWindowRequest:
+                _windowVisible = request.RequestBodyCase == Datagram.RequestBodyOneofCase.ShowWindowRequest;
+                await SendVmStateAsync();
+                break;
+            case Datagram.RequestBodyOneofCase.SetGuestVsyncRequest:
+                _vsyncPeriodNs = request.SetGuestVsyncRequest.VsyncPeriodNs;
+                Program.Log($"vsync period now {_vsyncPeriodNs} ns ({1_000_000_000.0 / _vsyncPeriodNs:0.#} Hz)");
+                await _vm.AcknowledgeAsync(request);
+                break;
+            case Datagram.RequestBodyOneofCase.SetAudioStateRequest:
+                lock (_mutex)
+                {
+                    _mutedPcmCards[request.SetAudioStateRequest.PcmCardIndex] = request.SetAudioStateRequest.IsMute;
+                }
+
+                await SendAudioStatesAsync();
+                break;
+            case Datagram.RequestBodyOneofCase.SleepVmRequest:
+                await _vm.SendAsync(d => d.SleepVmResponse = new SleepVmResponse { Success = true }, request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.SnapshotVmRequest:
+                await _vm.SendAsync(d => d.SnapshotVmResponse = new SnapshotVmResponse
+                {
+                    Success = !string.IsNullOrEmpty(request.SnapshotVmRequest.SnapshotPath),
+                }, request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.AddGuestDisplayRequest:
+                await _vm.SendAsync(d => d.AddGuestDisplayResponse = new AddGuestDisplayResponse(), request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.ForegroundingPermissionRequest:
+                await _vm.SendAsync(d => d.ForegroundingPermissionResult = new ForegroundingPermissionResult(),
+                    request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.ShutdownRequest:
+            case Datagram.RequestBodyOneofCase.KillVmRequest:
+                await _vm.AcknowledgeAsync(request);
+                _exit.TrySetResult(0);
+                break;
+            default:
+                Program.Log($"vm: {request.RequestBodyCase} is not modelled; acknowledged");
+                await _vm.AcknowledgeAsync(request);
+                break;
+        }
+    }
+
+    private static AndroidUserState NewUser(int id) => new()
+    {
+        UserId = new AndroidUserId { Id = id },
+        PhoneskyReadinessState = new PhoneskyReadinessState { DeviceId = 0x5741_4E44_0000UL + (ulong)id, RequiredPackagesRunning = true },
+        AndroidAccounts = new AndroidAccounts(),
+        AndroidInstallSessions = new AndroidInstallSessions(),
+        AndroidUninstallSessions = new AndroidUninstallSessions(),
+        Apps = new AndroidApps(),
+        Tasks = new AndroidTasks(),
+    };
+
+    private AndroidUserState User(AndroidUserId? userId)
+    {
+        var id = userId?.Id ?? 0;
+        lock (_mutex)
+        {
+            return _users.TryGetValue(id, out var user) ? user : _users[id] = NewUser(id);
+        }
+    }
+
+    private async Task SendGuestStateAsync()
+    {
+        var pcsState = new PlayClientServiceState { AndroidUsers = new AndroidUsers() };
+        List<AndroidUserState> users;
+        lock (_mutex)
+        {
+            users = _users.Values.Select(u => u.Clone()).ToList();
+        }
+
+        foreach (var user in users)
+        {
+            pcsState.AndroidUsers.AndroidUsers_.Add(new AndroidUsers.Types.AndroidUser
+            {
+                UserId = user.UserId,
+                RunningState = AndroidUsers.Types.AndroidUser.Types.RunningState.Foreground,
+                UserSerialNumber = user.UserId.Id,
+            });
+        }
+
+        await _guest.SendAsync(d => d.PcsState = pcsState);
+        foreach (var user in users)
+        {
+            await SendUserStateAsync(user);
+        }
+    }
+
+    private Task SendUserStateAsync(AndroidUserState user)
+    {
+        AndroidUserState copy;
+        lock (_mutex)
+        {
+            copy = user.Clone();
+        }
+
+        return _guest.SendAsync(d => d.UserState = copy);
+    }
+
+    private async Task HandleGuestRequestAsync(Datagram request)
+    {
+        switch (request.RequestBodyCase)
+        {
+            case Datagram.RequestBodyOneofCase.PcsSystemHealthRequest:
+                await _guest.SendAsync(d => d.PcsSystemHealthReport = new PcsSystemHealthReport(), request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.InstallGameRequest:
+            {
+                var install = request.InstallGameRequest;
+                var user = User(install.UserId);
+                lock (_mutex)
+                {
+                    if (user.Apps.InstalledApps.All(a => a.PackageName != install.PackageName))
+                    {
+                        user.Apps.InstalledApps.Add(new App
+                        {
+                            PackageName = install.PackageName,
+                            VersionCode = 1,
+                            InstalledTimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                        });
+                    }
+
+                    user.AndroidInstallSessions.InstallSessions.Add(new AndroidInstallSession
+                    {
+                        PackageName = install.PackageName,
+                        Finished = new AndroidInstallSession.Types.Finished
+                        {
+                            Result = AndroidInstallSession.Types.Finished.Types.Result.Success,
+                            TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                        },
+                    });
+                }
+
+                await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.UninstallGameRequest:
+            {
+                var uninstall = request.UninstallGameRequest;
+                var user = User(uninstall.UserId);
+                lock (_mutex)
+                {
+                    var removed = user.Apps.InstalledApps.Where(a => a.PackageName == uninstall.PackageName).ToList();
+                    removed.ForEach(a => user.Apps.InstalledApps.Remove(a));
+                    user.AndroidUninstallSessions.UninstallSessions.Add(new AndroidUninstallSession
+                    {
+                        PackageName = uninstall.PackageName,
+                        Finished = new AndroidUninstallSession.Types.Finished
+                        {
+                            Result = removed.Count > 0
+                                ? AndroidUninstallSession.Types.Finished.Types.Result.Success
+                                : AndroidUninstallSession.Types.Finished.Types.Result.PackageNotAvailable,
+                        },
+                    });
+                }
+
+                await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.LaunchGamePcsRequest:
+            {
+                var launch = request.LaunchGamePcsRequest;
+                var user = User(launch.UserId);
+                bool launched;
+                lock (_mutex)
+                {
+                    launched = user.Apps.InstalledApps.Any(a => a.PackageName == launch.PackageName);
+                    if (launched)
+                    {
+                        user.Tasks.RunningTasks.Clear();
+                        user.Tasks.RunningTasks.Add(new AndroidTasks.Types.RunningTask
+                        {
+                            PackageName = launch.PackageName,
+                            IsForeground = true,
+                        });
+                    }
+                }
+
+                Program.Log(launched ? $"launched {launch.PackageName}" : $"{launch.PackageName} is not installed");
+                await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.ExitGameRequest:
+            {
+                var user = User(request.ExitGameRequest.UserId);
+                lock (_mutex)
+                {
+                    user.Tasks.RunningTasks.Clear();
+                }
+
+                await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.ShutdownRequest:
+                // Android shuts down, and the VM with it.
+                await _guest.AcknowledgeAsync(request);
+                _exit.TrySetResult(0);
+                break;
+            case Datagram.RequestBodyOneofCase.UpdateAndroidClipboardRequest:
+                // The guest's clipboard now holds the text; Android tells the host of each change of its clipboard.
+                _androidClipboard = request.UpdateAndroidClipboardRequest.ClipboardData;
+                await _guest.SendAsync(d => d.UpdateWindowsClipboardRequest = new UpdateWindowsClipboardRequest
+                {
+                    ClipboardData = _androidClipboard,
+                }, request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.CreateAndroidUserRequest:
+            {
+                int id;
+                lock (_mutex)
+                {
+                    id = _users.Keys.Max() + 1;
+                    _users[id] = NewUser(id);
+                }
+
+                await _guest.SendAsync(d => d.CreateAndroidUserResult = new CreateAndroidUserResult
+                {
+                    UserId = new AndroidUserId { Id = id },
+                    Result = CreateAndroidUserResult.Types.Result.Success,
+                    UserCreationId = request.CreateAndroidUserRequest.UserCreationId,
+                    UserSerialNumber = id,
+                }, request.RequestId);
+                await SendGuestStateAsync();
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.RemoveAndroidUserRequest:
+            {
+                var userId = request.RemoveAndroidUserRequest.UserId;
+                lock (_mutex)
+                {
+                    _users.Remove(userId?.Id ?? -1);
+                }
+
+                await _guest.SendAsync(d => d.RemoveAndroidUserResult = new RemoveAndroidUserResult
+                {
+                    UserId = userId,
+                    Result = RemoveAndroidUserResult.Types.Result.Success,
+                }, request.RequestId);
+                await SendGuestStateAsync();
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.ClearAndroidUserRequest:
+            {
+                var userId = request.ClearAndroidUserRequest.UserId;
+                lock (_mutex)
+                {
+                    _users[userId?.Id ?? 0] = NewUser(userId?.Id ?? 0);
+                }
+
+                await _guest.SendAsync(d => d.ClearAndroidUserResult = new ClearAndroidUserResult
+                {
+                    UserId = userId,
+                    Result = ClearAndroidUserResult.Types.Result.Success,
+                    RequestId = request.ClearAndroidUserRequest.RequestId,
+                }, request.RequestId);
+                await SendUserStateAsync(User(userId));
+                break;
+            }
+            default:
+                Program.Log($"guest: {request.RequestBodyCase} is not modelled; acknowledged");
+                await _guest.AcknowledgeAsync(request);
+                break;
+        }
+    }
+}
