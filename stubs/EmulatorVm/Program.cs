@@ -192,7 +192,8 @@ internal sealed class VirtualMachine
     private long _vsyncPeriodNs;
     private ByteString _androidClipboard = ByteString.Empty;
     private bool _windowVisible;
-    private readonly Dictionary<int, bool> _mutedPcmCards = new();
+    private const int PcmCardCount = 4;
+    private readonly bool[] _mutedPcmCards = new bool[PcmCardCount];
 
     public VirtualMachine(LaunchArguments arguments)
     {
@@ -215,10 +216,11 @@ internal sealed class VirtualMachine
         _vm = new DatagramChannel("vm", vmPipe, vmPipe);
         await SendVmStateAsync();
         await _vm.SendAsync(d => d.KiwiVmProcessState = new KiwiVmProcessState());
+        await SendAudioStatesAsync();
         _ = RunChannelAsync(_vm, HandleVmRequestAsync);
 
-        // The guest boots while its Play client service connects to the service's pair of pipes.
-        var boot = BootAsync();
+        // The guest boots; once Android is up its Play client service connects to the service's pair of pipes.
+        await BootAsync();
         var guestReceive = await ConnectAsync($"{guid}\\vsock-{_arguments.PcsReceivePort}", _connectTimeout);
         var guestSend = await ConnectAsync($"{guid}\\vsock-{_arguments.PcsSendPort}", _connectTimeout);
         _guest = new DatagramChannel("guest", guestReceive, guestSend);
@@ -231,7 +233,6 @@ internal sealed class VirtualMachine
             await TryConnectAsync($"{guid}\\vsock-{port}");
         }
 
-        await boot;
         var exitCode = await _exit.Task;
         Program.Log($"exiting with {exitCode}");
         foreach (var pipe in _openPipes)
@@ -338,22 +339,21 @@ internal sealed class VirtualMachine
             },
         });
 
+    /// <summary>
+    /// The guest's sound cards: each plays through an audio session of the VM's own process, the one the service
+    /// sets the Windows volume of.
+    /// </summary>
     private Task SendAudioStatesAsync()
     {
         var states = new KiwiVmAudioStates();
-        lock (_mutex)
+        for (var card = 0; card < PcmCardCount; card++)
         {
-            foreach (var (card, muted) in _mutedPcmCards)
+            states.AudioSessionStates.Add(new AudioSessionState
             {
-                states.AudioSessionStates.Add(new AudioSessionState
-                {
-                    Initialized = new AudioSessionState.Types.Initialized(),
-                    SessionConnectionState = muted
-                        ? AudioSessionState.Types.ConnectionState.SessionStateInactive
-                        : AudioSessionState.Types.ConnectionState.SessionStateActive,
-                    ProcessId = card,
-                });
-            }
+                Initialized = new AudioSessionState.Types.Initialized(),
+                SessionConnectionState = AudioSessionState.Types.ConnectionState.SessionStateActive,
+                ProcessId = Environment.ProcessId,
+            });
         }
 
         return _vm.SendAsync(d => d.KiwiVmAudioStates = states);
@@ -385,13 +385,21 @@ internal sealed class VirtualMachine
                 await _vm.AcknowledgeAsync(request);
                 break;
             case Datagram.RequestBodyOneofCase.SetAudioStateRequest:
-                lock (_mutex)
+            {
+                // A card of -1 is every card.
+                var audio = request.SetAudioStateRequest;
+                for (var card = 0; card < PcmCardCount; card++)
                 {
-                    _mutedPcmCards[request.SetAudioStateRequest.PcmCardIndex] = request.SetAudioStateRequest.IsMute;
+                    if (audio.PcmCardIndex == card || audio.PcmCardIndex < 0)
+                    {
+                        _mutedPcmCards[card] = audio.IsMute;
+                    }
                 }
 
-                await SendAudioStatesAsync();
+                Program.Log($"muted cards: {string.Join(',', Enumerable.Range(0, PcmCardCount).Where(c => _mutedPcmCards[c]))}");
+                await _vm.AcknowledgeAsync(request);
                 break;
+            }
             case Datagram.RequestBodyOneofCase.SleepVmRequest:
                 await _vm.SendAsync(d => d.SleepVmResponse = new SleepVmResponse { Success = true }, request.RequestId);
                 break;

@@ -1,17 +1,25 @@
+using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Clipboard;
 using Google.Hpe.Service.KiwiEmulator;
+using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Tests.Support;
+using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
+using Google.Play.Games.Service.Emulator.API;
+using Google.Play.Games.Utils;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using StoppingReason = Google.Hpe.Service.KiwiEmulator.Stopping.Types.StoppingReason;
 
 namespace Google.Hpe.Service.Tests.Emulator;
 
 /// <summary>
-/// The emulator's jobs, from the kiwi emulator module as the container creates it, through the launch of the VM
-/// process and the pipes it connects to, to the emulator VM stand-in and back.
+/// The emulator's jobs, from the emulator module as the container creates it, through the launch of the VM process
+/// and the pipes it connects to, to the emulator VM stand-in and back.
 /// </summary>
 [Collection(EmulatorVmStandIn.Name)]
 public class EmulatorVmJobTests
@@ -22,73 +30,167 @@ public class EmulatorVmJobTests
     public async Task StartLaunchesTheVmWhichBootsAndConnectsHealthy()
     {
         await using var provider = EmulatorVmStandIn.Create();
-        var (module, controller) = await ControllerAsync(provider);
+        var emulator = await StartedAsync(provider);
 
-        var result = await controller.StartAsync().WaitAsync(_timeout);
-
-        Assert.True(result.IsSuccess(), result.ToString());
-        var state = await WaitUntilAsync(module, s => s.Running?.SessionInfo.AndroidBootProgress == 100 &&
-            s.Running.HealthStatus == HealthStatus.Healthy && s.Guest == Connected && s.Host == Connected);
+        var state = emulator.Module.ObservableEmulatorState.GetCurrentState();
+        Assert.Equal(HealthStatus.Healthy, state.Running.HealthStatus);
+        Assert.Equal(100, state.Running.SessionInfo.AndroidBootProgress);
+        Assert.Equal((Connected, Connected), (state.Guest, state.Host));
         // The VM's own state and the guest's user reached the service.
         Assert.NotEqual(0, state.KiwiVmState.WindowState.Hwnd);
-        Assert.Equal(0, state.AndroidUserStates[0].Apps.InstalledApps.Count);
+        Assert.Empty(state.AndroidUserStates[0].Apps.InstalledApps);
     }
 
     [Fact]
     public async Task StopShutsTheGuestDownAndTheVmExitsOnItsOwn()
     {
         await using var provider = EmulatorVmStandIn.Create();
-        var (module, controller) = await StartedAsync(provider);
+        var emulator = await StartedAsync(provider);
         var exited = new TaskCompletionSource<EmulatorExitArgs>();
-        module.EmulatorExited += (_, args) => exited.TrySetResult(args);
+        emulator.Kiwi.EmulatorExited += (_, args) => exited.TrySetResult(args);
 
-        Assert.True(await controller.StopAsync(StoppingReason.ProcessExit).WaitAsync(_timeout));
+        Assert.True(await emulator.Controller.StopEmulatorAsync(StoppingReason.ProcessExit).WaitAsync(_timeout));
 
         var exit = await exited.Task.WaitAsync(_timeout);
-        Assert.Equal(0, exit.ExitCode);
-        Assert.Equal(EmulatorExitMethod.Userquit, exit.ExitMethod);
-        Assert.True(module.ObservableKiwiEmulatorState.GetCurrentState().IsNotRunning());
+        Assert.Equal((0L, EmulatorExitMethod.Userquit), (exit.ExitCode, exit.ExitMethod));
+        Assert.True(emulator.Module.ObservableEmulatorState.GetCurrentState().IsNotRunning());
     }
 
     [Fact]
     public async Task AnInstalledGameLaunchesAndAGameNotInstalledDoesNot()
     {
         await using var provider = EmulatorVmStandIn.Create();
-        var (module, _) = await StartedAsync(provider);
-        var requests = module.RequestController;
+        var requests = (await StartedAsync(provider)).Kiwi.RequestController;
         var user = new AndroidUserId { Id = 0 };
 
         Assert.True(await requests.InstallAsync(new InstallGameRequest { PackageName = "com.example.game", UserId = user }));
-        await WaitUntilAsync(module, s => s.AndroidUserStates[0].Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
+        await WaitUntilAsync(provider, s => s.AndroidUserStates[0].Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
 
         Assert.True(await requests.LaunchAsync(new LaunchGamePcsRequest { PackageName = "com.example.other", UserId = user }));
         Assert.True(await requests.LaunchAsync(new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }));
-        var state = await WaitUntilAsync(module, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);
+        var state = await WaitUntilAsync(provider, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);
         var task = Assert.Single(state.AndroidUserStates[0].Tasks.RunningTasks);
         Assert.Equal(("com.example.game", true), (task.PackageName, task.IsForeground));
 
         Assert.True(await requests.UninstallAsync(new UninstallGameRequest { PackageName = "com.example.game", UserId = user }));
-        await WaitUntilAsync(module, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
+        await WaitUntilAsync(provider, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
+    }
+
+    [Fact]
+    public async Task TextCopiedOnWindowsReachesTheGuestWhichSharesItBackWhileItsWindowShows()
+    {
+        var clipboard = new WindowsClipboard("copied before the start");
+        await using var provider = EmulatorVmStandIn.Create(services =>
+        {
+            // The clipboard sharing as the WPF module registers it, the Windows clipboard standing in.
+            services.AddSingleton<IClipboardOperations>(clipboard);
+            services.AddSingleton<IClipboardMonitor>(clipboard);
+            services.AddSingleton<ClipboardModule>();
+            services.AddTransient<IEagerService<EmulatorCompatible>,
+                SelfStartingEagerService<EmulatorCompatible, ClipboardModule>>();
+        });
+        var emulator = await StartedAsync(provider);
+
+        // The guest got the text on the clipboard when it connected; its window hidden, what it shares back is not taken.
+        clipboard.Copy("copied while hidden");
+        Assert.True(await emulator.Kiwi.RequestController.ShowWindowAsync(new ShowWindowRequest()));
+        await WaitUntilAsync(provider, s => s.WindowState?.IsVisible() == true);
+        clipboard.Copy("copied while shown");
+
+        Assert.Equal("copied while shown", await clipboard.SetByTheService.Task.WaitAsync(_timeout));
+    }
+
+    [Fact]
+    public async Task ARefreshRateSetOnTheReadyEmulatorIsTheRateItRunsAt()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+        Assert.NotEqual(60, emulator.Module.ObservableEmulatorState.GetCurrentState().Running.RefreshRate);
+
+        // As the tray icon's refresh rate menu sets it: on the ready emulator, then the running state confirms it.
+        var ready = emulator.Controller.GetEmulatorReadyScope();
+        await ready.WaitForActivationAsync().WaitAsync(_timeout);
+        Assert.True(await ready.GetValue().SetGuestVsyncAsync(
+            new SetGuestVsyncRequest { VsyncPeriodNs = MonitorUtils.ConvertHertzToPeriodNs(60) }));
+
+        await emulator.Module.ObservableEmulatorState.WaitUntil(s => s.Running?.RefreshRate == 60, CancellationToken.None)
+            .WaitAsync(_timeout);
+    }
+
+    [Fact]
+    public async Task TheVmsSoundCardsPlayThroughItsOwnAudioSessions()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+        var vm = ((IKiwiEmulator)emulator.Kiwi.Controller.GetValue()).KiwiVmCommUnit.ObservableKiwiVmCommState;
+
+        // The sessions the audio control sets the Windows volume of: the emulator process's own.
+        var audio = await vm.WaitUntil(s => s.KiwiVmAudioStates != null, CancellationToken.None).WaitAsync(_timeout);
+        Assert.NotEmpty(audio.KiwiVmAudioStates.AudioSessionStates);
+        Assert.All(audio.KiwiVmAudioStates.AudioSessionStates, session => Assert.Equal(
+            (AudioSessionState.StateOneofCase.Initialized, EmulatorVmStandIn.LaunchedProcessId(provider)),
+            (session.StateCase, session.ProcessId)));
+        // Muting every card, as the locked screen does, is taken.
+        Assert.True(await emulator.Kiwi.RequestController.SetAudioStateRequestAsync(
+            new SetAudioStateRequest { PcmCardIndex = -1, IsMute = true }));
     }
 
     private static KiwiEmulatorState.Types.ConnectionStatus Connected => KiwiEmulatorState.Types.ConnectionStatus.Connected;
 
-    internal static async Task<(IKiwiEmulatorModule, IKiwiEmulatorController)> ControllerAsync(BssServiceProvider provider)
+    private sealed record Emulator(IEmulatorModule Module, IEmulatorController Controller, IKiwiEmulatorModule Kiwi);
+
+    /// <summary>The emulator started as the program starts it, its guest booted and connected with its user.</summary>
+    private static async Task<Emulator> StartedAsync(BssServiceProvider provider)
     {
-        var module = provider.GetService<IKiwiEmulatorModule>();
+        var module = provider.GetService<IEmulatorModule>();
         await module.Controller.WaitForActivationAsync().WaitAsync(_timeout);
-        return (module, module.Controller.GetValue());
+        var controller = module.Controller.GetValue();
+        Assert.True(await controller.StartEmulatorAsync(show: false).WaitAsync(_timeout));
+        await module.ObservableEmulatorState.WaitUntil(s =>
+                s.Running?.SessionInfo.Result == EmulatorSessionInfo.Types.EmulatorLaunchResult.Success &&
+                s.Running.HealthStatus == HealthStatus.Healthy && s.AndroidUserStates.ContainsKey(0),
+            CancellationToken.None).WaitAsync(_timeout);
+        return new Emulator(module, controller, provider.GetService<IKiwiEmulatorModule>());
     }
 
-    /// <summary>The emulator started, its guest connected and booted.</summary>
-    internal static async Task<(IKiwiEmulatorModule, IKiwiEmulatorController)> StartedAsync(BssServiceProvider provider)
+    private static Task<KiwiEmulatorState> WaitUntilAsync(BssServiceProvider provider, Func<KiwiEmulatorState, bool> condition) =>
+        provider.GetService<IKiwiEmulatorModule>().ObservableKiwiEmulatorState
+            .WaitUntil(condition, CancellationToken.None).WaitAsync(_timeout);
+
+    /// <summary>The Windows clipboard: its text, and the changes Windows reports.</summary>
+    private sealed class WindowsClipboard : IClipboardOperations, IClipboardMonitor
     {
-        var (module, controller) = await ControllerAsync(provider);
-        Assert.True((await controller.StartAsync().WaitAsync(_timeout)).IsSuccess());
-        await WaitUntilAsync(module, s => s.Guest == Connected && s.Running?.SessionInfo.AndroidBootProgress == 100);
-        return (module, controller);
-    }
+        private string? _text;
 
-    internal static Task<KiwiEmulatorState> WaitUntilAsync(IKiwiEmulatorModule module, Func<KiwiEmulatorState, bool> condition) =>
-        module.ObservableKiwiEmulatorState.WaitUntil(condition, CancellationToken.None).WaitAsync(_timeout);
+        public WindowsClipboard(string text) => _text = text;
+
+        public TaskCompletionSource<string> SetByTheService { get; } = new();
+
+        public event EventHandler? OnClipboardContentChanged;
+
+        public void Copy(string text)
+        {
+            _text = text;
+            OnClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public bool TrySetText(string text)
+        {
+            _text = text;
+            SetByTheService.TrySetResult(text);
+            return true;
+        }
+
+        public bool TryGetText(out string? text)
+        {
+            text = _text;
+            return text != null;
+        }
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        public void Dispose()
+        {
+        }
+    }
 }

@@ -278,10 +278,25 @@ public class EmulatorVmStandIn
             throw new NotSupportedException();
     }
 
+    /// <summary>The id of the process the container's emulator launched last.</summary>
+    internal static int LaunchedProcessId(BssServiceProvider provider) =>
+        ((ChildProcesses)provider.GetService<IJobObject>()).Processes.Last().Id;
+
     /// <summary>The job object: the processes put in it are killed when it is disposed.</summary>
     private sealed class ChildProcesses : IJobObject
     {
         private readonly List<Process> _processes = new();
+
+        public IReadOnlyList<Process> Processes
+        {
+            get
+            {
+                lock (_processes)
+                {
+                    return _processes.ToList();
+                }
+            }
+        }
 
         public void AddProcess(Process process)
         {
