@@ -227,11 +227,8 @@ internal sealed class VirtualMachine
         await SendGuestStateAsync();
         _ = RunChannelAsync(_guest, HandleGuestRequestAsync);
 
-        // Channels the service opens only under some flags: held open, nothing is sent on them.
-        foreach (var port in new[] { 50201, 50202 })
-        {
-            await TryConnectAsync($"{guid}\\vsock-{port}");
-        }
+        // Channels the service opens only under some flags (tombstones, file bridge): held open, nothing is sent on them.
+        _ = Task.WhenAll(new[] { 50201, 50202 }.Select(port => TryConnectAsync($"{guid}\\vsock-{port}")));
 
         var exitCode = await _exit.Task;
         Program.Log($"exiting with {exitCode}");

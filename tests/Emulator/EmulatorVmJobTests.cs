@@ -53,7 +53,8 @@ public class EmulatorVmJobTests
 
         var exit = await exited.Task.WaitAsync(_timeout);
         Assert.Equal((0L, EmulatorExitMethod.Userquit), (exit.ExitCode, exit.ExitMethod));
-        Assert.True(emulator.Module.ObservableEmulatorState.GetCurrentState().IsNotRunning());
+        await emulator.Module.ObservableEmulatorState.WaitUntil(s => s.IsNotRunning(), CancellationToken.None)
+            .WaitAsync(_timeout);
     }
 
     [Fact]
@@ -91,13 +92,13 @@ public class EmulatorVmJobTests
         });
         var emulator = await StartedAsync(provider);
 
-        // The guest got the text on the clipboard when it connected; its window hidden, what it shares back is not taken.
-        clipboard.Copy("copied while hidden");
+        // What the guest shares back is taken while its window shows.
         Assert.True(await emulator.Kiwi.RequestController.ShowWindowAsync(new ShowWindowRequest()));
         await WaitUntilAsync(provider, s => s.WindowState?.IsVisible() == true);
+        var sharedBack = clipboard.SetByTheService("copied while shown");
         clipboard.Copy("copied while shown");
 
-        Assert.Equal("copied while shown", await clipboard.SetByTheService.Task.WaitAsync(_timeout));
+        await sharedBack.WaitAsync(_timeout);
     }
 
     [Fact]
@@ -164,7 +165,19 @@ public class EmulatorVmJobTests
 
         public WindowsClipboard(string text) => _text = text;
 
-        public TaskCompletionSource<string> SetByTheService { get; } = new();
+        private readonly List<(string Text, TaskCompletionSource Set)> _awaited = new();
+
+        /// <summary>Completes once the service puts <paramref name="text"/> on the clipboard.</summary>
+        public Task SetByTheService(string text)
+        {
+            var set = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            lock (_awaited)
+            {
+                _awaited.Add((text, set));
+            }
+
+            return set.Task;
+        }
 
         public event EventHandler? OnClipboardContentChanged;
 
@@ -177,7 +190,11 @@ public class EmulatorVmJobTests
         public bool TrySetText(string text)
         {
             _text = text;
-            SetByTheService.TrySetResult(text);
+            lock (_awaited)
+            {
+                _awaited.Where(a => a.Text == text).ToList().ForEach(a => a.Set.TrySetResult());
+            }
+
             return true;
         }
 

@@ -79,7 +79,7 @@ public class EmulatorVmStandIn
             services.RemoveAll<Google.Hpe.HardwareInfo.IVulkanLayerInfo>();
             services.AddSingleton(CallRecorder.Of<Google.Hpe.HardwareInfo.IVulkanLayerInfo>());
             services.RemoveAll<IJobObject>();
-            services.AddSingleton<IJobObject>(new ChildProcesses());
+            services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             replace?.Invoke(services);
         }, $"{LaunchArgs.FlagsOverridePathFlag}={flags}");
         // As the stage manager enters each stage: the stage, then its eager services.
