@@ -2,7 +2,7 @@
 // Started by the service with the emulator's launch arguments, it connects to the pipes the service opened
 // (GPU control, the VM channel, the guest's Play client service pair, then the optional tombstone and file
 // bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
-// what it keeps: the installed packages, the clipboard text, the audio state, the vsync period and the memory
+// what it keeps: the installed packages, the clipboard text, the volume and mute, the vsync period and the memory
 // size. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
 using System.Buffers.Binary;
 using System.IO.Pipes;
@@ -192,6 +192,7 @@ internal sealed class VirtualMachine
     private long _vsyncPeriodNs;
     private ByteString _androidClipboard = ByteString.Empty;
     private bool _windowVisible;
+    private readonly Dictionary<int, (float Level, bool Muted)> _displayVolumes = new();
     private const int PcmCardCount = 4;
     private readonly bool[] _mutedPcmCards = new bool[PcmCardCount];
 
@@ -574,6 +575,19 @@ internal sealed class VirtualMachine
                 }
 
                 await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.ChangeVolumeControlRequest:
+            {
+                // The volume Windows set for a display's game: Android's media volume there follows it.
+                var volume = request.ChangeVolumeControlRequest;
+                lock (_mutex)
+                {
+                    _displayVolumes[volume.GuestDisplayId] = (volume.VolumeLevel, volume.IsMuted);
+                }
+
+                Program.Log($"display {volume.GuestDisplayId} volume {volume.VolumeLevel} muted {volume.IsMuted}");
+                await _guest.AcknowledgeAsync(request);
                 break;
             }
             case Datagram.RequestBodyOneofCase.ShutdownRequest:
