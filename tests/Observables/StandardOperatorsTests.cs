@@ -34,6 +34,19 @@ public class StandardOperatorsTests
     }
 
     [Fact]
+    public void AMapThatReadsItsOwnStateGetsTheStateItReadLast()
+    {
+        // As the runtime module's client activity: a stop is stamped only on a change from running.
+        var running = new MutableObservable<string>("running");
+        IAsyncObservable<string>? mapped = null;
+        mapped = running.Map(state => mapped!.TryGetCurrentState(out var last) ? $"{last} then {state}" : state);
+
+        Assert.Equal("running", mapped.GetCurrentState());
+        running.Commit("stopped");
+        Assert.Equal("running then stopped", mapped.GetCurrentState());
+    }
+
+    [Fact]
     public void SixSourceCombineSkippingUnchangedTellsOnlyNewCombinedStates()
     {
         var sources = Enumerable.Range(0, 6).Select(_ => new MutableObservable<int>(1)).ToArray();
