@@ -1,6 +1,7 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Clipboard;
+using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Tests.Support;
@@ -53,28 +54,37 @@ public class EmulatorVmJobTests
 
         var exit = await exited.Task.WaitAsync(_timeout);
         Assert.Equal((0L, EmulatorExitMethod.Userquit), (exit.ExitCode, exit.ExitMethod));
-        await emulator.Module.ObservableEmulatorState.WaitUntil(s => s.IsNotRunning(), CancellationToken.None)
-            .WaitAsync(_timeout);
+        await WaitUntilAsync(emulator, s => s.IsNotRunning());
     }
 
     [Fact]
     public async Task AnInstalledGameLaunchesAndAGameNotInstalledDoesNot()
     {
         await using var provider = EmulatorVmStandIn.Create();
-        var requests = (await StartedAsync(provider)).Kiwi.RequestController;
+        var emulator = await StartedAsync(provider);
+        // As an Android user's scope asks: on the ready emulator; the guest's user state tells the outcome.
+        var ready = emulator.Controller.GetEmulatorReadyScope();
+        await ready.WaitForActivationAsync().WaitAsync(_timeout);
+        var requests = (IEmulatorAndroidUserRequestsController)ready.GetValue();
         var user = new AndroidUserId { Id = 0 };
 
-        Assert.True(await requests.InstallAsync(new InstallGameRequest { PackageName = "com.example.game", UserId = user }));
-        await WaitUntilAsync(provider, s => s.AndroidUserStates[0].Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
+        Assert.True(await requests.InstallAsync(
+            new InstallGameRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        var installed = await WaitUntilAsync(emulator, s =>
+            s.AndroidUserStates[0].Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
+        Assert.Equal(AndroidInstallSession.Types.Finished.Types.Result.Success,
+            installed.AndroidUserStates[0].AndroidInstallSessions.InstallSessions.Single().Finished.Result);
 
-        Assert.True(await requests.LaunchAsync(new LaunchGamePcsRequest { PackageName = "com.example.other", UserId = user }));
-        Assert.True(await requests.LaunchAsync(new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }));
-        var state = await WaitUntilAsync(provider, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);
-        var task = Assert.Single(state.AndroidUserStates[0].Tasks.RunningTasks);
+        Assert.True(await requests.LaunchAsync(
+            new LaunchGamePcsRequest { PackageName = "com.example.other", UserId = user }, CancellationToken.None));
+        Assert.True(await requests.LaunchAsync(
+            new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        var launched = await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);
+        var task = Assert.Single(launched.AndroidUserStates[0].Tasks.RunningTasks);
         Assert.Equal(("com.example.game", true), (task.PackageName, task.IsForeground));
 
         Assert.True(await requests.UninstallAsync(new UninstallGameRequest { PackageName = "com.example.game", UserId = user }));
-        await WaitUntilAsync(provider, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
+        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
     }
 
     [Fact]
@@ -94,7 +104,7 @@ public class EmulatorVmJobTests
 
         // What the guest shares back is taken while its window shows.
         Assert.True(await emulator.Kiwi.RequestController.ShowWindowAsync(new ShowWindowRequest()));
-        await WaitUntilAsync(provider, s => s.WindowState?.IsVisible() == true);
+        await WaitUntilAsync(emulator, s => s.WindowState?.IsVisible() == true);
         var sharedBack = clipboard.SetByTheService("copied while shown");
         clipboard.Copy("copied while shown");
 
@@ -114,8 +124,7 @@ public class EmulatorVmJobTests
         Assert.True(await ready.GetValue().SetGuestVsyncAsync(
             new SetGuestVsyncRequest { VsyncPeriodNs = MonitorUtils.ConvertHertzToPeriodNs(60) }));
 
-        await emulator.Module.ObservableEmulatorState.WaitUntil(s => s.Running?.RefreshRate == 60, CancellationToken.None)
-            .WaitAsync(_timeout);
+        await WaitUntilAsync(emulator, s => s.Running?.RefreshRate == 60);
     }
 
     [Fact]
@@ -154,9 +163,8 @@ public class EmulatorVmJobTests
         return new Emulator(module, controller, provider.GetService<IKiwiEmulatorModule>());
     }
 
-    private static Task<KiwiEmulatorState> WaitUntilAsync(BssServiceProvider provider, Func<KiwiEmulatorState, bool> condition) =>
-        provider.GetService<IKiwiEmulatorModule>().ObservableKiwiEmulatorState
-            .WaitUntil(condition, CancellationToken.None).WaitAsync(_timeout);
+    private static Task<EmulatorState> WaitUntilAsync(Emulator emulator, Func<EmulatorState, bool> condition) =>
+        emulator.Module.ObservableEmulatorState.WaitUntil(condition, CancellationToken.None).WaitAsync(_timeout);
 
     /// <summary>The Windows clipboard: its text, and the changes Windows reports.</summary>
     private sealed class WindowsClipboard : IClipboardOperations, IClipboardMonitor
