@@ -90,7 +90,7 @@ public class EmulatorVmJobTests
     [Fact]
     public async Task TextCopiedOnWindowsReachesTheGuestWhichSharesItBackWhileItsWindowShows()
     {
-        var clipboard = new WindowsClipboard("copied before the start");
+        var clipboard = new WindowsClipboard();
         await using var provider = EmulatorVmStandIn.Create(services =>
         {
             // The clipboard sharing as the WPF module registers it, the Windows clipboard standing in.
@@ -170,8 +170,6 @@ public class EmulatorVmJobTests
     private sealed class WindowsClipboard : IClipboardOperations, IClipboardMonitor
     {
         private string? _text;
-
-        public WindowsClipboard(string text) => _text = text;
 
         private readonly List<(string Text, TaskCompletionSource Set)> _awaited = new();
 

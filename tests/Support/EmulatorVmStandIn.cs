@@ -56,6 +56,12 @@ public class EmulatorVmStandIn
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
         EmulatorSettings.Default.EmulatorExecutable =
             Path.Combine(directory, System.OperatingSystem.IsWindows() ? "EmulatorVm.exe" : "EmulatorVm");
+        // The stand-in's launcher looks for .NET where the tests' own runs, wherever that is installed.
+        if (Environment.GetEnvironmentVariable("DOTNET_ROOT") == null &&
+            Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet")
+        {
+            Environment.SetEnvironmentVariable("DOTNET_ROOT", Path.GetDirectoryName(Environment.ProcessPath));
+        }
         var flags = Path.Combine(Directory.CreateTempSubdirectory().FullName, "flags.json");
         File.WriteAllText(flags, Flags);
         var provider = BssServiceProviderTests.Create(services =>
