@@ -351,6 +351,7 @@ internal sealed class VirtualMachine
                 Initialized = new AudioSessionState.Types.Initialized(),
                 SessionConnectionState = AudioSessionState.Types.ConnectionState.SessionStateActive,
                 ProcessId = Environment.ProcessId,
+                CardIndex = card,
             });
         }
 

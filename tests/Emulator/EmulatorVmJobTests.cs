@@ -34,8 +34,6 @@ public class EmulatorVmJobTests
         var emulator = await StartedAsync(provider);
 
         var state = emulator.Module.ObservableEmulatorState.GetCurrentState();
-        Assert.Equal(HealthStatus.Healthy, state.Running.HealthStatus);
-        Assert.Equal(100, state.Running.SessionInfo.AndroidBootProgress);
         Assert.Equal((Connected, Connected), (state.Guest, state.Host));
         // The VM's own state and the guest's user reached the service.
         Assert.NotEqual(0, state.KiwiVmState.WindowState.Hwnd);
@@ -136,7 +134,7 @@ public class EmulatorVmJobTests
 
         // The sessions the audio control sets the Windows volume of: the emulator process's own.
         var audio = await vm.WaitUntil(s => s.KiwiVmAudioStates != null, CancellationToken.None).WaitAsync(_timeout);
-        Assert.NotEmpty(audio.KiwiVmAudioStates.AudioSessionStates);
+        Assert.Equal(Enumerable.Range(0, 4), audio.KiwiVmAudioStates.AudioSessionStates.Select(session => session.CardIndex));
         Assert.All(audio.KiwiVmAudioStates.AudioSessionStates, session => Assert.Equal(
             (AudioSessionState.StateOneofCase.Initialized, EmulatorVmStandIn.LaunchedProcessId(provider)),
             (session.StateCase, session.ProcessId)));
@@ -149,7 +147,10 @@ public class EmulatorVmJobTests
 
     private sealed record Emulator(IEmulatorModule Module, IEmulatorController Controller, IKiwiEmulatorModule Kiwi);
 
-    /// <summary>The emulator started as the program starts it, its guest booted and connected with its user.</summary>
+    /// <summary>
+    /// The emulator started as the program starts it: a success once its guest connected, booted (as its serial log
+    /// tells), healthy, with its user.
+    /// </summary>
     private static async Task<Emulator> StartedAsync(BssServiceProvider provider)
     {
         var module = provider.GetService<IEmulatorModule>();
@@ -158,7 +159,8 @@ public class EmulatorVmJobTests
         Assert.True(await controller.StartEmulatorAsync(show: false).WaitAsync(_timeout));
         await module.ObservableEmulatorState.WaitUntil(s =>
                 s.Running?.SessionInfo.Result == EmulatorSessionInfo.Types.EmulatorLaunchResult.Success &&
-                s.Running.HealthStatus == HealthStatus.Healthy && s.AndroidUserStates.ContainsKey(0),
+                s.Running.SessionInfo.AndroidBootProgress == 100 && s.Running.HealthStatus == HealthStatus.Healthy &&
+                s.AndroidUserStates.ContainsKey(0),
             CancellationToken.None).WaitAsync(_timeout);
         return new Emulator(module, controller, provider.GetService<IKiwiEmulatorModule>());
     }
