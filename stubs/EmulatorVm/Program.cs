@@ -1,11 +1,12 @@
 // Stand-in for the Android emulator VM (the maker's VM program and its Android guest, which can't be had).
 // Started by the service with the emulator's launch arguments, it connects to the pipes the service opened
-// (GPU control, the VM channel, the guest's Play client service pair, then the optional tombstone and file
-// bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
+// (GPU control, the secure environment's inherited handle on Windows, the VM channel, the guest's Play client
+// service pair, then the optional tombstone and file bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
 // what it keeps: the installed packages, the clipboard text, the volume and mute, the vsync period and the memory
 // size. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
 using System.Buffers.Binary;
 using System.IO.Pipes;
+using Microsoft.Win32.SafeHandles;
 using System.Text.RegularExpressions;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
@@ -42,6 +43,7 @@ internal sealed class LaunchArguments
     public string? SerialLogFile { get; private set; }
     public ulong MemoryMb { get; private set; }
     public int RefreshRateHz { get; private set; } = 60;
+    public long SecureEnvPipeHandle { get; private set; }
 
     public static LaunchArguments Parse(string[] args)
     {
@@ -57,6 +59,9 @@ internal sealed class LaunchArguments
                 case "pcs-receive-port": parsed.PcsReceivePort = int.Parse(value); break;
                 case "pcs-send-port": parsed.PcsSendPort = int.Parse(value); break;
                 case "mem": parsed.MemoryMb = ulong.Parse(value); break;
+                case "spu" when Regex.Match(value, @"raw_service_pipe_handle=(\d+)") is { Success: true } handle:
+                    parsed.SecureEnvPipeHandle = long.Parse(handle.Groups[1].Value);
+                    break;
                 case "serial" when Regex.Match(value, @"path=(""[^""]*""|[^,]*)") is { Success: true } path:
                     parsed.SerialLogFile = path.Groups[1].Value.Trim('"');
                     break;
@@ -212,6 +217,8 @@ internal sealed class VirtualMachine
         var gpuControl = await ConnectAsync($"{guid}\\vsock-50100", _connectTimeout);
         _ = ServeGpuControlAsync(gpuControl);
 
+        ServeSecureEnv();
+
         // The VM channel: the VM's state, then its requests.
         var vmPipe = await ConnectAsync(_arguments.ServicePipeName!, _connectTimeout);
         _vm = new DatagramChannel("vm", vmPipe, vmPipe);
@@ -279,6 +286,36 @@ internal sealed class VirtualMachine
         }
 
         _exit.TrySetResult(1);
+    }
+
+    /// <summary>
+    /// The secure environment's channel, whose server end the VM inherits as a handle (on Windows; elsewhere a pipe's
+    /// handle can't be handed on, and none is opened). Its configuration is kept and its state reported.
+    /// </summary>
+    private void ServeSecureEnv()
+    {
+        if (!OperatingSystem.IsWindows() || _arguments.SecureEnvPipeHandle <= 0)
+        {
+            Program.Log("no secure environment channel handed on");
+            return;
+        }
+
+        var pipe = new NamedPipeServerStream(PipeDirection.InOut, isAsync: false, isConnected: true,
+            new SafePipeHandle(new IntPtr(_arguments.SecureEnvPipeHandle), ownsHandle: true));
+        var channel = new DatagramChannel("secure env", pipe, pipe);
+        _ = channel.ReceiveAsync(async request =>
+        {
+            if (request.RequestBodyCase != Datagram.RequestBodyOneofCase.SetSecureEnvConfigRequest)
+            {
+                await channel.AcknowledgeAsync(request);
+                return;
+            }
+
+            var config = request.SetSecureEnvConfigRequest;
+            Program.Log($"secure env: key encryption {config.EnableSecureEnvKey}, key of {config.EncryptionKey.Length} bytes");
+            await channel.AcknowledgeAsync(request);
+            await channel.SendAsync(d => d.SecureEnvState = new SecureEnvState());
+        });
     }
 
     /// <summary>Each request byte (0 suspend, 1 resume) is answered with 0, success.</summary>
