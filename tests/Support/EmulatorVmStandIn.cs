@@ -1,20 +1,20 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
+using Google.Hpe.HardwareInfo;
+using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Properties;
-using Google.Hpe.Service.Tests.Service;
-using Google.Hpe.HardwareInfo;
-using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Service.SecureEnv;
 using Google.Hpe.Service.SystemSettings;
+using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Utils;
-using Google.Play.Games.Service.HardwareInfo.API;
 using Google.Play.Games.Ipc;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
+using Google.Play.Games.Service.HardwareInfo.API;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Win32.SafeHandles;
@@ -66,7 +66,10 @@ public class EmulatorVmStandIn
         File.WriteAllText(flags, Flags);
         var provider = BssServiceProviderTests.Create(services =>
         {
-            services.RemoveAll<Google.Hpe.Service.Launch.IStageManager>();
+            // The host-facing services the emulator's start reaches: the stage manager (of the WPF module), the
+            // machine, the secure environment's inherited pipe, the crash reports' configuration, the install, the
+            // registry's Vulkan layers and the job object that holds the VM.
+            services.RemoveAll<IStageManager>();
             services.AddSingleton(StageManager.Of());
             var machine = new Machine();
             services.RemoveAll<IHardwareInfoModule>();
@@ -81,9 +84,8 @@ public class EmulatorVmStandIn
             services.AddSingleton<ICrashReportConfigProvider>(new CrashReportConfig());
             services.RemoveAll<IBattlestarEnvironment>();
             services.AddSingleton(Installation.Of(HostStandIn.Of<IBattlestarEnvironment>()));
-            // Windows: the Vulkan layers registered in the registry.
-            services.RemoveAll<Google.Hpe.HardwareInfo.IVulkanLayerInfo>();
-            services.AddSingleton(CallRecorder.Of<Google.Hpe.HardwareInfo.IVulkanLayerInfo>());
+            services.RemoveAll<IVulkanLayerInfo>();
+            services.AddSingleton(CallRecorder.Of<IVulkanLayerInfo>());
             services.RemoveAll<IJobObject>();
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             replace?.Invoke(services);
@@ -103,11 +105,10 @@ public class EmulatorVmStandIn
     /// <summary>The stage manager: the stages it reports are the program's.</summary>
     public class StageManager : DispatchProxy
     {
-        public static Google.Hpe.Service.Launch.IStageManager Of() =>
-            Create<Google.Hpe.Service.Launch.IStageManager, StageManager>();
+        public static IStageManager Of() => Create<IStageManager, StageManager>();
 
         protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod!.Name == nameof(Google.Hpe.Service.Launch.IStageManager.IsEmulatorCompatible)
+            targetMethod!.Name == nameof(IStageManager.IsEmulatorCompatible)
                 ? EmulatorCompatible.Instance.IsActive
             : targetMethod.ReturnType == typeof(void) ? null
             : typeof(Task).IsAssignableFrom(targetMethod.ReturnType) ? Task.CompletedTask
