@@ -37,7 +37,8 @@ public class UserSettingsModuleTests
         Assert.True(module.ObservableSettingsState.TryGetCurrentState(out var settings));
         Assert.Equal(UserSettingsState.CreateDefault(), settings);
         // Settings the user turned off are saved as an empty message, which is not taken for a fresh machine.
-        var dataStore = provider.GetService<IDataStore>();
+        // (A store of its own: the module's persister may still be saving the defaults into the program's.)
+        var dataStore = new Google.Play.Games.DataStore.DataStore(Directory.CreateTempSubdirectory().FullName);
         await dataStore.SaveAsync(new UserSettingsState());
         Assert.Equal(new UserSettingsState(), dataStore.LoadUserSettingsState());
     }
