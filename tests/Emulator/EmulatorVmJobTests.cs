@@ -1,0 +1,221 @@
+using Google.Hpe.Scoping;
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Clipboard;
+using Google.Hpe.Service.Emulator;
+using Google.Hpe.Service.KiwiEmulator;
+using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.Tests.Support;
+using Google.Hpe.Service.Util;
+using Google.Hpe.Service.V1;
+using Google.Hpe.Shared.V1;
+using Google.Play.Games.Metrics;
+using Google.Play.Games.Observables;
+using Google.Play.Games.Service.Emulator.API;
+using Google.Play.Games.Utils;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using StoppingReason = Google.Hpe.Service.KiwiEmulator.Stopping.Types.StoppingReason;
+
+namespace Google.Hpe.Service.Tests.Emulator;
+
+/// <summary>
+/// The emulator's jobs, from the emulator module as the container creates it, through the launch of the VM process
+/// and the pipes it connects to, to the emulator VM stand-in and back.
+/// </summary>
+[Collection(EmulatorVmStandIn.Name)]
+public class EmulatorVmJobTests
+{
+    private static readonly TimeSpan _timeout = EmulatorVmStandIn.Timeout;
+
+    [Fact]
+    public async Task StartLaunchesTheVmWhichBootsAndConnectsHealthy()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+
+        var state = emulator.Module.ObservableEmulatorState.GetCurrentState();
+        Assert.Equal((Connected, Connected), (state.Guest, state.Host));
+        // The VM's own state and the guest's user reached the service.
+        Assert.NotEqual(0, state.KiwiVmState.WindowState.Hwnd);
+        Assert.Empty(state.AndroidUserStates[0].Apps.InstalledApps);
+    }
+
+    [Fact]
+    public async Task StopShutsTheGuestDownAndTheVmExitsOnItsOwn()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+        var exited = new TaskCompletionSource<EmulatorExitArgs>();
+        emulator.Kiwi.EmulatorExited += (_, args) => exited.TrySetResult(args);
+
+        Assert.True(await emulator.Controller.StopEmulatorAsync(StoppingReason.ProcessExit).WaitAsync(_timeout));
+
+        var exit = await exited.Task.WaitAsync(_timeout);
+        Assert.Equal((0L, EmulatorExitMethod.Userquit), (exit.ExitCode, exit.ExitMethod));
+        await WaitUntilAsync(emulator, s => s.IsNotRunning());
+    }
+
+    [Fact]
+    public async Task AnInstalledGameLaunchesAndAGameNotInstalledDoesNot()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+        // As an Android user's scope asks: on the ready emulator; the guest's user state tells the outcome.
+        var ready = emulator.Controller.GetEmulatorReadyScope();
+        await ready.WaitForActivationAsync().WaitAsync(_timeout);
+        var requests = (IEmulatorAndroidUserRequestsController)ready.GetValue();
+        var user = new AndroidUserId { Id = 0 };
+
+        Assert.True(await requests.InstallAsync(
+            new InstallGameRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        var installed = await WaitUntilAsync(emulator, s =>
+            s.AndroidUserStates[0].Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
+        Assert.Equal(AndroidInstallSession.Types.Finished.Types.Result.Success,
+            installed.AndroidUserStates[0].AndroidInstallSessions.InstallSessions.Single().Finished.Result);
+
+        Assert.True(await requests.LaunchAsync(
+            new LaunchGamePcsRequest { PackageName = "com.example.other", UserId = user }, CancellationToken.None));
+        Assert.True(await requests.LaunchAsync(
+            new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        var launched = await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);
+        var task = Assert.Single(launched.AndroidUserStates[0].Tasks.RunningTasks);
+        Assert.Equal(("com.example.game", true), (task.PackageName, task.IsForeground));
+
+        Assert.True(await requests.UninstallAsync(new UninstallGameRequest { PackageName = "com.example.game", UserId = user }));
+        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
+    }
+
+    [Fact]
+    public async Task TextCopiedOnWindowsReachesTheGuestWhichSharesItBackWhileItsWindowShows()
+    {
+        var clipboard = new WindowsClipboard();
+        await using var provider = EmulatorVmStandIn.Create(services =>
+        {
+            // The clipboard sharing as the WPF module registers it, the Windows clipboard standing in.
+            services.AddSingleton<IClipboardOperations>(clipboard);
+            services.AddSingleton<IClipboardMonitor>(clipboard);
+            services.AddSingleton<ClipboardModule>();
+            services.AddTransient<IEagerService<EmulatorCompatible>,
+                SelfStartingEagerService<EmulatorCompatible, ClipboardModule>>();
+        });
+        var emulator = await StartedAsync(provider);
+
+        // What the guest shares back is taken while its window shows.
+        Assert.True(await emulator.Kiwi.RequestController.ShowWindowAsync(new ShowWindowRequest()));
+        await WaitUntilAsync(emulator, s => s.WindowState?.IsVisible() == true);
+        var sharedBack = clipboard.SetByTheService("copied while shown");
+        clipboard.Copy("copied while shown");
+
+        await sharedBack.WaitAsync(_timeout);
+    }
+
+    [Fact]
+    public async Task ARefreshRateSetOnTheReadyEmulatorIsTheRateItRunsAt()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+        Assert.NotEqual(60, emulator.Module.ObservableEmulatorState.GetCurrentState().Running.RefreshRate);
+
+        // As the tray icon's refresh rate menu sets it: on the ready emulator, then the running state confirms it.
+        var ready = emulator.Controller.GetEmulatorReadyScope();
+        await ready.WaitForActivationAsync().WaitAsync(_timeout);
+        Assert.True(await ready.GetValue().SetGuestVsyncAsync(
+            new SetGuestVsyncRequest { VsyncPeriodNs = MonitorUtils.ConvertHertzToPeriodNs(60) }));
+
+        await WaitUntilAsync(emulator, s => s.Running?.RefreshRate == 60);
+    }
+
+    [Fact]
+    public async Task TheVmsSoundCardsPlayThroughItsOwnAudioSessions()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var emulator = await StartedAsync(provider);
+        var vm = ((IKiwiEmulator)emulator.Kiwi.Controller.GetValue()).KiwiVmCommUnit.ObservableKiwiVmCommState;
+
+        // The sessions the audio control sets the Windows volume of: the emulator process's own.
+        var audio = await vm.WaitUntil(s => s.KiwiVmAudioStates != null, CancellationToken.None).WaitAsync(_timeout);
+        Assert.Equal(Enumerable.Range(0, 4), audio.KiwiVmAudioStates.AudioSessionStates.Select(session => session.CardIndex));
+        Assert.All(audio.KiwiVmAudioStates.AudioSessionStates, session => Assert.Equal(
+            (AudioSessionState.StateOneofCase.Initialized, EmulatorVmStandIn.LaunchedProcessId(provider)),
+            (session.StateCase, session.ProcessId)));
+        // Muting every card, as the locked screen does, is taken.
+        Assert.True(await emulator.Kiwi.RequestController.SetAudioStateRequestAsync(
+            new SetAudioStateRequest { PcmCardIndex = -1, IsMute = true }));
+    }
+
+    private static KiwiEmulatorState.Types.ConnectionStatus Connected => KiwiEmulatorState.Types.ConnectionStatus.Connected;
+
+    private sealed record Emulator(IEmulatorModule Module, IEmulatorController Controller, IKiwiEmulatorModule Kiwi);
+
+    /// <summary>
+    /// The emulator started as the program starts it: a success once its guest connected, booted (as its serial log
+    /// tells), healthy, with its user.
+    /// </summary>
+    private static async Task<Emulator> StartedAsync(BssServiceProvider provider)
+    {
+        var module = provider.GetService<IEmulatorModule>();
+        await module.Controller.WaitForActivationAsync().WaitAsync(_timeout);
+        var controller = module.Controller.GetValue();
+        Assert.True(await controller.StartEmulatorAsync(show: false).WaitAsync(_timeout));
+        await module.ObservableEmulatorState.WaitUntil(s =>
+                s.Running?.SessionInfo.Result == EmulatorSessionInfo.Types.EmulatorLaunchResult.Success &&
+                s.Running.SessionInfo.AndroidBootProgress == 100 && s.Running.HealthStatus == HealthStatus.Healthy &&
+                s.AndroidUserStates.ContainsKey(0),
+            CancellationToken.None).WaitAsync(_timeout);
+        return new Emulator(module, controller, provider.GetService<IKiwiEmulatorModule>());
+    }
+
+    private static Task<EmulatorState> WaitUntilAsync(Emulator emulator, Func<EmulatorState, bool> condition) =>
+        emulator.Module.ObservableEmulatorState.WaitUntil(condition, CancellationToken.None).WaitAsync(_timeout);
+
+    /// <summary>The Windows clipboard: its text, and the changes Windows reports.</summary>
+    private sealed class WindowsClipboard : IClipboardOperations, IClipboardMonitor
+    {
+        private string? _text;
+
+        private readonly List<(string Text, TaskCompletionSource Set)> _awaited = new();
+
+        /// <summary>Completes once the service puts <paramref name="text"/> on the clipboard.</summary>
+        public Task SetByTheService(string text)
+        {
+            var set = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            lock (_awaited)
+            {
+                _awaited.Add((text, set));
+            }
+
+            return set.Task;
+        }
+
+        public event EventHandler? OnClipboardContentChanged;
+
+        public void Copy(string text)
+        {
+            _text = text;
+            OnClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public bool TrySetText(string text)
+        {
+            _text = text;
+            lock (_awaited)
+            {
+                _awaited.Where(a => a.Text == text).ToList().ForEach(a => a.Set.TrySetResult());
+            }
+
+            return true;
+        }
+
+        public bool TryGetText(out string? text)
+        {
+            text = _text;
+            return text != null;
+        }
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        public void Dispose()
+        {
+        }
+    }
+}
