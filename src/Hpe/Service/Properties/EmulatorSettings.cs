@@ -15,9 +15,10 @@ public sealed class EmulatorSettings
 
     /// <summary>
     /// The emulator executable. Set to another program (the emulator VM stand-in, stubs/EmulatorVm) to launch that
-    /// in its place.
+    /// in its place; the environment variable HPE_EMULATOR_EXECUTABLE names one for a run.
     /// </summary>
-    public string EmulatorExecutable { get; set; } = @"..\emulator\emulator.exe";
+    public string EmulatorExecutable { get; set; } =
+        Environment.GetEnvironmentVariable("HPE_EMULATOR_EXECUTABLE") ?? @"..\emulator\emulator.exe";
 
     /// <summary>The emulator's sub-command that boots the machine.</summary>
     public string EmulatorSubcommand { get; } = "run";
