@@ -6,6 +6,7 @@ using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.Tests.AppSession;
 using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
@@ -28,6 +29,7 @@ namespace Google.Hpe.Service.Tests.PcGameLibrary;
 /// A PC (PMI) game library with the container's installer: the gateway, the download server, the registry and the
 /// running of installers stand in at their seams; the WPK is a real one, extracted by the legacy library's reader.
 /// </summary>
+[Collection(ProgramStages.Name)]
 public class PcGameLibraryScopeTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
@@ -47,6 +49,8 @@ public class PcGameLibraryScopeTests
     {
         var host = new Host();
         await using var provider = host.CreateProvider();
+        // The installer reads the program's flags, as the legacy library does.
+        await ProgramStages.ActivateAllAsync();
         var state = NewState();
         var library = host.CreateLibrary(provider, state);
         host.RunProgram = () =>
@@ -73,6 +77,8 @@ public class PcGameLibraryScopeTests
     {
         var host = new Host();
         await using var provider = host.CreateProvider();
+        // The installer reads the program's flags, as the legacy library does.
+        await ProgramStages.ActivateAllAsync();
         var state = NewState();
         var library = host.CreateLibrary(provider, state);
 

@@ -1182,7 +1182,8 @@ namespace Google.Hpe.Service.AppLibrary
         }
 
         var arguments = await GetInstallerArgsAsync(packageName, foundGame.DynastyMetadata,
-                                                    emailRequestingInstall);
+                                                    _accountsModule.GetAccountScope(emailRequestingInstall), this,
+                                                    _phenotypeFlagsController, _sessionTokenResolverFactory);
 
         var processWrapper = _simpleExecutableProcessWrapperFactory.Create(
           installerFileInfo.FullName,
@@ -1241,10 +1242,12 @@ namespace Google.Hpe.Service.AppLibrary
       return false;
     }
 
-    private async Task<string> GetInstallerArgsAsync(string packageName, DynastyMetadata dynastyMetadata, string email)
+    internal static async Task<string> GetInstallerArgsAsync(string packageName, DynastyMetadata dynastyMetadata,
+      Scoped<IAccountController> host, ScopeHostBase scopeHost, IPhenotypeFlagsController phenotypeFlagsController,
+      ISessionTokenResolver.IFactory sessionTokenResolverFactory)
     {
       bool isSessionTokenPassingEnabled =
-        _phenotypeFlagsController.Flags.AppLibraryFeature.EnablePassingSessionToken;
+        phenotypeFlagsController.Flags.AppLibraryFeature.EnablePassingSessionToken;
 
       bool acceptsCommandLineArgs = dynastyMetadata?.InstallationDetails?.AcceptsCommandLineArguments ?? false;
 
@@ -1255,7 +1258,7 @@ namespace Google.Hpe.Service.AppLibrary
 
       _log.Info($"Session token passing enabled for {packageName} installer. Attempting to generate",
                 $"session token for installer.");
-      var sessionToken = await GetSessionTokenAsync(packageName, email);
+      var sessionToken = await GetSessionTokenAsync(packageName, host, scopeHost, sessionTokenResolverFactory);
 
       if (sessionToken == "")
       {
@@ -1267,9 +1270,9 @@ namespace Google.Hpe.Service.AppLibrary
       return $"--g_session_token=\"{sessionToken}\"";
     }
 
-    private async Task<string> GetSessionTokenAsync(string packageName, string email)
+    private static async Task<string> GetSessionTokenAsync(string packageName, Scoped<IAccountController> host,
+      ScopeHostBase scopeHost, ISessionTokenResolver.IFactory sessionTokenResolverFactory)
     {
-      var host = _accountsModule.GetAccountScope(email);
       if (!host.IsValid)
       {
         _log.Warn($"Cannot generate session token for {packageName} installer: Invalid account scope.");
@@ -1278,7 +1281,7 @@ namespace Google.Hpe.Service.AppLibrary
 
       try
       {
-        var sessionTokenResolver = Host(_sessionTokenResolverFactory.Create(
+        var sessionTokenResolver = scopeHost.Host(sessionTokenResolverFactory.Create(
                                           host,
                                           packageName,
                                           SessionTokenSource.ForInstaller));
@@ -1344,11 +1347,13 @@ namespace Google.Hpe.Service.AppLibrary
         _accountsModule.GetAccountScope(email));
     }
 
-    private bool CheckGameInstallStatus(DynastyGame installedGame)
+    private bool CheckGameInstallStatus(DynastyGame installedGame) => CheckGameInstallStatus(installedGame, _pcGameLibraryUtil);
+
+    internal static bool CheckGameInstallStatus(DynastyGame installedGame, IPcGameLibraryUtil pcGameLibraryUtil)
     {
       var dynastyMetadata = installedGame.DynastyMetadata;
       var isInstalled = !string.IsNullOrEmpty(
-        _pcGameLibraryUtil.FindRegValue(dynastyMetadata.InstallationDetails.InstallRegistryLocation));
+        pcGameLibraryUtil.FindRegValue(dynastyMetadata.InstallationDetails.InstallRegistryLocation));
       if (isInstalled)
       {
         _log.Info($"Verified {installedGame.PackageName} is installed.");

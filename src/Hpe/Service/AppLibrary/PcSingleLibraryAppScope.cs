@@ -113,20 +113,7 @@ namespace Google.Hpe.Service.AppLibrary
                          dynastyMetadata.UninstallationDetails.UninstallRegistryLocation.ValueName),
           Strings.Create("{0}", uninstallString));
 
-      var fileName = uninstallString;
-      var arguments = "";
-
-      if (uninstallString.Contains('"'))
-      {
-        // For MSI base games, split measures define an uninstall string that needs to be split into
-        // file and arguments
-        var uninstallElements = uninstallString.Split('"');
-        if (uninstallElements.Length == 3)
-        {
-          fileName = uninstallElements[1];
-          arguments = uninstallElements[2];
-        }
-      }
+      var (fileName, arguments) = SplitUninstallString(uninstallString);
 
       var uninstallProcess = _simpleExecutableProcessWrapperFactory.Create(
         fileName,
@@ -172,6 +159,25 @@ namespace Google.Hpe.Service.AppLibrary
         // with the registry after an attempt.
         CheckUninstallResult(withEvents: true);
       }
+    }
+
+    internal static (string FileName, string Arguments) SplitUninstallString(string uninstallString)
+    {
+      var fileName = uninstallString;
+      var arguments = "";
+
+      if (uninstallString.Contains('"'))
+      {
+        // For MSI base games, split measures define an uninstall string that needs to be split into
+        // file and arguments
+        var uninstallElements = uninstallString.Split('"');
+        if (uninstallElements.Length == 3)
+        {
+          fileName = uninstallElements[1];
+          arguments = uninstallElements[2];
+        }
+      }
+      return (fileName, arguments);
     }
 
     public bool CheckIfUninstalled()

@@ -18,6 +18,7 @@ using Google.Play.Games.Service.GoogleDesktopServices.Apps;
 using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.Api.Session;
 using Google.Play.Games.Service.Util.Processes;
+using LegacyPcGameLibrary = Google.Hpe.Service.AppLibrary.PcGameLibrary;
 
 namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
 {
@@ -100,7 +101,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 var installer = _wpkReader.ReadAndExtractWpk(wpk.FullName,
                     Path.Combine(installFilesDirectory.FullName, "wpk"), cancellationToken).InstallerFileInfo;
 
-                var arguments = await GetInstallerArgsAsync(host, packageName, metadata, accountScope);
+                var arguments = await host.WhenActive(_phenotypeModule.FlagsController).AsyncReturn((flags, ct) =>
+                    LegacyPcGameLibrary.GetInstallerArgsAsync(packageName, metadata, accountScope, host, flags,
+                        _sessionTokenResolverFactory));
                 var installerProcess = _simpleExecutableProcessWrapperFactory.Create(installer.FullName, arguments,
                     _jobObject, metadata.InstallationDetails.RequiresElevation);
                 _log.Info($"Launching installer for {packageName}");
@@ -117,7 +120,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 CleanUpInstallFiles(installFilesDirectory);
             }
 
-            if (!IsInstalled(metadata))
+            var game = new DynastyGame { PackageName = packageName, DynastyMetadata = metadata };
+            if (!LegacyPcGameLibrary.CheckGameInstallStatus(game, _pcGameLibraryUtil))
             {
                 _log.Warn($"{packageName} not found in the registry after its installer ran.");
                 return null;
@@ -130,7 +134,6 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 return null;
             }
 
-            _log.Info($"Verified {packageName} is installed.");
             return launcherPath;
         }
 
@@ -148,16 +151,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 return true;
             }
 
-            var fileName = uninstallString;
-            var arguments = "";
-            // As the legacy library: an MSI uninstall string is "file" arguments.
-            var uninstallElements = uninstallString.Split('"');
-            if (uninstallElements.Length == 3)
-            {
-                fileName = uninstallElements[1];
-                arguments = uninstallElements[2];
-            }
-
+            var (fileName, arguments) = PcSingleLibraryAppScope.SplitUninstallString(uninstallString);
             try
             {
                 var uninstallProcess = _simpleExecutableProcessWrapperFactory.Create(fileName, arguments, _jobObject,
@@ -190,35 +184,6 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             return await pcGameSession.LaunchLegacyGameAsync(
                 new IPcGameSessionModule.GameLauncherDetails(game.Installed.LauncherPath, launchingDetails?.Arguments ?? ""),
                 launchingDetails?.RequiresElevation ?? true, request, accountScope);
-        }
-
-        /// <summary>Whether the game's install registry entry is there.</summary>
-        private bool IsInstalled(DynastyMetadata metadata) =>
-            !string.IsNullOrEmpty(_pcGameLibraryUtil.FindRegValue(metadata.InstallationDetails.InstallRegistryLocation));
-
-        /// <summary>
-        /// The installer's arguments, as the legacy library builds them: the session token, for an installer that
-        /// takes arguments while session token passing is on; none otherwise or when no token comes.
-        /// </summary>
-        private async Task<string> GetInstallerArgsAsync(ScopeHostBase host, string packageName,
-            DynastyMetadata metadata, Scoped<IAccountController> accountScope)
-        {
-            if (!metadata.InstallationDetails.AcceptsCommandLineArguments
-                || !await host.WhenActive(_phenotypeModule.FlagsController)
-                    .BlockingReturn(c => c.Flags.AppLibraryFeature.EnablePassingSessionToken))
-            {
-                return string.Empty;
-            }
-
-            var response = await host.Host(_sessionTokenResolverFactory.Create(
-                accountScope, packageName, SessionTokenSource.ForInstaller)).GetSessionTokenAsync();
-            if (string.IsNullOrEmpty(response.SessionToken))
-            {
-                _log.Warn($"Failed to generate session token for {packageName} installer: {response.LaunchGameResult}");
-                return string.Empty;
-            }
-
-            return $"--g_session_token=\"{response.SessionToken}\"";
         }
 
         private void CleanUpInstallFiles(DirectoryInfo directory)
