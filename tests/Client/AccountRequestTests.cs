@@ -81,46 +81,73 @@ public sealed class AccountRequestTests
     [Fact]
     public async Task TheClientsSwitchInstanceRequest_MakesTheOtherAccountsInstanceTheForegroundOne()
     {
-        await using var provider = BssServiceProviderTests.Create(services =>
+        await using var provider = SignedInProgram();
+        await SavedAccounts.SaveAsync(provider, "first@example.com", "second@example.com");
+        var accounts = provider.GetService<IAccountsModule>();
+        var instances = provider.GetService<IInstancesModule>();
+        await ProgramStages.ActivateAllAsync();
+        var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 2).WaitAsync(Timeout);
+        var second = state.Instances.Values.Single(i => i.Associations.Email == "second@example.com").InstanceId;
+
+        var clientProcess = await ActiveInstanceClientAsync(provider, "first@example.com", state);
+        await RequestUntilAnsweredAsync(clientProcess, IpcMethods.SwitchInstance,
+            new SwitchInstanceRequest { InstanceId = second.Id });
+
+        Assert.True(await instances.ObservableState.WaitUntil(s => second.Equals(s.ForegroundInstanceId), Timeout));
+        Assert.True(await accounts.AccountsState.WaitUntil(s => s.ForegroundAccountEmail == "second@example.com", Timeout));
+    }
+
+    /// <summary>The container, with the hosts that the signed-in accounts' instances and their libraries ask at start.</summary>
+    internal static BssServiceProvider SignedInProgram(Action<IServiceCollection>? replace = null) =>
+        BssServiceProviderTests.Create(services =>
         {
             services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
             services.AddSingleton(SavedAccounts.Gateway());
             // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
             services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
+            replace?.Invoke(services);
         });
-        await SavedAccounts.SaveAsync(provider, "first@example.com", "second@example.com");
-        var accounts = provider.GetService<IAccountsModule>();
-        var instances = provider.GetService<IInstancesModule>();
-        var clientModule = provider.GetService<IClientModule>();
-        await ProgramStages.ActivateAllAsync();
+
+    /// <summary>
+    /// The client started, and the IPC handler of the container's active instance client controller for the account
+    /// <paramref name="email"/> (the foreground one of <paramref name="state"/>) joined to the client process's; returns
+    /// the client process's handler.
+    /// </summary>
+    internal static async Task<IpcHandler<Datagram>> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
+        InstancesModuleState state)
+    {
         var root = TestScope.CreateActive();
-        var client = await root.WhenActive(clientModule.GetClientController()).BlockingReturn(c => c).WaitAsync(Timeout);
+        var client = await root.WhenActive(provider.GetService<IClientModule>().GetClientController())
+            .BlockingReturn(c => c).WaitAsync(Timeout);
         await client.StartClientAsync().WaitAsync(Timeout);
-        var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 2).WaitAsync(Timeout);
-        var second = state.Instances.Values.Single(i => i.Associations.Email == "second@example.com").InstanceId;
         var flags = await root.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController).BlockingReturn(f => f);
 
         var (service, clientProcess) = Connected();
-        var first = await root.WhenActive(accounts.GetAccountScope("first@example.com")).BlockingReturn(a => a);
+        var account = await root.WhenActive(provider.GetService<IAccountsModule>().GetAccountScope(email))
+            .BlockingReturn(a => a);
         var activeInstance = root.Adopt(provider.GetService<IActiveInstanceClientControllerFactory>().Create(
-            first.GetAuthenticatedScope(), (IClientProcessInvalidationHelper)client, service,
+            account.GetAuthenticatedScope(), (IClientProcessInvalidationHelper)client, service,
             provider.GetService<ILibraryStatePublisher.IFactory>().Create(state.ForegroundInstanceId, flags, service)));
         service.StartHandshake();
         clientProcess.StartHandshake();
         await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
-        // The controller takes requests just after it is active; one that comes sooner is answered as unknown, with no
-        // response: the client asks again.
+        return clientProcess;
+    }
+
+    /// <summary>
+    /// The client's request, sent until it is answered: the controller takes requests just after it is active; one
+    /// that comes sooner is answered as unknown, with no response: the client asks again.
+    /// </summary>
+    internal static async Task RequestUntilAnsweredAsync<TRequest>(IpcHandler<Datagram> clientProcess,
+        IpcMethod<TRequest, EmptyResponse> method, TRequest request)
+    {
         var answered = new TaskCompletionSource<EmptyResponse>();
         for (var i = 0; i < 100 && !answered.Task.IsCompleted; i++)
         {
-            clientProcess.Request(IpcMethods.SwitchInstance, new SwitchInstanceRequest { InstanceId = second.Id },
-                response => answered.TrySetResult(response));
+            clientProcess.Request(method, request, response => answered.TrySetResult(response));
             await Task.WhenAny(answered.Task, Task.Delay(300));
         }
-
         Assert.True(answered.Task.IsCompleted);
-        Assert.True(await instances.ObservableState.WaitUntil(s => second.Equals(s.ForegroundInstanceId), Timeout));
-        Assert.True(await accounts.AccountsState.WaitUntil(s => s.ForegroundAccountEmail == "second@example.com", Timeout));
     }
 
     /// <summary>The service's and the client process's IPC handlers, joined by a pair of anonymous pipes.</summary>

@@ -1,18 +1,13 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.Accounts;
-using Google.Hpe.Service.AppShortcuts;
-using Google.Hpe.Service.Client;
 using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Accounts;
-using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
-using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.Ipc;
-using Google.Play.Games.Service.Phenotype;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
@@ -33,45 +28,20 @@ public sealed class InstallRequestTests
     public async Task TheClientsInstallRequest_ReachesTheAndroidUsersInstallRequestToTheVm()
     {
         var sent = new TaskCompletionSource<InstallGameRequest>();
-        await using var provider = BssServiceProviderTests.Create(services =>
-        {
-            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
-            services.AddSingleton(SavedAccounts.Gateway());
-            // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
-            services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
-            services.AddSingleton(AndroidUsersInTheVm(Stand.Of<IAndroidUserReadyController>(("InstallAsync", args =>
+        await using var provider = AccountRequestTests.SignedInProgram(services => services.AddSingleton(
+            AndroidUsersInTheVm(Stand.Of<IAndroidUserReadyController>(("InstallAsync", args =>
             {
                 sent.TrySetResult((InstallGameRequest)args[0]!);
                 return Task.FromResult(true);
-            }))));
-        });
+            })))));
         await SavedAccounts.SaveAsync(provider, "user@example.com");
-        var accounts = provider.GetService<IAccountsModule>();
         var instances = provider.GetService<IInstancesModule>();
-        var clientModule = provider.GetService<IClientModule>();
         await ProgramStages.ActivateAllAsync();
-        var root = TestScope.CreateActive();
-        var client = await root.WhenActive(clientModule.GetClientController()).BlockingReturn(c => c).WaitAsync(Timeout);
-        await client.StartClientAsync().WaitAsync(Timeout);
         var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 1).WaitAsync(Timeout);
-        var flags = await root.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController).BlockingReturn(f => f);
 
-        var (service, clientProcess) = AccountRequestTests.Connected();
-        var account = await root.WhenActive(accounts.GetAccountScope("user@example.com")).BlockingReturn(a => a);
-        var activeInstance = root.Adopt(provider.GetService<IActiveInstanceClientControllerFactory>().Create(
-            account.GetAuthenticatedScope(), (IClientProcessInvalidationHelper)client, service,
-            provider.GetService<ILibraryStatePublisher.IFactory>().Create(state.ForegroundInstanceId, flags, service)));
-        service.StartHandshake();
-        clientProcess.StartHandshake();
-        await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
-        // A request that comes before the controller takes requests is answered as unknown, with no response.
-        var answered = new TaskCompletionSource<EmptyResponse>();
-        for (var i = 0; i < 100 && !answered.Task.IsCompleted; i++)
-        {
-            clientProcess.Request(IpcMethods.InstallGame, new InstallGameRequest { PackageName = "com.example.game" },
-                response => answered.TrySetResult(response));
-            await Task.WhenAny(answered.Task, Task.Delay(300));
-        }
+        var clientProcess = await AccountRequestTests.ActiveInstanceClientAsync(provider, "user@example.com", state);
+        await AccountRequestTests.RequestUntilAnsweredAsync(clientProcess, IpcMethods.InstallGame,
+            new InstallGameRequest { PackageName = "com.example.game" });
 
         var request = await sent.Task.WaitAsync(Timeout);
         Assert.Equal("com.example.game", request.PackageName);
