@@ -10,6 +10,8 @@ using Google.Hpe.Shared.V1;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.Emulator.API;
+using Google.Play.Games.Service.Phenotype;
+using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -20,25 +22,30 @@ using KiwiStoppingReason = Google.Hpe.Service.KiwiEmulator.Stopping.Types.Stoppi
 namespace Google.Hpe.Service.Tests.AppSession;
 
 /// <summary>
-/// The job "gameplay crash": a session made by the container's session scope factory, its game running, sees the
-/// emulator stop under it; the emulator's state stands in for the VM.
+/// The job "gameplay crash": a game launched through the container's app session module, in a session made by its
+/// session scope factory, sees the emulator stop under it; the emulator's state stands in for the VM, and the session
+/// manager (which the WPF module's manager manager makes on the main thread) is the one it would make.
 /// </summary>
+[Collection(ProgramStages.Name)]
 public class GameplayCrashTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
     [Fact]
-    public async Task AnUnhealthyEmulatorStopUnderARunningGameIsReportedAsACrash_AHealthyStopIsNot()
+    public async Task AnUnhealthyEmulatorStopUnderARunningGameShowsTheCrashDialog_AHealthyStopDoesNot()
     {
         foreach (var (reason, crashed) in new[] { (KiwiStoppingReason.NormalExit, false), (KiwiStoppingReason.HealthFailure, true) })
         {
             var emulatorState = new MutableProtoObservable<EmulatorState>(new EmulatorState());
+            var root = TestScope.CreateActive();
+            var managers = new SessionManagers();
             await using var provider = BssServiceProviderTests.Create(services =>
             {
                 services.RemoveAll<IEmulatorModule>();
                 services.AddSingleton(Stand.Of<IEmulatorModule>(("get_ObservableEmulatorState", _ => emulatorState)));
+                services.RemoveAll<IAppSessionManagerManager>();
+                services.AddSingleton<IAppSessionManagerManager>(managers);
             });
-            var root = TestScope.CreateActive();
             var userReady = Stand.Of<IAndroidUserReadyController>();
             var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new());
             IAndroidUserController user = null!;
@@ -53,28 +60,53 @@ public class GameplayCrashTests
             var surface = Stand.Of<IEmulatorSurfaceController>(
                 ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
                 ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
-            IAppSessionManager manager = new MultiAppSessionManager(provider.GetService<IAppSessionScope.IFactory>(),
+            managers.Manager = new MultiAppSessionManager(provider.GetService<IAppSessionScope.IFactory>(),
                 null!, null!, null!, new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState()), 1,
                 () => new SurfacesCreator(root, surface), new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()),
                 null!);
-            root.Adopt(manager);
+            root.Adopt(managers.Manager);
+            var appSessions = provider.GetService<IAppSessionModule>();
+            // The module that shows the crash, as its stage's eager services start it.
+            provider.GetService<GameplayCrashModule>();
+            await ProgramStages.ActivateAllAsync();
 
-            var request = new LaunchGameRequest { PackageName = "com.game", Title = "Game" };
-            var (scope, _) = await manager.GetOrCreateAppSessionScopeAsync(
-                request, user, null!, false, Guid.NewGuid(), new ExperimentFlagSnapshot.Types.Features());
-            var crashes = new List<EmulatorCrashDuringGameplayArgs>();
-            scope.EmulatorCrashDuringGameplayDetected += (_, args) => crashes.Add(args);
-            Assert.True(await scope.LaunchAsync(request, user).WaitAsync(Timeout));
-
+            Assert.True(await appSessions.Controller.LaunchAsync(
+                new LaunchGameRequest { PackageName = "com.game", Title = "Game" }, user).WaitAsync(Timeout));
             emulatorState.Mutate(state =>
             {
                 state.Stopping = new() { StoppingReason = reason, ExitCode = 3 };
                 return true;
             });
-            await Task.Delay(200);
-            Assert.Equal(crashed ? new[] { ("com.game", 3) } : Array.Empty<(string, int)>(),
-                crashes.Select(c => (c.PackageName, c.ExitCode)).ToArray());
+
+            await Task.Delay(500);
+            var dialogs = CallRecorder.Of(provider.GetService<IDialogService>()).Calls
+                .Where(c => c.Method == nameof(IDialogService.ShowThemedDialogAsync)).Select(c => (DialogModel)c.Args[0]!);
+            Assert.Equal(crashed ? new[] { (StringResources.GameCrashErrorText, StringResources.TryAgainErrorText) }
+                    : Array.Empty<(string, string)>(),
+                dialogs.Select(d => (d.Header, d.Body)).ToArray());
             root.Invalidate();
         }
+    }
+
+    /// <summary>
+    /// The WPF module's app session manager manager, as it answers with multi-window on: the one multi-window
+    /// session manager.
+    /// </summary>
+    private sealed class SessionManagers : ScopeHosted, IAppSessionManagerManager
+    {
+        public IAppSessionManager Manager { get; set; } = null!;
+
+        public event EventHandler<AppSessionStoppedArgs>? AppSessionStopped
+        {
+            add { }
+            remove { }
+        }
+
+        public Task<bool> IsMultiWindowEnabledAsync(IPhenotypeFlagsController phenotypeFlagsController) =>
+            Task.FromResult(true);
+
+        public Task<IAppSessionManager> GetSessionManagerAsync(ExperimentFlagSnapshot snapshot,
+            MutableProtoObservable<AppSessionModuleState> appSessionModuleState,
+            ConfirmAppExitHandler confirmAppExitHandler) => Task.FromResult(Manager);
     }
 }

@@ -4,7 +4,7 @@ namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
 /// A stand-in for a service of the WPF module that records the calls made on it; a dispatch
-/// (<c>Dispatch(action, args)</c>) runs its action at once.
+/// (<c>Dispatch(action, args)</c>) runs its action at once; a task's result is the default one.
 /// </summary>
 public class CallRecorder : DispatchProxy
 {
@@ -24,7 +24,12 @@ public class CallRecorder : DispatchProxy
         }
         var returnType = targetMethod.ReturnType;
         return returnType == typeof(void) ? null
+            : returnType.IsGenericType && returnType.GetGenericTypeDefinition() == typeof(Task<>)
+                ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(returnType.GenericTypeArguments)
+                    .Invoke(null, new[] { Default(returnType.GenericTypeArguments[0]) })
             : typeof(Task).IsAssignableFrom(returnType) ? Task.CompletedTask
-            : returnType.IsValueType ? Activator.CreateInstance(returnType) : null;
+            : Default(returnType);
     }
+
+    private static object? Default(Type type) => type.IsValueType ? Activator.CreateInstance(type) : null;
 }
