@@ -558,6 +558,27 @@ internal sealed class VirtualMachine
                 await SendUserStateAsync(user);
                 break;
             }
+            case Datagram.RequestBodyOneofCase.AddAccountRequest:
+            {
+                // The account signs in to the user with the auth code it was handed.
+                var add = request.AddAccountRequest;
+                var user = User(add.UserId);
+                lock (_mutex)
+                {
+                    if (user.AndroidAccounts.Accounts.All(a => a.AccountEmail != add.Email))
+                    {
+                        user.AndroidAccounts.Accounts.Add(new AccountInfo
+                        {
+                            AccountEmail = add.Email,
+                            AuthStatus = string.IsNullOrEmpty(add.AuthCode) ? "BadAuthentication" : "Ok",
+                        });
+                    }
+                }
+
+                await _guest.AcknowledgeAsync(request);
+                await SendUserStateAsync(user);
+                break;
+            }
             case Datagram.RequestBodyOneofCase.UninstallGameRequest:
             {
                 var uninstall = request.UninstallGameRequest;

@@ -124,7 +124,7 @@ public sealed class AccountRequestTests
     }
 
     /// <summary>The service's and the client process's IPC handlers, joined by a pair of anonymous pipes.</summary>
-    private static (IpcHandler<Datagram> Service, IpcHandler<Datagram> Client) Connected()
+    internal static (IpcHandler<Datagram> Service, IpcHandler<Datagram> Client) Connected()
     {
         var serviceToClient = new AnonymousPipeServerStream(PipeDirection.Out);
         var clientToService = new AnonymousPipeServerStream(PipeDirection.Out);

@@ -72,6 +72,10 @@ internal sealed class ScopePlan
                 {
                     scope.Host(scopeHosted);
                 }
+                else if (hosted is Scope hostedScope)
+                {
+                    scope.Adopt(hostedScope);
+                }
 
                 values.Add(hosted);
                 return Task.CompletedTask;

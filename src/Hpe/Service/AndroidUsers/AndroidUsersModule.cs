@@ -444,8 +444,8 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
             LogCleanUpTaskState(state);
 
             // The clean-up loop compares the service's user serial numbers with the emulator's.
-            // Serial number 0 is left out of both sets, so the system user never counts as a user
-            // on the service or as an extra user on the emulator.
+            // Serial number 0 is left out of the emulator's set, so the system user never counts as
+            // an extra user on the emulator; on the service it counts while an account uses it.
             var noUsersOnService = state.UserSerialNumbersOnService.Any() is false;
             var thereAreUsersOnEmulatorNotOnService =
                 state.UserSerialNumbersAndIdsOnEmulator.Any(x => x.Key != 0);
@@ -567,7 +567,6 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
             {
                 var existingUserSerialNumbersOnService = new HashSet<long>(androidUsersState
                     .AndroidUsers
-                    .Where(x => x.Value.UserSerialNumber != 0)
                     .Select(x => x.Value.UserSerialNumber));
 
                 // If the emulator reports no Android users, the result is an empty map, which
