@@ -2,7 +2,7 @@
 // Started by the service with the emulator's launch arguments, it connects to the pipes the service opened
 // (GPU control, the secure environment's inherited handle on Windows, the VM channel, the guest's Play client
 // service pair, then the optional tombstone and file bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
-// what it keeps: the installed packages, the clipboard text, the volume and mute, the vsync period and the memory
+// what it keeps: the installed packages, the accounts added to each user, the clipboard text, the volume and mute, the vsync period and the memory
 // size. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
 using System.Buffers.Binary;
 using System.IO.Pipes;

@@ -92,7 +92,7 @@ public class GameplayCrashTests
     /// The WPF module's app session manager manager, as it answers with multi-window on: the one multi-window
     /// session manager.
     /// </summary>
-    private sealed class SessionManagers : ScopeHosted, IAppSessionManagerManager
+    internal sealed class SessionManagers : ScopeHosted, IAppSessionManagerManager
     {
         public IAppSessionManager Manager { get; set; } = null!;
 

@@ -4,10 +4,13 @@ using System.Text.Json;
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.Accounts;
+using Google.Hpe.Service.AppSession;
+using Google.Hpe.Service.AppSession.EmulatorSurface;
 using Google.Hpe.Service.AppShortcuts;
 using Google.Hpe.Service.Client;
 using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Accounts;
+using Google.Hpe.Service.Tests.AppSession;
 using Google.Hpe.Service.Tests.Client;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Clipboard;
@@ -24,10 +27,13 @@ using Google.Play.Games.Observables;
 using Google.Play.Games.Service.GatewayClient.Api;
 using Google.Play.Games.Service.Ipc;
 using Google.Play.Games.Service.Phenotype;
+using Google.Play.Games.Service.UI;
 using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Utils;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
+using static Google.Hpe.Service.Tests.AppSession.AppSessionTests;
 using StoppingReason = Google.Hpe.Service.KiwiEmulator.Stopping.Types.StoppingReason;
 
 namespace Google.Hpe.Service.Tests.Emulator;
@@ -71,22 +77,35 @@ public class EmulatorVmJobTests
 
     /// <summary>
     /// The client's install and launch requests, taken by the container's active instance client controller for the
-    /// signed-in account (saved on an earlier run, the gateway standing in), go through the app library and the
-    /// app session to the account's Android user, which starts the VM: the game is installed, then runs in the
-    /// foreground.
+    /// signed-in account (saved on an earlier run; the gateway, the token servers and the game's window standing in),
+    /// go through the app library and the app session to the account's Android user, which starts the VM and signs
+    /// the account in there: the game is installed, then runs in the foreground.
     /// </summary>
     [Fact]
     public async Task TheClientsInstallAndLaunchRequestsInstallTheGameInTheVmAndRunItInTheForeground()
     {
+        var sessions = new GameplayCrashTests.SessionManagers();
         await using var provider = EmulatorVmStandIn.Create(services =>
         {
+            services.RemoveAll<IAppSessionManagerManager>();
+            services.AddSingleton<IAppSessionManagerManager>(sessions);
             services.AddSingleton<IHttpRequestManager>(new TokenEndpoint());
             services.AddSingleton(SavedAccounts.Gateway());
             // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
             services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
         }, provider => SavedAccounts.SaveAsync(provider, "player@example.com").Wait());
-        var emulator = new Emulator(provider.GetService<IEmulatorModule>(), null!, null!);
+        var vm = provider.GetService<IEmulatorModule>().ObservableEmulatorState;
         var root = TestScope.CreateActive();
+        // The game's window on Windows: one surface, ready at once.
+        var surfaceReady = Stand.Of<IEmulatorSurfaceReadyController>();
+        var surface = Stand.Of<IEmulatorSurfaceController>(
+            ("get_ObservableEmulatorSurfaceState", _ => new MutableProtoObservable<EmulatorSurfaceState>(new())),
+            ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
+        sessions.Manager = root.Adopt(new MultiAppSessionManager(provider.GetService<IAppSessionScope.IFactory>(),
+            provider.GetService<IEmulatorModule>(), null!, provider.GetService<IKiwiEmulatorModule>(),
+            new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState()), 1,
+            () => new SurfacesCreator(root, surface), new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()),
+            null!)).Scope;
         var client = await root.WhenActive(provider.GetService<IClientModule>().GetClientController())
             .BlockingReturn(c => c).WaitAsync(_timeout);
         await client.StartClientAsync().WaitAsync(_timeout);
@@ -104,11 +123,17 @@ public class EmulatorVmJobTests
         await activeInstance.Scope.WaitForActivationAsync().WaitAsync(_timeout);
 
         await RequestAsync(clientProcess, IpcMethods.InstallGame, new InstallGameRequest { PackageName = "com.example.game" });
-        var installed = await WaitUntilAsync(emulator, s => s.AndroidUserStates.Values.Any(u =>
-            u.Apps.InstalledApps.Any(a => a.PackageName == "com.example.game")));
+        var installed = await vm.WaitUntil(s => s.AndroidUserStates.Values.Any(u =>
+            u.Apps.InstalledApps.Any(a => a.PackageName == "com.example.game")), CancellationToken.None).WaitAsync(_timeout);
         var user = installed.AndroidUserStates.Values.Single(u => u.Apps.InstalledApps.Count > 0);
         Assert.Equal(AndroidInstallSession.Types.Finished.Types.Result.Success,
             user.AndroidInstallSessions.InstallSessions.Single().Finished.Result);
+
+        await RequestAsync(clientProcess, IpcMethods.LaunchGame, new LaunchGameRequest { PackageName = "com.example.game" });
+        var launched = await vm.WaitUntil(s => s.AndroidUserStates[user.UserId.Id].Tasks.RunningTasks.Count > 0,
+            CancellationToken.None).WaitAsync(_timeout);
+        var task = Assert.Single(launched.AndroidUserStates[user.UserId.Id].Tasks.RunningTasks);
+        Assert.Equal(("com.example.game", true), (task.PackageName, task.IsForeground));
     }
 
     [Fact]
