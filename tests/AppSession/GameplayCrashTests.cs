@@ -66,9 +66,11 @@ public class GameplayCrashTests
                 null!);
             root.Adopt(managers.Manager);
             var appSessions = provider.GetService<IAppSessionModule>();
-            // The module that shows the crash, as its stage's eager services start it.
-            provider.GetService<GameplayCrashModule>();
+            // The module that shows the crash, as its stage's eager services start it: it listens once the flags are in.
+            var crashModule = provider.GetService<GameplayCrashModule>();
             await ProgramStages.ActivateAllAsync();
+            await crashModule.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController)
+                .BlockingReturn(_ => true).WaitAsync(Timeout);
 
             Assert.True(await appSessions.Controller.LaunchAsync(
                 new LaunchGameRequest { PackageName = "com.game", Title = "Game" }, user).WaitAsync(Timeout));
@@ -78,12 +80,17 @@ public class GameplayCrashTests
                 return true;
             });
 
-            await Task.Delay(500);
-            var dialogs = CallRecorder.Of(provider.GetService<IDialogService>()).Calls
-                .Where(c => c.Method == nameof(IDialogService.ShowThemedDialogAsync)).Select(c => (DialogModel)c.Args[0]!);
+            var calls = CallRecorder.Of(provider.GetService<IDialogService>()).Calls;
+            var dialogs = () => calls.ToArray().Where(c => c.Method == nameof(IDialogService.ShowThemedDialogAsync))
+                .Select(c => (DialogModel)c.Args[0]!).ToArray();
+            // A dialog shown is awaited; none shown is seen after a while.
+            for (var i = 0; i < (crashed ? 100 : 5) && dialogs().Length == 0; i++)
+            {
+                await Task.Delay(100);
+            }
             Assert.Equal(crashed ? new[] { (StringResources.GameCrashErrorText, StringResources.TryAgainErrorText) }
                     : Array.Empty<(string, string)>(),
-                dialogs.Select(d => (d.Header, d.Body)).ToArray());
+                dialogs().Select(d => (d.Header, d.Body)).ToArray());
             root.Invalidate();
         }
     }
