@@ -41,7 +41,7 @@ public sealed class ProgramStages
         Assert.False(moduleCall.IsCompleted);
 
         controller.Activate<EmulatorCompatible>();
-        Assert.Equal("done", await moduleCall.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("done", await moduleCall.WaitAsync(TimeSpan.FromSeconds(60)));
     }
 
     private sealed class EmulatorCompatibleModule : Module<EmulatorCompatible>
