@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Google.Hpe.Service.Tests.KiwiEmulator;
 
+[Collection(Google.Hpe.Service.Tests.Support.ProgramStages.Name)]
 public class PcmCardManagerTests
 {
     [Fact]
