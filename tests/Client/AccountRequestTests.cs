@@ -142,10 +142,12 @@ public sealed class AccountRequestTests
         IpcMethod<TRequest, EmptyResponse> method, TRequest request)
     {
         var answered = new TaskCompletionSource<EmptyResponse>();
-        for (var i = 0; i < 100 && !answered.Task.IsCompleted; i++)
+        // Sent again only when no answer came in two seconds (a request that came before the handlers were
+        // registered), so that a slow answer doesn't make the job run twice.
+        for (var i = 0; i < 30 && !answered.Task.IsCompleted; i++)
         {
             clientProcess.Request(method, request, response => answered.TrySetResult(response));
-            await Task.WhenAny(answered.Task, Task.Delay(300));
+            await Task.WhenAny(answered.Task, Task.Delay(2000));
         }
         Assert.True(answered.Task.IsCompleted);
     }
