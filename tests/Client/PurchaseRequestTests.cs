@@ -68,13 +68,8 @@ public sealed class PurchaseRequestTests
         await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
         // The controller takes requests just after it is active; one that comes sooner is answered as unknown: the
         // client asks again.
-        var answered = new TaskCompletionSource<EmptyResponse>();
-        for (var i = 0; i < 100 && !answered.Task.IsCompleted; i++)
-        {
-            clientProcess.Request(IpcMethods.LaunchPurchase, new LaunchPurchaseRequest { ItemId = "gems.100", ItemType = 2 },
-                response => answered.TrySetResult(response));
-            await Task.WhenAny(answered.Task, Task.Delay(300));
-        }
+        await AccountRequestTests.RequestUntilAnsweredAsync(clientProcess, IpcMethods.LaunchPurchase,
+            new LaunchPurchaseRequest { ItemId = "gems.100", ItemType = 2 });
 
         var completion = await completed.Task.WaitAsync(Timeout);
         Assert.Equal(("gems.100", PurchaseResult.Failure, PostPurchaseAction.DoNothing),
