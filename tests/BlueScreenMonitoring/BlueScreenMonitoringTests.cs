@@ -45,8 +45,13 @@ public sealed class BlueScreenMonitoringTests
         ((IEagerService<Runnable>)module).Start();
         await module.ReportCrashDumpsTask;
 
-        var reported = Assert.Single(CallRecorder.Of(recorder.GlobalRecorderLogger).Calls,
-            c => c.Method == nameof(IRecorderLogger.LogInstantEventWithDescriptorAndMetric));
+        var calls = CallRecorder.Of(recorder.GlobalRecorderLogger).Calls;
+        List<(string Method, object?[] Args)> recorded;
+        lock (calls)
+        {
+            recorded = calls.ToList();
+        }
+        var reported = Assert.Single(recorded, c => c.Method == nameof(IRecorderLogger.LogInstantEventWithDescriptorAndMetric));
         Assert.Equal(BattlestarEventCode.SystemEncounteredCrashLockfile, reported.Args[0]);
         Assert.Equal((long)CrashLockfileWrapper.Types.CrashLockfile.Service, reported.Args[1]);
         Assert.True(File.Exists(lockfile));

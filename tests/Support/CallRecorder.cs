@@ -17,7 +17,11 @@ public class CallRecorder : DispatchProxy
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
     {
         args ??= Array.Empty<object?>();
-        Calls.Add((targetMethod!.Name, args));
+        // Calls may come from several threads: readers that race them lock the list too.
+        lock (Calls)
+        {
+            Calls.Add((targetMethod!.Name, args));
+        }
         if (targetMethod.Name == "Dispatch")
         {
             ((Delegate)args[0]!).DynamicInvoke(args[1]);

@@ -50,8 +50,7 @@ public class EmulatorVmStandIn
         """;
 
     /// <summary>The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up.</summary>
-    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null,
-        Action<BssServiceProvider>? beforeTheStages = null)
+    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null)
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
@@ -91,7 +90,6 @@ public class EmulatorVmStandIn
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             replace?.Invoke(services);
         }, $"{LaunchArgs.FlagsOverridePathFlag}={flags}");
-        beforeTheStages?.Invoke(provider);
         // As the stage manager enters each stage: the stage, then its eager services.
         var stages = new ProgramStagesController();
         stages.Activate<GooglePlayGames>();
