@@ -36,11 +36,7 @@ public sealed class AccountRequestTests
     [Fact]
     public async Task TheClientsSignOutRequest_RemovesTheAccountFromStorage_AndEndsItsScope()
     {
-        await using var provider = BssServiceProviderTests.Create(services =>
-        {
-            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
-            services.AddSingleton(SavedAccounts.Gateway());
-        });
+        await using var provider = SignedInProgram();
         await SavedAccounts.SaveAsync(provider, "user@example.com");
         var accounts = provider.GetService<IAccountsModule>();
         var clientModule = provider.GetService<IClientModule>();

@@ -60,10 +60,8 @@ public class AppUninstallerCommandHandlerTests
     {
         var registry = new Dictionary<string, string> { ["Game\\Uninstall"] = "\"C:\\Game\\uninstall.exe\" /S" };
         var uninstallersRun = 0;
-        await using var provider = BssServiceProviderTests.Create(services =>
+        await using var provider = Google.Hpe.Service.Tests.Client.AccountRequestTests.SignedInProgram(services =>
         {
-            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
-            services.AddSingleton(SavedAccounts.Gateway());
             services.AddSingleton(Stand.Of<IPcGameLibraryUtil>(("FindRegValue", args =>
                 (object?)registry.GetValueOrDefault(((RegistryLocation)args[0]!).Path + "\\" + ((RegistryLocation)args[0]!).ValueName,
                     (string?)args[1]))));
