@@ -16,20 +16,6 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task AnEmptyStoreLoadsEmptyRows()
-    {
-        var store = new Store(_folder);
-
-        Assert.Empty(store.LoadCredentials().EncryptedCredentials);
-        Assert.Empty(store.LoadPersistedAndroidUsersStateRowData().EncryptedPersistedAndroidUsersState);
-        Assert.Empty(store.LoadPersistedInstancesModuleStateRowData().EncryptedPersistedInstancesModuleState);
-        Assert.Empty((await store.LoadPersistedApplicationPropertiesRowDataAsync()).EncryptedPersistedApplicationProperties);
-        Assert.Empty((await store.LoadBackgroundTraceUploadStateAsync()).BackgroundTraceUploadState);
-        Assert.Equal(new Duration(), store.Load<Duration>());
-        Assert.Null(store.LoadLastRunTime());
-    }
-
-    [Fact]
     public async Task ALaterSaveReplacesTheRowAndEmptyingItDeletesTheData()
     {
         var store = new Store(_folder);

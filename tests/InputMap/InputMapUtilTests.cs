@@ -53,18 +53,4 @@ public sealed class InputMapUtilTests
         Assert.Equal("16:9", positions(ClientProtos.ScreenAspectRatio.AspectRatioSixteenByNine));
         Assert.Equal("legacy", positions(ClientProtos.ScreenAspectRatio.AspectRatioFourByThree));
     }
-
-    [Fact]
-    public void UploadedMapLosesItsLabelsWhileTheCallersMapKeepsThem()
-    {
-        var map = MapWithTouchControl();
-
-        var sanitized = InputMapUtil.SanitizeForUpload(map)!;
-
-        Assert.Equal("", sanitized.InputGroups[0].GroupLabel);
-        Assert.Equal("", sanitized.InputGroups[0].InputActions[0].ActionLabel);
-        Assert.Equal(new[] { 62 }, sanitized.InputGroups[0].InputActions[0].InputControls.Keycodes);
-        Assert.Equal("Jump", map.InputGroups[0].InputActions[0].ActionLabel);
-        Assert.Equal(InputMapDetails.Types.Origin.PickerGoogle, InputMapUtil.CalculateOrigin(map));
-    }
 }

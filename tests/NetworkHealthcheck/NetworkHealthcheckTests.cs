@@ -34,8 +34,10 @@ public sealed class NetworkHealthcheckTests : IDisposable
 
         controller.HandleLifecycleStage(LifecycleStage.Ga);
         var first = await NextReportAsync(module, null);
-        Assert.NotEqual(PcsSystemHealthReport.Types.Connectivity.Unspecified, first.Connectivity);
-        await NextReportAsync(module, first);
+        var second = await NextReportAsync(module, first);
+        // The next check is scheduled the flags' interval after a report is kept.
+        Assert.True(second.Timestamp - first.Timestamp >= TimeSpan.FromSeconds(0.9),
+            $"checks {second.Timestamp - first.Timestamp} apart");
     }
 
     private static async Task<InternetConnectivityReport> NextReportAsync(

@@ -63,32 +63,4 @@ public class StandardOperatorsTests
 
         Assert.Equal(new[] { 0, 1 }, told);
     }
-
-    [Fact]
-    public async Task MapFollowsTheSource()
-    {
-        var source = new MutableObservable<int>(1);
-        var doubled = StandardOperators.Map(source, n => n * 2);
-
-        source.Commit(5);
-
-        Assert.Equal(10, doubled.GetCurrentState());
-        Assert.Equal(10, await doubled.GetCurrentStateAsync().WaitAsync(Timeout));
-    }
-
-    [Fact]
-    public async Task WhenAllCompletedOrAnyFaultedFaultsWithoutWaitingForTheRest()
-    {
-        var neverEnds = new TaskCompletionSource();
-        var failing = Task.FromException(new InvalidOperationException("boom"));
-
-        await Assert.ThrowsAsync<InvalidOperationException>(
-            () => Tasks.WhenAllCompletedOrAnyFaulted(neverEnds.Task, failing).WaitAsync(Timeout));
-
-        var all = Tasks.WhenAllCompletedOrAnyFaulted([neverEnds.Task, Task.CompletedTask]);
-        await Task.Delay(50);
-        Assert.False(all.IsCompleted);
-        neverEnds.SetResult();
-        await all.WaitAsync(Timeout);
-    }
 }

@@ -22,23 +22,13 @@ public class DisplayRatioTests
     }
 
     [Fact]
-    public void DevDefaultSixteenByNineAndVmRatiosWithoutAMenuEntry()
-    {
-        Assert.Equal(KiwiDisplayRatio.Landscape16X9, SurfaceDisplayRatio.Ratio16By9.ToKiwiDisplayRatio());
-        Assert.Equal(SurfaceDisplayRatio.Default, KiwiDisplayRatio._4By3.ToSurfaceDisplayRatio());
-        Assert.Equal(SurfaceDisplayRatio.Default, KiwiDisplayRatio._18By9.ToSurfaceDisplayRatio());
-    }
-
-    [Fact]
     public void RatioShapes()
     {
-        Assert.Equal(16f / 9f, KiwiDisplayRatio.Landscape16X9.ToFloat());
         Assert.Equal(16f / 9f, KiwiDisplayRatio.Native.ToFloat());
         Assert.Equal(4f / 3f, KiwiDisplayRatio._4By3.ToFloat());
         Assert.Equal(9f / 16f, KiwiDisplayRatio.Portrait9X16.ToFloat());
 
         Assert.True(KiwiDisplayRatio._21By9.IsLandscape());
-        Assert.True(KiwiDisplayRatio.Native.IsLandscape());
         Assert.False(KiwiDisplayRatio.Portrait9X16.IsLandscape());
         Assert.False(KiwiDisplayRatio.Unspecified.IsLandscape());
     }

@@ -164,11 +164,6 @@ public class HostStandIn : DispatchProxy
             // The test machine's disk is not measured: its level is unknown, as before the first reading.
             return AvailableDiskSpaceLevel.Unknown;
         }
-        if (targetMethod?.Name == nameof(ICrashReportConfigProvider.GetGlobalAnnotations))
-        {
-            // The crash annotations read from the machine: none on a test machine.
-            return new Dictionary<string, string>();
-        }
         throw new PlatformNotSupportedException($"{targetMethod?.DeclaringType}.{targetMethod?.Name} is host-facing");
     }
 }

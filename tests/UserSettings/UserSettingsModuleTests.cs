@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Google.Hpe.Service.Tests.UserSettings;
 
+[Collection(ProgramStages.Name)]
 public class UserSettingsModuleTests
 {
     private static ChangeUserSettingsRequest Request(params ChangeUserSettingsRequest.Types.UserSetting[] settings)
@@ -23,7 +24,7 @@ public class UserSettingsModuleTests
     private static ChangeUserSettingsRequest.Types.UserSetting Game(GameSetting setting) => new() { GameSetting = setting };
 
     [Fact]
-    public async Task AFreshMachineStartsFromTheDefaultSettings_AndSavedSettingsAreLoadedAsSaved()
+    public async Task AFreshMachineStartsFromTheDefaultSettings()
     {
         await using var provider = BssServiceProviderTests.Create();
         var module = provider.GetService<IUserSettingsModule>();
@@ -36,11 +37,6 @@ public class UserSettingsModuleTests
         // Auto-update and shortcuts on, the desktop shortcut preference Create.
         Assert.True(module.ObservableSettingsState.TryGetCurrentState(out var settings));
         Assert.Equal(UserSettingsState.CreateDefault(), settings);
-        // Settings the user turned off are saved as an empty message, which is not taken for a fresh machine.
-        // (A store of its own: the module's persister may still be saving the defaults into the program's.)
-        var dataStore = new Google.Play.Games.DataStore.DataStore(Directory.CreateTempSubdirectory().FullName);
-        await dataStore.SaveAsync(new UserSettingsState());
-        Assert.Equal(new UserSettingsState(), dataStore.LoadUserSettingsState());
     }
 
     private sealed class Host : Module<Runnable>

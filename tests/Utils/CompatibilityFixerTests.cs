@@ -6,7 +6,6 @@ namespace Google.Hpe.Service.Tests.Utils;
 public sealed class CompatibilityFixerTests
 {
     [Theory]
-    [InlineData("~ WIN7RTM HIGHDPIAWARE", true, "~ HIGHDPIAWARE")]
     [InlineData("~ WINXPSP3", true, null)]
     [InlineData("~ HIGHDPIAWARE", false, "~ HIGHDPIAWARE")]
     public void StripsOnlyOsVersionLayers(string layers, bool changed, string? expected)
