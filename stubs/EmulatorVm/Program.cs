@@ -197,7 +197,6 @@ internal sealed class VirtualMachine
     private long _vsyncPeriodNs;
     private ByteString _androidClipboard = ByteString.Empty;
     private bool _windowVisible;
-    private readonly Dictionary<int, (float Level, bool Muted)> _displayVolumes = new();
     private const int PcmCardCount = 4;
     private readonly bool[] _mutedPcmCards = new bool[PcmCardCount];
 
@@ -640,11 +639,6 @@ internal sealed class VirtualMachine
             {
                 // The volume Windows set for a display's game: Android's media volume there follows it.
                 var volume = request.ChangeVolumeControlRequest;
-                lock (_mutex)
-                {
-                    _displayVolumes[volume.GuestDisplayId] = (volume.VolumeLevel, volume.IsMuted);
-                }
-
                 Program.Log($"display {volume.GuestDisplayId} volume {volume.VolumeLevel} muted {volume.IsMuted}");
                 await _guest.AcknowledgeAsync(request);
                 break;

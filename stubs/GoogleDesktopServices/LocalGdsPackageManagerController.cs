@@ -14,9 +14,6 @@ public class LocalGdsPackageManagerController : IGdsPackageManagerController
 {
     private readonly ConcurrentDictionary<string, string> _installReferrers = new();
 
-    /// <summary>The recorded packages and their install referrers.</summary>
-    public IReadOnlyDictionary<string, string> InstalledPackages => _installReferrers;
-
     public Task RecordInstallAsync(string packageName, string installReferrer)
     {
         _installReferrers[packageName] = installReferrer ?? "";

@@ -30,13 +30,12 @@ public sealed class LocalIdentityModule : Module<Runnable>, IIdentityModule
     public Scoped<IIdentityController> IdentityController { get; }
 
     /// <summary>
-    /// Holds the accounts added to it, by their refresh tokens, and the default one.
+    /// Holds the accounts added to it, by their refresh tokens.
     /// </summary>
     internal sealed class LocalIdentityController : IIdentityController
     {
         private readonly object _lock = new();
         private readonly Dictionary<string, string> _accountIdsByRefreshToken = new();
-        private string? _defaultAccountId;
 
         public Task<List<IdentityAccount>> ListAccountsAsync(CancellationToken cancellationToken)
         {
@@ -75,10 +74,6 @@ public sealed class LocalIdentityModule : Module<Runnable>, IIdentityModule
             {
                 var refreshToken = FindRefreshToken(accountId);
                 _accountIdsByRefreshToken.Remove(refreshToken);
-                if (_defaultAccountId == accountId)
-                {
-                    _defaultAccountId = null;
-                }
             }
 
             return Task.CompletedTask;
@@ -90,7 +85,6 @@ public sealed class LocalIdentityModule : Module<Runnable>, IIdentityModule
             lock (_lock)
             {
                 FindRefreshToken(accountId);
-                _defaultAccountId = accountId;
             }
 
             return Task.CompletedTask;

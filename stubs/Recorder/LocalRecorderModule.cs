@@ -60,9 +60,6 @@ public sealed class LocalRecorderModule : IRecorderModule
         }
     }
 
-    /// <summary>The account the global logger's events are associated with; null until one is set.</summary>
-    internal IAccountController? GlobalRecorderAccountPreference => Volatile.Read(ref _globalRecorderAccountPreference);
-
     /// <summary>Whether <see cref="ShutDownRecorder"/> was called.</summary>
     internal bool IsShutDown => Volatile.Read(ref _shutDown) != 0;
 

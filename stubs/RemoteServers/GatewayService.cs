@@ -16,7 +16,6 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
     // Kept for the stand-in's whole run, whichever call made the service.
     private static readonly ConcurrentDictionary<(string PcId, EncryptionKeyType KeyType), ByteString> EncryptionKeys = new();
     private static readonly ConcurrentDictionary<(string PackageName, InputIdentifier? Id), InputMap> GameControls = new();
-    private static readonly ConcurrentDictionary<string, ContentSyncForPcRequest> ContentSyncs = new();
 
     private readonly Offers _offers;
     private readonly OAuthServer _oauth;
@@ -104,12 +103,9 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
         ServerCallContext context) =>
         throw new RpcException(new Status(StatusCode.Unimplemented, "the stand-in has no Navi peer"));
 
-    /// <summary>Keeps the PC's last reported delivery states.</summary>
-    public override Task<ContentSyncForPcResponse> PerformContentSyncForPc(ContentSyncForPcRequest request, ServerCallContext context)
-    {
-        ContentSyncs[PcId(context)] = request;
-        return Task.FromResult(new ContentSyncForPcResponse());
-    }
+    /// <summary>Takes the PC's reported delivery states; nothing the stand-in serves depends on them.</summary>
+    public override Task<ContentSyncForPcResponse> PerformContentSyncForPc(ContentSyncForPcRequest request, ServerCallContext context) =>
+        Task.FromResult(new ContentSyncForPcResponse());
 
     public override Task<FetchReferrerResponse> FetchReferrer(FetchReferrerRequest request, ServerCallContext context) =>
         _offers.FindGame(request.GameInstallReferrer?.PackageName ?? "")?.Referrer is { } referrer

@@ -32,7 +32,6 @@ using Google.Play.Games.Service.UI;
 using Google.Play.Games.Service.Util;
 using Google.Play.Games.Utils.AutoFactory;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
-using ProfileUpdateSource = Google.Hpe.Service.Instances.ProfileUpdateSource;
 
 namespace Google.Hpe.Service.Client
 {
