@@ -13,8 +13,12 @@ using Xunit;
 
 namespace Google.Hpe.Service.Tests.Client;
 
-public class ClientProcessTests
+public class ClientProcessTests : IDisposable
 {
+    private readonly string _clientExecutable = Settings.Default.ClientExecutable;
+
+    public void Dispose() => Settings.Default.ClientExecutable = _clientExecutable;
+
     [Fact]
     public async Task TheClientStartsWithItsPipesAndOpensTheDeepLinkItIsSent()
     {

@@ -54,6 +54,7 @@ public class EmulatorVmStandIn
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
+        var emulatorExecutable = EmulatorSettings.Default.EmulatorExecutable;
         EmulatorSettings.Default.EmulatorExecutable =
             Path.Combine(directory, System.OperatingSystem.IsWindows() ? "EmulatorVm.exe" : "EmulatorVm");
         // The stand-in's launcher looks for .NET where the tests' own runs, wherever that is installed.
@@ -88,8 +89,11 @@ public class EmulatorVmStandIn
             services.AddSingleton(CallRecorder.Of<IVulkanLayerInfo>());
             services.RemoveAll<IJobObject>();
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
+            services.AddSingleton(_ => new PutBack(() => EmulatorSettings.Default.EmulatorExecutable = emulatorExecutable));
             replace?.Invoke(services);
         }, $"{LaunchArgs.FlagsOverridePathFlag}={flags}");
+        // The container puts the setting back as it is disposed.
+        provider.GetService<PutBack>();
         // As the stage manager enters each stage: the stage, then its eager services.
         var stages = new ProgramStagesController();
         stages.Activate<GooglePlayGames>();

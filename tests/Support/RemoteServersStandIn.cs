@@ -15,6 +15,8 @@ namespace Google.Hpe.Service.Tests.Support;
 public sealed class RemoteServersStandIn : IDisposable
 {
     private readonly Process _process;
+    private readonly string _signInPageUrl = Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl;
+    private readonly string _crashUploadUrl = Google.Hpe.Service.Properties.Settings.Default.CrashUploadUrl;
 
     public RemoteServersStandIn()
     {
@@ -88,6 +90,8 @@ public sealed class RemoteServersStandIn : IDisposable
 
     public void Dispose()
     {
+        Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = _signInPageUrl;
+        Google.Hpe.Service.Properties.Settings.Default.CrashUploadUrl = _crashUploadUrl;
         _process.Kill();
         _process.WaitForExit();
     }
