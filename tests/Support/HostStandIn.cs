@@ -133,6 +133,11 @@ public class HostStandIn : DispatchProxy
             // As the environment derives it for a program with no updater registration.
             return Google.Play.Games.ReleaseInfo.OmahaChannelConverter.ComputeOmahaChannel(string.Empty, string.Empty, false);
         }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.IsDev))
+        {
+            // The production variant, whose stage the tests' program stages activate (ProgramStages).
+            return false;
+        }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ProductName))
         {
             // The production variant's name, as the start gives it.
