@@ -309,7 +309,8 @@ public class EmulatorInstallerModule
                 _log.Info("Consent received. Proceeding to install");
                 break;
 
-            case EmulatorInstallerState.StageOneofCase.Deferred:
+            case EmulatorInstallerState.StageOneofCase.Deferred
+                or EmulatorInstallerState.StageOneofCase.WaitingForNativeGame:
                 if (!timerRetryTriggered && !manualRetryTriggered)
                 {
                     return;
@@ -337,8 +338,6 @@ public class EmulatorInstallerModule
 
             case EmulatorInstallerState.StageOneofCase.None
                 or EmulatorInstallerState.StageOneofCase.Canceled
-                or EmulatorInstallerState.StageOneofCase.Idle
-                or EmulatorInstallerState.StageOneofCase.WaitingForNativeGame
                 or EmulatorInstallerState.StageOneofCase.Installed
                 or EmulatorInstallerState.StageOneofCase.ShuttingDown:
                 return; // Already handled or terminal
@@ -369,9 +368,8 @@ public class EmulatorInstallerModule
             if (currentState.StageCase != EmulatorInstallerState.StageOneofCase.Deferred)
             {
                 _state.TransitionToWaitingForNativeGame();
-                // The timer bump later reaches ReactToStateAsync. Only the Deferred stage reacts
-                // to timer triggers, so WaitingForNativeGame is expected to change into Deferred
-                // elsewhere.
+                // The timer bump later reaches ReactToStateAsync, where WaitingForNativeGame
+                // proceeds to install as Deferred does.
                 ScheduleBackoffTimer(TimeSpan.FromSeconds(30));
             }
 
