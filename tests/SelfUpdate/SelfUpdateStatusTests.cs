@@ -1,89 +1,113 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using Google.Hpe.Service.SelfUpdate;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
+using Google.Hpe.Service.UserSettings;
+using Google.Hpe.Shared.V1;
 using Google.Play.Games.OmahaInteg;
-using Google.Play.Games.Service.BattlestarEnvironment.API;
-using Google.Play.Games.Service.OmahaUpdate;
+using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Resources;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
+using Settings = Google.Hpe.Service.Properties.Settings;
 
 namespace Google.Hpe.Service.Tests.SelfUpdate;
 
-public class SelfUpdateStatusTests
+/// <summary>
+/// The program's own update through the updater's stand-in, answering from a local update folder that holds a newer
+/// version of the installed variant.
+/// </summary>
+[Collection(ProgramStages.Name)]
+public sealed class SelfUpdateStatusTests : IDisposable
 {
-    /// <summary>The updater: a check that reports it is checking, and goes on until the test ends it.</summary>
-    private sealed class CheckingUpdater : IOmahaUpdateService
+    private static readonly TimeSpan _timeout = TimeSpan.FromSeconds(30);
+    private readonly string _updateFolder = Settings.Default.LocalUpdateFolder;
+    private readonly DirectoryInfo _updates = Directory.CreateTempSubdirectory();
+    private readonly UpdaterManagedInstall _machine = new(InstallVariant.Full);
+
+    public SelfUpdateStatusTests()
     {
-        public TaskCompletionSource Checking { get; } = new();
-
-        public async IAsyncEnumerable<OmahaUpdateState> CheckForUpdateAsync(InstallVariant variant,
-            [EnumeratorCancellation] CancellationToken cancellationToken)
-        {
-            yield return new OmahaUpdateState { UpdateStatus = OmahaUpdateStatus.CheckingForUpdate };
-            Checking.TrySetResult();
-            await Task.Delay(Timeout.Infinite, cancellationToken);
-        }
-
-        public IAsyncEnumerable<OmahaUpdateState> UpdateAsync(string version, InstallVariant variant, CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
-
-        public async IAsyncEnumerable<OmahaUpdateState> ObserveExistingUpdateAsync(InstallVariant variant,
-            [EnumeratorCancellation] CancellationToken cancellationToken)
-        {
-            await Task.CompletedTask;
-            yield break;
-        }
-
-        public Task<int> EnableAutoUpdateAsync(bool enabled, CancellationToken cancellationToken) => Task.FromResult(0);
+        var package = _updates.CreateSubdirectory(Path.Combine("Full", "2.0.0"));
+        File.WriteAllBytes(Path.Combine(package.FullName, "service.exe"), new byte[1000]);
+        Settings.Default.LocalUpdateFolder = _updates.FullName;
     }
 
-    /// <summary>
-    /// An install the updater manages (it has an app id), not side by side, with nothing staged; the rest as the host
-    /// stand-in.
-    /// </summary>
-    public class UpdaterManagedInstall : DispatchProxy
+    public void Dispose()
     {
-        private readonly IBattlestarEnvironment _host = HostStandIn.Of<IBattlestarEnvironment>();
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod?.Name switch
-        {
-            "get_" + nameof(IBattlestarEnvironment.OmahaAppId) => "{app}",
-            nameof(IBattlestarEnvironment.GetCurrentVariant) => InstallVariant.PublicGa,
-            nameof(IBattlestarEnvironment.GetStagedVersion) => "",
-            nameof(IBattlestarEnvironment.GetCurrentApValue) => null,
-            "get_" + nameof(IBattlestarEnvironment.IsInstalledInSxsuMode) => false,
-            _ => targetMethod!.Invoke(_host, args),
-        };
+        Settings.Default.LocalUpdateFolder = _updateFolder;
+        _updates.Delete(recursive: true);
     }
 
     [Fact]
-    public async Task TheAboutBoxStatusOfACheckInProgressSaysItIsChecking()
+    public async Task TheAboutBoxChecks_DownloadsWithProgressAndStagesTheUpdate_ThenOffersTheRelaunch()
     {
-        var updater = new CheckingUpdater();
-        await using var provider = BssServiceProviderTests.Create(services =>
-        {
-            services.RemoveAll<IBattlestarEnvironment>();
-            services.AddSingleton(DispatchProxy.Create<IBattlestarEnvironment, UpdaterManagedInstall>());
-            services.RemoveAll<IOmahaUpdateService>();
-            services.AddSingleton<IOmahaUpdateService>(updater);
-        });
+        await using var provider = BssServiceProviderTests.Create(_machine.Replace);
         var module = provider.GetService<ISelfUpdateModule>();
-
-        // The about box's "Check for update" button, then its status label's text. The module may be busy a moment
-        // (the stages, which another test starts, start it too): the user asks again until the check runs.
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        while (!updater.Checking.Task.IsCompleted)
+        var shown = new List<(SelfUpdateState State, string Text)>();
+        using var closed = new CancellationTokenSource();
+        // The about box's status label: each state's text (GetStatusText throws for a state it doesn't know).
+        var label = Task.Run(async () =>
         {
-            timeout.Token.ThrowIfCancellationRequested();
-            module.SelfUpdateController.CheckForUpdate();
-            await Task.WhenAny(updater.Checking.Task, Task.Delay(100, timeout.Token));
-        }
+            await foreach (var (_, state) in module.ObservableSelfUpdateState.AllChangesAsync(closed.Token))
+            {
+                lock (shown) shown.Add((state.Clone(), state.GetStatusText()));
+            }
+        });
+        await ProgramStages.ActivateAllAsync();
 
-        Assert.Equal(StringResources.SelfUpdateCheckingForUpdate, module.ObservableSelfUpdateState.GetCurrentState().GetStatusText());
-        Assert.NotEmpty(StringResources.SelfUpdateCheckingForUpdate);
+        // The about box opens: no update notifications, idle checks paused, then "Check for update" until the
+        // updater answers (the module may be busy a moment applying the auto-update setting).
+        module.SelfUpdateController.EnableUpdateAvailableEvents = false;
+        module.SelfUpdateController.PauseIdleUpdateChecks(closed.Token);
+        await WaitUntilAsync(module, s => s.OmahaUpdateStatus == OmahaUpdateStatus.UpdateAvailable
+            && s.ModuleState == ModuleState.Idle && s.AppliedAutoUpdateEnabled, module.SelfUpdateController.CheckForUpdate);
+        Assert.Equal("2.0.0", module.ObservableSelfUpdateState.GetCurrentState().NextVersion);
+
+        // "Download": the update is downloaded, installed and staged; the about box then offers the relaunch.
+        module.SelfUpdateController.StartUpdate();
+        var staged = await WaitUntilAsync(module,
+            s => s.ModuleState == ModuleState.Idle && s.OmahaUpdateStatus != OmahaUpdateStatus.UpdateAvailable);
+        Assert.Equal("2.0.0", staged.StagedVersion);
+        Assert.Equal((int)InstallVariant.Full, _machine.Registry[@"Software\Google\StagedVariant"]);
+
+        closed.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => label.WaitAsync(_timeout));
+        lock (shown)
+        {
+            Assert.Contains(shown, s => s.State.ModuleState == ModuleState.Updating
+                && s.Text == StringResources.SelfUpdateDownloading.Replace("{DOWNLOADED_PERCENTAGE}", "100"));
+            Assert.Contains(shown, s => s.State.OmahaUpdateStatus == OmahaUpdateStatus.InstallComplete);
+        }
+    }
+
+    [Fact]
+    public async Task TurningAutoUpdateOff_IsRecordedWithTheUpdater()
+    {
+        await using var provider = BssServiceProviderTests.Create(_machine.Replace);
+        var module = provider.GetService<ISelfUpdateModule>();
+        await ProgramStages.ActivateAllAsync();
+        // At the start the updater takes the user's setting (on).
+        await WaitUntilAsync(module, s => s.AppliedAutoUpdateEnabled && s.ModuleState == ModuleState.Idle);
+
+        var settings = await RunningProgram.ActiveAsync(provider.GetService<IUserSettingsModule>().Controller);
+        settings.ProcessChangeUserSettingsRequest(new ChangeUserSettingsRequest
+        {
+            UserSettings = { new ChangeUserSettingsRequest.Types.UserSetting { BattlestarAutoUpdateEnabled = false } },
+        });
+
+        await WaitUntilAsync(module, s => !s.AppliedAutoUpdateEnabled);
+        Assert.Equal("audisabled", _machine.Registry[@"SOFTWARE\WOW6432Node\Google\Update\ClientState\{app}\ap"]);
+    }
+
+    /// <summary>The first state that meets <paramref name="condition"/>, doing <paramref name="ask"/> meanwhile.</summary>
+    private static async Task<SelfUpdateState> WaitUntilAsync(ISelfUpdateModule module,
+        Func<SelfUpdateState, bool> condition, Action? ask = null)
+    {
+        var deadline = DateTime.UtcNow + _timeout;
+        while (!condition(module.ObservableSelfUpdateState.GetCurrentState()))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            ask?.Invoke();
+            await Task.Delay(100);
+        }
+        return module.ObservableSelfUpdateState.GetCurrentState();
     }
 }

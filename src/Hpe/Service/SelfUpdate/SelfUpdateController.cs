@@ -650,6 +650,11 @@ namespace Google.Hpe.Service.SelfUpdate
                 state.BytesDownloaded = omahaState.BytesDownloaded;
                 changed |= state.TotalBytesToDownload != omahaState.TotalBytesToDownload;
                 state.TotalBytesToDownload = omahaState.TotalBytesToDownload;
+                var downloadedPercentage = omahaState.TotalBytesToDownload > 0
+                    ? (int)(omahaState.BytesDownloaded * 100 / omahaState.TotalBytesToDownload)
+                    : 0;
+                changed |= state.DownloadedPercentage != downloadedPercentage;
+                state.DownloadedPercentage = downloadedPercentage;
 
                 changed |= state.InstallProgress != omahaState.InstallProgress;
                 state.InstallProgress = omahaState.InstallProgress;

@@ -64,6 +64,7 @@ namespace Google.Hpe.Service.SelfUpdate
         case OmahaUpdateStatus.StatusUnknown:
         case OmahaUpdateStatus.StatusIdle:
         case OmahaUpdateStatus.StatusChecking:
+        case OmahaUpdateStatus.InstallComplete:
           return statusTextForModuleState;
 
         case OmahaUpdateStatus.StatusUpdateAvailable:
