@@ -1,13 +1,21 @@
 // Stand-in for the native crash-dump handler (an out-of-process handler that writes minidumps of the processes
 // registered with it and uploads them to the crash server) and its client library, which can't be had here. It
 // keeps the registration and annotations in this process, writes each recorded crash as a text dump note into the
-// reports folder given to it, counts those notes as pending (nothing is uploaded), and answers that no handler
-// runs (no pipe name).
+// reports folder given to it and, as the handler does, uploads each report not yet sent to the crash server
+// (Settings.CrashUploadUrl) in the form the program's own crash and trace uploads take (a gzip-compressed multipart
+// form: product, version, type and annotations as fields, the note as the file upload_file_minidump), after each
+// crash and when a process registers; a sent report is kept as uploaded (its note moves to the reports folder's
+// "uploaded" folder), and is counted so, the others as pending. It answers that no handler runs (no pipe name).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Google.Hpe.Service.CrashUploader;
+using Google.Hpe.Service.Properties;
 
 namespace Google.Play.Games.CrashReport;
 
@@ -23,6 +31,7 @@ public class LocalCrashReporter : ICrashReporter
     private string _productVersion = "";
     private string _productSubType = "";
     private List<string> _attachments = new();
+    private readonly SemaphoreSlim _uploading = new(1, 1);
 
     /// <param name="reportsDir">Folder the dump notes are written to; created on the first dump.</param>
     public LocalCrashReporter(string reportsDir)
@@ -45,6 +54,7 @@ public class LocalCrashReporter : ICrashReporter
         {
             UpdateAnnotation(key, value);
         }
+        _ = UploadPendingAsync();
         // No handler process is started, so there is no pipe to name.
         return null;
     }
@@ -63,12 +73,73 @@ public class LocalCrashReporter : ICrashReporter
         }
     }
 
-    public void RecordCrash(Exception e) => WriteDumpNote(null, e);
+    public void RecordCrash(Exception e)
+    {
+        WriteDumpNote(null, e);
+        _ = UploadPendingAsync();
+    }
 
-    public void RecordSimulatedCrash(string comments, Exception e) => WriteDumpNote(comments, e);
+    public void RecordSimulatedCrash(string comments, Exception e)
+    {
+        WriteDumpNote(comments, e);
+        _ = UploadPendingAsync();
+    }
 
-    public DatabaseStats? DumpStatus() =>
-        new(Directory.Exists(_reportsDir) ? Directory.GetFiles(_reportsDir, "*.dmp.txt").Length : 0, 0, 0);
+    public DatabaseStats? DumpStatus() => new(CountNotes(_reportsDir), CountNotes(UploadedDir), 0);
+
+    private string UploadedDir => Path.Combine(_reportsDir, "uploaded");
+
+    private static int CountNotes(string folder) =>
+        Directory.Exists(folder) ? Directory.GetFiles(folder, "*.dmp.txt").Length : 0;
+
+    /// <summary>
+    /// Sends each pending dump note to the crash server, one upload at a time; a sent note moves to the uploaded
+    /// folder, one that could not be sent stays pending.
+    /// </summary>
+    private async Task UploadPendingAsync()
+    {
+        await _uploading.WaitAsync();
+        try
+        {
+            if (!Directory.Exists(_reportsDir))
+            {
+                return;
+            }
+            using var http = new HttpClient();
+            foreach (var note in Directory.GetFiles(_reportsDir, "*.dmp.txt"))
+            {
+                try
+                {
+                    using var form = new MultipartFormDataContent();
+                    foreach (var field in File.ReadLines(note).TakeWhile(line => line != "")
+                                 .Select(line => line.Split('=', 2)).Where(field => field.Length == 2))
+                    {
+                        if (field[0] != "attachment" && field[1] != "")
+                        {
+                            form.Add(new StringContent(field[1]), "\"" + field[0] + "\"");
+                        }
+                    }
+                    form.Add(new ByteArrayContent(File.ReadAllBytes(note)), "\"upload_file_minidump\"",
+                        "\"upload_file_minidump_dump\"");
+                    using var response = await http.PostAsync(Settings.Default.CrashUploadUrl, new GzipContent(form));
+                    if (response.IsSuccessStatusCode)
+                    {
+                        Directory.CreateDirectory(UploadedDir);
+                        File.Move(note, Path.Combine(UploadedDir, Path.GetFileName(note)));
+                    }
+                }
+                catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException
+                                               or InvalidOperationException or UriFormatException)
+                {
+                    // Not sent: the report stays pending, for the next upload.
+                }
+            }
+        }
+        finally
+        {
+            _uploading.Release();
+        }
+    }
 
     private void WriteDumpNote(string? comments, Exception e)
     {
