@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Google.Hpe.Service.Tests.SystemCompatibility;
 
+[Collection(ProgramStages.Name)]
 public sealed class SystemCompatibilityControllerTests
 {
     [Fact]
@@ -32,14 +33,23 @@ public sealed class SystemCompatibilityControllerTests
         Assert.Equal(("dism.exe", "runas", true), (dism.FileName, dism.Verb, dism.UseShellExecute));
         Assert.StartsWith("/Online /Enable-Feature /FeatureName:VirtualMachinePlatform ", dism.Arguments);
 
-        // The hypervisor platform asked for: DISM fails, and the result stands.
+        // The Windows hypervisor runs without its platform, so the platform is asked for: DISM fails, and the result
+        // stands.
         var platformAsked = new SystemCompatibilityResult(IncompatibilityReason.None)
         {
-            Assessment = new HardwareAssessment { CurrentOrDesiredHypervisor = HypervisorType.Whpx },
+            Assessment = new HardwareAssessment { CurrentOrDesiredHypervisor = HypervisorType.Hyperv },
         };
         Assert.Same(platformAsked, await EnableAsync(platformAsked));
         Assert.Contains("/FeatureName:HypervisorPlatform ", processes.Started[1].Arguments);
         Assert.False(module.ObservableSystemCompatibilityState.GetCurrentState().RequiresRestart());
+
+        // With the platform on, nothing is turned on.
+        var platformOn = new SystemCompatibilityResult(IncompatibilityReason.None)
+        {
+            Assessment = new HardwareAssessment { CurrentOrDesiredHypervisor = HypervisorType.WindowsHypervisorPlatform },
+        };
+        Assert.Same(platformOn, await EnableAsync(platformOn));
+        Assert.Equal(2, processes.Started.Count);
     }
 
     /// <summary>

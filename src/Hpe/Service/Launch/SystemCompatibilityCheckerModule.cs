@@ -112,6 +112,14 @@ namespace Google.Hpe.Service.Launch
                 }
             }
 
+            // A hypervisor just turned on runs once Windows restarts: the restart is offered, and the program goes on
+            // when the user declines it.
+            if (result.RequiresRestart()) {
+                await controller.AskAndTryRestartAsync(result,
+                    reason => _exitService.ExitApp(IExitService.ExitType.RestartHypervisorNeeded, reason));
+                return !_exitService.ExitAppCalled;
+            }
+
             // A failure here shows the error unless quiet, then exits; quiet runs exit with the
             // Quiet type instead of blocking the launcher.
             if (!result.IsSuccessful()) {

@@ -46,11 +46,12 @@ namespace Google.Hpe.Service.SystemCompatibility
         public bool RequestsEnableHypervisor() => IncompatibilityReason == IncompatibilityReason.HypervisorNotEnabled;
 
         /// <summary>
-        /// Whether the machine runs the VM but the assessment asks for the Windows Hypervisor Platform, which is then
-        /// turned on although the check passed.
+        /// Whether the machine runs the Windows hypervisor but the VM would run on it without the Windows Hypervisor
+        /// Platform, which is not on (the assessment found the platform on otherwise): the platform is then turned on
+        /// although the check passed.
         /// </summary>
         public bool RequestsForceEnableWhpx() =>
-            IsSuccessful() && Assessment?.CurrentOrDesiredHypervisor == HypervisorType.Whpx;
+            IsSuccessful() && Assessment?.CurrentOrDesiredHypervisor == HypervisorType.Hyperv;
 
         /// <summary>Whether the VM can't run until Windows restarts (the hypervisor was turned on).</summary>
         public bool RequiresRestart() => IncompatibilityReason == IncompatibilityReason.RestartRequired;
