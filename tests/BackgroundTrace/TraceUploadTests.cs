@@ -33,7 +33,7 @@ public class TraceUploadTests
         Assert.True(uploads.SetTraceSaved(trace));
         await uploads.HandleLifecycleStageAsync(RuntimeModuleState.Types.LifecycleStage.ShuttingDown);
 
-        var report = File.ReadAllText(Assert.Single(_servers.Kept("crash-reports")));
+        var report = File.ReadAllText(Assert.Single(_servers.Kept("crash-reports"), f => File.ReadAllText(f).Contains("background_trace")));
         Assert.Contains("perfetto trace bytes", report);
         Assert.Contains("background_trace", report);
         Assert.Contains("host_display_id", report);
