@@ -40,17 +40,17 @@ public sealed class PhenotypeFlagsControllerTests : IDisposable
     [Fact]
     public void AFailedFetchKeepsTheFlagsInForce()
     {
-        var controller = CreateController("""{"sidebarFeature": {"enableReportButton": true}}""");
+        var controller = CreateController("""{"sidebarFeature": {"enableSidebarCollapsibility": true}}""");
         controller.Refresh();
 
         File.WriteAllText(_overridesPath, "{ not json");
         Assert.False(controller.FetchAndRefresh());
         Assert.False(controller.GetFlagsCheckoutDetails().IsNewSnapshotWithDifferencesAvailable());
-        Assert.True(controller.Flags.SidebarFeature.EnableReportButton);
+        Assert.True(controller.Flags.SidebarFeature.EnableSidebarCollapsibility);
 
         File.Delete(_overridesPath);
         Assert.False(controller.FetchAndRefresh());
-        Assert.True(controller.Flags.SidebarFeature.EnableReportButton);
+        Assert.True(controller.Flags.SidebarFeature.EnableSidebarCollapsibility);
     }
 
     [Fact]
@@ -61,13 +61,13 @@ public sealed class PhenotypeFlagsControllerTests : IDisposable
         var checkout = controller.CheckOutFlagsSnapshot(IPhenotypeModule.SnapshotUseSite.KiwiEmulatorLaunch);
         Assert.False(controller.GetFlagsCheckoutDetails().IsNewSnapshotWithDifferencesAvailable());
 
-        File.WriteAllText(_overridesPath, """{"sidebarFeature": {"enableReportButton": true}}""");
+        File.WriteAllText(_overridesPath, """{"sidebarFeature": {"enableSidebarCollapsibility": true}}""");
         Assert.True(controller.GetFlagsCheckoutDetails().IsNewSnapshotWithDifferencesAvailable());
-        Assert.False(controller.Flags.SidebarFeature.EnableReportButton);
+        Assert.False(controller.Flags.SidebarFeature.EnableSidebarCollapsibility);
 
         controller.Refresh();
-        Assert.True(controller.Flags.SidebarFeature.EnableReportButton);
-        Assert.False(checkout.Snapshot.Features.SidebarFeature.EnableReportButton);
+        Assert.True(controller.Flags.SidebarFeature.EnableSidebarCollapsibility);
+        Assert.False(checkout.Snapshot.Features.SidebarFeature.EnableSidebarCollapsibility);
         Assert.True(controller.GetFlagsCheckoutDetails().IsNewSnapshotWithDifferencesAvailable());
 
         checkout.CheckIn();

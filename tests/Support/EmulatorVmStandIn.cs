@@ -9,6 +9,7 @@ using Google.Hpe.Service.CrashUploader;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.Properties;
 using Google.Hpe.Service.SecureEnv;
+using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Utils;
@@ -34,21 +35,6 @@ public class EmulatorVmStandIn
 
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
-    /// <summary>
-    /// The flags the emulator's start reads that have no usable default (the flag server gives them), as a
-    /// developer's flag overrides file: the guest's boot log is watched.
-    /// </summary>
-    private const string Flags = """
-        {
-          "kiwiEmulatorFeature": { "enableLogWatcher": true, "bootFailureLogPatternsNeedingWipe": "Invalid SIT,Wrong SIT" },
-          "nexusFeature": {
-            "nexusAmdPreRdnaBundledMinDriverVersion": "22.40.0",
-            "nexusAmdRdnaBuiltInMinDriverVersion": "23.10.2",
-            "nexusAmdRdnaBundledMinDriverVersion": "23.10.2"
-          }
-        }
-        """;
-
     /// <summary>The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up.</summary>
     internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null)
     {
@@ -62,8 +48,6 @@ public class EmulatorVmStandIn
         {
             Environment.SetEnvironmentVariable("DOTNET_ROOT", Path.GetDirectoryName(Environment.ProcessPath));
         }
-        var flags = Path.Combine(Directory.CreateTempSubdirectory().FullName, "flags.json");
-        File.WriteAllText(flags, Flags);
         var provider = BssServiceProviderTests.Create(services =>
         {
             // The host-facing services the emulator's start reaches: the stage manager (of the WPF module), the
@@ -74,6 +58,8 @@ public class EmulatorVmStandIn
             var machine = new Machine();
             services.RemoveAll<IHardwareInfoModule>();
             services.AddSingleton<IHardwareInfoModule>(machine);
+            services.RemoveAll<IHardwareCompatibilityLib>();
+            services.AddSingleton<IHardwareCompatibilityLib>(machine);
             services.RemoveAll<ISystemSettingsModule>();
             services.AddSingleton<SystemSettingsModule>();
             services.AddSingleton(provider =>
@@ -89,7 +75,7 @@ public class EmulatorVmStandIn
             services.RemoveAll<IJobObject>();
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             replace?.Invoke(services);
-        }, $"{LaunchArgs.FlagsOverridePathFlag}={flags}");
+        });
         // As the stage manager enters each stage: the stage, then its eager services.
         var stages = new ProgramStagesController();
         stages.Activate<GooglePlayGames>();
@@ -155,9 +141,9 @@ public class EmulatorVmStandIn
 
     /// <summary>
     /// The machine as Windows describes it: one integrated GPU without Vulkan, 16 GB of memory, Windows 11 with the
-    /// hypervisor platform and a page file Windows manages.
+    /// hypervisor platform and a page file Windows manages, one display at 60 Hz.
     /// </summary>
-    private sealed class Machine : Module<Runnable>, IHardwareInfoModule, IHardwareProvider
+    private sealed class Machine : Module<Runnable>, IHardwareInfoModule, IHardwareProvider, IHardwareCompatibilityLib
     {
         public Machine()
         {
@@ -213,6 +199,10 @@ public class EmulatorVmStandIn
 
         public Task<bool> SetAutomaticManagedPageFileAsync(bool enabled, CancellationToken cancellationToken = default) =>
             Task.FromResult(false);
+
+        public uint GetHighestActiveRefreshRate() => 60;
+
+        public bool IsAesInstructionSetSupported() => true;
     }
 
     /// <summary>The system settings of the program, with the machine's hardware in place of what Windows reports.</summary>

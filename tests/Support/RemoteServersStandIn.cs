@@ -40,9 +40,7 @@ public sealed class RemoteServersStandIn : IDisposable
             {
               "authFeature": { "tokenExchangeUrl": "{{HttpBaseUrl}}/token", "revokeTokenUrl": "{{HttpBaseUrl}}/revoke",
                                "signinSuccessUrl": "{{HttpBaseUrl}}/auth/signin/success" },
-              "gatewayFeature": { "serverEndpoint": "http://localhost:{{grpcPort}}" },
-              "sidebarFeature": { "enableReportButton": true },
-              "secureEnvFeature": { "enableSecureEnvKeyRemoteBackup": true }
+              "gatewayFeature": { "serverEndpoint": "http://localhost:{{grpcPort}}" }
             }
             """);
         Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = HttpBaseUrl + "/o/oauth2/auth";

@@ -1,7 +1,6 @@
 using System.Reflection;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
-using Google.Hpe.Service.Launch;
 using Google.Hpe.Service.RuntimeSettings;
 using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Service.Tests.Service;
@@ -36,17 +35,11 @@ public class GraphicsStackOverrideTests
     [Fact]
     public async Task TheTraysGuestAngleVulkanChoiceLaunchesTheEmulatorOnVulkan()
     {
-        // The Nexus drivers' minimum versions, which the flags' server serves.
-        var overrides = Path.GetTempFileName();
-        File.WriteAllText(overrides, """
-            {"nexusFeature": {"nexusAmdPreRdnaBundledMinDriverVersion": "23.10.2",
-                "nexusAmdRdnaBuiltInMinDriverVersion": "23.10.2", "nexusAmdRdnaBundledMinDriverVersion": "23.10.2"}}
-            """);
         await using var provider = BssServiceProviderTests.Create(services =>
         {
             services.RemoveAll<IHardwareInfoModule>();
             services.AddSingleton(DispatchProxy.Create<IHardwareInfoModule, VulkanMachine>());
-        }, LaunchArgs.FlagsOverridePathFlag + "=" + overrides);
+        });
         var runtimeSettings = provider.GetService<IRuntimeSettingsModule>();
         var systemSettings = provider.GetService<ISystemSettingsModule>();
         await ProgramStages.ActivateAllAsync();
@@ -59,6 +52,5 @@ public class GraphicsStackOverrideTests
 
         Assert.Equal(GraphicsApiType.Vulkan, policy.SelectionInfo.GraphicsApiType);
         Assert.Equal(GraphicsStackSelectionReason.NativeVulkanSelected, policy.SelectionInfo.SelectionReason);
-        File.Delete(overrides);
     }
 }
