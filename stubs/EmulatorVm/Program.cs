@@ -240,9 +240,13 @@ internal sealed class VirtualMachine
 
         var exitCode = await _exit.Task;
         Program.Log($"exiting with {exitCode}");
-        foreach (var pipe in _openPipes)
+        lock (_mutex)
         {
-            pipe.Dispose();
+            // The optional channels may still be connecting (and adding their pipes).
+            foreach (var pipe in _openPipes)
+            {
+                pipe.Dispose();
+            }
         }
 
         return exitCode;
