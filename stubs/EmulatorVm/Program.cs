@@ -3,7 +3,7 @@
 // (GPU control, the secure environment's inherited handle on Windows, the VM channel, the guest's Play client
 // service pair, then the optional tombstone and file bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
 // what it keeps: the installed packages, the accounts added to each user, the clipboard text, the volume and mute, the vsync period and the memory
-// size. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
+// size, and dumps a mini bug report's sources and traces its requests from it. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
 using System.Buffers.Binary;
 using System.IO.Pipes;
 using Microsoft.Win32.SafeHandles;
@@ -200,6 +200,7 @@ internal sealed class VirtualMachine
     private readonly Dictionary<int, (float Level, bool Muted)> _displayVolumes = new();
     private const int PcmCardCount = 4;
     private readonly bool[] _mutedPcmCards = new bool[PcmCardCount];
+    private List<string>? _guestTrace;
 
     public VirtualMachine(LaunchArguments arguments)
     {
@@ -521,8 +522,25 @@ internal sealed class VirtualMachine
         return _guest.SendAsync(d => d.UserState = copy);
     }
 
+    /// <summary>A mini bug report's dump of one service: what each user has installed and what runs.</summary>
+    private string Dump(MiniBugReportSource.Types.SourceToDump source)
+    {
+        lock (_mutex)
+        {
+            return string.Join('\n', _users.Values.Select(user =>
+                    $"user {user.UserId.Id}: installed [{string.Join(' ', user.Apps.InstalledApps.Select(a => a.PackageName))}]" +
+                    $" running [{string.Join(' ', user.Tasks.RunningTasks.Select(t => t.PackageName + (t.IsForeground ? " (foreground)" : "")))}]")
+                .Prepend($"DUMP OF SERVICE {source}:"));
+        }
+    }
+
     private async Task HandleGuestRequestAsync(Datagram request)
     {
+        lock (_mutex)
+        {
+            _guestTrace?.Add($"{DateTimeOffset.UtcNow:O} {request.RequestBodyCase}");
+        }
+
         switch (request.RequestBodyCase)
         {
             case Datagram.RequestBodyOneofCase.PcsSystemHealthRequest:
@@ -712,6 +730,45 @@ internal sealed class VirtualMachine
                     RequestId = request.ClearAndroidUserRequest.RequestId,
                 }, request.RequestId);
                 await SendUserStateAsync(User(userId));
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.CollectMiniBugReportRequest:
+            {
+                // Android dumps each source asked for, one result each, from what the guest keeps.
+                var collect = request.CollectMiniBugReportRequest;
+                await _guest.AcknowledgeAsync(request);
+                foreach (var source in collect.Sources.Select(s => s.SourceToDump))
+                {
+                    var dump = Dump(source);
+                    await _guest.SendAsync(d => d.MiniBugReportResult = new MiniBugReportResult
+                    {
+                        Id = collect.Id,
+                        Source = new MiniBugReportResult.Types.Source { SourceToDump = source },
+                        Completed = new MiniBugReportResult.Types.Completed { CollectedSourceDump = dump },
+                    });
+                }
+
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.GuestTraceRequest:
+            {
+                // Started, the guest traces the requests it takes; stopped, it hands that trace back.
+                await _guest.AcknowledgeAsync(request);
+                List<string>? trace;
+                lock (_mutex)
+                {
+                    trace = _guestTrace;
+                    _guestTrace = request.GuestTraceRequest.Action == GuestTraceRequest.Types.Action.Start ? new() : null;
+                }
+
+                if (request.GuestTraceRequest.Action == GuestTraceRequest.Types.Action.Stop)
+                {
+                    await _guest.SendAsync(d => d.GuestTraceResult = new GuestTraceResult
+                    {
+                        TraceData = ByteString.CopyFromUtf8(string.Join('\n', trace ?? new List<string>())),
+                    });
+                }
+
                 break;
             }
             default:
