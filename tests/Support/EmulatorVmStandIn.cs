@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Scoping;
@@ -49,8 +50,11 @@ public class EmulatorVmStandIn
         }
         """;
 
-    /// <summary>The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up.</summary>
-    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null)
+    /// <summary>
+    /// The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up; with
+    /// <paramref name="servers"/>, the flags point it at the remote servers' stand-in too.
+    /// </summary>
+    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null, RemoteServersStandIn? servers = null)
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
@@ -63,7 +67,12 @@ public class EmulatorVmStandIn
             Environment.SetEnvironmentVariable("DOTNET_ROOT", Path.GetDirectoryName(Environment.ProcessPath));
         }
         var flags = Path.Combine(Directory.CreateTempSubdirectory().FullName, "flags.json");
-        File.WriteAllText(flags, Flags);
+        var overrides = JsonNode.Parse(Flags)!.AsObject();
+        foreach (var (feature, values) in servers == null ? new() : JsonNode.Parse(File.ReadAllText(servers.FlagsOverridePath))!.AsObject())
+        {
+            overrides[feature] = JsonNode.Parse(values!.ToJsonString());
+        }
+        File.WriteAllText(flags, overrides.ToJsonString());
         var provider = BssServiceProviderTests.Create(services =>
         {
             // The host-facing services the emulator's start reaches: the stage manager (of the WPF module), the

@@ -57,7 +57,7 @@ public sealed class RemoteServersStandIn : IDisposable
     /// <summary>The program's <c>/flagsoverride</c> argument for it.</summary>
     public string FlagsOverrideArg => $"/flagsoverride={FlagsOverridePath}";
 
-    private string FlagsOverridePath { get; }
+    internal string FlagsOverridePath { get; }
 
     /// <summary>
     /// Signs in as the program does when the user adds an account, with this test as the browser: the sign-in page

@@ -64,6 +64,7 @@ namespace Google.Hpe.Service.Feedback
             IResolvable<ICombinedTracingModule> combinedTracingModuleResolvable,
             IFeedbackViewModelPropertiesFactory viewModelPropertiesFactory,
             ICrashReportConfigProvider crashReportConfigProvider,
+            FeedbackUploader feedbackUploader,
             MultiAccountInfoCollector multiAccountInfoCollector = null,
             IMiniBugReportModule miniBugReportModule = null,
             IAppLibraryModule appLibraryModule = null,
@@ -77,8 +78,7 @@ namespace Google.Hpe.Service.Feedback
             Require.NotNull(dispatcher, nameof(dispatcher));
             Require.NotNull(recorderModule, nameof(recorderModule));
 
-            FeedbackUploader feedbackUploader = Host(
-                new FeedbackUploader(gatewayClientModule, accountModule));
+            Host(Require.NotNull(feedbackUploader));
 
             // Crash-triggered feedback needs both the config switch and a crash uploader; without
             // the null check FeedbackScope would subscribe to a null module.

@@ -12,6 +12,7 @@ namespace Google.Hpe.Service.Feedback
     {
         [ServiceProviderModule]
         [Singleton(typeof(FeedbackViewModelProperties.Factory))]
+        [Singleton(typeof(FeedbackUploader))]
         [Singleton(typeof(IFeedbackViewModelPropertiesFactory), Factory = nameof(CreateFeedbackViewModelPropertiesFactory))]
         public static class ServiceProviderFactories
         {
@@ -39,6 +40,7 @@ namespace Google.Hpe.Service.Feedback
     {
         [ServiceProviderModule]
         [Singleton(typeof(FeedbackViewModelProperties.Factory))]
+        [Singleton(typeof(FeedbackUploader))]
         [Singleton(typeof(IFeedbackViewModelPropertiesFactory), Factory = nameof(CreateFeedbackViewModelPropertiesFactory))]
         public static class ServiceProviderFactories
         {
