@@ -1093,6 +1093,14 @@ public class AndroidAppInstallingScope : Scope
         var unhealthyStatus = emulatorStoppingReason.KiwiUnhealthyStatus;
         var exitCode = emulatorStoppingReason.ExitCode ?? 0;
 
+        // A stop that calls for a data wipe fails the install with the wipe's reason, for the data wipe dialog.
+        var failureReason = EmulatorRequestResult.StoppingReasonToFailureReason(stoppingReason);
+        if (IsDataWipeDialogEnabled(failureReason))
+        {
+            InstallProcessFailed(new EmulatorRequestResult.Types.Failure { Reason = failureReason });
+            return;
+        }
+
         using var mutation = GetStateMutator(out var userInitiatedInstall);
 
         // Some kind of runtime crash happened while the install was requested, fail the install.
@@ -1412,6 +1420,12 @@ public class AndroidAppInstallingScope : Scope
                 TraceWithPrefixAndGuid("Emulator failed to start due to data wipe error.");
 
                 _interactionFailureReason = Google.Hpe.Service.Emulator.InteractionFailureReasonConverter.ToInteractionFailureReason(failure.Reason);
+                // The data wipe fix waits for this failure, while the failed install stays in the library.
+                if (_interactionId is { } interactionId)
+                {
+                    _userInteractionModule.FailGameInstall(interactionId, _interactionFailureReason.Value);
+                }
+
                 break;
 
             // Every other launch failure should consider this game as "Failed" to be installed, until the game is retried.

@@ -334,12 +334,20 @@ namespace Google.Hpe.Service.AppLibrary.AndroidAppScopes
         internal void TerminateInFlightUninstallDueToEmulatorShutDown(
             EmulatorStoppingReason? stoppingReason = null)
         {
-            // Stopping reasons that map to a data-wipe failure reason return before anything is
-            // logged, the status is reset or control goes back to the parent.
+            // Stopping reasons that map to a data-wipe failure reason fail the uninstall with that
+            // reason, for the data wipe dialog, and return before the status is reset or control
+            // goes back to the parent.
             if (stoppingReason != null && IsDataWipeDialogEnabled(
                     Google.Hpe.Service.Emulator.EmulatorRequestResult.StoppingReasonToFailureReason(
                         stoppingReason.KiwiStoppingReason)))
             {
+                LogUninstallFailure(UninstallFailureReasonWrapper.Types.UninstallFailureReason.EmulatorReturnedApiError,
+                    EmulatorRequestResult.StoppingReasonToFailureReason(stoppingReason.KiwiStoppingReason));
+                if (_interactionId is { } interactionId)
+                {
+                    _userInteractionModule.FailGameUninstall(interactionId, _interactionFailureReason!.Value);
+                }
+
                 return;
             }
 
