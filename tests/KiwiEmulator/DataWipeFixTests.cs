@@ -38,8 +38,8 @@ public class DataWipeFixTests
     /// <summary>
     /// Android asks for a data wipe (its misc partition says so as the VM exits) while the foreground account's game
     /// is being installed: the install fails with the wipe's reason, the failure the data wipe module opens its dialog
-    /// on, and the library's snapshot holds the installed game and the one installing; the wipe keeps the installed
-    /// games for reinstall, which the recovery then installs again on the new emulator.
+    /// on, and the library's snapshot holds the installed game, so the dialog is offered; the wipe keeps the installed
+    /// games for reinstall, which the recovery then installs again on the restarted emulator.
     /// </summary>
     [Fact]
     public async Task ADataWipeStopDuringAnInstall_FailsItForTheDataWipeDialog_AndTheGamesAreReinstalledAfterTheWipe()
