@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Scoping;
@@ -35,8 +36,11 @@ public class EmulatorVmStandIn
 
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
-    /// <summary>The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up.</summary>
-    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null)
+    /// <summary>
+    /// The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up; with
+    /// <paramref name="servers"/>, the flags point it at the remote servers' stand-in too.
+    /// </summary>
+    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null, RemoteServersStandIn? servers = null)
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
@@ -77,7 +81,7 @@ public class EmulatorVmStandIn
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             services.AddSingleton(_ => new PutBack(() => EmulatorSettings.Default.EmulatorExecutable = emulatorExecutable));
             replace?.Invoke(services);
-        });
+        }, servers == null ? Array.Empty<string>() : new[] { servers.FlagsOverrideArg });
         // The container puts the setting back as it is disposed.
         provider.GetService<PutBack>();
         // As the stage manager enters each stage: the stage, then its eager services.
