@@ -1,56 +1,48 @@
 using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.BssStages;
 using Google.Hpe.Service.Accounts;
+using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Support;
+using Google.Play.Games.DataStore;
 using Google.Play.Games.Observables;
-using Google.Play.Games.Service.PcGameLibrary.Impl;
-using Google.Play.Games.Service.PcGameLibrary.Impl.Pmi;
+using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.PcGameLibrary;
 
+[Collection(ProgramStages.Name)]
 public class PcGameLibraryModuleTests
 {
     [Fact]
     public async Task CreatedLibrariesAreKept_AndCleanUpDropsTheOnesNotRecreated()
     {
-        var holder = new PcGameLibraryModuleStateHolder();
-        var persister = new KeepsHeldState();
         var account = new AccountHost().WhenActive().JustProvide<IAccountController>(null!);
-        await using var provider = Google.Hpe.Service.Tests.Service.BssServiceProviderTests.Create();
-        var installer = provider.GetService<PmiGameInstaller>();
-        var module = new PcGameLibraryModule(persister, holder, installer);
+        await using var provider = BssServiceProviderTests.Create();
+        await ProgramStages.ActivateAllAsync();
+        var module = await RunningProgram.ActiveAsync(provider.GetService<IPcGameLibraryModule>().Controller);
 
         var (kept, keptScope) = module.CreateNewPcGameLibrary(account);
         var (dropped, _) = module.CreateNewPcGameLibrary(account);
         Assert.True(keptScope.IsValid);
         Assert.NotEqual(kept, dropped);
-        Assert.Equal(2, holder.State.GetCurrentState().PcGameLibraries.Count);
+        Assert.Equal(2, provider.GetService<PcGameLibraryModuleStateHolder>().State.GetCurrentState().PcGameLibraries.Count);
         Assert.Null(module.CreateNewPcGameLibrary(Scoped<IAccountController>.Invalidated).Item1);
+        await provider.GetService<IStatePersister>().FinalizePersistenceAsync();
 
-        // The next start recreates only the library an instance still links to.
-        var restarted = new PcGameLibraryModule(persister, holder, installer);
-        restarted.RecreatePcGameLibraryScope(kept, account);
-        restarted.CleanUpUnlinkedPcGameLibraries();
+        // The next start, on the same machine, loads both and recreates only the library an instance still links to.
+        await using var restarted = BssServiceProviderTests.Create(services =>
+            services.AddSingleton(provider.GetService<IDataStore>()));
+        var libraries = restarted.GetService<IPcGameLibraryModule>();
+        var restartedModule = await RunningProgram.ActiveAsync(libraries.Controller);
+        restartedModule.RecreatePcGameLibraryScope(kept, account);
+        restartedModule.CleanUpUnlinkedPcGameLibraries();
 
-        Assert.Equal(new[] { kept.Id }, holder.State.GetCurrentState().PcGameLibraries.Keys);
-        Assert.True(restarted.GetPcGameLibrary(kept).IsValid);
-        Assert.False(restarted.GetPcGameLibrary(dropped).IsValid);
-    }
-
-    /// <summary>
-    /// Loads nothing over the held state, so the test does not race the Runnable stage, which another
-    /// test of the process may activate.
-    /// </summary>
-    private sealed class KeepsHeldState : IStatePersister
-    {
-        public Task Run<T>(IAsyncObservable<T> state, Func<T, Task> saveAsync, CancellationToken cancellationToken) =>
-            Task.CompletedTask;
-
-        public Task LoadValueInto<T>(MutableProtoObservable<T> target, Func<T, T> create, CancellationToken ct = default)
-            where T : class, Google.Protobuf.IMessage<T>, new() => Task.CompletedTask;
-
-        public Task FinalizePersistenceAsync() => Task.CompletedTask;
+        Assert.Equal(new[] { kept.Id },
+            restarted.GetService<PcGameLibraryModuleStateHolder>().State.GetCurrentState().PcGameLibraries.Keys);
+        Assert.True(restartedModule.GetPcGameLibrary(kept).IsValid);
+        Assert.False(restartedModule.GetPcGameLibrary(dropped).IsValid);
     }
 
     /// <summary>Hosts the account scope.</summary>

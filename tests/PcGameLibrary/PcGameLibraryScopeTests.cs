@@ -1,233 +1,179 @@
-using System.IO.Compression;
-using System.Net.Http;
 using Google.Hpe.Scoping;
-using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.Accounts;
-using Google.Hpe.Service.AppLibrary;
-using Google.Hpe.Service.Tests.AppSession;
+using Google.Hpe.Service.Client;
+using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
-using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Shared.V1;
-using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
+using Google.Hpe.Utils;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.GatewayClient.Api;
 using Google.Play.Games.Service.PcGameLibrary.Api;
-using Google.Play.Games.Service.PcGameLibrary.Impl;
-using Google.Play.Games.Service.PcGameLibrary.Impl.Pmi;
-using Google.Play.Games.Service.Util.Processes;
-using Google.Play.Pcnative.Packaging.Format.Protos;
-using Google.Protobuf;
+using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Win32;
 using Xunit;
-using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
+using Result = Google.Play.Games.Service.PcGameLibrary.Api.PcGameState.Types.InstallSession.Types.Finished.Types.Result;
 
 namespace Google.Hpe.Service.Tests.PcGameLibrary;
 
 /// <summary>
-/// A PC (PMI) game library with the container's installer: the gateway, the download server, the registry and the
-/// running of installers stand in at their seams; the WPK is a real one, extracted by the legacy library's reader.
+/// The PC (PMI) games of the signed-in account's instance, installed from what the remote servers' stand-in delivers:
+/// its game's WPK (stubs/RemoteServers/Data/StandInGame.wpk), whose installer, a shell script, records the install
+/// with the registry's command-line tool. The registry stands in at its interfaces: the tool (a script on the PATH)
+/// and the program's reads keep its values as files.
 /// </summary>
-[Collection(ProgramStages.Name)]
+[Collection(RemoteServersCollection.Name)]
 public class PcGameLibraryScopeTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-    private static readonly PcGameLibraryId LibraryId = new("library");
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+    private readonly RemoteServersStandIn _servers;
 
-    private static readonly DynastyMetadata Metadata = new()
-    {
-        InstallationDetails = new() { InstallRegistryLocation = new RegistryLocation { Path = "Game", ValueName = "Install" } },
-        UninstallationDetails = new()
-            { UninstallRegistryLocation = new RegistryLocation { Path = "Game", ValueName = "Uninstall" } },
-        LaunchingDetails = new()
-            { LaunchRegistryLocation = new RegistryLocation { Path = "Game", ValueName = "Dir" }, ExecutableFilename = "game.exe" },
-    };
+    public PcGameLibraryScopeTests(RemoteServersStandIn servers) => _servers = servers;
 
     [Fact]
-    public async Task AnInstallRunsTheDeliveredWpksInstaller_AndTheLibraryHoldsTheInstalledGame()
+    public async Task AnInstallRunsTheDeliveredWpksInstaller_AndTheUninstallLinkRunsTheUninstallerItRecorded()
     {
-        var host = new Host();
-        await using var provider = host.CreateProvider();
-        // The installer reads the program's flags, as the legacy library does.
-        await ProgramStages.ActivateAllAsync();
-        var state = NewState();
-        var library = host.CreateLibrary(provider, state);
-        host.RunProgram = () =>
-        {
-            host.Registry["Game\\Install"] = "1.0";
-            host.Registry["Game\\Dir"] = "C:\\Game";
-        };
+        using var machine = new Machine();
+        await using var provider = BssServiceProviderTests.Create(machine.Replace, _servers.FlagsOverrideArg);
+        var (library, game) = await SignedInLibraryAsync(provider);
 
-        var game = library.InstallGame(new InstallGameRequest
-            { PackageName = "com.game", PackageType = InstallGameRequest.Types.PackageType.Pmi, DynastyMetadata = Metadata });
-        await game.WaitForActivationAsync().WaitAsync(Timeout);
-        Assert.True(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames.ContainsKey("com.game"));
+        library.InstallGame(new InstallGameRequest
+            { PackageName = game.PackageName, PackageType = InstallGameRequest.Types.PackageType.Pmi, DynastyMetadata = game.DynastyMetadata });
+        var installed = await GameAsync(provider, game.PackageName, g => g.IsInstallComplete);
 
-        var installed = await InstalledGameAsync(state, "com.game");
-        Assert.Equal("C:\\Game\\game.exe", installed.Installed.LauncherPath);
-        Assert.Equal(Metadata, installed.DynastyMetadata);
-        Assert.Equal(new[] { "https://wpk.test/com.game" }, host.Downloads);
-        Assert.Equal(1, host.ProgramsRun);
-        Assert.True(library.GetPcGameControllerScope("com.game").IsValid);
-    }
+        Assert.Equal(Path.Combine(machine.LocalAppData, "StandInGame", "StandInGame.exe"), installed.Installed.LauncherPath);
+        Assert.True(File.Exists(installed.Installed.LauncherPath));
+        Assert.Equal(Result.Success, installed.InstallSession.Finished.Result);
+        Assert.True(library.GetPcGameControllerScope(game.PackageName).IsValid);
 
-    [Fact]
-    public async Task AnInstallWhoseInstallerLeavesNoRegistryEntry_OrThatIsCancelled_LeavesTheLibrary()
-    {
-        var host = new Host();
-        await using var provider = host.CreateProvider();
-        // The installer reads the program's flags, as the legacy library does.
-        await ProgramStages.ActivateAllAsync();
-        var state = NewState();
-        var library = host.CreateLibrary(provider, state);
-
-        var game = library.InstallGame(new InstallGameRequest { PackageName = "com.game", DynastyMetadata = Metadata });
-        await game.WaitForInvalidationAsync().WaitAsync(Timeout);
-
-        Assert.Equal(1, host.ProgramsRun);
-        Assert.Empty(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames);
-        Assert.False(library.GetPcGameControllerScope("com.game").IsValid);
-
-        host.DownloadStalls = true;
-        game = library.InstallGame(new InstallGameRequest { PackageName = "com.game", DynastyMetadata = Metadata });
-        Assert.True(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames.ContainsKey("com.game"));
-        await library.CancelInstallAsync(new CancelInstallRequest { PackageName = "com.game" });
-        await game.WaitForInvalidationAsync().WaitAsync(Timeout);
-
-        Assert.Equal(1, host.ProgramsRun);
-        Assert.Empty(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames);
+        Assert.True(await provider.GetService<IPcGameLibraryModule>().UninstallGameAsync(game.PackageName).WaitAsync(Timeout));
+        await GameAsync(provider, game.PackageName, g => g == null);
+        Assert.False(Directory.Exists(Path.Combine(machine.LocalAppData, "StandInGame")));
     }
 
     /// <summary>
-    /// An installed game kept in the library's state gets its controller back when the library starts, and its
-    /// uninstall (as the uninstall link asks) runs the registry's uninstaller and ends it with the uninstalled reason.
+    /// A game the servers deliver no WPK for stays in the library as failed, and the client's library state says so;
+    /// a cancelled install leaves the library.
     /// </summary>
     [Fact]
-    public async Task AKeptGameIsHeldAgain_AndUninstallingItRemovesItWithTheUninstalledReason()
+    public async Task AFailedInstallReachesTheClientAsFailed_ACancelledOneLeavesTheLibrary()
     {
-        var host = new Host();
-        host.Registry["Game\\Install"] = "1.0";
-        host.Registry["Game\\Uninstall"] = "\"C:\\Game\\uninstall.exe\" /S";
-        await using var provider = host.CreateProvider();
-        var state = NewState();
-        state.Mutate(s =>
-        {
-            s.PcGameLibraries[LibraryId].PcGames.Add("com.game", new PcGameState
-            {
-                PackageName = "com.game", DynastyMetadata = Metadata, IsInstallComplete = true,
-                Installed = new() { LauncherPath = "C:\\Game\\game.exe" },
-            });
-            s.PcGameLibraries[LibraryId].PcGames.Add("com.unfinished", new PcGameState { PackageName = "com.unfinished" });
-            return true;
-        });
-        var library = host.CreateLibrary(provider, state);
-        host.RunProgram = host.Registry.Clear;
-        await library.WaitForActivationAsync().WaitAsync(Timeout);
+        using var machine = new Machine();
+        await using var provider = BssServiceProviderTests.Create(machine.Replace, _servers.FlagsOverrideArg);
+        var (library, game) = await SignedInLibraryAsync(provider);
 
-        var game = library.GetPcGameControllerScope("com.game");
-        Assert.False(library.GetPcGameControllerScope("com.unfinished").IsValid);
-        var e = await Assert.ThrowsAsync<ScopeInvalidatedException>(() =>
-            host.Root.WhenActive(game).AsyncReturn((c, _) => c.UninstallGameAsync()).WaitAsync(Timeout));
+        library.InstallGame(new InstallGameRequest { PackageName = "com.example.undelivered", DynastyMetadata = game.DynastyMetadata });
+        await GameAsync(provider, "com.example.undelivered", g => g?.InstallSession?.Finished != null);
+        var instances = await provider.GetService<IInstancesModule>().ObservableState.GetCurrentStateAsync();
+        var sent = LibraryStatePublisher.GetLibraryState(instances.ForegroundInstanceId, instances,
+            await provider.GetService<Google.Hpe.Service.AppLibrary.IAppLibraryModule>().ObservableAppLibraryModuleState.GetCurrentStateAsync(),
+            await provider.GetService<IPcGameLibraryStateModule>().GetPcGameLibraryModuleState().GetCurrentStateAsync());
+        var failed = sent.PcGameLibrary.PcGames["com.example.undelivered"];
+        Assert.Equal((Result.Failure, false), (failed.InstallSession.Finished.Result, failed.IsInstallComplete));
+        Assert.False(library.GetPcGameControllerScope("com.example.undelivered").IsValid);
 
-        Assert.IsType<PcGameUninstalledReason>(e.FindInvalidationReason());
-        Assert.Equal(1, host.ProgramsRun);
-        Assert.Empty(state.GetCurrentState().PcGameLibraries[LibraryId].PcGames);
-        Assert.False(library.GetPcGameControllerScope("com.game").IsValid);
-    }
-
-    private static MutableProtoObservable<PcGameLibraryModuleState> NewState() =>
-        new(new PcGameLibraryModuleState { PcGameLibraries = { { LibraryId, new() { LibraryId = LibraryId } } } });
-
-    private static async Task<PcGameState> InstalledGameAsync(
-        MutableProtoObservable<PcGameLibraryModuleState> state, string packageName)
-    {
-        using var cancellation = new CancellationTokenSource(Timeout);
-        await foreach (var (_, current) in state.LatestChangesAsync(cancellation.Token))
-        {
-            if (current.PcGameLibraries[LibraryId].PcGames.TryGetValue(packageName, out var game) && game.IsInstallComplete)
-            {
-                return game;
-            }
-        }
-
-        throw new TimeoutException();
+        var cancelled = library.InstallGame(new InstallGameRequest { PackageName = game.PackageName, DynastyMetadata = game.DynastyMetadata });
+        await library.CancelInstallAsync(new CancelInstallRequest { PackageName = game.PackageName });
+        await cancelled.WaitForInvalidationAsync().WaitAsync(Timeout);
+        Assert.Null(await GameAsync(provider, game.PackageName, g => g == null));
+        Assert.False(Directory.Exists(Path.Combine(machine.LocalAppData, "StandInGame")));
     }
 
     /// <summary>
-    /// The machine and the servers the library talks to: a registry of values by "path\name", a gateway that delivers
-    /// every game's WPK from its own address, a download server that serves one developer-installed WPK, and a process
-    /// starter that runs <see cref="RunProgram"/> in place of the program it is given.
+    /// The program started, the servers' account signed in as a new user does, and its instance's PC game library;
+    /// with the game the servers offer.
     /// </summary>
-    private sealed class Host : IPcGameLibraryUtil
+    private async Task<(IPcGameLibraryController, Google.Play.Gateway.Adapter.Battlestar.V1.Proto.DynastyGame)>
+        SignedInLibraryAsync(BssServiceProvider provider)
     {
-        public TestScope Root { get; } = TestScope.CreateActive();
-        public Dictionary<string, string> Registry { get; } = new();
-        public List<string> Downloads { get; } = new();
-        public Action RunProgram { get; set; } = () => { };
-        public int ProgramsRun { get; private set; }
-        public bool DownloadStalls { get; set; }
+        await ProgramStages.ActivateAllAsync();
+        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        var instancesModule = provider.GetService<IInstancesModule>();
+        var instances = await RunningProgram.ActiveAsync(instancesModule.Controller);
+        var state = await instancesModule.ObservableState.WaitUntil(s => s.ForegroundInstanceId != null, CancellationToken.None)
+            .WaitAsync(Timeout);
+        var instance = await RunningProgram.ActiveAsync(instances.GetInstanceScope(state.ForegroundInstanceId));
+        var library = await RunningProgram.ActiveAsync(instance.PcGameLibraryScope);
+        var games = await provider.GetService<IGatewayClientModule>().GetDynastyGamesAsync(
+            await RunningProgram.ActiveAsync(account.GetAuthenticatedScope()), CancellationToken.None);
+        return (library, games!.Single());
+    }
 
-        public BssServiceProvider CreateProvider() => BssServiceProviderTests.Create(services =>
-        {
-            services.AddSingleton<IPcGameLibraryUtil>(this);
-            services.AddSingleton(Stand.Of<IGatewayClientModule>(("GetWpkDeliveryInfoAsync", args =>
-                Task.FromResult<WpkDeliveryInfo?>(WpkDeliveryInfo.CreatePmi(
-                    new PmiArtifact { DownloadUrl = "https://wpk.test/" + args[0] })))));
-            services.AddSingleton(Stand.Of<IHttpRequestManager>(("SendGetAsync", args =>
-            {
-                Downloads.Add((string)args[0]!);
-                var respond = (Func<HttpResponseMessage, Task<FileInfo>>)args[1]!;
-                return DownloadStalls
-                    ? Task.Delay(System.Threading.Timeout.Infinite, (CancellationToken)args[2]!)
-                        .ContinueWith(_ => new FileInfo("none"), TaskContinuationOptions.OnlyOnRanToCompletion)
-                    : respond(new HttpResponseMessage { Content = new ByteArrayContent(DeveloperInstalledWpk()) });
-            })));
-            services.AddSingleton(Stand.Of<IWindowedProcessWrapperUtil>(("StartOrResume", _ =>
-            {
-                ProgramsRun++;
-                RunProgram();
-                return null;
-            })));
-        });
+    /// <summary>The game in the PC game libraries once <paramref name="condition"/> holds for it (null: not there).</summary>
+    private static async Task<PcGameState?> GameAsync(BssServiceProvider provider, string packageName,
+        Func<PcGameState?, bool> condition)
+    {
+        var state = await provider.GetService<IPcGameLibraryStateModule>().GetPcGameLibraryModuleState().WaitUntil(s =>
+            condition(s.PcGameLibraries.Values.SelectMany(l => l.PcGames.Values).FirstOrDefault(g => g.PackageName == packageName)),
+            CancellationToken.None).WaitAsync(Timeout);
+        return state.PcGameLibraries.Values.SelectMany(l => l.PcGames.Values).FirstOrDefault(g => g.PackageName == packageName);
+    }
 
-        public PcGameLibraryScope CreateLibrary(BssServiceProvider provider,
-            MutableProtoObservable<PcGameLibraryModuleState> state)
+    /// <summary>
+    /// The machine the games install on: the user's local app data is a fresh folder, and the registry keeps its values
+    /// as files under a folder of its own (hive\key\value), written by its command-line tool (reg add, reg delete: a
+    /// script put first on the PATH) and read by the program. The environment is put back when disposed.
+    /// </summary>
+    private sealed class Machine : IDisposable, IRegistryUtils, IJobObject
+    {
+        private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+        private readonly string? _localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+        private readonly string _tools = Directory.CreateTempSubdirectory().FullName;
+
+        public Machine()
         {
-            IAccountController account = null!;
-            var authenticated = Stand.Of<IAuthenticatedAccountController>();
-            account = Stand.Of<IAccountController>(("GetAuthenticatedScope",
-                _ => Root.WhenActive().JustProvide(authenticated)));
-            var library = new PcGameLibraryScope(LibraryId, Root.WhenActive().JustProvide(account), state,
-                provider.GetService<PmiGameInstaller>());
-            Root.Adopt(library);
-            return library;
+            LocalAppData = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(_tools, "reg"), """
+                #!/bin/sh
+                key="$(dirname "$0")/registry/$(printf %s "$2" | tr '\\' /)"
+                case "$1" in
+                  add) mkdir -p "$key" && printf %s "$6" > "$key/$4" ;;
+                  delete) rm -rf "$key" ;;
+                esac
+                """);
+            File.SetUnixFileMode(Path.Combine(_tools, "reg"), (UnixFileMode)0b111_101_101);
+            Environment.SetEnvironmentVariable("PATH", _tools + Path.PathSeparator + _path);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", LocalAppData);
         }
 
-        public string LocateGameExeFullPath(LaunchingDetails launchingDetails) =>
-            FindRegValue(launchingDetails.LaunchRegistryLocation) is { } directory
-                ? directory + "\\" + launchingDetails.ExecutableFilename
-                : null!;
+        public string LocalAppData { get; }
 
-        public string FindRegValue(RegistryLocation registryLocation, string defaultValue = null!) =>
-            Registry.GetValueOrDefault(registryLocation.Path + "\\" + registryLocation.ValueName, defaultValue);
-
-        public Microsoft.Win32.RegistryKey FindRegKey(RegistryLocation registryLocation) =>
-            throw new PlatformNotSupportedException();
-
-        private static byte[] DeveloperInstalledWpk()
+        public void Replace(IServiceCollection services)
         {
-            using var bytes = new MemoryStream();
-            using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create))
-            {
-                using (var config = zip.CreateEntry("PackageConfig.pb").Open())
-                {
-                    new PackageConfig { Type = PackageConfig.Types.PackageType.DeveloperInstalled }.WriteTo(config);
-                }
-                zip.CreateEntry("installer/InstallerDownloadConfig.pb");
-                zip.CreateEntry("installer/installer.exe");
-            }
-            return bytes.ToArray();
+            services.RemoveAll<IRegistryUtils>();
+            services.AddSingleton<IRegistryUtils>(this);
+            services.RemoveAll<IJobObject>();
+            services.AddSingleton<IJobObject>(this);
+        }
+
+        public object? GetRegistryValue(string keyPath, string name, object? defaultValue,
+            RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
+        {
+            var file = Path.Combine(_tools, "registry", hive == RegistryHive.CurrentUser ? "HKCU" : "HKLM",
+                Path.Combine(keyPath.Split('\\')), name);
+            return File.Exists(file) ? File.ReadAllText(file) : defaultValue;
+        }
+
+        public T GetRegistryValue<T>(string keyPath, string name, T defaultValue,
+            RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64) =>
+            GetRegistryValue(keyPath, name, defaultValue, hive, view) is T value ? value : defaultValue;
+
+        public RegistryKey? GetRegistryKey(string keyPath, RegistryHive hive = RegistryHive.LocalMachine,
+            RegistryView view = RegistryView.Registry64, bool writable = false) => null;
+
+        /// <summary>The installers run as the program's children (the job object ends them with it).</summary>
+        public void AddProcess(System.Diagnostics.Process process)
+        {
+        }
+
+        public IJobObject CreateChildObject() => this;
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PATH", _path);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", _localAppData);
         }
     }
 }
