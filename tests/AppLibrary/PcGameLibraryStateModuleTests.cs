@@ -19,14 +19,27 @@ public class PcGameLibraryStateModuleTests
         var appLibrary = new MutableProtoObservable<AppLibraryModuleState>(new AppLibraryModuleState
         {
             PcGameLibraryStatus = PcGameLibraryStatus.SettingUp,
-            PcGames = { ["pc.game"] = new PcApp { PackageName = "pc.game" } },
+            PcGames =
+            {
+                ["pc.game"] = new PcApp
+                {
+                    PackageName = "pc.game",
+                    UserInitiatedInstall = new UserInitiatedInstall
+                    {
+                        Status = UserInitiatedInstall.Types.Status.Downloading,
+                        PcInstallSession = new PcGameInstallSession { Downloading = new() { ProgressPercentage = 40 } },
+                    },
+                },
+            },
         });
         module.SetAppLibraryObservable(appLibrary);
         var legacy = await legacyTask.WaitAsync(TimeSpan.FromSeconds(5));
 
         var loaded = await legacy.GetCurrentStateAsync();
         Assert.Equal(PcGameLibraryState.Types.LibraryStatus.Loaded, loaded.LibraryStatus);
+        // Being installed: the client sees its download's progress.
         Assert.False(loaded.PcGames["pc.game"].IsInstallComplete);
+        Assert.Equal(40, loaded.PcGames["pc.game"].InstallSession.DownloadProgressPercentage);
 
         // The game installs and the library loads from the server: the launcher's library check and the content
         // sync's status see it.

@@ -85,6 +85,17 @@ namespace Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState
                     PackageName = packageName,
                 };
             }
+            else if (app.UserInitiatedInstall?.PcInstallSession is { } session)
+            {
+                // Being installed: its download's progress, and how it ended once it did.
+                game.InstallSession = new PcGameState.Types.InstallSession
+                {
+                    DownloadProgressPercentage = session.Downloading?.ProgressPercentage ?? 0,
+                    Finished = session.Finished is { } finished
+                        ? new() { Result = (PcGameState.Types.InstallSession.Types.Finished.Types.Result)finished.Result }
+                        : null,
+                };
+            }
 
             return game;
         }
