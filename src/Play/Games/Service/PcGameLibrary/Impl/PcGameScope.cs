@@ -11,8 +11,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
 {
     /// <summary>
     /// One game of a PC game library, from its install on: its entry in the library's state says whether it is being
-    /// installed, installed or being uninstalled. A game that could not be installed leaves the library and its scope
-    /// ends; an uninstalled one ends with <see cref="PcGameUninstalledReason"/>. One install, update or uninstall runs
+    /// installed, installed or being uninstalled. A game that could not be installed stays in the library as failed
+    /// (a cancelled install leaves it) and its scope ends; an uninstalled one ends with <see cref="PcGameUninstalledReason"/>. One install, update or uninstall runs
     /// at a time, and the game does not launch meanwhile.
     /// </summary>
     public sealed class PcGameScope : Scope, IPcGameController
@@ -64,7 +64,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         /// <inheritdoc />
         public Task<bool> UninstallGameAsync() => RunAsync(UninstallCoreAsync);
 
-        /// <summary>Installs the game; it leaves the library when it can't be installed.</summary>
+        /// <summary>Installs the game; it stays in the library as failed when it can't be installed.</summary>
         internal Task<bool> InstallAsync(InstallGameRequest request) => RunAsync(() => InstallCoreAsync(request));
 
         /// <summary>Cancels the running install, if there is one; the game then leaves the library.</summary>
@@ -106,6 +106,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             });
 
             string? launcherPath;
+            var cancelled = false;
             try
             {
                 // Off the caller's thread: the install runs in the background of the request that started it.
@@ -123,6 +124,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             {
                 _log.Info($"The install of {_packageName} ended before it finished: {e.Message}");
                 launcherPath = null;
+                cancelled = true;
             }
 
             if (launcherPath == null)
@@ -134,7 +136,19 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                     return false;
                 }
 
-                _library.RemoveGame(_packageName);
+                if (cancelled)
+                {
+                    _library.RemoveGame(_packageName);
+                }
+                else
+                {
+                    // The failed install stays in the library, as failed, so the client is told.
+                    _library.MutateGame(_packageName, game => game.InstallSession = new PcGameState.Types.InstallSession
+                    {
+                        Finished = new() { Result = PcGameState.Types.InstallSession.Types.Finished.Types.Result.Failure },
+                    });
+                }
+
                 Invalidate();
                 return false;
             }
@@ -143,7 +157,11 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             {
                 game.InstallSession = new PcGameState.Types.InstallSession
                 {
-                    Finished = new() { PackageProperties = new() { LauncherPath = launcherPath } },
+                    Finished = new()
+                    {
+                        PackageProperties = new() { LauncherPath = launcherPath },
+                        Result = PcGameState.Types.InstallSession.Types.Finished.Types.Result.Success,
+                    },
                 };
                 game.Installed = new PcGameState.Types.Installed { LauncherPath = launcherPath };
                 game.IsInstallComplete = true;
