@@ -2,7 +2,10 @@
 // Started by the service with the emulator's launch arguments, it connects to the pipes the service opened
 // (GPU control, the secure environment's inherited handle on Windows, the VM channel, the guest's Play client
 // service pair, then the optional tombstone and file bridge channels), writes a guest boot to the serial log, and answers the service's Datagram requests from
-// what it keeps: the installed packages, the accounts added to each user, the clipboard text, the volume and mute, the vsync period and the memory
+// what it keeps: the installed packages (each user starts with the system apps the service opens; an install takes a
+// moment, during which it can be cancelled), the launches (what each was asked to open is logged on the guest's
+// console), the accounts added to each user, the resets of the advertising id and the purchase auth settings, the
+// clipboard text, the volume and mute, the vsync period and the memory
 // size. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
 using System.Buffers.Binary;
 using System.IO.Pipes;
@@ -464,6 +467,12 @@ internal sealed class VirtualMachine
         }
     }
 
+    /// <summary>The system apps every user of the guest has that the service opens: the settings and privacy pages.</summary>
+    private static readonly string[] _systemApps = { "com.android.settings", "com.android.permissioncontroller", "com.google.android.gms" };
+
+    /// <summary>How long an install takes, during which it can be cancelled.</summary>
+    private static readonly TimeSpan _installTime = TimeSpan.FromSeconds(1);
+
     private static AndroidUserState NewUser(int id) => new()
     {
         UserId = new AndroidUserId { Id = id },
@@ -471,9 +480,55 @@ internal sealed class VirtualMachine
         AndroidAccounts = new AndroidAccounts(),
         AndroidInstallSessions = new AndroidInstallSessions(),
         AndroidUninstallSessions = new AndroidUninstallSessions(),
-        Apps = new AndroidApps(),
+        Apps = new AndroidApps { InstalledApps = { _systemApps.Select(name => new App { PackageName = name, VersionCode = 1, IsSystemApp = true }) } },
         Tasks = new AndroidTasks(),
     };
+
+    /// <summary>Sets the user's install session of the package, in place of the one it had.</summary>
+    private static void SetInstallSession(AndroidUserState user, AndroidInstallSession session)
+    {
+        user.AndroidInstallSessions.InstallSessions.Where(s => s.PackageName == session.PackageName).ToList()
+            .ForEach(s => user.AndroidInstallSessions.InstallSessions.Remove(s));
+        user.AndroidInstallSessions.InstallSessions.Add(session);
+    }
+
+    /// <summary>
+    /// An install downloads for a moment, then installs the package, unless it was cancelled meanwhile (its session
+    /// then finished, cancelled).
+    /// </summary>
+    private async Task InstallAsync(AndroidUserState user, string packageName)
+    {
+        await Task.Delay(_installTime);
+        lock (_mutex)
+        {
+            if (user.AndroidInstallSessions.InstallSessions.FirstOrDefault(s => s.PackageName == packageName) is not { Finished: null })
+            {
+                return;
+            }
+
+            if (user.Apps.InstalledApps.All(a => a.PackageName != packageName))
+            {
+                user.Apps.InstalledApps.Add(new App
+                {
+                    PackageName = packageName,
+                    VersionCode = 1,
+                    InstalledTimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                });
+            }
+
+            SetInstallSession(user, new AndroidInstallSession
+            {
+                PackageName = packageName,
+                Finished = new AndroidInstallSession.Types.Finished
+                {
+                    Result = AndroidInstallSession.Types.Finished.Types.Result.Success,
+                    TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                },
+            });
+        }
+
+        await SendUserStateAsync(user);
+    }
 
     private AndroidUserState User(AndroidUserId? userId)
     {
@@ -534,28 +589,61 @@ internal sealed class VirtualMachine
                 var user = User(install.UserId);
                 lock (_mutex)
                 {
-                    if (user.Apps.InstalledApps.All(a => a.PackageName != install.PackageName))
-                    {
-                        user.Apps.InstalledApps.Add(new App
-                        {
-                            PackageName = install.PackageName,
-                            VersionCode = 1,
-                            InstalledTimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                        });
-                    }
-
-                    user.AndroidInstallSessions.InstallSessions.Add(new AndroidInstallSession
+                    SetInstallSession(user, new AndroidInstallSession
                     {
                         PackageName = install.PackageName,
-                        Finished = new AndroidInstallSession.Types.Finished
-                        {
-                            Result = AndroidInstallSession.Types.Finished.Types.Result.Success,
-                            TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                        },
+                        InstallQueueStatus = AndroidInstallSession.Types.InstallQueueStatus.Downloading,
+                        Downloading = new AndroidInstallSession.Types.Downloading(),
                     });
                 }
 
                 await SendUserStateAsync(user);
+                _ = InstallAsync(user, install.PackageName);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.CancelInstallRequest:
+            {
+                // An install still downloading ends, cancelled; a finished one stays as it is.
+                var cancel = request.CancelInstallRequest;
+                var user = User(cancel.UserId);
+                lock (_mutex)
+                {
+                    if (user.AndroidInstallSessions.InstallSessions.FirstOrDefault(s => s.PackageName == cancel.PackageName)
+                        is { Finished: null })
+                    {
+                        SetInstallSession(user, new AndroidInstallSession
+                        {
+                            PackageName = cancel.PackageName,
+                            InstallQueueStatus = AndroidInstallSession.Types.InstallQueueStatus.InstallCancelled,
+                            Finished = new AndroidInstallSession.Types.Finished
+                            {
+                                Result = AndroidInstallSession.Types.Finished.Types.Result.InstallAborted,
+                                TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                            },
+                        });
+                    }
+                }
+
+                await _guest.AcknowledgeAsync(request);
+                await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.ResetAdIdRequest:
+                // The user's advertising id is replaced; the guest tells the service it was.
+                Program.Log($"user {request.ResetAdIdRequest.UserId?.Id ?? 0}: advertising id reset");
+                await _guest.SendAsync(d => d.ResetAdIdResult = new ResetAdIdResult(), request.RequestId);
+                break;
+            case Datagram.RequestBodyOneofCase.ResetPurchaseAuthSettingsRequest:
+            {
+                // The user's purchase authentication settings go back to their defaults; the result names the request.
+                var reset = request.ResetPurchaseAuthSettingsRequest;
+                Program.Log($"user {reset.UserId?.Id ?? 0}: purchase auth settings reset ({reset.RequestId})");
+                await _guest.SendAsync(d => d.ResetPurchaseAuthSettingsResult = new ResetPurchaseAuthSettingsResult
+                {
+                    UserId = reset.UserId ?? new AndroidUserId(),
+                    RequestId = reset.RequestId,
+                    IsSuccess = true,
+                }, request.RequestId);
                 break;
             }
             case Datagram.RequestBodyOneofCase.AddAccountRequest:
@@ -621,7 +709,18 @@ internal sealed class VirtualMachine
                     }
                 }
 
-                Program.Log(launched ? $"launched {launch.PackageName}" : $"{launch.PackageName} is not installed");
+                // What it was asked to open, as Android's activity manager logs the start on the guest's console.
+                var extras = string.Join(", ", launch.IntentExtra.Where(e => e.Name != "").Select(e => $"{e.Name}={e.Value}"));
+                var opened = $"START u{launch.UserId?.Id ?? 0} {{act={launch.Action} pkg={launch.PackageName}}} extras {{{extras}}}";
+                Program.Log(launched ? opened : $"{launch.PackageName} is not installed");
+                if (launched && _arguments.SerialLogFile is { } serialLog)
+                {
+                    lock (_mutex)
+                    {
+                        File.AppendAllText(serialLog, $"ActivityTaskManager: {opened}\n");
+                    }
+                }
+
                 await SendUserStateAsync(user);
                 break;
             }

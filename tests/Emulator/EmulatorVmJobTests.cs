@@ -37,7 +37,7 @@ public class EmulatorVmJobTests
         Assert.Equal((Connected, Connected), (state.Guest, state.Host));
         // The VM's own state and the guest's user reached the service.
         Assert.NotEqual(0, state.KiwiVmState.WindowState.Hwnd);
-        Assert.Empty(state.AndroidUserStates[0].Apps.InstalledApps);
+        Assert.All(state.AndroidUserStates[0].Apps.InstalledApps, app => Assert.True(app.IsSystemApp));
     }
 
     [Fact]
@@ -82,7 +82,7 @@ public class EmulatorVmJobTests
         Assert.Equal(("com.example.game", true), (task.PackageName, task.IsForeground));
 
         Assert.True(await requests.UninstallAsync(new UninstallGameRequest { PackageName = "com.example.game", UserId = user }));
-        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
+        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.All(a => a.PackageName != "com.example.game"));
     }
 
     [Fact]
