@@ -66,12 +66,17 @@ public class AndroidUserGuestRequestsTests
     private static IEnumerable<AndroidInstallSession> Sessions(Google.Hpe.Service.Emulator.EmulatorState state) =>
         state.AndroidUserStates.TryGetValue(0, out var user) ? user.AndroidInstallSessions.InstallSessions : Array.Empty<AndroidInstallSession>();
 
-    /// <summary>The emulator started as the program starts it, and the requests of its users once it is ready.</summary>
+    /// <summary>
+    /// The emulator started as the program starts it, and the requests of its users once it is ready and its guest has
+    /// told of its first user.
+    /// </summary>
     internal static async Task<IEmulatorAndroidUserRequestsController> ReadyAsync(BssServiceProvider provider)
     {
         var module = provider.GetService<IEmulatorModule>();
         var controller = await RunningProgram.ActiveAsync(module.Controller);
         Assert.True(await controller.StartEmulatorAsync(show: false).WaitAsync(Timeout));
+        await module.ObservableEmulatorState.WaitUntil(s => s.AndroidUserStates.ContainsKey(0), CancellationToken.None)
+            .WaitAsync(Timeout);
         return (IEmulatorAndroidUserRequestsController)await RunningProgram.ActiveAsync(controller.GetEmulatorReadyScope());
     }
 }

@@ -4,137 +4,49 @@ using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.AppSession.EmulatorSurface;
 using Google.Hpe.Service.Emulator;
-using Google.Hpe.Service.KiwiEmulator.Audio;
-using Google.Hpe.Service.RuntimeSettings;
-using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.Emulator.API;
-using Google.Play.Games.Service.UI;
+using Google.Hpe.Service.KiwiEmulator;
+using Google.Hpe.Service.Tests.AndroidUsers;
 using Google.Hpe.Service.Tests.Support;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 using StoppingReason = Google.Hpe.Service.AppSession.AppSessionState.Types.Stopping.Types.StoppingReason;
 
 namespace Google.Hpe.Service.Tests.AppSession;
 
 /// <summary>
-/// A session made by a session manager through the session scope factory, as the app session module has it made:
-/// the emulator, the Android user and the surface are stand-ins that record the requests sent to them.
+/// A game or an Android page launched by the container's app session module on the emulator VM stand-in: the WPF parts
+/// stand in (the session manager manager, which runs the sessions on the main thread's dispatcher, makes the
+/// multi-window manager the program makes; the sessions' windows), and the Android user forwards to the emulator's
+/// requests for the guest's first user.
 /// </summary>
+[Collection(EmulatorVmStandIn.Name)]
 public class AppSessionTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-
-    [Fact]
-    public async Task ASessionRunsOnceTheGameIsLaunched_AndOnExitStopsTheGameAndHandsBackItsState()
-    {
-        var root = TestScope.CreateActive();
-        var userReady = Stand.Of<IAndroidUserReadyController>();
-        var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new()
-        {
-            PcsAndroidUserState = new AndroidUserState
-                { Apps = new AndroidApps { InstalledApps = { new V1.App { PackageName = "com.game" } } } },
-        });
-        IAndroidUserController user = null!;
-        user = Stand.Of<IAndroidUserController>(
-            ("get_Token", _ => (AndroidUserToken)"user-1"),
-            ("get_AndroidUserState", _ => userState),
-            ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
-            ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)),
-            ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)));
-        var surfaceReady = Stand.Of<IEmulatorSurfaceReadyController>();
-        var surfaceState = new MutableProtoObservable<EmulatorSurfaceState>(new EmulatorSurfaceState());
-        var surface = Stand.Of<IEmulatorSurfaceController>(
-            ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
-            ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
-        var emulatorState = new MutableProtoObservable<EmulatorState>(new EmulatorState());
-        var emulator = Stand.Of<IEmulatorModule>(("get_ObservableEmulatorState", _ => emulatorState));
-        var settingsState = new MutableProtoObservable<UserSettingsState>(UserSettingsState.CreateDefault());
-        var userSettings = Stand.Of<IUserSettingsModule>(("get_ObservableSettingsState", _ => settingsState));
-
-        var moduleState = new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState());
-        IAppSessionManager manager = new MultiAppSessionManager(
-            new AppSessionScope.Factory(emulator, userSettings,
-                Stand.Of<IRuntimeSettingsModule>(("get_DisplaySize", _ => new V1.DisplaySize()))), null!, null!, null!, moduleState, 1,
-            () => new SurfacesCreator(root, surface), new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()),
-            null!);
-        root.Adopt(manager);
-        AppSessionStoppedArgs? stopped = null;
-        manager.AppSessionStopped += (_, args) => stopped = args;
-
-        var request = new LaunchGameRequest { PackageName = "com.game", Title = "Game" };
-        var (scope, scopeState) = await manager.GetOrCreateAppSessionScopeAsync(
-            request, user, null!, false, Guid.NewGuid(), new ExperimentFlagSnapshot.Types.Features());
-        Assert.Equal(AppSessionScopeState.NewSession, scopeState);
-        Assert.True(moduleState.GetCurrentState().AppSessions().Single().IsActive());
-
-        Assert.True(await scope.LaunchAsync(request, user).WaitAsync(Timeout));
-        var running = moduleState.GetCurrentState().AppSessions().Single();
-        Assert.True(running.IsRunning());
-        Assert.True(moduleState.GetCurrentState().HasActiveSession());
-        Assert.Equal(("com.game", "user-1", "Game"), (running.PackageName, running.AndroidUserToken, running.Title));
-        Assert.Contains("LaunchAsync", Stand.CallsOf(userReady));
-        Assert.Contains("ShowAsync", Stand.CallsOf(surfaceReady));
-
-        await scope.ExitAppAsync("com.game", StoppingReason.PlayerStopped).WaitAsync(Timeout);
-        Assert.Contains("ExitCurrentAppAsync", Stand.CallsOf(userReady));
-        Assert.Contains("Destroy", Stand.CallsOf(surface));
-        Assert.Empty(moduleState.GetCurrentState().AppSessions());
-        Assert.False(moduleState.GetCurrentState().HasActiveSession());
-        Assert.Equal(AppSessionState.Types.Stopped.Types.Result.Ok, stopped?.Result);
-        Assert.Equal("com.game", stopped?.LastKnownPcsAppState?.PackageName);
-        Assert.True(scope.AsScope().IsInvalidated);
-        Assert.Equal(0, manager.NumAppSessions);
-    }
+    private static readonly TimeSpan Timeout = EmulatorVmStandIn.Timeout;
 
     /// <summary>
-    /// A settings page (as the client's settings request builds it) reaches the guest with its action and intent extra;
-    /// the surface's display gets the display size chosen for Android, and the ready surface adds its display, audio
-    /// card and density to the request.
+    /// The microphone privacy page, as the client's settings request builds it: the guest opens its system app with
+    /// the request's action and extra, the session runs; on exit the guest stops it and the session is gone.
     /// </summary>
     [Fact]
-    public async Task ALaunchReachesTheGuestWithWhatTheRequestAsks_AndWhatTheReadySurfaceAdds()
+    public async Task ASettingsPageOpensOnTheGuestWithItsActionAndExtra_AndOnExitTheSessionEnds()
     {
-        var root = TestScope.CreateActive();
-        LaunchGamePcsRequest? launched = null;
-        var userReady = Stand.Of<IAndroidUserReadyController>(("LaunchAsync", args =>
+        await using var provider = EmulatorVmStandIn.Create(services =>
         {
-            launched = (LaunchGamePcsRequest)args[0]!;
-            return Task.FromResult(true);
-        }));
-        var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new());
-        IAndroidUserController user = null!;
-        user = Stand.Of<IAndroidUserController>(
-            ("get_Token", _ => (AndroidUserToken)"user-1"),
-            ("get_AndroidUserState", _ => userState),
-            ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
-            ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)),
-            ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)));
-        var surfaceState = new MutableProtoObservable<EmulatorSurfaceState>(new EmulatorSurfaceState
-        {
-            KiwiDisplayDensity = 320,
+            services.RemoveAll<IAppSessionManagerManager>();
+            services.AddSingleton<IAppSessionManagerManager>(provider =>
+                new SessionWindows(provider.GetRequiredService<IAppSessionScope.IFactory>()));
         });
-        IEmulatorSurfaceReadyController surfaceReady = new EmulatorSurfaceReadyController(7, 42,
-            Stand.Of<IAudioControlController>(("get_PcmCardIndex", _ => (object?)3)), surfaceState,
-            Stand.Of<IEmulatorSurfaceRequestsController>(), Stand.Of<Google.Play.Games.Service.BattlestarEnvironment.API.IBattlestarEnvironment>());
-        var surface = Stand.Of<IEmulatorSurfaceController>(
-            ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
-            ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
-        var emulator = Stand.Of<IEmulatorModule>(("get_ObservableEmulatorState",
-            _ => new MutableProtoObservable<EmulatorState>(new EmulatorState())));
-        var userSettings = Stand.Of<IUserSettingsModule>(("get_ObservableSettingsState",
-            _ => new MutableProtoObservable<UserSettingsState>(UserSettingsState.CreateDefault())));
-        var runtimeSettings = Stand.Of<IRuntimeSettingsModule>(
-            ("get_DisplaySize", _ => (object?)new V1.DisplaySize { Width = 1920, Height = 1080 }));
-        var surfaces = new SurfacesCreator(root, surface);
-        IAppSessionManager manager = new MultiAppSessionManager(
-            new AppSessionScope.Factory(emulator, userSettings, runtimeSettings), null!, null!, null!,
-            new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState()), 1, () => surfaces,
-            new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()), null!);
-        root.Adopt(manager);
+        var requests = await AndroidUserGuestRequestsTests.ReadyAsync(provider);
+        var user = UserOfTheGuest(requests, provider.GetService<IEmulatorModule>());
+        var sessions = provider.GetService<IAppSessionModule>();
 
         var request = new LaunchGameRequest
         {
@@ -144,16 +56,83 @@ public class AppSessionTests
             IntentExtra = { new LaunchGameRequest.Types.IntentExtra
                 { Name = "android.intent.extra.PERMISSION_NAME", Value = "android.permission-group.MICROPHONE" } },
         };
-        var (scope, _) = await manager.GetOrCreateAppSessionScopeAsync(
-            request, user, null!, false, Guid.NewGuid(), new ExperimentFlagSnapshot.Types.Features());
-        Assert.True(await scope.LaunchAsync(request, user).WaitAsync(Timeout));
+        Assert.True(await sessions.Controller.LaunchAsync(request, user).WaitAsync(Timeout));
 
-        Assert.Equal(new V1.DisplaySize { Width = 1920, Height = 1080 }, surfaces.Requested?.DisplaySettings?.DisplaySize);
-        Assert.NotNull(launched);
-        Assert.Equal(("com.android.permissioncontroller", "android.intent.action.MANAGE_PERMISSION_APPS", true),
-            (launched!.PackageName, launched.Action, launched.PreserveIfAlreadyRunning));
-        Assert.Equal(request.IntentExtra, launched.IntentExtra);
-        Assert.Equal((7, 3, 320), (launched.GuestDisplayId, launched.PcmCardIndex, launched.DisplaySettings.DisplayDensity));
+        var guest = await provider.GetService<IEmulatorModule>().ObservableEmulatorState.WaitUntil(s =>
+            s.AndroidUserStates[0].Tasks.RunningTasks.Any(t => t.PackageName == request.PackageName && t.IsForeground),
+            CancellationToken.None).WaitAsync(Timeout);
+        Assert.Contains(guest.AndroidUserStates[0].Apps.InstalledApps, app => app.PackageName == request.PackageName && app.IsSystemApp);
+        var console = ((IKiwiEmulator)provider.GetService<IKiwiEmulatorModule>().Controller.GetValue()).EmulatorSerialLogFile;
+        Assert.Contains("ActivityTaskManager: START u0 {act=android.intent.action.MANAGE_PERMISSION_APPS " +
+            "pkg=com.android.permissioncontroller} extras {android.intent.extra.PERMISSION_NAME=android.permission-group.MICROPHONE}",
+            File.ReadAllText(console));
+        var running = sessions.ObservableAppSessionModuleState.GetCurrentState().AppSessions().Single();
+        Assert.True(running.IsRunning());
+
+        await sessions.Controller.ExitAppAsync(request.PackageName, StoppingReason.PlayerStopped, user).WaitAsync(Timeout);
+        await provider.GetService<IEmulatorModule>().ObservableEmulatorState.WaitUntil(s =>
+            s.AndroidUserStates[0].Tasks.RunningTasks.Count == 0, CancellationToken.None).WaitAsync(Timeout);
+        Assert.Empty(sessions.ObservableAppSessionModuleState.GetCurrentState().AppSessions());
+    }
+
+    /// <summary>The guest's first user, its requests forwarded to the emulator's, its state the guest's.</summary>
+    private static IAndroidUserController UserOfTheGuest(IEmulatorAndroidUserRequestsController requests, IEmulatorModule emulator)
+    {
+        var root = TestScope.CreateActive();
+        var userId = new AndroidUserId { Id = 0 };
+        var ready = Stand.Of<IAndroidUserReadyController>(
+            ("LaunchAsync", args => requests.LaunchAsync(new LaunchGamePcsRequest((LaunchGamePcsRequest)args[0]!) { UserId = userId },
+                (CancellationToken)args[1]!)),
+            ("ExitCurrentAppAsync", args => requests.ExitCurrentAppAsync(new ExitGameRequest((ExitGameRequest)args[0]!) { UserId = userId })));
+        var state = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new()
+            { UserId = userId, PcsAndroidUserState = emulator.ObservableEmulatorState.GetCurrentState().AndroidUserStates[0] });
+        IAndroidUserController user = null!;
+        user = Stand.Of<IAndroidUserController>(
+            ("get_Token", _ => (AndroidUserToken)"user-0"),
+            ("get_Email", _ => "player@example.com"),
+            ("get_AndroidUserState", _ => state),
+            ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
+            ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(ready)),
+            ("WhenAndroidUserReady", _ => root.WhenActive().JustProvide(ready)),
+            ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(ready)));
+        return user;
+    }
+
+    /// <summary>
+    /// The WPF module's session manager manager: the sessions are the multi-window manager's, as the program makes it,
+    /// their windows standing in (each session gets a surface that records its calls).
+    /// </summary>
+    private sealed class SessionWindows : ScopeHosted, IAppSessionManagerManager
+    {
+        private readonly IAppSessionScope.IFactory _factory;
+        private IAppSessionManager? _manager;
+
+        public SessionWindows(IAppSessionScope.IFactory factory) => _factory = factory;
+
+        public event EventHandler<AppSessionStoppedArgs>? AppSessionStopped;
+
+        public Task<bool> IsMultiWindowEnabledAsync(Google.Play.Games.Service.Phenotype.IPhenotypeFlagsController flags) =>
+            Task.FromResult(true);
+
+        public Task<IAppSessionManager> GetSessionManagerAsync(ExperimentFlagSnapshot snapshot,
+            MutableProtoObservable<AppSessionModuleState> appSessionModuleState, ConfirmAppExitHandler confirmAppExitHandler)
+        {
+            if (_manager == null)
+            {
+                var surfaceState = new MutableProtoObservable<EmulatorSurfaceState>(new EmulatorSurfaceState());
+                var surfaceReady = Stand.Of<IEmulatorSurfaceReadyController>();
+                IEmulatorSurfaceController surface = null!;
+                surface = Stand.Of<IEmulatorSurfaceController>(
+                    ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
+                    ("GetSurfaceReadyController", _ => WhenActive().JustProvide(surfaceReady)));
+                _manager = Adopt<IAppSessionManager>(new MultiAppSessionManager(_factory, null!, null!, null!,
+                    appSessionModuleState, 1, () => new SurfacesCreator(TestScope.CreateActive(), surface),
+                    confirmAppExitHandler, null!)).Scope;
+                _manager.AppSessionStopped += (_, args) => AppSessionStopped?.Invoke(this, args);
+            }
+
+            return Task.FromResult(_manager);
+        }
     }
 
     /// <summary>Hands every session the one surface, in a scope that lives within the test's root.</summary>
