@@ -12,8 +12,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
     /// <summary>
     /// One game of a PC game library, from its install on: its entry in the library's state says whether it is being
     /// installed, installed or being uninstalled. A game that could not be installed stays in the library as failed
-    /// (a cancelled install leaves it) and its scope ends; an uninstalled one ends with <see cref="PcGameUninstalledReason"/>. One install, update or uninstall runs
-    /// at a time, and the game does not launch meanwhile.
+    /// (a cancelled install leaves it) and its scope ends; an uninstalled one ends with
+    /// <see cref="PcGameUninstalledReason"/>. One install, update or uninstall runs at a time, and the game does not
+    /// launch meanwhile.
     /// </summary>
     public sealed class PcGameScope : Scope, IPcGameController
     {
