@@ -108,6 +108,12 @@ public class HostStandIn : DispatchProxy
             // The program is not installed on a test machine (nor side by side).
             return false;
         }
+        if (targetMethod?.Name is nameof(IBattlestarEnvironment.GetCurrentVariant)
+            or nameof(IBattlestarEnvironment.GetStagedVariant))
+        {
+            // No installer has registered a variant on a test machine.
+            return Google.Play.Games.OmahaInteg.InstallVariant.Unknown;
+        }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.OmahaAppId))
         {
             // No updater registration on a test machine.

@@ -55,8 +55,8 @@ namespace Google.Hpe.Service.Phenotype
             }
         }
 
-        /// <summary>Null: only the flag server gives one.</summary>
-        public string? ServerTriggerToken => null;
+        /// <summary>Empty: only the flag server gives one (the client's local state carries it, never null).</summary>
+        public string? ServerTriggerToken => "";
 
         /// <summary>Null: only the flag server names experiments.</summary>
         public string? ExperimentToken => null;
