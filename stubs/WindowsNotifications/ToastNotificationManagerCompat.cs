@@ -3,7 +3,9 @@
 // .NET). Declared in the package's namespace, this class is used in place of the package's one. Toasts go
 // to an in-memory history. A click reaches the app as Windows starts it for one: the process is started with
 // -ToastActivated and the click's arguments after it, and OnActivated is raised with those arguments once, for
-// the first handler that subscribes.
+// the first handler that subscribes. A click while the app runs reaches the running process, as Windows hands it to
+// the app's registered activator: here the started process's command line, handed on to the running one
+// (ActivateRunningApp), raises OnActivated for every handler.
 using System.Linq;
 using System.Threading;
 using Windows.UI.Notifications;
@@ -54,6 +56,24 @@ public static class ToastNotificationManagerCompat
     /// <summary>True when Windows started this process for a click on a toast.</summary>
     public static bool WasCurrentProcessToastActivated() =>
         CommandLineArgs().Contains(ToastActivatedLaunchArg);
+
+    /// <summary>
+    /// Takes the command line of a process started for a click while this one runs (handed on to it): raises
+    /// OnActivated for every handler with the click's arguments; false when the command line carries no click.
+    /// </summary>
+    public static bool ActivateRunningApp(IReadOnlyList<string> commandLine)
+    {
+        var index = commandLine.ToList().IndexOf(ToastActivatedLaunchArg);
+        if (index < 0)
+        {
+            return false;
+        }
+        _onActivated?.Invoke(new ToastNotificationActivatedEventArgsCompat
+        {
+            Argument = string.Join(" ", commandLine.Skip(index + 1)),
+        });
+        return true;
+    }
 
     /// <summary>Removes every toast the app has shown.</summary>
     public static void Uninstall() => History.Clear();

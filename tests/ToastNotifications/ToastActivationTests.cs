@@ -1,9 +1,9 @@
-using Google.Hpe.Service.Client;
 using Google.Hpe.Service.Launch;
-using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.RuntimeSettings;
+using Google.Hpe.Service.Tests.Accounts;
+using Google.Hpe.Service.Tests.Client;
 using Google.Hpe.Service.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Toolkit.Uwp.Notifications;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.ToastNotifications;
@@ -11,38 +11,32 @@ namespace Google.Hpe.Service.Tests.ToastNotifications;
 [Collection(ProgramStages.Name)]
 public class ToastActivationTests
 {
+    /// <summary>
+    /// A click on a server toast while the program runs: Windows starts the program for it, and the instance it
+    /// starts hands its command line to the running one, whose toast activation opens the toast's link in the client
+    /// (with no client running, the link is kept for the client to open as it starts).
+    /// </summary>
     [Fact]
-    public async Task AClickOnAServerToastOpensItsDeepLinkInTheClient()
+    public async Task AClickOnAServerToastWhileTheProgramRuns_OpensItsDeepLink()
     {
         const string deepLink = "googleplaygames://deeplink/details?id=com.game";
         // A server toast's arguments, the link's '=' escaped as the toast arguments escape it.
         var click = $"type=Server;defaultAction=Protocol;defaultDeepLinkUrl={deepLink.Replace("=", "%3D")}";
-        // As Windows starts the program for a click on one of its toasts.
-        var commandLine = new[] { "-ToastActivated", click };
-        ToastNotificationManagerCompat.CommandLineArgs = () => commandLine.Prepend("service.exe").ToArray();
-        try
-        {
-        // The client module stands for the client: its controller waits on the app library, whose key file is
-        // protected through Windows (DPAPI) and so can't be made here.
-            var client = CallRecorder.Of<IClientModule>();
-            await using var provider = BssServiceProviderTests.Create(s => s.AddSingleton(client), commandLine);
-            await ProgramStages.ActivateAllAsync();
+        await using var provider = AccountRequestTests.SignedInProgram();
+        await SavedAccounts.SaveAsync(provider, "user@example.com");
+        var dispatcher = provider.GetService<ICommandDispatcher>();
+        var stageManager = provider.GetService<IStageManager>();
+        await ProgramStages.ActivateAllAsync();
+        // The program's own start, then the command line of the instance Windows starts for the click.
+        dispatcher.DispatchCommand(new LaunchArgs(Array.Empty<string>()), stageManager);
 
-            provider.GetService<ICommandDispatcher>()
-                .DispatchCommand(provider.GetService<LaunchArgs>(), provider.GetService<IStageManager>());
+        dispatcher.DispatchCommand(new LaunchArgs(new[] { "-ToastActivated", click }), stageManager);
 
-            var calls = CallRecorder.Of(client).Calls;
-            for (var waited = 0; !calls.Any() && waited < 300; waited++)
-            {
-                await Task.Delay(100);
-            }
-            var open = Assert.Single(calls);
-            Assert.Equal((nameof(IClientModule.OpenDeepLinkAsync), deepLink), (open.Method, open.Args[0]));
-            Assert.Contains(CallRecorder.Of(provider.GetService<IStageManager>()).Calls, c => c.Method == "EnsureVisible");
-        }
-        finally
+        var runtimeSettings = provider.GetService<IRuntimeSettingsModule>();
+        for (var i = 0; i < 300 && runtimeSettings.ContinuationDeepLink != deepLink; i++)
         {
-            ToastNotificationManagerCompat.CommandLineArgs = Environment.GetCommandLineArgs;
+            await Task.Delay(100);
         }
+        Assert.Equal(deepLink, runtimeSettings.ContinuationDeepLink);
     }
 }

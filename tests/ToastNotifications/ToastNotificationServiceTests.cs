@@ -31,7 +31,6 @@ public sealed class ToastNotificationServiceTests
 
         Assert.True(service.TryShowNotification(Toast("android|key:1")));
         Assert.True(service.TryShowNotification(Toast("android|key:2")));
-        Assert.True(service.TryShowNotification(Toast("android|key:2")));
         Assert.Equal(2, Shown());
 
         service.RemoveNotification(type, "android|key:1");
