@@ -1,6 +1,8 @@
 using System;
+using System.Threading.Tasks;
 using System.Web;
 using Google.Hpe.Service.Client;
+using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Launch;
 using Google.Hpe.Utils;
 using Google.Play.Games.Logging;
@@ -13,13 +15,16 @@ namespace Google.Hpe.Service.PcGameLibraryCommandHandler {
 
         private readonly DIUtils.IResolvable<IPcGameLibraryModule> _pcGameLibraryModule;
         private readonly DIUtils.IResolvable<IClientModule> _clientModule;
+        private readonly DIUtils.IResolvable<IInstancesModule> _instancesModule;
 
         public AppUninstallerCommandHandler(
             DIUtils.IResolvable<IPcGameLibraryModule> pcGameLibraryModule,
-            DIUtils.IResolvable<IClientModule> clientModule)
+            DIUtils.IResolvable<IClientModule> clientModule,
+            DIUtils.IResolvable<IInstancesModule> instancesModule)
             : base(CommandPrecedence.Normal) {
             this._pcGameLibraryModule = Require.NotNull(pcGameLibraryModule);
             this._clientModule = Require.NotNull(clientModule);
+            this._instancesModule = Require.NotNull(instancesModule);
         }
 
         public override HandledLaunchArgsParts HandleCommand(
@@ -39,12 +44,21 @@ namespace Google.Hpe.Service.PcGameLibraryCommandHandler {
             }
 
             _log.Info($"Received request to uninstall {id}");
-            _ = this._pcGameLibraryModule.Resolve().UninstallGameAsync(id);
+            _ = UninstallGameAsync(id);
 
             stageManager.EnsureVisible();
             _ = this._clientModule.Resolve().OpenDeepLinkAsync($"googleplaygames://deeplink/details?id={Uri.EscapeDataString(id)}");
 
             return HandledLaunchArgsParts.ProtocolUrl;
+        }
+
+        /// <summary>
+        /// Uninstalls once the PC game libraries it reads are loaded and the instances have recreated theirs (a link
+        /// that starts the program comes before both).
+        /// </summary>
+        private async Task<bool> UninstallGameAsync(string id) {
+            await WhenActive(this._instancesModule.Resolve().Controller).BlockingReturn(_ => true);
+            return await this._pcGameLibraryModule.Resolve().UninstallGameAsync(id);
         }
     }
 }
