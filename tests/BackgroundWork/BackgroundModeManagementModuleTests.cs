@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Google.Hpe.Service.Tests.BackgroundWork;
 
+[Collection(ProgramStages.Name)]
 public class BackgroundModeManagementModuleTests
 {
     [Fact]
@@ -32,8 +33,8 @@ public class BackgroundModeManagementModuleTests
         Assert.Equal(Environment.UserName, trigger.Values["UserId"]);
         var action = (ComObject)((ComObject)definition.Values["Actions"]!).Values["Create"]!;
         Assert.Equal("/bg", action.Values["Arguments"]);
-        // The program itself, by the name it is built under, in the folder it runs from.
-        Assert.Equal(Path.Combine(Environment.CurrentDirectory, typeof(BssServiceProvider).Assembly.GetName().Name + ".exe"),
+        // The program itself, by the name it is built under, in its own folder (the start makes it the working folder).
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, typeof(BssServiceProvider).Assembly.GetName().Name + ".exe"),
             action.Values["Path"]);
         if (OperatingSystem.IsWindows())
         {
