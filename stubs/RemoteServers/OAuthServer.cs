@@ -10,8 +10,8 @@ namespace Google.Hpe.Stubs.RemoteServers;
 
 /// <summary>
 /// The authorization page signs in the request's login_hint (or the data file's default account) at once; the token
-/// endpoint exchanges a code with its PKCE verifier for a refresh token, and a refresh token for an access token; a
-/// revoked refresh token is refused from then on.
+/// endpoint exchanges a code with its PKCE verifier for a refresh token, and a refresh token for an access token (or,
+/// at the token bootstrap endpoint, for an Android auth code); a revoked refresh token is refused from then on.
 /// </summary>
 public sealed class OAuthServer
 {
@@ -74,6 +74,22 @@ public sealed class OAuthServer
         var token = request.Query["token"].ToString();
         var revoked = _refreshTokens.TryRemove(token, out _) | _accessTokens.TryRemove(token, out _);
         return revoked ? Results.Ok() : Error("invalid_token", "The token is unknown.");
+    }
+
+    /// <summary>
+    /// The Android auth code of an account: exchanges the account's refresh token (with the device it is for) for a
+    /// code computed from both, with which the Android user signs the account in; an unknown or revoked token is
+    /// refused.
+    /// </summary>
+    public async Task<IResult> AndroidAuthCodeAsync(HttpRequest request)
+    {
+        var body = await JsonSerializer.DeserializeAsync<Dictionary<string, string>>(request.Body) ?? new();
+        if (!body.TryGetValue("refresh_token", out var refreshToken) || !_refreshTokens.ContainsKey(refreshToken))
+        {
+            return Error("invalid_grant", "Token has been expired or revoked.");
+        }
+        var code = Base64Url(SHA256.HashData(Encoding.UTF8.GetBytes(refreshToken + "|" + body.GetValueOrDefault("device_id"))));
+        return Results.Json(new Dictionary<string, string> { ["token"] = "android-" + code });
     }
 
     private IResult Tokens(string email, string? refreshToken)

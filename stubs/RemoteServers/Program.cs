@@ -43,6 +43,7 @@ var oauth = app.Services.GetRequiredService<OAuthServer>();
 app.MapGet("/o/oauth2/auth", oauth.Authorize);
 app.MapPost("/token", oauth.ExchangeAsync);
 app.MapPost("/revoke", oauth.Revoke);
+app.MapPost("/v1/tokenbootstrap", oauth.AndroidAuthCodeAsync);
 app.MapGet("/auth/signin/success", () => Results.Content("<html><body>Signed in. You may close this page.</body></html>", "text/html"));
 app.MapPost("/cr/report", app.Services.GetRequiredService<Store>().KeepCrashReportAsync);
 app.MapGet("/files/{name}", (string name) => offers.File(name) is { } path ? Results.File(path) : Results.NotFound());

@@ -2,7 +2,7 @@ namespace Google.Hpe.Service.Properties;
 
 /// <summary>
 /// The service's own settings: log and client file names, install and driver folders relative to
-/// the service, the start-up switches and the addresses of the sign-in page and the crash upload. Nothing writes
+/// the service, the start-up switches and the addresses of the sign-in page, the crash upload and the Android auth code. Nothing writes
 /// them but the tests, so each is a read-only property holding its default, except those addresses.
 /// </summary>
 public sealed class Settings
@@ -78,4 +78,11 @@ public sealed class Settings
     /// </summary>
     public string CrashUploadUrl { get; set; } =
         Environment.GetEnvironmentVariable("HPE_CRASH_UPLOAD_URL") ?? "https://crash-reports.example/cr/report";
+
+    /// <summary>
+    /// Where an account's refresh token is exchanged for the auth code that adds the account to an Android user. The
+    /// environment variable HPE_ANDROID_AUTH_CODE_URL points it elsewhere, such as at the remote servers' stand-in.
+    /// </summary>
+    public string AndroidAuthCodeUrl { get; set; } =
+        Environment.GetEnvironmentVariable("HPE_ANDROID_AUTH_CODE_URL") ?? "https://oauthtokenbootstrap.googleapis.com/v1/tokenbootstrap";
 }

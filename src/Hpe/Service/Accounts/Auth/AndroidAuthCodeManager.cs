@@ -24,7 +24,6 @@ namespace Google.Hpe.Service.Accounts.Auth
         private static readonly Logger _log = Logger.ForEnclosingType();
         private const string AndroidClientId = "ANDROID_CLIENT_ID_PLACEHOLDER";
         private const string TokenExchangeDeviceType = "windows";
-        private const string AndroidAuthCodeUrl = "https://oauthtokenbootstrap.googleapis.com/v1/tokenbootstrap";
         private const int MaxRetryAttempts = int.MaxValue;
         private readonly IRecorderModule _recorderModule;
         private readonly IHttpRequestManager _httpRequestManager;
@@ -84,7 +83,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                         await this._delayBeforeNextAttempt(val < AndroidAuthCodeManager.MaxWaitDelay.TotalSeconds ? TimeSpan.FromSeconds(val) : AndroidAuthCodeManager.MaxWaitDelay, cancellationToken);
                     }
                     AndroidAuthCodeManager._log.Info((FormattableString)$"Attempt {(object)attempt} at obtaining an Android auth code");
-                    responseBody = await this._httpRequestManager.SendPostJsonAsync<string>("https://oauthtokenbootstrap.googleapis.com/v1/tokenbootstrap", requestBody, (Func<System.Net.Http.HttpResponseMessage, Task<string>>)(response => response.Content.ReadAsStringAsync()), cancellationToken);
+                    responseBody = await this._httpRequestManager.SendPostJsonAsync<string>(Properties.Settings.Default.AndroidAuthCodeUrl, requestBody, (Func<System.Net.Http.HttpResponseMessage, Task<string>>)(response => response.Content.ReadAsStringAsync()), cancellationToken);
                     string result = this.ParseResponse(responseBody);
                     ((ISimpleRecorder)recorderLogger).LogInstantEvent((BattlestarEventCode)30034, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails((RecordDetails)null));
                     return new AndroidAuthCodeResult(result);
