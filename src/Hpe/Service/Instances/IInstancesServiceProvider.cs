@@ -9,8 +9,9 @@ namespace Google.Hpe.Service.Instances
 {
     /// <summary>
     /// Registrations of the instances module (one instance per account and Android user, with its app and PC
-    /// game libraries), started with the <see cref="Runnable"/> stage: its storage factory, the factory of an
-    /// instance's scope, the foreground instance monitor factory and the profile image paths.
+    /// game libraries), started with the <see cref="Runnable"/> stage of the consumer's edition
+    /// (<see cref="GooglePlayGames"/>): its storage factory, the factory of an instance's scope, the foreground
+    /// instance monitor factory and the profile image paths.
     /// </summary>
     [ServiceProviderModule]
     [Singleton(typeof(IInstancesModule), typeof(InstancesModule))]

@@ -23,7 +23,7 @@ using Google.Hpe.Utils.Timing;
 
 namespace Google.Hpe.Service.Instances;
 
-public class InstancesModule : Module<Runnable>, IInstancesModuleTestInterface,
+public class InstancesModule : Module<Runnable, GooglePlayGames>, IInstancesModuleTestInterface,
   IInstancesModule, IInstancesController, IInstanceScope.IOwnerCallbacks
 {
   private static readonly Logger _log = Logger.ForEnclosingType();
