@@ -1,79 +1,100 @@
-using Google.Hpe.Scoping;
-using Google.Hpe.Scoping.Tests;
-using Google.Hpe.Service.Accounts;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Google.Hpe.Service.AppShortcuts;
+using Google.Play.Games.Service.Emulator.API;
 using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Accounts;
 using Google.Hpe.Service.Tests.Support;
+using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Observables;
-using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.Ipc;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
-using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.Client;
 
 [Collection(ProgramStages.Name)]
 public sealed class InstallRequestTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan Timeout = EmulatorVmStandIn.Timeout;
 
     /// <summary>
     /// The client's request to install an Android game, taken by the IPC handler of the container's active instance
-    /// client controller for the signed-in account, reaches the Android user of the account's instance, ready in the
-    /// VM: the app library's installing scope sends it the request for that game.
+    /// client controller for the signed-in account (saved on an earlier run), goes through the app library to the
+    /// account's Android user, which starts the VM (the emulator VM stand-in) and signs the account in there: the game
+    /// is installed in that user.
     /// </summary>
     [Fact]
-    public async Task TheClientsInstallRequest_ReachesTheAndroidUsersInstallRequestToTheVm()
+    public async Task TheClientsInstallRequest_InstallsTheGameInTheAccountsAndroidUserInTheVm()
     {
-        var sent = new TaskCompletionSource<InstallGameRequest>();
-        await using var provider = AccountRequestTests.SignedInProgram(services => services.AddSingleton(
-            AndroidUsersInTheVm(Stand.Of<IAndroidUserReadyController>(("InstallAsync", args =>
-            {
-                sent.TrySetResult((InstallGameRequest)args[0]!);
-                return Task.FromResult(true);
-            })))));
-        await SavedAccounts.SaveAsync(provider, "user@example.com");
-        var instances = provider.GetService<IInstancesModule>();
-        await ProgramStages.ActivateAllAsync();
-        var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 1).WaitAsync(Timeout);
+        await using var provider = EmulatorVmStandIn.Create(services =>
+        {
+            services.AddSingleton<IHttpRequestManager>(new TokenEndpoint());
+            services.AddSingleton(SavedAccounts.Gateway());
+            // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
+            services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
+        }, provider => SavedAccounts.SaveAsync(provider, "user@example.com").Wait());
+        var state = await provider.GetService<IInstancesModule>().ObservableState
+            .WaitUntil(s => s.ForegroundInstanceId != null, CancellationToken.None).WaitAsync(Timeout);
 
         var clientProcess = await AccountRequestTests.ActiveInstanceClientAsync(provider, "user@example.com", state);
         await AccountRequestTests.RequestUntilAnsweredAsync(clientProcess, IpcMethods.InstallGame,
             new InstallGameRequest { PackageName = "com.example.game" });
 
-        var request = await sent.Task.WaitAsync(Timeout);
-        Assert.Equal("com.example.game", request.PackageName);
-        Assert.Equal(state.Instances.Values.Single().Associations.AppLibraryId, request.AndroidAppLibraryId);
+        var installed = await provider.GetService<IEmulatorModule>().ObservableEmulatorState.WaitUntil(s =>
+                s.AndroidUserStates.Values.Any(u => u.Apps.InstalledApps.Any(a => a.PackageName == "com.example.game")),
+            CancellationToken.None).WaitAsync(Timeout);
+        var user = installed.AndroidUserStates.Values.Single(u => u.Apps.InstalledApps.Count > 0);
+        Assert.Equal(AndroidInstallSession.Types.Finished.Types.Result.Success,
+            user.AndroidInstallSessions.InstallSessions.Single().Finished.Result);
     }
 
     /// <summary>
-    /// The Android users module as the VM keeps its users: each signed-in account's user is there at once, and ready
-    /// as <paramref name="ready"/>.
+    /// The OAuth servers the Android user's sign-in asks (the token bootstrap's address is fixed in the code): a
+    /// refresh token is exchanged for an access token, and a device's auth code is made for the refresh token sent.
     /// </summary>
-    private static IAndroidUsersModule AndroidUsersInTheVm(IAndroidUserReadyController ready)
+    private sealed class TokenEndpoint : IHttpRequestManager
     {
-        var vm = TestScope.CreateActive();
-        Scoped<IAndroidUserController> User(object?[] args)
+        public Task<TResponse> SendPostUrlEncodedAsync<TResponse>(string url,
+            IEnumerable<KeyValuePair<string, string>> requestBodyFormParams,
+            Func<HttpResponseMessage, Task<TResponse>> parseResponse, CancellationToken cancellationToken = default)
         {
-            var accountScope = (Scoped<IAccountController>)args[^2]!;
-            var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new());
-            IAndroidUserController user = null!;
-            var scope = vm.WhenActive().JustProvide(user = Stand.Of<IAndroidUserController>(
-                ("get_Token", _ => (AndroidUserToken)("user-" + args[^1])),
-                ("get_Email", _ => args[^1]),
-                ("get_AccountController", _ => accountScope.GetValue()),
-                ("get_AndroidUserState", _ => userState),
-                ("get_AsScopedController", _ => vm.WhenActive().JustProvide(user)),
-                ("EnsureAndroidUserReady", _ => vm.WhenActive().JustProvide(ready)),
-                ("WhenAndroidUserReady", _ => vm.WhenActive().JustProvide(ready)),
-                ("IfAndroidUserReady", _ => vm.WhenActive().JustProvide(ready))));
-            return scope;
+            var form = requestBodyFormParams.ToDictionary(p => p.Key, p => p.Value);
+            return parseResponse(form["grant_type"] != "refresh_token"
+                ? new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = JsonContent.Create(new { error = "unsupported_grant_type" }) }
+                : new HttpResponseMessage(HttpStatusCode.OK)
+                {
+                    Content = JsonContent.Create(new Dictionary<string, object>
+                    {
+                        ["access_token"] = "access-" + form["refresh_token"], ["expires_in"] = 3600, ["token_type"] = "Bearer",
+                    }),
+                });
         }
-        return Stand.Of<IAndroidUsersModule>(
-            ("get_ObservableAndroidUsersState", _ => new MutableProtoObservable<AndroidUsersState>(new())),
-            ("CreateAndroidUser", args => ((AndroidUserToken)("user-" + args[^1]), User(args))),
-            ("RecreateAndroidUserScope", User));
+
+        public Task<TResponse> SendHeadAsync<TResponse>(string url, Func<HttpResponseMessage, Task<TResponse>> parseResponse,
+            CancellationToken cancellationToken = default) => throw new HttpRequestException("No server at " + url);
+
+        public Task<TResponse> SendGetAsync<TResponse>(string url, Func<HttpResponseMessage, Task<TResponse>> parseResponse,
+            CancellationToken cancellationToken = default) => throw new HttpRequestException("No server at " + url);
+
+        public Task<TResponse> SendPostJsonAsync<TResponse>(string url, string jsonPostBody,
+            Func<HttpResponseMessage, Task<TResponse>> parseResponse, CancellationToken cancellationToken = default)
+        {
+            if (!url.EndsWith("/tokenbootstrap"))
+            {
+                throw new HttpRequestException("No server at " + url);
+            }
+
+            var request = JsonDocument.Parse(jsonPostBody).RootElement;
+            return parseResponse(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = JsonContent.Create(new
+                {
+                    token = $"code-{request.GetProperty("device_id")}-{request.GetProperty("refresh_token")}",
+                }),
+            });
+        }
     }
 }

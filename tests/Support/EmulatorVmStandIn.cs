@@ -24,13 +24,12 @@ namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
 /// The jobs that run the emulator VM stand-in (stubs/EmulatorVm, built with the tests): the launch is pointed at it,
-/// and the program stages the modules live in are activated. The stages are process-wide, so these tests run after
-/// all others, one at a time.
+/// and the program stages the modules live in are activated. The stages are process-wide, so these tests run in the
+/// collection <see cref="ProgramStages.Name"/>, one at a time.
 /// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
 public class EmulatorVmStandIn
 {
-    public const string Name = "Emulator VM stand-in";
+    public const string Name = ProgramStages.Name;
 
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
@@ -49,8 +48,12 @@ public class EmulatorVmStandIn
         }
         """;
 
-    /// <summary>The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up.</summary>
-    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null)
+    /// <summary>
+    /// The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up;
+    /// <paramref name="beforeTheStages"/> runs before any stage's eager services start.
+    /// </summary>
+    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null,
+        Action<BssServiceProvider>? beforeTheStages = null)
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
@@ -90,14 +93,11 @@ public class EmulatorVmStandIn
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             replace?.Invoke(services);
         }, $"{LaunchArgs.FlagsOverridePathFlag}={flags}");
-        // As the stage manager enters each stage: the stage, then its eager services.
-        var stages = new ProgramStagesController();
-        stages.Activate<GooglePlayGames>();
-        stages.Activate<Runnable>();
+        beforeTheStages?.Invoke(provider);
+        // As the stage manager enters each stage: the stages (process-wide, activated once), then their eager services.
+        Task.Run(ProgramStages.ActivateAllAsync).Wait();
         provider.GetService<EagerServices<Runnable>>().Start();
-        stages.Activate<Visible>();
         provider.GetService<EagerServices<Visible>>().Start();
-        stages.Activate<EmulatorCompatible>();
         provider.GetService<EagerServices<EmulatorCompatible>>().Start();
         return provider;
     }

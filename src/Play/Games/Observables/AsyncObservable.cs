@@ -18,7 +18,7 @@ public abstract class AsyncObservable<T> : IStateObservable<T>, IAsyncObservable
 
     public abstract IDisposable Subscribe(Action<T> onState);
 
-    public T GetCurrentState()
+    public virtual T GetCurrentState()
     {
         lock (SyncRoot)
         {

@@ -11,8 +11,11 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
     private readonly Func<object?[], T> _compute;
     private readonly bool _skipUnchanged;
     private readonly object _syncRoot = new();
-    private bool _reading;
     private T _lastRead = default!;
+
+    /// <summary>The observable whose compute runs on this thread, and the state it answers for itself.</summary>
+    [ThreadStatic]
+    private static (DerivedObservable<T> Owner, T Last)? t_computing;
 
     /// <param name="skipUnchanged">
     /// Whether a subscriber is spared a state equal to the last one it was told, as when a source
@@ -28,16 +31,16 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
     public override object SyncRoot => _syncRoot;
 
     /// <summary>
-    /// Read under <see cref="SyncRoot"/>. A compute that reads this observable's own state (its previous value, as
-    /// the runtime module's client activity does) gets the last state read, not a computation of its own.
+    /// A compute that reads this observable's own state (its previous value, as the runtime module's activity states
+    /// do) gets the last state its caller computed, from a subscriber the last state it was told, without touching
+    /// the sources or any lock.
     /// </summary>
+    public override T GetCurrentState() =>
+        t_computing is { } computing && computing.Owner == this ? ObservableUtil.CopyOf(computing.Last) : ObservableUtil.CopyOf(ReadState());
+
+    /// <summary>Reads each source under its own lock only, never under this observable's.</summary>
     protected override T ReadState()
     {
-        if (_reading)
-        {
-            return _lastRead;
-        }
-
         var states = new object?[_sources.Length];
         for (var i = 0; i < _sources.Length; i++)
         {
@@ -47,14 +50,32 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
             }
         }
 
-        _reading = true;
+        T last;
+        lock (_syncRoot)
+        {
+            last = _lastRead;
+        }
+
+        var result = Compute(states, last);
+        lock (_syncRoot)
+        {
+            _lastRead = result;
+        }
+
+        return result;
+    }
+
+    private T Compute(object?[] states, T last)
+    {
+        var outer = t_computing;
+        t_computing = (this, last);
         try
         {
-            return _lastRead = _compute(states);
+            return _compute(states);
         }
         finally
         {
-            _reading = false;
+            t_computing = outer;
         }
     }
 
@@ -77,7 +98,7 @@ internal sealed class DerivedObservable<T> : AsyncObservable<T>
                     reported[index] = true;
                     if (reported.All(r => r))
                     {
-                        var result = states.Any(ObservableUtil.IsDefault) ? default! : _compute(states);
+                        var result = states.Any(ObservableUtil.IsDefault) ? default! : Compute(states, lastTold);
                         if (_skipUnchanged && told && EqualityComparer<T>.Default.Equals(lastTold, result))
                         {
                             return;
