@@ -44,6 +44,7 @@ internal sealed class LaunchArguments
     public ulong MemoryMb { get; private set; }
     public int RefreshRateHz { get; private set; } = 60;
     public long SecureEnvPipeHandle { get; private set; }
+    public string? RestorePath { get; private set; }
 
     public static LaunchArguments Parse(string[] args)
     {
@@ -59,6 +60,7 @@ internal sealed class LaunchArguments
                 case "pcs-receive-port": parsed.PcsReceivePort = int.Parse(value); break;
                 case "pcs-send-port": parsed.PcsSendPort = int.Parse(value); break;
                 case "mem": parsed.MemoryMb = ulong.Parse(value); break;
+                case "restore": parsed.RestorePath = value.Trim('"'); break;
                 case "spu" when Regex.Match(value, @"raw_service_pipe_handle=(\d+)") is { Success: true } handle:
                     parsed.SecureEnvPipeHandle = long.Parse(handle.Groups[1].Value);
                     break;
@@ -207,7 +209,21 @@ internal sealed class VirtualMachine
         _memoryMb = arguments.MemoryMb;
         _vsyncPeriodNs = 1_000_000_000L / Math.Max(1, arguments.RefreshRateHz);
         _users[0] = NewUser(0);
+        // A restore resumes the guest as its snapshot saved it: its users, their packages and what ran.
+        if (arguments.RestorePath is { } restorePath && File.Exists(Path.Combine(restorePath, SnapshotFile)))
+        {
+            using var snapshot = File.OpenRead(Path.Combine(restorePath, SnapshotFile));
+            while (snapshot.Position < snapshot.Length)
+            {
+                var user = AndroidUserState.Parser.ParseDelimitedFrom(snapshot);
+                _users[user.UserId.Id] = user;
+            }
+
+            Program.Log($"restored from {restorePath}");
+        }
     }
+
+    private const string SnapshotFile = "guest.pb";
 
     public async Task<int> RunAsync()
     {
@@ -442,7 +458,7 @@ internal sealed class VirtualMachine
             case Datagram.RequestBodyOneofCase.SnapshotVmRequest:
                 await _vm.SendAsync(d => d.SnapshotVmResponse = new SnapshotVmResponse
                 {
-                    Success = !string.IsNullOrEmpty(request.SnapshotVmRequest.SnapshotPath),
+                    Success = SaveSnapshot(request.SnapshotVmRequest.SnapshotPath),
                 }, request.RequestId);
                 break;
             case Datagram.RequestBodyOneofCase.AddGuestDisplayRequest:
@@ -461,6 +477,36 @@ internal sealed class VirtualMachine
                 Program.Log($"vm: {request.RequestBodyCase} is not modelled; acknowledged");
                 await _vm.AcknowledgeAsync(request);
                 break;
+        }
+    }
+
+    /// <summary>Saves the guest's users into the folder <paramref name="path"/>, which a restore reads them from.</summary>
+    private bool SaveSnapshot(string path)
+    {
+        if (string.IsNullOrEmpty(path))
+        {
+            return false;
+        }
+
+        try
+        {
+            Directory.CreateDirectory(path);
+            using var snapshot = File.Create(Path.Combine(path, SnapshotFile));
+            lock (_mutex)
+            {
+                foreach (var user in _users.Values)
+                {
+                    user.WriteDelimitedTo(snapshot);
+                }
+            }
+
+            Program.Log($"snapshot saved to {path}");
+            return true;
+        }
+        catch (IOException e)
+        {
+            Program.Log($"snapshot not saved: {e.Message}");
+            return false;
         }
     }
 

@@ -4,6 +4,7 @@ using Google.Hpe.Service.Clipboard;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
@@ -13,6 +14,7 @@ using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Utils;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 using StoppingReason = Google.Hpe.Service.KiwiEmulator.Stopping.Types.StoppingReason;
 
@@ -22,7 +24,7 @@ namespace Google.Hpe.Service.Tests.Emulator;
 /// The emulator's jobs, from the emulator module as the container creates it, through the launch of the VM process
 /// and the pipes it connects to, to the emulator VM stand-in and back.
 /// </summary>
-[Collection(EmulatorVmStandIn.Name)]
+[Collection(ProgramStages.Name)]
 public class EmulatorVmJobTests
 {
     private static readonly TimeSpan _timeout = EmulatorVmStandIn.Timeout;
@@ -85,6 +87,47 @@ public class EmulatorVmJobTests
         await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
     }
 
+    /// <summary>
+    /// With snapshotting switched on, a stop snapshots the VM, which exits by itself once saved; the next start
+    /// restores that snapshot: the game that ran runs again, with no launch of its own.
+    /// </summary>
+    [Fact]
+    public async Task AStopSnapshotsTheVm_AndTheNextStartRestoresIt()
+    {
+        await using var provider = EmulatorVmStandIn.Create(services =>
+        {
+            // The hypervisor the start's compatibility check (WMI, on Windows only) finds: the Windows Hypervisor
+            // Platform, whose VMs can be snapshotted.
+            services.RemoveAll<IHypervisorModule>();
+            services.AddSingleton<IHypervisorModule, WindowsHypervisorPlatform>();
+        }, switchedOn: "kiwiEmulatorFeature.enableSnapshotting");
+        var emulator = await StartedAsync(provider);
+        var ready = emulator.Controller.GetEmulatorReadyScope();
+        await ready.WaitForActivationAsync().WaitAsync(_timeout);
+        var requests = (IEmulatorAndroidUserRequestsController)ready.GetValue();
+        var user = new AndroidUserId { Id = 0 };
+        Assert.True(await requests.InstallAsync(
+            new InstallGameRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count > 0);
+        Assert.True(await requests.LaunchAsync(
+            new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);
+        var exited = new TaskCompletionSource<EmulatorExitArgs>();
+        emulator.Kiwi.EmulatorExited += (_, args) => exited.TrySetResult(args);
+        var started = new TaskCompletionSource<EmulatorStartedArgs>();
+        emulator.Kiwi.EmulatorStarted += (_, args) => started.TrySetResult(args);
+
+        Assert.True(await emulator.Controller.StopEmulatorAsync(StoppingReason.NormalExit).WaitAsync(_timeout));
+        var exit = await exited.Task.WaitAsync(_timeout);
+        Assert.Equal((0L, EmulatorExitMethod.Snapshot), (exit.ExitCode, exit.ExitMethod));
+        await WaitUntilAsync(emulator, s => s.IsNotRunning());
+
+        var restarted = await StartedAsync(provider);
+        Assert.True((await started.Task.WaitAsync(_timeout)).FromSnapshot);
+        var task = Assert.Single(restarted.Module.ObservableEmulatorState.GetCurrentState().AndroidUserStates[0].Tasks.RunningTasks);
+        Assert.Equal("com.example.game", task.PackageName);
+    }
+
     [Fact]
     public async Task TextCopiedOnWindowsReachesTheGuestWhichSharesItBackWhileItsWindowShows()
     {
@@ -141,6 +184,37 @@ public class EmulatorVmJobTests
         // Muting every card, as the locked screen does, is taken.
         Assert.True(await emulator.Kiwi.RequestController.SetAudioStateRequestAsync(
             new SetAudioStateRequest { PcmCardIndex = -1, IsMute = true }));
+    }
+
+    /// <summary>
+    /// The hypervisor module, on a machine whose enabled hypervisor is the Windows Hypervisor Platform: the program's
+    /// controller, but for the hypervisor, which the compatibility check reads through WMI.
+    /// </summary>
+    public sealed class WindowsHypervisorPlatform : Module<Runnable>, IHypervisorModule
+    {
+        public WindowsHypervisorPlatform(ISystemCompatibilityModule systemCompatibilityModule)
+        {
+            Controller = WhenActive(() => Proxy.Of(new HypervisorController(systemCompatibilityModule)));
+        }
+
+        public Scoped<IHypervisorController> Controller { get; }
+
+        public class Proxy : System.Reflection.DispatchProxy
+        {
+            private IHypervisorController _controller = null!;
+
+            public static IHypervisorController Of(IHypervisorController controller)
+            {
+                var proxy = Create<IHypervisorController, Proxy>();
+                ((Proxy)(object)proxy)._controller = controller;
+                return proxy;
+            }
+
+            protected override object? Invoke(System.Reflection.MethodInfo? targetMethod, object?[]? args) =>
+                targetMethod!.Name == "get_" + nameof(IHypervisorController.EnabledHypervisorType)
+                    ? Play.Games.HardwareAssessor.HypervisorType.Wmf
+                    : targetMethod.Invoke(_controller, args);
+        }
     }
 
     private static KiwiEmulatorState.Types.ConnectionStatus Connected => KiwiEmulatorState.Types.ConnectionStatus.Connected;

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Google.Hpe.HardwareInfo;
 using Google.Hpe.HardwareInfo.Vulkan;
 using Google.Hpe.Scoping;
@@ -13,6 +14,7 @@ using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Utils;
 using Google.Play.Games.Ipc;
+using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.HardwareInfo.API;
 using Microsoft.Extensions.DependencyInjection;
@@ -50,10 +52,11 @@ public class EmulatorVmStandIn
 
     /// <summary>
     /// The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up;
-    /// <paramref name="beforeTheStages"/> runs before any stage's eager services start.
+    /// <paramref name="beforeTheStages"/> runs before any stage's eager services start. The feature switches
+    /// <paramref name="switchedOn"/> ("feature.flag") are turned on as a developer's flag overrides turn them on.
     /// </summary>
     internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null,
-        Action<BssServiceProvider>? beforeTheStages = null)
+        Action<BssServiceProvider>? beforeTheStages = null, params string[] switchedOn)
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
@@ -66,7 +69,13 @@ public class EmulatorVmStandIn
             Environment.SetEnvironmentVariable("DOTNET_ROOT", Path.GetDirectoryName(Environment.ProcessPath));
         }
         var flags = Path.Combine(Directory.CreateTempSubdirectory().FullName, "flags.json");
-        File.WriteAllText(flags, Flags);
+        var overrides = JsonNode.Parse(Flags)!.AsObject();
+        foreach (var feature in switchedOn.Select(s => s.Split('.')))
+        {
+            overrides[feature[0]] ??= new JsonObject();
+            overrides[feature[0]]![feature[1]] = true;
+        }
+        File.WriteAllText(flags, overrides.ToJsonString());
         var provider = BssServiceProviderTests.Create(services =>
         {
             // The host-facing services the emulator's start reaches: the stage manager (of the WPF module), the
@@ -89,6 +98,8 @@ public class EmulatorVmStandIn
             services.AddSingleton(Installation.Of(HostStandIn.Of<IBattlestarEnvironment>()));
             services.RemoveAll<IVulkanLayerInfo>();
             services.AddSingleton(CallRecorder.Of<IVulkanLayerInfo>());
+            services.RemoveAll<IAvailableDiskSpaceMonitor>();
+            services.AddSingleton<IAvailableDiskSpaceMonitor>(new Disk());
             services.RemoveAll<IJobObject>();
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             replace?.Invoke(services);
@@ -233,6 +244,30 @@ public class EmulatorVmStandIn
             targetMethod!.Name == "get_" + nameof(ISystemSettingsModule.HardwareProvider)
                 ? _hardwareProvider
                 : targetMethod.Invoke(_settings, args);
+    }
+
+    /// <summary>The drive of the user data: 64 GB free.</summary>
+    private sealed class Disk : IAvailableDiskSpaceMonitor
+    {
+        private const ulong FreeMb = 64 << 10;
+
+        public event EventHandler<DiskSpaceLevelChangedEventArgs>? DiskSpaceLevelChanged
+        {
+            add { }
+            remove { }
+        }
+
+        public AvailableDiskSpaceLevel CurrentAvailableDiskSpaceLevel => GetLevelAfterAdditionalUsage(0);
+
+        /// <summary>Normal while 8 GB stay free, as the program's own monitor measures it.</summary>
+        public AvailableDiskSpaceLevel GetLevelAfterAdditionalUsage(ulong additionalUsageMegabytes) =>
+            additionalUsageMegabytes + (8 << 10) <= FreeMb ? AvailableDiskSpaceLevel.Normal : AvailableDiskSpaceLevel.Low;
+
+        public HostDiskSpaceDetails GetHostDiskSpaceDetails() => new();
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>The crash reports' configuration, read from the machine: nothing annotated or attached, no folder.</summary>

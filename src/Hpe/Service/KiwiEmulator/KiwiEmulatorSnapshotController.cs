@@ -267,7 +267,8 @@ namespace Google.Hpe.Service.KiwiEmulator
             Interlocked.Exchange(ref _consecutiveLaunchFailures, 0);
             _snapshottingDisabledForCurrentSession = false;
 
-            if (exitMethod == EmulatorExitMethod.Killed && exitCode == 0)
+            // A VM that exits by itself after its snapshot (as it was asked to) exits by the Snapshot method.
+            if (exitMethod is EmulatorExitMethod.Killed or EmulatorExitMethod.Snapshot && exitCode == 0)
             {
                 MarkPendingSnapshotValid();
             }
@@ -534,7 +535,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             }
 
             // Held in memory only; it becomes the persisted state in MarkPendingSnapshotValid when
-            // HandleEmulatorExit sees a kill with exit code 0. Any other exit drops it, so a
+            // HandleEmulatorExit sees a kill or snapshot exit with exit code 0. Any other exit drops it, so a
             // snapshot taken before an unclean shutdown is never trusted.
             _pendingSnapshotModuleState = shape;
 
