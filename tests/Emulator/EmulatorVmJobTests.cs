@@ -4,6 +4,7 @@ using Google.Hpe.Service.Clipboard;
 using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.Runtime;
 using Google.Hpe.Service.SystemCompatibility;
 using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.Util;
@@ -85,6 +86,26 @@ public class EmulatorVmJobTests
 
         Assert.True(await requests.UninstallAsync(new UninstallGameRequest { PackageName = "com.example.game", UserId = user }));
         await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count == 0);
+    }
+
+    /// <summary>
+    /// The lifecycle stage the runtime module hands the emulator controller reaches the VM: the user is active
+    /// (Dormant), so the emulator starts in the background, its window hidden.
+    /// </summary>
+    [Fact]
+    public async Task TheUserActiveStageStartsTheVmInTheBackground()
+    {
+        await using var provider = EmulatorVmStandIn.Create();
+        var module = provider.GetService<IEmulatorModule>();
+        await module.Controller.WaitForActivationAsync().WaitAsync(_timeout);
+
+        await module.Controller.GetValue().SetLifecycleStageAsync(RuntimeModuleState.Types.LifecycleStage.Dormant)
+            .WaitAsync(_timeout);
+
+        var running = await module.ObservableEmulatorState.WaitUntil(s =>
+                s.Running?.HealthStatus == HealthStatus.Healthy && s.KiwiVmState?.WindowState != null,
+            CancellationToken.None).WaitAsync(_timeout);
+        Assert.False(running.KiwiVmState.WindowState.IsVisible());
     }
 
     /// <summary>
