@@ -305,6 +305,11 @@ namespace Google.Hpe.Service.SystemSettings
                     selectionInfo.SelectionReason = RuntimeSettingsModuleState.Types
                         .GraphicsStackSelectionReason.OverrideNexusAnyGpu;
                     break;
+                // Host ANGLE on Direct3D 11 is Graphene.
+                case RuntimeSettingsModuleState.Types.GraphicsStackOverrideMode.HostAngleD3D11:
+                    selectionInfo.GraphicsApiType = GraphicsApiType.Graphene;
+                    selectionInfo.SelectionReason = RuntimeSettingsModuleState.Types.GraphicsStackSelectionReason.None;
+                    break;
                 // Any override value not listed here falls back to Graphene with
                 // UnsupportedOverride instead of throwing.
                 default:
