@@ -27,6 +27,7 @@ namespace Google.Hpe.Service
     [Singleton(typeof(ILibraryDialogService), typeof(LibraryDialogService))]
     [Singleton(typeof(ISystemComponentModelService), typeof(SystemComponentModelService))]
     [Singleton(typeof(IAppSessionManagerManager), typeof(AppSessionManagerManager))]
+    [Singleton(typeof(AppSession.EmulatorSurface.EmulatorSurfaceScope.Factory))]
     [Singleton(typeof(KiwiEmulator.FileTransfer.IFilePickerOperations), typeof(KiwiEmulator.FileTransfer.FilePickerOperations))]
     [Singleton(typeof(AboutBox.Factory))]
     [Singleton(typeof(IAboutBoxShower), typeof(AboutBoxShower))]
