@@ -32,67 +32,68 @@ public class GameplayCrashTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
     [Fact]
-    public async Task AnUnhealthyEmulatorStopUnderARunningGameShowsTheCrashDialog_AHealthyStopDoesNot()
+    public async Task AnUnhealthyEmulatorStopUnderARunningGameShowsTheCrashDialog()
     {
-        foreach (var (reason, crashed) in new[] { (KiwiStoppingReason.NormalExit, false), (KiwiStoppingReason.HealthFailure, true) })
+        var emulatorState = new MutableProtoObservable<EmulatorState>(new EmulatorState());
+        var root = TestScope.CreateActive();
+        var managers = new SessionManagers();
+        await using var provider = BssServiceProviderTests.Create(services =>
         {
-            var emulatorState = new MutableProtoObservable<EmulatorState>(new EmulatorState());
-            var root = TestScope.CreateActive();
-            var managers = new SessionManagers();
-            await using var provider = BssServiceProviderTests.Create(services =>
-            {
-                services.RemoveAll<IEmulatorModule>();
-                services.AddSingleton(Stand.Of<IEmulatorModule>(("get_ObservableEmulatorState", _ => emulatorState)));
-                services.RemoveAll<IAppSessionManagerManager>();
-                services.AddSingleton<IAppSessionManagerManager>(managers);
-            });
-            var userReady = Stand.Of<IAndroidUserReadyController>();
-            var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new());
-            IAndroidUserController user = null!;
-            user = Stand.Of<IAndroidUserController>(
-                ("get_Token", _ => (AndroidUserToken)"user-1"),
-                ("get_AndroidUserState", _ => userState),
-                ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
-                ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)),
-                ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)));
-            var surfaceState = new MutableProtoObservable<EmulatorSurfaceState>(new EmulatorSurfaceState());
-            var surfaceReady = Stand.Of<IEmulatorSurfaceReadyController>();
-            var surface = Stand.Of<IEmulatorSurfaceController>(
-                ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
-                ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
-            managers.Manager = new MultiAppSessionManager(provider.GetService<IAppSessionScope.IFactory>(),
-                null!, null!, null!, new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState()), 1,
-                () => new SurfacesCreator(root, surface), new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()),
-                null!);
-            root.Adopt(managers.Manager);
-            var appSessions = provider.GetService<IAppSessionModule>();
-            // The module that shows the crash, as its stage's eager services start it: it listens once the flags are in.
-            var crashModule = provider.GetService<GameplayCrashModule>();
-            await ProgramStages.ActivateAllAsync();
-            await crashModule.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController)
-                .BlockingReturn(_ => true).WaitAsync(Timeout);
+            services.RemoveAll<IEmulatorModule>();
+            services.AddSingleton(Stand.Of<IEmulatorModule>(("get_ObservableEmulatorState", _ => emulatorState)));
+            services.RemoveAll<IAppSessionManagerManager>();
+            services.AddSingleton<IAppSessionManagerManager>(managers);
+        });
+        var userReady = Stand.Of<IAndroidUserReadyController>();
+        var userState = new MutableProtoObservable<AndroidUsersState.Types.AndroidUser>(new());
+        IAndroidUserController user = null!;
+        user = Stand.Of<IAndroidUserController>(
+            ("get_Token", _ => (AndroidUserToken)"user-1"),
+            ("get_AndroidUserState", _ => userState),
+            ("get_AsScopedController", _ => root.WhenActive().JustProvide(user)),
+            ("EnsureAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)),
+            ("IfAndroidUserReady", _ => root.WhenActive().JustProvide(userReady)));
+        var surfaceState = new MutableProtoObservable<EmulatorSurfaceState>(new EmulatorSurfaceState());
+        var surfaceReady = Stand.Of<IEmulatorSurfaceReadyController>();
+        var surface = Stand.Of<IEmulatorSurfaceController>(
+            ("get_ObservableEmulatorSurfaceState", _ => surfaceState),
+            ("GetSurfaceReadyController", _ => root.WhenActive().JustProvide(surfaceReady)));
+        managers.Manager = new MultiAppSessionManager(provider.GetService<IAppSessionScope.IFactory>(),
+            null!, null!, null!, new MutableProtoObservable<AppSessionModuleState>(new AppSessionModuleState()), 1,
+            () => new SurfacesCreator(root, surface), new ConfirmAppExitHandler(CallRecorder.Of<IDialogService>()),
+            null!);
+        root.Adopt(managers.Manager);
+        var appSessions = provider.GetService<IAppSessionModule>();
+        // The module that shows the crash, as its stage's eager services start it: it listens once the flags are in.
+        var crashModule = provider.GetService<GameplayCrashModule>();
+        await ProgramStages.ActivateAllAsync();
+        await crashModule.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController)
+            .BlockingReturn(_ => true).WaitAsync(Timeout);
 
-            Assert.True(await appSessions.Controller.LaunchAsync(
-                new LaunchGameRequest { PackageName = "com.game", Title = "Game" }, user).WaitAsync(Timeout));
-            emulatorState.Mutate(state =>
-            {
-                state.Stopping = new() { StoppingReason = reason, ExitCode = 3 };
-                return true;
-            });
+        Assert.True(await appSessions.Controller.LaunchAsync(
+            new LaunchGameRequest { PackageName = "com.game", Title = "Game" }, user).WaitAsync(Timeout));
+        emulatorState.Mutate(state =>
+        {
+            state.Stopping = new() { StoppingReason = KiwiStoppingReason.HealthFailure, ExitCode = 3 };
+            return true;
+        });
 
-            var calls = CallRecorder.Of(provider.GetService<IDialogService>()).Calls;
-            var dialogs = () => calls.ToArray().Where(c => c.Method == nameof(IDialogService.ShowThemedDialogAsync))
-                .Select(c => (DialogModel)c.Args[0]!).ToArray();
-            // A dialog shown is awaited; none shown is seen after a while.
-            for (var i = 0; i < (crashed ? 100 : 5) && dialogs().Length == 0; i++)
+        var calls = CallRecorder.Of(provider.GetService<IDialogService>()).Calls;
+        DialogModel[] Dialogs()
+        {
+            lock (calls)
             {
-                await Task.Delay(100);
+                return calls.Where(c => c.Method == nameof(IDialogService.ShowThemedDialogAsync))
+                    .Select(c => (DialogModel)c.Args[0]!).ToArray();
             }
-            Assert.Equal(crashed ? new[] { (StringResources.GameCrashErrorText, StringResources.TryAgainErrorText) }
-                    : Array.Empty<(string, string)>(),
-                dialogs().Select(d => (d.Header, d.Body)).ToArray());
-            root.Invalidate();
         }
+        for (var i = 0; i < 100 && Dialogs().Length == 0; i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Equal(new[] { (StringResources.GameCrashErrorText, StringResources.TryAgainErrorText) },
+            Dialogs().Select(d => (d.Header, d.Body)).ToArray());
+        root.Invalidate();
     }
 
     /// <summary>

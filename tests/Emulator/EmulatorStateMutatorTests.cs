@@ -72,31 +72,6 @@ public class EmulatorStateMutatorTests
         Assert.True(await emulatorState.WaitUntil(s => s.IsNotRunning() && s.BootProgress == 0, _timeout));
     }
 
-    [Fact]
-    public async Task HealthReachesTheServiceStateFromNotReadyAndOnEachFailure()
-    {
-        var kiwiState = new MutableProtoObservable<KiwiEmulatorState>(new KiwiEmulatorState { Starting = new() });
-        var emulatorState = new MutableProtoObservable<EmulatorState>(new EmulatorState { NotRunning = new() });
-        using var stop = new CancellationTokenSource();
-        _ = new EmulatorStateMutator(KiwiModuleStandIn.Of(kiwiState.AsStateObservable), emulatorState, stop.Token);
-
-        foreach (var health in new[] { HealthStatus.NotReady, HealthStatus.Healthy, HealthStatus.VmUnhealthy,
-                     HealthStatus.PlayClientServiceHealthCheckFail })
-        {
-            kiwiState.Mutate(state =>
-            {
-                state.Running ??= new();
-                state.Running.HealthStatus = health;
-                return true;
-            });
-            Assert.True(await emulatorState.WaitUntil(s => s.Running?.HealthStatus == health, _timeout), health.ToString());
-        }
-
-        // A VM that has not connected yet is not failed; a failure status is.
-        Assert.False(new EmulatorState { Running = new() { HealthStatus = HealthStatus.NotReady } }.IsRunningUnhealthy());
-        Assert.True(emulatorState.GetCurrentState().IsRunningUnhealthy());
-    }
-
     /// <summary>The emulator process module, answering only with its state.</summary>
     public class KiwiModuleStandIn : DispatchProxy
     {

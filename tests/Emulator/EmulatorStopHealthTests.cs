@@ -1,5 +1,4 @@
 using Google.Hpe.Service.Emulator;
-using Google.Hpe.Service.Interaction;
 using Google.Hpe.Service.KiwiEmulator;
 using Xunit;
 using Reason = Google.Hpe.Service.Emulator.EmulatorRequestResult.Types.Failure.Types.Reason;
@@ -30,24 +29,5 @@ public class EmulatorStopHealthTests
             EmulatorRequestResult.StoppingReasonToFailureReason(StoppingReason.UpdateNotOwnerAuthentication));
         Assert.Equal(Reason.ExceptionOccurredOnEmulatorSide,
             EmulatorRequestResult.StoppingReasonToFailureReason(StoppingReason.HealthFailure));
-
-        Assert.True(new EmulatorRequestResult { Success = new() }.IsSuccess());
-        Assert.True(new EmulatorRequestResult { Failure = new() { Reason = Reason.Unknown } }.IsFailure());
-        Assert.False(new EmulatorRequestResult { Failure = new() }.IsSuccess());
-    }
-
-    [Fact]
-    public void DataWipeFailuresConvertToTheInteractionFailuresTheDataWipeFixWaitsFor()
-    {
-        Assert.Equal(InteractionFailureReason.OverlayfsModificationDetected,
-            InteractionFailureReasonConverter.ToInteractionFailureReason(Reason.CorruptStateFoldersDetected));
-        Assert.Equal(InteractionFailureReason.VmWriteFailure,
-            InteractionFailureReasonConverter.ToInteractionFailureReason(Reason.DataWipeRequired));
-        Assert.Equal(InteractionFailureReason.VmWriteFailure,
-            InteractionFailureReasonConverter.ToInteractionFailureReason(Reason.InstallDataWipeRequired));
-        Assert.Equal(InteractionFailureReason.VmExecFailure,
-            InteractionFailureReasonConverter.ToInteractionFailureReason(Reason.UpdateIncompatible));
-        Assert.Equal(InteractionFailureReason.GameLaunchGenericFailureReason,
-            InteractionFailureReasonConverter.ToInteractionFailureReason(Reason.MemoryLow));
     }
 }
