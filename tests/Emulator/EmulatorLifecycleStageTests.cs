@@ -4,6 +4,7 @@ using Google.Hpe.Service.Emulator;
 using Google.Hpe.Service.KiwiEmulator;
 using Google.Hpe.Service.Runtime;
 using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Support;
 using Xunit;
 using static Google.Hpe.Service.Tests.AppSession.AppSessionTests;
 using Stage = Google.Hpe.Service.Runtime.RuntimeModuleState.Types.LifecycleStage;
@@ -15,6 +16,7 @@ namespace Google.Hpe.Service.Tests.Emulator;
 /// The stages the lifecycle evaluators produce reach the emulator's stage handler, as the container's factory makes
 /// it, under the names it handles them by.
 /// </summary>
+[Collection(ProgramStages.Name)]
 public class EmulatorLifecycleStageTests
 {
     private static readonly TimeSpan _timeout = TimeSpan.FromSeconds(10);
@@ -23,7 +25,7 @@ public class EmulatorLifecycleStageTests
     public async Task TheEvaluatorsStagesStartStopAndShrinkTheEmulator()
     {
         await using var provider = BssServiceProviderTests.Create();
-        _ = new ProgramStagesController();
+        await ProgramStages.ActivateAllAsync();
         var root = TestScope.CreateActive();
         var emulator = Stand.Of<IKiwiEmulatorController>();
         var module = Stand.Of<IKiwiEmulatorModule>(("get_Controller", _ => root.WhenActive().JustProvide(emulator)));
