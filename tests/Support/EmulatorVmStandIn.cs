@@ -15,6 +15,7 @@ using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Utils;
 using Google.Play.Games.Ipc;
+using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.HardwareInfo.API;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,13 +27,12 @@ namespace Google.Hpe.Service.Tests.Support;
 
 /// <summary>
 /// The jobs that run the emulator VM stand-in (stubs/EmulatorVm, built with the tests): the launch is pointed at it,
-/// and the program stages the modules live in are activated. The stages are process-wide, so these tests run after
-/// all others, one at a time.
+/// and the program stages the modules live in are activated. The stages are process-wide, so these tests run in the
+/// collection <see cref="ProgramStages.Name"/>, one at a time.
 /// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
 public class EmulatorVmStandIn
 {
-    public const string Name = "Emulator VM stand-in";
+    public const string Name = ProgramStages.Name;
 
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
@@ -77,6 +77,8 @@ public class EmulatorVmStandIn
             services.AddSingleton(Installation.Of(HostStandIn.Of<IBattlestarEnvironment>()));
             services.RemoveAll<IVulkanLayerInfo>();
             services.AddSingleton(CallRecorder.Of<IVulkanLayerInfo>());
+            services.RemoveAll<IAvailableDiskSpaceMonitor>();
+            services.AddSingleton<IAvailableDiskSpaceMonitor>(new Disk());
             services.RemoveAll<IJobObject>();
             services.AddSingleton<IJobObject>(_ => new ChildProcesses());
             services.AddSingleton(_ => new PutBack(() => EmulatorSettings.Default.EmulatorExecutable = emulatorExecutable));
@@ -84,14 +86,10 @@ public class EmulatorVmStandIn
         }, servers == null ? Array.Empty<string>() : new[] { servers.FlagsOverrideArg });
         // The container puts the setting back as it is disposed.
         provider.GetService<PutBack>();
-        // As the stage manager enters each stage: the stage, then its eager services.
-        var stages = new ProgramStagesController();
-        stages.Activate<GooglePlayGames>();
-        stages.Activate<Runnable>();
+        // As the stage manager enters each stage: the stages (process-wide, activated once), then their eager services.
+        Task.Run(ProgramStages.ActivateAllAsync).Wait();
         provider.GetService<EagerServices<Runnable>>().Start();
-        stages.Activate<Visible>();
         provider.GetService<EagerServices<Visible>>().Start();
-        stages.Activate<EmulatorCompatible>();
         provider.GetService<EagerServices<EmulatorCompatible>>().Start();
         return provider;
     }
@@ -231,6 +229,30 @@ public class EmulatorVmStandIn
             targetMethod!.Name == "get_" + nameof(ISystemSettingsModule.HardwareProvider)
                 ? _hardwareProvider
                 : targetMethod.Invoke(_settings, args);
+    }
+
+    /// <summary>The drive of the user data: 64 GB free.</summary>
+    private sealed class Disk : IAvailableDiskSpaceMonitor
+    {
+        private const ulong FreeMb = 64 << 10;
+
+        public event EventHandler<DiskSpaceLevelChangedEventArgs>? DiskSpaceLevelChanged
+        {
+            add { }
+            remove { }
+        }
+
+        public AvailableDiskSpaceLevel CurrentAvailableDiskSpaceLevel => GetLevelAfterAdditionalUsage(0);
+
+        /// <summary>Normal while 8 GB stay free, as the program's own monitor measures it.</summary>
+        public AvailableDiskSpaceLevel GetLevelAfterAdditionalUsage(ulong additionalUsageMegabytes) =>
+            additionalUsageMegabytes + (8 << 10) <= FreeMb ? AvailableDiskSpaceLevel.Normal : AvailableDiskSpaceLevel.Low;
+
+        public HostDiskSpaceDetails GetHostDiskSpaceDetails() => new();
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>The crash reports' configuration, read from the machine: nothing annotated or attached, no folder.</summary>
