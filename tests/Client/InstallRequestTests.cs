@@ -35,7 +35,7 @@ public sealed class InstallRequestTests
             services.AddSingleton(SavedAccounts.Gateway());
             // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
             services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
-        }, provider => SavedAccounts.SaveAsync(provider, "user@example.com").Wait());
+        }, beforeTheStages: provider => SavedAccounts.SaveAsync(provider, "user@example.com").Wait());
         var state = await provider.GetService<IInstancesModule>().ObservableState
             .WaitUntil(s => s.ForegroundInstanceId != null, CancellationToken.None).WaitAsync(Timeout);
 

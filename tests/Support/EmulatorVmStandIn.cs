@@ -38,9 +38,11 @@ public class EmulatorVmStandIn
 
     /// <summary>
     /// The container with a job object that holds the VM, the launch pointed at the stand-in, the stages up; with
-    /// <paramref name="servers"/>, the flags point it at the remote servers' stand-in too.
+    /// <paramref name="servers"/>, the flags point it at the remote servers' stand-in too; <paramref name="beforeTheStages"/>
+    /// runs before any stage's eager services start.
     /// </summary>
-    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null, RemoteServersStandIn? servers = null)
+    internal static BssServiceProvider Create(Action<IServiceCollection>? replace = null, RemoteServersStandIn? servers = null,
+        Action<BssServiceProvider>? beforeTheStages = null)
     {
         var directory = typeof(EmulatorVmStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "EmulatorVmDirectory").Value!;
@@ -86,6 +88,7 @@ public class EmulatorVmStandIn
         }, servers == null ? Array.Empty<string>() : new[] { servers.FlagsOverrideArg });
         // The container puts the setting back as it is disposed.
         provider.GetService<PutBack>();
+        beforeTheStages?.Invoke(provider);
         // As the stage manager enters each stage: the stages (process-wide, activated once), then their eager services.
         Task.Run(ProgramStages.ActivateAllAsync).Wait();
         provider.GetService<EagerServices<Runnable>>().Start();
