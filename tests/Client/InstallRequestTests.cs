@@ -46,7 +46,7 @@ public sealed class InstallRequestTests
         var installed = await provider.GetService<IEmulatorModule>().ObservableEmulatorState.WaitUntil(s =>
                 s.AndroidUserStates.Values.Any(u => u.Apps.InstalledApps.Any(a => a.PackageName == "com.example.game")),
             CancellationToken.None).WaitAsync(Timeout);
-        var user = installed.AndroidUserStates.Values.Single(u => u.Apps.InstalledApps.Count > 0);
+        var user = installed.AndroidUserStates.Values.Single(u => u.Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
         Assert.Equal(AndroidInstallSession.Types.Finished.Types.Result.Success,
             user.AndroidInstallSessions.InstallSessions.Single().Finished.Result);
     }

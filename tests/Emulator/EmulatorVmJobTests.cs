@@ -129,7 +129,7 @@ public class EmulatorVmJobTests
         var user = new AndroidUserId { Id = 0 };
         Assert.True(await requests.InstallAsync(
             new InstallGameRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
-        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Count > 0);
+        await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Apps.InstalledApps.Any(a => a.PackageName == "com.example.game"));
         Assert.True(await requests.LaunchAsync(
             new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
         await WaitUntilAsync(emulator, s => s.AndroidUserStates[0].Tasks.RunningTasks.Count > 0);

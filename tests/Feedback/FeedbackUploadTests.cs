@@ -44,6 +44,8 @@ public class FeedbackUploadTests
         var user = new AndroidUserId { Id = 0 };
         Assert.True(await requests.InstallAsync(
             new InstallGameRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
+        await emulator.ObservableEmulatorState.WaitUntil(s => s.AndroidUserStates.TryGetValue(0, out var u) && u.Apps.InstalledApps
+            .Any(a => a.PackageName == "com.example.game"), CancellationToken.None).WaitAsync(Timeout);
         Assert.True(await requests.LaunchAsync(
             new LaunchGamePcsRequest { PackageName = "com.example.game", UserId = user }, CancellationToken.None));
         await emulator.ObservableEmulatorState.WaitUntil(s => s.AndroidUserStates.TryGetValue(0, out var u) &&
