@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json.Nodes;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.AppLibrary.Metrics;
@@ -46,7 +45,6 @@ public class DataWipeFixTests
     {
         await using var provider = EmulatorVmStandIn.Create(services =>
         {
-            services.AddSingleton<IHttpRequestManager>(new TokenBootstrap());
             // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
             services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
         }, _servers);
@@ -133,33 +131,6 @@ public class DataWipeFixTests
         public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UtcNow;
 
         public DateTimeOffset Now => UtcNow;
-    }
-
-    /// <summary>
-    /// The program's HTTP requests, with the token bootstrap (whose address the code fixes) answered as the OAuth
-    /// servers answer it: an auth code for the refresh token and device it was sent.
-    /// </summary>
-    private sealed class TokenBootstrap : IHttpRequestManager
-    {
-        private readonly IHttpRequestManager _program = new HttpRequestManager();
-
-        public Task<TResponse> SendPostJsonAsync<TResponse>(string url, string jsonPostBody,
-            Func<HttpResponseMessage, Task<TResponse>> parseResponse, CancellationToken cancellationToken) =>
-            url.EndsWith("/v1/tokenbootstrap")
-                ? parseResponse(new HttpResponseMessage { Content = new StringContent(
-                    $"{{\"token\":\"code-{JsonNode.Parse(jsonPostBody)!["device_id"]}\"}}") })
-                : _program.SendPostJsonAsync(url, jsonPostBody, parseResponse, cancellationToken);
-
-        public Task<TResponse> SendHeadAsync<TResponse>(string url, Func<HttpResponseMessage, Task<TResponse>> parseResponse,
-            CancellationToken cancellationToken) => _program.SendHeadAsync(url, parseResponse, cancellationToken);
-
-        public Task<TResponse> SendGetAsync<TResponse>(string url, Func<HttpResponseMessage, Task<TResponse>> parseResponse,
-            CancellationToken cancellationToken) => _program.SendGetAsync(url, parseResponse, cancellationToken);
-
-        public Task<TResponse> SendPostUrlEncodedAsync<TResponse>(string url,
-            IEnumerable<KeyValuePair<string, string>> requestBodyFormParams,
-            Func<HttpResponseMessage, Task<TResponse>> parseResponse, CancellationToken cancellationToken) =>
-            _program.SendPostUrlEncodedAsync(url, requestBodyFormParams, parseResponse, cancellationToken);
     }
 
     private static Task<AppLibraryModuleState> WaitUntilAsync(IAppLibraryModule appLibrary, AppLibraryId library,

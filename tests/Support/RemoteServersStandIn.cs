@@ -17,6 +17,7 @@ public sealed class RemoteServersStandIn : IDisposable
     private readonly Process _process;
     private readonly string _signInPageUrl = Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl;
     private readonly string _crashUploadUrl = Google.Hpe.Service.Properties.Settings.Default.CrashUploadUrl;
+    private readonly string _androidAuthCodeUrl = Google.Hpe.Service.Properties.Settings.Default.AndroidAuthCodeUrl;
 
     public RemoteServersStandIn()
     {
@@ -47,6 +48,7 @@ public sealed class RemoteServersStandIn : IDisposable
             """);
         Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = HttpBaseUrl + "/o/oauth2/auth";
         Google.Hpe.Service.Properties.Settings.Default.CrashUploadUrl = HttpBaseUrl + "/cr/report";
+        Google.Hpe.Service.Properties.Settings.Default.AndroidAuthCodeUrl = HttpBaseUrl + "/v1/tokenbootstrap";
     }
 
     public string HttpBaseUrl { get; }
@@ -90,6 +92,7 @@ public sealed class RemoteServersStandIn : IDisposable
     {
         Google.Hpe.Service.Properties.Settings.Default.SignInPageUrl = _signInPageUrl;
         Google.Hpe.Service.Properties.Settings.Default.CrashUploadUrl = _crashUploadUrl;
+        Google.Hpe.Service.Properties.Settings.Default.AndroidAuthCodeUrl = _androidAuthCodeUrl;
         _process.Kill();
         _process.WaitForExit();
     }
