@@ -55,8 +55,8 @@ namespace Google.Hpe.Service.Phenotype
             }
         }
 
-        /// <summary>Null: only the flag server gives one.</summary>
-        public string? ServerTriggerToken => null;
+        /// <summary>Empty (no token, as the local state and the gateway's headers take it): only the flag server gives one.</summary>
+        public string? ServerTriggerToken => "";
 
         /// <summary>Null: only the flag server names experiments.</summary>
         public string? ExperimentToken => null;
