@@ -47,5 +47,6 @@ app.MapGet("/auth/signin/success", () => Results.Content("<html><body>Signed in.
 app.MapPost("/cr/report", app.Services.GetRequiredService<Store>().KeepCrashReportAsync);
 app.MapGet("/files/{name}", (string name) => offers.File(name) is { } path ? Results.File(path) : Results.NotFound());
 
+app.Start();
 Console.WriteLine($"Remote servers stand-in: HTTP on {httpBaseUrl}, gateway on http://localhost:{grpcPort}, store {store}");
-app.Run();
+app.WaitForShutdown();
