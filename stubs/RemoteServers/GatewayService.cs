@@ -16,7 +16,6 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
     // Kept for the stand-in's whole run, whichever call made the service.
     private static readonly ConcurrentDictionary<(string PcId, EncryptionKeyType KeyType), ByteString> EncryptionKeys = new();
     private static readonly ConcurrentDictionary<(string PackageName, InputIdentifier? Id), InputMap> GameControls = new();
-    private static readonly ConcurrentDictionary<string, ContentSyncForPcRequest> ContentSyncs = new();
 
     private readonly Offers _offers;
     private readonly OAuthServer _oauth;
@@ -104,10 +103,10 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
         ServerCallContext context) =>
         throw new RpcException(new Status(StatusCode.Unimplemented, "the stand-in has no Navi peer"));
 
-    /// <summary>Keeps the PC's last reported delivery states.</summary>
+    /// <summary>Keeps each reported sync of delivery states under the account that sent it.</summary>
     public override Task<ContentSyncForPcResponse> PerformContentSyncForPc(ContentSyncForPcRequest request, ServerCallContext context)
     {
-        ContentSyncs[PcId(context)] = request;
+        _store.Keep(Path.Combine("content-syncs", Account(context)), ".pb", request.ToByteArray());
         return Task.FromResult(new ContentSyncForPcResponse());
     }
 

@@ -1,25 +1,27 @@
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using Google.Hpe.Scoping;
-using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Accounts.Storage;
-using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.AppShortcuts;
 using Google.Hpe.Service.Client;
 using Google.Hpe.Service.Instances;
+using Google.Hpe.Service.Properties;
 using Google.Hpe.Service.Tests.Accounts;
 using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
-using Google.Hpe.Service.UserSettings;
 using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
+using Google.Hpe.Shared.V1;
+using Google.Hpe.Utils;
 using Google.Play.Games.Ipc;
 using Google.Play.Games.Observables;
-using Google.Play.Games.Service.GatewayClient.Api;
 using Google.Play.Games.Service.Ipc;
-using Google.Play.Games.Service.Phenotype;
+using Google.Protobuf;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
+using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.Client;
 
@@ -29,50 +31,38 @@ public sealed class AccountRequestTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// The client's sign-out request, taken by the IPC handler the client process controller makes for the signed-in
-    /// account, reaches the client controller: the account is removed from the accounts storage and its scope ends
-    /// with the user's sign-out. (The client process can't start here: it closes as it would without its files.)
+    /// The sign-out request of the client the program started for the signed-in account removes the account from the
+    /// accounts storage, ends its scope with the user's sign-out, and revokes its refresh token at the servers.
     /// </summary>
     [Fact]
-    public async Task TheClientsSignOutRequest_RemovesTheAccountFromStorage_AndEndsItsScope()
+    public async Task TheClientsSignOutRequest_RemovesTheAccount_AndRevokesItsRefreshToken()
     {
         await using var provider = SignedInProgram();
-        await SavedAccounts.SaveAsync(provider, "user@example.com");
+        var refreshToken = (await SavedAccounts.SaveAsync(provider, "user@example.com")).Single();
         var accounts = provider.GetService<IAccountsModule>();
-        var clientModule = provider.GetService<IClientModule>();
         await ProgramStages.ActivateAllAsync();
-        var root = TestScope.CreateActive();
-        var client = await root.WhenActive(clientModule.GetClientController()).BlockingReturn(c => c).WaitAsync(Timeout);
-        await client.StartClientAsync().WaitAsync(Timeout);
+        var state = await provider.GetService<IInstancesModule>().ObservableState
+            .WaitUntil(s => s.ForegroundInstanceId != null).WaitAsync(Timeout);
         var account = accounts.GetAccountScope("user@example.com");
 
-        var (service, clientProcess) = Connected();
-        using var handler = provider.GetService<ClientProcessControllerIpcHandler.Factory>().Create(
-            await root.WhenActive(provider.GetService<IUserSettingsModule>().Controller).BlockingReturn(c => c),
-            await root.WhenActive(provider.GetService<IAppLibraryModule>().Controller).BlockingReturn(c => c),
-            (IClientProcessInvalidationHelper)client, service);
-        handler.RegisterActiveAccountRequestHandlers(await root.WhenActive(account).BlockingReturn(a => a));
-        var answered = new TaskCompletionSource<EmptyResponse>();
-        clientProcess.Request(IpcMethods.RemoveAccount, new RemoveAccountRequest(), answered.SetResult);
-        service.StartHandshake();
-        clientProcess.StartHandshake();
+        var client = await ActiveInstanceClientAsync(provider, "user@example.com", state);
+        await RequestUntilAnsweredAsync(client, IpcMethods.RemoveAccount, new RemoveAccountRequest());
 
-        await answered.Task.WaitAsync(Timeout);
         await account.WaitForInvalidationAsync().WaitAsync(Timeout);
         Assert.Equal(SignOutReason.User, Assert.IsType<AccountRemovedReason>(account.FindInvalidationReason()).SignOutReason);
-        Assert.True(await accounts.AccountsState.WaitUntil(s => s.Accounts.Count == 0, Timeout));
         var storage = provider.GetService<AccountsStorage>();
-        for (var i = 0; i < 100 && storage.LoadInitialState().Accounts.Count > 0; i++)
+        var servers = provider.GetService<RemoteServersStandIn>();
+        for (var i = 0; i < 100 && (storage.LoadInitialState().Accounts.Count > 0 || await SavedAccounts.IsValidAsync(servers, refreshToken)); i++)
         {
             await Task.Delay(100);
         }
         Assert.Empty(storage.LoadInitialState().Accounts);
+        Assert.False(await SavedAccounts.IsValidAsync(servers, refreshToken));
     }
 
     /// <summary>
-    /// The client's request to switch to another account's instance, taken by the IPC handler of the container's
-    /// active instance client controller for the signed-in account, reaches the client controller: that instance and
-    /// its account become the foreground ones.
+    /// The request of the client the program started to switch to another account's instance makes that instance and
+    /// its account the foreground ones.
     /// </summary>
     [Fact]
     public async Task TheClientsSwitchInstanceRequest_MakesTheOtherAccountsInstanceTheForegroundOne()
@@ -82,80 +72,163 @@ public sealed class AccountRequestTests
         var accounts = provider.GetService<IAccountsModule>();
         var instances = provider.GetService<IInstancesModule>();
         await ProgramStages.ActivateAllAsync();
-        var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 2).WaitAsync(Timeout);
+        var state = await instances.ObservableState.WaitUntil(s => s.Instances.Count == 2 && s.ForegroundInstanceId != null)
+            .WaitAsync(Timeout);
         var second = state.Instances.Values.Single(i => i.Associations.Email == "second@example.com").InstanceId;
 
-        var clientProcess = await ActiveInstanceClientAsync(provider, "first@example.com", state);
-        await RequestUntilAnsweredAsync(clientProcess, IpcMethods.SwitchInstance,
-            new SwitchInstanceRequest { InstanceId = second.Id });
+        var client = await ActiveInstanceClientAsync(provider, "first@example.com", state);
+        await RequestUntilAnsweredAsync(client, IpcMethods.SwitchInstance, new SwitchInstanceRequest { InstanceId = second.Id });
 
         Assert.True(await instances.ObservableState.WaitUntil(s => second.Equals(s.ForegroundInstanceId), Timeout));
         Assert.True(await accounts.AccountsState.WaitUntil(s => s.ForegroundAccountEmail == "second@example.com", Timeout));
     }
 
-    /// <summary>The container, with the hosts that the signed-in accounts' instances and their libraries ask at start.</summary>
-    internal static BssServiceProvider SignedInProgram(Action<IServiceCollection>? replace = null) =>
-        BssServiceProviderTests.Create(services =>
+    /// <summary>
+    /// The container, pointed at a remote servers' stand-in of its own (resolvable as <see cref="RemoteServersStandIn"/>)
+    /// and at the client stand-in built beside the tests, with the hosts the signed-in accounts' instances and the client's
+    /// start ask: the Windows theme, the job object, the shortcuts' registry. The stand-in ends, and the client's setting is
+    /// put back, when the container is disposed.
+    /// </summary>
+    internal static BssServiceProvider SignedInProgram(Action<IServiceCollection>? replace = null)
+    {
+        var servers = new RemoteServersStandIn();
+        var clientExecutable = Settings.Default.ClientExecutable;
+        Settings.Default.ClientExecutable =
+            Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
+        var provider = BssServiceProviderTests.Create(services =>
         {
-            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
-            services.AddSingleton(SavedAccounts.Gateway());
+            services.AddSingleton(_ => servers);
+            services.AddSingleton(_ => new Ended(() => Settings.Default.ClientExecutable = clientExecutable));
+            services.AddSingleton(Stand.Of<Google.Hpe.Service.Theme.API.IThemeModule>(
+                ("get_ThemeState", _ => new MutableObservable<SystemTheme>(SystemTheme.Dark))));
+            services.RemoveAll<IJobObject>();
+            services.AddSingleton<IJobObject>(_ => new EmulatorVmStandIn.ChildProcesses());
             // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
             services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
             replace?.Invoke(services);
-        });
+        }, servers.FlagsOverrideArg);
+        // Made now, so that the container disposes them.
+        provider.GetService<RemoteServersStandIn>();
+        provider.GetService<Ended>();
+        return provider;
+    }
 
     /// <summary>
-    /// The client started, and the IPC handler of the container's active instance client controller for the account
-    /// <paramref name="email"/> (the foreground one of <paramref name="state"/>) joined to the client process's; returns
-    /// the client process's handler.
+    /// The client, started by the program for the foreground account <paramref name="email"/> of <paramref name="state"/>,
+    /// connected to the program, with this test at its console.
     /// </summary>
-    internal static async Task<IpcHandler<Datagram>> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
+    internal static async Task<ClientConsole> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
         InstancesModuleState state)
     {
-        var root = TestScope.CreateActive();
-        var client = await root.WhenActive(provider.GetService<IClientModule>().GetClientController())
-            .BlockingReturn(c => c).WaitAsync(Timeout);
-        await client.StartClientAsync().WaitAsync(Timeout);
-        var flags = await root.WhenActive(provider.GetService<IPhenotypeModule>().FlagsController).BlockingReturn(f => f);
-
-        var (service, clientProcess) = Connected();
-        var account = await root.WhenActive(provider.GetService<IAccountsModule>().GetAccountScope(email))
-            .BlockingReturn(a => a);
-        var activeInstance = root.Adopt(provider.GetService<IActiveInstanceClientControllerFactory>().Create(
-            account.GetAuthenticatedScope(), (IClientProcessInvalidationHelper)client, service,
-            provider.GetService<ILibraryStatePublisher.IFactory>().Create(state.ForegroundInstanceId, flags, service)));
-        service.StartHandshake();
-        clientProcess.StartHandshake();
-        await activeInstance.Scope.WaitForActivationAsync().WaitAsync(Timeout);
-        return clientProcess;
+        Assert.Equal(email, state.Instances[state.ForegroundInstanceId].Associations.Email);
+        var client = new ClientConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
+        await client.StartAsync(() => provider.GetService<IClientModule>().StartClientAsync());
+        return client;
     }
 
     /// <summary>
-    /// The client's request, sent until it is answered: the controller takes requests just after it is active; one
-    /// that comes sooner is answered as unknown, with no response: the client asks again.
+    /// The request, typed on the client's console until the client is answered: the program takes a request just after
+    /// its handlers are registered; one that comes sooner is answered as unknown, with no response, and the user asks again
+    /// (only after two seconds without an answer, so that a slow answer doesn't make the job run twice).
     /// </summary>
-    internal static async Task RequestUntilAnsweredAsync<TRequest>(IpcHandler<Datagram> clientProcess,
-        IpcMethod<TRequest, EmptyResponse> method, TRequest request)
+    internal static async Task RequestUntilAnsweredAsync<TRequest>(ClientConsole client,
+        IpcMethod<TRequest, EmptyResponse> method, TRequest request) where TRequest : IMessage
     {
-        var answered = new TaskCompletionSource<EmptyResponse>();
-        // Sent again only when no answer came in two seconds (a request that came before the handlers were
-        // registered), so that a slow answer doesn't make the job run twice.
-        for (var i = 0; i < 30 && !answered.Task.IsCompleted; i++)
+        var name = typeof(IpcMethods).GetFields().Single(f => ReferenceEquals(f.GetValue(null), method)).Name;
+        int Answers() => client.Log().Split($"<- {name} answered").Length;
+        var before = Answers();
+        for (var i = 0; i < 30 && Answers() == before; i++)
         {
-            clientProcess.Request(method, request, response => answered.TrySetResult(response));
-            await Task.WhenAny(answered.Task, Task.Delay(2000));
+            client.Type($"{name} {JsonFormatter.Default.Format(request)}");
+            for (var j = 0; j < 20 && Answers() == before; j++)
+            {
+                await Task.Delay(100);
+            }
         }
-        Assert.True(answered.Task.IsCompleted);
+        Assert.NotEqual(before, Answers());
     }
 
-    /// <summary>The service's and the client process's IPC handlers, joined by a pair of anonymous pipes.</summary>
-    internal static (IpcHandler<Datagram> Service, IpcHandler<Datagram> Client) Connected()
+    /// <summary>Runs an action when the container that made it is disposed.</summary>
+    private sealed class Ended : IDisposable
     {
-        var serviceToClient = new AnonymousPipeServerStream(PipeDirection.Out);
-        var clientToService = new AnonymousPipeServerStream(PipeDirection.Out);
-        return (new IpcHandler<Datagram>(new AnonymousPipeClientStream(PipeDirection.In, clientToService.ClientSafePipeHandle),
-                serviceToClient, Datagram.Parser, true),
-            new IpcHandler<Datagram>(new AnonymousPipeClientStream(PipeDirection.In, serviceToClient.ClientSafePipeHandle),
-                clientToService, Datagram.Parser, true));
+        private readonly Action _end;
+
+        public Ended(Action end) => _end = end;
+
+        public void Dispose() => _end();
     }
 }
+
+/// <summary>
+/// The client stand-in as the program starts it, with the test as the user at its console: it sends the requests typed
+/// there, and logs what it sends, is answered and is asked.
+/// </summary>
+internal sealed class ClientConsole
+{
+    private const int StdInput = -10;
+
+    private readonly string _log;
+    private StreamWriter _keyboard = null!;
+
+    public ClientConsole(string log) => _log = log;
+
+    /// <summary>
+    /// Runs <paramref name="start"/>, which starts the client, with this process's console input a pipe that the client
+    /// inherits (as a console program started from a console does), until the client is connected to the program.
+    /// </summary>
+    public async Task StartAsync(Func<Task> start)
+    {
+        var pipe = new AnonymousPipeServerStream(PipeDirection.Out,
+            OperatingSystem.IsWindows() ? HandleInheritability.Inheritable : HandleInheritability.None);
+        var input = pipe.ClientSafePipeHandle.DangerousGetHandle();
+        var saved = OperatingSystem.IsWindows() ? GetStdHandle(StdInput) : dup(0);
+        _ = OperatingSystem.IsWindows() ? SetStdHandle(StdInput, input) : dup2((int)input, 0) >= 0;
+        try
+        {
+            await start();
+            for (var i = 0; i < 300 && !Log().Contains("Connected to the service."); i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Contains("Connected to the service.", Log());
+        }
+        finally
+        {
+            _ = OperatingSystem.IsWindows() ? SetStdHandle(StdInput, saved) : dup2((int)saved, 0) >= 0 && close((int)saved) == 0;
+            pipe.DisposeLocalCopyOfClientHandle();
+        }
+        _keyboard = new StreamWriter(pipe) { AutoFlush = true };
+    }
+
+    public void Type(string line) => _keyboard.WriteLine(line);
+
+    /// <summary>The client's log so far.</summary>
+    public string Log()
+    {
+        try
+        {
+            using var reader = new StreamReader(new FileStream(_log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd();
+        }
+        catch (IOException)
+        {
+            return "";
+        }
+    }
+
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr GetStdHandle(int stdHandle);
+
+    [DllImport("kernel32.dll")]
+    private static extern bool SetStdHandle(int stdHandle, IntPtr handle);
+
+    [DllImport("libc")]
+    private static extern int dup(int fd);
+
+    [DllImport("libc")]
+    private static extern int dup2(int fd, int fd2);
+
+    [DllImport("libc")]
+    private static extern int close(int fd);
+}
+

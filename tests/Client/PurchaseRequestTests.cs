@@ -2,7 +2,6 @@ using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Accounts;
 using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.V1;
-using Google.Play.Games.Ipc;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Ipc;
 using Xunit;
@@ -17,9 +16,8 @@ public sealed class PurchaseRequestTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// The client's purchase request, taken by the container's active instance client controller for the signed-in
-    /// account, reaches billing once the account's id is known from the accounts manager; billing answers unpaid, and
-    /// the client is told the purchase failed.
+    /// The purchase request of the client the program started for the signed-in account reaches billing once the
+    /// account's id is known from the accounts manager; billing answers unpaid, and the client is told the purchase failed.
     /// </summary>
     [Fact]
     public async Task TheClientsPurchaseRequest_ReachesBilling_AndTheClientIsToldItFailed()
@@ -30,18 +28,17 @@ public sealed class PurchaseRequestTests
         await ProgramStages.ActivateAllAsync();
         var state = await instances.ObservableState.WaitUntil(s => s.ForegroundInstanceId != null).WaitAsync(Timeout);
 
-        var clientProcess = await AccountRequestTests.ActiveInstanceClientAsync(provider, "user@example.com", state);
-        var completed = new TaskCompletionSource<ProcessPurchaseCompletionRequest>();
-        clientProcess.RegisterRequestHandler(IpcMethods.ProcessPurchaseCompletion,
-            (ProcessPurchaseCompletionRequest request, Responder<EmptyResponse, Datagram> responder) =>
-            {
-                completed.TrySetResult(request);
-                responder.Respond(new EmptyResponse());
-            });
-        await AccountRequestTests.RequestUntilAnsweredAsync(clientProcess, IpcMethods.LaunchPurchase,
+        var client = await AccountRequestTests.ActiveInstanceClientAsync(provider, "user@example.com", state);
+        await AccountRequestTests.RequestUntilAnsweredAsync(client, IpcMethods.LaunchPurchase,
             new LaunchPurchaseRequest { ItemId = "gems.100", ItemType = 2 });
 
-        var completion = await completed.Task.WaitAsync(Timeout);
+        const string asked = "<- ProcessPurchaseCompletion ";
+        for (var i = 0; i < 300 && !client.Log().Contains(asked); i++)
+        {
+            await Task.Delay(100);
+        }
+        var line = client.Log().Split('\n').First(l => l.Contains(asked));
+        var completion = ProcessPurchaseCompletionRequest.Parser.ParseJson(line[(line.IndexOf(asked) + asked.Length)..]);
         Assert.Equal(("gems.100", PurchaseResult.Failure, PostPurchaseAction.DoNothing),
             (completion.ItemId, completion.PurchaseResult, completion.PostPurchaseAction));
     }

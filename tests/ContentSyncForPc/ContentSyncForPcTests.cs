@@ -1,16 +1,12 @@
-using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.ContentSyncForPc;
 using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Tests.Accounts;
-using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Client;
 using Google.Hpe.Service.Tests.Support;
-using Google.Hpe.Service.Util;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
 using Google.Play.Games.Observables;
-using Google.Play.Games.Service.GatewayClient.Api;
 using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.PcGameLibraryState;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.ContentSyncForPc;
@@ -26,19 +22,7 @@ public sealed class ContentSyncForPcTests
     [Fact]
     public async Task OnceTheAccountsCatalogIsLoaded_TheGatewayIsToldItsInstalledPcGames()
     {
-        var synced = new TaskCompletionSource<(ContentSyncForPcRequest, IAccountController)>(
-            TaskCreationOptions.RunContinuationsAsynchronously);
-        var gateway = SavedAccounts.Gateway(
-            ("PerformContentSyncForPcAsync", args =>
-            {
-                synced.TrySetResult(((ContentSyncForPcRequest)args[0]!, (IAccountController)args[1]!));
-                return Task.FromResult(true);
-            }));
-        await using var provider = BssServiceProviderTests.Create(services =>
-        {
-            services.AddSingleton<IHttpRequestManager>(new RecordingHttpRequestManager());
-            services.AddSingleton(gateway);
-        });
+        await using var provider = AccountRequestTests.SignedInProgram();
         await SavedAccounts.SaveAsync(provider, "user@example.com");
         var instances = provider.GetService<IInstancesModule>();
         await ProgramStages.ActivateAllAsync();
@@ -48,8 +32,12 @@ public sealed class ContentSyncForPcTests
             .WaitUntil(l => l.LibraryStatus == PcGameLibraryState.Types.LibraryStatus.Updated, TimeSpan.FromSeconds(30)));
 
         provider.GetService<IContentSyncForPcModule>();
-        var (request, account) = await synced.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.Equal("user@example.com", account.Email);
-        Assert.Empty(request.DeliveryState);
+        var servers = provider.GetService<RemoteServersStandIn>();
+        var kept = Path.Combine("content-syncs", "user@example.com");
+        for (var i = 0; i < 300 && servers.Kept(kept).Length == 0; i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Empty(ContentSyncForPcRequest.Parser.ParseFrom(File.ReadAllBytes(Assert.Single(servers.Kept(kept)))).DeliveryState);
     }
 }

@@ -290,7 +290,7 @@ public class EmulatorVmStandIn
         ((ChildProcesses)provider.GetService<IJobObject>()).Processes.Last().Id;
 
     /// <summary>The job object: the processes put in it are killed when it is disposed.</summary>
-    private sealed class ChildProcesses : IJobObject
+    internal sealed class ChildProcesses : IJobObject
     {
         private readonly List<Process> _processes = new();
 

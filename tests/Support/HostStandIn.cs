@@ -108,6 +108,11 @@ public class HostStandIn : DispatchProxy
             // The program is not installed on a test machine (nor side by side).
             return false;
         }
+        if (targetMethod?.Name is nameof(IBattlestarEnvironment.GetCurrentVariant) or nameof(IBattlestarEnvironment.GetStagedVariant))
+        {
+            // As the registry of a machine with no install reads.
+            return Google.Play.Games.OmahaInteg.InstallVariant.PublicGa;
+        }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.OmahaAppId))
         {
             // No updater registration on a test machine.
