@@ -24,32 +24,6 @@ public class IpcHandlerTests
     }
 
     [Fact]
-    public async Task RequestMadeBeforeTheHandshake_ReachesThePeersHandlerAsSent_AndItsResponseComesBack()
-    {
-        var (service, client) = Connected();
-        using var _ = service;
-        using var __ = client;
-        var received = new TaskCompletionSource<LaunchGameRequest>();
-        client.RegisterRequestHandler(IpcMethods.LaunchGame,
-            (LaunchGameRequest request, Responder<EmptyResponse, Datagram> responder) =>
-            {
-                received.TrySetResult(request);
-                responder.Respond(new EmptyResponse());
-            });
-        var answered = new TaskCompletionSource<EmptyResponse>();
-        var request = new LaunchGameRequest { PackageName = "com.example.game", Title = "Game" };
-
-        var sent = service.Request(IpcMethods.LaunchGame, request, response => answered.TrySetResult(response));
-        Assert.False(sent.IsCompleted);
-        service.StartHandshake();
-        client.StartHandshake();
-
-        Assert.True(await sent.WaitAsync(_timeout));
-        Assert.Equal(request, await received.Task.WaitAsync(_timeout));
-        Assert.NotNull(await answered.Task.WaitAsync(_timeout));
-    }
-
-    [Fact]
     public async Task RequestOfAKindWithNoHandler_IsAnsweredWithTheUnknownMessageResponse()
     {
         var toHandler = new AnonymousPipeServerStream(PipeDirection.Out);

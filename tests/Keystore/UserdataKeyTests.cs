@@ -7,7 +7,6 @@ using Google.Play.Games.Encryption;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.Encryption;
-using Google.Play.Games.Service.GoogleDesktopServices.PcId;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -26,7 +25,7 @@ public class UserdataKeyTests
         byte[] key;
         IBattlestarEnvironment machine;
         IByteEncryptionManager windowsProtection;
-        await using (var provider = BssServiceProviderTests.Create(s => s.AddSingleton<IGdsPcIdModule>(new ThisPc()), _servers.FlagsOverrideArg))
+        await using (var provider = BssServiceProviderTests.Create(null, _servers.FlagsOverrideArg))
         {
             await ProgramStages.ActivateAllAsync();
             machine = provider.GetService<IBattlestarEnvironment>();
@@ -43,10 +42,9 @@ public class UserdataKeyTests
             await provider.GetService<IStatePersister>().FinalizePersistenceAsync();
         }
 
-        // The next start on the same machine.
+        // The next start on the same machine, where the PC id service kept the PC's id.
         await using (var provider = BssServiceProviderTests.Create(s =>
                      {
-                         s.AddSingleton<IGdsPcIdModule>(new ThisPc());
                          s.AddSingleton(machine);
                          s.AddSingleton(windowsProtection);
                      }, _servers.FlagsOverrideArg))
@@ -55,11 +53,5 @@ public class UserdataKeyTests
 
             Assert.Equal(key, (await keystore.GetKeyAsync(EncryptionKeyType.SecureEnvKey, default)).KeyBytes);
         }
-    }
-
-    /// <summary>The PC id that Google Desktop Services has given this PC.</summary>
-    private sealed class ThisPc : IGdsPcIdModule
-    {
-        public IAsyncObservable<PcIdState> ObservablePcIdState { get; } = new MutableObservable<PcIdState>(new PcIdState { PcId = "pc-1" });
     }
 }
