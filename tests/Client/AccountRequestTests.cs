@@ -139,7 +139,11 @@ public sealed class AccountRequestTests
         var before = Answers();
         for (var i = 0; i < 30 && Answers() == before; i++)
         {
-            client.Type($"{name} {JsonFormatter.Default.Format(request)}");
+            if (!client.TryType($"{name} {JsonFormatter.Default.Format(request)}"))
+            {
+                // The client is gone (a sign-out ends it, maybe before its answer came): it can ask no more.
+                return;
+            }
             for (var j = 0; j < 20 && Answers() == before; j++)
             {
                 await Task.Delay(100);
@@ -200,7 +204,19 @@ internal sealed class ClientConsole
         _keyboard = new StreamWriter(pipe) { AutoFlush = true };
     }
 
-    public void Type(string line) => _keyboard.WriteLine(line);
+    /// <summary>Types a line; false when the client no longer reads its console.</summary>
+    public bool TryType(string line)
+    {
+        try
+        {
+            _keyboard.WriteLine(line);
+            return true;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
 
     /// <summary>The client's log so far.</summary>
     public string Log()

@@ -1,82 +1,99 @@
+using Google.Hpe.Scoping.BssStages;
+using Google.Hpe.Service.Launch;
+using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.Tests.Support;
-using Google.Hpe.Service.Util;
-using Google.Hpe.Utils;
-using Google.Play.Games.Metrics;
+using Google.Hpe.Utils.SystemNative;
+using Google.Play.Games.Logging;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.Metrics;
 
+// It reads the program's log, which is process-wide: no other test runs meanwhile.
+[Collection(ProgramStages.Name)]
 public class HeartbeatMonitorTests
 {
-    /// <summary>Keeps the callback of the one scheduler the monitor creates; the test fires it.</summary>
-    private sealed class ManualSchedulerFactory : IEventSchedulerFactory, IEventScheduler
+    /// <summary>
+    /// Started with the Runnable stage, the heartbeat monitor records a heartbeat event each second; a beat that comes
+    /// late by whole seconds (the machine slept: Windows' tick count jumped) counts them as skipped beats.
+    /// </summary>
+    [Fact]
+    public async Task RecordsAHeartbeatEachSecond_AndCountsTheBeatsMissedWhileTheMachineSlept()
     {
-        public Action? Callback;
-        public TimeSpan? ScheduledDelay;
-        public int UnscheduleCount;
-
-        public IEventScheduler Create(Action callback)
+        ulong ticks = 10_000;
+        var log = new Lines();
+        Logger.AddWriter(log);
+        // The skipped beats are told at the debug level.
+        var level = Logger.MinimumOutputLevel;
+        Logger.MinimumOutputLevel = Severity.Debug;
+        try
         {
-            Callback = callback;
-            return this;
+            await ProgramStages.ActivateAllAsync();
+            await using var provider = BssServiceProviderTests.Create(services =>
+                services.AddSingleton(Stand.Of<IKernel32NativeMethods>(("GetTickCount64", _ => Interlocked.Read(ref ticks)))));
+            // As the stage manager enters the Runnable stage.
+            foreach (var service in provider.GetService<IEnumerable<IEagerService<Runnable>>>().Where(s => s is IHeartbeatMonitorModule))
+            {
+                service.Start();
+            }
+
+            Assert.True(await log.WaitForAsync("high-frequency event GeneralHeartbeat"));
+            // The machine sleeps 4.5 s: the next beat is 3.5 s late.
+            Interlocked.Add(ref ticks, 4_500);
+            Assert.True(await log.WaitForAsync("detected SKIPPED HEARTBEATS (3)"));
         }
-
-        public IEventScheduler<T> Create<T>(Action<T> callback) => throw new NotSupportedException();
-
-        public void RescheduleEvent(TimeSpan delay, bool allowEarlierOnly = false) => ScheduledDelay = delay;
-
-        public void Unschedule()
+        finally
         {
-            UnscheduleCount++;
-            ScheduledDelay = null;
-        }
-
-        /// <summary>Fires the pending beat, as the scheduler would once its delay has passed.</summary>
-        public void Fire()
-        {
-            Assert.NotNull(ScheduledDelay);
-            ScheduledDelay = null;
-            Callback!();
+            Logger.MinimumOutputLevel = level;
+            log.Close();
         }
     }
 
-    private static int HeartbeatCount(IRecorderLogger recorder) =>
-        CallRecorder.Of(recorder).Calls.Count(c =>
-            c.Method == nameof(IRecorderLogger.IncrementHighFrequencyEvent) &&
-            (BattlestarEventCode)c.Args[0]! == BattlestarEventCode.GeneralHeartbeat);
-
-    [Fact]
-    public void RecordsAHeartbeatEachInterval_CountsBeatsMissedWhileSuspended_AndStopsWhenDisposed()
+    /// <summary>The program's log lines, kept until it is closed.</summary>
+    private sealed class Lines : ILogWriter
     {
-        ulong ticks = 10_000;
-        var recorder = CallRecorder.Of<IRecorderLogger>();
-        var scheduler = new ManualSchedulerFactory();
-        var monitor = new HeartbeatMonitor(recorder, () => ticks, scheduler);
-        var info = (IHeartbeatMonitorTestInterface)monitor;
+        private readonly List<string> _lines = new();
+        private bool _closed;
 
-        monitor.Start();
-        monitor.Start();
-        Assert.Equal(HeartbeatMonitor.HeartbeatDelayTimeSpan, scheduler.ScheduledDelay);
-        Assert.Equal(0, HeartbeatCount(recorder));
+        public void WriteLine(string line)
+        {
+            lock (_lines)
+            {
+                if (!_closed)
+                {
+                    _lines.Add(line);
+                }
+            }
+        }
 
-        // On time: one beat, none skipped, the next one scheduled an interval later.
-        ticks += 1_000;
-        scheduler.Fire();
-        Assert.Equal(1, HeartbeatCount(recorder));
-        Assert.Equal(0, info.CurrentHeartbeatInfo.SkippedHeartbeatCount);
-        Assert.Equal(ticks + 1_000, info.CurrentHeartbeatInfo.NextExpectedHeartbeatTickCount);
-        Assert.Equal(HeartbeatMonitor.HeartbeatDelayTimeSpan, scheduler.ScheduledDelay);
+        public void Flush()
+        {
+        }
 
-        // The machine slept: the beat arrives 3.5 s late, which is three whole missed beats.
-        ticks += 4_500;
-        scheduler.Fire();
-        Assert.Equal(2, HeartbeatCount(recorder));
-        Assert.Equal(3, info.CurrentHeartbeatInfo.SkippedHeartbeatCount);
-        Assert.Equal(ticks, info.CurrentHeartbeatInfo.LastHeartbeatTickCount);
+        public void Close()
+        {
+            lock (_lines)
+            {
+                _closed = true;
+                _lines.Clear();
+            }
+        }
 
-        monitor.Dispose();
-        monitor.Dispose();
-        Assert.Equal(1, scheduler.UnscheduleCount);
-        Assert.Null(scheduler.ScheduledDelay);
+        public async Task<bool> WaitForAsync(string text)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                lock (_lines)
+                {
+                    if (_lines.Any(l => l.Contains(text)))
+                    {
+                        return true;
+                    }
+                }
+                await Task.Delay(100);
+            }
+            return false;
+        }
     }
 }

@@ -1,13 +1,16 @@
-using System.Reflection;
+using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.UserData;
 using Google.Hpe.Utils.SystemNative;
-using Google.Play.Games.DataStore;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using Stand = Google.Hpe.Service.Tests.AppSession.AppSessionTests.Stand;
 
 namespace Google.Hpe.Service.Tests.UserData;
 
+[Collection(ProgramStages.Name)]
 public class UserDataModuleTests
 {
     private const long ImageSize = 1 << 20;
@@ -15,12 +18,16 @@ public class UserDataModuleTests
     [Fact]
     public async Task AMarkedDataSetIsDeletedByCleanUpAndANewOneIsPreparedNextTime_AndTheDataSetOutlivesARestart()
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        var environment = Host.Of<IBattlestarEnvironment>(folder);
-        var kernel32 = Host.Of<IKernel32NativeMethods>(folder);
-        var dataStore = new DataStore(folder);
-        var persister = new StatePersister(dataStore);
-        var module = new UserDataModule(environment, persister, kernel32);
+        // The machine's install and its folders, and Windows marking the image file sparse.
+        var machine = EmulatorVmStandIn.Installation.Of(HostStandIn.Of<IBattlestarEnvironment>());
+        void Host(IServiceCollection services)
+        {
+            services.AddSingleton(machine);
+            services.AddSingleton(Stand.Of<IKernel32NativeMethods>(("DeviceIoControl", _ => true)));
+        }
+        await ProgramStages.ActivateAllAsync();
+        await using var provider = BssServiceProviderTests.Create(Host);
+        var module = provider.GetService<IUserDataModule>();
         var controller = module.UserDataController;
 
         Assert.True(await controller.PrepareAsync(ImageSize));
@@ -48,32 +55,12 @@ public class UserDataModuleTests
         var serial = module.ObservableUserDataModuleState.GetCurrentState().AvdSerialNumber;
         Assert.False(string.IsNullOrEmpty(serial));
 
-        // After a restart the stored data set is found again, with its id and serial number.
-        await persister.FinalizePersistenceAsync();
-        var restarted = new UserDataModule(environment, new StatePersister(dataStore), kernel32);
-        Assert.False(await restarted.UserDataController.PrepareAsync(ImageSize));
-        Assert.Equal(secondId, restarted.UserDataController.GetUserDataSetId());
-        Assert.Equal(serial, restarted.ObservableUserDataModuleState.GetCurrentState().AvdSerialNumber);
-    }
-
-    /// <summary>The machine's folders (one temporary folder, no root file system of its own) and kernel32.</summary>
-    public class Host : DispatchProxy
-    {
-        private string _folder = "";
-
-        public static T Of<T>(string folder) where T : class
-        {
-            var proxy = DispatchProxy.Create<T, Host>();
-            ((Host)(object)proxy)._folder = folder;
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod?.Name switch
-        {
-            "get_" + nameof(IBattlestarEnvironment.LocalAppDataDir) or "get_" + nameof(IBattlestarEnvironment.ImagesRootDir) => _folder,
-            "get_" + nameof(IBattlestarEnvironment.EmulatorRootFileSystem) => null,
-            nameof(IKernel32NativeMethods.DeviceIoControl) => true,
-            _ => throw new NotSupportedException(targetMethod?.Name),
-        };
+        // After a restart on the same machine the stored data set is found again, with its id and serial number.
+        await provider.GetService<IStatePersister>().FinalizePersistenceAsync();
+        await using var restarted = BssServiceProviderTests.Create(Host);
+        var again = restarted.GetService<IUserDataModule>();
+        Assert.False(await again.UserDataController.PrepareAsync(ImageSize));
+        Assert.Equal(secondId, again.UserDataController.GetUserDataSetId());
+        Assert.Equal(serial, again.ObservableUserDataModuleState.GetCurrentState().AvdSerialNumber);
     }
 }
