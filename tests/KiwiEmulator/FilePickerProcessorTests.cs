@@ -2,8 +2,10 @@ using Google.Hpe.Scoping;
 using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.AppSession;
 using Google.Hpe.Service.KiwiEmulator.FileTransfer;
+using Google.Hpe.Service.Tests.Service;
 using Google.Hpe.Service.V1;
 using Google.Play.Games.Service.Emulator.API;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Google.Hpe.Service.Tests.AppSession.AppSessionTests;
 using ErrorCode = Google.Hpe.Service.V1.FilePickerFailureResult.Types.ErrorCode;
@@ -11,7 +13,8 @@ using ErrorCode = Google.Hpe.Service.V1.FilePickerFailureResult.Types.ErrorCode;
 namespace Google.Hpe.Service.Tests.KiwiEmulator;
 
 /// <summary>
-/// A file picker request answered by its processor, with the dialog, the emulator and the app session as stand-ins.
+/// A file picker request answered by the container's processor, with Windows' dialog, the emulator and the app session
+/// as stand-ins.
 /// </summary>
 public class FilePickerProcessorTests
 {
@@ -59,7 +62,9 @@ public class FilePickerProcessorTests
             }),
             ("ValidateFile", _ => validation));
 
-        var processor = new FilePickerProcessor.Factory(operations).Create(
+        // The program's processor, with Windows' file dialog and file checks as the host.
+        await using var provider = BssServiceProviderTests.Create(services => services.AddSingleton(operations));
+        var processor = provider.GetService<IFilePickerProcessorFactory>().Create(
             new FilePickerRequest { RequestId = "req-1", PackageName = "com.game", MimeType = mimeType }, emulator,
             hasSession ? root.WhenActive().JustProvide(session) : Scoped<IAppSessionScope>.Invalidated);
         root.Adopt(processor);
