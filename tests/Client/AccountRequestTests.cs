@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Accounts.Storage;
 using Google.Hpe.Service.AppShortcuts;
@@ -14,7 +13,6 @@ using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
-using Google.Play.Games.Ipc;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Ipc;
 using Google.Protobuf;
@@ -84,17 +82,14 @@ public sealed class AccountRequestTests
     }
 
     /// <summary>
-    /// The container, pointed at a remote servers' stand-in of its own (resolvable as <see cref="RemoteServersStandIn"/>)
-    /// and at the client stand-in built beside the tests, with the hosts the signed-in accounts' instances and the client's
-    /// start ask: the Windows theme, the job object, the shortcuts' registry. The stand-in ends, and the client's setting is
-    /// put back, when the container is disposed.
+    /// The container, pointed at a remote servers' stand-in of its own (resolvable as <see cref="RemoteServersStandIn"/>),
+    /// with the hosts the signed-in accounts' instances and the client's start ask: the Windows theme, the job object, the
+    /// shortcuts' registry. The stand-in ends, and the client's setting is put back, when the container is disposed.
     /// </summary>
     internal static BssServiceProvider SignedInProgram(Action<IServiceCollection>? replace = null)
     {
         var servers = new RemoteServersStandIn();
         var clientExecutable = Settings.Default.ClientExecutable;
-        Settings.Default.ClientExecutable =
-            Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
         var provider = BssServiceProviderTests.Create(services =>
         {
             services.AddSingleton(_ => servers);
@@ -114,13 +109,15 @@ public sealed class AccountRequestTests
     }
 
     /// <summary>
-    /// The client, started by the program for the foreground account <paramref name="email"/> of <paramref name="state"/>,
-    /// connected to the program, with this test at its console.
+    /// The client (the stand-in built beside the tests), started by the program for the foreground account
+    /// <paramref name="email"/> of <paramref name="state"/>, connected to the program, with this test at its console.
     /// </summary>
     internal static async Task<ClientConsole> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
         InstancesModuleState state)
     {
         Assert.Equal(email, state.Instances[state.ForegroundInstanceId].Associations.Email);
+        Settings.Default.ClientExecutable =
+            Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
         var client = new ClientConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
         await client.StartAsync(() => provider.GetService<IClientModule>().StartClientAsync());
         return client;
