@@ -84,16 +84,19 @@ public sealed class AccountRequestTests
     /// <summary>
     /// The container, pointed at a remote servers' stand-in of its own (resolvable as <see cref="RemoteServersStandIn"/>),
     /// with the hosts the signed-in accounts' instances and the client's start ask: the Windows theme, the job object, the
-    /// shortcuts' registry. The stand-in ends, and the client's setting is put back, when the container is disposed.
+    /// shortcuts' registry. The stand-in ends, and the settings it and the client's start set are put back, when the
+    /// container is disposed.
     /// </summary>
     internal static BssServiceProvider SignedInProgram(Action<IServiceCollection>? replace = null)
     {
+        // The settings the stand-in and the client's start set, put back when the container is disposed.
+        var settings = (Settings.Default.ClientExecutable, Settings.Default.SignInPageUrl, Settings.Default.CrashUploadUrl);
         var servers = new RemoteServersStandIn();
-        var clientExecutable = Settings.Default.ClientExecutable;
         var provider = BssServiceProviderTests.Create(services =>
         {
             services.AddSingleton(_ => servers);
-            services.AddSingleton(_ => new Ended(() => Settings.Default.ClientExecutable = clientExecutable));
+            services.AddSingleton(_ => new Ended(() => (Settings.Default.ClientExecutable, Settings.Default.SignInPageUrl,
+                Settings.Default.CrashUploadUrl) = settings));
             services.AddSingleton(Stand.Of<Google.Hpe.Service.Theme.API.IThemeModule>(
                 ("get_ThemeState", _ => new MutableObservable<SystemTheme>(SystemTheme.Dark))));
             services.RemoveAll<IJobObject>();
