@@ -112,13 +112,16 @@ public sealed class AccountRequestTests
     }
 
     /// <summary>
-    /// The client (the stand-in built beside the tests), started by the program for the foreground account
-    /// <paramref name="email"/> of <paramref name="state"/>, connected to the program, with this test at its console.
+    /// The client (the stand-in built beside the tests), started by the program once the foreground instance (of the
+    /// instances the caller saw in <paramref name="state"/>) is the account <paramref name="email"/>'s, connected to the
+    /// program, with this test at its console.
     /// </summary>
     internal static async Task<ClientConsole> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
         InstancesModuleState state)
     {
-        Assert.Equal(email, state.Instances[state.ForegroundInstanceId].Associations.Email);
+        // The program starts it with the foreground instance, once that is the account's.
+        Assert.True(await provider.GetService<IInstancesModule>().ObservableState.WaitUntil(s => s.ForegroundInstanceId != null
+            && s.Instances.TryGetValue(s.ForegroundInstanceId, out var i) && i.Associations.Email == email, Timeout));
         Settings.Default.ClientExecutable =
             Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
         var client = new ClientConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
