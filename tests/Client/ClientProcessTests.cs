@@ -19,6 +19,7 @@ public class ClientProcessTests
     public async Task TheClientStartsWithItsPipesAndOpensTheDeepLinkItIsSent()
     {
         // The client's stand-in, built beside the tests; the job object is Windows'.
+        var clientExecutable = Settings.Default.ClientExecutable;
         Settings.Default.ClientExecutable =
             Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
         await using var provider = BssServiceProviderTests.Create(services =>
@@ -42,5 +43,6 @@ public class ClientProcessTests
 
         client.Exit();
         await client.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Settings.Default.ClientExecutable = clientExecutable;
     }
 }
