@@ -103,9 +103,12 @@ public sealed class GatewayService : PlayGatewayBattlestarService.PlayGatewayBat
         ServerCallContext context) =>
         throw new RpcException(new Status(StatusCode.Unimplemented, "the stand-in has no Navi peer"));
 
-    /// <summary>Takes the PC's reported delivery states; nothing the stand-in serves depends on them.</summary>
-    public override Task<ContentSyncForPcResponse> PerformContentSyncForPc(ContentSyncForPcRequest request, ServerCallContext context) =>
-        Task.FromResult(new ContentSyncForPcResponse());
+    /// <summary>Keeps each reported sync of delivery states under the account that sent it.</summary>
+    public override Task<ContentSyncForPcResponse> PerformContentSyncForPc(ContentSyncForPcRequest request, ServerCallContext context)
+    {
+        _store.Keep(Path.Combine("content-syncs", Account(context)), ".pb", request.ToByteArray());
+        return Task.FromResult(new ContentSyncForPcResponse());
+    }
 
     public override Task<FetchReferrerResponse> FetchReferrer(FetchReferrerRequest request, ServerCallContext context) =>
         _offers.FindGame(request.GameInstallReferrer?.PackageName ?? "")?.Referrer is { } referrer
