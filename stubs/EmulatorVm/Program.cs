@@ -6,7 +6,7 @@
 // moment, during which it can be cancelled), the launches (what each was asked to open is logged on the guest's
 // console), the accounts added to each user, the resets of the advertising id and the purchase auth settings, the
 // clipboard text, the volume and mute, the vsync period and the memory
-// size, and dumps a mini bug report's sources and traces its requests from it. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
+// size, the guest displays added beside the default one (each shown in a window of its own), and dumps a mini bug report's sources and traces its requests from it. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
 using System.Buffers.Binary;
 using System.IO.Pipes;
 using Microsoft.Win32.SafeHandles;
@@ -114,8 +114,13 @@ internal sealed class DatagramChannel
         return WriteAsync(datagram);
     }
 
-    /// <summary>The empty response: the request is acknowledged with nothing in it.</summary>
-    public Task AcknowledgeAsync(Datagram request) => WriteAsync(new Datagram { ResponseTo = request.RequestId });
+    /// <summary>The response to a request: empty, or with the body <paramref name="setBody"/> sets.</summary>
+    public Task AcknowledgeAsync(Datagram request, Action<Datagram>? setBody = null)
+    {
+        var response = new Datagram { ResponseTo = request.RequestId };
+        setBody?.Invoke(response);
+        return WriteAsync(response);
+    }
 
     private async Task WriteAsync(Datagram datagram)
     {
@@ -205,6 +210,8 @@ internal sealed class VirtualMachine
     private const int PcmCardCount = 4;
     private readonly bool[] _mutedPcmCards = new bool[PcmCardCount];
     private List<string>? _guestTrace;
+    private readonly List<AndroidDisplayMetadata> _displays = new();
+    private int _lastDisplayId;
 
     public VirtualMachine(LaunchArguments arguments)
     {
@@ -469,7 +476,46 @@ internal sealed class VirtualMachine
                 }, request.RequestId);
                 break;
             case Datagram.RequestBodyOneofCase.AddGuestDisplayRequest:
-                await _vm.SendAsync(d => d.AddGuestDisplayResponse = new AddGuestDisplayResponse(), request.RequestId);
+            {
+                // The guest adds a display (its default one is 0) with the settings asked for; a window of the VM's
+                // (its handle made of this process's id and the display's) shows it.
+                AndroidDisplayMetadata display;
+                lock (_mutex)
+                {
+                    display = new AndroidDisplayMetadata
+                    {
+                        AndroidDisplayId = ++_lastDisplayId,
+                        AndroidDisplaySettings = request.AddGuestDisplayRequest.DisplaySettings ?? new AndroidDisplaySettings(),
+                    };
+                    _displays.Add(display);
+                }
+
+                await _vm.AcknowledgeAsync(request);
+                // A guest not connected yet lists it in its first state.
+                if (_guest != null)
+                {
+                    await SendGuestStateAsync();
+                }
+
+                await _vm.SendAsync(d => d.AddGuestDisplayResponse = new AddGuestDisplayResponse
+                {
+                    GuestDisplayId = display.AndroidDisplayId,
+                    HostDisplayId = ((long)Environment.ProcessId << 16) + display.AndroidDisplayId,
+                });
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.RemoveGuestDisplayRequest:
+                lock (_mutex)
+                {
+                    _displays.RemoveAll(d => d.AndroidDisplayId == request.RemoveGuestDisplayRequest.GuestDisplayId);
+                }
+
+                if (_guest != null)
+                {
+                    await SendGuestStateAsync();
+                }
+
+                await _vm.AcknowledgeAsync(request, d => d.RemoveGuestDisplayResponse = new RemoveGuestDisplayResponse());
                 break;
             case Datagram.RequestBodyOneofCase.ForegroundingPermissionRequest:
                 await _vm.SendAsync(d => d.ForegroundingPermissionResult = new ForegroundingPermissionResult(),
@@ -591,11 +637,12 @@ internal sealed class VirtualMachine
 
     private async Task SendGuestStateAsync()
     {
-        var pcsState = new PlayClientServiceState { AndroidUsers = new AndroidUsers() };
+        var pcsState = new PlayClientServiceState { AndroidUsers = new AndroidUsers(), AndroidDisplays = new AndroidDisplays() };
         List<AndroidUserState> users;
         lock (_mutex)
         {
             users = _users.Values.Select(u => u.Clone()).ToList();
+            pcsState.AndroidDisplays.Displays.Add(_displays.Select(d => d.Clone()));
         }
 
         foreach (var user in users)

@@ -12,6 +12,7 @@ namespace Google.Hpe.Service.AppSession
     [Singleton(typeof(IAppSessionMonitorUtils), typeof(AppSessionMonitorUtils))]
     [Singleton(typeof(IAppSessionModule), typeof(AppSessionModule))]
     [Singleton(typeof(IAppSessionScope.IFactory), typeof(AppSessionScope.Factory))]
+    [Singleton(typeof(EmulatorSurface.IEmulatorGuestDisplayManager), typeof(EmulatorSurface.EmulatorGuestDisplayManager))]
     [Singleton(typeof(GameControlsUploader))]
     [Singleton(typeof(GameplayCrashModule))]
     [Transient(typeof(IEagerService<EmulatorCompatible>), typeof(SelfStartingEagerService<EmulatorCompatible, GameplayCrashModule>))]
