@@ -105,9 +105,9 @@ namespace Google.Hpe.Service.Dev
 
         private static bool CanShowEmulator(DevSignInState devSignInState)
         {
-            // Only the AndroidAccount status case carries system-user account data. Any other case
+            // Only a running emulator carries system-user account data. Any other case
             // means the emulator cannot be shown yet.
-            if (devSignInState.EmulatorStatusCase != EmulatorState.StatusOneofCase.AndroidAccount)
+            if (devSignInState.EmulatorStatusCase != EmulatorState.StatusOneofCase.Running)
             {
                 return false;
             }
@@ -129,7 +129,7 @@ namespace Google.Hpe.Service.Dev
             await foreach (var (prevState, currState) in
                 _devSignInState.AllChangesAsync(ModuleShutdownToken))
             {
-                if (currState.EmulatorStatusCase != EmulatorState.StatusOneofCase.AndroidAccount)
+                if (currState.EmulatorStatusCase != EmulatorState.StatusOneofCase.Running)
                 {
                     continue;
                 }
@@ -286,7 +286,7 @@ namespace Google.Hpe.Service.Dev
                 }
                 // The emulator is launched only when no instance is in use, so an emulator that is
                 // already running is not started a second time.
-                if (state.EmulatorStatusCase == EmulatorState.StatusOneofCase.NoEmulatorInstanceInUse)
+                if (state.EmulatorStatusCase == EmulatorState.StatusOneofCase.NotRunning)
                 {
                     _ = BackgroundOperations.Add(LaunchEmulatorAndSetPreferredMouseModeAsync());
                 }
