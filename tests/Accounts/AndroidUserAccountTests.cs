@@ -24,7 +24,7 @@ public class AndroidUserAccountTests
     /// install asks: the account is added to the Android user with the auth code the servers' stand-in computes from
     /// the account's token.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheAccountsAndroidUserMadeReady_IsGivenTheAccountWithTheAuthCodeOfItsToken()
     {
         var authCodeUrl = Settings.Default.AndroidAuthCodeUrl;

@@ -33,7 +33,7 @@ public sealed class AccountRequestTests
     /// account, reaches the client controller: the account is removed from the accounts storage and its scope ends
     /// with the user's sign-out. (The client process can't start here: it closes as it would without its files.)
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsSignOutRequest_RemovesTheAccountFromStorage_AndEndsItsScope()
     {
         await using var provider = SignedInProgram();
@@ -74,7 +74,7 @@ public sealed class AccountRequestTests
     /// active instance client controller for the signed-in account, reaches the client controller: that instance and
     /// its account become the foreground ones.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsSwitchInstanceRequest_MakesTheOtherAccountsInstanceTheForegroundOne()
     {
         await using var provider = SignedInProgram();

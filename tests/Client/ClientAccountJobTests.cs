@@ -37,7 +37,7 @@ public sealed class ClientAccountJobTests
     /// client's CompleteOnboarding) onboards the account; the client's RefreshAccessToken, taken by the client process
     /// controller's IPC handler, makes the account fetch a new access token from the token server.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientOnboardsANewAccount_AndItsRefreshRequestFetchesANewAccessToken()
     {
         await using var provider = BssServiceProviderTests.Create(null, _servers.FlagsOverrideArg);
@@ -85,7 +85,7 @@ public sealed class ClientAccountJobTests
     /// The active instance's client controller, for the foreground account, sends the client the user's notification
     /// settings; a setting the client changes is kept and sent to it again.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task ANotificationSettingTheClientChangesIsKeptAndSentBackToIt()
     {
         // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.

@@ -27,7 +27,7 @@ public class ClientProcessTests
     /// stand-in, built beside the tests, in place of the real one) and, once the client has the account, sends it the
     /// link.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task ADeepLinkStartsTheClient_AndTheClientIsSentTheLink()
     {
         var clientExecutable = Settings.Default.ClientExecutable;

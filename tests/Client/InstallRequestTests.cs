@@ -24,7 +24,7 @@ public sealed class InstallRequestTests
     /// client controller for the signed-in account, reaches the Android user of the account's instance, ready in the
     /// VM: the app library's installing scope sends it the request for that game.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsInstallRequest_ReachesTheAndroidUsersInstallRequestToTheVm()
     {
         var sent = new TaskCompletionSource<InstallGameRequest>();

@@ -21,7 +21,7 @@ public sealed class PurchaseRequestTests
     /// account, reaches billing once the account's id is known from the accounts manager; billing answers unpaid, and
     /// the client is told the purchase failed.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsPurchaseRequest_ReachesBilling_AndTheClientIsToldItFailed()
     {
         await using var provider = AccountRequestTests.SignedInProgram();

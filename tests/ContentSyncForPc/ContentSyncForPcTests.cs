@@ -23,7 +23,7 @@ public sealed class ContentSyncForPcTests
     /// gateway is told, for that account, which PC games are installed (none yet). The module starts once the account
     /// is ready: a foreground change that comes with the catalog in one change is not synced (as the module says).
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task OnceTheAccountsCatalogIsLoaded_TheGatewayIsToldItsInstalledPcGames()
     {
         var synced = new TaskCompletionSource<(ContentSyncForPcRequest, IAccountController)>(

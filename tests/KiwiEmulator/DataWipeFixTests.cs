@@ -41,7 +41,7 @@ public class DataWipeFixTests
     /// on, and the library's snapshot holds the installed game, so the dialog is offered; the wipe keeps the installed
     /// games for reinstall, which the recovery then installs again on the restarted emulator.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task ADataWipeStopDuringAnInstall_FailsItForTheDataWipeDialog_AndTheGamesAreReinstalledAfterTheWipe()
     {
         await using var provider = EmulatorVmStandIn.Create(services =>

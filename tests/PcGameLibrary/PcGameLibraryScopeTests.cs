@@ -32,7 +32,7 @@ public class PcGameLibraryScopeTests
 
     public PcGameLibraryScopeTests(RemoteServersStandIn servers) => _servers = servers;
 
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task AnInstallRunsTheDeliveredWpksInstaller_AndTheUninstallLinkRunsTheUninstallerItRecorded()
     {
         using var machine = new Machine();
@@ -57,7 +57,7 @@ public class PcGameLibraryScopeTests
     /// A game the servers deliver no WPK for stays in the library as failed, and the client's library state says so;
     /// a cancelled install leaves the library.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task AFailedInstallReachesTheClientAsFailed_ACancelledOneLeavesTheLibrary()
     {
         using var machine = new Machine();

@@ -54,7 +54,7 @@ public class AppUninstallerCommandHandlerTests
     /// once that library is loaded and recreated by its instance, and opens the game's details page: with no client
     /// running, the page is kept for the client to open when it starts.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheUninstallLinkThatStartsTheProgramUninstallsAnInstalledPmiGame_AndOpensItsDetailsPage()
     {
         var registry = new Dictionary<string, string> { ["Game\\Uninstall"] = "\"C:\\Game\\uninstall.exe\" /S" };

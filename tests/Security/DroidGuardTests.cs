@@ -111,7 +111,7 @@ public sealed class DroidGuardTests
         }
     }
 
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task AGuestsRequestIsAnsweredWithTheTokenTheSignalsServerGaveForItsNonce()
     {
         var guest = new GuestConnections();

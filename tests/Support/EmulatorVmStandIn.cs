@@ -86,7 +86,7 @@ public class EmulatorVmStandIn
         provider.GetService<PutBack>();
         // As the stage manager enters each stage: the stage, then its eager services.
         var stages = new ProgramStagesController();
-        stages.Activate<GooglePlayGames>();
+        Edition.Activate(stages);
         stages.Activate<Runnable>();
         provider.GetService<EagerServices<Runnable>>().Start();
         stages.Activate<Visible>();
@@ -139,7 +139,7 @@ public class EmulatorVmStandIn
             "get_" + nameof(IBattlestarEnvironment.CrashpadHandlerExePath) => Path.Combine(Folder("service"), "crashpad_handler.exe"),
             "get_" + nameof(IBattlestarEnvironment.ProductName) => "Hpe Service",
             "get_" + nameof(IBattlestarEnvironment.VersionCode) => "1",
-            "get_" + nameof(IBattlestarEnvironment.IsDev) => false,
+            "get_" + nameof(IBattlestarEnvironment.IsDev) => BuildTimeConstants.IsDevEmulator,
             "get_" + nameof(IBattlestarEnvironment.RecorderLogSource) => null,
             _ => targetMethod.Invoke(_host, args),
         };

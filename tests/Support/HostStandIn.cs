@@ -141,8 +141,15 @@ public class HostStandIn : DispatchProxy
         }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.IsDev))
         {
-            // The production variant, whose stage the tests' program stages activate (ProgramStages).
-            return false;
+            // The edition's variant, whose stage the tests' program stages activate (ProgramStages).
+            return BuildTimeConstants.IsDevEmulator;
+        }
+        if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ApplicationNameWithSuffix))
+        {
+            // The edition's name, as the environment reads it from the string resources.
+            return BuildTimeConstants.IsDevEmulator
+                ? Google.Play.Games.Service.Resources.StringResources.DeveloperEditionName
+                : Google.Play.Games.Service.Resources.StringResources.ApplicationName;
         }
         if (targetMethod?.Name == "get_" + nameof(IBattlestarEnvironment.ProductName))
         {

@@ -28,7 +28,7 @@ public sealed class ProgramStages
         var moduleCall = module.WhenActive().BlockingReturn(() => "done");
 
         Assert.Throws<InvalidOperationException>(() => controller.Activate<Runnable>());
-        controller.Activate<GooglePlayGames>();
+        Edition.Activate(controller);
         Assert.Throws<InvalidOperationException>(() => controller.Activate<Visible>());
         controller.Activate<Runnable>();
         Assert.Throws<InvalidOperationException>(() => controller.Activate<EmulatorCompatible>());

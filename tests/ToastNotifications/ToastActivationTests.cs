@@ -16,7 +16,7 @@ public class ToastActivationTests
     /// starts hands its command line to the running one, whose toast activation opens the toast's link in the client
     /// (with no client running, the link is kept for the client to open as it starts).
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task AClickOnAServerToastWhileTheProgramRuns_OpensItsDeepLink()
     {
         const string deepLink = "googleplaygames://deeplink/details?id=com.game";
