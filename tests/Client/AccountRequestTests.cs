@@ -32,7 +32,7 @@ public sealed class AccountRequestTests
     /// The sign-out request of the client the program started for the signed-in account removes the account from the
     /// accounts storage, ends its scope with the user's sign-out, and revokes its refresh token at the servers.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsSignOutRequest_RemovesTheAccount_AndRevokesItsRefreshToken()
     {
         await using var provider = SignedInProgram();
@@ -62,7 +62,7 @@ public sealed class AccountRequestTests
     /// The request of the client the program started to switch to another account's instance makes that instance and
     /// its account the foreground ones.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsSwitchInstanceRequest_MakesTheOtherAccountsInstanceTheForegroundOne()
     {
         await using var provider = SignedInProgram();

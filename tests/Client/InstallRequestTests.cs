@@ -25,7 +25,7 @@ public sealed class InstallRequestTests
     /// account's Android user, which starts the VM (the emulator VM stand-in) and signs the account in there: the game
     /// is installed in that user.
     /// </summary>
-    [Fact]
+    [Fact(Skip = Edition.ConsumerOnly)]
     public async Task TheClientsInstallRequest_InstallsTheGameInTheAccountsAndroidUserInTheVm()
     {
         var clientExecutable = Settings.Default.ClientExecutable;

@@ -140,7 +140,7 @@ public class EmulatorVmStandIn
             "get_" + nameof(IBattlestarEnvironment.CrashpadHandlerExePath) => Path.Combine(Folder("service"), "crashpad_handler.exe"),
             "get_" + nameof(IBattlestarEnvironment.ProductName) => "Hpe Service",
             "get_" + nameof(IBattlestarEnvironment.VersionCode) => "1",
-            "get_" + nameof(IBattlestarEnvironment.IsDev) => false,
+            "get_" + nameof(IBattlestarEnvironment.IsDev) => BuildTimeConstants.IsDevEmulator,
             "get_" + nameof(IBattlestarEnvironment.RecorderLogSource) => null,
             _ => targetMethod.Invoke(_host, args),
         };
