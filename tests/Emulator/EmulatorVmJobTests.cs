@@ -43,15 +43,22 @@ public class EmulatorVmJobTests
         Assert.All(state.AndroidUserStates[0].Apps.InstalledApps, app => Assert.True(app.IsSystemApp));
     }
 
+    /// <summary>
+    /// The guest's ACPI daemon is ready (its boot log says so), so the stop does not wait out the 10 s it gives the
+    /// daemon to come up.
+    /// </summary>
     [Fact]
     public async Task StopShutsTheGuestDownAndTheVmExitsOnItsOwn()
     {
         await using var provider = EmulatorVmStandIn.Create();
         var emulator = await StartedAsync(provider);
+        await WaitUntilAsync(emulator, s => s.GuestAcpi == Connected);
         var exited = new TaskCompletionSource<EmulatorExitArgs>();
         emulator.Kiwi.EmulatorExited += (_, args) => exited.TrySetResult(args);
 
+        var watch = System.Diagnostics.Stopwatch.StartNew();
         Assert.True(await emulator.Controller.StopEmulatorAsync(StoppingReason.ProcessExit).WaitAsync(_timeout));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(8), watch.Elapsed.ToString());
 
         var exit = await exited.Task.WaitAsync(_timeout);
         Assert.Equal((0L, EmulatorExitMethod.Userquit), (exit.ExitCode, exit.ExitMethod));
