@@ -76,7 +76,7 @@ public class AppSessionTests
     }
 
     /// <summary>The guest's first user, its requests forwarded to the emulator's, its state the guest's.</summary>
-    private static IAndroidUserController UserOfTheGuest(IEmulatorAndroidUserRequestsController requests, IEmulatorModule emulator)
+    internal static IAndroidUserController UserOfTheGuest(IEmulatorAndroidUserRequestsController requests, IEmulatorModule emulator)
     {
         var root = TestScope.CreateActive();
         var userId = new AndroidUserId { Id = 0 };
@@ -102,7 +102,7 @@ public class AppSessionTests
     /// The WPF module's session manager manager: the sessions are the multi-window manager's, as the program makes it,
     /// their windows standing in (each session gets a surface that records its calls).
     /// </summary>
-    private sealed class SessionWindows : ScopeHosted, IAppSessionManagerManager
+    internal sealed class SessionWindows : ScopeHosted, IAppSessionManagerManager
     {
         private readonly IAppSessionScope.IFactory _factory;
         private IAppSessionManager? _manager;
