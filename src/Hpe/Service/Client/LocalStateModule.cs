@@ -415,13 +415,14 @@ namespace Google.Hpe.Service.Client
 
         private async Task WaitForAdditionalLocalStateOrTimeoutAsync(CancellationToken cancelToken)
         {
-            // The three tasks start at once when this dictionary is built; each maps to the event
-            // code logged if it has not succeeded by the timeout.
-            var tasksAndTimeoutCodes = new Dictionary<Task, BattlestarEventCode>
+            // The three tasks start at once when this array is built; each is paired with the event
+            // code logged if it has not succeeded by the timeout. Tasks that completed at once may be
+            // one and the same cached task, so they are not keys.
+            var tasksAndTimeoutCodes = new (Task Key, BattlestarEventCode Value)[]
             {
-                { UpdateVulkanSupportAsync(cancelToken), BattlestarEventCode.AgLocalStateVulkanSupportTimedOutErrEventCode },
-                { UpdateGraphicsPolicyAsync(), BattlestarEventCode.AgLocalStateGraphicsPolicyTimedOut },
-                { UpdateHardwareInfoAsync(), BattlestarEventCode.AgLocalStateHardwareInfoTimedOut }
+                (UpdateVulkanSupportAsync(cancelToken), BattlestarEventCode.AgLocalStateVulkanSupportTimedOutErrEventCode),
+                (UpdateGraphicsPolicyAsync(), BattlestarEventCode.AgLocalStateGraphicsPolicyTimedOut),
+                (UpdateHardwareInfoAsync(), BattlestarEventCode.AgLocalStateHardwareInfoTimedOut)
             };
 
             // ClientFeature may be null; that case is treated like an unset value of 0.
@@ -437,7 +438,7 @@ namespace Google.Hpe.Service.Client
                 > 0 => TimeSpan.FromMilliseconds(tratProvidedTimeoutMs),
             };
 
-            Task combinedStatesTask = Task.WhenAll(tasksAndTimeoutCodes.Keys);
+            Task combinedStatesTask = Task.WhenAll(tasksAndTimeoutCodes.Select(entry => entry.Key));
             // On timeout the three tasks keep running and still mutate the local state when they
             // finish. Only the tasks that have not succeeded by then get their timeout event
             // logged.
