@@ -48,10 +48,14 @@ public class DataWipeFixTests
             // The shortcuts' state is kept in the Windows registry: here it is kept nowhere.
             services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
         }, _servers);
-        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
-        // As the client's controller asks for the signed-in account.
+        // The instances module is up before the sign-in, so it makes no instance of its own for the onboarded
+        // account (it does for one onboarded before it starts); as the client's controller, the test then uses the
+        // account's instance or adds one, never two.
         var instancesModule = provider.GetService<IInstancesModule>();
-        (await RunningProgram.ActiveAsync(instancesModule.Controller)).AddInstance(account);
+        var instancesController = await RunningProgram.ActiveAsync(instancesModule.Controller);
+        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        if ((await instancesModule.ObservableState.GetCurrentStateAsync(CancellationToken.None)).Instances.Count == 0)
+            instancesController.AddInstance(account);
         var instances = await instancesModule.ObservableState
             .WaitUntil(s => s.Instances.Count == 1, CancellationToken.None).WaitAsync(Timeout);
         var library = instances.Instances.Values.Single().Associations.AppLibraryId;
