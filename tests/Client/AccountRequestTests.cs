@@ -95,7 +95,7 @@ public sealed class AccountRequestTests
         var provider = BssServiceProviderTests.Create(services =>
         {
             services.AddSingleton(_ => servers);
-            services.AddSingleton(_ => new Ended(() => (Settings.Default.ClientExecutable, Settings.Default.SignInPageUrl,
+            services.AddSingleton(_ => new PutBack(() => (Settings.Default.ClientExecutable, Settings.Default.SignInPageUrl,
                 Settings.Default.CrashUploadUrl) = settings));
             services.AddSingleton(Stand.Of<Google.Hpe.Service.Theme.API.IThemeModule>(
                 ("get_ThemeState", _ => new MutableObservable<SystemTheme>(SystemTheme.Dark))));
@@ -107,7 +107,7 @@ public sealed class AccountRequestTests
         }, servers.FlagsOverrideArg);
         // Made now, so that the container disposes them.
         provider.GetService<RemoteServersStandIn>();
-        provider.GetService<Ended>();
+        provider.GetService<PutBack>();
         return provider;
     }
 
@@ -153,16 +153,6 @@ public sealed class AccountRequestTests
             }
         }
         Assert.NotEqual(before, Answers());
-    }
-
-    /// <summary>Runs an action when the container that made it is disposed.</summary>
-    private sealed class Ended : IDisposable
-    {
-        private readonly Action _end;
-
-        public Ended(Action end) => _end = end;
-
-        public void Dispose() => _end();
     }
 }
 
