@@ -77,12 +77,16 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             }
         }
 
-        /// <summary>Runs <paramref name="operation"/> unless another one runs.</summary>
+        /// <summary>
+        /// Runs <paramref name="operation"/> unless the game's entry says another one is under way (it ends there, with
+        /// the state the client is sent, a moment before its task does).
+        /// </summary>
         private Task<bool> RunAsync(Func<Task<bool>> operation)
         {
             lock (_sync)
             {
-                if (!_operation.IsCompleted)
+                if (_library.GetGame(_packageName) is { } game
+                    && (game.UninstallSession != null || game.InstallSession is { Finished: null }))
                 {
                     _log.Info($"{_packageName} is busy; the request is dropped.");
                     return Task.FromResult(false);
