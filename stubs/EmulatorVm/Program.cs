@@ -7,6 +7,8 @@
 // console), the accounts added to each user, the resets of the advertising id and the purchase auth settings, the
 // clipboard text, the volume and mute, the vsync period and the memory
 // size, the guest displays added beside the default one (each shown in a window of its own), and dumps a mini bug report's sources and traces its requests from it. It renders nothing and runs no Android; a request it doesn't model is answered with an empty response.
+// Its console input is what the player does in the guest's foreground app: `pick-file <mime-type>`, the app asks the
+// service for a file, and the answer is logged on the guest's console. With no console, nothing is done.
 using System.Buffers.Binary;
 using System.IO.Pipes;
 using Microsoft.Win32.SafeHandles;
@@ -212,6 +214,7 @@ internal sealed class VirtualMachine
     private List<string>? _guestTrace;
     private readonly List<AndroidDisplayMetadata> _displays = new();
     private int _lastDisplayId;
+    private int _lastFilePickerRequestId;
 
     public VirtualMachine(LaunchArguments arguments)
     {
@@ -260,6 +263,7 @@ internal sealed class VirtualMachine
         _guest = new DatagramChannel("guest", guestReceive, guestSend);
         await SendGuestStateAsync();
         _ = RunChannelAsync(_guest, HandleGuestRequestAsync);
+        _ = Task.Run(ReadPlayerAsync);
 
         // Channels the service opens only under some flags (tombstones, file bridge): held open, nothing is sent on them.
         _ = Task.WhenAll(new[] { 50201, 50202 }.Select(port => TryConnectAsync($"{guid}\\vsock-{port}")));
@@ -386,6 +390,43 @@ internal sealed class VirtualMachine
         {
             await writer.WriteLineAsync(line);
             await Task.Delay(50);
+        }
+    }
+
+    /// <summary>
+    /// What the player does in the guest's foreground app, a line each on the console: <c>pick-file mime-type</c>, the
+    /// app asks for a file of that type, and the guest asks the service. Reading ends with the console's input.
+    /// </summary>
+    private async Task ReadPlayerAsync()
+    {
+        while (Console.ReadLine() is { } line)
+        {
+            if (line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is not ["pick-file", var mimeType])
+            {
+                Program.Log($"console: {line} is not modelled");
+                continue;
+            }
+
+            FilePickerRequest request;
+            lock (_mutex)
+            {
+                if (_users.Values.FirstOrDefault(u => u.Tasks.RunningTasks.Any(t => t.IsForeground)) is not { } user)
+                {
+                    Program.Log("no app in the foreground to ask for a file");
+                    continue;
+                }
+
+                request = new FilePickerRequest
+                {
+                    RequestId = $"file-request-{++_lastFilePickerRequestId}",
+                    UserId = user.UserId,
+                    PackageName = user.Tasks.RunningTasks.First(t => t.IsForeground).PackageName,
+                    MimeType = mimeType,
+                };
+            }
+
+            Program.Log($"file picker request {request}");
+            await _guest.SendAsync(d => d.FilePickerRequest = request);
         }
     }
 
@@ -836,6 +877,24 @@ internal sealed class VirtualMachine
                 }
 
                 await SendUserStateAsync(user);
+                break;
+            }
+            case Datagram.RequestBodyOneofCase.FilePickerResponse:
+            {
+                // The app that asked gets the picked file, or none, or the failure; the guest's console tells which.
+                var picked = request.FilePickerResponse;
+                var outcome = picked.FailureResult is { } failure ? $"failed {failure.ErrorCode}"
+                    : picked.FileUri == "" ? "no file" : picked.FileUri;
+                Program.Log($"file picker response {picked}");
+                if (_arguments.SerialLogFile is { } serialLog)
+                {
+                    lock (_mutex)
+                    {
+                        File.AppendAllText(serialLog, $"FilePicker: {picked.RequestId} {outcome}\n");
+                    }
+                }
+
+                await _guest.AcknowledgeAsync(request);
                 break;
             }
             case Datagram.RequestBodyOneofCase.ExitGameRequest:

@@ -116,7 +116,7 @@ public sealed class AccountRequestTests
     /// instances the caller saw in <paramref name="state"/>) is the account <paramref name="email"/>'s, connected to the
     /// program, with this test at its console.
     /// </summary>
-    internal static async Task<ClientConsole> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
+    internal static async Task<ChildConsole> ActiveInstanceClientAsync(BssServiceProvider provider, string email,
         InstancesModuleState state)
     {
         // The program starts it with the foreground instance, once that is the account's.
@@ -124,7 +124,7 @@ public sealed class AccountRequestTests
             && s.Instances.TryGetValue(s.ForegroundInstanceId, out var i) && i.Associations.Email == email, Timeout));
         Settings.Default.ClientExecutable =
             Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
-        var client = new ClientConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
+        var client = new ChildConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
         await client.StartAsync(() => provider.GetService<IClientModule>().StartClientAsync());
         return client;
     }
@@ -134,7 +134,7 @@ public sealed class AccountRequestTests
     /// its handlers are registered; one that comes sooner is answered as unknown, with no response, and the user asks again
     /// (only after two seconds without an answer, so that a slow answer doesn't make the job run twice).
     /// </summary>
-    internal static async Task RequestUntilAnsweredAsync<TRequest>(ClientConsole client,
+    internal static async Task RequestUntilAnsweredAsync<TRequest>(ChildConsole client,
         IpcMethod<TRequest, EmptyResponse> method, TRequest request) where TRequest : IMessage
     {
         var name = typeof(IpcMethods).GetFields().Single(f => ReferenceEquals(f.GetValue(null), method)).Name;
@@ -157,23 +157,24 @@ public sealed class AccountRequestTests
 }
 
 /// <summary>
-/// The client stand-in as the program starts it, with the test as the user at its console: it sends the requests typed
-/// there, and logs what it sends, is answered and is asked.
+/// A console program the program starts (the client stand-in, the emulator VM stand-in), with the test as the user at
+/// its console: the client sends the requests typed there, and logs what it sends, is answered and is asked.
 /// </summary>
-internal sealed class ClientConsole
+internal sealed class ChildConsole
 {
     private const int StdInput = -10;
 
     private readonly string _log;
     private StreamWriter _keyboard = null!;
 
-    public ClientConsole(string log) => _log = log;
+    public ChildConsole(string log) => _log = log;
 
     /// <summary>
-    /// Runs <paramref name="start"/>, which starts the client, with this process's console input a pipe that the client
-    /// inherits (as a console program started from a console does), until the client is connected to the program.
+    /// Runs <paramref name="start"/>, which starts the child, with this process's console input a pipe that the child
+    /// inherits (as a console program started from a console does), until its log shows <paramref name="started"/> (the
+    /// client: connected to the program).
     /// </summary>
-    public async Task StartAsync(Func<Task> start)
+    public async Task StartAsync(Func<Task> start, string started = "Connected to the service.")
     {
         var pipe = new AnonymousPipeServerStream(PipeDirection.Out,
             OperatingSystem.IsWindows() ? HandleInheritability.Inheritable : HandleInheritability.None);
@@ -183,11 +184,11 @@ internal sealed class ClientConsole
         try
         {
             await start();
-            for (var i = 0; i < 300 && !Log().Contains("Connected to the service."); i++)
+            for (var i = 0; i < 300 && !Log().Contains(started); i++)
             {
                 await Task.Delay(100);
             }
-            Assert.Contains("Connected to the service.", Log());
+            Assert.Contains(started, Log());
         }
         finally
         {

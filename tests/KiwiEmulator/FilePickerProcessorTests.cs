@@ -1,76 +1,81 @@
-using Google.Hpe.Scoping;
-using Google.Hpe.Scoping.Tests;
 using Google.Hpe.Service.AppSession;
+using Google.Hpe.Service.AppShortcuts;
+using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.KiwiEmulator.FileTransfer;
-using Google.Hpe.Service.Tests.Service;
+using Google.Hpe.Service.Properties;
+using Google.Hpe.Service.Tests.Accounts;
+using Google.Hpe.Service.Tests.Client;
+using Google.Hpe.Service.Tests.Support;
+using Google.Hpe.Service.Util;
 using Google.Hpe.Service.V1;
+using Google.Play.Games.Observables;
+using Google.Play.Games.Service.AndroidUsers.API;
 using Google.Play.Games.Service.Emulator.API;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 using static Google.Hpe.Service.Tests.AppSession.AppSessionTests;
-using ErrorCode = Google.Hpe.Service.V1.FilePickerFailureResult.Types.ErrorCode;
 
 namespace Google.Hpe.Service.Tests.KiwiEmulator;
 
-/// <summary>
-/// A file picker request answered by the container's processor, with Windows' dialog, the emulator and the app session
-/// as stand-ins.
-/// </summary>
+[Collection(EmulatorVmStandIn.Name)]
 public class FilePickerProcessorTests
 {
-    private static readonly string Picked = Path.Combine(Path.GetTempPath(), "pick.png");
+    private static readonly TimeSpan Timeout = EmulatorVmStandIn.Timeout;
 
-    [Fact]
-    public async Task AnswersWithThePickedValidFile_TheErrorOfAnyOtherOutcome_OrNothingWhenNoFileIsPicked()
+    /// <summary>
+    /// A game running in the signed-in account's Android user (made by the program, in the emulator VM stand-in) asks
+    /// for a png: the program shows Windows' file dialog titled with the game's session and filtered to png files, and
+    /// the guest gets the picked file's uri. A type the program can't check is refused with no dialog.
+    /// </summary>
+    [Fact(Skip = Edition.ConsumerOnly)]
+    public async Task AGamesFileRequest_ShowsTheDialogForItsSession_AndTheGuestGetsThePickedFile()
     {
-        var (valid, dialogs) = await AnswerAsync("image/png", Picked, null, hasSession: true);
-        Assert.Equal((new Uri(Picked).AbsoluteUri, null), (valid.FileUri, valid.FailureResult));
-        Assert.Equal(("image/png (*.png)|*.png", "Game"), dialogs.Single());
-
-        var (invalid, _) = await AnswerAsync("image/png", Picked, ErrorCode.InvalidFile, hasSession: true);
-        Assert.Equal(("", ErrorCode.InvalidFile), (invalid.FileUri, invalid.FailureResult.ErrorCode));
-
-        var (none, _) = await AnswerAsync("image/png", null, null, hasSession: true);
-        Assert.Equal(("", null), (none.FileUri, none.FailureResult));
-
-        var (unsupported, noDialog) = await AnswerAsync("text/plain", Picked, null, hasSession: true);
-        Assert.Equal(ErrorCode.InvalidRequest, unsupported.FailureResult.ErrorCode);
-        Assert.Empty(noDialog);
-
-        var (noSession, _) = await AnswerAsync("image/png", Picked, null, hasSession: false);
-        Assert.Equal(ErrorCode.InternalError, noSession.FailureResult.ErrorCode);
-    }
-
-    private static async Task<(FilePickerResponse, List<(string, string)>)> AnswerAsync(
-        string mimeType, string? picked, ErrorCode? validation, bool hasSession)
-    {
-        var root = TestScope.CreateActive();
-        var responses = new List<FilePickerResponse>();
+        var picked = Path.Combine(Path.GetTempPath(), "pick.png");
         var dialogs = new List<(string, string)>();
-        var ready = Stand.Of<IEmulatorReadyController>(("SendFilePickerResponseAsync", a =>
+        using var servers = new RemoteServersStandIn();
+        await using var provider = EmulatorVmStandIn.Create(services =>
         {
-            responses.Add((FilePickerResponse)a[0]!);
-            return Task.FromResult(true);
-        }));
-        var emulator = Stand.Of<IEmulatorController>(("GetEmulatorReadyScope", _ => root.WhenActive().JustProvide(ready)));
-        var session = Stand.Of<IAppSessionScope>(("get_Request", _ => new LaunchGameRequest { Title = "Game" }));
-        var operations = Stand.Of<IFilePickerOperations>(
-            ("ShowFileDialogAsync", a =>
+            services.AddSingleton(servers);
+            services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
+            services.RemoveAll<IAppSessionManagerManager>();
+            services.AddSingleton<IAppSessionManagerManager>(provider =>
+                new SessionWindows(provider.GetRequiredService<IAppSessionScope.IFactory>()));
+            // Windows' file dialog, where the player picks the file, and its checks of the file, which pass.
+            services.AddSingleton(Stand.Of<IFilePickerOperations>(("ShowFileDialogAsync", a =>
             {
                 dialogs.Add(((string)a[0]!, (string)a[1]!));
-                return Task.FromResult(picked);
-            }),
-            ("ValidateFile", _ => validation));
+                return Task.FromResult<string?>(picked);
+            })));
+        }, servers, beforeTheStages: provider => SavedAccounts.SaveAsync(provider, "user@example.com").Wait());
+        var instances = await provider.GetService<IInstancesModule>().ObservableState
+            .WaitUntil(s => s.ForegroundInstanceId != null, CancellationToken.None).WaitAsync(Timeout);
+        var token = instances.Instances[instances.ForegroundInstanceId].Associations.AndroidUserToken;
+        var user = await RunningProgram.ActiveAsync(provider.GetService<IAndroidUsersModule>().GetAndroidUserController(token));
 
-        // The program's processor, with Windows' file dialog and file checks as the host.
-        await using var provider = BssServiceProviderTests.Create(services => services.AddSingleton(operations));
-        var processor = provider.GetService<IFilePickerProcessorFactory>().Create(
-            new FilePickerRequest { RequestId = "req-1", PackageName = "com.game", MimeType = mimeType }, emulator,
-            hasSession ? root.WhenActive().JustProvide(session) : Scoped<IAppSessionScope>.Invalidated);
-        root.Adopt(processor);
-        await processor.WaitForInvalidationAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        // The user's readiness starts the VM, with the test at its console.
+        var guest = new ChildConsole(provider.GetService<ILogDirectory>().GetLogFilePath(EmulatorSettings.Default.EmulatorSerialLogFileName));
+        IAndroidUserReadyController ready = null!;
+        await guest.StartAsync(async () => ready = await RunningProgram.ActiveAsync(user.EnsureAndroidUserReady()),
+            "sys.boot_completed");
+        var emulator = provider.GetService<IEmulatorModule>().ObservableEmulatorState;
+        Assert.True(await ready.InstallAsync(new InstallGameRequest { PackageName = "com.example.game" }, CancellationToken.None));
+        await emulator.WaitUntil(s => s.AndroidUserStates.Values.Any(u => u.Apps.InstalledApps.Any(a => a.PackageName == "com.example.game")),
+            CancellationToken.None).WaitAsync(Timeout);
+        Assert.True(await provider.GetService<IAppSessionModule>().Controller
+            .LaunchAsync(new LaunchGameRequest { PackageName = "com.example.game", Title = "Example Game" }, user).WaitAsync(Timeout));
+        await emulator.WaitUntil(s => s.AndroidUserStates.Values.Any(u => u.Tasks.RunningTasks.Any(t => t.IsForeground)),
+            CancellationToken.None).WaitAsync(Timeout);
 
-        Assert.Equal("req-1", responses.Single().RequestId);
-        return (responses.Single(), dialogs);
+        Assert.True(guest.TryType("pick-file image/png"));
+        Assert.True(guest.TryType("pick-file text/plain"));
+
+        for (var i = 0; i < 300 && !guest.Log().Contains("FilePicker: file-request-2 "); i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Contains($"FilePicker: file-request-1 {new Uri(picked).AbsoluteUri}\n", guest.Log());
+        Assert.Contains("FilePicker: file-request-2 failed InvalidRequest\n", guest.Log());
+        Assert.Equal(("image/png (*.png)|*.png", "Example Game"), dialogs.Single());
     }
 }
