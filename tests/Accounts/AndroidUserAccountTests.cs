@@ -25,7 +25,7 @@ public class AndroidUserAccountTests
     {
         await using var provider = EmulatorVmStandIn.Create(servers: _servers);
         var accounts = provider.GetService<IAccountsModule>();
-        var account = await _servers.SignInAsForegroundAsync(accounts);
+        var account = await _servers.SignInAsForegroundAsync(provider);
         // The account's instance, as the client's active instance controller adds it.
         var instances = await RunningProgram.ActiveAsync(provider.GetService<IInstancesModule>().Controller);
         var instance = await RunningProgram.ActiveAsync(instances.AddInstance(account));

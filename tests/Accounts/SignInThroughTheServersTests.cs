@@ -20,7 +20,7 @@ public class SignInThroughTheServersTests
         await ProgramStages.ActivateAllAsync();
         var accounts = provider.GetService<IAccountsModule>();
 
-        var (account, landed) = await _servers.SignInAsync(accounts);
+        var (account, landed) = await _servers.SignInAsync(provider);
 
         Assert.Equal(new Uri(_servers.HttpBaseUrl + "/auth/signin/success"), landed);
         var controller = await RunningProgram.ActiveAsync(account);

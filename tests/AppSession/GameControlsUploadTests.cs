@@ -47,7 +47,7 @@ public class GameControlsUploadTests
                 new SessionsOnStandInSurfaces(root, p.GetRequiredService<IAppSessionScope.IFactory>()));
         }, _servers.FlagsOverrideArg);
         await ProgramStages.ActivateAllAsync();
-        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        var account = await _servers.SignInAsForegroundAsync(provider);
         var settings = await RunningProgram.ActiveAsync(provider.GetService<IUserSettingsModule>().Controller);
         var googles = Controls(InputProvider.Google, 44);
         settings.ProcessChangeUserSettingsRequest(new ChangeUserSettingsRequest

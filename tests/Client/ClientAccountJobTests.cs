@@ -43,7 +43,7 @@ public sealed class ClientAccountJobTests
         await using var provider = BssServiceProviderTests.Create(null, _servers.FlagsOverrideArg);
         var accounts = provider.GetService<IAccountsModule>();
         await ProgramStages.ActivateAllAsync();
-        var account = await RunningProgram.ActiveAsync((await _servers.SignInAsync(accounts)).Account);
+        var account = await RunningProgram.ActiveAsync((await _servers.SignInAsync(provider)).Account);
         var root = TestScope.CreateActive();
         var client = await root.WhenActive(provider.GetService<IClientModule>().GetClientController()).BlockingReturn(c => c)
             .WaitAsync(Timeout);
@@ -93,7 +93,7 @@ public sealed class ClientAccountJobTests
             services => services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore()),
             _servers.FlagsOverrideArg);
         await ProgramStages.ActivateAllAsync();
-        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        var account = await _servers.SignInAsForegroundAsync(provider);
         var state = await provider.GetService<IInstancesModule>().ObservableState
             .WaitUntil(s => s.ForegroundInstanceId != null).WaitAsync(Timeout);
         var root = TestScope.CreateActive();

@@ -44,7 +44,7 @@ public class ClientProcessTests
                 services.AddSingleton<IAppShortcutsStateStore>(new NoOpAppShortcutsStateStore());
             }, _servers.FlagsOverrideArg);
             await ProgramStages.ActivateAllAsync();
-            await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+            await _servers.SignInAsForegroundAsync(provider);
             await provider.GetService<IInstancesModule>().ObservableState
                 .WaitUntil(s => s.ForegroundInstanceId != null).WaitAsync(TimeSpan.FromSeconds(30));
             var client = provider.GetService<IClientModule>();

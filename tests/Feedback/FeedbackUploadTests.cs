@@ -34,7 +34,7 @@ public class FeedbackUploadTests
     public async Task FeedbackSentWhileAGameRuns_CarriesTheGuestsMiniBugReport_ToTheGateway()
     {
         await using var provider = EmulatorVmStandIn.Create(servers: _servers);
-        await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        await _servers.SignInAsForegroundAsync(provider);
         var emulator = provider.GetService<IEmulatorModule>();
         await emulator.Controller.WaitForActivationAsync().WaitAsync(Timeout);
         Assert.True(await emulator.Controller.GetValue().StartEmulatorAsync(show: false).WaitAsync(Timeout));

@@ -30,7 +30,7 @@ public class UserdataKeyTests
             await ProgramStages.ActivateAllAsync();
             machine = provider.GetService<IBattlestarEnvironment>();
             windowsProtection = provider.GetService<IByteEncryptionManager>();
-            await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+            await _servers.SignInAsForegroundAsync(provider);
             var keystore = provider.GetService<IKeystoreModule>();
             key = (await (await RunningProgram.ActiveAsync(keystore.Controller)).GetKeyAsync(EncryptionKeyType.SecureEnvKey, default)).KeyBytes;
             var debug = await RunningProgram.ActiveAsync(keystore.DebugController);

@@ -53,7 +53,7 @@ public class DataWipeFixTests
         // account's instance or adds one, never two.
         var instancesModule = provider.GetService<IInstancesModule>();
         var instancesController = await RunningProgram.ActiveAsync(instancesModule.Controller);
-        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        var account = await _servers.SignInAsForegroundAsync(provider);
         if ((await instancesModule.ObservableState.GetCurrentStateAsync(CancellationToken.None)).Instances.Count == 0)
             instancesController.AddInstance(account);
         var instances = await instancesModule.ObservableState

@@ -89,7 +89,7 @@ public class PcGameLibraryScopeTests
         SignedInLibraryAsync(BssServiceProvider provider)
     {
         await ProgramStages.ActivateAllAsync();
-        var account = await _servers.SignInAsForegroundAsync(provider.GetService<IAccountsModule>());
+        var account = await _servers.SignInAsForegroundAsync(provider);
         var instancesModule = provider.GetService<IInstancesModule>();
         var instances = await RunningProgram.ActiveAsync(instancesModule.Controller);
         var state = await instancesModule.ObservableState.WaitUntil(s => s.ForegroundInstanceId != null, CancellationToken.None)

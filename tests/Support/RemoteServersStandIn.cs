@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
+using Google.Hpe.Service.Accounts.Auth;
 using Xunit;
 
 namespace Google.Hpe.Service.Tests.Support;
@@ -63,11 +64,14 @@ public sealed class RemoteServersStandIn : IDisposable
 
     /// <summary>
     /// Signs in as the program does when the user adds an account, with this test as the browser: the sign-in page
-    /// redirects to the program's listener, which sends it on to the page it lands on (returned).
+    /// redirects to the program's listener, which sends it on to the page it lands on (returned). As a user's request
+    /// comes, it comes once the accounts are loaded and the sign-in's handler is up.
     /// </summary>
-    public async Task<(Scoped<IAccountController> Account, Uri Landed)> SignInAsync(IAccountsModule accounts)
+    public async Task<(Scoped<IAccountController> Account, Uri Landed)> SignInAsync(BssServiceProvider provider)
     {
+        var accounts = provider.GetService<IAccountsModule>();
         await accounts.AccountsState.GetCurrentStateAsync(default).WaitAsync(TimeSpan.FromSeconds(30));
+        await provider.GetService<ILoginHandler>().AsScope().WaitForActivationAsync().WaitAsync(TimeSpan.FromSeconds(30));
         var account = accounts.StartAddAccountFlow(out var signInPage);
         using var browser = new HttpClient();
         var landed = await browser.GetAsync(signInPage);
@@ -75,9 +79,9 @@ public sealed class RemoteServersStandIn : IDisposable
     }
 
     /// <summary>Signs in, then the user accepts the terms (onboarding) and the account is the foreground one.</summary>
-    public async Task<IAccountController> SignInAsForegroundAsync(IAccountsModule accounts)
+    public async Task<IAccountController> SignInAsForegroundAsync(BssServiceProvider provider)
     {
-        var account = await RunningProgram.ActiveAsync((await SignInAsync(accounts)).Account);
+        var account = await RunningProgram.ActiveAsync((await SignInAsync(provider)).Account);
         account.SetOnboarded();
         account.SetAsForeground();
         await RunningProgram.ActiveAsync(account.GetAuthenticatedScope());
