@@ -68,6 +68,15 @@ public sealed class SelfUpdateStatusTests : IDisposable
         Assert.Equal("2.0.0", staged.StagedVersion);
         Assert.Equal((int)InstallVariant.Full, _machine.Registry[@"Software\Google\StagedVariant"]);
 
+        // The label catches up with the staged state before the about box closes.
+        bool Staged()
+        {
+            lock (shown) return shown.Any(s => s.State.StagedVersion == "2.0.0");
+        }
+        for (var i = 0; i < 300 && !Staged(); i++)
+        {
+            await Task.Delay(100);
+        }
         closed.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => label.WaitAsync(_timeout));
         lock (shown)
