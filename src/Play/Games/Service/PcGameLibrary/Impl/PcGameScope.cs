@@ -24,7 +24,6 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         private readonly PmiGameInstaller _installer;
         private readonly string _packageName;
         private readonly object _sync = new();
-        private Task _operation = Task.CompletedTask;
         private CancellationTokenSource? _installCancellation;
 
         public PcGameScope(PcGameLibraryScope library, string packageName, PmiGameInstaller installer)
@@ -42,7 +41,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         /// <inheritdoc />
         public Task<LaunchGameResult> LaunchGameAsync(LaunchGameRequest request, Action<nint>? requestForegroundControl = null)
         {
-            if (!_operation.IsCompleted)
+            if (IsBusy)
             {
                 _log.Info($"{_packageName} is busy and is not launched.");
                 return Task.FromResult(LaunchGameResult.Busy);
@@ -78,23 +77,24 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         }
 
         /// <summary>
-        /// Runs <paramref name="operation"/> unless the game's entry says another one is under way (it ends there, with
-        /// the state the client is sent, a moment before its task does).
+        /// Whether the game's entry says an install, update or uninstall is under way (it ends there, with the state the
+        /// client is sent, a moment before its task does).
         /// </summary>
+        private bool IsBusy => _library.GetGame(_packageName) is { } game
+            && (game.UninstallSession != null || game.InstallSession is { Finished: null });
+
+        /// <summary>Runs <paramref name="operation"/> unless another one is under way.</summary>
         private Task<bool> RunAsync(Func<Task<bool>> operation)
         {
             lock (_sync)
             {
-                if (_library.GetGame(_packageName) is { } game
-                    && (game.UninstallSession != null || game.InstallSession is { Finished: null }))
+                if (IsBusy)
                 {
                     _log.Info($"{_packageName} is busy; the request is dropped.");
                     return Task.FromResult(false);
                 }
 
-                var task = operation();
-                _operation = task;
-                return task;
+                return operation();
             }
         }
 
