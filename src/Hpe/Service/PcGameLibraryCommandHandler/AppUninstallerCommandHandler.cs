@@ -57,7 +57,7 @@ namespace Google.Hpe.Service.PcGameLibraryCommandHandler {
         /// that starts the program comes before both).
         /// </summary>
         private async Task<bool> UninstallGameAsync(string id) {
-            await WhenActive(this._instancesModule.Resolve().Controller).BlockingReturn(_ => true);
+            await this._instancesModule.Resolve().Controller.WaitForActivationAsync();
             return await this._pcGameLibraryModule.Resolve().UninstallGameAsync(id);
         }
     }
