@@ -364,6 +364,18 @@ internal sealed class VirtualMachine
         }
     }
 
+    /// <summary>A line the guest writes on its serial console, where what it did is read.</summary>
+    private void WriteConsoleLine(string line)
+    {
+        if (_arguments.SerialLogFile is { } serialLog)
+        {
+            lock (_mutex)
+            {
+                File.AppendAllText(serialLog, line + "\n");
+            }
+        }
+    }
+
     /// <summary>The serial console of a guest that boots: the lines the service reads its progress from.</summary>
     private async Task BootAsync()
     {
@@ -868,12 +880,9 @@ internal sealed class VirtualMachine
                 var extras = string.Join(", ", launch.IntentExtra.Where(e => e.Name != "").Select(e => $"{e.Name}={e.Value}"));
                 var opened = $"START u{launch.UserId?.Id ?? 0} {{act={launch.Action} pkg={launch.PackageName}}} extras {{{extras}}}";
                 Program.Log(launched ? opened : $"{launch.PackageName} is not installed");
-                if (launched && _arguments.SerialLogFile is { } serialLog)
+                if (launched)
                 {
-                    lock (_mutex)
-                    {
-                        File.AppendAllText(serialLog, $"ActivityTaskManager: {opened}\n");
-                    }
+                    WriteConsoleLine($"ActivityTaskManager: {opened}");
                 }
 
                 await SendUserStateAsync(user);
@@ -886,13 +895,7 @@ internal sealed class VirtualMachine
                 var outcome = picked.FailureResult is { } failure ? $"failed {failure.ErrorCode}"
                     : picked.FileUri == "" ? "no file" : picked.FileUri;
                 Program.Log($"file picker response {picked}");
-                if (_arguments.SerialLogFile is { } serialLog)
-                {
-                    lock (_mutex)
-                    {
-                        File.AppendAllText(serialLog, $"FilePicker: {picked.RequestId} {outcome}\n");
-                    }
-                }
+                WriteConsoleLine($"FilePicker: {picked.RequestId} {outcome}");
 
                 await _guest.AcknowledgeAsync(request);
                 break;
