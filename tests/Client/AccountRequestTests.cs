@@ -184,11 +184,7 @@ internal sealed class ChildConsole
         try
         {
             await start();
-            for (var i = 0; i < 300 && !Log().Contains(started); i++)
-            {
-                await Task.Delay(100);
-            }
-            Assert.Contains(started, Log());
+            Assert.Contains(started, await LogOnceAsync(started));
         }
         finally
         {
@@ -210,6 +206,16 @@ internal sealed class ChildConsole
         {
             return false;
         }
+    }
+
+    /// <summary>The child's log once it holds <paramref name="text"/>, or after 30 s.</summary>
+    public async Task<string> LogOnceAsync(string text)
+    {
+        for (var i = 0; i < 300 && !Log().Contains(text); i++)
+        {
+            await Task.Delay(100);
+        }
+        return Log();
     }
 
     /// <summary>The client's log so far.</summary>

@@ -33,11 +33,7 @@ public sealed class PurchaseRequestTests
             new LaunchPurchaseRequest { ItemId = "gems.100", ItemType = 2 });
 
         const string asked = "<- ProcessPurchaseCompletion ";
-        for (var i = 0; i < 300 && !client.Log().Contains(asked); i++)
-        {
-            await Task.Delay(100);
-        }
-        var line = client.Log().Split('\n').First(l => l.Contains(asked));
+        var line = (await client.LogOnceAsync(asked)).Split('\n').First(l => l.Contains(asked));
         var completion = ProcessPurchaseCompletionRequest.Parser.ParseJson(line[(line.IndexOf(asked) + asked.Length)..]);
         Assert.Equal(("gems.100", PurchaseResult.Failure, PostPurchaseAction.DoNothing),
             (completion.ItemId, completion.PurchaseResult, completion.PostPurchaseAction));

@@ -70,12 +70,11 @@ public class FilePickerProcessorTests
         Assert.True(guest.TryType("pick-file image/png"));
         Assert.True(guest.TryType("pick-file text/plain"));
 
-        for (var i = 0; i < 300 && !guest.Log().Contains("FilePicker: file-request-2 "); i++)
-        {
-            await Task.Delay(100);
-        }
-        Assert.Contains($"FilePicker: file-request-1 {new Uri(picked).AbsoluteUri}\n", guest.Log());
-        Assert.Contains("FilePicker: file-request-2 failed InvalidRequest\n", guest.Log());
+        // The two are answered in whichever order they finish.
+        await guest.LogOnceAsync("FilePicker: file-request-1 ");
+        var console = await guest.LogOnceAsync("FilePicker: file-request-2 ");
+        Assert.Contains($"FilePicker: file-request-1 {new Uri(picked).AbsoluteUri}\n", console);
+        Assert.Contains("FilePicker: file-request-2 failed InvalidRequest\n", console);
         Assert.Equal(("image/png (*.png)|*.png", "Example Game"), dialogs.Single());
     }
 }
