@@ -3,11 +3,12 @@
 // .NET). Declared in the package's namespace, this class is used in place of the package's one. Toasts go
 // to an in-memory history. A click reaches the app as Windows starts it for one: the process is started with
 // -ToastActivated and the click's arguments after it, and OnActivated is raised with those arguments once, for
-// the first handler that subscribes. A click while the app runs reaches the running process, as Windows hands it to
-// the app's registered activator: here the started process's command line, handed on to the running one
-// (ActivateRunningApp), raises OnActivated for every handler.
+// the first handler that subscribes. A click on a shown toast while the app runs reaches the running process, as
+// Windows hands it to the app's registered activator: Click, the stand-in's own member (the user's click), raises
+// OnActivated for every handler with the toast's arguments.
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Windows.UI.Notifications;
 
 namespace Microsoft.Toolkit.Uwp.Notifications;
@@ -58,22 +59,14 @@ public static class ToastNotificationManagerCompat
         CommandLineArgs().Contains(ToastActivatedLaunchArg);
 
     /// <summary>
-    /// Takes the command line of a process started for a click while this one runs (handed on to it): raises
-    /// OnActivated for every handler with the click's arguments; false when the command line carries no click.
+    /// The user's click on the body of a toast the app showed, while the app runs: raises OnActivated for every handler
+    /// with the toast's arguments (its <c>launch</c> attribute).
     /// </summary>
-    public static bool ActivateRunningApp(IReadOnlyList<string> commandLine)
-    {
-        var index = commandLine.ToList().IndexOf(ToastActivatedLaunchArg);
-        if (index < 0)
-        {
-            return false;
-        }
+    internal static void Click(ToastNotification toast) =>
         _onActivated?.Invoke(new ToastNotificationActivatedEventArgsCompat
         {
-            Argument = string.Join(" ", commandLine.Skip(index + 1)),
+            Argument = XDocument.Parse(toast.Content).Root?.Attribute("launch")?.Value ?? "",
         });
-        return true;
-    }
 
     /// <summary>Removes every toast the app has shown.</summary>
     public static void Uninstall() => History.Clear();

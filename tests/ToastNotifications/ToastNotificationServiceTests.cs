@@ -8,7 +8,8 @@ namespace Google.Hpe.Service.Tests.ToastNotifications;
 
 public sealed class ToastNotificationServiceTests
 {
-    private sealed class Setting : IWindowsNotificationSettingReader
+    /// <summary>Windows' notification setting for the app (read from the registry, which only Windows has).</summary>
+    internal sealed class Setting : IWindowsNotificationSettingReader
     {
         public AppNotificationSetting AppNotificationSetting { get; set; } = AppNotificationSetting.Enabled;
     }

@@ -29,13 +29,11 @@ namespace Google.Hpe.Service.ToastNotifications
             LaunchArgs launchArgs, HandledLaunchArgsParts handledParts, IStageManager stageManager)
         {
             // GetAndSet returns the previous value, so only the first call ever gets past this
-            // check; later launch args never re-initialize the module. Later ones a click started
-            // are handed on to the toast activation of this running program.
+            // check; later launch args never re-initialize the module or report a toast activation
+            // again.
             if (_seenFirstLaunchArgs.GetAndSet(true))
             {
-                return ToastNotificationManagerCompat.ActivateRunningApp(launchArgs.RawArgs)
-                    ? HandledLaunchArgsParts.Miscellaneous
-                    : HandledLaunchArgsParts.None;
+                return HandledLaunchArgsParts.None;
             }
 
             // Initialize runs before the activation check so the click handler is subscribed even
