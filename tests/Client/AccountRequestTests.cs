@@ -122,11 +122,17 @@ public sealed class AccountRequestTests
         // The program starts it with the foreground instance, once that is the account's.
         Assert.True(await provider.GetService<IInstancesModule>().ObservableState.WaitUntil(s => s.ForegroundInstanceId != null
             && s.Instances.TryGetValue(s.ForegroundInstanceId, out var i) && i.Associations.Email == email, Timeout));
-        Settings.Default.ClientExecutable =
-            Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
-        var client = new ChildConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
+        var client = ClientStandIn(provider);
         await client.StartAsync(() => provider.GetService<IClientModule>().StartClientAsync());
         return client;
+    }
+
+    /// <summary>The client the program starts is the stand-in built beside the tests: its log.</summary>
+    internal static ChildConsole ClientStandIn(BssServiceProvider provider)
+    {
+        Settings.Default.ClientExecutable =
+            Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
+        return new ChildConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
     }
 
     /// <summary>

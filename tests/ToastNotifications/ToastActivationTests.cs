@@ -3,12 +3,10 @@ using System.Xml.Linq;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.Instances;
 using Google.Hpe.Service.Launch;
-using Google.Hpe.Service.Properties;
 using Google.Hpe.Service.Tests.Accounts;
 using Google.Hpe.Service.Tests.Client;
 using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.ToastNotifications;
-using Google.Hpe.Service.Util;
 using Google.Play.Games.Observables;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Toolkit.Uwp.Notifications;
@@ -51,7 +49,7 @@ public class ToastActivationTests
         Assert.Equal(await http.GetByteArrayAsync(provider.GetService<RemoteServersStandIn>().HttpBaseUrl + "/files/avatar.png"),
             await File.ReadAllBytesAsync(new Uri((string)image.Attribute("src")!).LocalPath));
 
-        var client = ClientStandIn(provider);
+        var client = AccountRequestTests.ClientStandIn(provider);
         ToastNotificationManagerCompat.Click(shown[0]);
         Assert.Contains("deeplink/details?id", await client.LogOnceAsync("deeplink/details?id"));
 
@@ -77,7 +75,7 @@ public class ToastActivationTests
             await using var provider = AccountRequestTests.SignedInProgram();
             await SavedAccounts.SaveAsync(provider, "user@example.com");
             await ProgramStages.ActivateAllAsync();
-            var client = ClientStandIn(provider);
+            var client = AccountRequestTests.ClientStandIn(provider);
 
             provider.GetService<ICommandDispatcher>()
                 .DispatchCommand(new LaunchArgs(commandLine), provider.GetService<IStageManager>());
@@ -88,14 +86,6 @@ public class ToastActivationTests
         {
             ToastNotificationManagerCompat.CommandLineArgs = Environment.GetCommandLineArgs;
         }
-    }
-
-    /// <summary>The client the program starts is the stand-in built beside the tests: its log.</summary>
-    private static ChildConsole ClientStandIn(BssServiceProvider provider)
-    {
-        Settings.Default.ClientExecutable =
-            Path.Combine(AppContext.BaseDirectory, "Client", OperatingSystem.IsWindows() ? "Client.exe" : "Client");
-        return new ChildConsole(provider.GetService<ILogDirectory>().GetLogFilePath(Settings.Default.ClientLogFileName));
     }
 
     /// <summary>The server toasts the program has shown, once there are <paramref name="count"/>.</summary>
