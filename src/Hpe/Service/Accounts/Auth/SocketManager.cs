@@ -59,7 +59,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                 _listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 _listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 _listener.Listen(1);
-                _listener.BeginAccept(AcceptCallback, readCallback);
+                _listener.BeginAccept(AcceptCallback, Tuple.Create(_listener, readCallback));
                 _timeoutAction = timeoutAction;
                 // Starts the ten-minute timeout with a fresh session object.
                 ExtendListenIfOpen();
@@ -118,13 +118,14 @@ namespace Google.Hpe.Service.Accounts.Auth
 
         private void AcceptCallback(IAsyncResult asyncResult)
         {
+            var state = (Tuple<Socket, ReadCallback>) asyncResult.AsyncState;
             Socket communicator;
             Socket listener;
             using (Lock.On(_listenerLock))
             {
                 // The listener was already closed by timeout or Dispose, and the accept ended for
-                // that reason.
-                if (_listener == null)
+                // that reason, or a newer listener has replaced it.
+                if (_listener == null || _listener != state.Item1)
                 {
                     return;
                 }
@@ -151,28 +152,36 @@ namespace Google.Hpe.Service.Accounts.Auth
                 listener.Close();
             }
 
-            // Read the request
-            var data = new StringBuilder(ReadBufferSize);
-            var buffer = new byte[ReadBufferSize];
-            do
+            try
             {
-                // Receive blocks until data arrives; the loop stops once nothing more is buffered,
-                // so a request still in transit may be read only in part. Decoding each chunk
-                // separately can split a multi-byte UTF-8 character.
-                var byteCount = communicator.Receive(buffer);
-                data.Append(Encoding.UTF8.GetString(buffer, 0, byteCount));
-            } while (communicator.Available > 0);
-
-            _log.Info($"Processing message");
-            ((ReadCallback)asyncResult.AsyncState)(
-                data.ToString(), message =>
+                // Read the request
+                var data = new StringBuilder(ReadBufferSize);
+                var buffer = new byte[ReadBufferSize];
+                do
                 {
-                    // The connection stays open until the read callback answers, and it is closed
-                    // after that single response.
-                    communicator.Send(Encoding.UTF8.GetBytes(message));
-                    communicator.Shutdown(SocketShutdown.Both);
-                    communicator.Close();
-                });
+                    // Receive blocks until data arrives; the loop stops once nothing more is buffered,
+                    // so a request still in transit may be read only in part. Decoding each chunk
+                    // separately can split a multi-byte UTF-8 character.
+                    var byteCount = communicator.Receive(buffer);
+                    data.Append(Encoding.UTF8.GetString(buffer, 0, byteCount));
+                } while (communicator.Available > 0);
+
+                _log.Info($"Processing message");
+                state.Item2(
+                    data.ToString(), message =>
+                    {
+                        // The connection stays open until the read callback answers, and it is closed
+                        // after that single response.
+                        communicator.Send(Encoding.UTF8.GetBytes(message));
+                        communicator.Shutdown(SocketShutdown.Both);
+                        communicator.Close();
+                    });
+            }
+            catch (Exception e)
+            {
+                _log.Warn($"Failed to process accepted connection: {e.Message}");
+                communicator.Close();
+            }
         }
 
         public void Dispose()
