@@ -358,6 +358,7 @@ public class AndroidAppInstallingScope : Scope
                     }
 
                     _lastInstallQueueStatusLogged = AndroidInstallSession.Types.InstallQueueStatus.InstallQueueUnknown;
+                    _numUniqueSessionEventsPerInstallRequest = default;
                     userInitiatedInstall.NeedsRetry = false;
                     // Clone makes a deep copy, so later changes to the caller's request do not
                     // reach the stored state.
