@@ -459,12 +459,13 @@ public sealed class LegacyEmulatorSurfaceScope : Scope, IEmulatorSurfaceControll
         var inputState = kiwiState?.InputState is { MouseInputMode: var inputMouseMode }
             ? new EmulatorSurfaceState.Types.InputState { MouseInputMode = inputMouseMode }
             : null;
-        // Returns as soon as the input state changes, so a display ratio change arriving in the
-        // same update is only applied on a later update.
+        // Both fields are checked, so an input state and a display ratio change arriving in the
+        // same update are applied together.
+        var changed = false;
         if (!Equals(s.InputState, inputState))
         {
             s.InputState = inputState;
-            return true;
+            changed = true;
         }
 
         if (!Equals(s.DisplayRatio, kiwiState?.DisplayRatio))
@@ -473,10 +474,10 @@ public sealed class LegacyEmulatorSurfaceScope : Scope, IEmulatorSurfaceControll
             // field null.
             s.DisplayRatio = kiwiState?.DisplayRatio.ToSurfaceDisplayRatio() ??
                              KiwiVmState.Types.DisplayRatio.Unspecified.ToSurfaceDisplayRatio();
-            return true;
+            changed = true;
         }
 
-        return false;
+        return changed;
     }
 
     // Using explicit interface implementation so that when this file is cutover, we can cleanly remove this interface.
