@@ -121,29 +121,35 @@ namespace Google.Hpe.Service.AppSession
             // while a dialog is already up are dropped and never queued.
             if (!_crashDialogShowing.GetAndSet(true))
             {
-                // Nudge levels above Outdated get the driver dialog instead. If the nudge is
-                // skipped, no generic crash dialog is shown either.
-                if (_gpuDriverNudgesModule.ObservableState.GetCurrentState().NudgeLevel > GpuDriverNudgesState.Types.NudgeLevel.Outdated)
+                try
                 {
-                    await ShowGpuDriverNudgeDialogAsync(phenotypeFlagsController, ct);
-                }
-                else if (_appSessionModule?.ObservableAppSessionModuleState.GetCurrentState().IsMultiWindowEnabled == true &&
-                    SuppressedLaunchErrorPackages.Contains(packageName))
-                {
-                    _log.Warn($"app crashed, but suppressing error dialog for {packageName}");
-                }
-                else
-                {
-                    await _dialogService.ShowThemedDialogAsync(new DialogModel
+                    // Nudge levels above Outdated get the driver dialog instead. If the nudge is
+                    // skipped, no generic crash dialog is shown either.
+                    if (_gpuDriverNudgesModule.ObservableState.GetCurrentState().NudgeLevel > GpuDriverNudgesState.Types.NudgeLevel.Outdated)
                     {
-                        Header = StringResources.GameCrashErrorText,
-                        Body = StringResources.TryAgainErrorText,
-                        PrimaryAction = StringResources.GenericYesButtonText,
-                    }, ct);
+                        await ShowGpuDriverNudgeDialogAsync(phenotypeFlagsController, ct);
+                    }
+                    else if (_appSessionModule?.ObservableAppSessionModuleState.GetCurrentState().IsMultiWindowEnabled == true &&
+                        SuppressedLaunchErrorPackages.Contains(packageName))
+                    {
+                        _log.Warn($"app crashed, but suppressing error dialog for {packageName}");
+                    }
+                    else
+                    {
+                        await _dialogService.ShowThemedDialogAsync(new DialogModel
+                        {
+                            Header = StringResources.GameCrashErrorText,
+                            Body = StringResources.TryAgainErrorText,
+                            PrimaryAction = StringResources.GenericYesButtonText,
+                        }, ct);
+                    }
                 }
-                // This is not in a finally block, so an exception or cancellation above would
-                // leave the flag set and block any later crash dialogs.
-                _crashDialogShowing.Value = false;
+                finally
+                {
+                    // This is in a finally block, so an exception or cancellation above still
+                    // clears the flag and later crash dialogs can be shown.
+                    _crashDialogShowing.Value = false;
+                }
             }
         }
 
