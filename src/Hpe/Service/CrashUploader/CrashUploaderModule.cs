@@ -54,7 +54,8 @@ public class CrashUploaderModule : Module<Runnable>, ICrashUploaderModule
     private readonly IBssCrashReporter _crashReporter;
     private readonly string _crashpadClientId;
     private readonly IDataStore _dataStoreRef;
-    private readonly HttpClient _httpClient = new HttpClient();
+    private HttpClient _httpClient = new HttpClient();
+    private bool _httpClientDisposed;
 
     private readonly Scope _operationScope;
     private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(1, 1);
@@ -111,6 +112,13 @@ public class CrashUploaderModule : Module<Runnable>, ICrashUploaderModule
 
     private async Task OperateAsync(IPhenotypeFlagsController flagsController, CancellationToken ct)
     {
+        if (_httpClientDisposed)
+        {
+            _httpClient = new HttpClient();
+            _httpClient.DefaultRequestHeaders.ExpectContinue = false;
+            _httpClientDisposed = false;
+        }
+
         // Subscribed before the first registration so a refresh arriving in between is not lost.
         flagsController.OnFlagsRefreshed += RefreshAnnotations;
 
@@ -139,6 +147,7 @@ public class CrashUploaderModule : Module<Runnable>, ICrashUploaderModule
             // After this, UploadCrashAsync can no longer post, so uploads only work while the
             // scope is active.
             _httpClient.Dispose();
+            _httpClientDisposed = true;
         }
     }
 
