@@ -569,7 +569,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // This state is read before the snapshot attempt. The fallback decision further down
             // uses it, not the state after the failure.
             KiwiEmulatorState state = _kiwiEmulatorState.GetCurrentState();
-            if (await this.KiwiEmulator.SnapshotController.TakeSnapshotAndExitEmulatorAsync())
+            if (await _kiwiEmulator.SnapshotController.TakeSnapshotAndExitEmulatorAsync())
             {
                 _log.Info($"Snapshot taken successfully. VM exit pending.");
                 return;
@@ -581,7 +581,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             if (state.Host == KiwiEmulatorState.Types.ConnectionStatus.Connected)
             {
                 _log.Warn($"Snapshot failed. Falling back to ACPI shutdown.");
-                KiwiEmulator.KiwiVmCommUnit.Controller.RequestAsync<ShutdownRequest, EmptyResponse>(
+                _kiwiEmulator.KiwiVmCommUnit.Controller.RequestAsync<ShutdownRequest, EmptyResponse>(
                        IpcMethods.EmulatorShutdown, shutdownRequest);
                 return;
             }
