@@ -32,8 +32,11 @@ public sealed class ToastNotificationServiceTests
 
         Assert.True(service.TryShowNotification(Toast("android|key:1")));
         Assert.True(service.TryShowNotification(Toast("android|key:2")));
-        Assert.Equal(2, Shown());
+        Assert.True(service.TryShowNotification(Toast("android|key:3")));
+        Assert.Equal(3, Shown());
 
+        service.RemoveMatchingNotifications(type, tag => tag == "android|key:3");
+        Assert.Equal(2, Shown());
         service.RemoveNotification(type, "android|key:1");
         Assert.Equal(1, Shown());
         service.RemoveNotifications(type);

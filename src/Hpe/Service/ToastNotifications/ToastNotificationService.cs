@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
@@ -134,6 +135,10 @@ namespace Google.Hpe.Service.ToastNotifications
                         toast.Tag = string.IsNullOrEmpty(notification.Tag)
                             ? Guid.NewGuid().ToString()
                             : GetStringHash(notification.Tag);
+                        if (!string.IsNullOrEmpty(notification.Tag))
+                        {
+                            _originalTagsByHash[toast.Tag] = notification.Tag;
+                        }
 
                         toast.SuppressPopup = notification.SuppressPopup;
                     });
@@ -325,16 +330,19 @@ namespace Google.Hpe.Service.ToastNotifications
         {
             try
             {
-                // The history returns the stored tags, which are already hashed.
-                // RemoveNotification hashes them again, so those removals will not match the shown
-                // toasts. The type is not filtered here either.
+                // The history returns the stored tags, which are already hashed, so the original
+                // tag is looked up before the predicate runs and the stored tag is removed as is.
+                var group = type.ToString();
                 var notifListToStr = ToastNotificationManagerCompat.History.GetHistory()
-                    .Where((n) => predicate(n.Tag))
+                    .Where((n) => n.Group == group
+                        && _originalTagsByHash.TryGetValue(n.Tag, out var originalTag)
+                        && predicate(originalTag))
                     .Select((n) => n.Tag)
                     .ToList();
                 foreach (string str in notifListToStr)
                 {
-                    RemoveNotification(type, str);
+                    ToastNotificationManagerCompat.History.Remove(str, group);
+                    _originalTagsByHash.TryRemove(str, out _);
                 }
             }
             catch (Exception ex)
@@ -376,6 +384,9 @@ namespace Google.Hpe.Service.ToastNotifications
         [ThreadStatic] private static SHA256Managed _sha256;
 
         private EventHandler<ToastArguments> _toastActivatedEventHandlers;
+
+        private readonly ConcurrentDictionary<string, string> _originalTagsByHash =
+            new ConcurrentDictionary<string, string>();
 
         private static readonly ToastNotificationMenuItem _goToSettingsMenuItem = new ToastNotificationMenuItem
         {
