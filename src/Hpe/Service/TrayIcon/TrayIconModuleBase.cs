@@ -278,8 +278,14 @@ namespace Google.Hpe.Service.TrayIcon
         protected void RebuildMenu()
         {
             // Menu items may only be changed on the menu's own dispatcher; a call from elsewhere
-            // is queued there without waiting, so the rebuild happens later.
-            if (_contextMenu!.InvokeRequired)
+            // is queued there without waiting, so the rebuild happens later. Before set-up creates
+            // the menu there is nothing to rebuild.
+            if (_contextMenu is null)
+            {
+                return;
+            }
+
+            if (_contextMenu.InvokeRequired)
             {
                 _ = _contextMenu.Dispatcher.InvokeAsync(RebuildMenu);
                 return;
