@@ -362,7 +362,7 @@ namespace Google.Hpe.Service.Accounts
         // failure, meaning a retry with backoff.
         fetchedAccessToken = response["access_token"].Value<string>();
       }
-      catch (OperationCanceledException)
+      catch (OperationCanceledException) when (InvalidationToken.IsCancellationRequested)
       {
         _log.Info("Access token fetch canceled");
         return;
