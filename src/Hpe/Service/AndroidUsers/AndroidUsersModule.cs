@@ -266,12 +266,12 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
 
             var scope = CreateAndroidUserImpl(token, accountScope, email, isSystemUser);
 
-            // An invalid scope is still returned with the system user token, not a fresh GUID.
+            // An invalid scope is returned with the default, empty token, not a fresh GUID.
             // Callers should therefore check the scope's validity rather than rely on the token
             // alone.
             if (!scope.IsValid)
             {
-                token = AndroidUsersConstants.SystemUserToken;
+                token = AndroidUserToken.EmptyToken;
             }
 
             // NotEmpty is committed only on success, so a failed attempt leaves NotSet and the
