@@ -206,8 +206,11 @@ namespace Google.Hpe.Service.AppSession
 					// whichever was reset later. Idle periods are left out because the idle
 					// handler has already logged and cleared the totals and the next active event
 					// moves this timestamp forward.
-					var timeSpentForCurrentPackage = _clock.Now - _userActiveAndAppInForegroundLatestTimestamp;
-					UpdateForegroundTime(CurrentPackage, timeSpentForCurrentPackage);
+					if (_userActivityMonitor.IsUserActive())
+					{
+						var timeSpentForCurrentPackage = _clock.Now - _userActiveAndAppInForegroundLatestTimestamp;
+						UpdateForegroundTime(CurrentPackage, timeSpentForCurrentPackage);
+					}
 				}
 
 				if (!string.IsNullOrEmpty(newForegroundPackage))
