@@ -139,14 +139,14 @@ public class BattlestarStartupEnvironment
   public string AppIconResourceName { get; }
 
   /// <summary>
-  /// The suffix is accepted here but never used in building the path.
+  /// The suffix is appended to the product name in building the path.
   /// </summary>
   private static string GetDefaultLocalAppDataDir(
     string productName, string localAppDataDirSuffix)
   {
     string parent = Environment.GetFolderPath(
       Environment.SpecialFolder.LocalApplicationData);
-    var path = Path.Combine(parent, "Google", productName);
+    var path = Path.Combine(parent, "Google", productName + localAppDataDirSuffix);
     return path;
 
   }
@@ -186,7 +186,7 @@ public class BattlestarStartupEnvironment
       return null;
     }
 
-    string path = Path.Combine(installFolder, userSid);
+    string path = Path.Combine(installFolder, userSid + localAppDataDirSuffix);
     return path;
   }
 
