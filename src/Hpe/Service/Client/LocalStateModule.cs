@@ -316,7 +316,7 @@ namespace Google.Hpe.Service.Client
                 LocalExperimentInfo = new LocalExperimentInfo
                 {
                     DynastyEnabled = true,
-                    ServerTriggerToken = _phenotypeFlagsController.ServerTriggerToken,
+                    ServerTriggerToken = _phenotypeFlagsController.ServerTriggerToken ?? string.Empty,
                     StaticFlag =
                     {
                         new List<string>()
@@ -1257,13 +1257,13 @@ namespace Google.Hpe.Service.Client
             _log.Debug($"Trying to update server trigger token.");
 
             // The stored proto string is never null, so Equals is called on it and a null token
-            // compares unequal.
-            if (state.LocalExperimentInfo.ServerTriggerToken.Equals(serverTriggerToken))
+            // is treated as an empty string.
+            if (state.LocalExperimentInfo.ServerTriggerToken.Equals(serverTriggerToken ?? string.Empty))
             {
                 return false;
             }
 
-            state.LocalExperimentInfo.ServerTriggerToken = serverTriggerToken;
+            state.LocalExperimentInfo.ServerTriggerToken = serverTriggerToken ?? string.Empty;
             return true;
         }
 
