@@ -51,16 +51,19 @@ namespace Google.Hpe.Service.Client
             // The headless system user scope is created before launch so the app has a user to run
             // in; every failure path after this point must remove it.
             Scoped<IAndroidUserController> systemUserController = _androidUsersModule.CreateHeadlessSystemUserScope(accountController);
+            IAndroidUserController launchedUserController = null;
             try
             {
                 // If the user scope is invalidated before or during the launch, WhenActive
                 // surfaces ScopeInvalidatedException, handled below as a failed launch.
                 return await WhenActive(systemUserController).AsyncReturn(async (systemUserController, cancellationToken) =>
                 {
+                    launchedUserController = systemUserController;
                     if (!await _appSessionModule.Controller.LaunchAsync(request, systemUserController))
                     {
                         // A failed launch leaves no session to wait on, so the system user is
                         // removed here instead of by the background cleanup.
+                        launchedUserController = null;
                         systemUserController.Remove();
                         return false;
                     }
@@ -69,13 +72,20 @@ namespace Google.Hpe.Service.Client
                     // Cleanup runs in the background so the caller gets its result without waiting
                     // for the session to end.
                     BackgroundOperations.Add(WaitForSessionInvalidationAndCleanupAsync(_appSessionModule.GetAppSessionScope(key), systemUserController));
+                    launchedUserController = null;
                     return true;
                 });
             }
             catch (ScopeInvalidatedException e)
             {
+                launchedUserController?.Remove();
                 _log.Warn($"Failed to launch system app {request.PackageName}: user scope invalidated: {e}");
                 return false;
+            }
+            catch
+            {
+                launchedUserController?.Remove();
+                throw;
             }
         }
 
