@@ -57,6 +57,7 @@ public class DevOverlayModule : Module<EmulatorCompatible, DevEmulator>
             // The audio controller lives as long as this activation and is released when the
             // controller scope ends.
             _audioController?.Release();
+            _audioController = null;
         }
     }
 
