@@ -201,7 +201,7 @@ public sealed class EmulatorStateLogger
                (state.SystemAndroidUserState() is not null and { PhoneskyReadinessState.DeviceId: > 0 }) &&
                (state.SystemAndroidUserState()?.RequiredPackagesRunning() ?? false) &&
                // Has any user with an account (either probably a player).
-               state.AndroidUserStates.Values.Any(u => u.AndroidAccounts?.Accounts.Count == 1);
+               state.AndroidUserStates.Values.Any(u => u.AndroidAccounts?.Accounts.Count > 0);
     }
 
     /// <summary>Splits <paramref name="originalState"/>.</summary>
