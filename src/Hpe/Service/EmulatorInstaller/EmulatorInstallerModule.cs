@@ -435,7 +435,8 @@ public class EmulatorInstallerModule
         _exponentialBackoffAttemptCount++;
         // 1 minute * 3 ^ attempt_number, capped at 4 hours
         TimeSpan backoffDelay =
-            TimeSpan.FromMinutes(1 * Math.Pow(3, _exponentialBackoffAttemptCount - 1));
+            TimeSpan.FromMinutes(Math.Min(1 * Math.Pow(3, _exponentialBackoffAttemptCount - 1),
+                TimeSpan.FromHours(4).TotalMinutes));
 
         if (backoffDelay > TimeSpan.FromHours(4))
         {
