@@ -81,7 +81,7 @@ namespace Google.Hpe.Service.GpuDriverNudges
             {
                 // Any failure to open the page is logged and swallowed so the caller never sees
                 // it.
-                Process.Start(GpuDriverUpdateHelpUrl);
+                Process.Start(new ProcessStartInfo(GpuDriverUpdateHelpUrl) { UseShellExecute = true });
             }
             catch
             {
@@ -93,12 +93,12 @@ namespace Google.Hpe.Service.GpuDriverNudges
 
         private void HandleEmulatorState(IPhenotypeFlagsController phenotypeFlagsController, EmulatorState srcState, IReadOnlyCollection<GpuAdapter> devices)
         {
-            if (_lastSelectedGpu.Luid != 0 && srcState.SelectedGpu.Luid != _lastSelectedGpu.Luid)
+            if (_lastSelectedGpu.Luid != 0 && srcState.SelectedGpu != null && srcState.SelectedGpu.Luid != _lastSelectedGpu.Luid)
             {
                 _log.Info($"Detected a change in the selected rendering device luid {_lastSelectedGpu.Luid} -> ", $"{srcState.SelectedGpu.Luid}");
             }
 
-            if (_lastSelectedGpu.DriverVersion != "" && srcState.SelectedGpu.DriverVersion != _lastSelectedGpu.DriverVersion)
+            if (_lastSelectedGpu.DriverVersion != "" && srcState.SelectedGpu != null && srcState.SelectedGpu.DriverVersion != _lastSelectedGpu.DriverVersion)
             {
                 _log.Info($"Detected a change in the selected rendering device driver version", $"{_lastSelectedGpu.DriverVersion} -> {srcState.SelectedGpu.DriverVersion}");
             }
