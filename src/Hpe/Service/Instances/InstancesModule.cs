@@ -550,7 +550,7 @@ public class InstancesModule : Module<Runnable, GooglePlayGames>, IInstancesModu
       state.Instances.Remove(instanceId);
 
       // Rebase foreground id if it was removed.
-      if (state.ForegroundInstanceId.Equals(instanceId))
+      if (Equals(state.ForegroundInstanceId, instanceId))
       {
         (InstanceId instanceIdException, IInstanceScope instanceScopeException) =
           _instances.FirstOrDefault();
