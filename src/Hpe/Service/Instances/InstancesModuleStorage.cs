@@ -79,7 +79,7 @@ public class InstancesModuleStorage : IInstancesModuleStorage
             string? rawTokenString = association?.DeprecatedRawTokenString;
             // After the upgrade the raw string is set to "" rather than cleared to null, so this
             // check relies on the token now being set to skip the instance on later loads.
-            if (rawTokenString != null)
+            if (!string.IsNullOrEmpty(rawTokenString))
             {
                instance.Associations.AndroidUserToken = new AndroidUserToken(rawTokenString);
                instance.Associations.DeprecatedRawTokenString = "";
