@@ -269,8 +269,8 @@ namespace Google.Hpe.Service.KiwiEmulator.AdvancedSettings
             var cpuTier = GetCpuTier(hardwareProvider.LogicalCoreCount);
             var ramTier = GetRamTier(hardwareProvider.RamSizeMb);
 
-            // Performance shape is supported only when CPU tier is not Low and RAM tier is not Low
-            return cpuTier != CpuTier.Low && ramTier != RamTier.Low;
+            // Performance shape is supported only when CPU tier and RAM tier are both above Low
+            return cpuTier > CpuTier.Low && ramTier > RamTier.Low;
          }
 
          return true;
