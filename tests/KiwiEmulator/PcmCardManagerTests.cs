@@ -31,6 +31,15 @@ public class PcmCardManagerTests
         var second = await manager.TryGetAvailablePcmCardAsync();
         Assert.Equal(new int?[] { 3, 5 }, new[] { first, second }.OrderBy(c => c));
         Assert.Null(await manager.TryGetAvailablePcmCardAsync());
+        // A later report of the same cards, before a scope is tied to either, hands neither out again.
+        vmState.Commit(new KiwiVmCommState
+        {
+            KiwiVmAudioStates = new KiwiVmAudioStates
+            {
+                AudioSessionStates = { new AudioSessionState { CardIndex = 3, ProcessId = 1 }, new AudioSessionState { CardIndex = 5 } },
+            },
+        });
+        Assert.Null(await manager.TryGetAvailablePcmCardAsync());
 
         manager.FreePcmCard(5);
         Assert.Equal(5, await manager.TryGetAvailablePcmCardAsync());

@@ -122,8 +122,8 @@ namespace Google.Hpe.Service.KiwiEmulator.Audio
                 }
             }
 
-            // Free any card that is not associated with a scope
-            IEnumerable<int> freeCards = pcmCardsPresent.Except(_scopes.Keys);
+            // Free any newly present card that is not associated with a scope
+            IEnumerable<int> freeCards = pcmCardsPresent.Except(_pcmCardsPresent).Except(_scopes.Keys).ToList();
 
             // Update present cards
             _pcmCardsPresent = pcmCardsPresent;
