@@ -227,10 +227,15 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
 
     try
     {
+      Task? stopTask = null;
       await WhenActive(_emulatorModule.Controller).BlockingCall(controller =>
       {
-        controller.StopEmulatorAsync(RecoveryCauseToStoppingReason(recoveryTriggerCause));
+        stopTask = controller.StopEmulatorAsync(RecoveryCauseToStoppingReason(recoveryTriggerCause));
       });
+      if (stopTask is not null)
+      {
+        await stopTask;
+      }
     }
     catch (ScopeInvalidatedException)
     {
@@ -700,9 +705,15 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
     if (foregroundAppLibraryId is null)
     {
       _log.Info($"No foreground user found, perform legacy data wipe.");
-      LogDataWipeEvent(causeForTrigger);
-      await ShowLegacyFeedbackElicitingDialogAsync(cancellationToken);
-      EndRecoveryFlow();
+      try
+      {
+        LogDataWipeEvent(causeForTrigger);
+        await ShowLegacyFeedbackElicitingDialogAsync(cancellationToken);
+      }
+      finally
+      {
+        EndRecoveryFlow();
+      }
       return;
     }
 
@@ -730,24 +741,36 @@ public class DataWipeFixModule : Module<BssStages.EmulatorCompatible, BssStages.
       // If there are zero games for any user to reinstall and some pending installs for the
       // current foreground user, wipe data and trigger pending installs so we can store them to the user.
       _log.Info($"No games installed. Wiping data and installing triggering games");
-      await PerformDataWipeAsync(causeForTrigger);
-      // Reinstall the games that were pending install for the current foreground user.
-      await _gameInstallationManager.InstallGamesAsync(installingPackagesForForeground.Select(
-          install => new InstallGameRequest
-          {
-            PackageName = install,
-            AndroidAppLibraryId = foregroundAppLibraryId.AsExplicitString(),
-            Quiet = false
-          }).ToList());
-      EndRecoveryFlow();
+      try
+      {
+        await PerformDataWipeAsync(causeForTrigger);
+        // Reinstall the games that were pending install for the current foreground user.
+        await _gameInstallationManager.InstallGamesAsync(installingPackagesForForeground.Select(
+            install => new InstallGameRequest
+            {
+              PackageName = install,
+              AndroidAppLibraryId = foregroundAppLibraryId.AsExplicitString(),
+              Quiet = false
+            }).ToList());
+      }
+      finally
+      {
+        EndRecoveryFlow();
+      }
     }
     else if (isTotalUninstall)
     {
       // If there are zero games for any user to reinstall, and the current foreground
       // user has some games pending uninstall, wipe data directly without a dialog.
       _log.Info($"Total uninstall detected. Wiping data directly without a dialog.");
-      await PerformDataWipeAsync(causeForTrigger);
-      EndRecoveryFlow();
+      try
+      {
+        await PerformDataWipeAsync(causeForTrigger);
+      }
+      finally
+      {
+        EndRecoveryFlow();
+      }
     }
     else
     {
