@@ -340,7 +340,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // In throttling mode, we can disable download prioritization to consider new
             // event with low priority to get the memory back.
             else if (_lastMemoryPressureEvent?.PcsTrimLevel is { } lastLevel && 
-                trimPointer < _trimLevels.IndexOf(_lastMemoryPressureEvent.PcsTrimLevel))
+                trimPointer > _trimLevels.IndexOf(_lastMemoryPressureEvent.PcsTrimLevel))
             {
                     LogSkippedMemoryPressureEvent(
                         _lastMemoryRecommendation,
@@ -507,15 +507,15 @@ namespace Google.Hpe.Service.KiwiEmulator
 
         private bool BalloonSynchronized()
         {
-            if (_lastMemoryRecommendation == null || _lastMemoryAllocationEvent == null)
+            if (_lastMemoryRecommendation == null || _lastMemoryAllocationEvent == null ||
+                _lastMemoryRecommendation.RecommendedRamMb == null)
             {
-                // With no recommendation or no guest allocation event yet, there is nothing to
+                // With no recommendation, no recommended size (as from the early return in
+                // GetMemoryRecommendation) or no guest allocation event yet, there is nothing to
                 // compare, so the state counts as synchronized.
                 return true;
             }
 
-            // Value throws if RecommendedRamMb is null. A recommendation from the early return in
-            // GetMemoryRecommendation leaves it unset.
             return _lastMemoryRecommendation.RecommendedRamMb.Value ==
                 (long)_lastMemoryAllocationEvent.RequestedVmMemorySizeMb;
         }
