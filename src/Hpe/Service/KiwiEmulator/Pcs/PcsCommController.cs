@@ -143,15 +143,18 @@ namespace Google.Hpe.Service.KiwiEmulator.Pcs
                     return true;
                 });
             }
-            catch (AggregateException aggregateException)
+            catch (Exception exception)
             {
-                if (aggregateException.InnerException is ObjectDisposedException)
+                var innerException = exception is AggregateException aggregateException
+                    ? aggregateException.InnerException
+                    : exception;
+                if (innerException is ObjectDisposedException)
                 {
                     _log.Warn($"Unable to connect PcsCommController as socket has been disposed.");
                 }
                 else
                 {
-                    _log.Error($"Unexpected error connecting PCS controller: {aggregateException.InnerException}");
+                    _log.Error($"Unexpected error connecting PCS controller: {innerException}");
                 }
 
                 HandleConnectionFailure(timeoutFailureReason);
