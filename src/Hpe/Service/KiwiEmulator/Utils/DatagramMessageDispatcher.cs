@@ -116,8 +116,15 @@ namespace Google.Hpe.Service.KiwiEmulator.Utils
                     if (_requestReceivers.TryGetValue(datagram.RequestBodyCase, out var receiver))
                     {
                         // Runs the handler on the receive loop itself; a slow handler delays every
-                        // later datagram, and an exception from it ends the loop.
-                        receiver.OnReceive(datagram);
+                        // later datagram, and an exception from it is logged.
+                        try
+                        {
+                            receiver.OnReceive(datagram);
+                        }
+                        catch (Exception e)
+                        {
+                            _log.Error($"Receiver for {datagram.RequestBodyCase} failed: {e}");
+                        }
                     }
                     else
                     {
@@ -179,7 +186,12 @@ namespace Google.Hpe.Service.KiwiEmulator.Utils
                 {
                     _log.Info($"No pending datagrams to send.");
                     _sendWorkerActive.CompareAndSet(true, false);
-                    return;
+                    if (_sendQueue.IsEmpty || _sendWorkerActive.GetAndSet(true))
+                    {
+                        return;
+                    }
+
+                    continue;
                 }
 
                 var datagram = request.Datagram;
@@ -219,15 +231,18 @@ namespace Google.Hpe.Service.KiwiEmulator.Utils
             var datagram = new Datagram { RequestId = _nextCommandId.IncrementAndGet().ToString() };
             ipcMethod.Request.Set(datagram, request);
 
-            if (_invalidated)
-            {
-                return false;
-            }
-
-            _log.Info($"scheduling to send request of type {datagram.RequestBodyCase}");
-
             var pendingRequest = new PendingRequest(datagram);
-            _sendQueue.Enqueue(pendingRequest);
+            using (Lock.On(_mutex))
+            {
+                if (_invalidated)
+                {
+                    return false;
+                }
+
+                _log.Info($"scheduling to send request of type {datagram.RequestBodyCase}");
+
+                _sendQueue.Enqueue(pendingRequest);
+            }
             // When disconnected the request just waits in the queue; the next connect notification
             // starts the worker.
             if (_messageTransportRef.Connected)
