@@ -115,10 +115,12 @@ namespace Google.Hpe.Service.Nexus
                 _log.Error(
                     $"Failed to copy odm.img to {destinationPath}; error: {e.Message}"
                 );
+                // The image is only in place if it left the temporary directory.
+                result = result && !File.Exists(Path.Combine(tmpDir, odmFilename));
             }
 
-            // True only when odm.img was found; a later failure to move it is logged but does not
-            // reset the result.
+            // True only when odm.img was found and moved to the destination; a failure to move it
+            // resets the result.
             return result;
         }
 
