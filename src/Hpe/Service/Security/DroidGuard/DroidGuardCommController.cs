@@ -236,8 +236,23 @@ namespace Google.Hpe.Service.Security.DroidGuard
             int id = _nextConnectionId.IncrementAndGet();
 
             _log.Debug($"Waiting for connection ({id}).");
-            // If this throws, no replacement pipe is created and no permit is released.
-            await pipe.WaitForConnectionAsync(ct);
+            // If this throws, the pipe and its permit are released and, unless cancelled, a
+            // replacement pipe is created.
+            try
+            {
+                await pipe.WaitForConnectionAsync(ct);
+            }
+            catch (Exception e)
+            {
+                _log.Warn($"Waiting for connection ({id}) failed: {e:full}");
+                pipe.Dispose();
+                _availableConnectionCount.Release();
+                if (!ct.IsCancellationRequested)
+                {
+                    await CreateNewWaitingConnectionAsync(ct);
+                }
+                return;
+            }
 
             _log.Debug($"Calling connection handler (for {id}).");
 
