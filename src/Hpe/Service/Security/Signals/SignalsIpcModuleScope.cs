@@ -595,9 +595,15 @@ namespace Google.Hpe.Service.Security.Signals
                 else
                 {
                     _log.Debug($"Waiting for result from Android.");
-                    // This waits with no timeout of its own. The caller's execution timeout bounds
-                    // how long the result is used, while this method keeps running until a signal
-                    // arrives.
+                    // This waits at most the execution timeout, so the handler and the zone lock
+                    // are not held forever when no signal arrives.
+                    if (await Task.WhenAny(resultTcs.Task, Task.Delay(GetExecutionTimeout(requestType))) != resultTcs.Task)
+                    {
+                        return new ChallengeResponseWithStatus
+                        {
+                            Status = ChallengeStatus.Timeout,
+                        };
+                    }
                     var result = await resultTcs.Task;
                     _log.Debug($"Received result from Android.");
                     responseWithStatus = InterpretSecuritySignal(result);
@@ -701,10 +707,17 @@ namespace Google.Hpe.Service.Security.Signals
             {
                 _log.Debug($"About to run a program in the service.");
                 // Unlike the VM zones, there is no availability check here. If no signal ever
-                // comes, only the caller's timeout ends the wait for a result.
+                // comes, the execution timeout ends the wait for a result.
                 _signalsRuntimeModule.BeginGatherSignals(challenge);
 
                 _log.Debug($"Waiting for result from the service.");
+                if (await Task.WhenAny(resultTcs.Task, Task.Delay(GetExecutionTimeout(requestType))) != resultTcs.Task)
+                {
+                    return new ChallengeResponseWithStatus
+                    {
+                        Status = ChallengeStatus.Timeout,
+                    };
+                }
                 var result = await resultTcs.Task;
                 _log.Debug($"Received result from the service.");
                 var responseWithStatus = InterpretSecuritySignal(result);
