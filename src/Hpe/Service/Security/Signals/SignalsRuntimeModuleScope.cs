@@ -133,10 +133,9 @@ namespace Google.Hpe.Service.Security.Signals
 
             public void ThreadProc()
             {
-                // The returned task is dropped, so this thread ends at the first await that does
-                // not complete synchronously and the loop then resumes on whatever thread finishes
-                // the dequeue; an exception thrown inside the loop is never observed.
-                ThreadProcAsync();
+                // This thread waits for the loop to end, so joining it also waits for any challenge
+                // still running, even after the loop resumes on whatever thread finishes the dequeue.
+                ThreadProcAsync().GetAwaiter().GetResult();
             }
 
             private async Task ThreadProcAsync()
@@ -161,7 +160,14 @@ namespace Google.Hpe.Service.Security.Signals
 
                     /// And submit those challenges to the security core to be computed and completed. As
                     /// they complete, queue them up for the module to deliver to external systems.
-                    SignalCallback(RunChallenge(SecurityContext, challenge));
+                    try
+                    {
+                        SignalCallback(RunChallenge(SecurityContext, challenge));
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Warn($"Signal handler failed for {challenge.Nonce}: {ex}");
+                    }
                 }
             }
 
