@@ -46,7 +46,7 @@ namespace Google.Hpe.Service.Util
             Int64 lastLcn;
             UInt32 numFragments;
 
-            using (FileStream fs = File.Open(filePath, FileMode.Open))
+            using (FileStream fs = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 LargeInteger stuff = new LargeInteger();
                 GCHandle stuffHandle = GCHandle.Alloc(stuff, GCHandleType.Pinned);
@@ -91,6 +91,7 @@ namespace Google.Hpe.Service.Util
                         {
                             // Any other failure is reported as zero fragments, the same value an
                             // empty or fully sparse file gives.
+                            Marshal.FreeHGlobal(outBuffer);
                             return 0;
                         }
                     }
@@ -153,6 +154,7 @@ namespace Google.Hpe.Service.Util
                 startingVcn = extent.NextVcn.QuadPart;
             }
 
+            Marshal.FreeHGlobal(outBuffer);
             return numFragments;
         }
     }
