@@ -306,7 +306,7 @@ namespace Google.Hpe.Service
             {
                 // Any failure to open the browser is logged and otherwise swallowed, so the dialog
                 // stays usable.
-                Process.Start(e.Uri.ToString());
+                Process.Start(new ProcessStartInfo(e.Uri.ToString()) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -219,7 +219,7 @@ namespace Google.Hpe.Service.TrayIcon {
             // depends on where the process was started.
             string licensePath = Path.Combine(Environment.CurrentDirectory, @"..\licenses");
             if (Directory.Exists(licensePath)) {
-                Process.Start(licensePath);
+                Process.Start(new ProcessStartInfo(licensePath) { UseShellExecute = true });
             } else {
                 _log.Error($"license directory not found. {licensePath}");
             }
