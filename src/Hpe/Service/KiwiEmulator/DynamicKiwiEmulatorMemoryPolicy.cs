@@ -316,9 +316,9 @@ namespace Google.Hpe.Service.KiwiEmulator
             
             if (_enableMemoryPressureEventThrottling)
             {
-                var eventTimestawrtamp = 
+                var eventTimestamp = 
                     DateTimeOffset.FromUnixTimeMilliseconds(pressureEvent.LastUpdatedTimestampMs);
-                if (eventTimestawrtamp < _throttlingInterval)
+                if (eventTimestamp < _throttlingInterval)
                 {
                     LogSkippedMemoryPressureEvent(
                         _lastMemoryRecommendation,
@@ -335,7 +335,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 // inside it are dropped without pushing its end further out. Timestamps come from
                 // the event itself, not the host clock, so an event stamped before the window's
                 // end is throttled even if it arrives late.
-                _throttlingInterval = eventTimestawrtamp + _memoryPressureEventThrottleTime;
+                _throttlingInterval = eventTimestamp + _memoryPressureEventThrottleTime;
             }
             // In throttling mode, we can disable download prioritization to consider new
             // event with low priority to get the memory back.

@@ -344,9 +344,9 @@ namespace Google.Hpe.Service.KiwiEmulator
             }
 
             // Actual usage per experiment.
-            ulong usageBytes = vmMemorySizeMb.Value + _snapshotMetadataBufferSpaceMb;
+            ulong usageMegabytes = vmMemorySizeMb.Value + _snapshotMetadataBufferSpaceMb;
             // Only the Normal level counts as enough; any lower level skips the snapshot.
-            return _diskSpaceMonitor.GetLevelAfterAdditionalUsage(usageBytes) == AvailableDiskSpaceLevel.Normal;
+            return _diskSpaceMonitor.GetLevelAfterAdditionalUsage(usageMegabytes) == AvailableDiskSpaceLevel.Normal;
         }
 
         private bool SufficientFreeDiskSpace()

@@ -48,11 +48,11 @@ namespace Google.Hpe.Service.Util
 
             using (FileStream fs = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                LargeInteger stuff = new LargeInteger();
-                GCHandle stuffHandle = GCHandle.Alloc(stuff, GCHandleType.Pinned);
-                IntPtr stuffPtr = stuffHandle.AddrOfPinnedObject();
-                stuff.QuadPart = 0;
-                GCHandle inputHandle = GCHandle.Alloc(stuff, GCHandleType.Pinned);
+                LargeInteger startingVcnInput = new LargeInteger();
+                GCHandle startingVcnInputHandle = GCHandle.Alloc(startingVcnInput, GCHandleType.Pinned);
+                IntPtr startingVcnInputPtr = startingVcnInputHandle.AddrOfPinnedObject();
+                startingVcnInput.QuadPart = 0;
+                GCHandle inputHandle = GCHandle.Alloc(startingVcnInput, GCHandleType.Pinned);
 
                 // Start with room for 10000 extents. The loop below grows the buffer tenfold each
                 // time the driver reports more data.
@@ -67,7 +67,7 @@ namespace Google.Hpe.Service.Util
                     ioctlResult = Utils.SystemNative.Kernel32NativeMethods.Instance.DeviceIoControl(
                         fs.SafeFileHandle.DangerousGetHandle(),
                         _fsctlGetRetrievalPointers,
-                        stuffPtr,
+                        startingVcnInputPtr,
                         (UInt32)Marshal.SizeOf(typeof(LargeInteger)),
                         outBuffer,
                         bufferSize,
