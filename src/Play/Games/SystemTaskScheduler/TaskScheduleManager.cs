@@ -55,11 +55,11 @@ public sealed class TaskScheduleManager : ITaskScheduleManager
             taskDefinition.RegistrationInfo.Author = Author;
             taskDefinition.RegistrationInfo.Description = Description;
             // Trigger: on session unlock
-            var dailyTrigger = taskDefinition.Triggers.Create(TaskScheduler._TASK_TRIGGER_TYPE2.TASK_TRIGGER_SESSION_STATE_CHANGE) as TaskScheduler.ISessionStateChangeTrigger;
+            var unlockTrigger = taskDefinition.Triggers.Create(TaskScheduler._TASK_TRIGGER_TYPE2.TASK_TRIGGER_SESSION_STATE_CHANGE) as TaskScheduler.ISessionStateChangeTrigger;
             // Limits the trigger to unlocks by this user, not by anyone on the machine.
-            dailyTrigger!.UserId = userName;
-            dailyTrigger.StateChange = TaskScheduler._TASK_SESSION_STATE_CHANGE_TYPE.TASK_SESSION_UNLOCK;
-            dailyTrigger.Delay = TaskStartDelay;
+            unlockTrigger!.UserId = userName;
+            unlockTrigger.StateChange = TaskScheduler._TASK_SESSION_STATE_CHANGE_TYPE.TASK_SESSION_UNLOCK;
+            unlockTrigger.Delay = TaskStartDelay;
             // Action: main executable
             var execAction = taskDefinition.Actions.Create(TaskScheduler._TASK_ACTION_TYPE.TASK_ACTION_EXEC) as TaskScheduler.IExecAction;
             execAction!.Path = executablePath;
