@@ -57,7 +57,7 @@ namespace Google.Hpe.Service.KiwiEmulator
         private MemoryRecommendation _lastMemoryRecommendation;
         private MemoryRecommendation _skippedMemoryRecommendation;
         private AtomicBoolean _isMinimumMemoryMode = new();
-        private DateTimeOffset _throttlingInterval = DateTimeOffset.MinValue;
+        private DateTimeOffset _throttleUntil = DateTimeOffset.MinValue;
 
         static DynamicKiwiEmulatorMemoryPolicy()
         {
@@ -318,7 +318,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             {
                 var eventTimestamp = 
                     DateTimeOffset.FromUnixTimeMilliseconds(pressureEvent.LastUpdatedTimestampMs);
-                if (eventTimestamp < _throttlingInterval)
+                if (eventTimestamp < _throttleUntil)
                 {
                     LogSkippedMemoryPressureEvent(
                         _lastMemoryRecommendation,
@@ -335,7 +335,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 // inside it are dropped without pushing its end further out. Timestamps come from
                 // the event itself, not the host clock, so an event stamped before the window's
                 // end is throttled even if it arrives late.
-                _throttlingInterval = eventTimestamp + _memoryPressureEventThrottleTime;
+                _throttleUntil = eventTimestamp + _memoryPressureEventThrottleTime;
             }
             // In throttling mode, we can disable download prioritization to consider new
             // event with low priority to get the memory back.
@@ -357,7 +357,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
             // In above checks for throttling, in order to not let repeated events cause further 
             // throttling, don't extend the time period for "within throttle interval" checks. 
-            // i.e. Don't update `_throttlingInterval` in above throttling check.
+            // i.e. Don't update `_throttleUntil` in above throttling check.
             TryExpandMemory(MemoryAllocationChangeSource.Pressure, trimLevel);
         }
 

@@ -155,7 +155,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // The DACL holds a single allow entry for the current user, so the handle's security
             // descriptor grants access to no one else.
             var acl = new RawAcl(0, 0);
-            var existAuthUsers =
+            var currentUserAce =
                 new CommonAce(
                     AceFlags.None,
                     AceQualifier.AccessAllowed,
@@ -163,7 +163,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                     currSid!,
                     false,
                     null);
-            acl.InsertAce(acl.Count, existAuthUsers);
+            acl.InsertAce(acl.Count, currentUserAce);
             var descriptor =
                 new RawSecurityDescriptor(
                     ControlFlags.None, currSid, null, null, acl);

@@ -1355,7 +1355,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 recordDetails);
 
             var currentState = _kiwiEmulatorState.GetCurrentState();
-            var args2 = GetEmulatorStoppedArgs(args, emulatorExitFileContents, currentState);
+            var stoppedArgs = GetEmulatorStoppedArgs(args, emulatorExitFileContents, currentState);
 
             // Only stop if this wasn't already known and we would not be stopping otherwise
             if (currentState.IsRunning())
@@ -1374,13 +1374,13 @@ namespace Google.Hpe.Service.KiwiEmulator
                     _log.Warn($"Android requesting data wipe: [{emulatorExitFileContents}]");
 
                     stop = Stopping.Types.StoppingReason.DataWipeRequested;
-                    args2.StoppingReason = (int)stop;
+                    stoppedArgs.StoppingReason = (int)stop;
                 }
 
                 await StopAsync(stop, args.ExitCode);
             }
 
-            EmulatorStopped?.Invoke(this, args2);
+            EmulatorStopped?.Invoke(this, stoppedArgs);
 
             // The wrapper is cleared only after the stopped event, because GetEmulatorStoppedArgs
             // reads its exit method.
@@ -1592,7 +1592,7 @@ namespace Google.Hpe.Service.KiwiEmulator
         private async Task<MemoryRecommendation> GetMemoryRecommendationAsync(
             BattlestarFlagsCheckout emulatorLifetimeFlags,
             int requiredGuestBootRamMb,
-            CancellationToken kiwiProcessorInvalidationToken)
+            CancellationToken kiwiProcessInvalidationToken)
         {
             _kiwiEmulatorState.Mutate(state =>
             {
@@ -1610,7 +1610,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // The earlier emulator startup stages may take longer than our poll interval,
             // so our readings may be stale.
             var hardwareInfo = await _hardwareInfoModule.GetPageFileStateAsync(
-                kiwiProcessorInvalidationToken);
+                kiwiProcessInvalidationToken);
 
             // With a manually managed page file the custom-mode minimum replaces the flag value
             // for guest boot RAM.
@@ -1641,7 +1641,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                     _kiwiEmulatorState.AsStateObservable,
                     _recorderLogger,
                     memoryConfig,
-                    kiwiProcessorInvalidationToken) :
+                    kiwiProcessInvalidationToken) :
                     new StaticKiwiEmulatorMemoryPolicy(_hardwareProvider, memoryConfig);
 
             var memoryRecommendation = _memoryPolicy.GetMemoryRecommendation();
@@ -2259,9 +2259,9 @@ namespace Google.Hpe.Service.KiwiEmulator
                     }
                     
                     var addressesBeingUsed = GetAddressTypeString(networkProperties.UnicastAddresses.Select(addr => addr.Address));
-                    var dnsAddressesBeingUser = GetAddressTypeString(networkProperties.DnsAddresses);
+                    var dnsAddressesBeingUsed = GetAddressTypeString(networkProperties.DnsAddresses);
                     _log.Info($"Found NIC type {networkInterface.NetworkInterfaceType}: unicast address type:",
-                        $"{addressesBeingUsed}; DNS server address type: {dnsAddressesBeingUser}");
+                        $"{addressesBeingUsed}; DNS server address type: {dnsAddressesBeingUsed}");
                 }
             });
         }

@@ -187,9 +187,9 @@ namespace Google.Hpe.Service.KiwiEmulator
 
 			GraphicsSetting = graphicsSetting;
 
-			var periftyAdapter = Require.NotNull(performanceSettingsAdapter);
+			var performanceAdapter = Require.NotNull(performanceSettingsAdapter);
 
-			MaxmemoryInMb = periftyAdapter.Maxmemory;
+			MaxmemoryInMb = performanceAdapter.Maxmemory;
 			// Taking a single snapshot keeps all the disk image paths below consistent with one
 			// another.
 			var userDataModuleState = _userDataModuleRef.ObservableUserDataModuleState.GetCurrentState();

@@ -503,9 +503,9 @@ namespace Google.Hpe.Service.KiwiEmulator
             {
                 // The stopping reason is read from the live state, not from the kiwiState
                 // argument.
-                Stopping stoppingReason = _kiwiEmulatorState.GetCurrentState().Stopping;
-                return stoppingReason == null ||
-                    !ProtoExtensions.IsUnhealthyStoppingReason(stoppingReason.StoppingReason);
+                Stopping stopping = _kiwiEmulatorState.GetCurrentState().Stopping;
+                return stopping == null ||
+                    !ProtoExtensions.IsUnhealthyStoppingReason(stopping.StoppingReason);
             }
 
             return false;

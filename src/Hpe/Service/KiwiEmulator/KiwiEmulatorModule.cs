@@ -79,7 +79,7 @@ namespace Google.Hpe.Service.KiwiEmulator
         private IFileSystemWatcherWrapper _androidLogWatcher;
         private IAsyncObservable<string> _recorderAuthTokenForKiwi;
         private readonly IAsyncObservable<DeveloperState> _developerModeCombinedObservable;
-        private readonly IBssConfigurationProvider _bssConfiguratorProvider;
+        private readonly IBssConfigurationProvider _bssConfigurationProvider;
         private readonly IsAppInstalledEvaluator _isAppInstalledEvaluator;
         private readonly ISystemUtilizationModule _systemUtilizationModule;
         private readonly IUserDataModule _userDataModule;
@@ -187,7 +187,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             IClock clock,
             IEventSchedulerFactory createSystemHealthReportScheduler,
             ISystemEventsListener systemEventsListener,
-            IBssConfigurationProvider bssConfiguratorProvider,
+            IBssConfigurationProvider bssConfigurationProvider,
             IKiwiEmulator.IFactory kiwiEmulatorFactory,
             IAndroidBootMonitorFactory androidBootMonitorFactory,
             IAndroidLogWatcherFactory androidLogWatcherFactory,
@@ -209,7 +209,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             _systemCompatibilityModule = Require.NotNull(systemCompatibilityModule);
             _systemSettingsModule = Require.NotNull(systemSettingsModule);
             _runtimeSettingsModule = Require.NotNull(runtimeSettingsModule);
-            _bssConfiguratorProvider = Require.NotNull(bssConfiguratorProvider);
+            _bssConfigurationProvider = Require.NotNull(bssConfigurationProvider);
             _userSettingsModule = Require.NotNull(userSettingsModule);
             _recorderModule = Require.NotNull(recorderModule);
             _clock = Require.NotNull(clock);

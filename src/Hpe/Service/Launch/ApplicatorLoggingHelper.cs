@@ -115,10 +115,10 @@ namespace Google.Hpe.Service.Launch
                 using (RegistryKey updKey = Registry.LocalMachine.OpenSubKey(
                     $@"SOFTWARE\WOW6432Node\Google\Update\Clients\{_battlestarEnvironment.OmahaAppId}"))
                 {
-                    string well = updKey?.GetValue("pv") as string;
-                    if (well != null && !string.IsNullOrEmpty(well))
+                    string productVersion = updKey?.GetValue("pv") as string;
+                    if (productVersion != null && !string.IsNullOrEmpty(productVersion))
                     {
-                        return well;
+                        return productVersion;
                     }
                 }
             }

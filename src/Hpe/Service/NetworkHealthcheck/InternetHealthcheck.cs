@@ -65,7 +65,7 @@ namespace Google.Hpe.Service.NetworkHealthcheck
                     address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
                 {
                     _log.Info("IPv6 Internet healthcheck: resolved v6 address.");
-                    if (RunHealthcheckByIpAsync(address))
+                    if (RunHealthcheckByIp(address))
                     {
                         // The first success sets the family state; a success for the other family
                         // raises it to InternetFullyConnected.
@@ -79,7 +79,7 @@ namespace Google.Hpe.Service.NetworkHealthcheck
                          address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                 {
                     _log.Info("IPv4 Internet healthcheck: resolved v4 address.");
-                    if (RunHealthcheckByIpAsync(address))
+                    if (RunHealthcheckByIp(address))
                     {
                         connectivity =
                             connectivity == PcsSystemHealthReport.Types.Connectivity.UnknownConnectivity
@@ -101,7 +101,7 @@ namespace Google.Hpe.Service.NetworkHealthcheck
             return new InternetConnectivityReport(_clock.UtcNow, connectivity);
         }
 
-        private bool RunHealthcheckByIpAsync(IPAddress address)
+        private bool RunHealthcheckByIp(IPAddress address)
         {
             try
             {

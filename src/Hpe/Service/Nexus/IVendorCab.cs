@@ -17,7 +17,7 @@ public interface IVendorCab
     /// Whether the PE certificate should be verified.
     /// This is mostly to support testing.
     /// </param>
-    public Task<bool> VerifyAndExtractOdmAsync(string destinationDir,
+    public Task<bool> VerifyAndExtractOdmAsync(string destinationPath,
         CancellationToken cancellationToken,
         bool requireSigned = true);
 }

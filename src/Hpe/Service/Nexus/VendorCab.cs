@@ -32,7 +32,7 @@ namespace Google.Hpe.Service.Nexus
         /// With requireSigned false the Authenticode check is skipped and extraction runs on an
         /// unchecked file.
         /// </summary>
-        public async Task<bool> VerifyAndExtractOdmAsync(string destinationDir, CancellationToken cancellationToken, bool requireSigned = true)
+        public async Task<bool> VerifyAndExtractOdmAsync(string destinationPath, CancellationToken cancellationToken, bool requireSigned = true)
         {
             if (requireSigned)
             {
@@ -45,7 +45,7 @@ namespace Google.Hpe.Service.Nexus
                     return false;
                 }
             }
-            return await ExtractOdmAsync(destinationDir, cancellationToken);
+            return await ExtractOdmAsync(destinationPath, cancellationToken);
         }
 
         private async Task<bool> ExtractOdmAsync(string destinationPath, CancellationToken cancellationToken)

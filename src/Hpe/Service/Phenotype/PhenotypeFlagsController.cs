@@ -78,9 +78,9 @@ namespace Google.Hpe.Service.Phenotype
         /// <summary>Fetches the flags and puts them in force; false when the fetch failed.</summary>
         internal bool FetchAndRefresh()
         {
-            var fetched = Fetch();
+            var fetchSucceeded = Fetch();
             RefreshFromFetched();
-            return fetched;
+            return fetchSucceeded;
         }
 
         /// <summary>The application properties set last; flag requests carry them.</summary>

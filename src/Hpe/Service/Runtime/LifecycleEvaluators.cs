@@ -472,7 +472,7 @@ namespace Google.Hpe.Service.Runtime
         /// choose between the inactive path, which may carry the out-of-band maintenance flag, and
         /// the active evaluator.
         /// </summary>
-        internal static LifecycleEvaluator CreateSuspendedEvaluator(bool wasPerformingOobMaintenanceNeeded = false)
+        internal static LifecycleEvaluator CreateSuspendedEvaluator(bool isOobMaintenanceRequired = false)
         {
             return (state, currentStage, lastUserActivityDetectedOnHostTimestamp, policy) =>
             {
@@ -485,12 +485,12 @@ namespace Google.Hpe.Service.Runtime
                 else if (state.ServiceActivity.HostFreeSpaceLevelCritical)
                 {
                     _log.Info($"Service no longer suspended, transitioning back to disabled evaluation.");
-                    evaluation.NextEvaluator = CreateEvaluateWithDisabled(wasPerformingOobMaintenanceNeeded);
+                    evaluation.NextEvaluator = CreateEvaluateWithDisabled(isOobMaintenanceRequired);
                 }
                 else if (!state.EmulatorActivity.RunningHealthy && !state.ClientActivity.Running)
                 {
                     _log.Info($"Service no longer suspended, transitioning back to inactive evaluation.");
-                    evaluation.NextEvaluator = wasPerformingOobMaintenanceNeeded ?
+                    evaluation.NextEvaluator = isOobMaintenanceRequired ?
                         CreateUserInactiveAndOutOfBandMaintenanceNeededEvaluator() : EvaluateWithUserInactive;
                 }
                 else

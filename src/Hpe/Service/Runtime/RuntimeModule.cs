@@ -800,7 +800,7 @@ namespace Google.Hpe.Service.Runtime
             // Booted needs the whole chain: a foreground instance, its entry, an associated user
             // token, that user's state, and a booted emulator for that user. Any missing link
             // gives false.
-            var foregroundAndroidUserState =
+            var foregroundUserBooted =
                 foregroundInstanceId is not null &&
                 instancesModuleState.Instances.TryGetValue(foregroundInstanceId, out var foregroundInstanceState) &&
                 foregroundInstanceState is not null &&
@@ -813,7 +813,7 @@ namespace Google.Hpe.Service.Runtime
 
             // The boot time is kept from the previous state while booted stays true. It resets to
             // 0 when not booted and is taken fresh on the first booted update.
-            var bootedTimestampMs = !foregroundAndroidUserState ? 0 :
+            var bootedTimestampMs = !foregroundUserBooted ? 0 :
                 previousState?.Booted == true ? previousState.BootedTimestampMs :
                 _clock.UtcNow.ToUnixTimeMilliseconds();
 
@@ -821,7 +821,7 @@ namespace Google.Hpe.Service.Runtime
             {
                 RunningHealthy = runningHealthy,
                 ActiveAppModifications = activeAppModifications,
-                Booted = foregroundAndroidUserState,
+                Booted = foregroundUserBooted,
                 BootedTimestampMs = bootedTimestampMs
             };
         }
@@ -833,8 +833,8 @@ namespace Google.Hpe.Service.Runtime
             // Booted means a running emulator whose launch succeeded, with the user running and
             // signed in.
             if (!emulatorState.IsRunning()) return false;
-            var emulatorResult = emulatorState.Running.SessionInfo?.Result is EmulatorSessionInfo.Types.EmulatorLaunchResult.Success;
-            return emulatorResult &&
+            var launchSucceeded = emulatorState.Running.SessionInfo?.Result is EmulatorSessionInfo.Types.EmulatorLaunchResult.Success;
+            return launchSucceeded &&
                    foregroundAndroidUserState is
                    {
                        RunningState: AndroidUsersState.Types.AndroidUserRunningState.Running, IsSignedIn: true
