@@ -102,7 +102,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                 // On a failed extraction for an AMD (vendor ID 0x1002) pre-RDNA GPU, the driver is
                 // marked invalid.
                 if (gpu.HasValue &&
-                    gpu.Value.VendorId == 0x1002 &&
+                    gpu.Value.VendorId == GpuAdapter.AMD_VENDOR_ID &&
                     gpu.Value.IsAmdPreRdnaDevice)
                 {
                     await WhenActive<INexusDriverManager>(_nexusDriverManagerModule.NexusDriverManager)

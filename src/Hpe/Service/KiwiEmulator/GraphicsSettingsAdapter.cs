@@ -12,7 +12,6 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
-using IPath = System.IO.Path;
 
 using System.Collections.Generic;
 using System;
@@ -111,7 +110,7 @@ namespace Google.Hpe.Service.KiwiEmulator
 
             // The texture cache sits under local app data rather than the log directory, so it is
             // not stored with the log and crash-dump files.
-            emulatorGraphicsSetting.TextureCachePath = IPath.Combine(_battlestarEnvironment.LocalAppDataDir, "texture_cache");
+            emulatorGraphicsSetting.TextureCachePath = Path.Combine(_battlestarEnvironment.LocalAppDataDir, "texture_cache");
 
             emulatorGraphicsSetting.NexusAsyncPresentEnabled = nexusFeature.EnableAsyncPresent;
 
@@ -168,9 +167,9 @@ namespace Google.Hpe.Service.KiwiEmulator
                 };
             }
 
-            var vPerfettoHostLogsPath = IPath.Combine(_battlestarEnvironment.LocalAppDataDir, "host.trace");
-            var vPerfettoGuestLogsPath = IPath.Combine(_battlestarEnvironment.LocalAppDataDir, "guest.trace");
-            var combinedFile = IPath.Combine(_battlestarEnvironment.LocalAppDataDir, "combined.trace");
+            var vPerfettoHostLogsPath = Path.Combine(_battlestarEnvironment.LocalAppDataDir, "host.trace");
+            var vPerfettoGuestLogsPath = Path.Combine(_battlestarEnvironment.LocalAppDataDir, "guest.trace");
+            var combinedFile = Path.Combine(_battlestarEnvironment.LocalAppDataDir, "combined.trace");
             // The trace paths use OverwritesSystemValue = false, so a user-supplied VPERFETTO path
             // keeps priority over these defaults.
             envVariableinfo.ToSet["VPERFETTO_HOST_FILE"] = new ConfiguredEnvironmentVariable
@@ -192,7 +191,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             // AMD adapters that carry a Nexus CAB file.
             if (graphicsApiType == GraphicsApiType.GraphicsApiVkNexus
                 && !string.IsNullOrEmpty(adapter?.NexusCabFile)
-                && adapter?.VendorId == 0x1002)
+                && adapter?.VendorId == GpuAdapter.AMD_VENDOR_ID)
             {
                 // Only add VK_DRIVER_FILES for AMD due to issue when using VK_DRIVER_FILES
                 // csharpier-ignore
