@@ -25,7 +25,7 @@ namespace Google.Hpe.Service {
     public static void InstallLogWriter(ILogDirectory logDirectory) {
       // Once a writer is installed, later calls return here and add no second writer or trace
       // listener.
-      if ((object)_fileLogWriter.Value != null)
+      if (_fileLogWriter.Value != null)
         return;
       string logFileName = Settings.Default.LogFileName;
       // A missing or empty file name setting turns file logging off.
@@ -36,15 +36,15 @@ namespace Google.Hpe.Service {
       FileLogWriter fileLogWriter = new FileLogWriter(logFilePath);
       // The compare-and-set covers a concurrent call that installed a writer after the check
       // above. The losing call closes its own writer, so only the installed one stays open.
-      if (!_fileLogWriter.CompareAndSet((FileLogWriter) null, fileLogWriter)) {
+      if (!_fileLogWriter.CompareAndSet(null, fileLogWriter)) {
         fileLogWriter.Close();
       } else {
         // Only the winning call attaches the handler, writer and trace listener, so each is added
         // once.
-        fileLogWriter.FileWriteError += new EventHandler<FileLogWriter.FileWriteErrorEventArgs>(LogWriterInstaller.OnLogFileWriteError);
-        Logger.AddWriter((ILogWriter) fileLogWriter);
+        fileLogWriter.FileWriteError += OnLogFileWriteError;
+        Logger.AddWriter(fileLogWriter);
         Logger.AddStandardGlobalFormatHandlers();
-        Trace.Listeners.Add((TraceListener) new LogAppenderTraceListener());
+        Trace.Listeners.Add(new LogAppenderTraceListener());
       }
     }
 
@@ -58,14 +58,14 @@ namespace Google.Hpe.Service {
     }
 
     private class LogAppenderTraceListener : TraceListener {
-      private static readonly Logger _log = Logger.ForTag((string) "Trace");
+      private static readonly Logger _log = Logger.ForTag("Trace");
 
       public override void Write(string message) {
-        _log.Info(FormattableStringFactory.Create("{0}", (object[]) new object[1] { (object) message }));
+        _log.Info(FormattableStringFactory.Create("{0}", new object[] { message }));
       }
 
       public override void WriteLine(string message) {
-        _log.Info(FormattableStringFactory.Create("{0}", (object[]) new object[1] { (object) message }));
+        _log.Info(FormattableStringFactory.Create("{0}", new object[] { message }));
       }
     }
   }

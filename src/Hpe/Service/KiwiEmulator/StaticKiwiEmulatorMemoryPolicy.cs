@@ -2,7 +2,6 @@ using System;
 using Google.Hpe.Service.SystemSettings;
 using Google.Hpe.Utils;
 using Google.Play.Games.Logging;
-using FormattableStringFactory = System.Runtime.CompilerServices.FormattableStringFactory;
 
 namespace Google.Hpe.Service.KiwiEmulator {
     /// <summary>
@@ -83,15 +82,14 @@ namespace Google.Hpe.Service.KiwiEmulator {
         // 16384 MiB total, 10240 MiB available and a 1024 MiB buffer leave 9216 MiB for the guest.
         int availableRamMb = Math.Min(recommendation.TotalPhysicalRamMb, recommendation.AvailableRamMb) - minimumBufferMb;
         if (recommendation.AvailableRamMb < recommendation.TotalPhysicalRamMb) {
-          _log.Warn(FormattableStringFactory.Create($"Targeting AvailableVirtualMemory for guest memory calculation."),
-              FormattableStringFactory.Create(
-                  $"This may indicate high memory usage on the host"));
+          _log.Warn($"Targeting AvailableVirtualMemory for guest memory calculation.",
+              $"This may indicate high memory usage on the host");
         }
 
         // Ensure we have enough memory to launch the VM at all.
         // This would only happen on systems with a lot less RAM than expected.
         if (availableRamMb < recommendation.RequiredRamMb) {
-          _log.Error(FormattableStringFactory.Create($"Unable to reserve minimum RAM size due to lack of system resources"));
+          _log.Error($"Unable to reserve minimum RAM size due to lack of system resources");
           return;
         }
   

@@ -51,7 +51,6 @@ namespace Google.Hpe.Service.Nexus {
         _ when eligibleResult is Result.Gpu {GpuAdapter: var gpuAdapter} =>
             IsVendorEnabled(gpuAdapter, nexusEnabledFlag) ?
                 eligibleResult :
-                (NexusSelection.Result)
                 new NexusSelection.Result.Failure(
                     NexusSelection.Reason.Disabled),
         _ when eligibleResult is Result.Failure =>
