@@ -794,8 +794,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             try
             {
                 await _scopedController.BsTraceConnectAsync();
-                var kiwiEmulatorConfigBeforeInit = kiwiEmulatorConfig;
-                kiwiEmulatorConfigBeforeInit.BsTraceConfiguration =
+                kiwiEmulatorConfig.BsTraceConfiguration =
                     await _scopedController.GetBsTraceConfigurationAsync();
             }
             catch (Exception e)
@@ -1634,8 +1633,7 @@ namespace Google.Hpe.Service.KiwiEmulator
             }
 
             _memoryPolicy = _dynamicMemoryManagementEnabled
-                ? (IKiwiEmulatorMemoryPolicy)
-                new DynamicKiwiEmulatorMemoryPolicy(
+                ? new DynamicKiwiEmulatorMemoryPolicy(
                     _hardwareProvider,
                     _lmkdCommUnit,
                     _kiwiEmulatorState.AsStateObservable,
