@@ -68,8 +68,7 @@ namespace Google.Hpe.Service.KiwiEmulator
         {
             string blockDeviceSuffix =
                 blockDeviceName.Substring(2, blockDeviceName.Length - 2);
-            string nextBlockDevice = "vd" + IncrementAlphabetical(blockDeviceSuffix);
-            return nextBlockDevice;
+            return "vd" + IncrementAlphabetical(blockDeviceSuffix);
         }
         /// <summary>
         /// Base-26 style carry: "a"-&gt;"b", "z"-&gt;"aa", "az"-&gt;"ba"; an empty string gives

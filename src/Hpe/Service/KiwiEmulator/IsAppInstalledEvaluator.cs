@@ -56,8 +56,7 @@ namespace Google.Hpe.Service.KiwiEmulator
                     .SelectMany(library => library.AndroidGames.Values);
                 // Package names must match exactly, with no case folding; a matching entry that is
                 // not user-installed does not count.
-                var isInstalled = allApps.Any(singleApp => singleApp.PackageName == packageName && singleApp.IsUserInstalled());
-                return isInstalled;
+                return allApps.Any(singleApp => singleApp.PackageName == packageName && singleApp.IsUserInstalled());
             }
             catch (Exception ex)
             {

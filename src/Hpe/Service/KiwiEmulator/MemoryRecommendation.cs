@@ -85,7 +85,7 @@ public class MemoryRecommendation
         int requiredRamMb,
         int maximumGuestMemoryMb)
     {
-        MemoryRecommendation memoryRecommendation = new()
+        return new()
         {
             RequiredRamMb = requiredRamMb,
             MaximumGuestMemoryMb = maximumGuestMemoryMb,
@@ -94,7 +94,6 @@ public class MemoryRecommendation
             AvailablePhysicalRamMb = hardwareProvider.AvailablePhysicalMemMb,
             AvailableVirtualRamMb = hardwareProvider.AvailableVirtualMemMb
         };
-        return memoryRecommendation;
     }
 
     /// <summary>

@@ -562,12 +562,11 @@ namespace Google.Hpe.Service.Runtime
             var lastClientActivityTime = Latest(
                 state.ClientActivity.LastUserLaunchTimestamp,
                 state.ClientActivity.StoppedTimestamp);
-            var activeReevaluationTime = Earliest(defaultReevaluationTime,
+            return Earliest(defaultReevaluationTime,
                 timings.WithinServiceStartingWindow(state.ServiceActivity.StartedTimestamp) ?
                     timings.ReevaluateAfterServiceStartingWindow(state.ServiceActivity.StartedTimestamp) : DateTimeOffset.MaxValue,
                 timings.WithinClientChangeWindow(lastClientActivityTime) ?
                     timings.ReevaluateAfterClientChangeWindow(lastClientActivityTime) : DateTimeOffset.MaxValue);
-            return activeReevaluationTime;
         }
 
         /// <summary>

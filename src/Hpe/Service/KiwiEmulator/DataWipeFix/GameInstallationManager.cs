@@ -44,8 +44,7 @@ namespace Google.Hpe.Service.KiwiEmulator.DataWipeFix
 
             // Failed and thrown installs both count as false, so this counts only the installs
             // that reported success.
-            int successfulInstalls = results.Count(success => success);
-            return successfulInstalls;
+            return results.Count(success => success);
         }
 
         /// <summary>
