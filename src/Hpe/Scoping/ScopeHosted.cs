@@ -13,11 +13,11 @@ public abstract class ScopeHosted : ScopeHostBase, IScopeHosted
     private readonly HostedScope _scope;
 
     /// <summary>Creates the object and its scope.</summary>
-    /// <param name="parenthood">The scope its scope lives within; the top-level scope when null.</param>
-    protected ScopeHosted(IScope? parenthood = null)
+    /// <param name="parent">The scope its scope lives within; the top-level scope when null.</param>
+    protected ScopeHosted(IScope? parent = null)
     {
         _scope = new HostedScope(GetType().Name);
-        _scope.AddDependency(parenthood ?? TopLevelScope.Instance);
+        _scope.AddDependency(parent ?? TopLevelScope.Instance);
 
         // Started once the derived constructor has run, so no scoped work starts on a half-built object.
         _scope.StartLater();

@@ -974,9 +974,9 @@ namespace Google.Hpe.Service.AppLibrary
         private void MarkActiveInstallsUnhealthy(string lastSeenPackage)
         {
             var unhealthyPackageCount = 0;
-            foreach (var sasv in _appScopeMapping.Values.Select(sasv => sasv.Scope))
+            foreach (var scope in _appScopeMapping.Values.Select(sasv => sasv.Scope))
             {
-                if (sasv.ProcessTimeout())
+                if (scope.ProcessTimeout())
                 {
                     unhealthyPackageCount++;
                 }
@@ -985,7 +985,7 @@ namespace Google.Hpe.Service.AppLibrary
                     // We only check error condition one more time when there is a pulse timeout
                     // so that the activity can be detected.
                     _log.Info($"Pulse timeout detected but attempting one more time for pkg",
-                        $"{sasv.PackageName}");
+                        $"{scope.PackageName}");
                 }
             }
 

@@ -249,11 +249,11 @@ namespace Google.Hpe.Service.AppLibrary
           watcher.Stop();
         }
 
-        var query = new ManagementEventWatcher(new WqlEventQuery(
+        var registryWatcher = new ManagementEventWatcher(new WqlEventQuery(
           $"SELECT * FROM RegistryKeyChangeEvent WHERE Hive='{regHive}' AND KeyPath='{regPath}'"));
-        query.EventArrived += (_, e) => OnRegistrationChanged(game, e);
-        query.Start();
-        _registryWatchers[game.PackageName] = query;
+        registryWatcher.EventArrived += (_, e) => OnRegistrationChanged(game, e);
+        registryWatcher.Start();
+        _registryWatchers[game.PackageName] = registryWatcher;
       }
       catch (Exception ex)
       {

@@ -261,9 +261,8 @@ namespace Google.Hpe.Service.AppSession
 			}
 			else
 			{
-				// This value is a TimeSpan, not a number of minutes.
-				var throttledTimeInMinutes = LastFeedbackTime + FeedbackThrottleTimeSpan - now;
-				_log.Info($"Feedback window throttled. {throttledTimeInMinutes} minutes left.");
+				var remainingThrottleTime = LastFeedbackTime + FeedbackThrottleTimeSpan - now;
+				_log.Info($"Feedback window throttled. {remainingThrottleTime} minutes left.");
 			}
 		}
 

@@ -225,10 +225,10 @@ namespace Google.Hpe.Service.Accounts.Identity {
                 using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(InvalidationToken);
                 cancellationTokenSource.CancelAfter(_defaultExternalAccountManagerRequestsTimeout);
 
-                var account = await _identityController.ListAccountsAsync(cancellationTokenSource.Token);
+                var accounts = await _identityController.ListAccountsAsync(cancellationTokenSource.Token);
                 // Accounts are matched by email with ordinal string equality, and the first match
                 // wins. A found account's id is committed so later removal can use it.
-                var accountIdentity = account.FirstOrDefault(identityAccount => identityAccount.Email == _email);
+                var accountIdentity = accounts.FirstOrDefault(identityAccount => identityAccount.Email == _email);
                 if (accountIdentity != null) {
                     _identityIdState.Commit(new PersistedAccountsState.Types.EncryptedAccount.Types.IdentityId {
                         Id = accountIdentity.AccountId

@@ -35,7 +35,7 @@ namespace Google.Hpe.Service.Accounts.Storage
             IDelayer delayer,
             AccountsStorage accountsStorage,
             AuthStorage.Factory authStorageFactory,
-            NonOnboardedAccountCleanupDecorator.Factory nonOnboardedAccountCleanupFactory) : base(parenthood: null)
+            NonOnboardedAccountCleanupDecorator.Factory nonOnboardedAccountCleanupFactory) : base(parent: null)
         {
             // Only checked here; the identity module is used once below to scope the storage to
             // the identity controller.

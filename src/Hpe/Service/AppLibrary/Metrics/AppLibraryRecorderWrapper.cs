@@ -863,13 +863,13 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
             }
 
             // Add game library size
-            AppLibraryModuleState appLibrarySate = _observableAppLibraryModuleState.GetCurrentState();
+            AppLibraryModuleState appLibraryState = _observableAppLibraryModuleState.GetCurrentState();
             // Library size is the number of installed PC games plus user-installed Android games
             // across every Android library. It is read from the module state at the moment the
             // event is logged.
             recordDetails.AppInstallDetails.GameLibrarySize =
-                appLibrarySate.PcGames.Values.Count(app => app.IsInstalled()) +
-                appLibrarySate.AndroidGameLibraries.Values
+                appLibraryState.PcGames.Values.Count(app => app.IsInstalled()) +
+                appLibraryState.AndroidGameLibraries.Values
                     .Sum(lib => lib.AndroidGames.Values.Count(app => app.IsUserInstalled()));
 
             if (acquisitionState.HasValue)
@@ -1014,10 +1014,10 @@ namespace Google.Hpe.Service.AppLibrary.Metrics
             {
                 EmulatorState = currentState,
             };
-            AppLibraryModuleState appLibrarySate = _observableAppLibraryModuleState.GetCurrentState();
+            AppLibraryModuleState appLibraryState = _observableAppLibraryModuleState.GetCurrentState();
             // Counts Android games that still have an install or update requested or in progress,
             // across all Android libraries. PC games are not included.
-            recordDetails.AppInstallDetails.PendingDownloadCount = appLibrarySate.AndroidGameLibraries.Values.Sum(
+            recordDetails.AppInstallDetails.PendingDownloadCount = appLibraryState.AndroidGameLibraries.Values.Sum(
                 state => state.AndroidGames.Values.Count(app =>
                     app.UserInitiatedInstall?.IsInstallRequestedOrInstalling() == true ||
                     app.InstalledApp?.IsUpdateRequestedOrUpdating() == true));

@@ -210,8 +210,8 @@ namespace Google.Hpe.Service.AppSession.EmulatorSurface
 
         internal void HandleAppExitRequested(AppExitRequestedArgs args)
         {
-            var arguments = DisplayIdMatches(args.DisplayId);
-            if (arguments)
+            var displayIdMatches = DisplayIdMatches(args.DisplayId);
+            if (displayIdMatches)
             {
                 AppExitRequested?.Invoke(this, args);
             }
