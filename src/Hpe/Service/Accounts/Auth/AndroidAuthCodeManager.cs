@@ -40,17 +40,17 @@ namespace Google.Hpe.Service.Accounts.Auth
         private Task _waitingForNetworkTask = Task.CompletedTask;
 
         public AndroidAuthCodeManager(IRecorderModule recorderModule, IHttpRequestManager httpRequestManager, ISystemEventsListener systemEventsListener, IAccountsDetailsProvider accountsDetailsProvider)
-            : this(recorderModule, httpRequestManager, systemEventsListener, accountsDetailsProvider, new Func<TimeSpan, CancellationToken, Task>(Task.Delay))
+            : this(recorderModule, httpRequestManager, systemEventsListener, accountsDetailsProvider, Task.Delay)
         {
         }
 
         internal AndroidAuthCodeManager(IRecorderModule recorderModule, IHttpRequestManager httpRequestManager, ISystemEventsListener systemEventsListener, IAccountsDetailsProvider accountsDetailsProvider, Func<TimeSpan, CancellationToken, Task> delayBeforeNextAttempt)
         {
-            this._recorderModule = Require.NotNull<IRecorderModule>(recorderModule, (string)null);
-            this._httpRequestManager = Require.NotNull<IHttpRequestManager>(httpRequestManager, (string)null);
-            this._systemEventsListener = Require.NotNull<ISystemEventsListener>(systemEventsListener, (string)null);
-            this._delayBeforeNextAttempt = Require.NotNull<Func<TimeSpan, CancellationToken, Task>>(delayBeforeNextAttempt, (string)null);
-            this._accountsDetailsProvider = Require.NotNull<IAccountsDetailsProvider>(accountsDetailsProvider, (string)null);
+            this._recorderModule = Require.NotNull(recorderModule, null);
+            this._httpRequestManager = Require.NotNull(httpRequestManager, null);
+            this._systemEventsListener = Require.NotNull(systemEventsListener, null);
+            this._delayBeforeNextAttempt = Require.NotNull(delayBeforeNextAttempt, null);
+            this._accountsDetailsProvider = Require.NotNull(accountsDetailsProvider, null);
         }
 
         Task IAndroidAuthCodeManagerTestInterface.WaitingForNetworkTask => this._waitingForNetworkTask;
@@ -65,13 +65,13 @@ namespace Google.Hpe.Service.Accounts.Auth
             // The tokens are concatenated without JSON escaping. A quote or backslash in
             // refreshToken or deviceId would change the body.
             string requestBody = "{\"refresh_token\":\"" + refreshToken + "\",\"device_type\":\"" + TokenExchangeDeviceType + "\",\"device_id\":\"" + deviceId + "\",\"client_id\":\"" + AndroidClientId + "\"}";
-            ((ISimpleRecorder)recorderLogger).LogInstantEvent((BattlestarEventCode)30033, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails((RecordDetails)null));
+            recorderLogger.LogInstantEvent((BattlestarEventCode)30033, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails());
             int attempt = 1;
             // Because the limit is int.MaxValue, the loop ends only through success, a
             // non-retryable HTTP error, or cancellation.
             while (attempt <= MaxRetryAttempts)
             {
-                string responseBody = (string)null;
+                string responseBody = null;
                 try
                 {
                     if (attempt > 1)
@@ -79,13 +79,13 @@ namespace Google.Hpe.Service.Accounts.Auth
                         // The delays are 1, 2, 4 and so on seconds, starting from the second
                         // attempt. The 13th attempt would get 2048 s, so delays are capped at one
                         // hour from there on.
-                        double val = Math.Pow(2.0, (double)(attempt - 2));
-                        await this._delayBeforeNextAttempt(val < AndroidAuthCodeManager.MaxWaitDelay.TotalSeconds ? TimeSpan.FromSeconds(val) : AndroidAuthCodeManager.MaxWaitDelay, cancellationToken);
+                        double delaySeconds = Math.Pow(2.0, attempt - 2);
+                        await this._delayBeforeNextAttempt(delaySeconds < AndroidAuthCodeManager.MaxWaitDelay.TotalSeconds ? TimeSpan.FromSeconds(delaySeconds) : AndroidAuthCodeManager.MaxWaitDelay, cancellationToken);
                     }
-                    AndroidAuthCodeManager._log.Info((FormattableString)$"Attempt {(object)attempt} at obtaining an Android auth code");
-                    responseBody = await this._httpRequestManager.SendPostJsonAsync<string>(Properties.Settings.Default.AndroidAuthCodeUrl, requestBody, (Func<System.Net.Http.HttpResponseMessage, Task<string>>)(response => response.Content.ReadAsStringAsync()), cancellationToken);
+                    AndroidAuthCodeManager._log.Info($"Attempt {attempt} at obtaining an Android auth code");
+                    responseBody = await this._httpRequestManager.SendPostJsonAsync<string>(Properties.Settings.Default.AndroidAuthCodeUrl, requestBody, response => response.Content.ReadAsStringAsync(), cancellationToken);
                     string result = this.ParseResponse(responseBody);
-                    ((ISimpleRecorder)recorderLogger).LogInstantEvent((BattlestarEventCode)30034, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails((RecordDetails)null));
+                    recorderLogger.LogInstantEvent((BattlestarEventCode)30034, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails());
                     return new AndroidAuthCodeResult(result);
                 }
                 catch (OperationCanceledException)
@@ -95,14 +95,14 @@ namespace Google.Hpe.Service.Accounts.Auth
                 }
                 catch (Exception ex)
                 {
-                    AndroidAuthCodeManager._log.Error((FormattableString)$"Android auth code error: {(object)OAuthExchange.GetErrorLogMessage(ex)}");
+                    AndroidAuthCodeManager._log.Error($"Android auth code error: {OAuthExchange.GetErrorLogMessage(ex)}");
                     if (responseBody != null)
-                        AndroidAuthCodeManager._log.Warn((FormattableString)$"Android auth code response shape: {(object)OAuthExchange.GetJsonShape(responseBody, null)}");
+                        AndroidAuthCodeManager._log.Warn($"Android auth code response shape: {OAuthExchange.GetJsonShape(responseBody, null)}");
                     // A non-retryable HTTP error asks the caller to force a new sign-in instead of
                     // retrying.
                     if (ex is HttpErrorResponseException responseException && !OAuthExchange.IsRetryable(responseException))
                     {
-                        ((ISimpleRecorder)recorderLogger).LogInstantEvent((BattlestarEventCode)30035, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails((RecordDetails)null));
+                        recorderLogger.LogInstantEvent((BattlestarEventCode)30035, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails());
                         return new AndroidAuthCodeResult(true);
                     }
                     if (!this._systemEventsListener.IsNetworkAvailable())
@@ -117,7 +117,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                         ++attempt;
                 }
             }
-            ((ISimpleRecorder)recorderLogger).LogInstantEvent((BattlestarEventCode)30035, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails((RecordDetails)null));
+            recorderLogger.LogInstantEvent((BattlestarEventCode)30035, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails());
             // This line can only be reached if the attempt counter passes int.MaxValue.
             return new AndroidAuthCodeResult(false);
         }
@@ -129,16 +129,16 @@ namespace Google.Hpe.Service.Accounts.Auth
             JObject jobject = JObjectUtils.TryParse(responseBody);
             if (jobject == null)
                 throw new Exception("Malformatted android auth code response");
-            string str = JObjectUtils.TryGetStringValue(jobject, "token");
-            if (string.IsNullOrEmpty(str))
+            string authCode = JObjectUtils.TryGetStringValue(jobject, "token");
+            if (string.IsNullOrEmpty(authCode))
                 throw new Exception("Missing android auth code in response");
-            AndroidAuthCodeManager._log.Info((FormattableString)$"Android auth code received");
-            return str;
+            AndroidAuthCodeManager._log.Info($"Android auth code received");
+            return authCode;
         }
 
         private async Task WaitForNetworkBeforeRetryAsync(IRecorderLogger recorderLogger, CancellationToken cancellationToken)
         {
-            AndroidAuthCodeManager._log.Info((FormattableString)$"Android auth code: waiting for network");
+            AndroidAuthCodeManager._log.Info($"Android auth code: waiting for network");
             try
             {
                 await this._systemEventsListener.WaitForNetworkAvailableAsync(cancellationToken);
@@ -148,13 +148,13 @@ namespace Google.Hpe.Service.Accounts.Auth
                 this.LogAttemptCanceled(recorderLogger);
                 throw;
             }
-            AndroidAuthCodeManager._log.Info((FormattableString)$"Android auth code: network restored, restarting attempts");
+            AndroidAuthCodeManager._log.Info($"Android auth code: network restored, restarting attempts");
         }
 
         private void LogAttemptCanceled(IRecorderLogger recorderLogger)
         {
-            AndroidAuthCodeManager._log.Info((FormattableString)$"Android auth code attempt canceled");
-            ((ISimpleRecorder)recorderLogger).LogInstantEvent((BattlestarEventCode)30035, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails((RecordDetails)null));
+            AndroidAuthCodeManager._log.Info($"Android auth code attempt canceled");
+            recorderLogger.LogInstantEvent((BattlestarEventCode)30035, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails());
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Google.Hpe.Service.Accounts.Auth
         {
             this.HasError = true;
             this.ForceSignIn = forceSignIn;
-            this.AndroidAuthCode = (string)null;
+            this.AndroidAuthCode = null;
         }
 
         internal AndroidAuthCodeResult(string androidAuthCode)

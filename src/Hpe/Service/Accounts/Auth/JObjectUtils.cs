@@ -17,7 +17,7 @@ namespace Google.Hpe.Service.Accounts.Auth
             }
             catch
             {
-                return (JObject)null;
+                return null;
             }
         }
 
@@ -32,7 +32,7 @@ namespace Google.Hpe.Service.Accounts.Auth
             }
             catch
             {
-                return (string)null;
+                return null;
             }
         }
     }

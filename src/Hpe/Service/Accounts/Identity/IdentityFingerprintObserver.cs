@@ -46,14 +46,14 @@ namespace Google.Hpe.Service.Accounts.Identity
 
         [AutoFactory]
         internal IdentityFingerprintObserver([Injected] IRecorderModule recorderModule, [Injected] IPhenotypeModule phenotypeModule, [Injected] IClock clock, [Injected] IDelayer delayer, [Injected] IAccountsDetailsProvider accountsDetailsProvider, IAsyncObservable<PersistedAccountsState> accountsStateObservable)
-            : base((string)null)
+            : base(null)
         {
-            this._recorderModule = Require.NotNull<IRecorderModule>(recorderModule, (string)null);
-            this._phenotypeModule = Require.NotNull<IPhenotypeModule>(phenotypeModule, (string)null);
-            this._clock = Require.NotNull<IClock>(clock, (string)null);
-            this._delayer = Require.NotNull<IDelayer>(delayer, (string)null);
-            this._accountsStateObservable = Require.NotNull<IAsyncObservable<PersistedAccountsState>>(accountsStateObservable, (string)null);
-            this._accountsDetailsProvider = Require.NotNull<IAccountsDetailsProvider>(accountsDetailsProvider, (string)null);
+            this._recorderModule = Require.NotNull(recorderModule, null);
+            this._phenotypeModule = Require.NotNull(phenotypeModule, null);
+            this._clock = Require.NotNull(clock, null);
+            this._delayer = Require.NotNull(delayer, null);
+            this._accountsStateObservable = Require.NotNull(accountsStateObservable, null);
+            this._accountsDetailsProvider = Require.NotNull(accountsDetailsProvider, null);
         }
 
         protected override async Task OnActivatingAsync()
@@ -68,12 +68,12 @@ namespace Google.Hpe.Service.Accounts.Identity
         {
             // Both loops run until invalidation. The returned task completes only when both have
             // ended.
-            return (Task)Task.WhenAll(this.ObserveAccountsStateAsync(), this.LogFingerprintAsync());
+            return Task.WhenAll(this.ObserveAccountsStateAsync(), this.LogFingerprintAsync());
         }
 
         protected override void OnInvalidated()
         {
-            ((IDisposable)this._fingerprintUpdates).Dispose();
+            this._fingerprintUpdates.Dispose();
         }
 
         private async Task LogFingerprintAsync()
@@ -85,11 +85,9 @@ namespace Google.Hpe.Service.Accounts.Identity
             while (this.IsValid)
             {
                 FingerprintAndAccountsCount fingerprintAndAccountsCount = await this.WaitForNextFingerprintAsync();
-                FingerprintAndAccountsCount fingerprintAndAccountsCount1 = fingerprintAndAccountsCount;
-                FingerprintAndAccountsCount fingerprintAndAccountsCount2 = new FingerprintAndAccountsCount();
                 // A default result means the 24 hour wait ran out, so the previous fingerprint is
                 // logged again. Nothing is sent if no real fingerprint has been seen yet.
-                if (fingerprintAndAccountsCount1 != fingerprintAndAccountsCount2)
+                if (fingerprintAndAccountsCount != new FingerprintAndAccountsCount())
                 {
                     this.DoLogFingerprint(fingerprintAndAccountsCount);
                     lastFingerprint = fingerprintAndAccountsCount;
@@ -151,7 +149,7 @@ namespace Google.Hpe.Service.Accounts.Identity
             bool enableAccountsSync = this._phenotypeFlagsController.Flags.GoogleDesktopServicesFeature.EnableAccountsSync;
             if (!enableAccountsSync)
                 return;
-            ((ISimpleRecorder)this._recorderLogger).LogInstantEventWithMetric((BattlestarEventCode)30275, (long)fingerprintAndAccountsCount.AccountsCount, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails(new RecordDetails()
+            this._recorderLogger.LogInstantEventWithMetric((BattlestarEventCode)30275, fingerprintAndAccountsCount.AccountsCount, this._accountsDetailsProvider.GetRecordDetailsWithAccountsDetails(new RecordDetails()
             {
                 BssIdentityDetails = new BssIdentityDetails()
                 {
@@ -168,10 +166,10 @@ namespace Google.Hpe.Service.Accounts.Identity
         /// </summary>
         private static FingerprintAndAccountsCount FingerprintFromAccounts(IEnumerable<PersistedAccountsState.Types.EncryptedAccount> accountsList)
         {
-            List<string> list = accountsList.Where<PersistedAccountsState.Types.EncryptedAccount>((Func<PersistedAccountsState.Types.EncryptedAccount, bool>)(account => !string.IsNullOrEmpty(account.IdentityId?.Id))).OrderBy<PersistedAccountsState.Types.EncryptedAccount, string>((Func<PersistedAccountsState.Types.EncryptedAccount, string>)(account => account.IdentityId.Id)).Select<PersistedAccountsState.Types.EncryptedAccount, string>((Func<PersistedAccountsState.Types.EncryptedAccount, string>)(account => account.IdentityId.Id)).ToList<string>();
-            byte[] bytes = Text.Encoding.UTF8.GetBytes(string.Join(",", (IEnumerable<string>)list));
-            using (SHA256 shA256 = SHA256.Create())
-                return new FingerprintAndAccountsCount(BitConverter.ToString(shA256.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(), list.Count);
+            List<string> list = accountsList.Where(account => !string.IsNullOrEmpty(account.IdentityId?.Id)).OrderBy(account => account.IdentityId.Id).Select(account => account.IdentityId.Id).ToList();
+            byte[] bytes = Text.Encoding.UTF8.GetBytes(string.Join(",", list));
+            using (SHA256 sha256 = SHA256.Create())
+                return new FingerprintAndAccountsCount(BitConverter.ToString(sha256.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(), list.Count);
         }
 
         /// <summary>
@@ -204,7 +202,7 @@ namespace Google.Hpe.Service.Accounts.Identity
             private bool PrintMembers(Text.StringBuilder builder)
             {
                 builder.Append("Fingerprint = ");
-                builder.Append((object)this.Fingerprint);
+                builder.Append(this.Fingerprint);
                 builder.Append(", AccountsCount = ");
                 builder.Append(this.AccountsCount.ToString());
                 return true;
