@@ -178,9 +178,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                     return ErrorCodes.RefreshTokenHttpUnauthenticated;
                 case HttpStatusCode.Forbidden:
                     return ErrorCodes.RefreshTokenHttpPermissionDenied;
-                // 429 has no named HttpStatusCode member in this framework, so it is cast from the
-                // number.
-                case (HttpStatusCode)429:
+                case HttpStatusCode.TooManyRequests:
                     return ErrorCodes.RefreshTokenHttpResourceExhausted;
                 case HttpStatusCode.ServiceUnavailable:
                     return ErrorCodes.RefreshTokenHttpUnavailable;
