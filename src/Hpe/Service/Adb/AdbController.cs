@@ -146,7 +146,6 @@ namespace Google.Hpe.Service.Adb
                 WindowStyle = ProcessWindowStyle.Hidden,
                 // This should replicate our whole ADB file setup including lib and platform_tools
                 // so that any other DLLs needed by ADB are resolved correctly by the OS.
-                // See b/262070393 for context.
                 WorkingDirectory = _battlestarEnvironment.LocalAppDataDir,
             };
 
