@@ -980,10 +980,8 @@ namespace Google.Hpe.Service.AppLibrary {
         }
 
         public async Task<string> GetSavedInstallIntentAttributeReferrerAsync(string packageName) {
-            var referrer = await WhenActive(Controller)
+            return await WhenActive(Controller)
                 .BlockingReturn(_ => _installIntentAttributesManager.GetReferrer(packageName));
-
-            return referrer;
         }
     }
 }

@@ -559,8 +559,7 @@ namespace Google.Hpe.Service.Accounts.Auth
                 // count.
                 byte[] bytes = new byte[desiredNumberOfBase64Characters * 3 / 4];
                 _rngCryptoServiceProvider.GetBytes(bytes);
-                string base64Value = HttpRequestManager.UrlEncodedBase64FromBytes(bytes);
-                return base64Value;
+                return HttpRequestManager.UrlEncodedBase64FromBytes(bytes);
             }
 
             private static string CreateCodeChallenge(string codeVerifier)
