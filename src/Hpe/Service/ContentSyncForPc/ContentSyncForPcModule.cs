@@ -75,13 +75,13 @@ namespace Google.Hpe.Service.ContentSyncForPc
             try
             {
                 // An invalidated scope is returned when the foreground instance could not be
-                // found. It is recorded as a failure with descriptor 1 rather than an exception
-                // HResult.
+                // found. It is recorded as a failure with InvalidAuthenticatedAccount rather than an
+                // exception HResult.
                 if (authenticatedScopedAccount.IsInvalidated)
                 {
                     _log.Warn("Content sync failed: Authenticated account scope is invalidated.");
                     _recorderModule.GlobalRecorderLogger.LogInstantEventWithDescriptor(
-                        BattlestarEventCode.ContentSyncForPcFailed, 1);
+                        BattlestarEventCode.ContentSyncForPcFailed, (long)ContentSyncForPcFailureReason.InvalidAuthenticatedAccount);
                     return;
                 }
 
@@ -339,9 +339,9 @@ namespace Google.Hpe.Service.ContentSyncForPc
             // null.
             if (instancesState.ForegroundInstanceId != null && instancesState.Instances.TryGetValue(
                     instancesState.ForegroundInstanceId, out var instanceState) && instanceState.Associations.PcGameLibraryId != null && newState.PcGameLibraries.TryGetValue(
-                    instanceState.Associations.PcGameLibraryId, out var newInstance))
+                    instanceState.Associations.PcGameLibraryId, out var pcGameLibrary))
             {
-                return newInstance;
+                return pcGameLibrary;
             }
             return null;
         }

@@ -41,8 +41,7 @@ namespace Google.Hpe.Service.EmulatorInstaller
                 case -2147219196:
                 case -2147219455:
                     return EmulatorInstallerState.Types.Failed.Types.FailedReason.SystemError;
-                // Equal to Canceled; keep both in sync if either changes.
-                case 5634:
+                case Canceled:
                     return EmulatorInstallerState.Types.Failed.Types.FailedReason.Cancelled;
                 /*
                  * await connection timeout

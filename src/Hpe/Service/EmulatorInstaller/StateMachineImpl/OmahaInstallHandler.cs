@@ -60,11 +60,11 @@ public class OmahaInstallHandler : IOmahaInstallHandler
             }
 
             // A successful check with no version leaves nothing to pass to UpdateAsync, so it is
-            // reported as failure code 3.
+            // reported as NoAvailableVersion.
             if (string.IsNullOrEmpty(checkSummary.AvailableVersion))
             {
                 _log.Warn($"Update check succeeded but no available version was found");
-                LogAndTransitionToMappedFailure(3);
+                LogAndTransitionToMappedFailure(EmulatorInstallerErrors.NoAvailableVersion);
                 return;
             }
 
@@ -178,7 +178,7 @@ public class OmahaInstallHandler : IOmahaInstallHandler
 
     /// <summary>
     /// A Success exit code alone is not enough. The Full variant must also be staged or current, or
-    /// the install fails with 100004.
+    /// the install fails with InstallCompletedWithUnchangedVariant.
     /// </summary>
     private void MarkAsInstalledOrFailed(int exitCode)
     {
@@ -193,7 +193,7 @@ public class OmahaInstallHandler : IOmahaInstallHandler
         if (!conversionStatus.DidConvert)
         {
             _log.Error($"Full variant not installed despite update succeeding.");
-            LogAndTransitionToMappedFailure(100004);
+            LogAndTransitionToMappedFailure(EmulatorInstallerErrors.InstallCompletedWithUnchangedVariant);
             return;
         }
 
