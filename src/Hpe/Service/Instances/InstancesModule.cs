@@ -233,7 +233,7 @@ public class InstancesModule : Module<Runnable, GooglePlayGames>, IInstancesModu
 
   private void BootstrapStateWithDependencies(AccountsState accountsState, CancellationToken ct)
   {
-    // If recorded data is incorrect and b/201484380 guards go off, we have a stale state that needs reset.
+    // If recorded data is incorrect and the guards go off, we have a stale state that needs reset.
     _androidUsersModule.Reset();
     try
     {
@@ -552,10 +552,10 @@ public class InstancesModule : Module<Runnable, GooglePlayGames>, IInstancesModu
       // Rebase foreground id if it was removed.
       if (Equals(state.ForegroundInstanceId, instanceId))
       {
-        (InstanceId instanceIdException, IInstanceScope instanceScopeException) =
+        (InstanceId nextForegroundInstanceId, IInstanceScope nextForegroundInstance) =
           _instances.FirstOrDefault();
-        newForegroundInstance = instanceScopeException;
-        state.ForegroundInstanceId = instanceIdException;
+        newForegroundInstance = nextForegroundInstance;
+        state.ForegroundInstanceId = nextForegroundInstanceId;
       }
     }
 
