@@ -426,23 +426,23 @@ namespace Google.Hpe.Service.Client
             };
 
             // ClientFeature may be null; that case is treated like an unset value of 0.
-            long tratProvidedTimeoutMs = _phenotypeFlagsController.Flags.ClientFeature?.LocalStateDefaultValueTimeoutMs ?? 0;
+            long flagProvidedTimeoutMs = _phenotypeFlagsController.Flags.ClientFeature?.LocalStateDefaultValueTimeoutMs ?? 0;
 
             // A negative flag value means no wait at all; zero (also the value when ClientFeature
             // is null) falls back to one second; a positive value is taken as milliseconds. For
             // example, 250 waits 250 ms.
-            TimeSpan timeoutMs = tratProvidedTimeoutMs switch
+            TimeSpan timeout = flagProvidedTimeoutMs switch
             {
                 < 0 => TimeSpan.Zero,
                 0 => LocalStateDefaultValueTimeoutFallback,
-                > 0 => TimeSpan.FromMilliseconds(tratProvidedTimeoutMs),
+                > 0 => TimeSpan.FromMilliseconds(flagProvidedTimeoutMs),
             };
 
             Task combinedStatesTask = Task.WhenAll(tasksAndTimeoutCodes.Select(entry => entry.Key));
             // On timeout the three tasks keep running and still mutate the local state when they
             // finish. Only the tasks that have not succeeded by then get their timeout event
             // logged.
-            if (!await combinedStatesTask.WaitAsync(timeoutMs, cancelToken, _delayer))
+            if (!await combinedStatesTask.WaitAsync(timeout, cancelToken, _delayer))
             {
                 // A task that faulted before the timeout is reported the same way as one still
                 // running, because only IsSucceeded is checked.
@@ -787,14 +787,14 @@ namespace Google.Hpe.Service.Client
             // running emulator still shows as initializing until the active user is up.
             bool isInitializing = emulatorState.IsStarting() ||
                                   emulatorState.IsRunning() && !isActiveInstanceRunning;
-            int engineTier = emulatorState.BootProgress;
+            int bootProgress = emulatorState.BootProgress;
 
             var emulatorInfo = mutableLocalState.SystemCompatibilityInfo.EmulatorInfo;
-            if (emulatorInfo.Initializing != isInitializing || emulatorInfo.InitializationProgress != engineTier)
+            if (emulatorInfo.Initializing != isInitializing || emulatorInfo.InitializationProgress != bootProgress)
             {
                 emulatorInfo.Initializing = isInitializing;
-                emulatorInfo.InitializationProgress = engineTier;
-                _log.Info($"Emulator initializing changed ({isInitializing} - {engineTier}%)");
+                emulatorInfo.InitializationProgress = bootProgress;
+                _log.Info($"Emulator initializing changed ({isInitializing} - {bootProgress}%)");
                 return true;
             }
 

@@ -280,12 +280,12 @@ public class EmulatorInstallerModule
         _lastProcessedManualRetry = preconditionState.ManualRetryCount;
         _lastProcessedTimerRetry = preconditionState.TimerRetryCount;
 
-        bool hasChecked = true;
+        bool shouldCheckAndResume = true;
 
         switch (currentState.StageCase)
         {
             // A Running stage means an install may already be in progress. If check-and-resume
-            // succeeds, it counts as an attempt without a new install. Otherwise hasChecked
+            // succeeds, it counts as an attempt without a new install. Otherwise shouldCheckAndResume
             // becomes false, so RunInstallAsync skips a second check.
             case EmulatorInstallerState.StageOneofCase.Running:
                 if (await _omahaInstallHandler.CheckAndResumeExistingInstallAsync(ct))
@@ -297,7 +297,7 @@ public class EmulatorInstallerModule
                     return;
                 }
 
-                hasChecked = false;
+                shouldCheckAndResume = false;
                 break;
 
             case EmulatorInstallerState.StageOneofCase.RequireConsent:
@@ -377,7 +377,7 @@ public class EmulatorInstallerModule
         }
 
         _log.Info("Preconditions met. Proceeding to install");
-        await RunInstallAsync(ct, hasChecked);
+        await RunInstallAsync(ct, shouldCheckAndResume);
     }
 
     private async Task RunInstallAsync(CancellationToken ct, bool attemptCheckAndResume)

@@ -121,7 +121,7 @@ namespace Google.Hpe.Service.Gateway
                 // Subscribing before the loop means a flags refresh that comes while the PcId
                 // stream is being awaited still rebuilds the client.
                 phenotypeFlagsController.OnFlagsRefreshed += HandleFlagsRefreshed;
-                await foreach (var _item in _gdsPcIdModule.ObservablePcIdState.AllChangesAsync(cancellationToken))
+                await foreach (var _ in _gdsPcIdModule.ObservablePcIdState.AllChangesAsync(cancellationToken))
                 {
                     // A PcId change triggers the same rebuild as a flags refresh. Each item of
                     // AllChangesAsync, presumably including the current state, produces a commit,
@@ -419,9 +419,9 @@ namespace Google.Hpe.Service.Gateway
 
             _log.Info($"Sending GetWpkDeliveryRequest {request}");
 
-            var rpcClientTuple = await GetRpcClientAsync(cancellationToken);
-            var client = rpcClientTuple.Client;
-            var endpoint = rpcClientTuple.Endpoint;
+            var rpcClientInfo = await GetRpcClientAsync(cancellationToken);
+            var client = rpcClientInfo.Client;
+            var endpoint = rpcClientInfo.Endpoint;
 
             try
             {

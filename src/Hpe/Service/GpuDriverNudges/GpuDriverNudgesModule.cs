@@ -9,7 +9,6 @@ using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.HardwareInfo.API;
 using Google.Play.Games.Service.Phenotype;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -108,10 +107,10 @@ namespace Google.Hpe.Service.GpuDriverNudges
 
             // NOTE: We do not expect any part of the launch configuration to change
             //       and so we can just cache the entire thing.
-            GpuAdapter? gpuToNudge = ((IEnumerable)devices).Cast<GpuAdapter?>().FirstOrDefault((GpuAdapter? d) => {
+            GpuAdapter? gpuToNudge = devices.Cast<GpuAdapter?>().FirstOrDefault((GpuAdapter? d) => {
                     return d.HasValue && d.Value.DriverCurrentness == GpuAdapter.DriverCurrentnessStatus.BELOW_MINIMUM;
                 }) 
-                ?? ((IEnumerable)devices).Cast<GpuAdapter?>().FirstOrDefault((GpuAdapter? d) => {
+                ?? devices.Cast<GpuAdapter?>().FirstOrDefault((GpuAdapter? d) => {
                     return d?.Luid == _lastSelectedGpu.Luid;
                 });
 
@@ -189,11 +188,11 @@ namespace Google.Hpe.Service.GpuDriverNudges
                     phenotypeFlagsController.Flags.NexusFeature.EnableNexusNudgesAmdPreRdna;
             }
 
-            var stackSelectReasonIs11On =
+            var isSnapshotIncompatible =
                 config != null && config.StackSelectReason == LaunchConfiguration.Types.GraphicsStackSelectReason.SnapshotIsIncompatible;
             // Graphics overrides the currentness level only when the flag is on and the stack was
             // chosen because the snapshot is incompatible.
-            var shouldShowGraphicsNudges = enableNudgesForRdna && stackSelectReasonIs11On;
+            var shouldShowGraphicsNudges = enableNudgesForRdna && isSnapshotIncompatible;
 
             if (shouldShowGraphicsNudges)
             {

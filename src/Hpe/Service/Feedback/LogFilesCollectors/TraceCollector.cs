@@ -103,14 +103,14 @@ namespace Google.Hpe.Service.Feedback.LogFilesCollectors
         ZipFile.CreateFromDirectory(tmpDir, tmpZipFile, CompressionLevel.Optimal, false);
 
         // The bytes are read before the move, because the temp path no longer exists afterward.
-        var fname = FileUtil.ReadAllBytesWithoutLocking(tmpZipFile);
+        var traceZipBytes = FileUtil.ReadAllBytesWithoutLocking(tmpZipFile);
         File.Move(tmpZipFile, Path.Combine(logDirectory.FullName, "perfetto_trace.zip"));
 
         // The zip file in the log directory is kept even when cancelled; only the in-memory
         // attachment is skipped.
         if (cancellationToken.IsCancellationRequested == false && traceResult)
         {
-          AddToSessionLog(sessionDependentOutput, fname);
+          AddToSessionLog(sessionDependentOutput, traceZipBytes);
         }
       }
       catch (Exception ex)
