@@ -146,8 +146,7 @@ public class BattlestarStartupEnvironment
   {
     string parent = Environment.GetFolderPath(
       Environment.SpecialFolder.LocalApplicationData);
-    var path = Path.Combine(parent, "Google", productName + localAppDataDirSuffix);
-    return path;
+    return Path.Combine(parent, "Google", productName + localAppDataDirSuffix);
 
   }
 
@@ -186,8 +185,7 @@ public class BattlestarStartupEnvironment
       return null;
     }
 
-    string path = Path.Combine(installFolder, userSid + localAppDataDirSuffix);
-    return path;
+    return Path.Combine(installFolder, userSid + localAppDataDirSuffix);
   }
 
   /// <summary>

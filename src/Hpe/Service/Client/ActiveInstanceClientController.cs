@@ -1129,7 +1129,7 @@ namespace Google.Hpe.Service.Client
             // rather than this controller's own scope. A purchase can then outlive this controller
             // but still stop when the account scope is invalidated.
             var invalidationToken = eventDrivenLaunchPurchase
-                ? ((IAccountController)_authenticatedAccountController).GetEnclosingAccountScope().InvalidationToken
+                ? _authenticatedAccountController.GetEnclosingAccountScope().InvalidationToken
                 : InvalidationToken;
 
             LaunchPurchaseResult result;

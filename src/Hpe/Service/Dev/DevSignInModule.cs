@@ -159,8 +159,7 @@ namespace Google.Hpe.Service.Dev
                 // SingleOrDefault returns null on an empty collection and throws on more than one
                 // element. Both cases end up returning null, so callers treat multiple accounts
                 // the same as no account.
-                AccountsState.Types.Account authAccount = authAccounts.SingleOrDefault();
-                return authAccount;
+                return authAccounts.SingleOrDefault();
             }
             catch (InvalidOperationException)
             {
@@ -456,10 +455,9 @@ namespace Google.Hpe.Service.Dev
             return await WhenActive(_emulatorController.GetEmulatorReadyScope())
                 .AsyncReturn(async (emulatorReadyController, _) =>
                 {
-                    bool success = await WhenActive(emulatorReadyController.GetSurfaceRequestsController())
+                    return await WhenActive(emulatorReadyController.GetSurfaceRequestsController())
                         .AsyncReturn((emulatorSurfaceRequestsController, _) =>
                             action(emulatorSurfaceRequestsController));
-                    return success;
                 });
         }
 

@@ -157,7 +157,7 @@ namespace Google.Hpe.Service.Feedback
                         : new LastLaunchedPackageCollector(),
                     new MiniBugReportCollector(miniBugReportModule != null
                                                    ? miniBugReportModule.LaunchCollectionAsync
-                                                   : (Func<CancellationToken, Task<string>>)(_ => Task.FromResult(string.Empty))),
+                                                   : _ => Task.FromResult(string.Empty)),
 
                     new LogFilesCollector(feedbackViewModelProperties, logFilesFinders, piiRedactor,
                                           recorderModule.GlobalRecorderLogger),

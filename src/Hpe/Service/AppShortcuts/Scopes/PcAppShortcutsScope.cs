@@ -41,10 +41,10 @@ internal class PcAppShortcutsScope :
         var newShortcutDetails = new ShortcutDetails
         {
             Description = GetShortcutDescription(appTitle),
-            PathName = (NormalizedPath)Path.Combine(shortcutPath, fileName),
+            PathName = Path.Combine(shortcutPath, fileName),
             IconIndex = 0, // First icon since a .lnk file has a single icon
-            IconPathName = (NormalizedPath)app.InstalledGame?.PlayExeLocation,
-            Target = (NormalizedPath)GetLaunchLink(shortcutType)
+            IconPathName = app.InstalledGame?.PlayExeLocation,
+            Target = GetLaunchLink(shortcutType)
         };
         return newShortcutDetails;
     }
