@@ -44,7 +44,7 @@ namespace Google.Hpe.Service.SystemSettings
         /// Watermarks are shifted by this amount so that free space hovering at a threshold does
         /// not flip the level back and forth.
         /// </summary>
-        private const ulong Hysteresis = 1 << 20; // 1 megabyte
+        private const ulong Hysteresis = Megabyte;
 
         /// <summary>
         /// Implements IAvailableDiskSpaceMonitor interface

@@ -36,9 +36,9 @@ namespace Google.Hpe.Service.Theme
             _recorderLogger = Require.NotNull(recorderModule).GlobalRecorderLogger;
             _registryUtils = Require.NotNull(registryUtils);
             _themeResources = Require.NotNull(themeResources);
-            // 0 means no theme yet; the loops below rely on it to tell the first theme from later
+            // Unspecified means no theme yet; the loops below rely on it to tell the first theme from later
             // changes.
-            _mutableSystemTheme = new MutableObservable<SystemTheme>(0);
+            _mutableSystemTheme = new MutableObservable<SystemTheme>(SystemTheme.Unspecified);
             _loggingDebounceTime = loggingDebounceTime ?? _defaultLoggingDebounceTimeSpan;
 
             WhenActive()
@@ -74,16 +74,16 @@ namespace Google.Hpe.Service.Theme
         {
             var systemTheme = GetSystemThemeFromSystemState();
             _log.Info($"Initializing with system theme {systemTheme}");
-            _themeResources.ChangeTheme(0, systemTheme);
+            _themeResources.ChangeTheme(SystemTheme.Unspecified, systemTheme);
             // Commits the detected theme so observers and the metrics stream see a change from the
-            // 0 start value.
+            // Unspecified start value.
             _mutableSystemTheme.Commit(systemTheme, default, true);
 
             await foreach (var (oldValue, newValue) in _mutableSystemTheme.AllChangesOfAsync(x => x, ct))
             {
-                // Skip the change away from 0: the first theme was already applied directly above,
-                // and ChangeTheme from 0 swaps the base dictionary, which must happen only once.
-                if (oldValue != 0)
+                // Skip the change away from Unspecified: the first theme was already applied directly
+                // above, and ChangeTheme from Unspecified swaps the base dictionary, which must happen only once.
+                if (oldValue != SystemTheme.Unspecified)
                 {
                     _log.Info($"System theme changing from {oldValue} to {newValue}");
                     _themeResources.ChangeTheme(oldValue, newValue);
@@ -102,9 +102,9 @@ namespace Google.Hpe.Service.Theme
 
             await foreach (var (oldValue, newValue) in changesToLog)
             {
-                // The observable starts at 0, so a change from 0 is the first theme seen and is
+                // The observable starts at Unspecified, so a change from it is the first theme seen and is
                 // recorded as initialization rather than a change.
-                var eventCode = oldValue == 0
+                var eventCode = oldValue == SystemTheme.Unspecified
                     ? BattlestarEventCode.UxtServiceThemeInitialized
                     : BattlestarEventCode.UxtServiceThemeChanged;
                 _recorderLogger.LogInstantEventWithDescriptor(eventCode, (long)newValue);

@@ -37,7 +37,7 @@ namespace Google.Hpe.Service.Theme
 
             // First call: replace the unthemed base dictionary with the themed one in place,
             // keeping its position in the merge order.
-            if (oldTheme == 0)
+            if (oldTheme == SystemTheme.Unspecified)
             {
                 foreach (ResourceDictionary resourceDictionary in _application.Resources.MergedDictionaries)
                 {

@@ -553,7 +553,7 @@ public sealed class DroidGuardModule
         // bytes. For a 20-byte token that is 26 bytes in total.
         BitConverter.GetBytes(DroidGuardResponseHeaderMagicConstant).CopyTo(sendBytes, 0);
         BitConverter.GetBytes(token.Length).CopyTo(sendBytes, 2);
-        Buffer.BlockCopy(token, 0, sendBytes, 6, token.Length);
+        Buffer.BlockCopy(token, 0, sendBytes, DroidGuardResponseHeaderLen, token.Length);
         return await connection.SendAsync(sendBytes, 0, sendBytes.Length);
     }
 

@@ -757,7 +757,7 @@ namespace Google.Hpe.Service.Security.Signals
             string nonce,
             string challengeId,
             SignalsContext context,
-            IEnumerable<(Component componet, ChallengeResponseWithStatus result)> executionResults)
+            IEnumerable<(Component component, ChallengeResponseWithStatus result)> executionResults)
         {
             var timer = Stopwatch.StartNew();
 
@@ -944,9 +944,9 @@ namespace Google.Hpe.Service.Security.Signals
                 {
                     // Unknown combinations log event code 0 rather than throwing. The same applies
                     // to every non-Service zone for requests that are neither Active nor Passive.
-                    eventCode = 0;
-                    executionErrorCode = 0;
-                    executionCode = 0;
+                    eventCode = BattlestarEventCode.Unknown;
+                    executionErrorCode = BattlestarEventCode.Unknown;
+                    executionCode = BattlestarEventCode.Unknown;
                 }
             }
             else if (requestType == RequestType.Passive)
@@ -973,9 +973,9 @@ namespace Google.Hpe.Service.Security.Signals
                 }
                 else
                 {
-                    eventCode = 0;
-                    executionErrorCode = 0;
-                    executionCode = 0;
+                    eventCode = BattlestarEventCode.Unknown;
+                    executionErrorCode = BattlestarEventCode.Unknown;
+                    executionCode = BattlestarEventCode.Unknown;
                 }
             }
             else
@@ -988,9 +988,9 @@ namespace Google.Hpe.Service.Security.Signals
                 }
                 else
                 {
-                    eventCode = 0;
-                    executionErrorCode = 0;
-                    executionCode = 0;
+                    eventCode = BattlestarEventCode.Unknown;
+                    executionErrorCode = BattlestarEventCode.Unknown;
+                    executionCode = BattlestarEventCode.Unknown;
                 }
             }
 
