@@ -72,26 +72,26 @@ namespace Google.Hpe.Service.SystemSettings
         /// ComputerInfo reports bytes; dividing by 1024 twice gives MiB, so 17179869184 bytes
         /// becomes 16384. The int cast overflows only above about 2 PiB.
         /// </summary>
-        public int RamSizeMb => (int)((ulong)new Microsoft.VisualBasic.Devices.ComputerInfo()
+        public int RamSizeMb => (int)(new Microsoft.VisualBasic.Devices.ComputerInfo()
             .TotalPhysicalMemory / 1024UL / 1024UL);
 
         public int? AvailableVirtualMemMb
         {
             get
             {
-                ulong? fvm = HardwareInfo.Retriever.GetFreeVirtualMemoryFromWmi();
-                if (!fvm.HasValue)
+                ulong? freeVirtualMemoryKb = HardwareInfo.Retriever.GetFreeVirtualMemoryFromWmi();
+                if (!freeVirtualMemoryKb.HasValue)
                 {
                     _log.Warn($"Could not detect FreeVirtualMemory.");
                     return null;
                 }
                 // The WMI free virtual memory value is taken to be in KiB, so one division gives
                 // MiB; for example 8388608 becomes 8192.
-                return (int)(fvm / 1024u);
+                return (int)(freeVirtualMemoryKb / 1024u);
             }
         }
 
-        public int AvailablePhysicalMemMb => (int)((ulong)new Microsoft.VisualBasic.Devices.ComputerInfo()
+        public int AvailablePhysicalMemMb => (int)(new Microsoft.VisualBasic.Devices.ComputerInfo()
             .AvailablePhysicalMemory / 1024UL / 1024UL);
 
         public string Language { get; }
@@ -380,15 +380,15 @@ namespace Google.Hpe.Service.SystemSettings
                         var matchedGpus = graphicsAdapters.Where(adapter =>
                             {
                                 HardwareInfo.VulkanDeviceProperties.VulkanUniqueIdentifier
-                                    requestedUid = adapter.DeviceProperties
+                                    adapterUid = adapter.DeviceProperties
                                         ?.UniqueIdentifier;
                                 // Adapters without device properties or a unique identifier can
                                 // never match, so a machine whose adapters report none ends with
                                 // zero matches and a null adapter.
-                                return requestedUid is not null &&
-                                    requestedGpu.DriverVals.SequenceEqual(requestedUid.DriverUuid
+                                return adapterUid is not null &&
+                                    requestedGpu.DriverVals.SequenceEqual(adapterUid.DriverUuid
                                         .Uuid) && requestedGpu.DeviceVals
-                                        .SequenceEqual(requestedUid.DeviceUuid.Uuid);
+                                        .SequenceEqual(adapterUid.DeviceUuid.Uuid);
                             })
                             .ToList();
                         // Only a unique match is trusted. With several adapters sharing the same

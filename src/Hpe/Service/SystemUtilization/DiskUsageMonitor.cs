@@ -108,11 +108,11 @@ internal sealed class DiskUsageMonitor : ISystemUsageMonitor, IDisposable
                 {
                     // The compressed size is reported, which is the space actually allocated. For
                     // example, 1,572,864 bytes / 1024 = 1536 KB, and any remainder is truncated.
-                    long sizeInKbps = artifactDetails.CompressedSizeInBytes / BytesPerKilobyte;
+                    long compressedSizeKb = artifactDetails.CompressedSizeInBytes / BytesPerKilobyte;
                     _recorderLogger.LogInstantEventWithDescriptorAndMetric(
                         RecorderBranchEvents.DiskUsage256kArtifactSize,
                         (long)_artifactType,
-                        sizeInKbps);
+                        compressedSizeKb);
                 }
 
                 PrintCurrentValue(artifactDetails);

@@ -88,9 +88,9 @@ namespace Google.Hpe.Service.SystemUtilization
                 allMonitors = new List<ISystemUsageMonitor>(_activeMonitors);
             }
 
-            foreach (var diskMonitor in allMonitors)
+            foreach (var monitor in allMonitors)
             {
-                diskMonitor.HandleLifecycleStage(lifecycleStage);
+                monitor.HandleLifecycleStage(lifecycleStage);
             }
         }
 

@@ -333,16 +333,16 @@ namespace Google.Hpe.Service.ToastNotifications
                 // The history returns the stored tags, which are already hashed, so the original
                 // tag is looked up before the predicate runs and the stored tag is removed as is.
                 var group = type.ToString();
-                var notifListToStr = ToastNotificationManagerCompat.History.GetHistory()
+                var tagsToRemove = ToastNotificationManagerCompat.History.GetHistory()
                     .Where((n) => n.Group == group
                         && _originalTagsByHash.TryGetValue(n.Tag, out var originalTag)
                         && predicate(originalTag))
                     .Select((n) => n.Tag)
                     .ToList();
-                foreach (string str in notifListToStr)
+                foreach (string tag in tagsToRemove)
                 {
-                    ToastNotificationManagerCompat.History.Remove(str, group);
-                    _originalTagsByHash.TryRemove(str, out _);
+                    ToastNotificationManagerCompat.History.Remove(tag, group);
+                    _originalTagsByHash.TryRemove(tag, out _);
                 }
             }
             catch (Exception ex)

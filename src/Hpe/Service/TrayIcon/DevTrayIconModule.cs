@@ -133,27 +133,25 @@ namespace Google.Hpe.Service.TrayIcon {
             CreateLaunchEmulatorMenuItem(() => _devSignInModule.GetController().LaunchEmulatorWithSignIn());
             CreateAndAddMenuItem(menuRoot, TrayIconMenuItem.SendFeedback.Name, LaunchFeedback);
 
-            // This submenu holds display ratio, mouse input mode and force sign-out, despite the
-            // local name.
-            IMenuItem displayRatioMenu = CreateAndAddMenuItem(
+            IMenuItem developerOptionsMenu = CreateAndAddMenuItem(
                 menuRoot,
                 TrayIconMenuItem.DeveloperOptionsMenu.Name,
                 enabled: true);
             // Disabled items serve as section headers and cannot be clicked.
             CreateAndAddMenuItem(
-                displayRatioMenu, TrayIconMenuItem.DisplayRatioHeader.Name, enabled: false);
+                developerOptionsMenu, TrayIconMenuItem.DisplayRatioHeader.Name, enabled: false);
             AddDisplayRatioMenuItems(_runtimeSettingsModule.DisplayRatio,
                                      _runtimeSettingsModule.DisplaySize,
                                      string.Empty,
-                                     displayRatioMenu);
-            displayRatioMenu.AddSeparator();
+                                     developerOptionsMenu);
+            developerOptionsMenu.AddSeparator();
             CreateAndAddMenuItem(
-                displayRatioMenu, TrayIconMenuItem.MouseInputModeHeader.Name, enabled: false);
-            AddTouchscreenMouseInputModeMenuItem(displayRatioMenu);
-            AddKiwiMouseInputModeMenuItem(displayRatioMenu);
-            displayRatioMenu.AddSeparator();
+                developerOptionsMenu, TrayIconMenuItem.MouseInputModeHeader.Name, enabled: false);
+            AddTouchscreenMouseInputModeMenuItem(developerOptionsMenu);
+            AddKiwiMouseInputModeMenuItem(developerOptionsMenu);
+            developerOptionsMenu.AddSeparator();
             CreateAndAddMenuItem(
-                displayRatioMenu, TrayIconMenuItem.ForceSignOut.Name,
+                developerOptionsMenu, TrayIconMenuItem.ForceSignOut.Name,
                 () => _devSignInModule.GetController().SignOutAndSignIn());
             AddDeveloperSelfAuditMenuItem(menuRoot, phenotypeFlagsController);
             CreateAndAddMenuItem(menuRoot, TrayIconMenuItem.ThirdPartyLicenses.Name, ShowLicenses);

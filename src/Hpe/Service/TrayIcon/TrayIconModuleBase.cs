@@ -759,8 +759,8 @@ namespace Google.Hpe.Service.TrayIcon
         {
             try
             {
-                var reader = await GetEmulatorScopeAsync();
-                return await WhenActive(reader).AsyncReturn((c, _) => c.SetGuestVsyncAsync(request));
+                var emulatorReadyScope = await GetEmulatorScopeAsync();
+                return await WhenActive(emulatorReadyScope).AsyncReturn((c, _) => c.SetGuestVsyncAsync(request));
             }
             catch (ScopeInvalidatedException e) when (!e.WasActive)
             {
@@ -831,8 +831,8 @@ namespace Google.Hpe.Service.TrayIcon
         {
             try
             {
-                var reader = await GetEmulatorSurfaceRequestsScopeAsync();
-                await WhenActive(reader).AsyncCall((c, ct) => c.SetMouseInputModeAsync(request, ct));
+                var surfaceRequestsScope = await GetEmulatorSurfaceRequestsScopeAsync();
+                await WhenActive(surfaceRequestsScope).AsyncCall((c, ct) => c.SetMouseInputModeAsync(request, ct));
             }
             catch (ScopeInvalidatedException e) when (!e.WasActive)
             {

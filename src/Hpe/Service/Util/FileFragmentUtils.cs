@@ -22,8 +22,7 @@ namespace Google.Hpe.Service.Util
         /// </summary>
         private static UInt32 CtlCode(UInt32 deviceType, UInt32 func, UInt32 method, UInt32 access)
         {
-            UInt32 retval = ((deviceType << 16) | (access << 14) | (func << 2) | method);
-            return retval;
+            return ((deviceType << 16) | (access << 14) | (func << 2) | method);
         }
 
         /// <summary>
@@ -104,9 +103,8 @@ namespace Google.Hpe.Service.Util
             startingVcn = pointers.StartingVcn;
             lastLcn = 0;
             numFragments = 0;
-            foreach (var extend in pointers.Extents)
+            foreach (var extent in pointers.Extents)
             {
-                var extent = extend;
                 // The length of this extent in clusters, because each extent ends where the next
                 // VCN begins.
                 var extentSize = extent.NextVcn.QuadPart - startingVcn;

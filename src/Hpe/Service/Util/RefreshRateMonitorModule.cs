@@ -173,9 +173,7 @@ public sealed class RefreshRateMonitorModule : Module<EmulatorCompatible>, IRefr
 
         var defaultFpsCap =
             FpsCapsPolicy.GetFpsCap(_systemCompatibilityModule.AssessedMachineTier, availableFpsCaps, null);
-        var firstRunningAppTargetFpsCap = targetFpsCaps.DefaultIfEmpty(defaultFpsCap).Max();
-
-        return firstRunningAppTargetFpsCap;
+        return targetFpsCaps.DefaultIfEmpty(defaultFpsCap).Max();
     }
 
     async Task IRefreshRateMonitorModuleTestInterface.WaitUntilIdleAsync()
