@@ -270,14 +270,14 @@ namespace Google.Hpe.Service.KiwiEmulator
 				graphicsSetting.GraphicsStackSelectionInfo.GraphicsApiType ==
 				GraphicsApiType.GraphicsApiTypeVulkanFuchsiaNativePcVirtioGpu;
 
-			var multiWindowFlags1 = Require.NotNull(multiWindowFlags);
+			var nonNullMultiWindowFlags = Require.NotNull(multiWindowFlags);
 
 			// Reads GraphicsSetting rather than the parameter; this works because GraphicsSetting
 			// was assigned earlier in the constructor.
 			_enableMultiWindow = new Lazy<bool>(() =>
 			{
 				_log.Debug($"assigning EnableMultiWindow.");
-				var result = multiWindowFlags1
+				var result = nonNullMultiWindowFlags
 					.IsMultiWindowEnabled(multiWindowFeature, GraphicsSetting.GraphicsStackSelectionInfo.GraphicsApiType);
 				// The value is lowercased so the annotation reads "true" or "false".
 				crashReporter.UpdateAnnotation("is_multi_window_enabled", result.ToString().ToLower());
