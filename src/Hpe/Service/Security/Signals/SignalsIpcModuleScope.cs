@@ -595,9 +595,7 @@ namespace Google.Hpe.Service.Security.Signals
                 else
                 {
                     _log.Debug($"Waiting for result from Android.");
-                    // This waits at most the execution timeout, so the handler and the zone lock
-                    // are not held forever when no signal arrives.
-                    if (await Task.WhenAny(resultTcs.Task, Task.Delay(GetExecutionTimeout(requestType))) != resultTcs.Task)
+                    if (!await SignalArrivesInTimeAsync(resultTcs, requestType))
                     {
                         return new ChallengeResponseWithStatus
                         {
@@ -662,6 +660,13 @@ namespace Google.Hpe.Service.Security.Signals
                 else
                 {
                     _log.Debug($"Waiting for result from emulator.");
+                    if (!await SignalArrivesInTimeAsync(resultTcs, requestType))
+                    {
+                        return new ChallengeResponseWithStatus
+                        {
+                            Status = ChallengeStatus.Timeout,
+                        };
+                    }
                     var result = await resultTcs.Task;
                     _log.Debug($"Received result from emulator.");
                     responseWithStatus = InterpretSecuritySignal(result);
@@ -676,6 +681,14 @@ namespace Google.Hpe.Service.Security.Signals
                 _emulatorModule.EmulatorSecuritySignalReceived -= ProcessEmulatorSecuritySignal;
             }
         }
+
+        /// <summary>
+        /// Waits for a zone's signal for at most the execution timeout, so the handler and the zone
+        /// lock are not held forever when no signal arrives. False on timeout.
+        /// </summary>
+        private Task<bool> SignalArrivesInTimeAsync(
+            TaskCompletionSource<SecuritySignal> resultTcs, RequestType requestType) =>
+            resultTcs.Task.WaitAsync(GetExecutionTimeout(requestType), CancellationToken.None, Clock.Instance);
 
         private async Task<ChallengeResponseWithStatus> RunChallengeServiceAsync(
             SecurityChallenge challenge,
@@ -711,7 +724,7 @@ namespace Google.Hpe.Service.Security.Signals
                 _signalsRuntimeModule.BeginGatherSignals(challenge);
 
                 _log.Debug($"Waiting for result from the service.");
-                if (await Task.WhenAny(resultTcs.Task, Task.Delay(GetExecutionTimeout(requestType))) != resultTcs.Task)
+                if (!await SignalArrivesInTimeAsync(resultTcs, requestType))
                 {
                     return new ChallengeResponseWithStatus
                     {
