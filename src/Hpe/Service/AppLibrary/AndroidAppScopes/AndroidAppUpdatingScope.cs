@@ -227,10 +227,6 @@ public class AndroidAppUpdatingScope : Scope
 
         Title = title;
 
-        // The running game is closed before the offline and disk checks, so it is closed even when
-        // those checks then fail.
-        await ExitAppIfRunningAsync();
-
         TraceInfoWithPrefix($"converting update request to an install request and sending it to the emulator");
 
         if (_systemState.IsOffline())
@@ -251,6 +247,10 @@ public class AndroidAppUpdatingScope : Scope
             ReturnControlToParent(ReturnReason.SystemDiskIsLow);
             return false;
         }
+
+        // The running game is closed only once the offline and disk checks have passed, so a
+        // refused update leaves it running.
+        await ExitAppIfRunningAsync();
 
         var emulatorRequest = new InstallGameRequest
         {
