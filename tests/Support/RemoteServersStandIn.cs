@@ -65,23 +65,25 @@ public sealed class RemoteServersStandIn : IDisposable
     /// <summary>
     /// Signs in as the program does when the user adds an account, with this test as the browser: the sign-in page
     /// redirects to the program's listener, which sends it on to the page it lands on (returned). As a user's request
-    /// comes, it comes once the accounts are loaded and the sign-in's handler is up.
+    /// comes, it comes once the accounts are loaded and the sign-in's handler is up. With <paramref name="email"/>, the
+    /// user signs in as that account, not the servers' default one.
     /// </summary>
-    public async Task<(Scoped<IAccountController> Account, Uri Landed)> SignInAsync(BssServiceProvider provider)
+    public async Task<(Scoped<IAccountController> Account, Uri Landed)> SignInAsync(BssServiceProvider provider,
+        string? email = null)
     {
         var accounts = provider.GetService<IAccountsModule>();
         await accounts.AccountsState.GetCurrentStateAsync(default).WaitAsync(TimeSpan.FromSeconds(30));
         await provider.GetService<ILoginHandler>().AsScope().WaitForActivationAsync().WaitAsync(TimeSpan.FromSeconds(30));
         var account = accounts.StartAddAccountFlow(out var signInPage);
         using var browser = new HttpClient();
-        var landed = await browser.GetAsync(signInPage);
+        var landed = await browser.GetAsync(email == null ? signInPage : new Uri($"{signInPage}&login_hint={email}"));
         return (account, landed.RequestMessage!.RequestUri!);
     }
 
     /// <summary>Signs in, then the user accepts the terms (onboarding) and the account is the foreground one.</summary>
-    public async Task<IAccountController> SignInAsForegroundAsync(BssServiceProvider provider)
+    public async Task<IAccountController> SignInAsForegroundAsync(BssServiceProvider provider, string? email = null)
     {
-        var account = await RunningProgram.ActiveAsync((await SignInAsync(provider)).Account);
+        var account = await RunningProgram.ActiveAsync((await SignInAsync(provider, email)).Account);
         account.SetOnboarded();
         account.SetAsForeground();
         await RunningProgram.ActiveAsync(account.GetAuthenticatedScope());

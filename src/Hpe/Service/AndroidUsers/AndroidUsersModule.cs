@@ -444,8 +444,9 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
             LogCleanUpTaskState(state);
 
             // The clean-up loop compares the service's user serial numbers with the emulator's.
-            // Serial number 0 is left out of the emulator's set, so the system user never counts as
-            // an extra user on the emulator; on the service it counts while an account uses it.
+            // The system user (serial number 0) never counts as an extra user on the emulator
+            // here; on the service it counts while an account uses it, and once none does it is
+            // marked for removal below.
             var noUsersOnService = state.UserSerialNumbersOnService.Any() is false;
             var thereAreUsersOnEmulatorNotOnService =
                 state.UserSerialNumbersAndIdsOnEmulator.Any(x => x.Key != 0);
@@ -571,10 +572,9 @@ public class AndroidUsersModule : Module<Runnable>, IAndroidUsersModuleTestInter
 
                 // If the emulator reports no Android users, the result is an empty map, which
                 // means nothing is on the emulator. ToDictionary throws if two emulator users
-                // report the same non-zero serial number.
+                // report the same serial number.
                 var userSerialNumbersAndIdsOnEmulator = emulatorState.PcsState?.AndroidUsers
                                                             ?.AndroidUsers_
-                                                            .Where(x => x.UserSerialNumber != 0)
                                                             .ToDictionary(x => x.UserSerialNumber,
                                                                 x => x.UserId.Id)
                                                         ?? new Dictionary<long, int>();
