@@ -124,10 +124,11 @@ namespace Google.Hpe.Service.AppSession
                 try
                 {
                     // Nudge levels above Outdated get the driver dialog instead. If the nudge is
-                    // skipped, no generic crash dialog is shown either.
-                    if (_gpuDriverNudgesModule.ObservableState.GetCurrentState().NudgeLevel > GpuDriverNudgesState.Types.NudgeLevel.Outdated)
+                    // disabled, capped or not taken, the crash is handled as any other below.
+                    if (_gpuDriverNudgesModule.ObservableState.GetCurrentState().NudgeLevel > GpuDriverNudgesState.Types.NudgeLevel.Outdated &&
+                        await ShowGpuDriverNudgeDialogAsync(phenotypeFlagsController, ct))
                     {
-                        await ShowGpuDriverNudgeDialogAsync(phenotypeFlagsController, ct);
+                        // The driver dialog was shown in place of the crash dialog.
                     }
                     else if (_appSessionModule?.ObservableAppSessionModuleState.GetCurrentState().IsMultiWindowEnabled == true &&
                         SuppressedLaunchErrorPackages.Contains(packageName))
