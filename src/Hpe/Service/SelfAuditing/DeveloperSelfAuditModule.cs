@@ -25,6 +25,7 @@ namespace Google.Hpe.Service.SelfAuditing
         private readonly IDevAppMonitorModule _devAppMonitorModule;
         private readonly IDialogService _dialogService;
         private readonly IBattlestarEnvironment _battlestarEnvironment;
+        private readonly Task _controllerCreation;
 
         public DeveloperSelfAuditModule(IRecorderModule recorderModuleRef,
             IDevAppMonitorModule devAppMonitorModule,
@@ -35,9 +36,9 @@ namespace Google.Hpe.Service.SelfAuditing
             _dialogService = Require.NotNull(dialogService);
             _battlestarEnvironment = Require.NotNull(battlestarEnvironment);
 
-            // Runs without awaiting, so Controller stays null until initialization finishes and
-            // any exception in it goes unobserved.
-            _ = InitCertificationControllerAsync();
+            // Runs in the background, so Controller stays null until initialization finishes; the
+            // window waits for it, and a failure is logged.
+            _controllerCreation = InitCertificationControllerAsync();
         }
 
         /// <summary>
@@ -48,13 +49,18 @@ namespace Google.Hpe.Service.SelfAuditing
         /// <summary>
         /// Shows the developer game self audit window.
         /// </summary>
-        public void ShowSelfAuditWindow()
+        public async void ShowSelfAuditWindow()
         {
+            // The window opens once the controller is made, and not at all if making it failed.
+            await _controllerCreation;
+            if (Controller == null)
+            {
+                return;
+            }
+
             _log.Debug($"Starting Self Audit Window.");
             _recorderModule.GlobalRecorderLogger.LogInstantEvent(PlayAppServicesSpec.SelfAuditWindowStart, null);
 
-            // Controller is passed as it stands now; if the window opens before initialization
-            // completes, the view model gets null.
             var viewModel = new SelfAuditViewModel(Controller, _dialogService,
                 _devAppMonitorModule.ThirdPartyAppsStateObservable.AsStateObservable, _battlestarEnvironment, OnCloseSelfAuditWindow);
             SelfAuditWindow.Show(viewModel);
@@ -95,11 +101,20 @@ namespace Google.Hpe.Service.SelfAuditing
                 _log.Warn($"Could not find appropriate certification test config. Creating empty config.");
             }
             
-            var certificationManager = await CertificationManager.CreateInstanceAsync(
-                new CertificationContext(Service.Properties.AdbSettings.Default.AdbExecutable,
-                    CertificationClientType.DevSelfAudit, config));
-            // Assigned only after the manager is created; if creation throws, Controller is never
-            // set.
+            ICertificationManager certificationManager;
+            try
+            {
+                certificationManager = await CertificationManager.CreateInstanceAsync(
+                    new CertificationContext(Service.Properties.AdbSettings.Default.AdbExecutable,
+                        CertificationClientType.DevSelfAudit, config));
+            }
+            catch (Exception e)
+            {
+                // Controller is then never set.
+                _log.Error($"Failed to create certification manager: {e:full}");
+                return;
+            }
+
             Controller = new DeveloperSelfAuditController(_recorderModule.GlobalRecorderLogger,
                 _devAppMonitorModule, _dialogService, certificationManager);
             _log.Debug($"Successfully created certification manager.");
