@@ -109,8 +109,9 @@ namespace Google.Hpe.Service.AppSession
                 {
                     _log.Info($"Uploading changed InputMap for {packageName}");
                     Task<bool> uploadTask = _gatewayClientModule.UploadGameControlsAsync(request, authenticatedAccountController, cancellationToken);
-                    // WaitAsync returns false once the timeout passes. The upload task itself is
-                    // not cancelled by this, so only the recorded result changes to a timeout.
+                    // CompletesWithinAsync returns false once the timeout passes. The upload task
+                    // itself is not cancelled by this, so only the recorded result changes to a
+                    // timeout.
                     if (await uploadTask.CompletesWithinAsync(TimeSpan.FromSeconds(timeoutSeconds)))
                     {
                         // The request can finish and still report failure through a false result.

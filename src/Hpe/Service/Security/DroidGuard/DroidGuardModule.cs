@@ -424,8 +424,9 @@ public sealed class DroidGuardModule
         // caller's token, while caller cancellation still reaches the work through the link.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var task = taskSupplier(cts.Token);
-        // WaitAsync returns false on timeout. When the caller's token is cancelled it throws
-        // OperationCanceledException instead, which the request handlers treat as module shutdown.
+        // CompletesWithinAsync returns false on timeout. When the caller's token is cancelled it
+        // throws OperationCanceledException instead, which the request handlers treat as module
+        // shutdown.
         if (await task.CompletesWithinAsync(timeout, cancellationToken))
         {
             // The task has already completed at this point, so awaiting it only unwraps its result
