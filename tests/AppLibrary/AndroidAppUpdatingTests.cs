@@ -3,12 +3,9 @@ using Google.Hpe.Service.AppLibrary;
 using Google.Hpe.Service.AppLibrary.AndroidAppScopes;
 using Google.Hpe.Service.AppLibrary.Metrics;
 using Google.Hpe.Service.AppSession;
-using Google.Hpe.Service.Tests.AndroidUsers;
 using Google.Hpe.Service.Tests.Support;
 using Google.Hpe.Service.V1;
-using Google.Hpe.Shared.V1;
 using Google.Play.Games.Observables;
-using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,16 +35,8 @@ public class AndroidAppUpdatingTests
             services.RemoveAll<IAppLibrarySystemState>();
             services.AddSingleton(Stand.Of<IAppLibrarySystemState>(("IsOffline", _ => true)));
         });
-        var requests = await AndroidUserGuestRequestsTests.ReadyAsync(provider);
-        var emulator = provider.GetService<IEmulatorModule>();
-        Assert.True(await requests.InstallAsync(new InstallGameRequest
-            { PackageName = "com.example.game", UserId = new AndroidUserId { Id = 0 } }, CancellationToken.None));
-        await emulator.ObservableEmulatorState.WaitUntil(s => s.AndroidUserStates[0].Apps.InstalledApps
-            .Any(app => app.PackageName == "com.example.game"), CancellationToken.None).WaitAsync(Timeout);
-        var user = UserOfTheGuest(requests, emulator);
+        var user = await LaunchTheGameAsync(provider);
         var sessions = provider.GetService<IAppSessionModule>();
-        Assert.True(await sessions.Controller.LaunchAsync(new LaunchGameRequest { PackageName = "com.example.game" }, user)
-            .WaitAsync(Timeout));
 
         var updating = TestScope.CreateActive().Adopt(provider.GetService<IAndroidAppSubscopeFactory.IUpdatingScopeFactory>()
             .Create(new MutableProtoObservable<UpdateState>(new UpdateState { UserRequested = true }), "com.example.game",

@@ -75,6 +75,24 @@ public class AppSessionTests
         Assert.Empty(sessions.ObservableAppSessionModuleState.GetCurrentState().AppSessions());
     }
 
+    /// <summary>
+    /// A game installed for the guest's first user and launched by the container's app session module, for that user
+    /// (returned).
+    /// </summary>
+    internal static async Task<IAndroidUserController> LaunchTheGameAsync(BssServiceProvider provider)
+    {
+        var requests = await AndroidUserGuestRequestsTests.ReadyAsync(provider);
+        var emulator = provider.GetService<IEmulatorModule>();
+        Assert.True(await requests.InstallAsync(new InstallGameRequest
+            { PackageName = "com.example.game", UserId = new AndroidUserId { Id = 0 } }, CancellationToken.None));
+        await emulator.ObservableEmulatorState.WaitUntil(s => s.AndroidUserStates[0].Apps.InstalledApps
+            .Any(app => app.PackageName == "com.example.game"), CancellationToken.None).WaitAsync(Timeout);
+        var user = UserOfTheGuest(requests, emulator);
+        Assert.True(await provider.GetService<IAppSessionModule>().Controller
+            .LaunchAsync(new LaunchGameRequest { PackageName = "com.example.game" }, user).WaitAsync(Timeout));
+        return user;
+    }
+
     /// <summary>The guest's first user, its requests forwarded to the emulator's, its state the guest's.</summary>
     internal static IAndroidUserController UserOfTheGuest(IEmulatorAndroidUserRequestsController requests, IEmulatorModule emulator)
     {

@@ -1,10 +1,5 @@
 using Google.Hpe.Service.AppSession;
-using Google.Hpe.Service.Tests.AndroidUsers;
 using Google.Hpe.Service.Tests.Support;
-using Google.Hpe.Service.V1;
-using Google.Hpe.Shared.V1;
-using Google.Play.Games.Observables;
-using Google.Play.Games.Service.Emulator.API;
 using Google.Play.Games.Service.Resources;
 using Google.Play.Games.Service.UI;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,8 +18,6 @@ namespace Google.Hpe.Service.Tests.AppSession;
 [Collection(EmulatorVmStandIn.Name)]
 public class GameplayCrashTests
 {
-    private static readonly TimeSpan Timeout = EmulatorVmStandIn.Timeout;
-
     [Fact]
     public async Task AVmThatHangsUnderARunningGameIsStoppedAsUnhealthy_AndTheCrashDialogShows()
     {
@@ -35,15 +28,8 @@ public class GameplayCrashTests
             services.AddSingleton<IAppSessionManagerManager>(provider =>
                 new SessionWindows(provider.GetRequiredService<IAppSessionScope.IFactory>()));
         });
-        var requests = await AndroidUserGuestRequestsTests.ReadyAsync(provider);
-        var emulator = provider.GetService<IEmulatorModule>();
-        Assert.True(await requests.InstallAsync(new InstallGameRequest
-            { PackageName = "com.example.game", UserId = new AndroidUserId { Id = 0 } }, CancellationToken.None));
-        await emulator.ObservableEmulatorState.WaitUntil(s => s.AndroidUserStates[0].Apps.InstalledApps
-            .Any(app => app.PackageName == "com.example.game"), CancellationToken.None).WaitAsync(Timeout);
+        await LaunchTheGameAsync(provider);
         var sessions = provider.GetService<IAppSessionModule>();
-        Assert.True(await sessions.Controller.LaunchAsync(new LaunchGameRequest { PackageName = "com.example.game" },
-            UserOfTheGuest(requests, emulator)).WaitAsync(Timeout));
         Assert.True(sessions.ObservableAppSessionModuleState.GetCurrentState().AppSessions().Single().IsRunning());
 
         HungVm.Hang(provider);
